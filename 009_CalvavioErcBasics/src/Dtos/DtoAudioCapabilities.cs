@@ -1,0 +1,7 @@
+namespace Calvavio.ErcBasics.Dtos;
+
+public class DtoAudioCapabilities
+{
+    public string OperatingSystem { get; set; }
+    public DtoAudioCard[] AudioCards { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Calvavio.ErcBasics.Dtos
+{
+    public class DtoAudioCard
+    {
+        public string AudioCardId { get; set; }
+        public string AudioCardName { get; set; }
+    }
+}

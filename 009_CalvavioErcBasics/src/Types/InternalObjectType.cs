@@ -1,0 +1,12 @@
+namespace Calvavio.ErcBasics.Types
+{
+    /// <summary>
+    /// Variable is 0 and so the default kind.
+    /// </summary>
+    public enum InternalObjectType
+    {
+        Variable,
+        Timer,
+    }
+
+}

@@ -1,0 +1,16 @@
+namespace Calvavio.ErcBasics.Types;
+public enum LicenseErrorType
+{
+    NoError,
+    NoCertificate,
+    CertificateCorrupt,
+    CertificateExpired,
+    UnknownLicenseKey,
+    HardwareIdUsedBefore,
+    LicenseAlreadyCoupled,
+    SubscriptionNotActive,
+    ErrorSavingCertificate,
+    HttpErrorOnRenew,
+    HttpErrorOnActivate,
+    UnknownError
+}

@@ -1,0 +1,8 @@
+namespace Calvavio.ErcBasics.Types;
+public enum LicenseUserAction
+{
+    None,
+    Activate,
+    MoveLicense,
+    RenewCertificate
+}

@@ -1,0 +1,18 @@
+namespace Calvavio.ErcBasics.Types
+{
+    /// <summary>
+    /// Explicit numbers keep stored types stable; None is 0.
+    /// </summary>
+    public enum PresentationType
+    {
+        None = 0,
+        Action = 1,
+        Puzzle = 2,
+        Experience = 3,
+        Lock = 4,
+        Switch = 5,
+        Trigger = 6,
+        System = 7,
+    }
+
+}

@@ -1,0 +1,13 @@
+namespace Calvavio.ErcBasics.Types
+{
+    /// <summary>
+    /// None is 0, meaning no target is set.
+    /// </summary>
+    public enum QuickControlTargetType
+    {
+        None = 0,
+        Lock,
+        Switch,
+        Operation,
+    }
+}

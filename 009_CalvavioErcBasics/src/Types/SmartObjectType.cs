@@ -1,0 +1,25 @@
+namespace Calvavio.ErcBasics.Types
+{
+    /// <summary>
+    /// The trailing numbers mark the implicit values; inserting a member shifts them, so append new
+    /// types after AudioInput.
+    /// </summary>
+    public enum SmartObjectType
+    {
+        None = 0,
+
+        VideoPlayer,         //1
+        AudioPlayer,
+        ImageViewer,
+        TextViewer,
+        TimeViewer,
+        HintViewer,
+
+        CustomViewer,       //7
+        CustomHandler,      //8
+
+        HueSceneController, //9
+
+        AudioInput
+    }
+}

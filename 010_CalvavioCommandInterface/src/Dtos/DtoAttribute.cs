@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+
+namespace Calvavio.CommandInterface.Dtos;
+
+
+public class DtoAttribute
+{
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public string Key { get; set; }
+
+    public string Value { get; set; }
+}

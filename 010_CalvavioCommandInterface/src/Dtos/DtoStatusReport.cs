@@ -1,0 +1,8 @@
+namespace Calvavio.CommandInterface.Dtos;
+
+
+public class DtoStatusReport
+{
+    public bool InError { get; set; }
+    public string ErrorMessage { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Calvavio.CommandInterface.Types;
+
+
+public enum GameState
+{
+    Stopped,
+    Running
+}

@@ -1,0 +1,11 @@
+namespace Calvavio.CommandInterface.Types;
+
+
+public enum RequestType
+{
+    Configure,
+    HeartBeatChallenge,
+    GetCurrentStatus,
+    ExecuteCommand,
+    Reset
+}

@@ -1,0 +1,11 @@
+namespace Calvavio.CommandInterface.Types;
+
+
+public enum ResponseType
+{
+    Configured,
+    HeartBeatReply,
+	StateChange,
+    RequestConfigure,
+    HintIntroCompleted
+}

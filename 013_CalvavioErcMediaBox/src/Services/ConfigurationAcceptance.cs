@@ -1,0 +1,3 @@
+namespace Calvavio.ErcMediaBox.Services;
+
+public enum ConfigurationAcceptance { Accepted, Duplicate, Busy }

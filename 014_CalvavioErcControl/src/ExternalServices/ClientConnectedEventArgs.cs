@@ -1,0 +1,6 @@
+namespace Calvavio.ErcControl.ExternalServices;
+
+public class ClientConnectedEventArgs
+{
+    public string ExternalServiceName { get; set; } = null!;
+}

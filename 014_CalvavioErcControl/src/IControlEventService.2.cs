@@ -1,0 +1,8 @@
+using Calvavio.Logging;
+
+namespace Calvavio.ErcControl;
+
+public interface IControlEventService
+{
+    void HandleDiscoveredDevice(string hardwareId);
+}

@@ -1,0 +1,7 @@
+namespace Calvavio.ErcControl.PhilipsHue;
+
+public enum HueErrorType
+{
+    NotFound,
+    Error
+}

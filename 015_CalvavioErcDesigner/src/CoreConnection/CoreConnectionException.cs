@@ -1,0 +1,5 @@
+using System;
+
+namespace Calvavio.ErcDesigner.CoreConnection;
+
+internal class CoreConnectionException(string message) : Exception(message);

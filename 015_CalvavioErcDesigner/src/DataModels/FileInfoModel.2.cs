@@ -1,0 +1,9 @@
+namespace Calvavio.ErcDesigner.DataModels {
+	public class FileInfoModel {
+		public string? FileName { get; set; }
+		public string? FilePath { get; set; }
+		public long FileLength { get; set; }
+		public long CreationTimeUnixUtc { get; set; }
+		public long ModifiedTimeUnixUtc { get; set; }
+	}
+}

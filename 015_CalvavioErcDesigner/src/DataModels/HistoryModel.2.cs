@@ -1,0 +1,6 @@
+namespace Calvavio.ErcDesigner.DataModels {
+	public class HistoryModel {
+		public string Name { get; set; }
+		public string FilePath { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace Calvavio.ErcDesigner.DataModels
+{
+    internal enum ProjectSaveIntent
+    {
+        Manual,
+        Recovery,
+        Close
+    }
+}

@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+
+namespace Calvavio.ErcDesigner.DataModels
+{
+    public enum RoomOrganizationNodeKind
+    {
+        Room,
+        Group,
+        Subgroup
+    }
+}

@@ -1,0 +1,9 @@
+namespace Calvavio.ErcDesigner.Services.AISupport
+{
+    internal enum LightPatternChannelSelection
+    {
+        IntensityOnly,
+        ColorOrTemperatureOnly,
+        IntensityAndColorOrTemperature
+    }
+}

@@ -1,0 +1,11 @@
+namespace Calvavio.ErcDesigner.Services.Cloud
+{
+    public enum DesignerAiAvailabilityAction
+    {
+        None,
+        OpenServerSettings,
+        SignIn,
+        OpenCloudPortal,
+        Retry
+    }
+}

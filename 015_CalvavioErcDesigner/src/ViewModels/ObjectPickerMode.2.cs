@@ -1,0 +1,9 @@
+namespace Calvavio.ErcDesigner.ViewModels
+{
+    public enum ObjectPickerMode
+    {
+        Group,
+        Type,
+        Search
+    }
+}

@@ -1,0 +1,6 @@
+namespace Calvavio.ErcDesigner.ViewModels;
+
+public class SetFixedIpAddressViewModel
+{
+    public string IpAddress { get; set; }
+}

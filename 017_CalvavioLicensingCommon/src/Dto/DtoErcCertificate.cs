@@ -1,0 +1,5 @@
+namespace Calvavio.Licensing.Common.Dto;
+public class DtoErcCertificate
+{
+    public string? CertificateContent { get; set; }
+}

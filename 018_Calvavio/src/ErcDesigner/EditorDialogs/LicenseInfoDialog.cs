@@ -1,0 +1,136 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using Calvavio.ErcBasics.Types;
+using Calvavio.ErcBasicsUi.Models;
+using Calvavio.ErcDesigner.CoreConnection;
+using Calvavio.ErcDesigner.Helpers;
+using Calvavio.ErcDesigner.Services.Cloud;
+using Serilog;
+
+namespace Calvavio.ErcDesigner.EditorDialogs;
+
+public partial class LicenseInfoDialog : Window, INotifyPropertyChanged
+{
+    private bool _busy;
+    public LicenseModel License => LicenseService.Instance.LicenseModel;
+    public CloudConnectionState Cloud => CloudConnectionState.Instance;
+    public LicenseClientContext Connection => LicenseClientContext.Instance.ConnectionModel;
+    public string ServerName => Connection.SelectedServer?.ComputerName ?? "Calvavio Server";
+    public bool CanRenewLegacy => Connection.Connected && License.StatusAvailable && License.CertificateKind == "legacy";
+    public string CertificateType => License.StatusAvailable ? License.CurrentError == CertificateErrorType.NoCertificate ? "No certificate" : License.CertificateKind switch { "online" => "Cloud certificate", "offline" => "Offline certificate", "emergency" => "Temporary emergency certificate", "legacy" => "Legacy certificate", _ => "None reported" } : "Not available";
+    public string CertificateExpiry => License.StatusAvailable && License.CurrentError != CertificateErrorType.NoCertificate && License.ExpiryTime != DateTime.MinValue ? License.ExpiryTime.ToLocalTime().ToString("g") : "Not available";
+    public string CertificateGuidance => License.StatusAvailable && !License.LicenseActive
+        ? Cloud.IsConnected ? "Open Calvavio Cloud to restore or assign a license. Core downloads its certificate automatically while online." : "Link this server to Calvavio Cloud to assign a license, or use an existing activation key under Other activation options."
+        : License.LongMessage;
+    public string CloudGuidance => Connection.Connected ? Cloud.IsConnected ? "Restore an existing subscription, purchase a license or assign an available license to this server. Start here for normal license changes." : Cloud.CanSignIn ? "This server is not linked to Cloud. Link it to your account first, then assign a license. You can also manage your account in the Cloud portal." : "Cloud status is unavailable. Check the server connection and Cloud settings, or contact Calvavio for help." : "Connect to your Calvavio Server to check its license and Cloud link.";
+    public string EmergencyGuidance => Cloud.IsConnected ? "We will check whether this account has emergency access before asking you to confirm." : "Emergency access requires a Cloud link and an eligible account. Use Link server to Cloud above first.";
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    public LicenseInfoDialog()
+    {
+        InitializeComponent();
+        MaxHeight = Math.Max(360, SystemParameters.WorkArea.Height - 80);
+        DataContext = this;
+        License.PropertyChanged += StatusChanged;
+        Cloud.PropertyChanged += StatusChanged;
+        Connection.PropertyChanged += StatusChanged;
+        // Singletons outlive this window, so handlers are detached on close; otherwise each opened
+        // dialog would stay referenced and keep raising PropertyChanged.
+        Closed += (_, _) => { License.PropertyChanged -= StatusChanged; Cloud.PropertyChanged -= StatusChanged; Connection.PropertyChanged -= StatusChanged; };
+        Loaded += async (_, _) => await RunAsync("Checking license status…", RefreshAsync);
+    }
+
+    private void StatusChanged(object sender, PropertyChangedEventArgs e)
+    {
+        // Every derived property reads from License, Cloud or Connection, so any change in those
+        // re-raises all of them instead of mapping source names to dependents.
+        foreach (var name in new[] { nameof(ServerName), nameof(CertificateType), nameof(CertificateExpiry), nameof(CertificateGuidance), nameof(CloudGuidance), nameof(EmergencyGuidance), nameof(CanRenewLegacy) })
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+
+    private async Task RefreshAsync()
+    {
+        // Cloud state is refreshed before the license info, so the guidance texts see the current
+        // link state when the license update arrives.
+        await Cloud.RefreshAsync();
+        await LicenseService.Instance.UpdateLicenseInfoAsync();
+    }
+
+    /// <summary>
+    /// Serializes actions: a second click while one runs is ignored, and the action panel and Close
+    /// button stay disabled until it finishes, even on failure.
+    /// </summary>
+    private async Task RunAsync(string progress, Func<Task> action)
+    {
+        if (_busy) return;
+        _busy = true;
+        ActionsPanel.IsEnabled = false;
+        CloseButton.IsEnabled = false;
+        Feedback.Text = progress;
+        // Clears the progress text only if the action left it unchanged, so a result message set
+        // by the action survives.
+        try { await action(); if (Feedback.Text == progress) Feedback.Text = ""; }
+        catch (Exception ex) { Log.Warning(ex, "License action failed."); Feedback.Text = "This action could not be completed. Check the server connection and try again, or contact Calvavio for help."; }
+        finally { _busy = false; ActionsPanel.IsEnabled = true; CloseButton.IsEnabled = true; }
+    }
+
+    private async void Link_Click(object sender, RoutedEventArgs e) => await RunAsync("Waiting for Cloud link…", async () =>
+    {
+        var result = await Cloud.SignInAsync();
+        // A cancelled pairing is the user's choice and shows no error text.
+        if (!result.Success && result.Error != "PAIRING_CANCELLED") Feedback.Text = CloudLoginService.LinkErrorText(result.Error);
+        await RefreshAsync();
+    });
+
+    private void Cloud_Click(object sender, RoutedEventArgs e)
+    {
+        try { CloudLoginService.OpenCloudPortal(); Feedback.Text = "Opened Calvavio Cloud. Select this server to manage its license."; }
+        catch (Exception ex) { Log.Warning(ex, "Cloud portal could not be opened."); Feedback.Text = "The Cloud portal could not be opened. Check the Cloud portal address in the application settings."; }
+    }
+
+    private async void Legacy_Click(object sender, RoutedEventArgs e) => await RunAsync("Waiting for activation key…", async () =>
+    {
+        var model = new ViewModels.LicenseViewModel();
+        var dialog = new LicenseDialog(model) { Owner = this };
+        // Continuations run asynchronously so the awaiting code does not resume inside the child
+        // window's Closed handler.
+        var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        dialog.Closed += (_, _) => completion.TrySetResult(dialog.DialogResult == true);
+        dialog.ShowDialog();
+        // Only Activate sets DialogResult to true; closing the key dialog any other way leaves it
+        // false and nothing is sent.
+        if (!await completion.Task) return;
+        Feedback.Text = "Activating legacy license…";
+        var success = await LicenseService.Instance.ActivateLicenseAsync(model.ActivationKey);
+        await RefreshAsync();
+        // Success needs both the activation call and an active license after the refresh.
+        Feedback.Text = success && License.LicenseActive ? "Legacy license activated." : "The legacy license could not be activated. Check the key or manage your license in Calvavio Cloud.";
+    });
+
+    private async void Offline_Click(object sender, RoutedEventArgs e) => await RunAsync("Preparing offline activation…", async () => { if (await LicenseService.Instance.RequestOfflineLicenseV2Async()) Feedback.Text = "Offline certificate installed."; await RefreshAsync(); });
+    private async void RenewLegacy_Click(object sender, RoutedEventArgs e) => await RunAsync("Renewing legacy certificate…", async () => { var success = await LicenseService.Instance.RenewLicenseAsync(); await RefreshAsync(); Feedback.Text = success ? "Legacy certificate renewed." : "The certificate was not renewed. Try again or manage your license in Calvavio Cloud."; });
+
+    private async void Emergency_Click(object sender, RoutedEventArgs e) => await RunAsync("Checking emergency access…", async () =>
+    {
+        // Without a Cloud link the request is not sent and the same feedback text as a not-linked
+        // error is shown.
+        if (!Cloud.IsConnected) { Feedback.Text = EmergencyLicenseFeedback.ForError("CLOUD_INSTALLATION_NOT_LINKED"); return; }
+        // The confirmation dialog is built lazily, only when asked for, and progress messages go
+        // straight to the feedback line.
+        await LicenseService.Instance.RequestEmergencyLicenseAsync(LicenseClientContext.Instance.BaseUrl, () => new EmergencyLicenseDialog { Owner = this }.ConfirmAsync(), message => Feedback.Text = message);
+        await RefreshAsync();
+    });
+
+    private async void Unlink_Click(object sender, RoutedEventArgs e)
+    {
+        // Confirmation is asked before RunAsync, so a cancelled prompt never disables the panel.
+        if (MessageBox.Show("Unlink this server from your Cloud account? You can link it again later.", "Calvavio Cloud", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+        await RunAsync("Unlinking server…", async () => { var result = await Cloud.SignOutAsync(); Feedback.Text = result.Success ? "Server unlinked from Cloud." : "The server could not be unlinked. Check its internet connection and try again."; });
+    }
+
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
+}

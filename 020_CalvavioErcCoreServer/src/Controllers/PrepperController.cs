@@ -1,0 +1,21 @@
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
+using Calvavio.ErcBasics.Constants;
+using Calvavio.ErcBasics.Dtos.Alfa;
+using Calvavio.ErcControl;
+using Calvavio.ErcCoreServer.Services;
+
+namespace Calvavio.ErcCoreServer.Controllers;
+
+
+[ApiExplorerSettings(IgnoreApi = true)]
+public class PrepperController : Controller
+{
+    public PrepperController(IExternalServiceWebService externalServiceWebService)
+    {
+    }
+    public IActionResult Index()
+    {
+        return View();
+    }
+}

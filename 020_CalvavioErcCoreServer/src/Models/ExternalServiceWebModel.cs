@@ -1,0 +1,7 @@
+namespace Calvavio.ErcCoreServer.Models
+{
+    public class ExternalServiceWebModel
+    {
+        public string DeviceId {  get; set; }
+    }
+}

@@ -1,0 +1,336 @@
+using Microsoft.Extensions.Configuration;
+using Calvavio.ErcBasics;
+using Calvavio.ErcBasics.Converter;
+using Calvavio.ErcBasics.Types;
+using Calvavio.ErcCoreServer.Dtos;
+using Calvavio.ErcCoreServer.Types;
+using Calvavio.ErcLogics;
+using Calvavio.Licensing.LicenseManager;
+using Calvavio.Licensing.LicenseManager.Enums;
+using Serilog;
+using System;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Calvavio.ErcCoreServer.Services
+{
+    public class LicenseService
+    {
+        private readonly Calvavio.Licensing.LicenseManager.LicenseManager _licenseManager;
+        private readonly ErcCoreService _ercCoreService;
+        private readonly TimeSpan _checkTime;
+        private readonly TimeSpan _initialRenewDelay;
+        private readonly TimeSpan _renewInterval;
+        private readonly int _warnBeforeDays;
+        private Timer? _checkTimer;
+        private Timer? _recheckDelayTimer;
+        private Timer? _renewTimer;
+
+        public DateTime? _expiryTime = null;
+        public LicenseUserAction _requestedUserAction = LicenseUserAction.NONE;
+        public LicenseErrorType _resultingError = LicenseErrorType.NONE;
+
+        public bool WarnForExpiration
+        {
+            get => _resultingError == LicenseErrorType.NONE && _expiryTime.HasValue && _expiryTime.Value < DateTime.Now.AddDays(_warnBeforeDays);
+        }
+        public bool LicenseValid
+        {
+            get => _resultingError == LicenseErrorType.NONE && _expiryTime > DateTime.Now;
+        }
+
+        public LicenseService(IConfiguration configuration, ErcCoreService ercCoreService)
+        {
+            _ercCoreService = ercCoreService;
+            string licenseManagerUrl = configuration.GetValue<string>($"LicenseManager:ServerUrl");
+            if (!string.IsNullOrEmpty(licenseManagerUrl))
+            {
+                _licenseManager = new Calvavio.Licensing.LicenseManager.LicenseManager(Path.Combine(BasicInfo.StorageBasePath, BasicInfo.CoreConfigDir), licenseManagerUrl);
+            }
+
+            if (!TimeSpan.TryParseExact(configuration["LicenseManager:ValidationTime"], "hh\\:mm\\:ss", CultureInfo.InvariantCulture, out _checkTime))
+            {
+                _checkTime = new TimeSpan(3, 0, 0); // default 03:00:00
+                Log.Warning("Invalid or missing LicenseManager:ValidationTime. Using default 03:00:00.");
+            }
+            _initialRenewDelay = configuration.GetValue<TimeSpan>("LicenseManager:InitialRenewDelay", TimeSpan.FromSeconds(15));
+            _renewInterval = configuration.GetValue<TimeSpan>("LicenseManager:RenewInterval", TimeSpan.FromMinutes(10));
+            _warnBeforeDays = configuration.GetValue<int?>("LicenseManager:WarnBeforeExpirationDays") ?? 30;
+        }
+
+        public async Task StartAsync()
+        {
+            // First, check at startup
+            await CheckCertificateAsync();
+
+            DateTime now = DateTime.Now;
+            DateTime runTimeToday = now.Date + _checkTime;
+            if(now > runTimeToday)
+            {
+                runTimeToday = runTimeToday.AddDays(1);
+            }
+            TimeSpan dueTime = runTimeToday - now;
+
+            _checkTimer = new Timer(async _ => await CheckCertificateTimerEvent(), null, dueTime, TimeSpan.FromDays(1));
+            Log.Information("License check scheduled for {Time} daily", _checkTime);
+
+            _recheckDelayTimer = new Timer(async _ => await CheckCertificateTimerEvent(), null, TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan);
+            Log.Information("Recheck scheduled in 3 seconds");
+        }
+
+        public Task StopAsync()
+        {
+            _checkTimer?.Dispose();
+            _renewTimer?.Dispose();
+            return Task.CompletedTask;
+        }
+
+        #region Internals
+
+        private async Task CheckCertificateAsync(bool allowRecouple = false)
+        {
+            try
+            {
+                _resultingError = LicenseErrorType.NONE;
+                _requestedUserAction = LicenseUserAction.NONE;
+
+                // check certificate
+                UploadResponse<LicenseInfo, ValidationError> result = await _licenseManager.GetLicenseInfoFromCertificateAsync();
+                if (result.IsSuccess)
+                {
+                    LicenseInfo licenseInfo = result.Value!;
+                    _expiryTime = licenseInfo.CertificateExpiry;
+                    if(LicenseValid)
+                    {
+                        Log.Information("Certificate check succeeded. Expires at {Expiry}", _expiryTime);
+                    } else
+                    {
+                        Log.Warning("Certificate expired at {Expiry}.", _expiryTime);
+                    }
+                    _renewTimer?.Dispose();
+                }
+                else
+                {
+                    Log.Warning("Certificate check failed: {ErrorCode}", result.ErrorCode);
+                    switch (result.ErrorCode)
+                    {
+                        case ValidationError.NOT_ACTIVATED:
+                            _resultingError = LicenseErrorType.NOT_ACTIVATED;
+                            _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                            break;
+                        case ValidationError.PROHIBITED_CONFIGURATION:
+                        case ValidationError.NO_CERTIFICATE_SIGNATURE:
+                        case ValidationError.TAMPERED_MEMBER_LIST:
+                            _resultingError = LicenseErrorType.INVALID_CERTIFICATE;
+                            _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                            break;
+                        case ValidationError.OFFLINE:
+                            StartCertificateRenewal();
+                            break;
+                        case ValidationError.CANCELLED:
+                            _resultingError = LicenseErrorType.CERTIFICATE_CANCELED;
+                            _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                            break;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Unhandled exception during license check.");
+            }
+
+            if (!LicenseValid)
+            {
+                _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+            }
+            LogicMaster.Instance.SetDemoMode(!LicenseValid);
+        }
+
+        private void StartCertificateRenewal()
+        {
+            _renewTimer?.Dispose();
+            _renewTimer = new Timer(async _ => await TryRenewCertificateAsync(), null, _initialRenewDelay, _renewInterval);
+            Log.Information("Scheduled license renewal attempts every {Interval}, starting in {InitialDelay}", _renewInterval, _initialRenewDelay);
+        }
+
+        private async Task TryRenewCertificateAsync(bool allowRecouple = false)
+        {
+            UploadResponse<bool, CertificateRequestError> requestResult = await _licenseManager.RenewCertificateAsync(allowRecouple);
+
+            if (requestResult.IsSuccess == true)
+            {
+                Log.Information("Certificate renewal succeeded.");
+                _renewTimer?.Dispose();
+                await CheckCertificateAsync();
+            }
+            else
+            {
+                Log.Warning("Certificate renewal failed: {ErrorCode}", requestResult.ErrorCode);
+                ProcessCertificateRequestError(requestResult, false);
+            }
+        }
+
+        private void ProcessCertificateRequestError(UploadResponse<bool, CertificateRequestError> requestResult, bool isActivation)
+        {
+            switch (requestResult.ErrorCode)
+            {
+                case CertificateRequestError.LICENSE_BLOCKED:
+                    _resultingError = LicenseErrorType.BLOCKED;
+                    _requestedUserAction = LicenseUserAction.CANCEL;
+                    break;
+                case CertificateRequestError.ACCOUNT_BLOCKED:
+                    _resultingError = LicenseErrorType.CERTIFICATE_CANCELED;
+                    _requestedUserAction = LicenseUserAction.CANCEL;
+                    break;
+                case CertificateRequestError.LICENSE_NOT_FOUND:
+                    _resultingError = LicenseErrorType.NOT_FOUND;
+                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    break;
+                case CertificateRequestError.PRODUCT_NOT_FOUND:
+                    _resultingError = LicenseErrorType.INVALID_CERTIFICATE;
+                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    break;
+                case CertificateRequestError.OFFLINE:
+                    _resultingError = LicenseErrorType.SERVER_DOWN;
+                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    break;
+                case CertificateRequestError.FORBIDDEN:
+                    _resultingError = LicenseErrorType.NOT_ACTIVATED;
+                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    break;
+                case CertificateRequestError.HOST_MISMATCH:
+                    _resultingError = LicenseErrorType.HOST_MISMATCH;
+                    if (isActivation)
+                    {
+                        _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    }
+                    else
+                    {
+                        _requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
+                    }
+                    break;
+                case CertificateRequestError.RECOUPLING_REQUESTED:
+                    if (isActivation)
+                    {
+                        _resultingError = LicenseErrorType.RECOPUPLING_DENIED;
+                        _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    }
+                    else
+                    {
+                        if (WarnForExpiration)
+                        {
+                            _resultingError = LicenseErrorType.RECOUPLING_NEEDED;
+                        }
+                        _requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
+                    }
+                    break;
+                case CertificateRequestError.LIMIT_EXCEEDED:
+                    _resultingError = LicenseErrorType.HOST_USED;
+                    if (isActivation)
+                    {
+                        _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                    }
+                    else
+                    {
+                        _requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
+                    }
+                    break;
+            }
+        }
+
+        private async Task CheckCertificateTimerEvent()
+        {
+            try
+            {
+                await CheckCertificateAsync();
+                if (!LicenseValid)
+                {
+                    _ercCoreService.StopModules();
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Unexpected error during license timer event.");
+            }
+        }
+
+        #endregion
+
+        #region Public
+
+        public DtoLicenseInfo TryActivate(string activationKey, bool allowRecouple)
+        {
+            try
+            {
+                Task task = Task.Run(async () =>
+                {
+                    UploadResponse<bool, CertificateRequestError> requestResult = await _licenseManager.RenewCertificateAsync(activationKey, allowRecouple);
+
+                    if (requestResult.IsSuccess == true)
+                    {
+                        Log.Information("Certificate renewal with activationKey succeeded.");
+                        _renewTimer?.Dispose();
+                        await CheckCertificateAsync(allowRecouple);
+                    }
+                    else
+                    {
+                        Log.Warning("Certificate renewal with activationKey failed: {ErrorCode}", requestResult.ErrorCode);
+                        ProcessCertificateRequestError(requestResult, true);
+                    }
+                });
+                task.Wait();
+
+                return GetLicenseInfo();
+            }
+            catch (Exception ex)
+            {
+                throw new ServiceException(Types.ServiceResult.InternalError, "Exception trying to activate license", ex);
+            }
+        }
+
+        public DtoLicenseInfo TryRenewCertificate()
+        {
+            try
+            {
+                Task task = Task.Run(async () => await TryRenewCertificateAsync());
+                task.Wait();
+                return GetLicenseInfo();
+            }
+            catch (Exception ex)
+            {
+                throw new ServiceException(Types.ServiceResult.InternalError, "Exception trying to renew certificate", ex);
+            }
+        }
+
+        public DtoLicenseInfo GetLicenseInfo()
+        {
+            try
+            {
+                LicenseUserAction requestedUserAction = _requestedUserAction;
+                LicenseErrorType resultingError = _resultingError;
+                if (WarnForExpiration && requestedUserAction == LicenseUserAction.NONE)
+                {
+                    requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
+                    resultingError = LicenseErrorType.RECOUPLING_NEEDED;
+                }
+
+                return new DtoLicenseInfo()
+                {
+                    LicenseActive = LicenseValid,
+                    ExpiryTime = _expiryTime,
+                    WarnForExpiration = WarnForExpiration,
+                    RequestedUserAction = requestedUserAction.ToString(),
+                    CurrentError = resultingError.ToString(),
+                };
+            }
+            catch (Exception ex)
+            {
+                throw new ServiceException(Types.ServiceResult.InternalError, "Exception getting license info", ex);
+            }
+        }
+
+        #endregion
+    }
+}

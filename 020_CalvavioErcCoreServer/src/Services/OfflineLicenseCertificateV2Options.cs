@@ -1,0 +1,10 @@
+namespace Calvavio.ErcCoreServer.Services;
+
+public sealed class OfflineLicenseCertificateV2Options
+{
+    public bool Enabled { get; set; }
+
+    public string ClientBundlePath { get; set; } = "offline-license-v2-keys.json";
+
+    public int RequestLifetimeHours { get; set; } = 24;
+}

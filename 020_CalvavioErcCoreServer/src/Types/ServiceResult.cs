@@ -1,0 +1,10 @@
+namespace Calvavio.ErcCoreServer.Types
+{
+    public enum ServiceResult
+    {
+        Success,
+        NotFound,
+        BadRequest,
+        InternalError
+    }
+}

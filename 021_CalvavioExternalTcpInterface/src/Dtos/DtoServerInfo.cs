@@ -1,0 +1,8 @@
+namespace Calvavio.ExternalTcpInterface.Dtos
+{
+    public class DtoServerInfo
+    {
+        public string ApiUrl { get; set; }
+        public bool UseReleasedConfig { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Calvavio.ExternalTcpInterface
+{
+    public enum TcpConnectionState
+    {
+        Unconfigured,
+        Connected,
+        Connecting,
+        Disconnected
+
+    }
+}

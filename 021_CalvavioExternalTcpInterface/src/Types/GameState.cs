@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace Calvavio.ExternalTcpInterface.Types
+{
+    public enum GameState
+    {
+        Stopped,
+        Running,
+    }
+}

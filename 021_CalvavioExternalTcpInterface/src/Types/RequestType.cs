@@ -1,0 +1,11 @@
+namespace Calvavio.ExternalTcpInterface.Types
+{
+    public enum RequestType
+    {
+        Configure,
+        HeartBeatChallenge,
+        GetCurrentStatus,
+        ExecuteCommand,
+        Reset,
+    }
+}
