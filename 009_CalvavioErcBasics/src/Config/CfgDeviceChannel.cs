@@ -66,12 +66,12 @@ public class CfgDeviceChannel
 
     public bool ShouldSerializeLightType()
     {
-        return LightType != LightType.Unknown;
+        return LightType != LightType.None;
     }
 
     public bool ShouldSerializeExternalObjectType()
     {
-        return ExternalObjectType != SmartObjectType.Unknown;
+        return ExternalObjectType != SmartObjectType.None;
     }
 
     public bool ShouldSerializeExternalObjectName()

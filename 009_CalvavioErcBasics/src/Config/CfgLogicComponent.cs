@@ -295,11 +295,11 @@ public class CfgLogicComponent : CfgOrganizedItem
     }
 
     /// <summary>
-    /// XML leaves StopTime out.
+    /// XML leaves DontCare out.
     /// </summary>
     public bool ShouldSerializeStartCondition()
     {
-        return StartCondition != StartConditionType.StopTime;
+        return StartCondition != StartConditionType.DontCare;
     }
 
     [XmlAttribute]
@@ -384,7 +384,7 @@ public class CfgLogicComponent : CfgOrganizedItem
 
     public bool ShouldSerializeXmlLockType()
     {
-        return LockType != LockType.Unlocked;
+        return LockType != LockType.ElectroMagnetic;
     }
 
     /// <summary>

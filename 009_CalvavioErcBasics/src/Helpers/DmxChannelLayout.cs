@@ -81,7 +81,7 @@ public static class DmxChannelLayout
         foreach (CfgDmxChannelDefinition entry in definitions)
         {
             if (entry.ResourceType is not
-                (ResourceType.Generic or ResourceType.Diverse or ResourceType.Light))
+                (ResourceType.Output or ResourceType.Light))
             {
                 throw new InvalidDataException($"Unsupported DMX resource type: {entry.ResourceType}.");
             }

@@ -9,15 +9,15 @@ namespace Calvavio.ErcBasics.Helpers
     public static class DmxGroupCompatibility
     {
         /// <summary>
-        /// Keys are the only valid group types; a type absent here, such as Other or SingleColor,
+        /// Keys are the only valid group types; a type absent here, such as None or SingleColor,
         /// is rejected as a group Light. Function and Position accept every member type except
-        /// Other.
+        /// None.
         /// </summary>
         static readonly IReadOnlyDictionary<LightType, LightType[]> CompatibleMemberTypes = new Dictionary<LightType, LightType[]>
         {
             [LightType.Dimmer] = [LightType.Dimmer, LightType.SingleColor, LightType.Function, LightType.Position, LightType.Rgb, LightType.RgbW, LightType.RgbCct, LightType.Cct, LightType.Cmy],
-            [LightType.Function] = Enum.GetValues<LightType>().Where(type => type != LightType.Other).ToArray(),
-            [LightType.Position] = Enum.GetValues<LightType>().Where(type => type != LightType.Other).ToArray(),
+            [LightType.Function] = Enum.GetValues<LightType>().Where(type => type != LightType.None).ToArray(),
+            [LightType.Position] = Enum.GetValues<LightType>().Where(type => type != LightType.None).ToArray(),
             [LightType.Rgb] = [LightType.Rgb, LightType.RgbW, LightType.RgbCct, LightType.Cmy],
             [LightType.RgbW] = [LightType.Rgb, LightType.RgbW, LightType.RgbCct, LightType.Cmy],
             [LightType.RgbCct] = [LightType.RgbCct],

@@ -43,6 +43,9 @@ namespace Calvavio.ErcBasics.Types
 
         SelectNextActiveTask = 19,
         SelectPreviousActiveTask = 20,
-        CompleteSelectedActiveTask = 21
+        CompleteSelectedActiveTask = 21,
+        StartMicrophoneToSelectedPaInterface = 22,
+        StopMicrophoneToSelectedPaInterface = 23,
+        HoldSelectedMicrophoneRouting = 24
     }
 }

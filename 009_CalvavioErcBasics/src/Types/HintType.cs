@@ -9,6 +9,9 @@ namespace Calvavio.ErcBasics.Types
         Text,
         Video,
         Audio,
-        Image
+        Image,
+        Media,
+        BackgroundImage,
+        BackgroundVideo
     }
 }

@@ -13,6 +13,10 @@ namespace Calvavio.ErcBasics.Types
         Switch = 5,
         Trigger = 6,
         System = 7,
+        Hint = 8,
+        Summary = 9,
+        Audio = 10,
+        Video = 11,
     }
 
 }

@@ -7,6 +7,7 @@ namespace Calvavio.ErcBasics.Types
     {
         Output = 0,
         Virtual,
+        Latched,
     }
 
 }

@@ -55,6 +55,8 @@ CustomIoBox=32,
     WebPlayer=201,
     DmxEnttecPro=202,
     RobotElectronicsETH484=203,
+    DmxPar=204,
+    DmxRgbBar=205,
     /// <summary>
     /// None uses 9999, well above every device value, so it cannot collide with one.
     /// </summary>
