@@ -1,0 +1,6 @@
+namespace Calvavio.Licensing.Offline;
+
+public interface IClock
+{
+    DateTime UtcNow { get; }
+}
