@@ -19,7 +19,7 @@ namespace Calvavio.ExternalTcpInterface
         /// <param name="port">the port number to listen on for client connections</param>
         public ConnectionListener(int port)
         {
-            _connectionServer = new ConnectionServer(port, CommunicationDirectionType.BIDIRECTIONAL, EnLengthEncoding.ULONG);
+            _connectionServer = new ConnectionServer(port, CommunicationDirectionType.Both, EnLengthEncoding.LittleEndian);
             _connectionServer.CommunicatorStateChanged += ConnectionServer_CommunicatorStateChanged;
         }
 
@@ -61,12 +61,12 @@ namespace Calvavio.ExternalTcpInterface
 
             switch (e.CommunicatorState)
             {
-                case CommunicatorEventArgs.State.CONNECTING:
+                case CommunicatorEventArgs.State.Connecting:
 
                     connectionState = TcpConnectionState.Connecting;
                     break;
 
-                case CommunicatorEventArgs.State.CONNECTED:
+                case CommunicatorEventArgs.State.Started:
 
                     _communicator = e.Communicator;
 
@@ -75,7 +75,7 @@ namespace Calvavio.ExternalTcpInterface
                     connectionState = TcpConnectionState.Connected;
                     break;
 
-                case CommunicatorEventArgs.State.DISCONNECTED:
+                case CommunicatorEventArgs.State.Stopped:
 
                     connectionState = TcpConnectionState.Disconnected;
 

@@ -6,7 +6,6 @@ namespace Calvavio.CommandInterface.Dtos;
 
 public class DtoAttribute
 {
-    [JsonConverter(typeof(JsonStringEnumConverter))]
     public string Key { get; set; }
 
     public string Value { get; set; }

@@ -5,7 +5,6 @@ namespace Calvavio.ExternalTcpInterface.Dtos
 {
     public class DtoAttribute
     {
-        [JsonConverter(typeof(JsonStringEnumConverter))]
         public string Key { get; set; }
         public string Value { get; set; }
     }

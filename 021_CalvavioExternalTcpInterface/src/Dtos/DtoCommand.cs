@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Calvavio.ExternalTcpInterface.Dtos
+{
+    public class DtoCommand
+    {
+        public string ControlName { get; set; }
+        public string ChannelType { get; set; }
+        public string ChannelSubType { get; set; }
+        public string CommandType { get; set; }
+        public Dictionary<string, string> Attributes { get; set; }
+    }
+}

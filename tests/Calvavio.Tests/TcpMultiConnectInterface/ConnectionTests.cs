@@ -1,0 +1,67 @@
+using System.Collections.Concurrent;
+using System.Text;
+using Calvavio.TcpMultiConnectInterface;
+
+namespace Calvavio.Tests.TcpMultiConnectInterface;
+
+public class ConnectionTests
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+
+    private static BlockingCollection<Communicator> WatchStarted(Action<EventHandler<CommunicatorEventArgs>> subscribe)
+    {
+        var started = new BlockingCollection<Communicator>();
+        subscribe((_, e) => { if (e.CommunicatorState == CommunicatorEventArgs.State.Started) started.Add(e.Communicator); });
+        return started;
+    }
+
+    private static BlockingCollection<string> WatchMessages(Communicator communicator)
+    {
+        var messages = new BlockingCollection<string>();
+        communicator.MessageReceived += (_, e) => messages.Add(new StreamReader(e.MessageReceived).ReadToEnd());
+        return messages;
+    }
+
+    private static MemoryStream Frame(string text) => new MemoryStream(Encoding.UTF8.GetBytes(text));
+
+    [Fact]
+    public void ServerAndClientExchangeFramesAndClientReconnectsAfterServerRestart()
+    {
+        int port = TestPorts.GetFree();
+        var server = new ConnectionServer(port, CommunicationDirectionType.Both, EnLengthEncoding.BigEndian);
+        var serverStarted = WatchStarted(h => server.CommunicatorStateChanged += h);
+        var client = new ConnectionClient("127.0.0.1", port, CommunicationDirectionType.Both, EnLengthEncoding.BigEndian);
+        var clientStarted = WatchStarted(h => client.CommunicatorStateChanged += h);
+        ConnectionServer server2 = null;
+        try
+        {
+            server.Start();
+            client.Start();
+            Assert.True(serverStarted.TryTake(out var serverSide, Timeout));
+            Assert.True(clientStarted.TryTake(out var clientSide, Timeout));
+            var atServer = WatchMessages(serverSide);
+            var atClient = WatchMessages(clientSide);
+
+            clientSide.SendMessage(Frame("ping"));
+            Assert.True(atServer.TryTake(out var ping, Timeout));
+            Assert.Equal("ping", ping);
+            serverSide.SendMessage(Frame("pong"));
+            Assert.True(atClient.TryTake(out var pong, Timeout));
+            Assert.Equal("pong", pong);
+
+            server.Stop();
+            server2 = new ConnectionServer(port, CommunicationDirectionType.Both, EnLengthEncoding.BigEndian);
+            var server2Started = WatchStarted(h => server2.CommunicatorStateChanged += h);
+            server2.Start();
+            Assert.True(server2Started.TryTake(out _, Timeout));
+            Assert.True(clientStarted.TryTake(out var clientSide2, Timeout));
+            Assert.True(clientSide2.Connected);
+        }
+        finally
+        {
+            client.Stop();
+            server.Stop();
+            server2?.Stop();
+        }
+    }
+}
