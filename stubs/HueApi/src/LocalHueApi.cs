@@ -47,8 +47,8 @@ public class LocalHueApi
   public event EventStreamMessage? OnEventStreamMessage;
 
   /// <summary>
-  /// Reads the bridge's event stream until it ends, StopEventStream is called or the token is
-  /// cancelled. Each "data:" line is one JSON array of messages and is raised as one event.
+  /// Reads the bridge's event stream until it ends or StopEventStream is called (both return), or
+  /// the token is cancelled (throws). Each "data:" line is one JSON array of messages and is raised as one event.
   /// </summary>
   public async Task StartEventStream(HttpClient? client = null, CancellationToken? cancellationToken = null)
   {
@@ -59,20 +59,27 @@ public class LocalHueApi
     using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_client.BaseAddress!, "eventstream/clip/v2"));
     request.Headers.Accept.ParseAdd("text/event-stream");
     request.Headers.Add("hue-application-key", _key ?? string.Empty);
-    using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
-    response.EnsureSuccessStatusCode();
-    using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cts.Token));
-    while (await reader.ReadLineAsync(cts.Token) is { } line)
+    try
     {
-      if (!line.StartsWith("data:", StringComparison.Ordinal))
+      using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+      response.EnsureSuccessStatusCode();
+      using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cts.Token));
+      while (await reader.ReadLineAsync(cts.Token) is { } line)
       {
-        continue;
+        if (!line.StartsWith("data:", StringComparison.Ordinal))
+        {
+          continue;
+        }
+        var events = JsonSerializer.Deserialize<List<EventStreamResponse>>(line.AsSpan(5).Trim());
+        if (events != null)
+        {
+          OnEventStreamMessage?.Invoke(_ip, events);
+        }
       }
-      var events = JsonSerializer.Deserialize<List<EventStreamResponse>>(line.AsSpan(5).Trim());
-      if (events != null)
-      {
-        OnEventStreamMessage?.Invoke(_ip, events);
-      }
+    }
+    catch (OperationCanceledException) when (cts.IsCancellationRequested && cancellationToken?.IsCancellationRequested != true)
+    {
+      // StopEventStream ends the stream like the bridge closing it.
     }
   }
 
