@@ -29,6 +29,28 @@ namespace HueApi.ColorConverters
       G = green;
       B = blue;
     }
+
+    /// <summary>
+    /// The xy colour of this colour; black gives the white point. An instance method, so that it is
+    /// chosen over other ToColor extension methods in the caller's scope.
+    /// </summary>
+    public HueApi.Models.Color ToColor()
+    {
+      double r = Linear(R), g = Linear(G), b = Linear(B);
+      double x = 0.4124 * r + 0.3576 * g + 0.1805 * b;
+      double y = 0.2126 * r + 0.7152 * g + 0.0722 * b;
+      double z = 0.0193 * r + 0.1192 * g + 0.9505 * b;
+      double sum = x + y + z;
+      return new HueApi.Models.Color
+      {
+        Xy = sum <= 0
+          ? new XyPosition { X = 0.3127, Y = 0.3290 }
+          : new XyPosition { X = Math.Round(x / sum, 4), Y = Math.Round(y / sum, 4) },
+      };
+    }
+
+    private static double Linear(double value) =>
+      value <= 0.04045 ? value / 12.92 : Math.Pow((value + 0.055) / 1.055, 2.4);
   }
 }
 
@@ -61,26 +83,8 @@ namespace HueApi.ColorConverters.Original.Extensions
       return new RGBColor(Gamma(r / max), Gamma(g / max), Gamma(b / max));
     }
 
-    /// <summary>The xy colour of an RGB colour; black gives the white point.</summary>
-    public static HueApi.Models.Color ToColor(this RGBColor color)
-    {
-      double r = Linear(color.R), g = Linear(color.G), b = Linear(color.B);
-      double x = 0.4124 * r + 0.3576 * g + 0.1805 * b;
-      double y = 0.2126 * r + 0.7152 * g + 0.0722 * b;
-      double z = 0.0193 * r + 0.1192 * g + 0.9505 * b;
-      double sum = x + y + z;
-      return new HueApi.Models.Color
-      {
-        Xy = sum <= 0
-          ? new XyPosition { X = 0.3127, Y = 0.3290 }
-          : new XyPosition { X = Math.Round(x / sum, 4), Y = Math.Round(y / sum, 4) },
-      };
-    }
-
     private static double Gamma(double value) =>
       Math.Clamp(value <= 0.0031308 ? 12.92 * value : 1.055 * Math.Pow(value, 1 / 2.4) - 0.055, 0, 1);
 
-    private static double Linear(double value) =>
-      value <= 0.04045 ? value / 12.92 : Math.Pow((value + 0.055) / 1.055, 2.4);
   }
 }
