@@ -63,7 +63,7 @@ namespace Calvavio.ErcBasics.Versioning
                             ? null : System.Version.Parse(item.ServerCompatibility.MinVersion),
                         MaxServerVersion = item.ServerCompatibility == null
                             ? null : System.Version.Parse(item.ServerCompatibility.MaxVersion),
-                        Notes = item.Notes.Select(note => new ErcVersionNote
+                        Notes = (item.Notes ?? []).Select(note => new ErcVersionNote
                         {
                             Type = "note", Description = note
                         }).ToList()
