@@ -4,4 +4,5 @@ public class DtoAudioCapabilities
 {
     public string OperatingSystem { get; set; }
     public DtoAudioCard[] AudioCards { get; set; }
+    public string[] AudioInputDevices { get; set; }
 }

@@ -4,5 +4,7 @@ namespace Calvavio.ErcBasics.Dtos
     {
         public string AudioCardId { get; set; }
         public string AudioCardName { get; set; }
+        public bool IsAsio { get; set; }
+        public int OutputCount { get; set; }
     }
 }
