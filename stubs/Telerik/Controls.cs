@@ -2,6 +2,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Data;
 using System.Windows.Media;
 
@@ -56,7 +57,57 @@ namespace Telerik.Windows.Controls
         }
     }
 
-    public class RadComboBox : ComboBox { }
+    /// <summary>A combo box that shows EmptyText (greyed) while nothing is selected.</summary>
+    public class RadComboBox : ComboBox
+    {
+        public static readonly DependencyProperty EmptyTextProperty = DependencyProperty.Register(
+            nameof(EmptyText), typeof(string), typeof(RadComboBox), new PropertyMetadata(null, (d, _) => ((RadComboBox)d).UpdateEmptyText()));
+
+        private EmptyTextAdorner _adorner;
+
+        public RadComboBox()
+        {
+            Loaded += (_, _) => UpdateEmptyText();
+        }
+
+        public string EmptyText
+        {
+            get => (string)GetValue(EmptyTextProperty);
+            set => SetValue(EmptyTextProperty, value);
+        }
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            UpdateEmptyText();
+        }
+
+        private void UpdateEmptyText()
+        {
+            if (AdornerLayer.GetAdornerLayer(this) is not { } layer)
+                return;
+            bool show = SelectedItem == null && !string.IsNullOrEmpty(EmptyText);
+            if (show && _adorner == null)
+                layer.Add(_adorner = new EmptyTextAdorner(this));
+            else if (!show && _adorner != null)
+            {
+                layer.Remove(_adorner);
+                _adorner = null;
+            }
+            _adorner?.InvalidateVisual();
+        }
+
+        private sealed class EmptyTextAdorner(RadComboBox owner) : Adorner(owner)
+        {
+            protected override void OnRender(DrawingContext drawingContext)
+            {
+                var text = new FormattedText(owner.EmptyText ?? string.Empty, System.Globalization.CultureInfo.CurrentUICulture,
+                    owner.FlowDirection, new Typeface(owner.FontFamily, owner.FontStyle, owner.FontWeight, owner.FontStretch),
+                    owner.FontSize, Brushes.Gray, VisualTreeHelper.GetDpi(owner).PixelsPerDip);
+                drawingContext.DrawText(text, new System.Windows.Point(owner.Padding.Left + 4, (owner.ActualHeight - text.Height) / 2));
+            }
+        }
+    }
 
     public class RadListBox : ListBox
     {

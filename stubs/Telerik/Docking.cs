@@ -85,7 +85,7 @@ namespace Telerik.Windows.Controls
 
         private void OnFocusChanged(object sender, KeyboardFocusChangedEventArgs e)
         {
-            for (var element = e.NewFocus as DependencyObject; element != null && element != this; element = LogicalTreeHelper.GetParent(element) ?? System.Windows.Media.VisualTreeHelper.GetParent(element))
+            for (var element = e.NewFocus as DependencyObject; element != null && element != this; element = LogicalTreeHelper.GetParent(element) ?? (element is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(element) : null))
             {
                 if (element is RadPane pane)
                 {
@@ -213,7 +213,7 @@ namespace Telerik.Windows.Controls.Docking
 
         private static T Ancestor<T>(DependencyObject element) where T : DependencyObject
         {
-            for (var parent = element; parent != null; parent = LogicalTreeHelper.GetParent(parent) ?? System.Windows.Media.VisualTreeHelper.GetParent(parent))
+            for (var parent = element; parent != null; parent = LogicalTreeHelper.GetParent(parent) ?? (parent is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(parent) : null))
             {
                 if (parent is T match)
                     return match;

@@ -66,7 +66,7 @@ namespace Telerik.Windows.DragDrop
         /// <summary>The direct child of the element that holds the source (the dragged item), or the source itself.</summary>
         private static object ItemUnder(DependencyObject source, UIElement element)
         {
-            for (var current = source; current != null; current = System.Windows.Media.VisualTreeHelper.GetParent(current) is { } parent && parent != element ? parent : null)
+            for (var current = source; current is System.Windows.Media.Visual; current = System.Windows.Media.VisualTreeHelper.GetParent(current))
             {
                 if (System.Windows.Media.VisualTreeHelper.GetParent(current) == element)
                     return current;
