@@ -866,7 +866,7 @@ namespace Calvavio.ErcLogics
         /// activated even when no Launch event exists. The flag is cleared in finally, which covers
         /// the early return too.
         /// </summary>
-        internal void LaunchOperation(int reapeatCount, TimeSpan? repeatInterval, List<CommandSequence>? callerList = null)
+        internal void LaunchOperation(int reapeatCount, TimeSpan? repeatInterval = null, List<CommandSequence>? callerList = null)
         {
             if (_launchingOperation)
             {

@@ -21,6 +21,14 @@ namespace Calvavio.ErcLogics
         private static LogicComponentManager _instance;
         private LogicComponentManager() { }
 
+        /// <summary>
+        /// Records the activation of a component for the activation order of its presentation group.
+        /// </summary>
+        internal void ObserveGroupActivation(string id)
+        {
+            _groupStates?.Observe(id, componentId => _logicComponents.TryGetValue(componentId, out var component) ? component.TaskState : null);
+        }
+
         internal DtoPresentationGroupState[] GetGroupStates()
         {
             return _groupStates?.Snapshot(id => _logicComponents.TryGetValue(id, out var component) ? component.TaskState : null)

@@ -25,6 +25,22 @@ public class LogicLogger
         Volatile.Read(ref Instance._pipeline)?.IsCurrentFile(production, id) == true;
 
     /// <summary>
+    /// Starts the log pipeline: JSONL files under logDirectory (none when it is null) and the
+    /// clients through the event notifier, then logs a start message.
+    /// </summary>
+    internal void Start(string? logDirectory, string? roomName, bool production)
+    {
+        Interlocked.Exchange(ref _pipeline, new LogicLogPipeline(logDirectory, roomName ?? "", production, ProcessSerilog,
+            message => LogicMaster.Instance.EventNotifier?.SendLogicLogMessageAsync(message) ?? Task.CompletedTask))?.Dispose();
+        Enqueue(new DtoLogicLogMessage
+        {
+            LogLevel = LogicLogLevel.Info,
+            Subject = cSubjectGameControl,
+            Message = ">>>>>>>>>>>>> Start Game Logics",
+        });
+    }
+
+    /// <summary>
     ///  Stops the logger by logging a stop message and shutting down the log pipeline.
     /// </summary>
     internal void Stop()

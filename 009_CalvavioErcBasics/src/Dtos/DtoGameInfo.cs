@@ -138,5 +138,21 @@ namespace Calvavio.ErcBasics.Dtos
         /// Number of teams participating.
         /// </summary>
         public int? TeamCount { get; set; }
+
+        /// <summary>
+        /// Audio destination the operator microphone is routed to; null when it is closed.
+        /// </summary>
+        public string? ActiveMicrophoneDestinationId { get; set; }
+
+        /// <summary>
+        /// Warning messages of the emergency controls that are on.
+        /// </summary>
+        public string[] EmergencyMessages { get; set; } = [];
+
+        /// <summary>
+        /// Ids of the emergency buttons that are pressed, and of those released but still latched.
+        /// </summary>
+        public string[] PressedEmergencyButtonIds { get; set; } = [];
+        public string[] ReleasedEmergencyButtonIds { get; set; } = [];
     }
 }

@@ -15,5 +15,10 @@ namespace Calvavio.ErcBasics.Dtos
 
         [JsonConverter(typeof(JsonStringEnumConverter))]
         public PresentationGroupState State { get; set; }
+
+        /// <summary>
+        /// Order in which the group turned on (1 for the first); 0 while it is off.
+        /// </summary>
+        public int ActivationOrder { get; set; }
     }
 }

@@ -36,5 +36,10 @@ namespace Calvavio.ErcBasics.Dtos
         /// For normal games every logic item remains playable.
         /// </summary>
         public bool IsOnPlayableRoute { get; set; } = true;
+
+        /// <summary>
+        /// True when an emergency button turned the control on.
+        /// </summary>
+        public bool ActivatedByEmergencyButton { get; set; }
     }
 }
