@@ -434,7 +434,7 @@ namespace Calvavio.ErcDesigner
         /// </summary>
         private void InitializeVersionChecker()
         {
-            VersionChecker.Instance.Init(Configuration, ApplicationType.CalvavioErcDesigner);
+            VersionChecker.Instance.Init(Configuration, ApplicationType.Designer);
 
             // load version info in the background
             _ = Task.Run(async () =>
@@ -449,7 +449,7 @@ namespace Calvavio.ErcDesigner
                         {
                             await System.Windows.Application.Current.Dispatcher.InvokeAsync(
                                 () => ReleaseHistoryLinks.ShowUpdate(VersionModel.AppUpdateNotification,
-                                       ApplicationType.CalvavioErcDesigner));
+                                       ApplicationType.Designer));
                         }
                     }
                 }

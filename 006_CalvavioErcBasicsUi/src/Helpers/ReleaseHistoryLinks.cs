@@ -36,11 +36,11 @@ namespace Calvavio.ErcBasicsUi.Helpers
         {
             string part = application switch
             {
-                ApplicationType.ErcDesigner => "designer/",
-                ApplicationType.ErcServer => "server/",
-                ApplicationType.ErcGameHost => "gamehost/",
-                ApplicationType.ErcAudioBox => "audiobox/",
-                ApplicationType.ErcMediaBoxWin64 or ApplicationType.ErcMediaBoxARM64 => "mediabox/",
+                ApplicationType.Designer => "designer/",
+                ApplicationType.Server => "server/",
+                ApplicationType.GameHost => "gamehost/",
+                ApplicationType.AudioBox => "audiobox/",
+                ApplicationType.MediaBoxWin or ApplicationType.MediaBoxPi => "mediabox/",
                 _ => string.Empty
             };
             // Unknown application types get the general release notes page.

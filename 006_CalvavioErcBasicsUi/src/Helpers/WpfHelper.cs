@@ -29,5 +29,16 @@ namespace Calvavio.ErcBasicsUi.Helpers
             }
             return foundChild;
         }
+
+        /// <summary>
+        /// Walks up the visual tree and returns the nearest ancestor of type T, or null if there is none.
+        /// </summary>
+        public static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = VisualTreeHelper.GetParent(child);
+            while (parent != null && parent is not T)
+                parent = VisualTreeHelper.GetParent(parent);
+            return parent as T;
+        }
     }
 }

@@ -167,7 +167,7 @@ namespace Calvavio.ErcBasicsUi.Models
             RequestedUserAction = Enum.TryParse(dto.RequestedUserAction, out CertificateUserAction userAction)
                 ? userAction : CertificateUserAction.None;
             CurrentError = Enum.TryParse(dto.CurrentError, out CertificateErrorType error)
-                ? error : CertificateErrorType.None;
+                ? error : CertificateErrorType.NoError;
             // Must run after all fields are set, because the presentation reads the fields just
             // assigned.
             UpdateMessages();

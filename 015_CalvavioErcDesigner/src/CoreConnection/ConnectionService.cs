@@ -604,7 +604,7 @@ internal class ConnectionService
                     }
                     dispatcher.InvokeAsync(() =>
                     {
-                        ReleaseHistoryLinks.ShowUpdate(VersionChecker.Instance.VersionModel.ServerUpdateNotification, ApplicationType.Core);
+                        ReleaseHistoryLinks.ShowUpdate(VersionChecker.Instance.VersionModel.ServerUpdateNotification, ApplicationType.Server);
                     });
                 }
             }

@@ -18,7 +18,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs
 
         public string CertificateType =>
             !License.StatusAvailable ? "Not available" :
-            License.CurrentError == Calvavio.ErcBasics.Types.CertificateErrorType.CERTIFICATE_NOT_FOUND ? "No certificate" :
+            License.CurrentError == Calvavio.ErcBasics.Types.CertificateErrorType.NoCertificate ? "No certificate" :
             License.CertificateKind switch
             {
                 "online" => "Cloud certificate",
@@ -29,7 +29,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs
             };
 
         public string CertificateExpiry =>
-            !License.StatusAvailable || License.CurrentError == Calvavio.ErcBasics.Types.CertificateErrorType.CERTIFICATE_NOT_FOUND || License.ExpiryTime == DateTime.MinValue ?
+            !License.StatusAvailable || License.CurrentError == Calvavio.ErcBasics.Types.CertificateErrorType.NoCertificate || License.ExpiryTime == DateTime.MinValue ?
             "Not available" : License.ExpiryTime.ToLocalTime().ToString("g");
 
         public string CertificateGuidance =>
