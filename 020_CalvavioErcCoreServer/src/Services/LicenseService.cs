@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Calvavio.ErcBasics;
-using Calvavio.ErcBasics.Converter;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreServer.Dtos;
 using Calvavio.ErcCoreServer.Types;
@@ -29,16 +28,16 @@ namespace Calvavio.ErcCoreServer.Services
         private Timer? _renewTimer;
 
         public DateTime? _expiryTime = null;
-        public LicenseUserAction _requestedUserAction = LicenseUserAction.NONE;
-        public LicenseErrorType _resultingError = LicenseErrorType.NONE;
+        public LicenseUserAction _requestedUserAction = LicenseUserAction.None;
+        public LicenseErrorType _resultingError = LicenseErrorType.NoError;
 
         public bool WarnForExpiration
         {
-            get => _resultingError == LicenseErrorType.NONE && _expiryTime.HasValue && _expiryTime.Value < DateTime.Now.AddDays(_warnBeforeDays);
+            get => _resultingError == LicenseErrorType.NoError && _expiryTime.HasValue && _expiryTime.Value < DateTime.Now.AddDays(_warnBeforeDays);
         }
         public bool LicenseValid
         {
-            get => _resultingError == LicenseErrorType.NONE && _expiryTime > DateTime.Now;
+            get => _resultingError == LicenseErrorType.NoError && _expiryTime > DateTime.Now;
         }
 
         public LicenseService(IConfiguration configuration, ErcCoreService ercCoreService)
@@ -93,8 +92,8 @@ namespace Calvavio.ErcCoreServer.Services
         {
             try
             {
-                _resultingError = LicenseErrorType.NONE;
-                _requestedUserAction = LicenseUserAction.NONE;
+                _resultingError = LicenseErrorType.NoError;
+                _requestedUserAction = LicenseUserAction.None;
 
                 // check certificate
                 UploadResponse<LicenseInfo, ValidationError> result = await _licenseManager.GetLicenseInfoFromCertificateAsync();
@@ -116,22 +115,22 @@ namespace Calvavio.ErcCoreServer.Services
                     Log.Warning("Certificate check failed: {ErrorCode}", result.ErrorCode);
                     switch (result.ErrorCode)
                     {
-                        case ValidationError.NOT_ACTIVATED:
-                            _resultingError = LicenseErrorType.NOT_ACTIVATED;
-                            _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                        case ValidationError.NoCertificateFound:
+                            _resultingError = LicenseErrorType.NoCertificate;
+                            _requestedUserAction = LicenseUserAction.Activate;
                             break;
-                        case ValidationError.PROHIBITED_CONFIGURATION:
-                        case ValidationError.NO_CERTIFICATE_SIGNATURE:
-                        case ValidationError.TAMPERED_MEMBER_LIST:
-                            _resultingError = LicenseErrorType.INVALID_CERTIFICATE;
-                            _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                        case ValidationError.ErrorDeserializingCertificate:
+                        case ValidationError.InvalidSignature:
+                        case ValidationError.IncorrectHardwareId:
+                            _resultingError = LicenseErrorType.CertificateCorrupt;
+                            _requestedUserAction = LicenseUserAction.Activate;
                             break;
-                        case ValidationError.OFFLINE:
+                        case ValidationError.ExpiredCertificate:
                             StartCertificateRenewal();
                             break;
-                        case ValidationError.CANCELLED:
-                            _resultingError = LicenseErrorType.CERTIFICATE_CANCELED;
-                            _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                        case ValidationError.UnknownError:
+                            _resultingError = LicenseErrorType.UnknownError;
+                            _requestedUserAction = LicenseUserAction.Activate;
                             break;
                     }
                 }
@@ -143,7 +142,7 @@ namespace Calvavio.ErcCoreServer.Services
 
             if (!LicenseValid)
             {
-                _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                _requestedUserAction = LicenseUserAction.Activate;
             }
             LogicMaster.Instance.SetDemoMode(!LicenseValid);
         }
@@ -176,65 +175,46 @@ namespace Calvavio.ErcCoreServer.Services
         {
             switch (requestResult.ErrorCode)
             {
-                case CertificateRequestError.LICENSE_BLOCKED:
-                    _resultingError = LicenseErrorType.BLOCKED;
-                    _requestedUserAction = LicenseUserAction.CANCEL;
+                case CertificateRequestError.SubscriptionNotActive:
+                    _resultingError = LicenseErrorType.SubscriptionNotActive;
+                    _requestedUserAction = LicenseUserAction.None;
                     break;
-                case CertificateRequestError.ACCOUNT_BLOCKED:
-                    _resultingError = LicenseErrorType.CERTIFICATE_CANCELED;
-                    _requestedUserAction = LicenseUserAction.CANCEL;
+                case CertificateRequestError.UnknownLicenseKey:
+                    _resultingError = LicenseErrorType.UnknownLicenseKey;
+                    _requestedUserAction = LicenseUserAction.Activate;
                     break;
-                case CertificateRequestError.LICENSE_NOT_FOUND:
-                    _resultingError = LicenseErrorType.NOT_FOUND;
-                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                case CertificateRequestError.ErrorDeserializingCertificate:
+                    _resultingError = LicenseErrorType.CertificateCorrupt;
+                    _requestedUserAction = LicenseUserAction.Activate;
                     break;
-                case CertificateRequestError.PRODUCT_NOT_FOUND:
-                    _resultingError = LicenseErrorType.INVALID_CERTIFICATE;
-                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                case CertificateRequestError.HttpError:
+                    _resultingError = isActivation ? LicenseErrorType.HttpErrorOnActivate : LicenseErrorType.HttpErrorOnRenew;
+                    _requestedUserAction = LicenseUserAction.Activate;
                     break;
-                case CertificateRequestError.OFFLINE:
-                    _resultingError = LicenseErrorType.SERVER_DOWN;
-                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                case CertificateRequestError.NoCertificateFound:
+                    _resultingError = LicenseErrorType.NoCertificate;
+                    _requestedUserAction = LicenseUserAction.Activate;
                     break;
-                case CertificateRequestError.FORBIDDEN:
-                    _resultingError = LicenseErrorType.NOT_ACTIVATED;
-                    _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
-                    break;
-                case CertificateRequestError.HOST_MISMATCH:
-                    _resultingError = LicenseErrorType.HOST_MISMATCH;
+                case CertificateRequestError.LicenseAlreadyCoupled:
+                    _resultingError = LicenseErrorType.LicenseAlreadyCoupled;
                     if (isActivation)
                     {
-                        _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                        _requestedUserAction = LicenseUserAction.Activate;
                     }
                     else
                     {
-                        _requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
+                        _requestedUserAction = LicenseUserAction.MoveLicense;
                     }
                     break;
-                case CertificateRequestError.RECOUPLING_REQUESTED:
+                case CertificateRequestError.HardwareIdUsedBefore:
+                    _resultingError = LicenseErrorType.HardwareIdUsedBefore;
                     if (isActivation)
                     {
-                        _resultingError = LicenseErrorType.RECOPUPLING_DENIED;
-                        _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
+                        _requestedUserAction = LicenseUserAction.Activate;
                     }
                     else
                     {
-                        if (WarnForExpiration)
-                        {
-                            _resultingError = LicenseErrorType.RECOUPLING_NEEDED;
-                        }
-                        _requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
-                    }
-                    break;
-                case CertificateRequestError.LIMIT_EXCEEDED:
-                    _resultingError = LicenseErrorType.HOST_USED;
-                    if (isActivation)
-                    {
-                        _requestedUserAction = LicenseUserAction.ENTER_ACTIVATION_KEY;
-                    }
-                    else
-                    {
-                        _requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
+                        _requestedUserAction = LicenseUserAction.MoveLicense;
                     }
                     break;
             }
@@ -310,10 +290,9 @@ namespace Calvavio.ErcCoreServer.Services
             {
                 LicenseUserAction requestedUserAction = _requestedUserAction;
                 LicenseErrorType resultingError = _resultingError;
-                if (WarnForExpiration && requestedUserAction == LicenseUserAction.NONE)
+                if (WarnForExpiration && requestedUserAction == LicenseUserAction.None)
                 {
-                    requestedUserAction = LicenseUserAction.CONFIRM_RECOUPLING;
-                    resultingError = LicenseErrorType.RECOUPLING_NEEDED;
+                    requestedUserAction = LicenseUserAction.RenewCertificate;
                 }
 
                 return new DtoLicenseInfo()

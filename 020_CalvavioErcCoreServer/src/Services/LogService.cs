@@ -10,8 +10,11 @@ namespace Calvavio.ErcCoreServer.Services
     {
         private readonly string _logDir = Path.Combine(BasicInfo.StorageBasePath, BasicInfo.LoggingDir, "Seq");
 
-        public LogService()
+        private readonly string _uploadUrl;
+
+        public LogService(Microsoft.Extensions.Configuration.IConfiguration configuration)
         {
+            _uploadUrl = configuration["LogUpload:ServerUrl"];
         }
 
         public async Task SaveFileAsync(IFormFile file, long creationTimeUtc, long modifiedTimeUtc)
@@ -50,7 +53,7 @@ namespace Calvavio.ErcCoreServer.Services
                 var fromDateTime = DateTime.ParseExact(fromDate, "yyyyMMdd", null);
                 var toDateTime = DateTime.ParseExact(toDate, "yyyyMMdd", null);
 
-                await Calvavio.LogReceiver.LogSender.LogUploader.UploadLogsToServerAsync(_logDir, fromDateTime, toDateTime, reference, "https://logging.example/upload-log");
+                await Calvavio.LogReceiver.LogSender.LogUploader.UploadLogsToServerAsync(_logDir, fromDateTime, toDateTime, reference, _uploadUrl);
             }
             catch (Exception ex)
             {

@@ -1,4 +1,5 @@
 using Calvavio.ErcBasics.Config;
+using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcCoreServer.Dtos;
 using Calvavio.ErcCoreServer.Types;
 using Serilog;

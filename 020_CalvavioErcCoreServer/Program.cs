@@ -1,0 +1,78 @@
+using Calvavio.ErcBasics;
+using Calvavio.ErcControl;
+using Calvavio.ErcCoreServer.Hubs;
+using Calvavio.ErcCoreServer.NodeRed;
+using Calvavio.ErcCoreServer.Services;
+using Calvavio.ErcLogics;
+using Calvavio.Logging;
+using Serilog;
+
+namespace Calvavio.ErcCoreServer;
+
+/// <summary>
+/// The ERC core server: REST controllers under "api/", the SignalR hub at "/EventHub", the device
+/// modules and the logics (ErcCoreService), and the licence check (LicenseService).
+/// Run: dotnet run --project 020_CalvavioErcCoreServer -- --urls http://127.0.0.1:5000
+/// </summary>
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var app = CreateApp(args);
+        await app.StartAsync();
+        var licenseService = app.Services.GetRequiredService<LicenseService>();
+        await licenseService.StartAsync();
+        await app.WaitForShutdownAsync();
+        await licenseService.StopAsync();
+        await app.DisposeAsync();
+        await Log.CloseAndFlushAsync();
+    }
+
+    /// <summary>
+    /// Builds the web application with all core services. The core starts (box discovery, server
+    /// discovery answer, saved configuration) once the web server listens.
+    /// </summary>
+    public static WebApplication CreateApp(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+
+        string? storageBasePath = builder.Configuration["StorageBasePath"];
+        BasicInfo.StorageBasePath = string.IsNullOrWhiteSpace(storageBasePath)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), BasicInfo.CompanyName)
+            : Path.GetFullPath(storageBasePath);
+        builder.Configuration["Logging:Directory"] ??= Path.Combine(BasicInfo.StorageBasePath, BasicInfo.LoggingDir, "Seq");
+        Directory.CreateDirectory(Path.Combine(BasicInfo.StorageBasePath, BasicInfo.CoreConfigDir));
+        Directory.CreateDirectory(builder.Configuration["Logging:Directory"]!);
+        LoggerHelper.SetupLogger(builder.Configuration);
+        builder.Host.UseSerilog();
+
+        builder.Services.AddControllers();
+        builder.Services.AddSignalR();
+
+        builder.Services.AddErcControlServices();
+        builder.Services.AddSingleton<EventNotifier>();
+        builder.Services.AddSingleton<IEventNotifier>(sp => sp.GetRequiredService<EventNotifier>());
+        builder.Services.AddSingleton<IExternalServiceWebHub, ExternalServiceWebHub>();
+        builder.Services.AddSingleton<IServerAddressesService, ServerAddressesService>();
+        builder.Services.AddSingleton<MqttService>();
+        builder.Services.AddSingleton<IMqttMessageRouter, MqttMessageRouter>();
+        builder.Services.AddSingleton<ErcCoreService>();
+        builder.Services.AddSingleton<LicenseService>();
+        builder.Services.AddSingleton<SettingsService>();
+        builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
+        builder.Services.AddSingleton<ILogService, LogService>();
+        builder.Services.AddSingleton<IModbusService, ModbusService>();
+        // Same root as the logDirectory ErcCoreService passes to LogicMaster.StartLogics.
+        builder.Services.AddSingleton(sp => new LogicLogFileStore(sp.GetRequiredService<ErcCoreService>().LogicLogDirectory));
+
+        var app = builder.Build();
+        app.MapControllers();
+        app.MapHub<EventHub>("/EventHub");
+
+        app.Services.GetRequiredService<IServerAddressesService>().StartAsync();
+        var ercCore = app.Services.GetRequiredService<ErcCoreService>();
+        app.Lifetime.ApplicationStarted.Register(() => ercCore.Start(new Uri(app.Urls.First()).Port));
+        app.Lifetime.ApplicationStopping.Register(ercCore.Shutdown);
+        return app;
+    }
+}

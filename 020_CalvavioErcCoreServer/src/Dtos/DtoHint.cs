@@ -1,0 +1,15 @@
+namespace Calvavio.ErcCoreServer.Dtos;
+
+/// <summary>
+/// A hint sent to the hint viewers of the room.
+/// </summary>
+public class DtoHint
+{
+    public string Text { get; set; }
+
+    public string AudioFile { get; set; }
+
+    public string ImageFile { get; set; }
+
+    public string VideoFile { get; set; }
+}
