@@ -4,7 +4,6 @@ using System;
 namespace Calvavio.ErcControl;
 
 using ErcBasics.Config;
-using ErcBasics.Logging;
 using ErcBasics.Types;
 using ErcControl.ErcBoxes;
 

@@ -1,4 +1,3 @@
-using Calvavio.CommandInterface.Security;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Helpers;
@@ -38,47 +37,47 @@ namespace Calvavio.ErcControl
                 .Where(static group => group is not null && !string.IsNullOrWhiteSpace(group.EffectiveObjectId))
                 .Select(static group => group.EffectiveObjectId)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            dataPoints.AddRange(resourceConfiguration.Devices.Select(o => new DataPoint(o.Id, ResourceType.eDevice) { Value = DeviceConnectionState.Disconnected }));
-            dataPoints.AddRange(resourceConfiguration.Devices.SelectMany(d => d.Nodes.Select(n => d.Id + "." + n.Name)).Select(o => new DataPoint(o, ResourceType.eDeviceNode) { Value = DeviceConnectionState.Disconnected }));
-            dataPoints.AddRange(resourceConfiguration.Devices.SelectMany(d => d.ModbusDevices.Select(device => d.Id + "." + device.Name)).Select(o => new DataPoint(o, ResourceType.eDeviceNode) { Value = DeviceConnectionState.Disconnected }));
-            dataPoints.AddRange(resourceConfiguration.Inputs.Select(o => new DataPoint(o.Id, ResourceType.eInput)));
-            dataPoints.AddRange(resourceConfiguration.TextInputs.Select(o => new DataPoint(o.Id, ResourceType.eTextInput)));
-            dataPoints.AddRange(resourceConfiguration.Outputs.Select(o => new DataPoint(o.Id, ResourceType.eDeviceOutput)));
-            dataPoints.AddRange(resourceConfiguration.Sensors.Select(o => new DataPoint(o.Id, ResourceType.eSensor)));
-            dataPoints.AddRange(resourceConfiguration.Actuators.Select(o => new DataPoint(o.Id, ResourceType.eActuator)));
-            dataPoints.AddRange(resourceConfiguration.ExternalObjects.Select(o => new DataPoint(o.Id, ResourceType.eExternal)));
-            dataPoints.AddRange(resourceConfiguration.InternalObjects.Select(o => new DataPoint(o.Id, ResourceType.eInternal)));
+            dataPoints.AddRange(resourceConfiguration.Devices.Select(o => new DataPoint(o.Id, ResourceType.Device) { Value = DeviceConnectionState.Disconnected }));
+            dataPoints.AddRange(resourceConfiguration.Devices.SelectMany(d => d.Nodes.Select(n => d.Id + "." + n.Name)).Select(o => new DataPoint(o, ResourceType.DeviceNode) { Value = DeviceConnectionState.Disconnected }));
+            dataPoints.AddRange(resourceConfiguration.Devices.SelectMany(d => d.ModbusDevices.Select(device => d.Id + "." + device.Name)).Select(o => new DataPoint(o, ResourceType.DeviceNode) { Value = DeviceConnectionState.Disconnected }));
+            dataPoints.AddRange(resourceConfiguration.Inputs.Select(o => new DataPoint(o.Id, ResourceType.Input)));
+            dataPoints.AddRange(resourceConfiguration.TextInputs.Select(o => new DataPoint(o.Id, ResourceType.TextInput)));
+            dataPoints.AddRange(resourceConfiguration.Outputs.Select(o => new DataPoint(o.Id, ResourceType.Output)));
+            dataPoints.AddRange(resourceConfiguration.Sensors.Select(o => new DataPoint(o.Id, ResourceType.Sensor)));
+            dataPoints.AddRange(resourceConfiguration.Actuators.Select(o => new DataPoint(o.Id, ResourceType.Actuator)));
+            dataPoints.AddRange(resourceConfiguration.ExternalObjects.Select(o => new DataPoint(o.Id, ResourceType.SmartObject)));
+            dataPoints.AddRange(resourceConfiguration.InternalObjects.Select(o => new DataPoint(o.Id, ResourceType.InternalObject)));
             dataPoints.AddRange(resourceConfiguration.Lights
                 .Where(light => !dmxGroupObjectIds.Contains(light.Id) || !string.IsNullOrWhiteSpace(light.DeviceId) || light.ChannelId != 0)
-                .Select(o => new DataPoint(o.Id, ResourceType.eLight)));
+                .Select(o => new DataPoint(o.Id, ResourceType.Light)));
             dataPoints.AddRange((resourceConfiguration.DmxGroups ?? Array.Empty<CfgDmxGroup>())
                 .Where(static group => group is not null && !string.IsNullOrWhiteSpace(group.EffectiveObjectId) && DmxGroupCompatibility.IsValidGroupType(group.LightType))
-                .Select(static group => new DataPoint(group.EffectiveObjectId, ResourceType.eLight)));
-            dataPoints.AddRange(resourceConfiguration.Rfids.Select(o => new DataPoint(o.Id, ResourceType.eRfidReader)));
+                .Select(static group => new DataPoint(group.EffectiveObjectId, ResourceType.Light)));
+            dataPoints.AddRange(resourceConfiguration.Rfids.Select(o => new DataPoint(o.Id, ResourceType.RfidReader)));
 
             // Auxiliary Objects
-            dataPoints.Add(new DataPoint("GameHostAlert", ResourceType.eAuxiliaryObject));
-            dataPoints.Add(new DataPoint("GameHostAlertText", ResourceType.eAuxiliaryObject));
-            dataPoints.Add(new DataPoint("GameHostAlertLevel", ResourceType.eAuxiliaryObject));
-            dataPoints.Add(new DataPoint("Hint", ResourceType.eHint));
-            dataPoints.Add(new DataPoint("HintText", ResourceType.eHint));
+            dataPoints.Add(new DataPoint("GameHostAlert", ResourceType.GameHost));
+            dataPoints.Add(new DataPoint("GameHostAlertText", ResourceType.GameHost));
+            dataPoints.Add(new DataPoint("GameHostAlertLevel", ResourceType.GameHost));
+            dataPoints.Add(new DataPoint("Hint", ResourceType.Hint));
+            dataPoints.Add(new DataPoint("HintText", ResourceType.Hint));
 
             // Game
-            dataPoints.Add(new DataPoint("System.GameState", ResourceType.eGame) { Value = GameState.Default.ToString() });
-            dataPoints.Add(new DataPoint("System.IsFinishedSuccess", ResourceType.eGame) { Value = false });
-            dataPoints.Add(new DataPoint("System.IsFinishedFailed", ResourceType.eGame) { Value = false });
-            dataPoints.Add(new DataPoint("System.Language", ResourceType.eGame) { Value = "Default" });
-            dataPoints.Add(new DataPoint("System.RemainingSeconds", ResourceType.eGame) { Value = 0, LogPolicy = DataPointLogPolicy.Interval(TimeSpan.FromMinutes(1)) });
-            dataPoints.Add(new DataPoint("System.GameElapsedSeconds", ResourceType.eGame) { Value = 0, LogPolicy = DataPointLogPolicy.Interval(TimeSpan.FromMinutes(1)) });
-            dataPoints.Add(new DataPoint("System.WallElapsedSeconds", ResourceType.eGame) { Value = 0, LogPolicy = DataPointLogPolicy.Interval(TimeSpan.FromMinutes(1)) });
-            dataPoints.Add(new DataPoint("System.TotalGameSeconds", ResourceType.eGame) { Value = 0 });
-            dataPoints.Add(new DataPoint("System.CorrectionSeconds", ResourceType.eGame) { Value = 0 });
-            dataPoints.Add(new DataPoint("System.TimeRunning", ResourceType.eGame) { Value = false });
-            dataPoints.Add(new DataPoint("System.IsPaused", ResourceType.eGame) { Value = false });
-            dataPoints.Add(new DataPoint("System.CompletionPercentage", ResourceType.eGame) { Value = 0.0 });
-            dataPoints.Add(new DataPoint("System.SkillLevel", ResourceType.eGame) { Value = "Normal" });
-            dataPoints.Add(new DataPoint("System.TeamCount", ResourceType.eGame) { Value = 0 });
-            dataPoints.Add(new DataPoint("System.TeamInfo", ResourceType.eGame) { Value = "" });
+            dataPoints.Add(new DataPoint("System.GameState", ResourceType.System) { Value = GameState.Unknown.ToString() });
+            dataPoints.Add(new DataPoint("System.IsFinishedSuccess", ResourceType.System) { Value = false });
+            dataPoints.Add(new DataPoint("System.IsFinishedFailed", ResourceType.System) { Value = false });
+            dataPoints.Add(new DataPoint("System.Language", ResourceType.System) { Value = "Default" });
+            dataPoints.Add(new DataPoint("System.RemainingSeconds", ResourceType.System) { Value = 0, LogPolicy = DataPointLogPolicy.Interval(TimeSpan.FromMinutes(1)) });
+            dataPoints.Add(new DataPoint("System.GameElapsedSeconds", ResourceType.System) { Value = 0, LogPolicy = DataPointLogPolicy.Interval(TimeSpan.FromMinutes(1)) });
+            dataPoints.Add(new DataPoint("System.WallElapsedSeconds", ResourceType.System) { Value = 0, LogPolicy = DataPointLogPolicy.Interval(TimeSpan.FromMinutes(1)) });
+            dataPoints.Add(new DataPoint("System.TotalGameSeconds", ResourceType.System) { Value = 0 });
+            dataPoints.Add(new DataPoint("System.CorrectionSeconds", ResourceType.System) { Value = 0 });
+            dataPoints.Add(new DataPoint("System.TimeRunning", ResourceType.System) { Value = false });
+            dataPoints.Add(new DataPoint("System.IsPaused", ResourceType.System) { Value = false });
+            dataPoints.Add(new DataPoint("System.CompletionPercentage", ResourceType.System) { Value = 0.0 });
+            dataPoints.Add(new DataPoint("System.SkillLevel", ResourceType.System) { Value = "Normal" });
+            dataPoints.Add(new DataPoint("System.TeamCount", ResourceType.System) { Value = 0 });
+            dataPoints.Add(new DataPoint("System.TeamInfo", ResourceType.System) { Value = "" });
 
             lock (_dataPoints)
             {
@@ -121,7 +120,7 @@ namespace Calvavio.ErcControl
                 }
 
                 string? connectionId;
-                command.TryGetAttribute<string>(SecurityAttributes.ConnectionId, out connectionId);
+                command.TryGetAttribute<string>(BuiltInAttributeKeys.ConnectionId, out connectionId);
                 foreach (var dataPoint in dataPoints)
                 {
                     NotifyValue(dataPoint, connectionId);
@@ -211,15 +210,15 @@ namespace Calvavio.ErcControl
 
         private static bool IsWatchableDataPoint(DataPoint dp)
         {
-            return dp.ResourceType == ResourceType.eInput
-                   || dp.ResourceType == ResourceType.eTextInput
-                   || dp.ResourceType == ResourceType.eRfidReader
-                   || dp.ResourceType == ResourceType.eSensor
-                   || dp.ResourceType == ResourceType.eDeviceOutput
-                   || dp.ResourceType == ResourceType.eInternal
-                   || dp.ResourceType == ResourceType.eDevice
-                   || dp.ResourceType == ResourceType.eDeviceNode
-                   || dp.ResourceType == ResourceType.eGame;
+            return dp.ResourceType == ResourceType.Input
+                   || dp.ResourceType == ResourceType.TextInput
+                   || dp.ResourceType == ResourceType.RfidReader
+                   || dp.ResourceType == ResourceType.Sensor
+                   || dp.ResourceType == ResourceType.Output
+                   || dp.ResourceType == ResourceType.InternalObject
+                   || dp.ResourceType == ResourceType.Device
+                   || dp.ResourceType == ResourceType.DeviceNode
+                   || dp.ResourceType == ResourceType.System;
         }
 
         private void NotifyValue(DataPoint dataPoint, string? connectionId = null)
@@ -244,24 +243,24 @@ namespace Calvavio.ErcControl
             {
                 if (IsWatchableDataPoint(dataPoint))
                 {
-                    var action = new DispatchableAction(dataPoint.Id, ActionType.eValueChanged) // Create generic action for all watchable objects
+                    var action = new DispatchableAction(dataPoint.Id, ActionType.ValueChanged) // Create generic action for all watchable objects
                     {
                         Source = EventSourceContext.Current ?? dataPoint.ResourceType switch
                         {
-                            ResourceType.eInput or ResourceType.eTextInput or ResourceType.eRfidReader or ResourceType.eSensor => "Input: " + dataPoint.Id,
-                            ResourceType.eDeviceOutput => "Device feedback: " + dataPoint.Id,
-                            ResourceType.eInternal => "Logic",
+                            ResourceType.Input or ResourceType.TextInput or ResourceType.RfidReader or ResourceType.Sensor => "Input: " + dataPoint.Id,
+                            ResourceType.Output => "Device feedback: " + dataPoint.Id,
+                            ResourceType.InternalObject => "Logic",
                             _ => "Core"
                         }
                     };
-                    action.AddAttribute(AttributeNames.Value, dataPoint);
+                    action.AddAttribute(BuiltInAttributeKeys.Value, dataPoint);
                     if (immediateValueLog)
                     {
-                        action.AddAttribute(AttributeNames.ImmediateValueLog, true);
+                        action.AddAttribute(BuiltInAttributeKeys.ImmediateValueLog, true);
                     }
                     if (suppressValueLog)
                     {
-                        action.AddAttribute(AttributeNames.SuppressValueLog, true);
+                        action.AddAttribute(BuiltInAttributeKeys.SuppressValueLog, true);
                     }
 
                     ActionDispatcher.Instance.EnqueueAction(action);

@@ -1,5 +1,6 @@
 using Calvavio.CommandInterface.Dtos;
 using Calvavio.ErcBasics.Dtos;
+using DtoGameInfo = Calvavio.ErcBasics.Dtos.DtoGameInfo;
 
 namespace Calvavio.ErcControl
 {

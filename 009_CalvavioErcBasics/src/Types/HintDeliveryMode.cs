@@ -8,5 +8,6 @@ namespace Calvavio.ErcBasics.Types
         Immediate = 0,
         AfterVideo,
         AfterAudio,
+        None,
     }
 }

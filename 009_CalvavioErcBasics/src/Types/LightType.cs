@@ -58,7 +58,8 @@ namespace Calvavio.ErcBasics.Types
         Cct,
         Cmy,
         Function,
-        Position
+        Position,
+        Ultraviolet
     }
 
 }

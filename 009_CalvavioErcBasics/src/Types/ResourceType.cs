@@ -22,6 +22,15 @@ namespace Calvavio.ErcBasics.Types
         System,
         LogicComponentOperation,
         LogicComponentLock,
-        LogicComponentSwitch
+        LogicComponentSwitch,
+        DigitalIO,
+        Process,
+        Flag,
+        AudioInput,
+        AudioOutput,
+        Volume,
+        Stream,
+        HueColorNative,
+        MultiSync
     }
 }

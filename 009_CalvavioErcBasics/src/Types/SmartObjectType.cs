@@ -20,6 +20,7 @@ namespace Calvavio.ErcBasics.Types
 
         HueSceneController, //9
 
-        AudioInput
+        AudioInput,
+        DmxSceneController
     }
 }

@@ -118,7 +118,7 @@ public class CommandDispatcher
     /// carried command (if any). State changes and releases are serialised by the same lock, so a stale release
     /// can never overwrite a newer hold state.
     /// </summary>
-    public void SetOutputHold(string id, bool active, DispatchableCommand command)
+    public void SetOutputHold(string id, bool active, DispatchableCommand command = null)
     {
         // The indexer throws KeyNotFoundException for an id that was never registered.
         var hold = _outputHolds[id];

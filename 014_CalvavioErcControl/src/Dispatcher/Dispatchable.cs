@@ -121,5 +121,7 @@ public class Dispatchable
         return false;
     }
 
+    public bool TryGetAttribute(string name, out string value) => TryGetAttribute<string>(name, out value);
+
     public bool ContainsAttribute(string name) => _attributes.ContainsKey(name);
 }

@@ -1,4 +1,3 @@
-using Calvavio.ErcBasics.Extentions;
 using System;
 using System.Drawing;
 using System.Linq;

@@ -1,5 +1,3 @@
-using Calvavio.ErcBasics.Attributes;
-using Calvavio.ErcBasics.Helper;
 using Calvavio.ErcBasics.Types;
 
 namespace Calvavio.ErcControl.DmxControl

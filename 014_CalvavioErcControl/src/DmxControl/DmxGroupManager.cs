@@ -79,8 +79,8 @@ namespace Calvavio.ErcControl.DmxControl
 
         public void HandleCommand(DispatchableCommand command)
         {
-            if (command.CommandType != Calvavio.ErcBasics.Types.CommandType.SET_VALUE &&
-                command.CommandType != Calvavio.ErcBasics.Types.CommandType.SET_VALUE_TIMER)
+            if (command.CommandType != Calvavio.ErcBasics.Types.CommandType.SetValue &&
+                command.CommandType != Calvavio.ErcBasics.Types.CommandType.Fade)
             {
                 return;
             }
@@ -99,7 +99,7 @@ namespace Calvavio.ErcControl.DmxControl
 
                 var dispatchCommand = new DispatchableCommand(
                     command.ObjectId,
-                    Calvavio.ErcBasics.Types.CommandType.SET_VALUE_TIMER,
+                    Calvavio.ErcBasics.Types.CommandType.Fade,
                     command.Attributes.ToDictionary(attribute => attribute.Key, attribute => attribute.Value));
 
                 state.FixturePart.HandleCommand(dispatchCommand);
@@ -167,7 +167,7 @@ namespace Calvavio.ErcControl.DmxControl
                 if (device == null ||
                     !IsDmxDevice(device.Type) ||
                     channel == null ||
-                    channel.ResourceType != Calvavio.ErcBasics.Types.ResourceType.LIGHTING ||
+                    channel.ResourceType != Calvavio.ErcBasics.Types.ResourceType.Light ||
                     !Calvavio.ErcBasics.Helpers.DmxGroupCompatibility.IsCompatibleMemberType(cfgGroup.LightType, channel.LightType))
                 {
                     Log.Warning("Ignoring incompatible or missing DMX Group member. ObjectId: {ObjectId}, DeviceId: {DeviceId}, ChannelId: {ChannelId}",
@@ -186,8 +186,8 @@ namespace Calvavio.ErcControl.DmxControl
 
         private static bool IsDmxDevice(Calvavio.ErcPrimitives.Types.DeviceType deviceType)
         {
-            return deviceType == Calvavio.ErcPrimitives.Types.DeviceType.DMXDZ ||
-                   deviceType == Calvavio.ErcPrimitives.Types.DeviceType.DMXSTAT;
+            return deviceType == Calvavio.ErcPrimitives.Types.DeviceType.DmxEnttecPro ||
+                   deviceType == Calvavio.ErcPrimitives.Types.DeviceType.CalvavioDmxBox;
         }
 
         private static HashSet<string> GetNonGroupObjectIds(ResourceConfiguration configuration)

@@ -82,13 +82,13 @@ public sealed class DmxSceneControllerService(LightPatternLibrary patterns) : IC
 		// Stop runs while this thread already holds the lock, which the lock allows.
 		Stop();
 		var ledControllerIds = configuration.Devices
-			.Where(device => device.Type is DeviceType.LedControlBoard or DeviceType.LedControlBoardUdp)
+			.Where(device => device.Type is DeviceType.DmxEnttecPro or DeviceType.CalvavioDmxBox)
 			.Select(device => device.Id)
 			.ToHashSet(StringComparer.Ordinal);
 		foreach (var light in configuration.Lights)
 		{
 			// TryAdd keeps the first light or scene for a repeated id.
-			if (!string.IsNullOrWhiteSpace(light.Id) && ledControllerIds.Contains(light.DeviceId) && light.LightType is not LightType.Dimmer and not LightType.Motor)
+			if (!string.IsNullOrWhiteSpace(light.Id) && ledControllerIds.Contains(light.DeviceId) && light.LightType is not LightType.Dimmer and not LightType.Position)
 				_lights.TryAdd(light.Id, light.LightType);
 		}
 		foreach (var scene in configuration.DmxScenes ?? [])
@@ -99,7 +99,7 @@ public sealed class DmxSceneControllerService(LightPatternLibrary patterns) : IC
 		foreach (var external in configuration.ExternalObjects)
 		{
 			// Add returns false for a repeated id, so each node is subscribed only once.
-			if (external.ObjectType is SmartObjectType.RgbNode or SmartObjectType.WhiteNode && !string.IsNullOrWhiteSpace(external.Id) && _controllerIds.Add(external.Id))
+			if (external.ObjectType is SmartObjectType.DmxSceneController && !string.IsNullOrWhiteSpace(external.Id) && _controllerIds.Add(external.Id))
 			{
 				CommandDispatcher.Instance.Subscribe(external.Id, this);
 			}
@@ -192,12 +192,12 @@ public sealed class DmxSceneControllerService(LightPatternLibrary patterns) : IC
 		// Cct always uses a temperature, with .5 for a non-finite value. SingleColorTemperature
 		// uses one only when no colour is set. The colour types take the colour only when it is
 		// '#' plus six characters that parse, otherwise white. Other types get neither.
-		if (type == LightType.Cct || type == LightType.SingleColorTemperature && light.Color is null)
+		if (type == LightType.Cct || type == LightType.RgbCct && light.Color is null)
 			temperature = double.IsFinite(light.Temperature) ? Math.Clamp(light.Temperature, 0, 1) : .5;
-		else if (type is LightType.ColoredLedStrip or LightType.SingleColor or LightType.SingleColorTemperature or LightType.AmbientLight)
+		else if (type is LightType.Rgb or LightType.SingleColor or LightType.RgbCct or LightType.RgbW)
 		{
 			var parsed = Color.White;
-			color = light.Color is { Length: 7 } hex && hex[0] == '#' && ColorHelper.TryParse(hex, ref parsed) ? parsed : Color.White;
+			color = light.Color is { Length: 7 } hex && hex[0] == '#' && ColorHelper.TryParse(hex, out parsed) ? parsed : Color.White;
 		}
 		var intensity = Math.Clamp(light.Intensity, 0, 1);
 		return new(intensity, color, temperature) { ByteValue = light.UsePercentage ? null : ToByte(intensity) };

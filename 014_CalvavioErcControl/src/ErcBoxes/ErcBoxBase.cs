@@ -58,7 +58,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
       _channels = channels.ToList();
       _driverStateHandler = driverStateHandler;
       _boxManager.Subscribe(this);
-      ConnectionState = DeviceConnectionState.Down;
+      ConnectionState = DeviceConnectionState.Disconnected;
       _isStarted = true;
       _clientConfigured = false;
     }
@@ -243,7 +243,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
       if (!_tickLogicBusy) {
         _tickLogicBusy = true;
         try {
-          if (ConnectionState == DeviceConnectionState.Up || ConnectionState == DeviceConnectionState.Down) {
+          if (ConnectionState == DeviceConnectionState.Connected || ConnectionState == DeviceConnectionState.Disconnected) {
             if (HasInflightCapacity()) {
               var hasConfigurationPending = HasConfigurationPending();
               if (ShouldScheduleConfiguration(_clientConfigured, hasConfigurationPending)) {
@@ -271,8 +271,8 @@ namespace Calvavio.ErcControl.ErcBoxes {
 
     private void CheckIfDiscovered() {
       if (_boxManager.IsDiscovered(HardwareId)) {
-        if (ConnectionState != DeviceConnectionState.Up) {
-          ConnectionState = _isStarted ? DeviceConnectionState.Down : DeviceConnectionState.Unknown;
+        if (ConnectionState != DeviceConnectionState.Connected) {
+          ConnectionState = _isStarted ? DeviceConnectionState.Disconnected : DeviceConnectionState.Unknown;
         }
       }
       else {
@@ -282,16 +282,16 @@ namespace Calvavio.ErcControl.ErcBoxes {
 
     private void CheckHeartBeat() {
       if (_lastHeartBeatReceived + _heartBeatFailTimeout < DateTime.UtcNow) {
-        if (ConnectionState == DeviceConnectionState.Up) {
+        if (ConnectionState == DeviceConnectionState.Connected) {
           Log.Information("Heartbeat expired, clear _clientConfigured. BoxId: {BoxId}", HardwareId);
           _clientConfigured = false;
-          ConnectionState = DeviceConnectionState.Down;
+          ConnectionState = DeviceConnectionState.Disconnected;
         }
 
       }
       else {
-        if (ConnectionState == DeviceConnectionState.Down) {
-          ConnectionState = DeviceConnectionState.Up;
+        if (ConnectionState == DeviceConnectionState.Disconnected) {
+          ConnectionState = DeviceConnectionState.Connected;
         }
       }
       UdpBoxMessage message = new UdpBoxMessage {

@@ -1,6 +1,5 @@
 using Calvavio.ErcBasics.Types;
 using Calvavio.ExternalUdpInterface;
-using Calvavio.ErcControl.Internals;
 using Serilog;
 
 namespace Calvavio.ErcControl.ErcBoxes {
@@ -9,7 +8,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
     public ErcBoxDmx(UdpBoxManager udpBoxManager) : base(udpBoxManager) {
     }
     public override bool SendDmxValues(byte[] values) {
-      if (ConnectionState != DeviceConnectionState.Up) {
+      if (ConnectionState != DeviceConnectionState.Connected) {
         return false;
       }
       if (values.Length != 512) {

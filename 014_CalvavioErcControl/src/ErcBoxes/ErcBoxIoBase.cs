@@ -11,7 +11,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
 
     // Inbound message from box
     protected override void HandleUpdate(UdpBoxMessage message) {
-      var inputChannels = _channels.Where(c => c.ResourceType == ResourceType.DigitalIO || c.ResourceType == ResourceType.Dinput);
+      var inputChannels = _channels.Where(c => c.ResourceType == ResourceType.DigitalIO || c.ResourceType == ResourceType.Input);
       foreach (var channel in inputChannels) {
         int zeroBasedIndex = channel.Address - 1;
         int state = message.Data[zeroBasedIndex];
@@ -72,10 +72,10 @@ namespace Calvavio.ErcControl.ErcBoxes {
 
     protected override void SendAllOutputStates() {
       foreach (var channel in _channels) {
-        if(channel.ResourceType == ResourceType.Dout) {
+        if(channel.ResourceType == ResourceType.Output) {
           SetOutput(channel, channel.CurrentState ?? 0);
         }
-        else if (channel.ResourceType == ResourceType.AnalogOut) {
+        else if (channel.ResourceType == ResourceType.Actuator) {
           SetProportion(channel, (channel.CurrentState ?? 0) / 2147483647.0, TimeSpan.Zero);
         }
       }
@@ -89,16 +89,16 @@ namespace Calvavio.ErcControl.ErcBoxes {
         if (zeroBasedIndex <= _numberOfAdresses - 1) {
           byte channelMode = 0;
           switch (channel.ResourceType) {
-            case ResourceType.Dinput:
+            case ResourceType.Input:
               channelMode = 1;
               break;
             case ResourceType.DigitalIO:
               channelMode = 2;
               break;
-            case ResourceType.AnalogOut:
+            case ResourceType.Actuator:
               channelMode = 3;
               break;
-            case ResourceType.Dout:
+            case ResourceType.Output:
               channelMode = 4;
               break;
           }

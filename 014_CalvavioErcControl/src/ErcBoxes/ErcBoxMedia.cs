@@ -24,17 +24,15 @@ namespace Calvavio.ErcControl.ErcBoxes
     {
       switch (ConnectionState)
       {
-        case DeviceConnectionState.Detected:
-          return DeviceConnectionState.Detected;
-
         case DeviceConnectionState.Connected:
           if (_externalServiceWeb.GetConnectionState() == DeviceConnectionState.Connected)
             return DeviceConnectionState.Connected;
 
-          return DeviceConnectionState.Detected;
+          // The box answers but its web service is not connected yet.
+          return DeviceConnectionState.Connecting;
 
         default:
-          return DeviceConnectionState.Absent;
+          return DeviceConnectionState.Disconnected;
       }
     }
 

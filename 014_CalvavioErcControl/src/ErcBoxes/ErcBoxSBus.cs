@@ -44,7 +44,7 @@ namespace Calvavio.ErcControl.ErcBoxes
         .ToArray();
 
       _nodeQueueList = filteredChannels
-        .Where(ch => ch.ResourceType is ResourceType.DigitalOutput or ResourceType.AnalogOutput)
+        .Where(ch => ch.ResourceType is ResourceType.Output or ResourceType.Actuator)
         .GroupBy(channel => new { channel.NodeId, channel.NodeType })
         .Select(group => new NodeCommandQueue(group.Key.NodeId,
           message => SendMessage(message, group.Key.NodeId)))
@@ -110,7 +110,7 @@ namespace Calvavio.ErcControl.ErcBoxes
               ProcessInputBits(status, statusOneByte);
               var afterStatusOneByte = idx + 1;
               var sensorCountOneByte = (nodeStatusByteCount - 1) / 2;
-              foreach (var channel in status.Channels.Where(ch => ch.ResourceType == ResourceType.AnalogInput))
+              foreach (var channel in status.Channels.Where(ch => ch.ResourceType == ResourceType.Sensor))
               {
                 var indexOneByte = channel.Address - 1;
                 var sensorOffsetOneByte = afterStatusOneByte + (indexOneByte * 2);
@@ -143,7 +143,7 @@ namespace Calvavio.ErcControl.ErcBoxes
                 var offset = idx + 1;
 
                 var sensorChannels = status.Channels
-                  .Where(ch => ch.ResourceType == ResourceType.AnalogInput)
+                  .Where(ch => ch.ResourceType == ResourceType.Sensor)
                   .OrderBy(ch => ch.Address)
                   .ToList();
 
@@ -233,7 +233,7 @@ namespace Calvavio.ErcControl.ErcBoxes
     {
       foreach (var channel in nodeStatus.Channels)
       {
-        if (channel.ResourceType != ResourceType.DigitalInput)
+        if (channel.ResourceType != ResourceType.Input)
           continue;
 
         var index = channel.Address - 1;
@@ -296,9 +296,9 @@ namespace Calvavio.ErcControl.ErcBoxes
     {
       foreach (var channel in _channels)
       {
-        if (channel.ResourceType == ResourceType.DigitalOutput)
+        if (channel.ResourceType == ResourceType.Output)
           SetOutput(channel, channel.CurrentState ?? 0);
-        else if (channel.ResourceType == ResourceType.AnalogOutput)
+        else if (channel.ResourceType == ResourceType.Actuator)
         {
           if (channel.CurrentState.HasValue)
             SetProportion(channel, channel.CurrentState.Value / (double)int.MaxValue, TimeSpan.Zero);
@@ -385,10 +385,10 @@ namespace Calvavio.ErcControl.ErcBoxes
 
         result[index] = channel.ResourceType switch
         {
-          ResourceType.AnalogInput => 1,
-          ResourceType.DigitalInput => 2,
-          ResourceType.AnalogOutput => 3,
-          ResourceType.DigitalOutput => 4,
+          ResourceType.Sensor => 1,
+          ResourceType.Input => 2,
+          ResourceType.Actuator => 3,
+          ResourceType.Output => 4,
           _ => 0
         };
       }

@@ -101,13 +101,13 @@ namespace Calvavio.ErcControl.ExternalServices
 
             switch (_driverType)
             {
-                case DeviceType.UdpBox:
-                case DeviceType.BBoxAO3O8UDP:
-                case DeviceType.BBoxAO3O8TCP:
+                case DeviceType.CustomSmartBox:
+                case DeviceType.CalvavioMediaBox:
+                case DeviceType.CalvavioAudioBox:
                     _driver = _udpBoxManager.GetDriver(_hardwareId, _driverType, NumericId);
                     break;
-                case DeviceType.ExternalServiceTCP:
-                case DeviceType.ExternalServiceUDP:
+                case DeviceType.CustomService:
+                case DeviceType.WebPlayer:
                     _driver = _driverFactory.Create(_driverType, new DriverSettings { IpAddress = deviceCfg.IpAddress, Port = deviceCfg.Port, NumericId = NumericId });
                     break;
                 default:
@@ -138,14 +138,14 @@ namespace Calvavio.ErcControl.ExternalServices
         public bool CanCompleteHintIntroduction(HintDeliveryMode mode)
         {
             return
-                ConnectionState == DeviceConnectionState.Available && _externalObjects.Any(eo => eo.ExternalObjectType == SmartObjectType.HintViewer)
+                ConnectionState == DeviceConnectionState.Connected && _externalObjects.Any(eo => eo.ExternalObjectType == SmartObjectType.HintViewer)
                 &&
                 (
-                    _driverType == DeviceType.ExternalServiceTCP
+                    _driverType == DeviceType.CustomService
                     ||
-                    _driverType == DeviceType.BBoxAO3O8UDP
+                    _driverType == DeviceType.CalvavioMediaBox
                     ||
-                    _driverType == DeviceType.BBoxAO3O8TCP && (
+                    _driverType == DeviceType.CalvavioAudioBox && (
                             mode == HintDeliveryMode.None)
                 );
         }

@@ -85,17 +85,17 @@ namespace Calvavio.ErcControl.ExternalServices
         {
             switch (dtoResponse.ResponseType)
             {
-                case ResponseType.HeartBeat:
+                case ResponseType.HeartBeatReply:
                     {
                         _waitingForHeartBeat = false;
                         _lastHeartBeatReceivedTimestamp = DateTime.UtcNow;
                         if (_connectedReadyForHeartBeat)
                         {
-                            ConnectionState = DeviceConnectionState.Available;
+                            ConnectionState = DeviceConnectionState.Connected;
                         }
                         break;
                     }
-                case ResponseType.StateChanged:
+                case ResponseType.StateChange:
                     {
                         try
                         {
@@ -104,18 +104,18 @@ namespace Calvavio.ErcControl.ExternalServices
                                 var device = _channels.FirstOrDefault((ch) => { return string.Compare(ch.ExternalObjectName, dtoResponse.ObjectInfo.ControlName, ignoreCase: true) == 0; });
                                 if (device != null)
                                 {
-                                    DataType dataType = DataType.Int32;
+                                    DataType dataType = DataType.Integer;
                                     switch (device.ResourceType)
                                     {
                                         case ResourceType.Output:
-                                        case ResourceType.SmartOutput:
+                                        case ResourceType.SmartObject:
                                         case ResourceType.Process:
-                                            dataType = DataType.Double;
+                                            dataType = DataType.Float;
                                             break;
                                         case ResourceType.Flag:
-                                            dataType = DataType.Bool;
+                                            dataType = DataType.Boolean;
                                             break;
-                                        case ResourceType.DigitalInput:
+                                        case ResourceType.Input:
                                             dataType = DataType.String;
                                             break;
                                     }
@@ -140,7 +140,7 @@ namespace Calvavio.ErcControl.ExternalServices
                         }
                     }
                     break;
-                case ResponseType.ConfigurationRequest:
+                case ResponseType.RequestConfigure:
                     {
                         ConfigureService();
                     }
@@ -154,7 +154,7 @@ namespace Calvavio.ErcControl.ExternalServices
         {
             SendMessage(new DtoRequest
             {
-                RequestType = RequestType.StatusRequest
+                RequestType = RequestType.GetCurrentStatus
             });
         }
 
@@ -163,7 +163,7 @@ namespace Calvavio.ErcControl.ExternalServices
             var dtoServerInfo = new DtoServerInfo { ApiUrl = _serverAddressesService.ApiUrl, UseReleasedConfig = _gameInfoService.UseReleasedConfig };
             SendMessage(new DtoRequest
             {
-                RequestType = RequestType.ConfigureService,
+                RequestType = RequestType.Configure,
                 ServerInfo = dtoServerInfo
             });
         }
@@ -172,7 +172,7 @@ namespace Calvavio.ErcControl.ExternalServices
         {
             SendMessage(new DtoRequest
             {
-                RequestType = RequestType.ResetService,
+                RequestType = RequestType.Reset,
             });
         }
 
@@ -205,13 +205,13 @@ namespace Calvavio.ErcControl.ExternalServices
                         if (utcNow > _lastHeartBeatReceivedTimestamp.AddMilliseconds(cHeartBeatTimeoutMs))
                         {
                             _waitingForHeartBeat = false;
-                            ConnectionState = DeviceConnectionState.NotAvailable;
+                            ConnectionState = DeviceConnectionState.Disconnected;
                         }
                     }
                     else
                     {
 
-                        if (ConnectionState == DeviceConnectionState.NotAvailable)
+                        if (ConnectionState == DeviceConnectionState.Disconnected)
                         {
                             _lastHeartBeatReceivedTimestamp = utcNow;
                             ConnectionState = DeviceConnectionState.Connected;
@@ -225,7 +225,7 @@ namespace Calvavio.ErcControl.ExternalServices
                             {
                                 GameState = gameInfo.GameState switch
                                 {
-                                    Calvavio.ErcBasics.Types.GameState.Start or Calvavio.ErcBasics.Types.GameState.Running or Calvavio.ErcBasics.Types.GameState.Ready => Calvavio.CommandInterface.Types.GameState.Running,
+                                    Calvavio.ErcBasics.Types.GameState.Running or Calvavio.ErcBasics.Types.GameState.Ready => Calvavio.CommandInterface.Types.GameState.Running,
                                     _ => Calvavio.CommandInterface.Types.GameState.Stopped,
                                 },
                                 CurrentLanguage = gameInfo.CurrentLanguage,
@@ -258,7 +258,7 @@ namespace Calvavio.ErcControl.ExternalServices
 
                         var dtoRequest = new DtoRequest
                         {
-                            RequestType = RequestType.GameInfo,
+                            RequestType = RequestType.HeartBeatChallenge,
                             GameInfo = dtoGameInfo
                         };
 
@@ -279,7 +279,7 @@ namespace Calvavio.ErcControl.ExternalServices
         {
             var dtoRequest = new DtoRequest
             {
-                RequestType = RequestType.Command,
+                RequestType = RequestType.ExecuteCommand,
                 Command = dtoCommand
             };
 

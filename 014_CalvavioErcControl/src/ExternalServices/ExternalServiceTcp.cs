@@ -20,7 +20,7 @@ namespace Calvavio.ErcControl.ExternalServices
         {
             base.Initialize(driverSettings);
 
-            _connectionClient = new ConnectionClient(driverSettings.IpAddress, driverSettings.Port, CommunicationDirectionType.BiDirectional, autoReconnect: true);
+            _connectionClient = new ConnectionClient(driverSettings.IpAddress, driverSettings.Port, CommunicationDirectionType.Both, EnLengthEncoding.LittleEndian, retryToConnect: true);
             _connectionClient.CommunicatorStateChanged += ConnectionClient_CommunicatorStateChanged;
         }
 
@@ -28,20 +28,20 @@ namespace Calvavio.ErcControl.ExternalServices
         {
             switch (e.CommunicatorState)
             {
-                case CommunicatorEventArgs.State.ATTEMPT_CONNECT:
+                case CommunicatorEventArgs.State.Connecting:
                     _connectedReadyForHeartBeat = false;
                     ConnectionState = DeviceConnectionState.Connected;
                     break;
-                case CommunicatorEventArgs.State.HAS_CONNECTED:
+                case CommunicatorEventArgs.State.Started:
                     _connectedReadyForHeartBeat = true;
                     _communicator = e.Communicator;
                     _communicator.MessageReceived += Communicator_MessageReceived;
                     ConfigureService();
                     RequestServiceStatus();
                     break;
-                case CommunicatorEventArgs.State.DISCONNECTED:
+                case CommunicatorEventArgs.State.Stopped:
                     _connectedReadyForHeartBeat = false;
-                    ConnectionState = DeviceConnectionState.NotAvailable;
+                    ConnectionState = DeviceConnectionState.Disconnected;
                     if (_communicator != null)
                     {
                         _communicator.MessageReceived -= Communicator_MessageReceived;

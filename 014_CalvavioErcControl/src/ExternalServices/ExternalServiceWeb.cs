@@ -1,6 +1,6 @@
 using Calvavio.CommandInterface.Dtos;
+using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl.ErcBoxes;
-using Calvavio.ErcControl.Internals;
 using Calvavio.ErcControl.Services;
 using Calvavio.Logging;
 using System.Text.Json;
@@ -19,7 +19,7 @@ namespace Calvavio.ErcControl.ExternalServices {
 
     private void WebConnection_ClientConnected(object sender, ClientConnectedEventArgs e) {
       if (e.ExternalServiceName == Name) {
-        ConnectionState = DeviceConnectionState.Down;
+        ConnectionState = DeviceConnectionState.Disconnected;
         _connectedReadyForHeartBeat = true;
         if (_moduleStarted) {
           ConfigureService();
@@ -39,7 +39,7 @@ namespace Calvavio.ErcControl.ExternalServices {
       base.Start(driverStateHandler, channels);
       _connectedReadyForHeartBeat = _webConnection.ConnectionExists(Name);
       if (_connectedReadyForHeartBeat) {
-        ConnectionState = DeviceConnectionState.Down;
+        ConnectionState = DeviceConnectionState.Disconnected;
         ConfigureService();
         RequestServiceStatus();
       }

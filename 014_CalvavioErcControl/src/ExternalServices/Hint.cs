@@ -1,4 +1,3 @@
-using Calvavio.ErcControl.Internals;
 using System.Text.Json;
 
 namespace Calvavio.ErcControl.ExternalServices;

@@ -3,7 +3,6 @@
  * input can be switched into a simulation mode, in which values supplied by commands are published
  * instead of the hardware value.
  */
-using Calvavio.ErcControl.DataPoints;
 using Calvavio.ErcControl.Dispatcher;
 using Calvavio.ErcBasics.Types;
 

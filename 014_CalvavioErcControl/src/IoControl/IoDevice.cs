@@ -3,7 +3,6 @@ using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl.Dispatcher;
 using Calvavio.ErcControl.ErcBoxes;
-using Calvavio.ErcControl.Logging;
 using Calvavio.ErcControl.PodControllers;
 using Calvavio.ErcControl.Services;
 
@@ -139,7 +138,7 @@ public class IoDevice : IoDeviceBase, ICommandSubscriber
 		{
 			foreach (var servoController in _servoControllers)
 			{
-				servoController.FlushServoSteps(force: false);
+				servoController.FlushServoSteps(recurrent: false);
 			}
 
 			_driver?.FlushCommands();

@@ -104,12 +104,12 @@ public class IoDeviceBase : ControlModule
         _driverType = device.Type;
         switch (_driverType)
         {
-            case DeviceType.ErcBox:
-            case DeviceType.ErcBoxExt:
+            case DeviceType.CustomIoBox:
+            case DeviceType.CalvavioSBusBox:
                 _driver = _udpBoxManager.GetDriver(_hardwareId, _driverType, NumericId);
                 break;
 
-            case DeviceType.RobotElectronicsEth484:
+            case DeviceType.RobotElectronicsETH484:
                 _driver = new RobotElectronicsETH484(_ipAddress, _port);
                 break;
 
@@ -364,7 +364,7 @@ internal class OutActuator : OutputBase
         switch (command.CommandType)
         {
             case CommandType.SetRelativeOutput:
-                if (command.TryGetAttribute<double>(DtoAttributeKey.Proportion, out double relativeProportion))
+                if (command.TryGetAttribute<double>(BuiltInAttributeKeys.Proportion, out double relativeProportion))
                 {
                     SetProportion(relativeProportion, TimeSpan.Zero);
                 }
@@ -372,9 +372,9 @@ internal class OutActuator : OutputBase
 
             case CommandType.SetRelativeOutputProp:
                 {
-                    if (command.TryGetAttribute<double>(DtoAttributeKey.Proportion, out double proportion))
+                    if (command.TryGetAttribute<double>(BuiltInAttributeKeys.Proportion, out double proportion))
                     {
-                        if (command.TryGetAttribute<TimeSpan>(DtoAttributeKey.Duration, out TimeSpan duration))
+                        if (command.TryGetAttribute<TimeSpan>(BuiltInAttributeKeys.Duration, out TimeSpan duration))
                         {
                             SetProportion(proportion, duration);
                         }
@@ -452,7 +452,7 @@ internal class OutDiscrete : OutputBase
         switch (command.CommandType)
         {
             case CommandType.SetDigital:
-                if (command.TryGetAttribute<int>(DtoAttributeKey.Value, out int outValue))
+                if (command.TryGetAttribute<int>(BuiltInAttributeKeys.Value, out int outValue))
                 {
                     SetOutput(outValue, suppressValueLog: true);
                     ReportCommand(command.CommandType, outValue, null, command.IsOperatorRequest);
@@ -474,7 +474,7 @@ internal class OutDiscrete : OutputBase
                 break;
 
             case CommandType.PulseOutput:
-                if (command.TryGetAttribute<TimeSpan>(DtoAttributeKey.Duration, out TimeSpan duration))
+                if (command.TryGetAttribute<TimeSpan>(BuiltInAttributeKeys.Duration, out TimeSpan duration))
                 {
                     Pulse(duration, GetDigitalValue(1), command.IsOperatorRequest);
                 }
@@ -487,8 +487,8 @@ internal class OutDiscrete : OutputBase
                 break;
 
             case CommandType.PulseOutputRepeating:
-                if (command.TryGetAttribute<TimeSpan>(DtoAttributeKey.Duration, out TimeSpan durationHigh) &&
-                    command.TryGetAttribute<TimeSpan>(DtoAttributeKey.Duration2, out TimeSpan durationLow))
+                if (command.TryGetAttribute<TimeSpan>(BuiltInAttributeKeys.Duration, out TimeSpan durationHigh) &&
+                    command.TryGetAttribute<TimeSpan>(BuiltInAttributeKeys.Duration2, out TimeSpan durationLow))
                 {
                     Pulse(Invert ? durationLow : durationHigh, Invert ? durationHigh : durationLow, command.IsOperatorRequest);
                 }
@@ -559,10 +559,10 @@ internal class OutDiscrete : OutputBase
         {
             IsOperatorRequest = isOperatorRequest
         };
-        da.AddAttribute(DtoAttributeKey.Value, pulse);
-        da.AddAttribute(DtoAttributeKey.Id, Id);
-        da.AddAttribute(DtoAttributeKey.DeviceId, _ioDevice.Id);
-        da.AddAttribute(DtoAttributeKey.ChannelPath, Channel.GetFullName(_ioDevice.Id));
+        da.AddAttribute(BuiltInAttributeKeys.Value, pulse);
+        da.AddAttribute(BuiltInAttributeKeys.Id, Id);
+        da.AddAttribute(BuiltInAttributeKeys.DeviceId, _ioDevice.Id);
+        da.AddAttribute(BuiltInAttributeKeys.ChannelPath, Channel.GetFullName(_ioDevice.Id));
         ActionDispatcher.Instance.EnqueueAction(da);
     }
 
@@ -572,14 +572,14 @@ internal class OutDiscrete : OutputBase
         {
             IsOperatorRequest = isOperatorRequest
         };
-        da.AddAttribute(DtoAttributeKey.Id, Id);
-        da.AddAttribute(DtoAttributeKey.DeviceId, _ioDevice.Id);
-        da.AddAttribute(DtoAttributeKey.CommandType, type);
-        da.AddAttribute(DtoAttributeKey.ChannelPath, Channel.GetFullName(_ioDevice.Id));
-        da.AddAttribute(DtoAttributeKey.Value, value);
+        da.AddAttribute(BuiltInAttributeKeys.Id, Id);
+        da.AddAttribute(BuiltInAttributeKeys.DeviceId, _ioDevice.Id);
+        da.AddAttribute(BuiltInAttributeKeys.CommandType, type);
+        da.AddAttribute(BuiltInAttributeKeys.ChannelPath, Channel.GetFullName(_ioDevice.Id));
+        da.AddAttribute(BuiltInAttributeKeys.Value, value);
         if (error != null)
         {
-            da.AddAttribute(DtoAttributeKey.Text, error);
+            da.AddAttribute(BuiltInAttributeKeys.Text, error);
         }
         ActionDispatcher.Instance.EnqueueAction(da);
     }
@@ -630,7 +630,7 @@ internal abstract class OutputBase : ChannelBase, ICommandSubscriber
 
     protected void DispatchState(bool suppressValueLog)
     {
-        DataPointManager.Instance.SetDataPointValue(Id, Value, eventTriggered: false, suppressValueLog: suppressValueLog);
+        DataPointManager.Instance.SetDataPointValue(Id, Value, immediateValueLog: false, suppressValueLog: suppressValueLog);
     }
 
     public abstract void HandleCommand(DispatchableCommand command);

@@ -1,6 +1,5 @@
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcBasics.Config;
-using Calvavio.ErcControl.Config;
 using Calvavio.ErcControl.Dispatcher;
 using Calvavio.ErcControl.ErcBoxes;
 using Calvavio.ErcControl.IoControl;
@@ -35,7 +34,7 @@ public sealed class ModbusGatewayDevice(
         _driverType = gateway.Type;
         MapModbusChannels(gateway, resourceConfiguration.ModbusProfiles);
         _driver = driverFactory.Create(
-            Calvavio.ErcPrimitives.Types.DeviceType.ModbusTcp,
+            Calvavio.ErcPrimitives.Types.DeviceType.ModbusTcpGateway,
             new DriverSettings
             {
                 IpAddress = gateway.IpAddress,

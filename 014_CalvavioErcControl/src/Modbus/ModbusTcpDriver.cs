@@ -64,7 +64,7 @@ public sealed class ModbusTcpDriver : DriverBase
         }
         foreach (string deviceName in _pollBlocks.Select(block => block.DeviceName).Distinct())
         {
-            SetModbusDeviceState(deviceName, DeviceConnectionState.Initializing);
+            SetModbusDeviceState(deviceName, DeviceConnectionState.Connecting);
         }
         _stopping = false;
         _nextReconnectUtc = DateTime.UtcNow;
@@ -181,11 +181,11 @@ public sealed class ModbusTcpDriver : DriverBase
 
     private void FlushPendingWritesLocked()
     {
-        if (_pendingWrites.Count == 0 || GetConnectionState() != DeviceConnectionState.Active)
+        if (_pendingWrites.Count == 0 || GetConnectionState() != DeviceConnectionState.Connected)
             return;
 
         PendingWrite[] activeWrites = _pendingWrites.Values
-            .Where(write => GetModbusDeviceStateLocked(write.Channel) == DeviceConnectionState.Active)
+            .Where(write => GetModbusDeviceStateLocked(write.Channel) == DeviceConnectionState.Connected)
             .ToArray();
         if (activeWrites.Length == 0)
             return;
@@ -326,7 +326,7 @@ public sealed class ModbusTcpDriver : DriverBase
                 {
                     RequeueFailedWrites(deviceWrites);
                     bool deviceStateChanged = SetModbusDeviceState(deviceName, DeviceConnectionState.Disconnected);
-                    SetConnectionState(DeviceConnectionState.Active);
+                    SetConnectionState(DeviceConnectionState.Connected);
                     if (deviceStateChanged)
                     {
                         LogExchangeWarning(exception, "Modbus device rejected a write", deviceName);
@@ -350,7 +350,7 @@ public sealed class ModbusTcpDriver : DriverBase
                 {
                     RequeueFailedWrites(deviceWrites);
                     bool deviceStateChanged = SetModbusDeviceState(deviceName, DeviceConnectionState.Disconnected);
-                    SetConnectionState(DeviceConnectionState.Active);
+                    SetConnectionState(DeviceConnectionState.Connected);
                     if (deviceStateChanged)
                     {
                         LogExchangeWarning(exception, "Modbus device returned an invalid write response", deviceName);
@@ -377,7 +377,7 @@ public sealed class ModbusTcpDriver : DriverBase
         {
             foreach (PendingWrite write in writes)
             {
-                if (write.TransitionDuration <= TimeSpan.Zero || write.Channel.ResourceType != ResourceType.AnalogOutput)
+                if (write.TransitionDuration <= TimeSpan.Zero || write.Channel.ResourceType != ResourceType.Actuator)
                 {
                     immediateWrites.Add(write);
                     continue;
@@ -488,7 +488,7 @@ public sealed class ModbusTcpDriver : DriverBase
     {
         foreach (PendingWrite write in writes)
         {
-            object ercValue = write.Channel.ResourceType == ResourceType.AnalogOutput
+            object ercValue = write.Channel.ResourceType == ResourceType.Actuator
                 ? write.ErcValue
                 : checked((int)Math.Round(write.ErcValue));
             lock (_queueLock)
@@ -578,7 +578,7 @@ public sealed class ModbusTcpDriver : DriverBase
 
             bool deviceStateChanged = SetModbusDeviceState(
                 deviceGroup.Key.DeviceName,
-                deviceSuccessful && !deviceFailed ? DeviceConnectionState.Active : DeviceConnectionState.Disconnected);
+                deviceSuccessful && !deviceFailed ? DeviceConnectionState.Connected : DeviceConnectionState.Disconnected);
             if (deviceFailed && deviceStateChanged)
             {
                 LogExchangeWarning(
@@ -590,7 +590,7 @@ public sealed class ModbusTcpDriver : DriverBase
         }
         if (successfulExchange)
         {
-            SetConnectionState(DeviceConnectionState.Active);
+            SetConnectionState(DeviceConnectionState.Connected);
         }
     }
 
@@ -628,7 +628,7 @@ public sealed class ModbusTcpDriver : DriverBase
 
     private void PublishValue(DeviceChannel channel, object ercValue)
     {
-        if (channel.ResourceType is not (ResourceType.DigitalInput or ResourceType.AnalogInput))
+        if (channel.ResourceType is not (ResourceType.Input or ResourceType.Sensor))
             return;
 
         lock (_queueLock)
@@ -655,7 +655,7 @@ public sealed class ModbusTcpDriver : DriverBase
             master.Transport.WriteTimeout = 1000;
             master.Transport.Retries = 0;
             _nextPollUtc = DateTime.UtcNow;
-            SetConnectionState(DeviceConnectionState.Active);
+            SetConnectionState(DeviceConnectionState.Connected);
         }
         catch (Exception exception) when (IsCommunicationException(exception))
         {
@@ -685,7 +685,7 @@ public sealed class ModbusTcpDriver : DriverBase
 
     private void HandleCommunicationFailure(Exception exception)
     {
-        if (GetConnectionState() == DeviceConnectionState.Active)
+        if (GetConnectionState() == DeviceConnectionState.Connected)
         {
             Serilog.Log.Warning(
                 exception,
@@ -735,7 +735,7 @@ public sealed class ModbusTcpDriver : DriverBase
             return false;
 
         _driverStateHandler?.ConnectionStateChanged();
-        if (state == DeviceConnectionState.Active)
+        if (state == DeviceConnectionState.Connected)
         {
             Serilog.Log.Information(
                 "Connected to Modbus TCP gateway. Device: {Device}, Address: {Address}:{Port}",
@@ -749,8 +749,8 @@ public sealed class ModbusTcpDriver : DriverBase
 
     private void MarkCommunicationSuccessful(string deviceName)
     {
-        SetModbusDeviceState(deviceName, DeviceConnectionState.Active);
-        SetConnectionState(DeviceConnectionState.Active);
+        SetModbusDeviceState(deviceName, DeviceConnectionState.Connected);
+        SetConnectionState(DeviceConnectionState.Connected);
     }
 
     private bool SetModbusDeviceState(string deviceName, DeviceConnectionState state)

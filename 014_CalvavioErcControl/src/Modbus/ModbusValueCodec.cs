@@ -67,7 +67,7 @@ public static class ModbusValueCodec
         // byte order.
         return definition.DataType switch
         {
-            ModbusDataType.Coil => registers[0] != 0 ? 1 : 0,
+            ModbusDataType.Boolean => registers[0] != 0 ? 1 : 0,
             ModbusDataType.Int16 => BinaryPrimitives.ReadInt16BigEndian(bytes),
             ModbusDataType.UInt16 => BinaryPrimitives.ReadUInt16BigEndian(bytes),
             ModbusDataType.Int32 => BinaryPrimitives.ReadInt32BigEndian(bytes),
@@ -89,7 +89,7 @@ public static class ModbusValueCodec
         switch (definition.DataType)
         {
             // Coil is written as a one-register unsigned value, so 1 becomes 0x0001.
-            case ModbusDataType.Coil:
+            case ModbusDataType.Boolean:
             case ModbusDataType.UInt16:
                 // Math.Round rounds halves to even by default, so 2.5 becomes 2. The checked cast
                 // throws OverflowException for values outside the type, such as -1 or 70000 here.
@@ -136,7 +136,7 @@ public static class ModbusValueCodec
         // Only analog actuators are scaled. With RawValueAtZero 0 and RawValueAtFullScale 10000, a
         // value of 0.25 becomes 2500, and inputs outside 0 to 1 are clamped first. Other channel
         // types pass through unchanged.
-        if (channel.ResourceType == ResourceType.AnalogActuator)
+        if (channel.ResourceType == ResourceType.Actuator)
         {
             double clamped = Math.Clamp(ercValue, 0d, 1d);
             return definition.RawValueAtZero +
@@ -152,10 +152,10 @@ public static class ModbusValueCodec
         // Sensors become integers from 0 to 32767, actuators become doubles from 0 to 1, and
         // everything else becomes a rounded int clamped to the int range. The boxed type therefore
         // depends on the resource type.
-        if (channel.ResourceType == ResourceType.AnalogSensor)
+        if (channel.ResourceType == ResourceType.Sensor)
             return NormalizeSensor(rawValue, definition);
 
-        if (channel.ResourceType == ResourceType.AnalogActuator)
+        if (channel.ResourceType == ResourceType.Actuator)
             return NormalizeActuator(rawValue, definition);
 
         return (int)Math.Round(Math.Clamp(rawValue, int.MinValue, int.MaxValue));

@@ -119,7 +119,7 @@ internal static class MqttChannelProtocol
     internal static string GetTypeName(DeviceChannel channel)
     {
         return channel.ResourceType == ResourceType.SmartObject
-            ? channel.ExternalObjectType == SmartObjectType.HintPresenter ? "hintpresenter" : channel.ExternalObjectType.ToString().ToLowerInvariant()
+            ? channel.ExternalObjectType == SmartObjectType.HintViewer ? "hintpresenter" : channel.ExternalObjectType.ToString().ToLowerInvariant()
             : channel.ResourceType.ToString().ToLowerInvariant();
     }
 

@@ -20,8 +20,8 @@ public sealed class MqttDevice : ExternalServiceDevice
     protected override void InitDriver(ResourceConfiguration resourceConfiguration)
     {
         var configuration = resourceConfiguration.Devices.Single(device => device.Id == Id);
-        _driverType = DeviceType.Mqtt;
-        _driver = _driverFactory.Create(DeviceType.Mqtt,
+        _driverType = DeviceType.MqttDevice;
+        _driver = _driverFactory.Create(DeviceType.MqttDevice,
             new DriverSettings { IpAddress = configuration.IpAddress, Port = configuration.Port == 0 ? 1883 : configuration.Port, NumericId = NumericId });
         StartDriver();
     }

@@ -228,7 +228,7 @@ public sealed class MqttDriver : DriverBase
             return Task.CompletedTask;
         }
 
-        if (channel.ResourceType is ResourceType.DigitalOutput or ResourceType.AnalogOutput)
+        if (channel.ResourceType is ResourceType.Output or ResourceType.Actuator)
         {
             _stateHandler?.OutputChanged(channel, rawValue);
         }

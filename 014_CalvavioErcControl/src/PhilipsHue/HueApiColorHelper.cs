@@ -1,6 +1,7 @@
 using System.Drawing;
 using HueApi.ColorConverters;
 using HueApi.Models;
+using Color = System.Drawing.Color;
 
 namespace Calvavio.ErcControl.PhilipsHue;
 

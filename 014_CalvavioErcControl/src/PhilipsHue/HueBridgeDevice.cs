@@ -197,9 +197,9 @@ public class HueBridgeDevice : ControlModule, ICommandSubscriber, ILightingOverr
         }
 
         _sceneControllerObjectId = resourceConfiguration.ExternalObjects
-            .FirstOrDefault(d => d.DeviceId == Id && d.ObjectType == SmartObjectType.Hue)?.Id;
+            .FirstOrDefault(d => d.DeviceId == Id && d.ObjectType == SmartObjectType.HueSceneController)?.Id;
 
-        if (deviceConfig.Type == DeviceType.hueBridge)
+        if (deviceConfig.Type == DeviceType.HueBridge)
         {
             // If no driver results, Start still subscribes and launches the worker, which then
             // drops every queued item.

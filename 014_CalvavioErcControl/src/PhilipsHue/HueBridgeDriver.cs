@@ -161,22 +161,22 @@ namespace Calvavio.ErcControl.PhilipsHue
             {
                 if (string.IsNullOrEmpty(_apiKey))
                 {
-                    ConnectionState = DeviceConnectionState.Initializing;
+                    ConnectionState = DeviceConnectionState.Connecting;
                     return;
                 }
 
-                if (_connectionState == DeviceConnectionState.Initializing)
+                if (_connectionState == DeviceConnectionState.Connecting)
                 {
                     ConnectionState = DeviceConnectionState.Connecting;
                 }
 
                 var bridge = _localHueApi.Bridge.GetAllAsync().GetAwaiter().GetResult();
-                ConnectionState = bridge?.Data.Count > 0 ? DeviceConnectionState.Connected : DeviceConnectionState.Initializing;
+                ConnectionState = bridge?.Data.Count > 0 ? DeviceConnectionState.Connected : DeviceConnectionState.Connecting;
             }
             catch (Exception e)
             {
                 Log.Error("Error getting device info from Hue bridge. Exception: {Message}", e.Message);
-                ConnectionState = DeviceConnectionState.Initializing;
+                ConnectionState = DeviceConnectionState.Connecting;
             }
             finally
             {

@@ -6,7 +6,6 @@ using HueApi.Models.Responses;
 using Microsoft.Extensions.Configuration;
 using Calvavio.ErcBasics;
 using Calvavio.ErcBasics.Config;
-using Calvavio.ErcBasics.Helper;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl.Services;
 using Calvavio.ErcPrimitives.Types;
@@ -26,120 +25,6 @@ using Light = HueApi.Models.Light;
 using Task = System.Threading.Tasks.Task;
 
 namespace Calvavio.ErcControl.PhilipsHue;
-
-public class LightStateEventArgs : EventArgs
-{
-    public DeviceChannel Channel { get; set; }
-    public Color ActualColor { get; set; }
-}
-
-public class LightStateTracker
-{
-    public DeviceChannel Channel { get; set; }
-
-    public string HueType { get; set; }
-    public Color ColorStatus { get; set; }
-
-    public event EventHandler<LightStateEventArgs> OnLightStateChanged;
-    private readonly object _stateLock = new();
-
-    // Stores the most recent *known* state
-    private Light _lightState = new();
-
-    public void UpdateActualColor(Light lightState)
-    {
-        if (lightState == null)
-            return;
-
-        lock (_stateLock)
-        {
-            _lightState = lightState;
-            // Calculate target color
-            var actualColor = CalculateActualColor(_lightState);
-
-            PublishState(actualColor);
-        }
-    }
-
-    public void ApplyEvent(EventStreamData eventData)
-    {
-        if (eventData == null)
-            return;
-
-        // Convert EventStreamData to Light using JSON
-        var json = JsonSerializer.Serialize(eventData);
-
-        var lightEvent = JsonSerializer.Deserialize<Light>(json);
-
-        if (lightEvent == null)
-            return;
-
-        lock (_stateLock)
-        {
-            // Only merge fields that are present
-            if (lightEvent.On != null)
-                _lightState.On = lightEvent.On;
-
-            if (lightEvent.Dimming != null)
-                _lightState.Dimming = lightEvent.Dimming;
-
-            if (lightEvent.ColorTemperature != null)
-                _lightState.ColorTemperature = lightEvent.ColorTemperature;
-
-            if (lightEvent.Color != null)
-            {
-                if (_lightState.Color == null)
-                {
-                    _lightState.Color = lightEvent.Color;
-                }
-                else
-                {
-                    // Preserve missing metadata from current state
-                    _lightState.Color.Xy = lightEvent.Color.Xy;
-                    _lightState.Color.Gamut = lightEvent.Color.Gamut ?? _lightState.Color.Gamut;
-                    _lightState.Color.GamutType = lightEvent.Color.GamutType ?? _lightState.Color.GamutType;
-                }
-            }
-
-
-            // Calculate target color
-            var actualColor = CalculateActualColor(_lightState);
-            PublishState(actualColor);
-        }
-    }
-
-    private static Color CalculateActualColor(Light lightState)
-    {
-        if (lightState.On?.IsOn == false)
-            return Color.Black;
-
-        var brightness = Math.Clamp((lightState.Dimming?.Brightness ?? 100) / 100.0, 0.0, 1.0);
-
-        var rgb = lightState.Color != null
-            ? lightState.ToRGBColor("LCT001").ToColor()
-            : Color.White;
-
-        return Color.FromArgb(
-            255,
-            (byte)(rgb.R * brightness),
-            (byte)(rgb.G * brightness),
-            (byte)(rgb.B * brightness)
-        );
-    }
-
-    private void PublishState(Color actualColor)
-    {
-        if (ColorStatus != actualColor)
-        {
-            ColorStatus = actualColor;
-
-            OnLightStateChanged?.Invoke(this, new LightStateEventArgs
-            {
-                Channel = Channel, ActualColor = actualColor
-            });
-        }
-    }
-}
 
 public class HueBridgeManager
 {
@@ -406,7 +291,7 @@ public class HueBridgeManager
                         Id = l.Id,
                         Name = l.Metadata?.Name,
                         HueType = l.Type,
-                        LightType = LightType.HueLamp
+                        LightType = LightType.RgbCct
                     }).ToArray();
                 }
                 else
@@ -429,7 +314,7 @@ public class HueBridgeManager
                         Id = l.Services.FirstOrDefault(sv => sv.Rtype == "grouped_light")?.Rid ?? Guid.Empty,
                         Name = l.Metadata?.Name,
                         HueType = l.Type,
-                        LightType = LightType.HueLamp
+                        LightType = LightType.RgbCct
                     }).ToArray();
                     rooms = rooms.Where(x => x.Id != Guid.Empty).ToArray();
                 }
@@ -454,7 +339,7 @@ public class HueBridgeManager
                         Id = l.Services.FirstOrDefault(sv => sv.Rtype == "grouped_light")?.Rid ?? Guid.Empty,
                         Name = l.Metadata?.Name,
                         HueType = l.Type,
-                        LightType = LightType.HueLamp
+                        LightType = LightType.RgbCct
                     }).ToArray();
                     zones = zones.Where(x => x.Id != Guid.Empty).ToArray();
                 }

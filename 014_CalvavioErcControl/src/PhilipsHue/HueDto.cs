@@ -15,25 +15,3 @@ public class HueLightInfo
 
     public DeviceChannel Channel { get; set; }
 }
-
-public class HueQueryException : Exception
-{
-    public HueErrorType Error { get; private set; }
-
-    public HueQueryException(HueErrorType error, string message) : base(message)
-    {
-        Error = error;
-    }
-
-    public HueQueryException(string message) : base(message)
-    {
-        Error = HueErrorType.Error;
-    }
-}
-
-public class HueSceneInfo
-{
-    public Guid Id { get; set; }
-
-    public string Name { get; set; }
-}

@@ -3,7 +3,6 @@ using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl.Dispatcher;
 using Calvavio.ErcControl.IoControl;
-using Calvavio.ErcControl.PodControllers.Models;
 using Serilog;
 
 namespace Calvavio.ErcControl.PodControllers;

@@ -47,7 +47,7 @@ public abstract class RobotElectronicsBase : DriverBase
                 ConnectionState = DeviceConnectionState.Connecting;
             }
                 break;
-            case CommunicatorEventArgs.State.Connected:
+            case CommunicatorEventArgs.State.Started:
             {
                 ConnectionState = DeviceConnectionState.Connected;
                 _communicator = e.Communicator;
@@ -56,9 +56,9 @@ public abstract class RobotElectronicsBase : DriverBase
                 RequestBoardStatus();
             }
                 break;
-            case CommunicatorEventArgs.State.Disconnected:
+            case CommunicatorEventArgs.State.Stopped:
             {
-                ConnectionState = DeviceConnectionState.NotConnected;
+                ConnectionState = DeviceConnectionState.Disconnected;
                 if (_communicator != null)
                 {
                     _communicator.MessageReceived -= Communicator_MessageReceived;

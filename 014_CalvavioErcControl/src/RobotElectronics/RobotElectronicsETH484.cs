@@ -1,6 +1,6 @@
 namespace Calvavio.ErcControl.RobotElectronics;
 
-public class RobotElectronicsETH484(string ipAddress, int port) : RobotElectronicsBase(ipAddress, port, TcpMultiConnectInterface.CommunicationDirectionType.Bidirectional, TcpMultiConnectInterface.EnLengthEncoding.NoPrefix)
+public class RobotElectronicsETH484(string ipAddress, int port) : RobotElectronicsBase(ipAddress, port, TcpMultiConnectInterface.CommunicationDirectionType.Both, TcpMultiConnectInterface.EnLengthEncoding.NoLength)
 {
     private const int cTickIntervalMs = 50;
     private const int cAnalogTickCountMax = 5; // 1/4 second
@@ -82,8 +82,6 @@ public class RobotElectronicsETH484(string ipAddress, int port) : RobotElectroni
                 }
             }
                 break;
-            case RobotElectronicsCommandsETH484.AnalogInputsEnable:
-            case RobotElectronicsCommandsETH484.AnalogInputsDisable:
             default:
                 break;
         }

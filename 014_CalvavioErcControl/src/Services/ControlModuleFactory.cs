@@ -28,18 +28,18 @@ public class ControlModuleFactory(IServiceProvider serviceProvider)
     {
         ControlModule controlModule = device.Type switch
         {
-            DeviceType.ErcBoxDmx or DeviceType.DmxInterface
+            DeviceType.CalvavioDmxBox or DeviceType.DmxEnttecPro
                 => serviceProvider.GetRequiredService<DmxDevice>(),
             DeviceType.HueBridge
                 => serviceProvider.GetRequiredService<HueBridgeDevice>(),
-            DeviceType.ModbusGateway
+            DeviceType.ModbusTcpGateway
                 => serviceProvider.GetRequiredService<ModbusGatewayDevice>(),
-            DeviceType.MqttClient
+            DeviceType.MqttDevice
                 => serviceProvider.GetRequiredService<MqttDevice>(),
-            DeviceType.ErcBoxIo or DeviceType.SBusInterface or DeviceType.RobotElectronics
+            DeviceType.CustomIoBox or DeviceType.CalvavioSBusBox or DeviceType.RobotElectronicsETH484
                 => serviceProvider.GetRequiredService<IoDevice>(),
-            DeviceType.ErcBoxMedia or DeviceType.SoundEnvironment or DeviceType.Projector
-                or DeviceType.ExternalServiceTcp or DeviceType.ExternalServiceWeb
+            DeviceType.CalvavioMediaBox or DeviceType.CalvavioAudioBox or DeviceType.CustomSmartBox
+                or DeviceType.CustomService or DeviceType.WebPlayer
                 => serviceProvider.GetRequiredService<ExternalServiceDevice>(),
             _ => throw new ArgumentException($"Device can't be created, device type {device.Type} is not supported")
         };

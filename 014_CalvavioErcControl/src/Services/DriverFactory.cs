@@ -23,18 +23,18 @@ public class DriverFactory(IServiceProvider serviceProvider)
         // Types with no arm throw ArgumentException before any driver is resolved or initialized.
         DriverBase driver = deviceType switch
         {
-            DeviceType.ErcBoxDmx => serviceProvider.GetRequiredService<ErcBoxDmx>(),
-            DeviceType.DmxInterface => serviceProvider.GetRequiredService<EnttecPro>(),
+            DeviceType.CalvavioDmxBox => serviceProvider.GetRequiredService<ErcBoxDmx>(),
+            DeviceType.DmxEnttecPro => serviceProvider.GetRequiredService<EnttecPro>(),
             DeviceType.HueBridge => serviceProvider.GetRequiredService<HueBridgeDriver>(),
-            DeviceType.ModbusGateway => serviceProvider.GetRequiredService<ModbusTcpDriver>(),
-            DeviceType.MqttClient => serviceProvider.GetRequiredService<MqttDriver>(),
-            DeviceType.SBusInterface => serviceProvider.GetRequiredService<ErcBoxSBus>(),
-            DeviceType.ErcBoxMedia or DeviceType.SoundEnvironment or DeviceType.Projector
+            DeviceType.ModbusTcpGateway => serviceProvider.GetRequiredService<ModbusTcpDriver>(),
+            DeviceType.MqttDevice => serviceProvider.GetRequiredService<MqttDriver>(),
+            DeviceType.CalvavioSBusBox => serviceProvider.GetRequiredService<ErcBoxSBus>(),
+            DeviceType.CalvavioMediaBox or DeviceType.CalvavioAudioBox or DeviceType.CustomSmartBox
                 => serviceProvider.GetRequiredService<ErcBoxMedia>(),
-            DeviceType.ErcBoxIo => serviceProvider.GetRequiredService<ErcBoxIo>(),
-            DeviceType.ExternalServiceTcp => serviceProvider.GetRequiredService<ExternalServiceTcp>(),
-            DeviceType.ExternalServiceWeb => serviceProvider.GetRequiredService<ExternalServiceWeb>(),
-            DeviceType.RobotElectronics => serviceProvider.GetRequiredService<RobotElectronicsETH484>(),
+            DeviceType.CustomIoBox => serviceProvider.GetRequiredService<ErcBoxIo>(),
+            DeviceType.CustomService => serviceProvider.GetRequiredService<ExternalServiceTcp>(),
+            DeviceType.WebPlayer => serviceProvider.GetRequiredService<ExternalServiceWeb>(),
+            DeviceType.RobotElectronicsETH484 => serviceProvider.GetRequiredService<RobotElectronicsETH484>(),
             _ => throw new ArgumentException($"Driver can't be created, device type {deviceType} is not supported")
         };
 

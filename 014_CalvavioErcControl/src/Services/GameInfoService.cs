@@ -130,9 +130,9 @@ public class GameInfoService : ICommandSubscriber
             gameInfo.TimeRunning);
 
         // Relies on enum order: every state from Running through FinishedFailed is published as
-        // Running and all others as Waiting, while the two finished flags below keep the finer
+        // Running and all others as Stopped, while the two finished flags below keep the finer
         // distinction.
-        var gameState = gameInfo.GameState is >= GameState.Running and <= GameState.FinishedFailed ? GameState.Running : GameState.Waiting;
+        var gameState = gameInfo.GameState is >= GameState.Running and <= GameState.FinishedFailed ? GameState.Running : GameState.Stopped;
         DataPointManager.Instance.SetDataPointValue("System.GameState", gameState.ToString());
         DataPointManager.Instance.SetDataPointValue("System.IsFinishedSuccess", gameInfo.GameState is GameState.FinishedSuccess);
         DataPointManager.Instance.SetDataPointValue("System.IsFinishedFailed", gameInfo.GameState is GameState.FinishedFailed);

@@ -59,7 +59,7 @@ internal class EnttecPro : DriverBase
     {
         _driverStateHandler = driverStateHandler;
         // Sets Offline before opening, so Open either leaves it there or moves it to Running.
-        ConnectionState = DeviceConnectionState.Offline;
+        ConnectionState = DeviceConnectionState.Disconnected;
         Open();
     }
 
@@ -87,11 +87,11 @@ internal class EnttecPro : DriverBase
 
         if (connectSucceed)
         {
-            ConnectionState = DeviceConnectionState.Running;
+            ConnectionState = DeviceConnectionState.Connected;
         }
         else
         {
-            ConnectionState = DeviceConnectionState.Offline;
+            ConnectionState = DeviceConnectionState.Disconnected;
         }
 
         return connectSucceed;
