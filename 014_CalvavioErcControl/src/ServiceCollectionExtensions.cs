@@ -34,6 +34,7 @@ public static class ServiceCollectionExtensions
         // Singleton: DMX services (GroupManager and PatternLibrary are shared)
         services.AddSingleton<DmxGroupManager>();
         services.AddSingleton<LightPatternLibrary>();
+        services.AddSingleton<DmxSceneControllerService>();
 
         // === Transient: Per-device ControlModules ===
         services.AddTransient<DmxDevice>();

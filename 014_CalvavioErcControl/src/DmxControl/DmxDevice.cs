@@ -223,7 +223,7 @@ public class DmxDevice : ControlModule, ICommandSubscriber, ILightingOverrideOut
 
     private void RunFrame()
     {
-        if (!Monitor.TryEnter(_sync))
+        if (!_sync.TryEnter())
             return;
         List<(string Id, object Value)> changes = null;
         try
@@ -279,7 +279,7 @@ public class DmxDevice : ControlModule, ICommandSubscriber, ILightingOverrideOut
         }
         finally
         {
-            Monitor.Exit(_sync);
+            _sync.Exit();
         }
         foreach (var (id, value) in changes ?? [])
             DataPointManager.Instance.SetDataPointValue(id, value);

@@ -34,7 +34,7 @@ public class DriverFactory(IServiceProvider serviceProvider)
             DeviceType.CustomIoBox => serviceProvider.GetRequiredService<ErcBoxIo>(),
             DeviceType.CustomService => serviceProvider.GetRequiredService<ExternalServiceTcp>(),
             DeviceType.WebPlayer => serviceProvider.GetRequiredService<ExternalServiceWeb>(),
-            DeviceType.RobotElectronicsETH484 => serviceProvider.GetRequiredService<RobotElectronicsETH484>(),
+            DeviceType.RobotElectronicsETH484 => new RobotElectronicsETH484(driverSettings.IpAddress, driverSettings.Port),
             _ => throw new ArgumentException($"Driver can't be created, device type {deviceType} is not supported")
         };
 
