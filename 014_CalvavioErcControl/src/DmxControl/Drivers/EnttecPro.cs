@@ -58,7 +58,7 @@ internal class EnttecPro : DriverBase
     public override void Start(IDriverStateHandler driverStateHandler, DeviceChannel[] channels)
     {
         _driverStateHandler = driverStateHandler;
-        // Sets Offline before opening, so Open either leaves it there or moves it to Running.
+        // Sets Disconnected before opening, so Open either leaves it there or moves it to Connected.
         ConnectionState = DeviceConnectionState.Disconnected;
         Open();
     }
@@ -81,7 +81,7 @@ internal class EnttecPro : DriverBase
         catch (Exception e)
         {
             // An exception from the library is logged and counts as a failed connection, so the
-            // state becomes Offline.
+            // state becomes Disconnected.
             TraceLog.Error(e);
         }
 
@@ -115,7 +115,7 @@ internal class EnttecPro : DriverBase
         }
         else
         {
-            // Reported as Connecting while the reopen is tried; Open then sets Running or Offline.
+            // Reported as Connecting while the reopen is tried; Open then sets Connected or Disconnected.
             ConnectionState = DeviceConnectionState.Connecting;
             TraceLog.Warning($"FTDI not open on WriteDmx, reopening");
 
