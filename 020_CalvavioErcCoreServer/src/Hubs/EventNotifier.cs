@@ -1,5 +1,5 @@
 using System.Threading.Channels;
-using Calvavio.CommandInterface.Dtos;
+using DtoRequest = Calvavio.CommandInterface.Dtos.DtoRequest;
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl;

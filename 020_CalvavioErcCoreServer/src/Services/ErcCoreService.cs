@@ -1,4 +1,3 @@
-using Calvavio.CommandInterface.Security;
 using Calvavio.ErcBasics;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
@@ -142,7 +141,7 @@ public class ErcCoreService
         _udpBoxManager.BoxDiscovered += _ => _eventNotifier.NotifyBoxDiscoveryChange();
         _udpBoxManager.Start();
         _hueBridgeManager.Start();
-        _discoveryResponder = new ErcConnectorResponder(webPort, _configuration.GetValue("Discovery:Port", DiscoveryProtocol.DefaultPort), _configuration["Discovery:ComputerName"]);
+        _discoveryResponder = new ErcConnectorResponder(webPort, _configuration.GetValue("Discovery:Port", 50101), _configuration["Discovery:ComputerName"]);
         _discoveryResponder.Start();
         Log.Information("ERC core started. Version {Version}, web port {Port}, discovery port {DiscoveryPort}", Version, webPort, _discoveryResponder.LocalPort);
 
@@ -552,7 +551,7 @@ public class ErcCoreService
         AddAttributes(action, attributes);
         if (connectionId != null)
         {
-            action.AddAttribute("ConnectionId", connectionId);
+            action.AddAttribute(BuiltInAttributeKeys.ConnectionId, connectionId);
         }
         ActionDispatcher.Instance.EnqueueAction(action);
     }
@@ -573,7 +572,7 @@ public class ErcCoreService
     public void RequestDataPoints(string connectionId)
     {
         var command = new DispatchableCommand(DataPointManager.Instance.Id, CommandType.cRequestAllValues);
-        command.AddAttribute(SecurityAttributes.ConnectionId, connectionId);
+        command.AddAttribute(BuiltInAttributeKeys.ConnectionId, connectionId);
         CommandDispatcher.Instance.DispatchCommand(command);
     }
 
