@@ -34,7 +34,8 @@ public static class Program
     /// </summary>
     public static WebApplication CreateApp(string[] args)
     {
-        var builder = WebApplication.CreateBuilder(args);
+        // The application name names the assembly whose controllers are served, also when a test host builds the app.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name });
 
         string? storageBasePath = builder.Configuration["StorageBasePath"];
         BasicInfo.StorageBasePath = string.IsNullOrWhiteSpace(storageBasePath)
