@@ -1,12 +1,83 @@
+using Calvavio.DeviceStandIns;
 using Calvavio.ErcBasics.Config;
+using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
+using Calvavio.ErcPrimitives.Types;
+using Calvavio.ExternalUdpInterface;
 
 namespace Calvavio.Tests.CoreServer;
 
 [Collection("CoreServer")]
 public class ErcCoreTests
 {
+    private static ResourceConfiguration Resources() => new()
+    {
+        RoomName = "Test room",
+        Devices = [new CfgDevice
+        {
+            Id = "Box1", Type = DeviceType.CustomIoBox, HardwareId = "IO01",
+            Channels = [new CfgDeviceChannel { Id = 1, Address = 1, ResourceType = ResourceType.Output }]
+        }],
+        Outputs = [new CfgInputOutput { Id = "Lamp", DeviceId = "Box1", ChannelId = 1 }],
+    };
+
+    private static LogicConfiguration Logics() => new() { Languages = ["Dutch", "English"] };
+
+    private static Task<CoreServerHost> StartWithBoxAsync(ErcBoxStandIn box) =>
+        CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = box.Port.ToString() });
+
+    [Fact]
+    public async Task AnUploadedProjectRunsItsGameAndTheHubReachesLogicsAndDevices()
+    {
+        using var box = new ErcBoxStandIn("IO01", (byte)DeviceType.CustomIoBox);
+        await using var core = await StartWithBoxAsync(box);
+        await using var hub = await core.ConnectAsync();
+
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(Resources()));
+        await core.Api.StartModulesAsync();
+        await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(Logics()));
+        await core.Api.StartLogicsAsync();
+        var status = await core.Api.GetStatusAsync();
+        Assert.Equal((ErcMode.Active, false, "Test room"), (status.ErcMode, status.UsingReleasedConfig, status.RoomName));
+
+        await core.Api.StartGameAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.GameInfos.Any(g => g.GameState == GameState.Running)), "NotifyGameInfo of the running game");
+
+        // An action reaches the game controller, which answers with its game info.
+        await hub.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "GameController", nameof(ActionType.SetLanguage),
+            new[] { DtoTypedAttribute.FromValue("Language", "English") });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.GameInfos.Any(g => g.CurrentLanguage == "English")), "the language set by the action");
+
+        // A command reaches the output on the box.
+        await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Lamp", nameof(CommandType.SetHigh), Array.Empty<DtoTypedAttribute>());
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(box.Acknowledged.Any(m => m.MessageType == UdpPacketMessageType.Command)), "the output command at the box");
+    }
+
+    [Fact]
+    public async Task AReleasedConfigurationStartsAgainFromDisk()
+    {
+        using var box = new ErcBoxStandIn("IO01", (byte)DeviceType.CustomIoBox);
+        await using var core = await StartWithBoxAsync(box);
+
+        var missing = await Assert.ThrowsAsync<ApiException<ProblemDetails>>(() => core.Api.LoadAndStartSavedConfigurationAsync());
+        Assert.Equal(404, missing.StatusCode);
+
+        await core.Api.ApplyDefaultConfigAsync(new DtoConfiguration
+        {
+            ResourceConfiguration = CoreServerHost.Xml(Resources()),
+            LogicConfiguration = CoreServerHost.Xml(Logics())
+        });
+        Assert.Equal(ErcMode.DesignerOrNone, (await core.Api.GetStatusAsync()).ErcMode);
+
+        await core.Api.LoadAndStartSavedConfigurationAsync();
+        var status = await core.Api.GetStatusAsync();
+        Assert.Equal((ErcMode.Active, true, "Test room", null), (status.ErcMode, status.UsingReleasedConfig, status.RoomName, status.ConfigurationLoadError));
+
+        await core.Api.StopModulesAsync();
+        Assert.Equal(ErcMode.DesignerOrNone, (await core.Api.GetStatusAsync()).ErcMode);
+    }
+
     [Fact]
     public async Task AWrongConfigurationIsRefusedWithTheDeserializeError()
     {
@@ -17,5 +88,22 @@ public class ErcCoreTests
         Assert.Equal(400, error.StatusCode);
         Assert.StartsWith("Exception in ResourceConfiguration.Deserialize", error.Result.Detail);
         Assert.Equal(ErcMode.DesignerOrNone, (await core.Api.GetStatusAsync()).ErcMode);
+    }
+
+    [Fact]
+    public async Task TheLogicLogFilesAreListedAndRead()
+    {
+        await using var core = await CoreServerHost.StartAsync();
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration { RoomName = "Log room" }));
+        await core.Api.StartModulesAsync();
+        await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(Logics()));
+        await core.Api.StartLogicsAsync();
+        await core.Api.StartGameAsync();
+        await core.Api.StopLogicsAsync();
+
+        var files = await core.Api.GetLogicLogFilesAsync(false, null);
+        var file = Assert.Single(files);
+        var page = await core.Api.GetLogicLogPageAsync(false, file.Id, 0, null);
+        Assert.Contains(page.Messages, m => m.Message == "Run started");
     }
 }
