@@ -123,15 +123,17 @@ public abstract class RobotElectronicsBase : DriverBase
         {
             _inputs.Add(address, newValue);
 
+            // Inputs of the board that no channel is configured for are only kept here.
             var channel = _channels.FirstOrDefault(ch => ch.Address == address);
-            _driverStateHandler?.InputChanged(channel, newValue);
+            if (channel != null) _driverStateHandler?.InputChanged(channel, newValue);
         }
         else if (previousValue != newValue)
         {
             _inputs[address] = newValue;
 
+            // Inputs of the board that no channel is configured for are only kept here.
             var channel = _channels.FirstOrDefault(ch => ch.Address == address);
-            _driverStateHandler?.InputChanged(channel, newValue);
+            if (channel != null) _driverStateHandler?.InputChanged(channel, newValue);
         }
     }
 

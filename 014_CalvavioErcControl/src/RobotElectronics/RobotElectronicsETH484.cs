@@ -1,6 +1,6 @@
 namespace Calvavio.ErcControl.RobotElectronics;
 
-public class RobotElectronicsETH484(string ipAddress, int port) : RobotElectronicsBase(ipAddress, port, TcpMultiConnectInterface.CommunicationDirectionType.Both, TcpMultiConnectInterface.EnLengthEncoding.NoLength)
+public class RobotElectronicsETH484(string ipAddress, int port) : RobotElectronicsBase(ipAddress, port, TcpMultiConnectInterface.CommunicationDirectionType.BothSynchronous, TcpMultiConnectInterface.EnLengthEncoding.NoLength)
 {
     private const int cTickIntervalMs = 50;
     private const int cAnalogTickCountMax = 5; // 1/4 second

@@ -1,0 +1,35 @@
+using Calvavio.DeviceStandIns;
+using Calvavio.ErcBasics.Config;
+using Calvavio.ErcBasics.Types;
+using Calvavio.ErcPrimitives.Types;
+
+namespace Calvavio.Tests.ErcControl;
+
+[Collection("ErcControl")]
+public class Eth484Tests
+{
+    [Fact]
+    public void RelayIsSwitchedAndAnInputIsRead()
+    {
+        using var board = new Eth484StandIn();
+        using var host = new ErcControlHost();
+        board.Inputs = 0b10;
+        host.Load(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice
+            {
+                Id = "Eth", Type = DeviceType.RobotElectronicsETH484, IpAddress = "127.0.0.1", Port = board.Port,
+                Channels = [new CfgDeviceChannel { Id = 1, Address = 1, ResourceType = ResourceType.Output },
+                            new CfgDeviceChannel { Id = 2, Address = 2, ResourceType = ResourceType.Input }]
+            }],
+            Outputs = [new CfgInputOutput { Id = "Relay", DeviceId = "Eth", ChannelId = 1 }],
+            Inputs = [new CfgInputOutput { Id = "Key", DeviceId = "Eth", ChannelId = 2 }],
+        });
+        ErcControlHost.WaitUntil(() => host.Module().ConnectionState == DeviceConnectionState.Connected, "the board connection");
+        ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Key"), 1), "the input value");
+
+        ErcControlHost.Command("Relay", CommandType.SetHigh);
+        // Output channels 1-8 are the board's relays 9-16.
+        ErcControlHost.WaitUntil(() => board.Relays[9], "the relay");
+    }
+}
