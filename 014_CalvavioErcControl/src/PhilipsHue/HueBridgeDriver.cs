@@ -145,9 +145,8 @@ namespace Calvavio.ErcControl.PhilipsHue
 
         /// <summary>
         /// Advances the connection state one step per call. Without an API key the state stays
-        /// Initializing. From Initializing the state moves to Connecting before the probe, then to
-        /// Connected if the bridge returns any bridge record. An empty result or any exception
-        /// resets the state to Initializing, so a later call starts over.
+        /// Connecting. It moves to Connected if the bridge returns any bridge record. An empty
+        /// result or any exception resets the state to Connecting, so a later call starts over.
         /// </summary>
         public void DoConnectionLogics()
         {

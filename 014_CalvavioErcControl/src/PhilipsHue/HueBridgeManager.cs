@@ -163,12 +163,12 @@ public class HueBridgeManager
         }
     }
 
-    private static async Task<List<HueBridgeInfo>> DiscoverBridgesFromInternetAsync()
+    private async Task<List<HueBridgeInfo>> DiscoverBridgesFromInternetAsync()
     {
         using HttpClient httpClient = new();
         try
         {
-            var json = await httpClient.GetStringAsync("https://discovery.meethue.com/");
+            var json = await httpClient.GetStringAsync(_configuration.GetValue("HueBridgeDiscoveryUrl", "https://discovery.meethue.com/"));
             return JsonSerializer.Deserialize<List<HueBridgeInfo>>(json);
         }
         catch (Exception ex)
