@@ -140,6 +140,9 @@ public class ErcCoreService
         _eventNotifier.StartAsync();
         _udpBoxManager.BoxDiscovered += _ => _eventNotifier.NotifyBoxDiscoveryChange();
         _udpBoxManager.Start();
+        // The bridges known from the last discovery; InitAsync is not run at start because its
+        // fallback browses mDNS on the network.
+        _hueBridgeManager.ReadBridgeCacheFile();
         _hueBridgeManager.Start();
         _discoveryResponder = new ErcConnectorResponder(webPort, _configuration.GetValue("Discovery:Port", 50101), _configuration["Discovery:ComputerName"]);
         _discoveryResponder.Start();

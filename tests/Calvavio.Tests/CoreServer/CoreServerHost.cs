@@ -48,6 +48,7 @@ internal sealed class CoreServerHost : IAsyncDisposable
             ["BoxSettings:DiscoveryAddress"] = "127.0.0.1",
             ["BoxSettings:DiscoverInterval"] = "00:00:00.100",
             ["LicenseManager:ServerUrl"] = "http://127.0.0.1:9/",
+            ["HueBridgeDiscoveryUrl"] = "http://127.0.0.1:9/",
         };
         foreach (var (key, value) in settings ?? [])
             all[key] = value;
