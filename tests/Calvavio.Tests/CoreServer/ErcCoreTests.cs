@@ -79,6 +79,21 @@ public class ErcCoreTests
     }
 
     [Fact]
+    public async Task TheCoreAnswersTheServerDiscovery()
+    {
+        int discoveryPort;
+        using (var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            discoveryPort = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        await using var core = await CoreServerHost.StartAsync(new() { ["Discovery:Port"] = discoveryPort.ToString(), ["Discovery:ComputerName"] = "CoreUnderTest" });
+
+        using var discovery = new ErcConnectorService(new Calvavio.Logging.ErcLogger(), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, discoveryPort));
+        discovery.StartListening();
+
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(discovery.Model.DiscoveredServers.Any(s =>
+            s.ComputerName == "CoreUnderTest" && s.PortNumber == new Uri(core.BaseUrl).Port)), "the discovery answer");
+    }
+
+    [Fact]
     public async Task AWrongConfigurationIsRefusedWithTheDeserializeError()
     {
         await using var core = await CoreServerHost.StartAsync();
