@@ -110,7 +110,7 @@ namespace Calvavio.ErcLogics
 				var deviceId = action.GetAttribute<string>("DeviceId");
 				var outputId = action.GetAttribute<string>("Id");
 				var channelPath = action.TryGetAttribute<string>("ChannelPath", out var p) ? p : null;
-				LogicLogger.LogGameInfo(action.LogContext ?? "Output", LogicLogFormatter.Pulse(outputId, deviceId, pulse, channelPath), kind: action.IsOperatorRequest ? LogicLogEventKind.Operator : LogicLogEventKind.Normal);
+				LogicLogger.LogGameInfo(action.LogContext ?? "Output", LogicLogFormatter.Pulse(outputId, deviceId, pulse, channelPath), eventKind: action.IsOperatorRequest ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None);
 				return;
 			}
 
@@ -124,10 +124,10 @@ namespace Calvavio.ErcLogics
 				var outputInfo = LogicLogFormatter.Output(outputId, deviceId, commandType, value, channelPath);
 				if (action.TryGetAttribute<string>("Text", out var text))
 				{
-					LogicLogger.LogWarning(action.LogContext ?? "Output", outputInfo + ": " + text, kind: action.IsOperatorRequest ? LogicLogEventKind.Operator : LogicLogEventKind.Normal);
+					LogicLogger.LogWarning(action.LogContext ?? "Output", outputInfo + ": " + text, eventKind: action.IsOperatorRequest ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None);
 					return;
 				}
-				LogicLogger.LogGameInfo(action.LogContext ?? "Output", outputInfo, kind: action.IsOperatorRequest ? LogicLogEventKind.Operator : LogicLogEventKind.Normal);
+				LogicLogger.LogGameInfo(action.LogContext ?? "Output", outputInfo, eventKind: action.IsOperatorRequest ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None);
 				return;
 			}
 
@@ -145,11 +145,11 @@ namespace Calvavio.ErcLogics
 				model.Value = actualValue;
 			}
 
-			if (dataPoint.ResourceType == ResourceType.Digital || dataPoint.ResourceType == ResourceType.Integer
-				|| dataPoint.ResourceType == ResourceType.Interpreted || dataPoint.ResourceType == ResourceType.Rfid
-				|| dataPoint.ResourceType == ResourceType.Variable || dataPoint.ResourceType == ResourceType.Custom || dataPoint.ResourceType == ResourceType.Actual)
+			if (dataPoint.ResourceType == ResourceType.Input || dataPoint.ResourceType == ResourceType.Sensor
+				|| dataPoint.ResourceType == ResourceType.Sensor || dataPoint.ResourceType == ResourceType.RfidReader
+				|| dataPoint.ResourceType == ResourceType.InternalObject || dataPoint.ResourceType == ResourceType.SmartObject || dataPoint.ResourceType == ResourceType.Output)
 			{
-				var resource = dataPoint.ResourceType == ResourceType.Variable ? "Variable" : dataPoint.ResourceType.ToString();
+				var resource = dataPoint.ResourceType == ResourceType.InternalObject ? "Variable" : dataPoint.ResourceType.ToString();
 				action.TryGetAttribute<bool>("ImmediateValueLog", out var immediateLog);
 				action.TryGetAttribute<bool>("SuppressValueLog", out var suppressLog);
 				if (_valueLogGate.ShouldLog(dataPoint.Id, actualValue, suppressLog ? DataPointLogPolicy.Never : dataPoint.LogPolicy, immediateLog))
@@ -161,14 +161,14 @@ namespace Calvavio.ErcLogics
 			}
 
 			// Forward value change to MQTT router
-			if (dataPoint.ResourceType == ResourceType.Digital ||
-				dataPoint.ResourceType == ResourceType.Integer ||
-				dataPoint.ResourceType == ResourceType.Interpreted ||
-				dataPoint.ResourceType == ResourceType.Rfid ||
-				dataPoint.ResourceType == ResourceType.Variable ||
-				dataPoint.ResourceType == ResourceType.String ||
-				dataPoint.ResourceType == ResourceType.Analog ||
-				dataPoint.ResourceType == ResourceType.Actual)
+			if (dataPoint.ResourceType == ResourceType.Input ||
+				dataPoint.ResourceType == ResourceType.Sensor ||
+				dataPoint.ResourceType == ResourceType.Sensor ||
+				dataPoint.ResourceType == ResourceType.RfidReader ||
+				dataPoint.ResourceType == ResourceType.InternalObject ||
+				dataPoint.ResourceType == ResourceType.TextInput ||
+				dataPoint.ResourceType == ResourceType.Actuator ||
+				dataPoint.ResourceType == ResourceType.Output)
 			{
 				LogicMaster.Instance.MqttMessageRouter?.Publish(dataPoint.ResourceType, action.ObjectId, actualValue);
 			}
@@ -191,7 +191,7 @@ namespace Calvavio.ErcLogics
 		/// </summary>
 		public static object? DataPointToState(DataPoint dp)
 		{
-			if (dp.ResourceType == ResourceType.Interpreted)
+			if (dp.ResourceType == ResourceType.Sensor)
 			{
 				if (dp.Value is Interpreted interpreted)
 				{
@@ -199,7 +199,7 @@ namespace Calvavio.ErcLogics
 				}
 				return 0;
 			}
-			else if (dp.ResourceType == ResourceType.Rfid)
+			else if (dp.ResourceType == ResourceType.RfidReader)
 			{
 				return RfidLibrary.Instance.RfidTranslate(dp.Value?.ToString()??string.Empty);
 			}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Calvavio.ErcControl.Dispatcher;
 using Calvavio.Logging;
+using Calvavio.ErcBasics.Types;
 
 namespace Calvavio.ErcLogics
 {

@@ -95,7 +95,7 @@ internal class Condition
                     return _operator switch
                     {
                         ConditionOperator.Equal => (actualAsString == _value) ,
-                        ConditionOperator.Unequal => (actualAsString != _value) ,
+                        ConditionOperator.NotEqual => (actualAsString != _value) ,
                         _ => false ,
                     };
                 }
@@ -107,7 +107,7 @@ internal class Condition
                     return _operator switch
                     {
                         ConditionOperator.Equal => (actualAsUint == expectedAsUint) ,
-                        ConditionOperator.Unequal => (actualAsUint != expectedAsUint) ,
+                        ConditionOperator.NotEqual => (actualAsUint != expectedAsUint) ,
                         ConditionOperator.Greater => (actualAsUint > expectedAsUint) ,
                         ConditionOperator.GreaterOrEqual => (actualAsUint >= expectedAsUint) ,
                         ConditionOperator.Less => (actualAsUint < expectedAsUint) ,

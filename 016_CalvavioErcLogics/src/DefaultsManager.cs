@@ -72,42 +72,42 @@ internal class DefaultsManager
             }
 
             // Setting Switches
-            foreach (CfgLogicComponent lc in logicConfiguration.LogicComponents.Where(lc => lc.PresentationType == PresentationType.SWITCH))
+            foreach (CfgLogicComponent lc in logicConfiguration.LogicComponents.Where(lc => lc.PresentationType == PresentationType.Switch))
             {
-                if (lc.ResetDefault != SwitchDefaultType.NONE)
+                if (lc.ResetDefault != SwitchDefaultType.IsUnchanged)
                 {
                     _defaultResetCommands.Add (new CommandDefinition()
                     {
-                        CommandType= ((lc.ResetDefault == SwitchDefaultType.OFF) ? CommandType.SwitchOff : CommandType.SwitchOn),
+                        CommandType= ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOff : CommandType.SwitchOn),
                         ObjectId = lc.Id
                     });
                 }
-                if (lc.StartDefault != SwitchDefaultType.NONE)
+                if (lc.StartDefault != SwitchDefaultType.IsUnchanged)
                 {
                     _defaultStartCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.StartDefault == SwitchDefaultType.OFF) ? CommandType.SwitchOff : CommandType.SwitchOn),
+                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOff : CommandType.SwitchOn),
                         ObjectId = lc.Id
                     });
                 }
             }
 
             // Setting Lamps
-            foreach (CfgLogicComponent lc in logicConfiguration.LogicComponents.Where(lc => lc.PresentationType == PresentationType.LAMP))
+            foreach (CfgLogicComponent lc in logicConfiguration.LogicComponents.Where(lc => lc.PresentationType == PresentationType.Light))
             {
-                if (lc.ResetDefault != SwitchDefaultType.NONE)
+                if (lc.ResetDefault != SwitchDefaultType.IsUnchanged)
                 {
                     _defaultResetCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.ResetDefault == SwitchDefaultType.OFF) ? CommandType.LedOff : CommandType.LedOn),
+                        CommandType = ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.LedOff : CommandType.LedOn),
                         ObjectId = lc.Id
                     });
                 }
-                if (lc.StartDefault != SwitchDefaultType.NONE)
+                if (lc.StartDefault != SwitchDefaultType.IsUnchanged)
                 {
                     _defaultStartCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.StartDefault == SwitchDefaultType.OFF) ? CommandType.LedOff : CommandType.LedOn),
+                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.LedOff : CommandType.LedOn),
                         ObjectId = lc.Id
                     });
                 }
@@ -119,7 +119,7 @@ internal class DefaultsManager
             foreach (string dataPointId in LogicMaster.Instance.DataPointManager.GetWatchableDataPointIds())
             {
                 DataPoint? dataPoint = LogicMaster.Instance.DataPointManager.GetDataPoint(dataPointId);
-                if (dataPoint is not null && dataPoint?.ResourceType == ResourceType.VariableTrigger)
+                if (dataPoint is not null && dataPoint?.ResourceType == ResourceType.InternalObject)
                 {
                     _defaultResetCommands.Add(new CommandDefinition()
                     {

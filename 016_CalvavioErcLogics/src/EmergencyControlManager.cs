@@ -115,8 +115,8 @@ internal sealed class EmergencyControlManager : IActionSubscriber
         public bool Holds(Func<CfgEmergencyButtons, EmergencySwitchAction> select)
         {
             return Active &&
-                   Settings.ButtonType == EmergencyButtonType.Normal &&
-                   select(Settings) != EmergencySwitchAction.None;
+                   Settings.ButtonType == EmergencyButtonType.Momentary &&
+                   select(Settings) != EmergencySwitchAction.LeaveUnchanged;
         }
     }
 
@@ -258,13 +258,13 @@ internal sealed class EmergencyControlManager : IActionSubscriber
             return;
         // A bit is set only if the override has something to drive: no outputs, no locks or an
         // empty work preset leave it off, while audio mute can always latch.
-        if (group.Settings.EmergencyLights == EmergencySwitchAction.Latched && _emergencyOutputs.Length > 0)
+        if (group.Settings.EmergencyLights == EmergencySwitchAction.TurnOnUntilCleared && _emergencyOutputs.Length > 0)
             group.Latched |= EmergencyLatch.Lights;
-        if (group.Settings.LockOverride == EmergencySwitchAction.Latched && _locks.Length > 0)
+        if (group.Settings.LockOverride == EmergencySwitchAction.TurnOnUntilCleared && _locks.Length > 0)
             group.Latched |= EmergencyLatch.Locks;
-        if (group.Settings.AudioMuteOverride == EmergencySwitchAction.Latched)
+        if (group.Settings.AudioMuteOverride == EmergencySwitchAction.TurnOnUntilCleared)
             group.Latched |= EmergencyLatch.AudioMute;
-        if (group.Settings.WorkLights == EmergencySwitchAction.Latched && _work.Count > 0)
+        if (group.Settings.WorkLights == EmergencySwitchAction.TurnOnUntilCleared && _work.Count > 0)
             group.Latched |= EmergencyLatch.WorkLight;
         // The input is recorded whenever the group has any latch, including latches set by earlier
         // presses.

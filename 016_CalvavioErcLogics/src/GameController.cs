@@ -142,7 +142,7 @@ namespace Calvavio.ErcLogics
 
         public string Id => "GameController";
 
-        public SubscriberPriority Priority => SubscriberPriority.One;
+        public SubscriberPriority Priority => SubscriberPriority.High;
 
         private TimeSpan MaxEscapeTime => _maxEscapeTime;
 
@@ -204,7 +204,7 @@ namespace Calvavio.ErcLogics
                 _componentsToTriggerOnTime.Clear();
                 // Goes through the property, so a change closes the microphone and is logged;
                 // publishing waits for the bracket to end.
-                GameState = GameState.GameIdle; // Reset GameState
+                GameState = GameState.Stopped; // Reset GameState
             }
             finally
             {
@@ -231,7 +231,7 @@ namespace Calvavio.ErcLogics
             ActionDispatcher.Instance.Unsubscribe("GameController", this);
             ActionDispatcher.Instance.Unsubscribe("VisualTaskManager", this);
             ActionDispatcher.Instance.Unsubscribe("GameHostAlert", this);
-            GameState = GameState.GameIdle;
+            GameState = GameState.Stopped;
 
             CommandDispatcher.Instance.DispatchCommand(
                 new DispatchableCommand("GameController", CommandType.GameStop));
@@ -281,7 +281,7 @@ namespace Calvavio.ErcLogics
 
             // Completion counts only while the game is running or failed; completions between
             // runs, such as test starts, leave the factor unchanged.
-            if (component.TaskState == TaskState.CompletedState && GameIsRunning)
+            if (component.TaskState == TaskState.Completed && GameIsRunning)
             {
                 CalculateCompletionFactor();
                 if (GameIsRunning) // GameFinish task might already have stopped the game on sucess!
@@ -334,7 +334,7 @@ namespace Calvavio.ErcLogics
             _totalProgressDuration = progress.TotalAllocatedDuration;
             // A completed task with no entry in the allocation map adds nothing.
             _completedProgressDuration = TimeSpan.FromSeconds(tasksAvailable
-                .Where(task => task.TaskState == TaskState.CompletedState)
+                .Where(task => task.TaskState == TaskState.Completed)
                 .Sum(task => progress.Allocations.TryGetValue(task.Id, out GameProgressDurationAllocation allocation)
                     ? allocation.CalculatedDuration.TotalSeconds
                     : 0));
@@ -369,18 +369,18 @@ namespace Calvavio.ErcLogics
         {
             // ToArray takes the list of ready tasks before any activation changes task states
             // during the loop.
-            foreach (LogicComponent component in LogicComponentManager.Instance.GetAllTasks().Where(tsk => tsk.TaskState == TaskState.ReadyForStart).ToArray())
+            foreach (LogicComponent component in LogicComponentManager.Instance.GetAllTasks().Where(tsk => tsk.TaskState == TaskState.Inactive).ToArray())
             {
                 if (LogicComponentManager.Instance.HasApplicablePath(component))
                 {
                     // A task with no hard parents passes, because All over an empty sequence is
                     // true.
-                    if (LogicComponentManager.Instance.GetHardRelatedParentTasks(component).All(tsk => tsk.TaskState == TaskState.CompletedState))
+                    if (LogicComponentManager.Instance.GetHardRelatedParentTasks(component).All(tsk => tsk.TaskState == TaskState.Completed))
                     {
                         component.Activate(true);
                         // Controller tasks act on the game itself by Id: GameStart starts the
                         // escape clock and GameFinish ends the run.
-                        if (component.PresentationType == PresentationType.GameController)
+                        if (component.PresentationType == PresentationType.System)
                         {
                             if (component.Id == "GameStart")
                             {
@@ -540,26 +540,26 @@ namespace Calvavio.ErcLogics
 
                 // Only GameRunning fails. GameFailed still counts as running, so play can continue
                 // and FinishGame later marks it finished.
-                if (GameState == GameState.GameRunning && _remainingTime.TotalSeconds <= 0)
+                if (GameState == GameState.Running && _remainingTime.TotalSeconds <= 0)
                 {
                     FailGame();
                 }
 
                 // Between runs the state is set each tick to ready or idle, based on whether all
                 // tasks are ready.
-                if ((GameState == GameState.GameIdle) || (GameState == GameState.GameReady))
+                if ((GameState == GameState.Stopped) || (GameState == GameState.Ready))
                 {
                     if (StartConditionsValid())
                     {
-                        GameState = GameState.GameReady;
+                        GameState = GameState.Ready;
                     }
                     else
                     {
-                        GameState = GameState.GameIdle;
+                        GameState = GameState.Stopped;
                     }
                 }
 
-                if (GameState == GameState.GameRunning)
+                if (GameState == GameState.Running)
                 {
                     // Only the earliest pending component is checked, so components with the same
                     // trigger time fire on consecutive ticks. The comparison uses corrected escape
@@ -698,7 +698,7 @@ namespace Calvavio.ErcLogics
                     // supports it in the Uninitialised or ReadyForStart state. Activate(false) is
                     // used here, while normal game flow activates with true.
                     if (Instance.CanStartComponentTest && component.SupportsTestStart &&
-                        component.TaskState is TaskState.Uninitialised or TaskState.ReadyForStart)
+                        component.TaskState is TaskState.Unready or TaskState.Inactive)
                     {
                         component.Activate(false);
                     }
@@ -706,7 +706,7 @@ namespace Calvavio.ErcLogics
                 else if (action.ActionType == ActionType.StartTask)
                 {
                     if (Instance.CanStartComponentTest && component.SupportsTestStart &&
-                        component.TaskState is TaskState.Uninitialised or TaskState.ReadyForStart)
+                        component.TaskState is TaskState.Unready or TaskState.Inactive)
                     {
                         // Starts a whole run that begins at this component instead of RoomStart.
                         Instance.StartGame(component);
@@ -767,7 +767,7 @@ namespace Calvavio.ErcLogics
         {
             get
             {
-                if (_gameState == GameState.GameRunning || _gameState == GameState.GameFailed)
+                if (_gameState == GameState.Running || _gameState == GameState.RunningFailed)
                 {
                     return true;
                 }
@@ -812,7 +812,7 @@ namespace Calvavio.ErcLogics
         /// Test starts, full starts and start checks are allowed only while started and between
         /// runs.
         /// </summary>
-        internal bool CanStartComponentTest => _started && GameState is GameState.GameIdle or GameState.GameReady;
+        internal bool CanStartComponentTest => _started && GameState is GameState.Stopped or GameState.Ready;
 
         /// <summary>
         /// With checkOnly set, it reports the active start overrides without starting, and returns
@@ -870,11 +870,11 @@ namespace Calvavio.ErcLogics
             BeginUpdate();
             try
             {
-                if ((GameState == GameState.GameIdle) || (GameState == GameState.GameReady))
+                if ((GameState == GameState.Stopped) || (GameState == GameState.Ready))
                 {
                     // The start log entry adds the Test kind when the current event source is
                     // "Operator".
-                    LogicLogger.LogGameInfo("GameControl", "Run started", eventKind: LogicLogEventKind.Start |
+                    LogicLogger.LogGameInfo("GameControl", "Run started", eventKind: LogicLogEventKind.RunStarted |
                         (EventSourceContext.Current == "Operator" ? LogicLogEventKind.Test : LogicLogEventKind.None));
                     CommandSequenceManager.Instance.Reset();
                     _checkTasksToActivate = false;
@@ -891,7 +891,7 @@ namespace Calvavio.ErcLogics
                     _finalEscapeTime = null;
                     _finalWallElapsedTime = null;
                     _lastPublishedPauseSecond = -1;
-                    GameState = GameState.GameRunning; // Game will actually start on GodMode start tick
+                    GameState = GameState.Running; // Game will actually start on GodMode start tick
                     LogicComponentManager.Instance.UpdateTaskReadyStates();
 
                     DefaultsManager.Instance.StartGame();
@@ -899,7 +899,7 @@ namespace Calvavio.ErcLogics
                     // Without a chosen start task, the run begins at the controller task with Id
                     // RoomStart; if no such task exists, nothing is activated.
                     LogicComponent firstTaskToRun = startTask ?? LogicComponentManager.Instance.GetAllTasks()
-                        .FirstOrDefault(ts => (ts.PresentationType == PresentationType.GameController) && (ts.Id == "RoomStart"));
+                        .FirstOrDefault(ts => (ts.PresentationType == PresentationType.System) && (ts.Id == "RoomStart"));
 
                     // A run that starts at another chosen task starts the escape clock here at
                     // once.
@@ -928,13 +928,13 @@ namespace Calvavio.ErcLogics
         /// </summary>
         private void FailGame()
         {
-            if (GameState == GameState.GameRunning)
+            if (GameState == GameState.Running)
             {
                 foreach (LogicComponent component in LogicComponentManager.Instance.GetAllLogicComponents().Where(ts => ts.TriggersOnGameFail))
                 {
                     component.LaunchOperation(0);
                 }
-                GameState = GameState.GameFailed;
+                GameState = GameState.RunningFailed;
             }
         }
 
@@ -950,13 +950,13 @@ namespace Calvavio.ErcLogics
             if (GameIsRunning)
             {
                 BookmarkEscapeTime();
-                if (GameState == GameState.GameRunning)
+                if (GameState == GameState.Running)
                 {
-                    GameState = GameState.GameSolved;
+                    GameState = GameState.FinishedSuccess;
                 }
                 else
                 {
-                    GameState = GameState.GameFinished;
+                    GameState = GameState.FinishedFailed;
                 }
             }
         }
@@ -982,12 +982,12 @@ namespace Calvavio.ErcLogics
                 if (GameIsRunning)
                 {
                     BookmarkEscapeTime();
-                    GameState = GameState.GameFinished;
+                    GameState = GameState.FinishedFailed;
                 }
 
                 LogicLogger.Instance.ResetGameLog();
 
-                GameState = GameState.GameIdle; // CompletionFactor & TimeIndicator will be updated later on
+                GameState = GameState.Stopped; // CompletionFactor & TimeIndicator will be updated later on
                 _finalEscapeTime = null;
                 _finalWallElapsedTime = null;
                 _timeStampGameStart = null;
@@ -1201,7 +1201,7 @@ namespace Calvavio.ErcLogics
         /// </summary>
         private void ApplyGameSetting(DispatchableAction action)
         {
-            if (!_started || (GameState is not GameState.GameIdle and not GameState.GameReady) ||
+            if (!_started || (GameState is not GameState.Stopped and not GameState.Ready) ||
                 !action.TryGetAttribute("Setting", out string setting) || !action.TryGetAttribute("Value", out string value))
             {
                 return;
@@ -1371,19 +1371,19 @@ namespace Calvavio.ErcLogics
                 // 0.25 gives 0.05, below 0.075. Other cases fall through to the later branches.
                 if (diffFactor > 0 && diffFactorAbs > timeRemainingFactor * 0.05)
                 {
-                    completionHealth = SeverityLevel.Error;
+                    completionHealth = SeverityLevel.Alarm;
                 }
                 else if (diffFactor < 0 && diffFactorAbs < timeRemainingFactor * 0.1)
                 {
-                    completionHealth = SeverityLevel.Advanced;
+                    completionHealth = SeverityLevel.Warning;
                 }
                 else if (diffFactor < 0 && diffFactorAbs < timeRemainingFactor * 0.05)
                 {
-                    completionHealth = SeverityLevel.CloseToRight;
+                    completionHealth = SeverityLevel.Good;
                 }
                 else
                 {
-                    completionHealth = SeverityLevel.OnSchedule;
+                    completionHealth = SeverityLevel.Normal;
                 }
 
                 EmergencyControlManager emergencyControls = LogicMaster.Instance.EmergencyControls;

@@ -95,9 +95,9 @@ namespace Calvavio.ErcLogics
         /// informative items return early from them.
         /// </summary>
         private bool IsActivatableComponent =>
-            _presentationType is PresentationType.ActivatableOrWithSolutionCode
-                or PresentationType.ActivatableWithHighPriority
-                or PresentationType.Experiencable
+            _presentationType is PresentationType.Puzzle
+                or PresentationType.Action
+                or PresentationType.Experience
                 or PresentationType.Script
                 or PresentationType.System;
 
@@ -111,7 +111,7 @@ namespace Calvavio.ErcLogics
         /// </summary>
         private void UpdateSystemSubscription()
         {
-            bool shouldSubscribe = TaskState == TaskState.Running || _temporaryUnlock.HasValue;
+            bool shouldSubscribe = TaskState == TaskState.Active || _temporaryUnlock.HasValue;
 
             if (shouldSubscribe == _systemSubscriptionActive)
                 return;
@@ -158,7 +158,7 @@ namespace Calvavio.ErcLogics
 
         internal string Category => _presentationType.ToString();
 
-        public SubscriberPriority Priority => SubscriberPriority.Normal;
+        public SubscriberPriority Priority => SubscriberPriority.Low;
 
         internal TimeSpan TypicalDuration => _typicalDuration;
 
@@ -185,8 +185,8 @@ namespace Calvavio.ErcLogics
         /// instead of dispatching output commands.
         /// </summary>
         private bool IsVirtual =>
-            _presentationType == PresentationType.SwitchableLock && _lockType == LockType.Virtual ||
-            _presentationType == PresentationType.SwitchableSwitch && _switchType == SwitchType.Virtual;
+            _presentationType == PresentationType.Lock && _lockType == LockType.Virtual ||
+            _presentationType == PresentationType.Switch && _switchType == SwitchType.Virtual;
 
         internal bool TriggersOnGameFail => _triggersOnGameFail;
 
@@ -222,7 +222,7 @@ namespace Calvavio.ErcLogics
             // The door condition only applies when an input id exists. Without one it is forced to
             // NotApplicable, so IsReady never waits for a door reading that cannot arrive.
             _doorPositionCondition = string.IsNullOrWhiteSpace(cfgLogicComponent.InputId)
-                ? DoorPositionConditionType.NotApplicable
+                ? DoorPositionConditionType.None
                 : cfgLogicComponent.DoorPositionCondition;
             _outputId = cfgLogicComponent.OutputId;
             _inputId = cfgLogicComponent.InputId;
@@ -276,7 +276,7 @@ namespace Calvavio.ErcLogics
                 // Seeds the door state from the current data point when its value is an int,
                 // nonzero meaning closed, so readiness can be judged before the first Read action.
                 // Any other value leaves _doorClosed null.
-                if (_presentationType == PresentationType.SwitchableLock && _lockType != LockType.Switch && LogicMaster.Instance.DataPointManager?.GetDataPoint(_inputId)?.Value is int door)
+                if (_presentationType == PresentationType.Lock && _lockType != LockType.Switch && LogicMaster.Instance.DataPointManager?.GetDataPoint(_inputId)?.Value is int door)
                     _doorClosed = door != 0;
                 ActionDispatcher.Instance.Subscribe(_inputId, this);
             }
@@ -332,7 +332,7 @@ namespace Calvavio.ErcLogics
                 ev.StopCommandSequence();
             }
 
-            TaskState = TaskState.Ready;
+            TaskState = TaskState.Inactive;
             _activationTime = TimeSpan.Zero;
             _completionTime = TimeSpan.Zero;
             _solvedState = SolvedState.Idle;
@@ -349,12 +349,12 @@ namespace Calvavio.ErcLogics
         /// </summary>
         internal void UpdateTaskReadyState()
         {
-            if (TaskState == TaskState.NotReady || TaskState == TaskState.Ready)
+            if (TaskState == TaskState.Unready || TaskState == TaskState.Inactive)
             {
                 if (GameController.Instance.GameIsRunning || IsReady)
-                    TaskState = TaskState.Ready;
+                    TaskState = TaskState.Inactive;
                 else
-                    TaskState = TaskState.NotReady;
+                    TaskState = TaskState.Unready;
             }
         }
 
@@ -370,7 +370,7 @@ namespace Calvavio.ErcLogics
             _solvedState = SolvedState.Idle;
             _activationTime = TimeSpan.Zero;
             _completionTime = TimeSpan.Zero;
-            TaskState = TaskState.Ready;
+            TaskState = TaskState.Inactive;
         }
 
         /// <summary>
@@ -378,9 +378,9 @@ namespace Calvavio.ErcLogics
         /// id is exactly "RoomStart". Script components do not qualify.
         /// </summary>
         internal bool SupportsTestStart =>
-            _presentationType is PresentationType.ActivatableOrWithSolutionCode
-                or PresentationType.ActivatableWithHighPriority
-                or PresentationType.Experiencable
+            _presentationType is PresentationType.Puzzle
+                or PresentationType.Action
+                or PresentationType.Experience
                 || _presentationType == PresentationType.System && Id == "RoomStart";
 
         /// <summary>
@@ -396,14 +396,14 @@ namespace Calvavio.ErcLogics
 
             bool wasUsedOnRoute = commitRoute && LogicComponentManager.Instance.CommitIncomingPaths(this);
 
-            LogLogic("Activate: " + Title, false, LogicLogEventKind.TaskActivated);
+            LogLogic("Activate: " + Title, false, LogicLogEventKind.ComponentActivated);
             // Activation time comes from total escape time, whereas SetCompleted records
             // completion from TotalTimeElapsed.
             _activationTime = GameController.Instance.TotalEscapeTimeElapsed;
-            if (_presentationType == PresentationType.Experiencable)
+            if (_presentationType == PresentationType.Experience)
                 _experienceStart = DateTime.UtcNow;
 
-            TaskState = TaskState.Running;
+            TaskState = TaskState.Active;
 
             if (wasUsedOnRoute)
                 LogicComponentManager.Instance.NotifyPlayableRoute();
@@ -451,9 +451,9 @@ namespace Calvavio.ErcLogics
         {
             get
             {
-                if (_presentationType == PresentationType.SwitchableLock &&
+                if (_presentationType == PresentationType.Lock &&
                         _lockType != LockType.Switch &&
-                        _doorPositionCondition != DoorPositionConditionType.NotApplicable &&
+                        _doorPositionCondition != DoorPositionConditionType.None &&
                         (
                             string.IsNullOrEmpty(_inputId) ||
                             _doorClosed is not { } doorClosed ||
@@ -464,18 +464,18 @@ namespace Calvavio.ErcLogics
                     return false;
                 }
 
-                if (_startCondition != StartConditionType.NotApplicable)
+                if (_startCondition != StartConditionType.DontCare)
                 {
-                    if (_presentationType == PresentationType.SwitchableLock || _presentationType == PresentationType.SwitchableSwitch)
+                    if (_presentationType == PresentationType.Lock || _presentationType == PresentationType.Switch)
                     {
-                        if (_startCondition == StartConditionType.On)
+                        if (_startCondition == StartConditionType.Solved)
                             return _isOn;
                         else
                             return !_isOn;
                     }
-                    if (_presentationType == PresentationType.ActivatableOrWithSolutionCode || _presentationType == PresentationType.ActivatableWithHighPriority)
+                    if (_presentationType == PresentationType.Puzzle || _presentationType == PresentationType.Action)
                     {
-                        if (_startCondition == StartConditionType.AllConditionsMet)
+                        if (_startCondition == StartConditionType.Unsolved)
                             return AreConditionsReady();
                         else
                             return (ManualCompletion && _scriptAgent != null) || AreConditionsSolved();
@@ -504,13 +504,13 @@ namespace Calvavio.ErcLogics
                 switch (_presentationType)
                 {
                     case PresentationType.Informative:
-                    case PresentationType.SwitchableLock:
+                    case PresentationType.Lock:
                         areTaksSolved = false;
                         break;
                     case PresentationType.System:
                         areTaksSolved = true;
                         break;
-                    case PresentationType.Experiencable:
+                    case PresentationType.Experience:
                         areTaksSolved = DateTime.UtcNow > _experienceStart + _experienceDuration;
                         break;
                     default:
@@ -604,9 +604,9 @@ namespace Calvavio.ErcLogics
         /// </summary>
         internal void SetCompleted()
         {
-            if (TaskState == TaskState.Running)
+            if (TaskState == TaskState.Active)
             {
-                LogLogic("Completed: " + Title, false, LogicLogEventKind.TaskCompleted);
+                LogLogic("Completed: " + Title, false, LogicLogEventKind.ComponentCompleted);
                 OnCompleted();
                 _completionTime = GameController.Instance.TotalTimeElapsed;
                 TaskState = TaskState.Completed;
@@ -631,7 +631,7 @@ namespace Calvavio.ErcLogics
                 }
             }
 
-            if (TaskState == TaskState.Running)
+            if (TaskState == TaskState.Active)
             {
                 // Ticks are left out of the log; they arrive continuously while the task runs.
                 if (action.ActionType != ActionType.Tick)
@@ -641,7 +641,7 @@ namespace Calvavio.ErcLogics
 
             if (action.ActionType == ActionType.Read)
             {
-                if (_presentationType == PresentationType.SwitchableLock &&
+                if (_presentationType == PresentationType.Lock &&
                     _lockType != LockType.Switch &&
                     action.ObjectId == _inputId &&
                     action.TryGetAttribute<DataPoint>("Value", out var dp) &&
@@ -658,7 +658,7 @@ namespace Calvavio.ErcLogics
 
                 // Switch-type locks take their state from the input because SetOutput only pulses
                 // their output; all other components mirror the output value.
-                if (_presentationType == PresentationType.SwitchableLock && _lockType == LockType.Switch)
+                if (_presentationType == PresentationType.Lock && _lockType == LockType.Switch)
                 {
                     if (action.ObjectId == _inputId &&
                         action.TryGetAttribute<DataPoint>("Value", out var dp1) &&
@@ -797,7 +797,7 @@ namespace Calvavio.ErcLogics
         /// since those are the only ones whose LockOpen is followed by a tick-driven LockClose.
         /// </summary>
         internal bool CanUnlockTemporarily =>
-            _presentationType == PresentationType.SwitchableLock && _lockType != LockType.Switch;
+            _presentationType == PresentationType.Lock && _lockType != LockType.Switch;
 
         /// <summary>
         /// Virtual components have no physical output, so null is returned for them.
@@ -878,7 +878,7 @@ namespace Calvavio.ErcLogics
             {
                 if (_useCustomScript)
                 {
-                    TaskState = TaskState.Running;
+                    TaskState = TaskState.Active;
                     _solvedState = SolvedState.Idle;
                     _scriptAgent?.Activate();
                 }
@@ -902,7 +902,7 @@ namespace Calvavio.ErcLogics
         /// </summary>
         private void CancelOperation()
         {
-            TaskState = TaskState.Ready;
+            TaskState = TaskState.Inactive;
             LogLogic("Cancelled: " + Title);
             _eventList.FirstOrDefault(ev => ev.EventType == EventType.Launch)
                 ?.StopCommandSequence();
@@ -930,7 +930,7 @@ namespace Calvavio.ErcLogics
                 return;
             }
 
-            if (_presentationType == PresentationType.SwitchableLock && _lockType == LockType.Switch)
+            if (_presentationType == PresentationType.Lock && _lockType == LockType.Switch)
             {
                 if (!isOn && !string.IsNullOrEmpty(_outputId))
                 {
@@ -999,7 +999,7 @@ namespace Calvavio.ErcLogics
                 : _presentationType.ToString();
 
             if (_handlingOperatorAction)
-                eventKind |= LogicLogEventKind.OperatorAction;
+                eventKind |= LogicLogEventKind.OperatorInjected;
 
             LogicLogger.LogGameInfo(EventSourceContext.CurrentSubject ?? "Component: " + category, message, isOperatorAction, eventKind, Id, Title);
         }
@@ -1008,7 +1008,7 @@ namespace Calvavio.ErcLogics
         /// Starts as NotReady; the constructor's UpdateTaskReadyState moves it to Ready or keeps it
         /// NotReady.
         /// </summary>
-        private TaskState _taskState = TaskState.NotReady;
+        private TaskState _taskState = TaskState.Unready;
         private TimeSpan _activationTime;
         private TimeSpan _completionTime;
         private DateTime _experienceStart;

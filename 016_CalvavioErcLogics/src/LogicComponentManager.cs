@@ -116,12 +116,12 @@ namespace Calvavio.ErcLogics
                 var isTestTask = GameController.Instance switch
                 {
                     { CanStartComponentTest: true } when component.SupportsTestStart =>
-                        component.TaskState is TaskState.Ongoing or TaskState.Done,
+                        component.TaskState is TaskState.Active or TaskState.Completed,
                     _ =>
                         false
                 };
 
-                if ((component.TaskState == TaskState.Ready || isTestTask) && IsOnPlayableRoute(component))
+                if ((component.TaskState == TaskState.Inactive || isTestTask) && IsOnPlayableRoute(component))
                 {
                     var unreadyCondition = new DtoUnreadyCondition()
                     {
@@ -148,7 +148,7 @@ namespace Calvavio.ErcLogics
                             unreadyCondition.ActionName = "Lock";
                         }
                     }
-                    if (component.PresentationType == PresentationType.OperationalLight)
+                    if (component.PresentationType == PresentationType.Light)
                     {
                         if (component.IsOn)
                         {
@@ -216,7 +216,7 @@ namespace Calvavio.ErcLogics
 
         internal bool IsOnPlayableRoute(LogicComponent task)
         {
-            return task.TaskState is TaskState.Ongoing or TaskState.Done
+            return task.TaskState is TaskState.Active or TaskState.Completed
                 || _tasks == null
                 || !_tasks.ContainsKey(task.Id)
                 || HasApplicablePath(task);
@@ -370,7 +370,7 @@ namespace Calvavio.ErcLogics
         {
             foreach (var task in _logicComponents.Values)
             {
-                if (task.TaskState == TaskState.Ongoing)
+                if (task.TaskState == TaskState.Active)
                 {
                     task.OnEvent(objectId);
                 }

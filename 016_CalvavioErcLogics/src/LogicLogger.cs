@@ -34,7 +34,7 @@ public class LogicLogger
             message => LogicMaster.Instance.EventNotifier?.SendLogicLogMessageAsync(message) ?? Task.CompletedTask))?.Dispose();
         Enqueue(new DtoLogicLogMessage
         {
-            LogLevel = LogicLogLevel.Info,
+            LogLevel = LogicLogLevel.GameInfo,
             Subject = cSubjectGameControl,
             Message = ">>>>>>>>>>>>> Start Game Logics",
         });
@@ -47,7 +47,7 @@ public class LogicLogger
     {
         Enqueue(new DtoLogicLogMessage
         {
-            LogLevel = LogicLogLevel.Info,
+            LogLevel = LogicLogLevel.GameInfo,
             Subject = cSubjectGameControl,
             Message = ">>>>>>>>>>>>> Stop Game Logics",
         });
@@ -58,7 +58,7 @@ public class LogicLogger
     {
         var logMessage = new DtoLogicLogMessage
         {
-            LogLevel = LogicLogLevel.Info,
+            LogLevel = LogicLogLevel.GameInfo,
             Subject = cSubjectGameControl,
             Source = EventSourceContext.Current ?? "Logic",
             Message = ">>>>>>>>>>>>> Reset Game",
@@ -72,11 +72,11 @@ public class LogicLogger
     private void Enqueue(DtoLogicLogMessage logMessage)
     {
         logMessage.Source ??= EventSourceContext.Current ?? "Logic";
-        if (!logMessage.IsOperatorAction && logMessage.LogLevel == LogicLogLevel.Info &&
+        if (!logMessage.IsOperatorAction && logMessage.LogLevel == LogicLogLevel.GameInfo &&
             (logMessage.Subject?.StartsWith("Script: ", StringComparison.Ordinal) == true ||
              logMessage.Source.StartsWith("Script: ", StringComparison.Ordinal) ||
              logMessage.Source.Contains(" > Script: ", StringComparison.Ordinal)))
-            logMessage.LogLevel = LogicLogLevel.Diagnostic;
+            logMessage.LogLevel = LogicLogLevel.ScriptInfo;
         Volatile.Read(ref this._pipeline)?.Enqueue(logMessage);
     }
 
@@ -105,31 +105,31 @@ public class LogicLogger
                 {
                     var taskId = action.TryGetAttribute<string>("TaskId", out var id) ? id :
                         action.ActionType is ActionType.SetZone or ActionType.ClearZone ?
-                            action.TryGetAttribute<string>(AttributeTypes.ObjectId, out var objectId) ? objectId + "_zones" : null :
+                            action.TryGetAttribute<string>(BuiltInAttributeKeys.ObjectId, out var objectId) ? objectId + "_zones" : null :
                             null;
                     var component = string.IsNullOrEmpty(taskId) ? null : LogicComponentManager.Instance.GetLogicComponent(taskId);
                     if (component is null || expectedPresentation.HasValue && component.PresentationType != expectedPresentation)
                         LogWarning("Command", $"Cannot {LogicLogFormatter.Words(action.ActionType.ToString())}: unknown or incompatible component '{taskId}'.",
-                            action.Source == "Operator" ? LogicLogEventKind.OperatorAction : LogicLogEventKind.Event);
+                            action.Source == "Operator" ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None);
                     return;
                 }
                 LogGameInfo("Request", "Requested: " + LogicLogFormatter.Words(action.ActionType.ToString()) +
                     LogicLogFormatter.Attributes(action.Attributes), false,
-                    action.Source == "Operator" && action.ActionType != ActionType.Effect ? LogicLogEventKind.OperatorAction : LogicLogEventKind.Event);
+                    action.Source == "Operator" && action.ActionType != ActionType.Effect ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None);
                 break;
             case DispatchableCommand command:
                 if (command.CommandType.IsDiscreteOutputCommand() &&
                     CommandDispatcher.Instance.HasSubscribers(command.ObjectId)) break;
                 LogGameInfo("Command", "Requested: " + LogicLogFormatter.Command(
                     command.ObjectId, command.CommandType, command.Attributes), false,
-                    command.Source == "Operator" && command.CommandType != CommandType.SetProperty ? LogicLogEventKind.OperatorAction : LogicLogEventKind.Event);
+                    command.Source == "Operator" && command.CommandType != CommandType.SetProperty ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None);
                 break;
         }
     }
-    internal static void LogGameInfo(string subject, string message, bool isOperatorAction = false, LogicLogEventKind eventKind = LogicLogEventKind.Event, string? componentId = null, string? componentName = null) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.Info, Subject = subject, IsOperatorAction = isOperatorAction || eventKind.HasFlag(LogicLogEventKind.OperatorAction), EventKind = eventKind | (isOperatorAction ? LogicLogEventKind.OperatorAction : LogicLogEventKind.Event), ComponentId = componentId, ComponentName = componentName, Message = message });
-    internal static void LogScriptInfo(string subject, string message) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.Diagnostic, Subject = subject, Message = message });
-    internal static void LogConsole(string subject, string message) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.Console, Subject = subject, Message = message });
-    internal static void LogWarning(string subject, string message, LogicLogEventKind eventKind = LogicLogEventKind.Event) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.Warning, IsOperatorAction = eventKind.HasFlag(LogicLogEventKind.OperatorAction), EventKind = eventKind, Subject = subject, Message = message });
+    internal static void LogGameInfo(string subject, string message, bool isOperatorAction = false, LogicLogEventKind eventKind = LogicLogEventKind.None, string? componentId = null, string? componentName = null) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.GameInfo, Subject = subject, IsOperatorAction = isOperatorAction || eventKind.HasFlag(LogicLogEventKind.OperatorInjected), EventKind = eventKind | (isOperatorAction ? LogicLogEventKind.OperatorInjected : LogicLogEventKind.None), ComponentId = componentId, ComponentName = componentName, Message = message });
+    internal static void LogScriptInfo(string subject, string message) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.ScriptInfo, Subject = subject, Message = message });
+    internal static void LogConsole(string subject, string message) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.UserInfo, Subject = subject, Message = message });
+    internal static void LogWarning(string subject, string message, LogicLogEventKind eventKind = LogicLogEventKind.None) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.Warning, IsOperatorAction = eventKind.HasFlag(LogicLogEventKind.OperatorInjected), EventKind = eventKind, Subject = subject, Message = message });
     internal static void LogError(string subject, string message) => Instance.Enqueue(new() { LogLevel = LogicLogLevel.Error, Subject = subject, Message = message });
 
     private void ProcessSerilog(DtoLogicLogMessage logMessage)
@@ -137,9 +137,9 @@ public class LogicLogger
         var text = $"{(string.IsNullOrEmpty(logMessage.Source) ? "" : $"Source: {logMessage.Source}, ")}{logMessage.Message}";
         switch (logMessage.LogLevel)
         {
-            case LogicLogLevel.Console:
-            case LogicLogLevel.Diagnostic:
-            case LogicLogLevel.Info:
+            case LogicLogLevel.UserInfo:
+            case LogicLogLevel.ScriptInfo:
+            case LogicLogLevel.GameInfo:
                 Log.Information("LogicLogger {Level}, Subject {Subject}, Message {Message:l}",
                     logMessage.LogLevel, logMessage.Subject, text);
                 break;

@@ -27,6 +27,19 @@ public class LogicMaster
     internal EmergencyControlManager? EmergencyControls { get; private set; }
 
     private IEventNotifier? _eventNotifier;
+
+    /// <summary>
+    /// True while the core runs without a valid licence; set by the licence check.
+    /// </summary>
+    public bool DemoMode { get; private set; }
+
+    public void SetDemoMode(bool demoMode)
+    {
+        if (DemoMode == demoMode) return;
+        DemoMode = demoMode;
+        Serilog.Log.Information("Logics demo mode: {DemoMode}", demoMode);
+    }
+
     public bool LogicsStarted
     {
         get
@@ -125,7 +138,7 @@ public class LogicMaster
             // Game projects get script agents, defaults, the game controller and a fresh
             // EmergencyControlManager. Other projects instead get MqttMessageHandler, which
             // subscribes to ActionDispatcher to receive bus commands.
-            if (_projectType == ProjectType.Game)
+            if (_projectType == ProjectType.Full)
             {
                 ScriptAgentManager.Instance.Start();
                 DefaultsManager.Instance.Start(logicConfiguration);
@@ -179,7 +192,7 @@ public class LogicMaster
             CommandSequenceManager.Instance.Stop();
             LogicComponentManager.Instance.Stop();
             RfidLibrary.Instance.Stop();
-            if (_projectType == ProjectType.Game)
+            if (_projectType == ProjectType.Full)
             {
                 ScriptAgentManager.Instance.Stop();
                 GameController.Instance.Stop();
@@ -276,7 +289,7 @@ internal sealed class MicrophoneControl(LogicConfiguration configuration, Resour
     internal static CfgMicrophoneDestination? SelectForLastActivatedGroup(CfgMicrophoneDestination[] destinations, DtoPresentationGroupState[] groups)
     {
         var latestGroup = groups
-            .Where(group => !string.IsNullOrEmpty(group.GroupId) && group.State == PresentationGroupState.Activated)
+            .Where(group => !string.IsNullOrEmpty(group.GroupId) && group.State == PresentationGroupState.Active)
             .MaxBy(group => group.ActivationOrder);
         if (latestGroup == null)
         {
@@ -295,7 +308,7 @@ internal sealed class MicrophoneControl(LogicConfiguration configuration, Resour
     {
         // Destinations without a GroupId are always available. Grouped ones need their group
         // present and Activated.
-        return string.IsNullOrEmpty(destination.GroupId) || groups.Any(group => group.GroupId == destination.GroupId && group.State == PresentationGroupState.Activated);
+        return string.IsNullOrEmpty(destination.GroupId) || groups.Any(group => group.GroupId == destination.GroupId && group.State == PresentationGroupState.Active);
     }
 
     /// <summary>
@@ -374,7 +387,7 @@ internal sealed class MicrophoneControl(LogicConfiguration configuration, Resour
         // Keyed by device id with ordinal comparison, so two devices sharing an id would make
         // ToDictionary throw.
         var audioBoxes = (_resources.Devices ?? [])
-            .Where(device => device.Type == Calvavio.ErcPrimitives.Types.DeviceType.AudioAmplifierBox)
+            .Where(device => device.Type == Calvavio.ErcPrimitives.Types.DeviceType.CalvavioAudioBox)
             .ToDictionary(device => device.Id, StringComparer.Ordinal);
         // Ordinal, so ids must match the configuration exactly, including case.
         var targets = new HashSet<string>(destination.DuckingObjectIds, StringComparer.Ordinal);

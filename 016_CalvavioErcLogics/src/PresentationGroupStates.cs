@@ -52,7 +52,7 @@ internal sealed class PresentationGroupStates
 		// Any member On keeps the group active; only the first change into active takes a number,
 		// so a group that stays on keeps its place. A group that goes fully off loses its entry
 		// and gets a new, higher number when it turns on again.
-		if (members[group].Any(id => state(id) == TaskState.On))
+		if (members[group].Any(id => state(id) == TaskState.Active))
 		{
 			if (!activationOrders.ContainsKey(group)) activationOrders.Add(group, ++nextActivationOrder);
 		}
@@ -65,7 +65,7 @@ internal sealed class PresentationGroupStates
 		var result = new DtoPresentationGroupState { GroupId = group.Key.Length == 0 ? null : group.Key, HasFlowElements = values.Length != 0, ActivationOrder = activationOrders.GetValueOrDefault(group.Key) };
 		// On wins over Solved; Solved needs every member solved, e.g. states [Solved, Off] give
 		// None, and an empty group is None.
-		result.State = values.Any(value => value == TaskState.On) ? PresentationGroupState.On : values.Length != 0 && values.All(value => value == TaskState.Solved) ? PresentationGroupState.Solved : PresentationGroupState.None;
+		result.State = values.Any(value => value == TaskState.Active) ? PresentationGroupState.Active : values.Length != 0 && values.All(value => value == TaskState.Completed) ? PresentationGroupState.Done : PresentationGroupState.NotActive;
 		return result;
 	}).ToArray();
 }

@@ -19,7 +19,7 @@ internal sealed class QuickControlManager : IActionSubscriber
     private static QuickControlManager? _instance;
     internal static QuickControlManager Instance => _instance ??= new QuickControlManager();
     public string Id => "QuickControlManager";
-    public SubscriberPriority Priority => SubscriberPriority.Normal;
+    public SubscriberPriority Priority => SubscriberPriority.Low;
 
     private readonly Dictionary<string, QuickControlRuntime> _controls = new();
     /// <summary>
@@ -141,7 +141,7 @@ internal sealed class QuickControlManager : IActionSubscriber
                 // A hold only starts while the hardware conditions are met, so a direct invocation
                 // of a hold command returns without any effect.
                 if (command.GameHostControl != GameHostControl.Microphone && runtime.IsHardwareCondition && runtime.ConditionsSatisfied &&
-                    (command.GameHostControl == GameHostControl.PushToTalk || !string.IsNullOrEmpty(command.MicrophoneDestinationId)))
+                    (command.GameHostControl == GameHostControl.HoldSelectedMicrophoneRouting || !string.IsNullOrEmpty(command.MicrophoneDestinationId)))
                     GameController.SetMicrophone(configuration.Id, configuration.Id, command.MicrophoneDestinationId, true);
                 return;
             }
@@ -211,8 +211,8 @@ internal sealed class QuickControlManager : IActionSubscriber
     {
         QuickControlFunction.Activate when targetType == PresentationType.Button => ActionType.OnTouched,
         QuickControlFunction.Release when targetType == PresentationType.Button => ActionType.OnReleased,
-        QuickControlFunction.TurnOn when targetType == PresentationType.Light => ActionType.SwitchOn,
-        QuickControlFunction.TurnOff when targetType == PresentationType.Light => ActionType.SwitchOff,
+        QuickControlFunction.On when targetType == PresentationType.Light => ActionType.SwitchOn,
+        QuickControlFunction.Off when targetType == PresentationType.Light => ActionType.SwitchOff,
         QuickControlFunction.Toggle when targetType == PresentationType.Light =>
             targetIsOn ? ActionType.SwitchOff : ActionType.SwitchOn,
         QuickControlFunction.Toggle when targetType == PresentationType.Lock =>
@@ -229,7 +229,7 @@ internal sealed class QuickControlManager : IActionSubscriber
     /// </summary>
     internal static bool IsValidGameHostCommand(CfgQuickControlCommand? command) =>
         command is { CommandType: QuickControlCommandType.GameHost, GameHostControl: not GameHostControl.None } &&
-        (command.GameHostControl != GameHostControl.Hint || !string.IsNullOrWhiteSpace(command.HintId)) &&
-        (command.GameHostControl is not GameHostControl.StartMicrophone and not GameHostControl.PushToTalk ||
+        (command.GameHostControl != GameHostControl.ShowSpecificHint || !string.IsNullOrWhiteSpace(command.HintId)) &&
+        (command.GameHostControl is not GameHostControl.StartMicrophone and not GameHostControl.HoldSelectedMicrophoneRouting ||
          !string.IsNullOrWhiteSpace(command.MicrophoneDestinationId));
 }

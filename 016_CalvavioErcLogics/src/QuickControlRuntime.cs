@@ -22,7 +22,7 @@ internal sealed class QuickControlRuntime
     }
 
     internal CfgQuickControl Configuration { get; }
-    internal bool IsHardwareCondition => Configuration.Trigger?.TriggerType == QuickControlTriggerType.Condition;
+    internal bool IsHardwareCondition => Configuration.Trigger?.TriggerType == QuickControlTriggerType.HardwareCondition;
     internal IEnumerable<string> WatchedObjectIds => _conditions.Select(condition => condition.ObjectId).Distinct();
     internal bool Watches(string objectId) => _conditions.Any(condition => condition.ObjectId == objectId);
     internal void Initialize() => _wasSatisfied = AreConditionsSatisfied();

@@ -820,7 +820,7 @@ namespace Calvavio.ErcLogics
         /// <remarks>The named logic counter must be displayable and support "ON/OFF Choice".</remarks>
         public static void SwitchOn(string name, double startTimeSecs)
         {
-            AddLogicsCommand(name, PresentationType.SwitchTask,
+            AddLogicsCommand(name, PresentationType.Switch,
                 new CommandDefinition()
                     {
                         CommandType = CommandType.SwitchOn,
@@ -836,7 +836,7 @@ namespace Calvavio.ErcLogics
         /// <remarks>The named logic counter must be displayable and support "ON/OFF Choice".</remarks>
         public static void SwitchOff(string name, double startTimeSecs)
         {
-            AddLogicsCommand(name, PresentationType.SwitchTask,
+            AddLogicsCommand(name, PresentationType.Switch,
                 new CommandDefinition()
                     {
                         CommandType = CommandType.SwitchOff,

@@ -52,14 +52,14 @@ namespace Calvavio.ErcLogics
             }
 
             state.Value = value;
-            // Disabled wins regardless of immediate.
-            if (policy.Mode == DataPointLogMode.Disabled)
+            // Never wins regardless of immediate.
+            if (policy.Mode == DataPointLogMode.Never)
             {
                 return false;
             }
 
             var now = this._clock.GetTimestamp();
-            if (!immediate && policy.Mode == DataPointLogMode.MinimumInterval
+            if (!immediate && policy.Mode == DataPointLogMode.Interval
                 && state.LastLogged is long lastLogged
                 && this._clock.GetElapsedTime(lastLogged, now) < policy.MinimumInterval)
             {

@@ -19,6 +19,6 @@ namespace Calvavio.ErcBasics.Dtos
         /// <summary>
         /// Order in which the group turned on (1 for the first); 0 while it is off.
         /// </summary>
-        public int ActivationOrder { get; set; }
+        public long ActivationOrder { get; set; }
     }
 }

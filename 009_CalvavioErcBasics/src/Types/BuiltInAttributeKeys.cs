@@ -8,6 +8,7 @@ public class BuiltInAttributeKeys
 {
     public const string Value = "Value";
     public const string Id = "Id";
+    public const string ObjectId = "ObjectId";
     public const string DeviceId = "DeviceId";
     public const string ChannelPath = "ChannelPath";
     public const string ImmediateValueLog = "ImmediateValueLog";

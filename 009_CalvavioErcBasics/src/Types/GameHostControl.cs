@@ -46,6 +46,9 @@ namespace Calvavio.ErcBasics.Types
         CompleteSelectedActiveTask = 21,
         StartMicrophoneToSelectedPaInterface = 22,
         StopMicrophoneToSelectedPaInterface = 23,
-        HoldSelectedMicrophoneRouting = 24
+        HoldSelectedMicrophoneRouting = 24,
+        StartMicrophone = 25,
+        CancelMicrophone = 26,
+        Microphone = 27
     }
 }

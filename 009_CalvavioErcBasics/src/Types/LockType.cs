@@ -8,7 +8,8 @@ namespace Calvavio.ErcBasics.Types
     {
         ElectroMagnetic = 0,
         Mechanical,
-        Virtual
+        Virtual,
+        Switch
     }
 
 }

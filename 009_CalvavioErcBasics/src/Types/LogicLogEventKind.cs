@@ -13,7 +13,8 @@ namespace Calvavio.ErcBasics.Types
 		RunStarted = 1 << 0,
 		ComponentActivated = 1 << 1,
 		ComponentCompleted = 1 << 2,
-		OperatorInjected = 1 << 3
+		OperatorInjected = 1 << 3,
+		Test = 1 << 4
 	}
 
 }

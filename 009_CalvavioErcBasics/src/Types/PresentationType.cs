@@ -17,6 +17,21 @@ namespace Calvavio.ErcBasics.Types
         Summary = 9,
         Audio = 10,
         Video = 11,
+        Light = 12,
+        Script = 13,
+        OperationalSwitch = 14,
+        TaskGroup = 15,
+        Process = 16,
+        Logic = 17,
+        Operation = 18,
+        Button = 19,
+        EditableDialog = 20,
+        Informative = 21,
+        Display7 = 22,
+        CompassDisplayMatrix = 23,
+        ContactControlMatrix = 24,
+        Bell = 25,
+        Intercom = 26,
     }
 
 }

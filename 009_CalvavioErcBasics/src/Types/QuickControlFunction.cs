@@ -15,5 +15,7 @@ namespace Calvavio.ErcBasics.Types
         LaunchOperation,
         CancelOperation,
         UnlockTemporarily,
+        Activate,
+        Release,
     }
 }

@@ -21,6 +21,7 @@ namespace Calvavio.ErcBasics.Types
         HueSceneController, //9
 
         AudioInput,
-        DmxSceneController
+        DmxSceneController,
+        AudioOutput
     }
 }
