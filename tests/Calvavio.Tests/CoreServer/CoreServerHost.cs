@@ -113,7 +113,10 @@ internal sealed class TestHubConnector : HubConnector, IAsyncDisposable
         _hubConnection.On<DtoErcCoreStatus>(ErcCoreHubFunctionNames.NotifyErcStatus, Statuses.Enqueue);
         _hubConnection.On<DtoDataPointStatus>(ErcCoreHubFunctionNames.NotifyDataPoint, DataPoints.Enqueue);
         _hubConnection.On<DtoLogicLogMessage>(ErcCoreHubFunctionNames.LogicLogMessage, LogMessages.Enqueue);
+        _hubConnection.On<Calvavio.CommandInterface.Dtos.DtoRequest>(ErcCoreHubFunctionNames.ExternalServiceRequest, Requests.Enqueue);
     }
+
+    public ConcurrentQueue<Calvavio.CommandInterface.Dtos.DtoRequest> Requests { get; } = new();
 
     public ConcurrentQueue<DtoGameInfo> GameInfos { get; } = new();
 

@@ -1,3 +1,6 @@
+using Calvavio.CommandInterface.Dtos;
+using RequestType = Calvavio.CommandInterface.Types.RequestType;
+using ResponseType = Calvavio.CommandInterface.Types.ResponseType;
 using Calvavio.DeviceStandIns;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
@@ -52,6 +55,24 @@ public class ErcCoreTests
         // A command reaches the output on the box.
         await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Lamp", nameof(CommandType.SetHigh), Array.Empty<DtoTypedAttribute>());
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(box.Acknowledged.Any(m => m.MessageType == UdpPacketMessageType.Command)), "the output command at the box");
+    }
+
+    [Fact]
+    public async Task AnExternalServiceOnTheHubIsConfiguredAndItsAnswerReachesItsDevice()
+    {
+        await using var core = await CoreServerHost.StartAsync();
+        await using var player = await core.ConnectAsync();
+        await player.Invoke(ErcCoreHubFunctionNames.RegisterExternalService, "Player1");
+
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice { Id = "Player1", Type = DeviceType.WebPlayer }]
+        }));
+        await core.Api.StartModulesAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(player.Requests.Any(r => r.RequestType == RequestType.Configure)), "the configure request");
+
+        await player.Invoke(ErcCoreHubFunctionNames.HandleExternalServiceReponse, new DtoResponse { ResponseType = ResponseType.HeartBeatReply });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(player.DataPoints.Any(d => d.ObjectId == "Player1" && d.Value == nameof(DeviceConnectionState.Connected))), "the device connected");
     }
 
     [Fact]
