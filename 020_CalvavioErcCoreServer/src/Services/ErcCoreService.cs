@@ -221,7 +221,7 @@ public class ErcCoreService
         }
         lock (_sync)
         {
-            SaveConfiguration(UsingReleasedConfig && update != null, null, logicConfiguration);
+            SaveConfiguration(false, null, logicConfiguration);
             LogicConfiguration = configuration;
         }
     }

@@ -55,6 +55,11 @@ public class ErcCoreTests
         // A command reaches the output on the box.
         await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Lamp", nameof(CommandType.SetHigh), Array.Empty<DtoTypedAttribute>());
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(box.Acknowledged.Any(m => m.MessageType == UdpPacketMessageType.Command)), "the output command at the box");
+
+        // While the logics run, a logic upload may change effect sequences only.
+        var edit = await Assert.ThrowsAsync<ApiException<ProblemDetails>>(() => core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration { Languages = ["Dutch"] })));
+        Assert.Equal(400, edit.StatusCode);
+        Assert.StartsWith("Only effect sequence commands can be changed", edit.Result.Detail);
     }
 
     [Fact]
