@@ -233,7 +233,7 @@ internal sealed class EmergencyControlManager : IActionSubscriber
     public void HandleAction(DispatchableAction action)
     {
         // Ignores anything but input value actions for tracked emergency inputs.
-        if (action.ActionType != ActionType.Input || !action.TryGetAttribute("Value", out DataPoint data) ||
+        if (action.ActionType != ActionType.ValueChanged || !action.TryGetAttribute("Value", out DataPoint data) ||
             data.ResourceType != ResourceType.Input || !_inputs.TryGetValue(data.Id, out var oldValue))
             return;
         // Bools are taken as is and ints as nonzero-true; other types and unchanged values return

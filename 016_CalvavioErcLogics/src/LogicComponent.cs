@@ -639,7 +639,7 @@ namespace Calvavio.ErcLogics
                 CheckSolved();
             }
 
-            if (action.ActionType == ActionType.Read)
+            if (action.ActionType == ActionType.ValueChanged)
             {
                 if (_presentationType == PresentationType.Lock &&
                     _lockType != LockType.Switch &&
@@ -748,7 +748,9 @@ namespace Calvavio.ErcLogics
         /// </summary>
         public void HandleTaskAction(DispatchableAction action, List<CommandSequence>? callerList = null, TimeSpan? unlockDuration = null)
         {
-            if (_emergencyLockOverride && action.ActionType is ActionType.Close or ActionType.Open or ActionType.SwitchOn or ActionType.SwitchOff)
+            if (_emergencyLockOverride && action.ActionType is ActionType.Close or ActionType.Open or ActionType.SwitchOn or ActionType.SwitchOff
+                or ActionType.Lock or ActionType.Unlock or ActionType.TaskActionLock or ActionType.TaskActionUnlock or ActionType.OsLock or ActionType.OsUnlock
+                or ActionType.TaskActionOn or ActionType.TaskActionOff or ActionType.OlOn or ActionType.OlOff)
                 return;
             bool wasHandlingOperatorAction = _handlingOperatorAction;
             _handlingOperatorAction = action.Source == "Operator";
@@ -765,15 +767,15 @@ namespace Calvavio.ErcLogics
                     case ActionType.Reset:
                         Reset();
                         break;
-                    case ActionType.Open:
+                    case ActionType.Open: case ActionType.Unlock: case ActionType.TaskActionUnlock: case ActionType.OsUnlock:
                         LockOpen(unlockDuration);
                         break;
-                    case ActionType.Close:
+                    case ActionType.Close: case ActionType.Lock: case ActionType.TaskActionLock: case ActionType.OsLock:
                         LockClose();
                         break;
-                    case ActionType.SwitchOff:
+                    case ActionType.SwitchOff: case ActionType.TaskActionOff: case ActionType.OlOff:
                         SwitchOff(); break;
-                    case ActionType.SwitchOn:
+                    case ActionType.SwitchOn: case ActionType.TaskActionOn: case ActionType.OlOn:
                         SwitchOn();
                         break;
                     case ActionType.Launch:

@@ -121,7 +121,7 @@ namespace Calvavio.ErcLogics
                         false
                 };
 
-                if ((component.TaskState == TaskState.Inactive || isTestTask) && IsOnPlayableRoute(component))
+                if ((component.TaskState == TaskState.Unready || isTestTask) && IsOnPlayableRoute(component))
                 {
                     var unreadyCondition = new DtoUnreadyCondition()
                     {
@@ -337,7 +337,7 @@ namespace Calvavio.ErcLogics
                     {
                         if (HasApplicablePath(parent))
                         {
-                            if (td.DependencyType == DependencyType.Hard)
+                            if (td.DependencyType == DependencyType.Standard)
                             {
                                 parentTasks.Add(parent);
                             }
@@ -361,7 +361,7 @@ namespace Calvavio.ErcLogics
         {
             var parentTasks = childTask.TaskDependencies?
                 .Where(td => td.IsApplicable
-                    && td.DependencyType == DependencyType.Soft).Select(td => _tasks[td.TaskId])
+                    && td.DependencyType == DependencyType.Implicit).Select(td => _tasks[td.TaskId])
                 .Where(HasApplicablePath) ?? [];
             return parentTasks.ToArray();
         }
