@@ -695,7 +695,7 @@ namespace Calvavio.ErcLogics
                 if (action.ActionType == ActionType.StartTaskTest)
                 {
                     // A test start is allowed only between runs and only for a component that
-                    // supports it in the Uninitialised or ReadyForStart state. Activate(false) is
+                    // supports it in the Unready or Inactive state. Activate(false) is
                     // used here, while normal game flow activates with true.
                     if (Instance.CanStartComponentTest && component.SupportsTestStart &&
                         component.TaskState is TaskState.Unready or TaskState.Inactive)

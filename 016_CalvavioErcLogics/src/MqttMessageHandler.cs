@@ -179,8 +179,8 @@ namespace Calvavio.ErcLogics
             return func switch
             {
                 "pulsetrain" => "RepeatingPulse",
-                "launchoperation" => "TaskActionLaunch",
-                "canceloperation" => "TaskActionCancel",
+                "launchoperation" => "Launch",
+                "canceloperation" => "Cancel",
                 "lock" => "TaskActionLock",
                 "unlock" => "TaskActionUnlock",
                 "on" => "TaskActionOn",
