@@ -47,7 +47,8 @@ public static class Program
         LoggerHelper.SetupLogger(builder.Configuration);
         builder.Host.UseSerilog();
 
-        builder.Services.AddControllers();
+        // The DTOs are not nullable-annotated: a property without "?" is not thereby required.
+        builder.Services.AddControllersWithViews(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
         builder.Services.AddSignalR();
 
         builder.Services.AddErcControlServices();
@@ -63,11 +64,15 @@ public static class Program
         builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
         builder.Services.AddSingleton<ILogService, LogService>();
         builder.Services.AddSingleton<IModbusService, ModbusService>();
+        builder.Services.AddSingleton<IHueService, HueService>();
+        builder.Services.AddSingleton<IFileService, FileService>();
+        builder.Services.AddSingleton<IExternalServiceWebService, ExternalServiceWebService>();
         // Same root as the logDirectory ErcCoreService passes to LogicMaster.StartLogics.
         builder.Services.AddSingleton(sp => new LogicLogFileStore(sp.GetRequiredService<ErcCoreService>().LogicLogDirectory));
 
         var app = builder.Build();
         app.MapControllers();
+        app.MapControllerRoute("default", "{controller}/{action=Index}");
         app.MapHub<EventHub>("/EventHub");
 
         app.Services.GetRequiredService<IServerAddressesService>().StartAsync();

@@ -115,6 +115,14 @@ public class ErcCoreApi
     public Task<DtoAudioCapabilities> GetAudioCapabilitiesAsync(string boxId, CancellationToken cancellationToken = default)
         => GetAsync<DtoAudioCapabilities>("api/Settings/GetAudioCapabilities" + Query(("boxId", boxId)), cancellationToken);
 
+    /// <summary>An audio box publishes its cards, outputs and inputs.</summary>
+    public Task PublishAudioCapabilitiesAsync(string boxId, DtoAudioCapabilities audioCapabilities, CancellationToken cancellationToken = default)
+        => SendAsync(HttpMethod.Post, "api/Settings/PublishAudioCapabilities" + Query(("boxId", boxId)), Json(audioCapabilities), cancellationToken);
+
+    /// <summary>An audio box fetches the audio set-up of its device in the loaded configuration.</summary>
+    public Task<DtoAudioConfiguration> GetAudioConfigurationAsync(string deviceId, CancellationToken cancellationToken = default)
+        => GetAsync<DtoAudioConfiguration>("api/Settings/GetAudioConfiguration" + Query(("deviceId", deviceId)), cancellationToken);
+
     #endregion
 
     #region Hue and Modbus
@@ -131,6 +139,32 @@ public class ErcCoreApi
     /// <summary>ModbusController.TestConnection (route name "TestModbusConnection").</summary>
     public Task<DtoTestResult> TestModbusConnectionAsync(string ipAddress, int port, CancellationToken cancellationToken = default)
         => GetAsync<DtoTestResult>("api/Modbus/TestConnection" + Query(("ipAddress", ipAddress), ("port", port)), cancellationToken);
+
+    /// <summary>DmxDiagnosticsController.Start: a test pattern on a running DMX device.</summary>
+    public Task<DtoDmxDiagnosticStatus> StartDmxDiagnosticAsync(string deviceId, DtoStartDmxDiagnostic request, CancellationToken cancellationToken = default)
+        => PostAsync<DtoDmxDiagnosticStatus>("api/dmx-diagnostics/" + Uri.EscapeDataString(deviceId) + "/start", Json(request), cancellationToken);
+
+    public Task<DtoDmxDiagnosticStatus> StopDmxDiagnosticAsync(string deviceId, CancellationToken cancellationToken = default)
+        => ReadAsync<DtoDmxDiagnosticStatus>(HttpMethod.Delete, "api/dmx-diagnostics/" + Uri.EscapeDataString(deviceId), null, cancellationToken);
+
+    public Task<DtoDmxDiagnosticStatus> GetDmxDiagnosticStatusAsync(string deviceId, CancellationToken cancellationToken = default)
+        => GetAsync<DtoDmxDiagnosticStatus>("api/dmx-diagnostics/" + Uri.EscapeDataString(deviceId), cancellationToken);
+
+    #endregion
+
+    #region Prepper
+
+    /// <summary>The PNG QR code of the core's /Prepper page.</summary>
+    public async Task<byte[]> GetPrepperQrCodeAsync(CancellationToken cancellationToken = default)
+    {
+        using var response = await _httpClient.GetAsync(new Uri(_baseUri, "api/QrCode/GetPrepperQrCode"), cancellationToken).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+        {
+            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            throw new ApiException("The HTTP status code of the response was not expected (" + (int)response.StatusCode + ").", (int)response.StatusCode, body, null);
+        }
+        return await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+    }
 
     #endregion
 

@@ -1,7 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
-using Calvavio.ErcBasics.Constants;
-using Calvavio.ErcBasics.Dtos.Alfa;
 using Calvavio.ErcControl;
 using Calvavio.ErcCoreServer.Services;
 

@@ -98,7 +98,7 @@ public class ErcCoreService
 
     public static string Version => typeof(ErcCoreService).Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
 
-    private static string ConfigDirectory(bool released) =>
+    public static string ConfigDirectory(bool released) =>
         Path.Combine(BasicInfo.StorageBasePath, BasicInfo.WorkFilesDir, released ? "Released" : "Test");
 
     public DtoErcCoreStatus GetStatus() => new()
@@ -138,7 +138,6 @@ public class ErcCoreService
     public void Start(int webPort)
     {
         _eventNotifier.StartAsync();
-        _udpBoxManager.BoxDiscovered += _ => _eventNotifier.NotifyBoxDiscoveryChange();
         _udpBoxManager.Start();
         // The bridges known from the last discovery; InitAsync is not run at start because its
         // fallback browses mDNS on the network.
@@ -603,6 +602,15 @@ public class ErcCoreService
     private void NotifyStatus() => _eventNotifier.NotifyErcStatus(GetStatus());
 
     #endregion
+
+    /// <summary>The running module with the given numeric id (external service web clients).</summary>
+    public ControlModule? GetModule(int numericId)
+    {
+        lock (_sync)
+        {
+            return _modules.FirstOrDefault(m => m.NumericId == numericId);
+        }
+    }
 
     #region DMX diagnostics
 

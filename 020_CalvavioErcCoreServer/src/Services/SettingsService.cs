@@ -20,7 +20,7 @@ namespace Calvavio.ErcCoreServer.Services
 
         public DtoAudioConfiguration GetAudioConfiguration(string deviceId)
         {
-            CfgDevice? deviceSettings = _ercCoreService.ResourceConfiguration.Devices.FirstOrDefault(dv => dv.Id == deviceId);
+            CfgDevice? deviceSettings = _ercCoreService.ResourceConfiguration?.Devices.FirstOrDefault(dv => dv.Id == deviceId);
             if (deviceSettings is null) throw new ServiceException(ServiceResult.NotFound, "Device settings not found for the specified deviceId.");
             Log.Information("Building audio configuration for device {DeviceId}", deviceId);
             return BuildAudioConfiguration(deviceSettings);
