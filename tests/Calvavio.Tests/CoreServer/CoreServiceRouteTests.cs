@@ -158,9 +158,22 @@ public class CoreServiceRouteTests
     }
 
     [Fact]
-    public async Task AudioCapabilitiesPublishedByABoxAreReadBack()
+    public async Task AnAudioBoxPublishesItsCapabilitiesAndFetchesItsConfiguration()
     {
         await using var core = await CoreServerHost.StartAsync();
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice
+            {
+                Id = "AB1", Type = DeviceType.CalvavioAudioBox, AudioIsAsio = true,
+                AudioCards = [new CfgAudioCardSettings { AudioCardId = "card1", MasterVolume = 50 }, new CfgAudioCardSettings { AudioCardId = "card2", Enabled = false }],
+            }],
+        }));
+
+        // Only the enabled card, its volume as a fraction.
+        var configuration = await core.Api.GetAudioConfigurationAsync("AB1");
+        var setting = Assert.Single(configuration.AudioCardSettingsList);
+        Assert.Equal(("card1", 0.5, true), (setting.AudioCardId, setting.MasterVolume, setting.IsAsio));
 
         await core.Api.PublishAudioCapabilitiesAsync("AB1", new DtoAudioCapabilities
         {
