@@ -38,6 +38,8 @@ public class ErcCoreService
     private const string LogicFileName = "LogicConfiguration.xml";
 
     private readonly IServiceProvider _serviceProvider;
+    private Timer? _systemTimer;
+    private int _systemTicks;
     private readonly IConfiguration _configuration;
     private readonly IEventNotifier _eventNotifier;
     private readonly IExternalServiceWebHub _externalServiceWebHub;
@@ -432,6 +434,7 @@ public class ErcCoreService
                 _externalServiceWebHub.ConfigureAudioMuteDevices(rc.Devices.Where(d => d.Type == DeviceType.CalvavioAudioBox).Select(d => d.Id));
                 _externalServiceWebHub.ConfigureAudioMuteExceptions(rc, LogicConfiguration.EmergencyOutputs);
                 ActionDispatcher.Instance.Start();
+                _systemTimer = new Timer(_ => SystemTick(), null, 100, 100);
                 DataPointManager.Instance.DispatchAll();
             }
             catch (Exception ex)
@@ -454,6 +457,8 @@ public class ErcCoreService
             {
                 return;
             }
+            _systemTimer?.Dispose();
+            _systemTimer = null;
             ActionDispatcher.Instance.Stop();
             LogicMaster.Instance.StopLogics();
             foreach (var module in _modules)
@@ -464,6 +469,18 @@ public class ErcCoreService
             Log.Information("Logics stopped.");
             NotifyStatus();
         }
+    }
+
+    /// <summary>
+    /// The logics' clock: "System" sends Timer100ms and Tick every 100 ms and System1Sec every
+    /// second while the logics run.
+    /// </summary>
+    private void SystemTick()
+    {
+        ActionDispatcher.Instance.EnqueueAction(new DispatchableAction("System", ActionType.Timer100ms));
+        ActionDispatcher.Instance.EnqueueAction(new DispatchableAction("System", ActionType.Tick));
+        if (Interlocked.Increment(ref _systemTicks) % 10 == 0)
+            ActionDispatcher.Instance.EnqueueAction(new DispatchableAction("System", ActionType.System1Sec));
     }
 
     private void RequireLogics()

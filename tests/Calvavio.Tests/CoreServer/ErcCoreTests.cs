@@ -44,6 +44,8 @@ public class ErcCoreTests
         var status = await core.Api.GetStatusAsync();
         Assert.Equal((ErcMode.Active, false, "Test room"), (status.ErcMode, status.UsingReleasedConfig, status.RoomName));
 
+        // The core's clock ticks the game controller, which reports the room ready between runs.
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.GameInfos.Any(g => g.GameState == GameState.Ready)), "the game ready on the core's clock");
         await core.Api.StartGameAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.GameInfos.Any(g => g.GameState == GameState.Running)), "NotifyGameInfo of the running game");
 
