@@ -115,6 +115,14 @@ public class ErcCoreApi
     public Task<DtoAudioCapabilities> GetAudioCapabilitiesAsync(string boxId, CancellationToken cancellationToken = default)
         => GetAsync<DtoAudioCapabilities>("api/Settings/GetAudioCapabilities" + Query(("boxId", boxId)), cancellationToken);
 
+    /// <summary>Audio box: its audio set-up (SettingsService.GetAudioConfiguration).</summary>
+    public Task<DtoAudioConfiguration> GetAudioConfigurationAsync(string deviceId, CancellationToken cancellationToken = default)
+        => GetAsync<DtoAudioConfiguration>("api/Settings/GetAudioConfiguration" + Query(("deviceId", deviceId)), cancellationToken);
+
+    /// <summary>Audio box: the cards and inputs it has (SettingsService.PublishAudioCapabilities).</summary>
+    public Task PublishAudioCapabilitiesAsync(string boxId, DtoAudioCapabilities audioCapabilities, CancellationToken cancellationToken = default)
+        => SendAsync(HttpMethod.Post, "api/Settings/PublishAudioCapabilities" + Query(("boxId", boxId)), Json(audioCapabilities), cancellationToken);
+
     #endregion
 
     #region Hue and Modbus
@@ -144,6 +152,18 @@ public class ErcCoreApi
         => SendAsync(HttpMethod.Post, "api/File/UploadFile" +
             Query(("fileCategory", fileCategory), ("useReleasedConfig", useReleasedConfig), ("creationTimeUtc", creationTimeUtc), ("modifiedTimeUtc", modifiedTimeUtc)),
             Multipart(file), cancellationToken);
+
+    /// <summary>A media file's content (IFileService.GetFile).</summary>
+    public async Task<byte[]> FileGetFileAsync(string fileCategory, bool useReleasedConfig, string fileName, CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_baseUri, "api/File/GetFile" +
+            Query(("fileCategory", fileCategory), ("useReleasedConfig", useReleasedConfig), ("fileName", fileName))));
+        using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw new ApiException("The HTTP status code of the response was not expected (" + (int)response.StatusCode + ").",
+                (int)response.StatusCode, await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false), null);
+        return await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+    }
 
     public Task FileDeleteFilesAsync(string fileCategory, bool useReleasedConfig, IEnumerable<string> fileNames, CancellationToken cancellationToken = default)
         => SendAsync(HttpMethod.Post, "api/File/DeleteFiles" +

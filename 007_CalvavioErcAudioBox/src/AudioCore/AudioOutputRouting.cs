@@ -2,7 +2,7 @@
  * Immutable record whose card id, channel index and mode are set once in the constructor, with no
  * checks on their values.
  */
-using Calvavio.ErcCoreWebClient;
+using Calvavio.ErcBasics.Types;
 
 namespace Calvavio.ErcAudioBox.AudioCore {
     public sealed class AudioOutputRouting {

@@ -49,7 +49,7 @@ public sealed class AudioBoxStatus : ILogEventSink
         Changed?.Invoke();
     }
     public void SetControl(string state) { Update(() => _control = state); }
-    public void SetCoreMode(ErcMode mode) { Update(() => _coreOperationalState = mode switch { ErcMode.Connected => "Connected", ErcMode.Configured => "Configured", ErcMode.Operational => "Operational", _ => "Connected" }); }
+    public void SetCoreMode(ErcMode mode) { Update(() => _coreOperationalState = mode switch { ErcMode.Connected => "Connected", ErcMode.Configured => "Configured", ErcMode.Operational or ErcMode.Active => "Operational", _ => "Connected" }); }
     public void SetConfiguration(string state) { Update(() => _configuration = state); }
     public void SetDetectedDevices(IEnumerable<AudioCardModel> cards)
     {

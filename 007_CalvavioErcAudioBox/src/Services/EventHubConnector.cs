@@ -9,7 +9,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Calvavio.CommandInterface.Dtos;
 using Calvavio.ErcBasics.Dtos;
-using Calvavio.ErcBasics.Utilities;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.Logging;
 

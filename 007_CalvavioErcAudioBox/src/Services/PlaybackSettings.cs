@@ -17,7 +17,7 @@ public sealed class PlaybackSettings
     private PlaybackProfile _profile = PlaybackProfile.Stable;
     public PlaybackProfile Profile { get { lock (_gate) return _profile; } }
 
-    public PlaybackSettings(string path)
+    public PlaybackSettings(string path = null)
     {
         _path = path;
         try
