@@ -44,7 +44,7 @@ internal static class UiDiagnostics
                 status.SetIdentity("MB-0123");
                 status.SetConnection(true);
                 status.SetControl("Connected");
-                status.SetCoreMode(ErcMode.Content_Normal);
+                status.SetCoreMode(ErcMode.Operational);
                 status.SetDevices([], true);
                 status.SetConfigured(true);
                 Check(((FrameworkElement)window.FindName("DevicesSection")).Visibility == Visibility.Visible &&

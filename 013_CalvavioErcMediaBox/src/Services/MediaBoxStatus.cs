@@ -44,7 +44,7 @@ public sealed class MediaBoxStatus : ILogEventSink
     public void SetIdentity(string id) => Update(() => _boxId = id);
     public void SetConnection(bool connected) => Update(() => _connected = connected);
     public void SetControl(string state) => Update(() => _control = state);
-    public void SetCoreMode(ErcMode mode) => Update(() => _coreMode = mode == default ? "Connected" : mode.ToString());
+    public void SetCoreMode(ErcMode mode) => Update(() => _coreMode = mode == default ? "Connected" : mode == ErcMode.Active ? "Operational" : mode.ToString());
     public void SetConfigured(bool configured) => Update(() => _configured = configured);
     public void SetDevices(IEnumerable<DtoAudioCardSettings> settings, bool windows) => Update(() => _devices = windows
         ? [new MediaDeviceStatus("Default Windows Audio Device", "Active")]
