@@ -179,6 +179,18 @@ public class ErcCoreApi
             Query(("fileCategory", fileCategory), ("useReleasedConfig", useReleasedConfig), ("creationTimeUtc", creationTimeUtc), ("modifiedTimeUtc", modifiedTimeUtc)),
             Multipart(file), cancellationToken);
 
+    /// <summary>A media file's content (IFileService.GetFile).</summary>
+    public async Task<byte[]> FileGetFileAsync(string fileCategory, bool useReleasedConfig, string fileName, CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_baseUri, "api/File/GetFile" +
+            Query(("fileCategory", fileCategory), ("useReleasedConfig", useReleasedConfig), ("fileName", fileName))));
+        using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw new ApiException("The HTTP status code of the response was not expected (" + (int)response.StatusCode + ").",
+                (int)response.StatusCode, await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false), null);
+        return await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+    }
+
     public Task FileDeleteFilesAsync(string fileCategory, bool useReleasedConfig, IEnumerable<string> fileNames, CancellationToken cancellationToken = default)
         => SendAsync(HttpMethod.Post, "api/File/DeleteFiles" +
             Query(("fileCategory", fileCategory), ("useReleasedConfig", useReleasedConfig)), Json(fileNames.ToArray()), cancellationToken);
