@@ -81,6 +81,9 @@ public class ErcCoreApi
         => SendAsync(HttpMethod.Post, "api/ErcCore/TestCommandSequence" +
             Query(("id", id), ("repeatCount", repeatCount), ("repeatInterval", repeatInterval)), null, cancellationToken);
 
+    public Task<string> GetLogicConfigAsync(CancellationToken cancellationToken = default)
+        => GetAsync<string>("api/ErcCore/GetLogicConfig", cancellationToken);
+
     public Task ApplyDefaultConfigAsync(DtoConfiguration configuration, CancellationToken cancellationToken = default)
         => SendAsync(HttpMethod.Post, "api/ErcCore/ApplyDefaultConfig", Json(configuration), cancellationToken);
 

@@ -6,6 +6,7 @@ namespace Calvavio.ErcBasics.Types
     public enum ActionPerformer
     {
         Player = 0,
-        Automatic = 1
+        Automatic = 1,
+        Actor = 2
     }
 }

@@ -12,6 +12,7 @@ namespace Calvavio.ErcBasics.Types
         Image,
         Media,
         BackgroundImage,
-        BackgroundVideo
+        BackgroundVideo,
+        Light
     }
 }

@@ -9,7 +9,8 @@ namespace Calvavio.ErcBasics.Types
         ElectroMagnetic = 0,
         Mechanical,
         Virtual,
-        Switch
+        Switch,
+        AutoLock
     }
 
 }

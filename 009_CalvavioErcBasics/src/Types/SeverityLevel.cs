@@ -10,6 +10,7 @@ namespace Calvavio.ErcBasics.Types
         Good,
         Normal,
         Warning,
-        Alarm
+        Alarm,
+        Highlight
     }
 }

@@ -94,7 +94,7 @@ private GameInfoModel? Model => DataContext as GameInfoModel;
 
             switch (Model.GameState)
             {
-                case GameState.Init:
+                case GameState.Stopped:
                     // Game initializing - can start game
                     btnStart.IsEnabled = true;
                     btnPauseTime.IsEnabled = false;
@@ -111,7 +111,7 @@ private GameInfoModel? Model => DataContext as GameInfoModel;
                     btnReset.IsEnabled = false;
                     break;
                 case GameState.Running:
-                case GameState.Paused:
+                case GameState.RunningFailed:
                     // Game active - Start disabled, time controls and Reset enabled
                     btnStart.IsEnabled = false;
                     // A game can be Running with the clock neither running nor paused; then Pause
@@ -121,8 +121,8 @@ private GameInfoModel? Model => DataContext as GameInfoModel;
                     btnSubtractTime.IsEnabled = true;
                     btnReset.IsEnabled = true;
                     break;
-                case GameState.Won:
-                case GameState.Lost:
+                case GameState.FinishedSuccess:
+                case GameState.FinishedFailed:
                     // Game complete - only Reset enabled
                     btnStart.IsEnabled = false;
                     btnPauseTime.IsEnabled = false;

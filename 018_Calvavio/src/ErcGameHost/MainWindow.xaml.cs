@@ -893,7 +893,7 @@ namespace Calvavio.ErcGameHost
             {
                 DeviceConnectionState.Connected => Brushes.LightGreen,
                 DeviceConnectionState.Connecting => Brushes.Gold,
-                DeviceConnectionState.Faulted => Brushes.IndianRed,
+                DeviceConnectionState.Failing => Brushes.IndianRed,
                 _ => Brushes.WhiteSmoke
             };
         }

@@ -30,6 +30,20 @@ public sealed class ErcCoreController(ErcCoreService ercCore) : ExtendedControll
     public Task<IActionResult> SetLogicConfig([FromBody] string logicConfiguration) =>
         ExecuteAsync(() => ercCore.SetLogicConfigAsync(logicConfiguration));
 
+    [HttpGet("GetLogicConfig")]
+    [ProducesResponseType(typeof(string), 200)]
+    public IActionResult GetLogicConfig()
+    {
+        try
+        {
+            return Ok(ercCore.GetLogicConfig());
+        }
+        catch (ServiceException ex)
+        {
+            return GetResult(ex);
+        }
+    }
+
     [HttpPost("ApplyDefaultConfig")]
     public IActionResult ApplyDefaultConfig([FromBody] DtoConfiguration configuration) =>
         Execute(() => ercCore.ApplyDefaultConfig(configuration));

@@ -241,6 +241,15 @@ public class ErcCoreService
         }
     }
 
+    /// <summary>The logic configuration the logics run (the Game Host loads it), as XML.</summary>
+    public string GetLogicConfig()
+    {
+        RequireLogics();
+        using var stream = new MemoryStream();
+        LogicConfiguration.Serialize(stream);
+        return System.Text.Encoding.UTF8.GetString(stream.ToArray());
+    }
+
     /// <summary>Stops what runs, loads the released project and starts its modules and logics.</summary>
     public void LoadAndStartSavedConfiguration()
     {

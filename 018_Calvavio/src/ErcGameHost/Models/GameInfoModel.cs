@@ -266,7 +266,7 @@ public class GameInfoModel : INotifyPropertyChanged
     {
         get
         {
-            if (_gameState is GameState.Running or GameState.Pause)
+            if (_gameState is GameState.Running or GameState.RunningFailed)
                 return true;
             else
                 return false;
@@ -533,11 +533,11 @@ public class GameInfoModel : INotifyPropertyChanged
             this.GameCorrectionTimeText = $"{_gameCorrectionTime.Minutes}:{_gameCorrectionTime.Seconds:00}";
             if (_gameCorrectionTime < TimeSpan.Zero)
             {
-                CorrectionTimeIndication = SeverityLevel.Critical;
+                CorrectionTimeIndication = SeverityLevel.Alarm;
             }
             else
             {
-                CorrectionTimeIndication = SeverityLevel.Unknown;
+                CorrectionTimeIndication = SeverityLevel.None;
             }
         }
     }
@@ -622,13 +622,13 @@ public class GameInfoModel : INotifyPropertyChanged
 
         switch (_gameState)
         {
-            case GameState.Pause:
-            case GameState.Failed:
+            case GameState.RunningFailed:
+            case GameState.FinishedFailed:
                 this.StateText = "Failed";
-                this.StateIndication = SeverityLevel.Critical;
+                this.StateIndication = SeverityLevel.Alarm;
                 break;
 
-            case GameState.Success:
+            case GameState.FinishedSuccess:
                 this.StateText = "Success";
                 this.StateIndication = SeverityLevel.Good;
                 break;
@@ -650,7 +650,7 @@ public class GameInfoModel : INotifyPropertyChanged
 
             default:
                 this.StateText = "None";
-                this.StateIndication = SeverityLevel.Unknown;
+                this.StateIndication = SeverityLevel.None;
                 break;
         }
     }

@@ -58,10 +58,10 @@ namespace Calvavio.ErcGameHost.Models
             // list (null becomes empty), only Combined keeps media, and explanation and task id
             // are always kept.
             Type = cfgHint.GetEffectiveType();
-            _textList = Type == HintType.Text || Type == HintType.Combined ? cfgHint.TextList ?? [] : [];
-            _videoFile = Type == HintType.Combined ? cfgHint.VideoFileName : null;
-            _imageFile = Type == HintType.Combined ? cfgHint.ImageFileName : null;
-            _audioFile = Type == HintType.Combined ? cfgHint.AudioFileName : null;
+            _textList = Type == HintType.Text || Type == HintType.Media ? cfgHint.TextList ?? [] : [];
+            _videoFile = Type == HintType.Media ? cfgHint.VideoFileName : null;
+            _imageFile = Type == HintType.Media ? cfgHint.ImageFileName : null;
+            _audioFile = Type == HintType.Media ? cfgHint.AudioFileName : null;
             _explanation = cfgHint.Explanation;
             _relatedTaskId = cfgHint.RelatedTaskId;
 

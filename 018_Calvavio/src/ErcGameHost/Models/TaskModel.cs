@@ -2,7 +2,6 @@ using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcGameHost.Device;
-using Calvavio.ErcGameHost.Recorder;
 using Calvavio.ErcGameHost.Services;
 using System;
 using System.ComponentModel;
@@ -78,11 +77,11 @@ namespace Calvavio.ErcGameHost.Models
         private readonly ICollectionView _outputStatusList;
         public ICollectionView InputStatusList => _inputStatusList;
         public ICollectionView OutputStatusList => _outputStatusList;
-        public bool IsSwitchable => PresentationType == PresentationType.Door || PresentationType == PresentationType.OnOffSwitch;
+        public bool IsSwitchable => PresentationType == PresentationType.Lock || PresentationType == PresentationType.Switch;
         /// <summary>
         /// Door feedback exists only for doors that name an input whose status can be looked up.
         /// </summary>
-        public bool HasDoorFeedback => PresentationType == PresentationType.Door && !string.IsNullOrWhiteSpace(_inputId);
+        public bool HasDoorFeedback => PresentationType == PresentationType.Lock && !string.IsNullOrWhiteSpace(_inputId);
         /// <summary>
         /// A missing view counts as empty, so only tasks with at least one matched monitoring
         /// object show a monitor.
@@ -122,10 +121,10 @@ namespace Calvavio.ErcGameHost.Models
             // Only action and toggle buttons can require manual completion; the flag is ignored
             // for other presentation types.
             ManualCompletionRequired =
-                (lc.PresentationType == PresentationType.ActionButton ||
-                 lc.PresentationType == PresentationType.ToggleButton) &&
+                (lc.PresentationType == PresentationType.Action ||
+                 lc.PresentationType == PresentationType.Operation) &&
                 lc.ManualCompletion;
-            IsActorOrGameHostAction = lc.PresentationType == PresentationType.ActionButton &&
+            IsActorOrGameHostAction = lc.PresentationType == PresentationType.Action &&
                                       lc.ActionPerformedBy == ActionPerformer.Actor;
             ConfirmationInstruction = string.IsNullOrWhiteSpace(lc.ConfirmationInstruction)
                 ? "Needs manual completion"
@@ -146,14 +145,14 @@ namespace Calvavio.ErcGameHost.Models
             _inputStatusList = new ListCollectionView(RoomManager.Instance.Model.StatusList)
             {
                 Filter = item => item is StatusModel status &&
-                    status.ResourceType != ResourceType.Out &&
+                    status.ResourceType != ResourceType.Output &&
                     monitoringObjects.Contains(status.Id)
             };
             _inputStatusList.SortDescriptions.Add(idSort);
             _outputStatusList = new ListCollectionView(RoomManager.Instance.Model.StatusList)
             {
                 Filter = item => item is StatusModel status &&
-                    status.ResourceType == ResourceType.Out &&
+                    status.ResourceType == ResourceType.Output &&
                     monitoringObjects.Contains(status.Id)
             };
             _outputStatusList.SortDescriptions.Add(idSort);
@@ -192,7 +191,7 @@ namespace Calvavio.ErcGameHost.Models
         {
             // A task that is running or completed always counts as on the route, whatever was
             // assigned, so it cannot be hidden mid-play.
-            get => _isOnPlayableRoute || TaskState is TaskState.Running or TaskState.Completed;
+            get => _isOnPlayableRoute || TaskState is TaskState.Active or TaskState.Completed;
             set
             {
                 if (_isOnPlayableRoute != value)
@@ -214,11 +213,11 @@ namespace Calvavio.ErcGameHost.Models
                     // The derived route flag depends on the state, so it is re-announced here as
                     // well.
                     NotifyPropertyChanged(nameof(IsOnPlayableRoute));
-                    if (_taskState == TaskState.Running)
+                    if (_taskState == TaskState.Active)
                     {
                         StatusShowing = true; // immediately show status during running
                     }
-                    else if (_taskState == TaskState.Ready)
+                    else if (_taskState == TaskState.Inactive)
                     {
                         StatusShowing = false;
                     }
@@ -308,22 +307,22 @@ namespace Calvavio.ErcGameHost.Models
         {
             ShowsActive = false;
             FunctionAvailabilityType functionAvailability = FunctionAvailabilityType.None;
-            if (PresentationType is PresentationType.Door or PresentationType.Start or PresentationType.OnOffSwitch)
+            if (PresentationType is PresentationType.Lock or PresentationType.Trigger or PresentationType.Switch)
             {
                 // Doors, start and switches follow their configured show-when-running and
                 // show-when-stopped flags.
                 IsVisible = GameService.Instance.GameIsRunning ? ShowsWhenRunning : ShowsWhenStopped;
             }
-            if (PresentationType is PresentationType.ActionButton or PresentationType.ToggleButton or PresentationType.Tableau or PresentationType.Milestone)
+            if (PresentationType is PresentationType.Action or PresentationType.Operation or PresentationType.Puzzle or PresentationType.Experience)
             {
                 IsVisible = IsOnPlayableRoute;
             }
-            if (PresentationType == PresentationType.Start)
+            if (PresentationType == PresentationType.Trigger)
             {
                 ShowsActive = true;
                 functionAvailability = FunctionAvailabilityType.Start;
             }
-            else if (PresentationType == PresentationType.Door)
+            else if (PresentationType == PresentationType.Lock)
             {
                 ShowsActive = true;
                 if (IsOn)
@@ -339,7 +338,7 @@ namespace Calvavio.ErcGameHost.Models
                     functionAvailability = FunctionAvailabilityType.Close;
                 }
             }
-            else if (PresentationType == PresentationType.OnOffSwitch)
+            else if (PresentationType == PresentationType.Switch)
             {
                 ShowsActive = true;
                 if (IsOn)
@@ -355,30 +354,30 @@ namespace Calvavio.ErcGameHost.Models
             {
                 // Test controls are available only while the game is stopped, override is on, and
                 // the task is a toggle, action or tableau; milestones are excluded.
-                if (GameService.Instance.GameIsStopped && _progressOverrideEnabled && PresentationType is PresentationType.ToggleButton or PresentationType.ActionButton or PresentationType.Tableau)
+                if (GameService.Instance.GameIsStopped && _progressOverrideEnabled && PresentationType is PresentationType.Operation or PresentationType.Action or PresentationType.Puzzle)
                 {
-                    ShowsActive = TaskState == TaskState.Running;
+                    ShowsActive = TaskState == TaskState.Active;
                     functionAvailability = TaskState switch
                     {
-                        TaskState.Ready or TaskState.Stopped => FunctionAvailabilityType.Test,
-                        TaskState.Running => FunctionAvailabilityType.CompleteAndReset,
+                        TaskState.Inactive or TaskState.Unready => FunctionAvailabilityType.Test,
+                        TaskState.Active => FunctionAvailabilityType.CompleteAndReset,
                         TaskState.Completed => FunctionAvailabilityType.Reset,
                         _ => FunctionAvailabilityType.None
                     };
                 }
                 else if (GameService.Instance.GameIsRunning)
                 {
-                    ShowsActive = TaskState == TaskState.Running;
+                    ShowsActive = TaskState == TaskState.Active;
                     // With override on during play, the operator may step a task through any
                     // state; without override, only a running task that needs manual completion
                     // can be completed.
                     if (_progressOverrideEnabled)
                     {
-                        if (TaskState == TaskState.Ready)
+                        if (TaskState == TaskState.Inactive)
                         {
                             functionAvailability = FunctionAvailabilityType.Activate;
                         }
-                        else if (TaskState == TaskState.Running)
+                        else if (TaskState == TaskState.Active)
                         {
                             functionAvailability = FunctionAvailabilityType.CompleteAndReset;
                         }
@@ -387,7 +386,7 @@ namespace Calvavio.ErcGameHost.Models
                             functionAvailability = FunctionAvailabilityType.Reset;
                         }
                     }
-                    else if (TaskState == TaskState.Running && ManualCompletionRequired)
+                    else if (TaskState == TaskState.Active && ManualCompletionRequired)
                     {
                         functionAvailability = FunctionAvailabilityType.Complete;
                     }
@@ -398,8 +397,8 @@ namespace Calvavio.ErcGameHost.Models
             // recalculation.
             NotifyPropertyChanged(nameof(CanResetTest));
             // Tableaus count as resettable only while the game is stopped.
-            bool isManualResettable = PresentationType is PresentationType.ActionButton or PresentationType.ToggleButton ||
-                (GameService.Instance.GameIsStopped && PresentationType == PresentationType.Tableau);
+            bool isManualResettable = PresentationType is PresentationType.Action or PresentationType.Operation ||
+                (GameService.Instance.GameIsStopped && PresentationType == PresentationType.Puzzle);
             CanComplete = isManualResettable &&
                 (functionAvailability == FunctionAvailabilityType.Complete ||
                  functionAvailability == FunctionAvailabilityType.CompleteAndReset);
@@ -407,7 +406,7 @@ namespace Calvavio.ErcGameHost.Models
             // the complete-and-reset action.
             CanSoftComplete = isManualResettable &&
                 _progressOverrideEnabled &&
-                TaskState == TaskState.Running &&
+                TaskState == TaskState.Active &&
                 functionAvailability == FunctionAvailabilityType.CompleteAndReset;
         }
 

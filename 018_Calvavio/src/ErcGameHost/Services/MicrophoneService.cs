@@ -56,7 +56,7 @@ internal sealed class MicrophoneService
     /// (order 3) open gives B's destinations, then A's, then general ones.
     /// </summary>
     private CfgMicrophoneDestination[] GetAvailableDestinations(DtoPresentationGroupState[] groups) =>
-        !_hasInput ? Array.Empty<CfgMicrophoneDestination>() : groups.Where(group => !string.IsNullOrEmpty(group.GroupId) && group.State == Calvavio.ErcBasics.Types.PresentationGroupState.Open).OrderByDescending(group => group.ActivationOrder)
+        !_hasInput ? Array.Empty<CfgMicrophoneDestination>() : groups.Where(group => !string.IsNullOrEmpty(group.GroupId) && group.State == Calvavio.ErcBasics.Types.PresentationGroupState.Active).OrderByDescending(group => group.ActivationOrder)
             .Select(group => group.GroupId).Append("")
             .SelectMany(groupId => _destinations.Where(destination => (destination.GroupId ?? "") == groupId && !string.IsNullOrEmpty(destination.AudioPlayerChannel))).ToArray();
 

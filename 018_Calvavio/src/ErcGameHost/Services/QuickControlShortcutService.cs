@@ -51,7 +51,7 @@ namespace Calvavio.ErcGameHost.Services
             _shortcuts.Clear();
             foreach (var quickControl in quickControls ?? Array.Empty<CfgQuickControl>())
             {
-                if (quickControl?.Trigger?.TriggerType != QuickControlTriggerType.Keyboard)
+                if (quickControl?.Trigger?.TriggerType != QuickControlTriggerType.KeyboardShortcut)
                 {
                     continue;
                 }
@@ -125,19 +125,19 @@ namespace Calvavio.ErcGameHost.Services
                 return true;
             }
 
-            if (quickControl.Command?.CommandType == QuickControlCommandType.GameHostControl)
+            if (quickControl.Command?.CommandType == QuickControlCommandType.GameHost)
             {
                 if (quickControl.Command.IsMicrophoneHold)
                 {
                     var control = quickControl.Command.GameHostControl;
                     // The selected-routing control takes its target from the main window at press
                     // time. Other controls use the configured destination.
-                    var destination = control == GameHostControl.ControlMicrophoneSelectedRoutingOn
+                    var destination = control == GameHostControl.HoldSelectedMicrophoneRouting
                         ? (Application.Current?.MainWindow as MainWindow)?.SelectedRoutingForHold
                         : quickControl.Command.MicrophoneDestinationId;
                     // Room-on needs no destination and sends null. The other hold controls do
                     // nothing without one.
-                    if (control != GameHostControl.ControlMicrophoneRoomOn && string.IsNullOrEmpty(destination))
+                    if (control != GameHostControl.StartMicrophoneToSelectedPaInterface && string.IsNullOrEmpty(destination))
                     {
                         return true;
                     }
@@ -147,7 +147,7 @@ namespace Calvavio.ErcGameHost.Services
                     // repeats send no extra "on" and the new id is dropped.
                     if (_microphonePresses.TryAdd(key, pressId))
                     {
-                        MicrophoneService.Instance.SendAsync(control == GameHostControl.ControlMicrophoneRoomOn ? null : destination, true, pressId);
+                        MicrophoneService.Instance.SendAsync(control == GameHostControl.StartMicrophoneToSelectedPaInterface ? null : destination, true, pressId);
                     }
 
                     return true;

@@ -1,0 +1,92 @@
+/*
+ * The Game Host's connection to one core server: its REST client (ErcCoreApi) and its hub
+ * connector. Core servers are found by the UDP discovery (ErcConnectorService); the preferences
+ * pick one of them by computer name.
+ */
+using System.Net;
+using System.Net.Http;
+using Microsoft.Extensions.Configuration;
+using Calvavio.ErcBasicsUi.Models;
+using Calvavio.ErcCoreWebClient;
+using Calvavio.ExternalUdpInterface;
+using Calvavio.Logging;
+using Serilog;
+
+namespace Calvavio.ErcGameHost.CoreConnection;
+
+internal class ConnectionService
+{
+    private static ConnectionService? _instance;
+
+    internal static ConnectionService Instance => _instance ??= new ConnectionService();
+
+    private readonly ErcConnectorService _ercConnector;
+
+    private ConnectionService()
+    {
+        // The discovery asks at the configured address ("Core:DiscoveryAddress" and
+        // "Core:DiscoveryPort"), else where ErcConnectorService asks by default.
+        var settings = RoomManager.Settings;
+        IPEndPoint? discovery = IPAddress.TryParse(settings["Core:DiscoveryAddress"], out var address)
+            ? new IPEndPoint(address, settings.GetValue("Core:DiscoveryPort", 50101))
+            : null;
+        _ercConnector = new ErcConnectorService(new ErcLogger(), discovery);
+    }
+
+    public ErcConnectorModel ErcConnectorModel => _ercConnector.Model;
+
+    public LicenseModel LicenseModel { get; } = new();
+
+    public EventHubConnector? ConnectionHubConnector { get; private set; }
+
+    public ErcCoreApi? ErcCoreApi { get; private set; }
+
+    internal void StartDiscovery() => _ercConnector.StartListening();
+
+    /// <summary>
+    /// Connects to the core at baseUrl ("http://host:port/"): the REST client first, then the hub,
+    /// where the Game Host joins the game controllers' group and asks for the current state.
+    /// Returns false when the core cannot be reached.
+    /// </summary>
+    internal async Task<bool> ConnectAsync(string baseUrl)
+    {
+        await DisconnectAsync();
+        try
+        {
+            var api = new ErcCoreApi(baseUrl, new HttpClient());
+            await api.GetStatusAsync();
+            var connector = new EventHubConnector(api.BaseUrl + "EventHub");
+            await connector.StartAsync();
+            ErcCoreApi = api;
+            ConnectionHubConnector = connector;
+            await connector.JoinGroup("GameControllers");
+            await connector.RequestErcStatus();
+            await connector.RequestGameInfo();
+            await connector.RequestTaskStatus();
+            await connector.RequestDataPoints();
+            try
+            {
+                LicenseModel.UpdateFromDto(await api.GetLicenseInfoAsync());
+            }
+            catch (Exception ex)
+            {
+                Log.Warning("License info not available: {Message}", ex.Message);
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Exception connecting to the core at {BaseUrl}.", baseUrl);
+            return false;
+        }
+    }
+
+    internal async Task DisconnectAsync()
+    {
+        var connector = ConnectionHubConnector;
+        ConnectionHubConnector = null;
+        ErcCoreApi = null;
+        if (connector != null)
+            await connector.StopAsync();
+    }
+}
