@@ -1,10 +1,8 @@
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.CoreConnection;
 using Calvavio.ErcDesigner.DataModels;
-using Calvavio.ErcDesigner.Dialogs;
 using Calvavio.ErcDesigner.EditorDialogs;
 using Calvavio.ErcDesigner.Helpers;
-using Calvavio.ErcDesigner.Media;
 using Calvavio.ErcDesigner.Types;
 using Calvavio.ErcDesigner.ViewModels;
 using Calvavio.ErcLanguage;

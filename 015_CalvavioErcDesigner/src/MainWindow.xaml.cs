@@ -17,7 +17,6 @@ using Calvavio.ErcDesigner.Helpers;
 using Calvavio.ErcDesigner.Services.Cloud;
 using Calvavio.ErcDesigner.CoreConnection;
 using Calvavio.ErcDesigner.ViewModels;
-using Calvavio.ErcDesigner.ViewModels.Logic;
 using Calvavio.Logging;
 
 namespace Calvavio.ErcDesigner

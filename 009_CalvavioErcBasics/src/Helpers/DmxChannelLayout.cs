@@ -70,10 +70,10 @@ public static class DmxChannelLayout
     /// <summary>
     /// Returns the first free zero-based address after all entries, or 0 for an empty sequence.
     /// </summary>
-    public static int Span(IEnumerable<CfgDmxChannelDefinition> entries) =>
+    public static int Span(this IEnumerable<CfgDmxChannelDefinition> entries) =>
         entries.Select(e => e.Offset + e.Span).DefaultIfEmpty(0).Max();
 
-    public static void Validate(IEnumerable<CfgDmxChannelDefinition> definitions)
+    public static void Validate(this IEnumerable<CfgDmxChannelDefinition> definitions)
     {
         // Names must be unique regardless of case.
         HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);

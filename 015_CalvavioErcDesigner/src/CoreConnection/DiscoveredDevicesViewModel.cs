@@ -1,6 +1,5 @@
 using Calvavio.ErcBasicsUi.Helpers;
 using Calvavio.ErcBasics.Helpers;
-using Calvavio.ErcBasics.Messages;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcPrimitives.Types;

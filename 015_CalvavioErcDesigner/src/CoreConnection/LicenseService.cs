@@ -1,4 +1,3 @@
-using Calvavio.ErcBasicsUi.CoreConnection;
 using Calvavio.ErcBasicsUi.Helpers;
 using Calvavio.ErcBasicsUi.Models;
 using Calvavio.ErcCoreWebClient;

@@ -1,4 +1,3 @@
-using Calvavio.ErcBasics.Serializable;
 using Calvavio.ErcBasics.Types;
 using Calvavio.Logging;
 

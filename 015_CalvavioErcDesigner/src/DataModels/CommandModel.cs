@@ -24,7 +24,6 @@ using Calvavio.ErcBasics;
 using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcBasicsUi.Converters;
-using Calvavio.ErcDesigner.CommandLibrary;
 using Calvavio.ErcDesigner.Helpers;
 using Calvavio.ErcDesigner.Services;
 using Calvavio.ErcPrimitives.Helpers;

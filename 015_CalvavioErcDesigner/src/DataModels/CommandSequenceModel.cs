@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Data;
 using Calvavio.ErcBasics;
-using Calvavio.ErcBasics.Scenario;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.CoreConnection;
 using Calvavio.ErcDesigner.Helpers;

@@ -1,3 +1,4 @@
+using Calvavio.ErcDesigner.ViewModels;
 /*
  * Holds one configured device for the designer and keeps its derived state in step with the shared
  * connection service. Flags based on the device type decide which editors apply. The address and
@@ -17,8 +18,6 @@ using System.Windows;
 using System.Windows.Data;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcPrimitives.Types;
-using Calvavio.ErcDesigner.ApiModels;
-using Calvavio.ErcDesigner.Commands;
 using Calvavio.ErcDesigner.CoreConnection;
 using Calvavio.ErcDesigner.EditorDialogs;
 using Calvavio.ErcDesigner.Helpers;

@@ -1,4 +1,3 @@
-using Calvavio.ErcBasics.Models;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,6 +1,5 @@
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Helpers;
-using Calvavio.ErcBasics.Models;
 using System;
 using System.ComponentModel;
 using System.Linq;

@@ -17,7 +17,6 @@ using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcDesigner.CoreConnection;
-using Calvavio.ErcDesigner.Models;
 using Calvavio.ErcBasics.Types;
 using Calvavio.Logging;
 

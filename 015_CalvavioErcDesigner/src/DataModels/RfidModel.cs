@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Types;
-using Calvavio.ErcDesigner.Infrastructures;
-using Calvavio.ErcPrimitives.Attributes;
 
 namespace Calvavio.ErcDesigner.DataModels
 {

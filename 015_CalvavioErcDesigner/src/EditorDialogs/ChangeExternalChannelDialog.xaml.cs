@@ -3,7 +3,6 @@ namespace Calvavio.ErcDesigner.EditorDialogs
 	using System.Windows;
 
 	using Helpers;
-	using Helpers.MvvmFramework;
 
 	using Calvavio.ErcDesigner.ViewModels;
 

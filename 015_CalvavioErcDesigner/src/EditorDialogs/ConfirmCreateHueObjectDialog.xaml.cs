@@ -1,3 +1,4 @@
+using Calvavio.ErcDesigner.ViewModels;
 using System.Windows;
 using Calvavio.ErcDesigner.CoreConnection;
 

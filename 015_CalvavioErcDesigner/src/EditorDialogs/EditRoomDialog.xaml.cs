@@ -1,4 +1,3 @@
-using Calvavio.ErcDesigner.Configs;
 using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcDesigner.ViewModels;
 using Calvavio.ErcDesigner.Helpers;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
-using Calvavio.ErcDesigner.Enums;
 using Calvavio.ErcDesigner.Helpers;
 using Calvavio.ErcDesigner.ViewModels;
 

@@ -1,13 +1,8 @@
 using System.Windows;
 using Calvavio.ErcBasics.Helpers;
-using Calvavio.ErcBasics.Managers;
-using Calvavio.ErcBasics.ModelInterfaces;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcDesigner.Helpers;
-using Calvavio.ErcDesigner.Models;
-using Calvavio.ErcDesigner.MonitorServices;
-using Calvavio.ErcDesigner.UserInterfaces;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Docking;
 using Telerik.Windows.Controls.RichTextBoxUI;

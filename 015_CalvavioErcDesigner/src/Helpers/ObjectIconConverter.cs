@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Media;
 using System.Globalization;
 using System.Linq;
 using Calvavio.ErcBasics.Types;

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Media;
 using Calvavio.ErcBasics.Dtos;
 
 namespace Calvavio.ErcDesigner.Helpers;

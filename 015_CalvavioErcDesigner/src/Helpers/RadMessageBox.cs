@@ -1,10 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
 using Telerik.Windows.Controls;
 
 namespace Calvavio.ErcDesigner.Helpers;
 
 internal static class RadMessageBox
 {
-    public static MessageBoxResult Show(string message, MessageBoxButton button,
+    public static MessageBoxResult Show(string message, MessageBoxButton button = MessageBoxButton.OK,
         bool scrollable = false)
     {
         MessageBoxResult messageBoxResult = MessageBoxResult.None;

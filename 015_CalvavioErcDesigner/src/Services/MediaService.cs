@@ -83,6 +83,26 @@ namespace Calvavio.ErcDesigner.Services
             return Task.Run(() => GetCachedFileDurationAsync(filePath));
         }
 
+        private static Task<TimeSpan> GetCachedFileDurationAsync(string filePath)
+        {
+            var info = new FileInfo(filePath);
+            if (!info.Exists)
+            {
+                return AnalyzeDurationAsync(filePath);
+            }
+
+            var key = (filePath, info.Length, info.LastWriteTimeUtc.Ticks);
+            lock (DurationCacheLock)
+            {
+                if (!DurationCache.TryGetValue(key, out Task<TimeSpan>? task))
+                {
+                    task = AnalyzeDurationAsync(filePath);
+                    DurationCache[key] = task;
+                }
+                return task;
+            }
+        }
+
         private static async Task<TimeSpan> AnalyzeDurationAsync(string filePath)
         {
             // The slot is released in finally, so a failing analysis cannot use one up.

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using Calvavio.ErcBasics.Common;
 using Calvavio.ErcBasicsUi.Helpers;
 using Calvavio.ErcBasicsUi.Types;
 using Calvavio.ErcCoreWebClient;

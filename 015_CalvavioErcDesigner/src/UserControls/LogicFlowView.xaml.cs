@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Calvavio.ErcBasics.Conditions;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcDesigner.EditorDialogs;

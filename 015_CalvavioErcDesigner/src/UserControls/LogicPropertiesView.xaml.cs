@@ -1,6 +1,5 @@
 using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcDesigner.EditorDialogs;
-using Calvavio.ErcDesigner.Extensions;
 using Calvavio.ErcDesigner.Services;
 using Calvavio.ErcDesigner.ViewModels;
 using System;

@@ -8,15 +8,6 @@ using Telerik.Windows.Controls;
 
 namespace Calvavio.ErcDesigner.UserControls;
 
-public class ObjectPickerObjectEventArgs : System.EventArgs
-{
-    public ObjectPickerObjectEventArgs(object? item)
-    {
-        Item = item;
-    }
-    public object? Item { get; }
-}
-
 /// <summary>
 /// Interaction logic for ObjectPickerControl.xaml
 /// </summary>

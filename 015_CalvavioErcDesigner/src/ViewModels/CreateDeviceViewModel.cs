@@ -1,6 +1,5 @@
 using Calvavio.ErcDesigner.CoreConnection;
 using Calvavio.ErcDesigner.DataModels;
-using Calvavio.ErcDesigner.Resources.Texts;
 using Calvavio.ErcDesigner.Helpers;
 using Calvavio.ErcDesigner.Services;
 using Calvavio.ErcPrimitives.Types;

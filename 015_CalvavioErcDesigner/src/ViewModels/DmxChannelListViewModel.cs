@@ -32,6 +32,9 @@ public class DmxChannelListViewModel : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler PropertyChanged;
 
+    protected void RaisePropertyChanged(string propertyName) =>
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
     public string OriginalName(CfgDmxChannelDefinition entry) =>
         _originalNames.GetValueOrDefault(entry);
 

@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Types;
-using Calvavio.ErcDesigner.Consts;
 using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcDesigner.Services;
 

@@ -1,9 +1,7 @@
 using System.Text.Json;
-using Calvavio.ErcBasics.Constants;
 using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcBasicsUi.Helpers;
-using Calvavio.ErcBasicsUi.Modules;
 using Calvavio.ErcBasicsUi.Types;
 using Calvavio.ErcDesigner.DataModels;
 using Telerik.Windows.Controls;
@@ -11,12 +9,9 @@ using Telerik.Windows.Controls.Docking;
 using Calvavio.ErcDesigner.Helpers;
 using Calvavio.ErcDesigner.Services;
 using Calvavio.ErcDesigner.Services.AISupport;
-using Calvavio.ErcDesigner.Services.AISupport.Logging;
 using Calvavio.ErcDesigner.Services.AISupport.Tools;
 using Calvavio.ErcDesigner.Services.AISupport.Workflow;
 using Calvavio.ErcDesigner.ViewModels;
-using Calvavio.ErcDesigner.Views;
-using Calvavio.ErcDesigner.Views.LogicComponents;
 using SC = System.Collections;
 
 namespace Calvavio.ErcDesigner.Services.AISupport;

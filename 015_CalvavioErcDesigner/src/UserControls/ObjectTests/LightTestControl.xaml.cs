@@ -4,7 +4,6 @@
  */
 using System.Windows;
 using Calvavio.ErcDesigner.DataModels;
-using Calvavio.ErcDesigner.UserControls.ObjectMimics;
 
 namespace Calvavio.ErcDesigner.UserControls.ObjectTests;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using Calvavio.ErcDesigner.Domain;
-using Calvavio.ErcDesigner.Infrastructure;
-using Calvavio.ErcDesigner.Services.AiWorkspace;
 
 namespace Calvavio.ErcDesigner.Services.AISupport.Tools
 {

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Calvavio.ErcDesigner.SettingsContext;
 
 namespace Calvavio.ErcDesigner.Services.AISupport.Workflow
 {

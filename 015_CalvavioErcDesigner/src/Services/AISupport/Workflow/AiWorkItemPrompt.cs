@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using Calvavio.ErcDesigner.Infrastructure;
 
 namespace Calvavio.ErcDesigner.Services.AISupport.Workflow
 {
