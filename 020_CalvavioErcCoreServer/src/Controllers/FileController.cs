@@ -15,6 +15,19 @@ public sealed class FileController(IFileService fileService) : ExtendedControlle
     public IActionResult GetFileInfoList(FileCategory fileCategory, bool useReleasedConfig) =>
         Ok(fileService.GetFileInfoList(fileCategory, useReleasedConfig));
 
+    [HttpGet("GetFile")]
+    public IActionResult GetFile(FileCategory fileCategory, bool useReleasedConfig, string fileName)
+    {
+        try
+        {
+            return File(fileService.GetFile(fileCategory, useReleasedConfig, fileName), "application/octet-stream");
+        }
+        catch (ServiceException ex)
+        {
+            return GetResult(ex);
+        }
+    }
+
     [HttpPost("UploadFile")]
     [DisableRequestSizeLimit]
     [RequestFormLimits(MultipartBodyLengthLimit = long.MaxValue)]

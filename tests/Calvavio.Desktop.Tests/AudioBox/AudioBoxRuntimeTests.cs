@@ -3,8 +3,12 @@ using Calvavio.ErcAudioBox;
 using Calvavio.ErcAudioBox.AudioCore;
 using Calvavio.ErcAudioBox.Services;
 using Calvavio.ErcBasics.Config;
+using Calvavio.ErcBasics.Dtos;
+using Calvavio.ErcBasics.Types;
+using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcPrimitives.Types;
 using Calvavio.Tests.CoreServer;
+using NAudio.Wave;
 
 namespace Calvavio.Desktop.Tests.AudioBox;
 
@@ -39,6 +43,109 @@ public class AudioBoxRuntimeTests
 
         stop.Cancel();
         Assert.Equal(0, await runtime);
+    }
+
+    [Fact]
+    public async Task APlayCommandPlaysTheFileFromTheCoreOnThePlayersOutput()
+    {
+        await using var room = new Room();
+        await room.StartAsync();
+        await room.Hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "MusicPlayer", nameof(CommandType.MediaPlay), new[] { DtoTypedAttribute.FromValue("MediaFile", "tone.wav") });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Contains("Play\tCard1\t0\ttone.wav\t1")), "the file playing on output 1");
+    }
+
+    [Fact]
+    public async Task TheMuteOverrideSilencesAllButTheExceptedPlayers()
+    {
+        await using var room = new Room();
+        await room.StartAsync();
+        foreach (var player in new[] { "MusicPlayer", "AlarmPlayer" })
+            await room.Hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, player, nameof(CommandType.MediaPlay), new[] { DtoTypedAttribute.FromValue("MediaFile", "tone.wav") });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Count(l => l.StartsWith("Play\t")) == 2), "both players playing");
+
+        await room.Hub.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "VisualTaskManager", nameof(ActionType.TaskActivate),
+            new[] { DtoTypedAttribute.FromValue("TaskId", "System.AudioMuteOverride") });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Contains("Volume\tCard1\t0\ttone.wav\t0")), "the music muted");
+        await Task.Delay(300);
+        Assert.DoesNotContain(room.Lines(), l => l.StartsWith("Volume\tCard1\t1\t"));
+    }
+
+    /// <summary>
+    /// The runtime on its card "Card1" (two outputs) serving a running room whose players Music and
+    /// Alarm play on outputs 1 and 2; the Alarm's actuator is excepted from the audio mute. The
+    /// core holds a 20 s WAV "tone.wav" in the Audio files; the card records to a file.
+    /// </summary>
+    private sealed class Room : IAsyncDisposable
+    {
+        private readonly ErcBoxStandIn _box = new("AB01", (byte)DeviceType.CalvavioAudioBox);
+        private readonly CancellationTokenSource _stop = new();
+        private readonly string _record = Path.Combine(Directory.CreateTempSubdirectory("audiobox-").FullName, "card.txt");
+        private CoreServerHost? _core;
+        private Task<int>? _runtime;
+
+        public TestHubConnector Hub { get; private set; } = null!;
+
+        public async Task StartAsync()
+        {
+            var core = _core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = _box.Port.ToString() });
+            var wav = new MemoryStream();
+            using (var writer = new WaveFileWriter(wav, new WaveFormat(8000, 16, 1)))
+                writer.Write(new byte[320000], 0, 320000);
+            await core.Api.FileUploadFileAsync("Audio", false, 0, 0, new FileParameter(new MemoryStream(wav.ToArray()), "tone.wav", "audio/wav"));
+
+            var status = new AudioBoxStatus(new PlaybackSettings());
+            var folder = Path.GetDirectoryName(_record)!;
+            _runtime = Program.RunAsync([$"--Core:Url={core.BaseUrl}", "--DeviceId=Audio1", "--AudioStartup:DetectionDelaySeconds=0",
+                "--AudioCards=Card1:2", $"--AudioOutput:RecordFile={_record}", $"--Logging:Directory={folder}",
+                $"--Media:Directory={Path.Combine(folder, "media")}"], status, _stop.Token);
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.OperationalState == "Connected"), "the connection to the core");
+
+            await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
+            {
+                Devices = [new CfgDevice
+                {
+                    Id = "Audio1", Type = DeviceType.CalvavioAudioBox, HardwareId = "AB01",
+                    AudioCards = [new CfgAudioCardSettings { AudioCardId = "Card1", MasterVolume = 100 }],
+                    Channels = [Player(1, "Music"), Player(2, "Alarm")]
+                }],
+                ExternalObjects = [new CfgExternalObject { Id = "MusicPlayer", DeviceId = "Audio1", ChannelId = 1, ObjectType = SmartObjectType.AudioPlayer },
+                    new CfgExternalObject { Id = "AlarmPlayer", DeviceId = "Audio1", ChannelId = 2, ObjectType = SmartObjectType.AudioPlayer }],
+                Actuators = [new CfgActuator { Id = "AlarmActuator", DeviceId = "Audio1", ChannelId = 2 }]
+            }));
+            await core.Api.StartModulesAsync();
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.Configuration == "Gereed"), "the box configured");
+            await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration
+            {
+                Languages = ["English"],
+                EmergencyOutputs = new() { AudioMuteExcludedPlayers = ["AlarmActuator"], AudioMuteOverrideVisibility = new() }
+            }));
+            await core.Api.StartLogicsAsync();
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.OperationalState == "Operational"), "the core's active mode");
+            Hub = await core.ConnectAsync();
+        }
+
+        private static CfgDeviceChannel Player(int id, string name) => new()
+        {
+            Id = id, Address = id, ExternalObjectName = name, ResourceType = ResourceType.SmartObject,
+            AudioOutputSettingsList = [new CfgAudioOutputSettings { AudioCardId = "Card1", AudioOutputs = [new CfgAudioOutputRouting { OutputNumber = id }] }]
+        };
+
+        /// <summary>The card's record so far (the card appends to it while this reads).</summary>
+        public string[] Lines()
+        {
+            if (!File.Exists(_record)) return [];
+            using var reader = new StreamReader(new FileStream(_record, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd().Split(Environment.NewLine);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _stop.Cancel();
+            if (_runtime is not null) Assert.Equal(0, await _runtime);
+            if (Hub is not null) await Hub.DisposeAsync();
+            if (_core is not null) await _core.DisposeAsync();
+            _box.Dispose();
+        }
     }
 
     [Fact]
