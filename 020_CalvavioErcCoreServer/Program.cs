@@ -5,6 +5,7 @@ using Calvavio.ErcCoreServer.NodeRed;
 using Calvavio.ErcCoreServer.Services;
 using Calvavio.ErcLogics;
 using Calvavio.Logging;
+using Microsoft.AspNetCore.DataProtection;
 using Serilog;
 
 namespace Calvavio.ErcCoreServer;
@@ -59,6 +60,11 @@ public static class Program
         builder.Services.AddSingleton<IMqttMessageRouter, MqttMessageRouter>();
         builder.Services.AddSingleton<ErcCoreService>();
         builder.Services.AddSingleton<LicenseService>();
+        builder.Services.AddHttpClient<ILicenseSigningApiClient, LicenseSigningApiClient>(http => http.BaseAddress = new Uri((builder.Configuration["LicenseManager:ServerUrl"] ?? "").TrimEnd('/') + "/"));
+        builder.Services.Configure<CloudAuthOptions>(builder.Configuration.GetSection("CloudAuth"));
+        builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(BasicInfo.StorageBasePath, BasicInfo.CoreConfigDir, "DataProtectionKeys")));
+        builder.Services.AddSingleton(sp => ActivatorUtilities.CreateInstance<CloudAuthService>(sp, sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(CloudAuthService))));
+        builder.Services.AddHostedService<CloudHeartbeatService>();
         builder.Services.AddSingleton<SettingsService>();
         builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
         builder.Services.AddSingleton<ILogService, LogService>();

@@ -1248,7 +1248,7 @@ public sealed class CloudAuthService
     }
 
     private static bool IsGameActive(DtoGameInfo? gameInfo) =>
-        gameInfo?.GameState is GameState.Running or GameState.Paused;
+        gameInfo?.GameState is GameState.Running or GameState.RunningFailed;
 
     private static double? CurrentGameProgress(DtoGameInfo? gameInfo) =>
         gameInfo?.CompletionFactor is { } progress ? Math.Clamp(progress, 0d, 1d) : null;

@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace Calvavio.ErcCoreServer.Services
 {
-    public class LicenseService
+    public partial class LicenseService
     {
         private readonly Calvavio.Licensing.LicenseManager.LicenseManager _licenseManager;
         private readonly ErcCoreService _ercCoreService;
@@ -33,16 +33,20 @@ namespace Calvavio.ErcCoreServer.Services
 
         public bool WarnForExpiration
         {
-            get => _resultingError == LicenseErrorType.NoError && _expiryTime.HasValue && _expiryTime.Value < DateTime.Now.AddDays(_warnBeforeDays);
+            get => LicenseValid && CurrentExpiry() is { } expiry && expiry < DateTimeOffset.Now.AddDays(_warnBeforeDays);
         }
         public bool LicenseValid
         {
-            get => _resultingError == LicenseErrorType.NoError && _expiryTime > DateTime.Now;
+            get => LegacyCertificateValid || ActiveCertificate() is not null;
         }
 
-        public LicenseService(IConfiguration configuration, ErcCoreService ercCoreService)
+        private bool LegacyCertificateValid => _resultingError == LicenseErrorType.NoError && _expiryTime > DateTime.Now;
+
+        public LicenseService(IConfiguration configuration, ErcCoreService ercCoreService, ILicenseSigningApiClient signingApiClient)
         {
             _ercCoreService = ercCoreService;
+            _signingApiClient = signingApiClient;
+            InitCertificates(configuration);
             string licenseManagerUrl = configuration.GetValue<string>($"LicenseManager:ServerUrl");
             if (!string.IsNullOrEmpty(licenseManagerUrl))
             {
@@ -240,45 +244,35 @@ namespace Calvavio.ErcCoreServer.Services
 
         #region Public
 
-        public DtoLicenseInfo TryActivate(string activationKey, bool allowRecouple)
+        /// <summary>
+        /// Starts the activation with a licence key: a signature request whose code the licensing
+        /// server gives (TryVerifySignatureAndStoreOnline) or the user types (TryVerifySignatureAndStore).
+        /// </summary>
+        public DtoQRRequest TryActivate(string activationKey)
         {
+            if (string.IsNullOrWhiteSpace(activationKey))
+                throw new ServiceException(Types.ServiceResult.BadRequest, "An activation key is required");
             try
             {
-                Task task = Task.Run(async () =>
-                {
-                    UploadResponse<bool, CertificateRequestError> requestResult = await _licenseManager.RenewCertificateAsync(activationKey, allowRecouple);
-
-                    if (requestResult.IsSuccess == true)
-                    {
-                        Log.Information("Certificate renewal with activationKey succeeded.");
-                        _renewTimer?.Dispose();
-                        await CheckCertificateAsync(allowRecouple);
-                    }
-                    else
-                    {
-                        Log.Warning("Certificate renewal with activationKey failed: {ErrorCode}", requestResult.ErrorCode);
-                        ProcessCertificateRequestError(requestResult, true);
-                    }
-                });
-                task.Wait();
-
-                return GetLicenseInfo();
+                return CreateSignatureRequest(activationKey);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not ServiceException)
             {
                 throw new ServiceException(Types.ServiceResult.InternalError, "Exception trying to activate license", ex);
             }
         }
 
-        public DtoLicenseInfo TryRenewCertificate()
+        /// <summary>A signature request for a new certificate with the stored activation key.</summary>
+        public DtoQRRequest TryRenewCertificate()
         {
+            string? activationKey = CurrentActivationKey;
+            if (string.IsNullOrWhiteSpace(activationKey))
+                throw new ServiceException(Types.ServiceResult.BadRequest, "No activation key is stored to renew the certificate with");
             try
             {
-                Task task = Task.Run(async () => await TryRenewCertificateAsync());
-                task.Wait();
-                return GetLicenseInfo();
+                return CreateSignatureRequest(activationKey);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not ServiceException)
             {
                 throw new ServiceException(Types.ServiceResult.InternalError, "Exception trying to renew certificate", ex);
             }
@@ -290,6 +284,12 @@ namespace Calvavio.ErcCoreServer.Services
             {
                 LicenseUserAction requestedUserAction = _requestedUserAction;
                 LicenseErrorType resultingError = _resultingError;
+                ActiveLicenseCertificate? certificate = ActiveCertificate();
+                if (certificate is not null)
+                {
+                    requestedUserAction = LicenseUserAction.None;
+                    resultingError = LicenseErrorType.NoError;
+                }
                 if (WarnForExpiration && requestedUserAction == LicenseUserAction.None)
                 {
                     requestedUserAction = LicenseUserAction.RenewCertificate;
@@ -297,8 +297,11 @@ namespace Calvavio.ErcCoreServer.Services
 
                 return new DtoLicenseInfo()
                 {
+                    CertificateKind = certificate?.Kind ?? (LegacyCertificateValid ? "legacy" : null),
                     LicenseActive = LicenseValid,
-                    ExpiryTime = _expiryTime,
+                    ExpiryTime = CurrentExpiry(),
+                    OfflineCertificateV2Available = OfflineCertificateV2Available,
+                    RenewalAttentionMessage = certificate?.Kind == "online" ? _onlineRenewalFailure : null,
                     WarnForExpiration = WarnForExpiration,
                     RequestedUserAction = requestedUserAction.ToString(),
                     CurrentError = resultingError.ToString(),
