@@ -38,6 +38,8 @@ public class ErcCoreService
     private const string LogicFileName = "LogicConfiguration.xml";
 
     private readonly IServiceProvider _serviceProvider;
+    private Timer? _systemTimer;
+    private int _systemTicks;
     private readonly IConfiguration _configuration;
     private readonly IEventNotifier _eventNotifier;
     private readonly IExternalServiceWebHub _externalServiceWebHub;
@@ -98,7 +100,7 @@ public class ErcCoreService
 
     public static string Version => typeof(ErcCoreService).Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
 
-    private static string ConfigDirectory(bool released) =>
+    public static string ConfigDirectory(bool released) =>
         Path.Combine(BasicInfo.StorageBasePath, BasicInfo.WorkFilesDir, released ? "Released" : "Test");
 
     public DtoErcCoreStatus GetStatus() => new()
@@ -138,7 +140,6 @@ public class ErcCoreService
     public void Start(int webPort)
     {
         _eventNotifier.StartAsync();
-        _udpBoxManager.BoxDiscovered += _ => _eventNotifier.NotifyBoxDiscoveryChange();
         _udpBoxManager.Start();
         // The bridges known from the last discovery; InitAsync is not run at start because its
         // fallback browses mDNS on the network.
@@ -221,7 +222,7 @@ public class ErcCoreService
         }
         lock (_sync)
         {
-            SaveConfiguration(UsingReleasedConfig && update != null, null, logicConfiguration);
+            SaveConfiguration(false, null, logicConfiguration);
             LogicConfiguration = configuration;
         }
     }
@@ -433,6 +434,7 @@ public class ErcCoreService
                 _externalServiceWebHub.ConfigureAudioMuteDevices(rc.Devices.Where(d => d.Type == DeviceType.CalvavioAudioBox).Select(d => d.Id));
                 _externalServiceWebHub.ConfigureAudioMuteExceptions(rc, LogicConfiguration.EmergencyOutputs);
                 ActionDispatcher.Instance.Start();
+                _systemTimer = new Timer(_ => SystemTick(), null, 100, 100);
                 DataPointManager.Instance.DispatchAll();
             }
             catch (Exception ex)
@@ -455,6 +457,8 @@ public class ErcCoreService
             {
                 return;
             }
+            _systemTimer?.Dispose();
+            _systemTimer = null;
             ActionDispatcher.Instance.Stop();
             LogicMaster.Instance.StopLogics();
             foreach (var module in _modules)
@@ -465,6 +469,18 @@ public class ErcCoreService
             Log.Information("Logics stopped.");
             NotifyStatus();
         }
+    }
+
+    /// <summary>
+    /// The logics' clock: "System" sends Timer100ms and Tick every 100 ms and System1Sec every
+    /// second while the logics run.
+    /// </summary>
+    private void SystemTick()
+    {
+        ActionDispatcher.Instance.EnqueueAction(new DispatchableAction("System", ActionType.Timer100ms));
+        ActionDispatcher.Instance.EnqueueAction(new DispatchableAction("System", ActionType.Tick));
+        if (Interlocked.Increment(ref _systemTicks) % 10 == 0)
+            ActionDispatcher.Instance.EnqueueAction(new DispatchableAction("System", ActionType.System1Sec));
     }
 
     private void RequireLogics()
@@ -603,6 +619,15 @@ public class ErcCoreService
     private void NotifyStatus() => _eventNotifier.NotifyErcStatus(GetStatus());
 
     #endregion
+
+    /// <summary>The running module with the given numeric id (external service web clients).</summary>
+    public ControlModule? GetModule(int numericId)
+    {
+        lock (_sync)
+        {
+            return _modules.FirstOrDefault(m => m.NumericId == numericId);
+        }
+    }
 
     #region DMX diagnostics
 

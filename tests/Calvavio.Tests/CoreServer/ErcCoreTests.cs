@@ -44,6 +44,8 @@ public class ErcCoreTests
         var status = await core.Api.GetStatusAsync();
         Assert.Equal((ErcMode.Active, false, "Test room"), (status.ErcMode, status.UsingReleasedConfig, status.RoomName));
 
+        // The core's clock ticks the game controller, which reports the room ready between runs.
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.GameInfos.Any(g => g.GameState == GameState.Ready)), "the game ready on the core's clock");
         await core.Api.StartGameAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.GameInfos.Any(g => g.GameState == GameState.Running)), "NotifyGameInfo of the running game");
 
@@ -55,6 +57,11 @@ public class ErcCoreTests
         // A command reaches the output on the box.
         await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Lamp", nameof(CommandType.SetHigh), Array.Empty<DtoTypedAttribute>());
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(box.Acknowledged.Any(m => m.MessageType == UdpPacketMessageType.Command)), "the output command at the box");
+
+        // While the logics run, a logic upload may change effect sequences only.
+        var edit = await Assert.ThrowsAsync<ApiException<ProblemDetails>>(() => core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration { Languages = ["Dutch"] })));
+        Assert.Equal(400, edit.StatusCode);
+        Assert.StartsWith("Only effect sequence commands can be changed", edit.Result.Detail);
     }
 
     [Fact]
