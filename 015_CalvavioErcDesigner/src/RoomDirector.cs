@@ -395,11 +395,11 @@ namespace Calvavio.ErcDesigner
         {
             _builtInObjects =
             [
-                new("System", ResourceType.Logic),
-                new("DataPointManager", ResourceType.Logic),
-                new("GameController", ResourceType.Logic),
-                new("VisualTaskManager", ResourceType.Logic),
-                new("GameHostAlert", ResourceType.Network),
+                new("System", ResourceType.System),
+                new("DataPointManager", ResourceType.System),
+                new("GameController", ResourceType.System),
+                new("VisualTaskManager", ResourceType.System),
+                new("GameHostAlert", ResourceType.GameHost),
             ];
             // make built-in objects available everywhere
             _objectCollection.AddRange(_builtInObjects);
@@ -1383,7 +1383,7 @@ namespace Calvavio.ErcDesigner
             using var operation = await EnterProjectOperationAsync();
 
             ProjectDownloadDescription file = ProjectDownloadService.Instance.FileList?.Files?.FirstOrDefault(x => x.DisplayTitle == title);
-            var type = file?.ProjectType ?? ProjectType.Default;
+            var type = file?.ProjectType ?? ProjectType.Full;
             if (file == null && Preferences.EnableMqttProjects)
             {
                 var typeModel = new ChooseProjectTypeViewModel();

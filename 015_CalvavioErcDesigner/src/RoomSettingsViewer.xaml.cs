@@ -432,8 +432,8 @@ public partial class RoomSettingsViewer : UserControl
             Title = "Modbus Device Profile",
             IsBuiltIn = false,
             AddressBase = ModbusAddressBase.ZeroBased,
-            DefaultByteOrder = ModbusByteOrder.BE,
-            DefaultWordOrder = ModbusWordOrder.HighFirst,
+            DefaultByteOrder = ModbusByteOrder.BigEndian,
+            DefaultWordOrder = ModbusWordOrder.HighWordFirst,
             Channels = []
         };
         if (EditModbusProfile(profile, isNew: true))

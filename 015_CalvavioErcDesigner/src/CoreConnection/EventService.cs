@@ -101,7 +101,7 @@ internal class EventService
             object? dataObject = TypeHelper.ToObject(value, dataType);
             switch (resourceType)
             {
-                case ResourceType.Backplane:
+                case ResourceType.Device:
                     var device = RoomDirector.Instance.DeviceViewModel.ItemCollection
                         .FirstOrDefault(dv => dv.Id == name);
                     if (device != null && System.Enum.TryParse<DeviceConnectionState>(value, out var state))
@@ -110,7 +110,7 @@ internal class EventService
                     }
 
                     break;
-                case ResourceType.BackplaneNode:
+                case ResourceType.DeviceNode:
                     var nameParts = name.IndexOf('.');
                     if (nameParts > 0 && System.Enum.TryParse(value, out DeviceConnectionState connectionState))
                     {
@@ -132,7 +132,7 @@ internal class EventService
                     }
 
                     break;
-                case ResourceType.DigitalInput:
+                case ResourceType.Input:
                     var digitalInput = RoomDirector.Instance.InputViewModel.ItemCollection.FirstOrDefault(dv => dv.Id == name);
                     if (digitalInput != null && dataObject is int input)
                     {
@@ -149,7 +149,7 @@ internal class EventService
                     }
 
                     break;
-                case ResourceType.DigitalOutput:
+                case ResourceType.Output:
                     var digitalOutput = RoomDirector.Instance.OutputViewModel.ItemCollection.FirstOrDefault(dv => dv.Id == name);
                     if (digitalOutput != null && dataObject is int output)
                     {
@@ -170,11 +170,11 @@ internal class EventService
                     }
 
                     break;
-                case ResourceType.ControlObject:
+                case ResourceType.Actuator:
                     var controlObject = RoomDirector.Instance.ControlObjectViewModel.ItemCollection.FirstOrDefault(dv => dv.Id == name);
                     controlObject?.Value = Math.Round((double) TypeHelper.ToObject(value, dataType)! * 100);
                     break;
-                case ResourceType.Rfid:
+                case ResourceType.RfidReader:
                     var rfid = RoomDirector.Instance.RfidViewModel.ItemCollection.FirstOrDefault(dv => dv.Id == name);
                     if (rfid != null)
                     {
@@ -199,7 +199,7 @@ internal class EventService
                     }
 
                     break;
-                case ResourceType.ExternalObject:
+                case ResourceType.SmartObject:
                     var externalObject = RoomDirector.Instance.ExternalObjectViewModel.ItemCollection.FirstOrDefault(dv => dv.Id == name);
                     if (externalObject != null)
                     {

@@ -576,7 +576,7 @@ public class CommandModel : INotifyPropertyChanged
         // A PlayDmxScene aimed at a DMX scene object is stored as PlayScene. IsPlayDmxSceneCommand
         // still reports true through the external object type, so the Duration is saved either
         // way.
-        if (CommandInfo.CommandType == CommandType.PlayDmxScene && _externalObjectType == SmartObjectType.DmxScene)
+        if (CommandInfo.CommandType == CommandType.PlayDmxScene && _externalObjectType == SmartObjectType.DmxSceneController)
         {
             CommandInfo = CommandInfoHelper.CommandInfoList[CommandType.PlayScene];
         }
@@ -653,13 +653,13 @@ public class CommandModel : INotifyPropertyChanged
         var light = _testObject is null ? RoomDirector.Instance.ObjectCollection.OfType<LightModel>().FirstOrDefault(light => light.Id == _objectId) : _testObject as LightModel;
         if (light is not null)
         {
-            IsFunctionLight = light.LightType is LightType.Function or LightType.FunctionStrobe;
+            IsFunctionLight = light.LightType is LightType.Function;
             // Relay lights are the only type without byte values. A Relay matches no case below,
             // so nothing becomes editable for it.
             _byteValueApplicable = light.LightType != LightType.Relay;
             switch (light.LightType)
             {
-                case LightType.DmxRgbCct:
+                case LightType.RgbCct:
                     IsDmxTypeRgb = true;
                     IsDmxTypeRgbCct = true;
 
@@ -686,7 +686,7 @@ public class CommandModel : INotifyPropertyChanged
 
                     break;
 
-                case LightType.DmxCct:
+                case LightType.Cct:
                     // CCT-only lights cannot take RGB, so temperature mode is forced. If that
                     // value changes, its setter re-enters this method once more.
                     RgbCctModeIsColor = false;
@@ -713,8 +713,8 @@ public class CommandModel : INotifyPropertyChanged
 
                 // RGBW and RGBW+CCT lights are treated like RGB here: only the color is offered,
                 // never the temperature.
-                case LightType.DmxRgb:
-                case LightType.DmxRgbw:
+                case LightType.Rgb:
+                case LightType.RgbW:
                 case LightType.DmxRgbwCct:
                     IsDmxTypeRgb = true;
 
@@ -739,7 +739,6 @@ public class CommandModel : INotifyPropertyChanged
                 case LightType.Generic:
                 case LightType.Dmx:
                 case LightType.Function:
-                case LightType.FunctionStrobe:
                     PercentageAttributeApplicable = true;
                     break;
             }
@@ -1488,12 +1487,12 @@ public class CommandModel : INotifyPropertyChanged
         var room = RoomDirector.Instance;
         var ownerObject = _testObject ?? room.ExternalObjectViewModel.ItemCollection.FirstOrDefault(item => item.Id == ObjectId);
         var audioBox = ownerObject?.DeviceChannel?.Device;
-        var additionalChannels = audioBox?.DeviceType == DeviceType.AudioBox
+        var additionalChannels = audioBox?.DeviceType == DeviceType.CalvavioAudioBox
             ? room.DeviceViewModel.ChannelCollection
                 .Where(channel =>
                     ReferenceEquals(channel.Device, audioBox)
                     && channel.ResourceType == ResourceType.AudioPlayer
-                    && channel.ExternalObjectType == SmartObjectType.Audio)
+                    && channel.ExternalObjectType == SmartObjectType.AudioPlayer)
                 .Select(channel => channel.ExternalObjectName)
             : [];
 
@@ -1621,7 +1620,7 @@ public class CommandModel : INotifyPropertyChanged
     public bool IsPlaySceneCommand => CommandInfo.CommandType is CommandType.PlayScene && !IsPlayDmxSceneCommand;
 
     public bool IsPlayDmxSceneCommand => CommandInfo.CommandType is CommandType.PlayDmxScene
-        || (CommandInfo.CommandType is CommandType.PlayScene && _externalObjectType == SmartObjectType.DmxScene);
+        || (CommandInfo.CommandType is CommandType.PlayScene && _externalObjectType == SmartObjectType.DmxSceneController);
 
     public bool IsShowTextCommand => CommandInfo.CommandType is CommandType.ShowText;
 
@@ -1743,7 +1742,7 @@ public class CommandModel : INotifyPropertyChanged
         // Incremented before the type check, so even a switch to a non-media object makes a
         // pending result stale.
         long version = ++_mediaDurationVersion;
-        if (_externalObjectType is SmartObjectType.Video or SmartObjectType.Audio)
+        if (_externalObjectType is SmartObjectType.VideoPlayer or SmartObjectType.AudioPlayer)
         {
             var room = RoomDirector.Instance.CurrentRoom;
             // The dispatcher of the calling thread, used later to apply the result back on that
@@ -1940,7 +1939,7 @@ public class CommandModel : INotifyPropertyChanged
             // through the fixture named by the light's channel group and the channel named by its
             // object name. Without a match, universal intensity is used; non-light commands also
             // end up on this path.
-            var channelType = DmxChannelType.IntensityUniversal;
+            var channelType = DmxChannelType.Dimmer;
 
             var lightModel = _testObject as LightModel ?? RoomDirector.Instance.ObjectCollection.OfType<LightModel>().FirstOrDefault(item => item.Id == _objectId);
 
@@ -1986,9 +1985,9 @@ public class CommandModel : INotifyPropertyChanged
         {
             ObservableCollection<string> options = (ExternalObjectType.Value switch
             {
-                SmartObjectType.Video => MediaManager.Instance.VideoDirectory.Files,
-                SmartObjectType.Audio => MediaManager.Instance.AudioDirectory.Files,
-                SmartObjectType.Image => MediaManager.Instance.ImageDirectory.Files,
+                SmartObjectType.VideoPlayer => MediaManager.Instance.VideoDirectory.Files,
+                SmartObjectType.AudioPlayer => MediaManager.Instance.AudioDirectory.Files,
+                SmartObjectType.ImageViewer => MediaManager.Instance.ImageDirectory.Files,
                 _ => new(),
             });
 
@@ -2054,8 +2053,8 @@ public class CommandModel : INotifyPropertyChanged
             bool hasIntensity = LightEffectChannels.HasIntensity(definition);
             bool hasColor = LightEffectChannels.HasColorOrTemperature(definition);
             // Preview-capable here means a light type that can show color or temperature.
-            bool previewCapable = light.LightType is LightType.DmxRgb or LightType.DmxRgbw or LightType.DmxCct or LightType.DmxRgbCct or LightType.DmxRgbwCct;
-            if (light.LightType == LightType.DmxCct && LightEffectChannels.HasRgbColor(definition))
+            bool previewCapable = light.LightType is LightType.Rgb or LightType.RgbW or LightType.Cct or LightType.RgbCct or LightType.DmxRgbwCct;
+            if (light.LightType == LightType.Cct && LightEffectChannels.HasRgbColor(definition))
             {
                 AddPatternWarning("This Light only supports white temperatures. RGB colors in this Pattern will be skipped.");
             }
@@ -2130,9 +2129,9 @@ public class CommandModel : INotifyPropertyChanged
     /// <summary>
     /// Preview colors for cool and warm intensity channels, computed once per process.
     /// </summary>
-    public static Color ColorCool { get; private set; } = ErcBasics.Helpers.ColorHelper.GetDmxColor(DmxChannelType.IntensityCool).ToMediaColor();
+    public static Color ColorCool { get; private set; } = ErcBasics.Helpers.ColorHelper.GetDmxColor(DmxChannelType.ColdWhite).ToMediaColor();
 
-    public static Color ColorWarm { get; private set; } = ErcBasics.Helpers.ColorHelper.GetDmxColor(DmxChannelType.IntensityWarm).ToMediaColor();
+    public static Color ColorWarm { get; private set; } = ErcBasics.Helpers.ColorHelper.GetDmxColor(DmxChannelType.WarmWhite).ToMediaColor();
 
     public event PropertyChangedEventHandler? PropertyChanged;
     protected void NotifyPropertyChanged([CallerMemberName] string propertyName = "") =>

@@ -77,11 +77,10 @@ namespace Calvavio.ErcDesigner.DataModels
             // Na osnovu ResourceType generiši ispravan izraz
             switch (objectModel.ResourceType)
             {
-                case ResourceType.Text:
                 case ResourceType.TextInput:
                     Expression = $"{ObjectId} {ConditionOperatorHelper.GetSymbol(_conditionOperator)} \"{Value}\"";
                     break;
-                case ResourceType.Rfid:
+                case ResourceType.RfidReader:
                     Expression = $"{ObjectId} {ConditionOperatorHelper.GetSymbol(ConditionOperator.Equal)} \"{Value}\"";
                     break;
                 case ResourceType.Input:

@@ -14,7 +14,7 @@ namespace Calvavio.ErcDesigner.DataModels
         private double _lastSendPercentage;
 
         public CommandModel TestCommand => _testCommand;
-        public override ResourceType ResourceType => ResourceType.Control;
+        public override ResourceType ResourceType => ResourceType.Actuator;
 
         public ControlObjectModel()
         {

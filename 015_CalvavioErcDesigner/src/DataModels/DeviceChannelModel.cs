@@ -181,7 +181,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 case ResourceType.TextInput:
                     MakeObjectAssignment(RoomDirector.Instance.TextInputViewModel.NewItem(objectId));
                     break;
-                case ResourceType.Rfid:
+                case ResourceType.RfidReader:
                     MakeObjectAssignment(RoomDirector.Instance.RfidViewModel.NewItem(objectId));
                     break;
                 case ResourceType.Sensor:
@@ -193,10 +193,10 @@ namespace Calvavio.ErcDesigner.DataModels
                 case ResourceType.Light:
                     MakeObjectAssignment(RoomDirector.Instance.LightViewModel.NewItem(LightType, objectId));
                     break;
-                case ResourceType.Control:
+                case ResourceType.Actuator:
                     MakeObjectAssignment(RoomDirector.Instance.ControlObjectViewModel.NewItem(objectId));
                     break;
-                case ResourceType.External:
+                case ResourceType.SmartObject:
                     MakeObjectAssignment(RoomDirector.Instance.ExternalObjectViewModel.NewItem(ExternalObjectType, objectId));
                     break;
             }
@@ -391,7 +391,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 if (_externalObjectType != value)
                 {
                     _externalObjectType = value;
-                    if (ResourceType == ResourceType.External && !string.IsNullOrEmpty(_assignedObjectId))
+                    if (ResourceType == ResourceType.SmartObject && !string.IsNullOrEmpty(_assignedObjectId))
                     {
                         ClearObjectAssignmentCore();
                     }
@@ -427,8 +427,8 @@ namespace Calvavio.ErcDesigner.DataModels
             SubType = ResourceType switch
             {
                 ResourceType.Light => LightType,
-                ResourceType.External => ExternalObjectType,
-                _ => SmartObjectType.Default,
+                ResourceType.SmartObject => ExternalObjectType,
+                _ => SmartObjectType.None,
             };
             ChannelName = string.Empty;
             if (!string.IsNullOrEmpty(GroupName))
@@ -445,9 +445,9 @@ namespace Calvavio.ErcDesigner.DataModels
             }
             ChannelName += DisplayName;
             FullName = Device.Id + "." + ChannelName;
-            HasAudioOutputSettings = _device.DeviceType == DeviceType.ZPi5 && _resourceType == ResourceType.External
+            HasAudioOutputSettings = _device.DeviceType == DeviceType.ZPi5 && _resourceType == ResourceType.SmartObject
                 && (_externalObjectType == SmartObjectType.AudioPlayer || _externalObjectType == SmartObjectType.AudioPlayerPackage);
-            HasAudioInputSettings = _device.DeviceType == DeviceType.ZPi5 && _resourceType == ResourceType.External && _externalObjectType == SmartObjectType.AudioInput;
+            HasAudioInputSettings = _device.DeviceType == DeviceType.ZPi5 && _resourceType == ResourceType.SmartObject && _externalObjectType == SmartObjectType.AudioInput;
         }
 
 

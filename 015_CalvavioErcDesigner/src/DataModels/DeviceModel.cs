@@ -105,7 +105,7 @@ public class DeviceModel : ObjectModel, IDisposable
         }
     }
 
-    public bool CanAutoDetect => IsBox || _deviceType == DeviceType.Bridge;
+    public bool CanAutoDetect => IsBox || _deviceType == DeviceType.HueBridge;
 
     /// <summary>
     /// These types get channels bound to external objects. CanAddChannels and SubTypeApplicable
@@ -118,7 +118,7 @@ public class DeviceModel : ObjectModel, IDisposable
 
     public bool IsWebPlayer => _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.MediaPlayer;
 
-    public bool DmxApplicable => _deviceType == DeviceType.DmxController || _deviceType == DeviceType.LumaViewPodHdmi;
+    public bool DmxApplicable => _deviceType == DeviceType.DmxEnttecPro || _deviceType == DeviceType.LumaViewPodHdmi;
 
     public bool ModbusApplicable => _deviceType == DeviceType.ModbusTcpGateway;
 
@@ -143,9 +143,9 @@ public class DeviceModel : ObjectModel, IDisposable
 
     public bool CanAddChannels => ExternalObjectApplicable;
 
-    public bool SubTypeApplicable => _deviceType == DeviceType.Bridge || ExternalObjectApplicable || DmxApplicable || _deviceType == DeviceType.LumaViewPod;
+    public bool SubTypeApplicable => _deviceType == DeviceType.HueBridge || ExternalObjectApplicable || DmxApplicable || _deviceType == DeviceType.LumaViewPod;
 
-    public bool AddressApplicable => _deviceType != DeviceType.Bridge && !ExternalObjectApplicable && !DmxApplicable;
+    public bool AddressApplicable => _deviceType != DeviceType.HueBridge && !ExternalObjectApplicable && !DmxApplicable;
 
     /// <summary>
     /// Parsed as WebPlayer || (AudioPlayer &amp;&amp; !_isAsioAudio). A web player always has
@@ -631,7 +631,7 @@ public class DeviceModel : ObjectModel, IDisposable
                 AssignmentText = $"Box is assigned: {assigned}";
             }
         }
-        else if (DeviceType == DeviceType.Bridge)
+        else if (DeviceType == DeviceType.HueBridge)
         {
             // Bridges get only the yes/no text; other device types leave AssignmentText unchanged.
             AssignmentText = $"Bridge is assigned: {assigned}";
@@ -701,12 +701,12 @@ public class DeviceModel : ObjectModel, IDisposable
         // example, under a connected hub an assigned box with no matching info is NotDiscovered,
         // and the same box with info reporting IsIndicating is Indicating.
         if (ConnectionService.Instance.HubConnector != null 
-            && ConnectionService.Instance.HubConnector.ConnectionState == Calvavio.ErcCoreWebClient.HubConnectionState.connected
+            && ConnectionService.Instance.HubConnector.ConnectionState == Calvavio.ErcCoreWebClient.HubConnectionState.Connected
             && ConnectionService.Instance.ConnectionModel.TestMode != TestMode.LiveOperational)
         {
             if (_hardwareInfo == null)
             {
-                if (_deviceType == DeviceType.Bridge)
+                if (_deviceType == DeviceType.HueBridge)
                 {
                     // A bridge doesn't get discovered, so if we know it's assigned, we set the state to discovered
                     BoxDiscoveryState = DiscoveryState.Discovered;

@@ -53,7 +53,7 @@ namespace Calvavio.ErcDesigner.DataModels
         public bool IsCompatibleMemberChannel(DeviceChannelModel channel)
             => channel != null
                && channel.Device?.DmxApplicable == true
-               && channel.ResourceType == ResourceType.DmxLight
+               && channel.ResourceType == ResourceType.Light
                && DmxGroupChannelsViewModel.IsCompatibleMemberType(LightType, channel.LightType);
 
         private void MemberChannels_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -108,7 +108,7 @@ namespace Calvavio.ErcDesigner.DataModels
         {
             switch (ResourceType)
             {
-                case ResourceType.DmxLight:
+                case ResourceType.Light:
                     CombinedType = $"{ResourceType}.{LightType}";
                     break;
                 case ResourceType.DmxChannel:
@@ -149,7 +149,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 case ResourceType.DmxFixture:
                     AssignedChannels = $"Channel={StaticChannelAddress()}";
                     break;
-                case ResourceType.DmxLight:
+                case ResourceType.Light:
                     switch (_lightType)
                     {
                         case LightType.ConventionalRGBDimmer:
@@ -162,8 +162,8 @@ namespace Calvavio.ErcDesigner.DataModels
                                                $"Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional: true)}";
                             break;
                         case LightType.GenericRGBWDimmer:
-                            AssignedChannels = $"Red={ChannelAddress(DmxChannelType.GenericRed)}, Green={ChannelAddress(DmxChannelType.GenericGreen)}, " +
-                                               $"Blue={ChannelAddress(DmxChannelType.GenericBlue)}, " +
+                            AssignedChannels = $"Red={ChannelAddress(DmxChannelType.Red)}, Green={ChannelAddress(DmxChannelType.Green)}, " +
+                                               $"Blue={ChannelAddress(DmxChannelType.Blue)}, " +
                                                $"Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional: true)}";
                             break;
                         case LightType.GenericRGBW:

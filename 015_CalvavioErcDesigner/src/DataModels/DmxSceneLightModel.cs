@@ -56,8 +56,8 @@ namespace Calvavio.ErcDesigner.DataModels
 		public LightModel? Light => _light;
 		public bool IsAvailable => _light is not null;
 		public bool IsFunction => _light?.IsFunction == true;
-		public bool SupportsWhite => _light?.LightType is LightType.CctOnly or LightType.White;
-		public bool SupportsStaticColor => _light is null || _light.LightType != LightType.White;
+		public bool SupportsWhite => _light?.LightType is LightType.Cct or LightType.SingleColor;
+		public bool SupportsStaticColor => _light is null || _light.LightType != LightType.SingleColor;
 		public string StaticModeText => _light is not null && LightSettingsModel.HasHueSaturation(_light.LightType)
 			? "Color" : "Light";
 		public bool HasSceneValue => _settings.HasSceneValue;
@@ -66,7 +66,7 @@ namespace Calvavio.ErcDesigner.DataModels
 		/// Because &amp;&amp; binds tighter than ||, White lights always use temperature, CctOnly
 		/// lights use it only while no color is stored, and all other types never do.
 		/// </summary>
-		internal bool UsesTemperature => _light?.LightType == LightType.White || _light?.LightType == LightType.CctOnly && _settings.Color is null;
+		internal bool UsesTemperature => _light?.LightType == LightType.SingleColor || _light?.LightType == LightType.Cct && _settings.Color is null;
 		private string ColorHex => _settings.Color ?? "#FFFFFF";
 		private bool UsePercentage => _settings.UsePercentage;
 
@@ -187,7 +187,7 @@ namespace Calvavio.ErcDesigner.DataModels
 
 		internal static bool IsSceneLight(LightModel light) =>
 			light.DeviceChannel?.Device?.DeviceType == DeviceType.CoreLightModule
-			&& light.LightType is not LightType.Undefined and not LightType.Switch;
+			&& light.LightType is not LightType.None and not LightType.Switch;
 
 		internal void Resolve(LightModel? light)
 		{
@@ -232,7 +232,7 @@ namespace Calvavio.ErcDesigner.DataModels
 			{
 				Device = _light.DeviceChannel?.Device,
 				TemperatureAttribute = HasSceneValue ? Temperature : 50,
-				RgbCctModeIsColor = HasSceneValue ? !UsesTemperature : _light.LightType != LightType.White
+				RgbCctModeIsColor = HasSceneValue ? !UsesTemperature : _light.LightType != LightType.SingleColor
 			};
 			if (HasSceneValue)
 			{
@@ -314,7 +314,7 @@ namespace Calvavio.ErcDesigner.DataModels
 			// an intensity swatch, and others build a temporary editor from the stored settings
 			// and use its resulting color, _light being non-null on that branch.
 			StatusSwatch = PatternFile is not null || !HasSceneValue || _light is null || _light.IsFunction ? null
-				: _light.LightType == LightType.Mono
+				: _light.LightType == LightType.SingleColor
 					? LightModel.CreateIntensitySwatch(_settings.Intensity)
 					: new SolidColorBrush(CreateSettingsEditor()!.ResultingColor);
 

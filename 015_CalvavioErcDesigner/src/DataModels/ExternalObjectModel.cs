@@ -33,7 +33,7 @@ namespace Calvavio.ErcDesigner.DataModels
         private Guid _workSceneId;
         private Guid _demoSceneId;
 
-        public override ResourceType ResourceType => ResourceType.External;
+        public override ResourceType ResourceType => ResourceType.SmartObject;
         public SmartObjectType ObjectType => _objectType;
         /// <summary>
         /// Also true for V4 controllers, since their type is folded on construction.
@@ -89,7 +89,7 @@ namespace Calvavio.ErcDesigner.DataModels
         // Constructor to initialize basic properties
         public ExternalObjectModel(SmartObjectType objectType)
         {
-            _objectType = objectType == SmartObjectType.DmxSceneControllerV4
+            _objectType = objectType == SmartObjectType.DmxSceneController
                 ? SmartObjectType.DmxSceneController
                 : objectType;
             // Switches on the original argument; V4 controllers and unlisted types get no test

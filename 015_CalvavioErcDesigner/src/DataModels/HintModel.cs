@@ -23,12 +23,12 @@ namespace Calvavio.ErcDesigner.DataModels
 		private bool _isTaskDependent;
 		private string[] _textList = [];
 
-		private HintType _type = HintType.Voice;
+		private HintType _type = HintType.Audio;
 		/// <summary>
 		/// Only these three types are offered for choosing, but Type can still hold others such as
 		/// Audio, and ShowPlayerText and MediaOrLights handle that case.
 		/// </summary>
-		private static readonly HintType[] HintTypes = [HintType.Voice, HintType.TextPopup, HintType.Scene];
+		private static readonly HintType[] HintTypes = [HintType.Audio, HintType.Text, HintType.Scene];
 		public event PropertyChangedEventHandler? PropertyChanged;
 		private void NotifyPropertyChanged([CallerMemberName] string propertyName = "")
 		{
@@ -125,7 +125,7 @@ namespace Calvavio.ErcDesigner.DataModels
 		/// &amp;&amp; binds tighter than ||, so Voice always shows the text, Audio shows it only
 		/// with legacy text, and other types never do.
 		/// </summary>
-		public bool ShowPlayerText => Type == HintType.Voice || Type == HintType.Audio && HasLegacyPlayerText;
+		public bool ShowPlayerText => Type == HintType.Audio || Type == HintType.Audio && HasLegacyPlayerText;
 
 		public string? VideoFileName
 		{
@@ -188,7 +188,7 @@ namespace Calvavio.ErcDesigner.DataModels
 		/// Explanation is blank; otherwise Explanation is shown.
 		/// </summary>
 		public string? HintOrExplanation
-			=> ShowPlayerText && (Type is HintType.Voice || string.IsNullOrWhiteSpace(Explanation))
+			=> ShowPlayerText && (Type is HintType.Audio || string.IsNullOrWhiteSpace(Explanation))
 				? string.Join("\n", TextList)
 				: Explanation;
 

@@ -288,7 +288,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 // Colour is reported as HSV only for hue-capable types, and a DynamicCCT light
                 // qualifies only while its live status says it is not in white mode.
                 if (Value is System.Drawing.Color color && LightSettingsModel.HasHueSaturation(LightType)
-                    && (LightType != LightType.DynamicCCT || _liveLightColor is { IsWhite: false }))
+                    && (LightType != LightType.Cct || _liveLightColor is { IsWhite: false }))
                 {
                     // The brightness from the colour stands in for the level only when no live
                     // level fraction is known.

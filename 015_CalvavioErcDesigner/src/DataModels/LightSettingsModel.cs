@@ -131,8 +131,8 @@ public class LightSettingsModel : INotifyPropertyChanged
     {
         return lightType switch
         {
-            LightType.RGBW => FormatTemperature(Temperature, ValueText),
-            LightType.RGBCCT when !RgbCctModeIsColor => FormatTemperature(Temperature, ValueText),
+            LightType.RgbW => FormatTemperature(Temperature, ValueText),
+            LightType.RgbCct when !RgbCctModeIsColor => FormatTemperature(Temperature, ValueText),
             _ => HasHueSaturation(lightType) ? FormatHsv(Color.ToBasicColor(), ValueText) : ValueText
         };
     }
@@ -142,7 +142,7 @@ public class LightSettingsModel : INotifyPropertyChanged
     /// </summary>
     internal static bool HasHueSaturation(LightType lightType)
     {
-        return lightType is LightType.RGB or LightType.HSI or LightType.RGBCCT or LightType.NVDP;
+        return lightType is LightType.Rgb or LightType.HSI or LightType.RgbCct or LightType.NVDP;
     }
 
     internal static string FormatIntensity(double fraction, bool useByteValue)
@@ -179,8 +179,8 @@ public class LightSettingsModel : INotifyPropertyChanged
             return (byte)((warmValue + ((coolValue - warmValue) * temperature)) * intensity);
         }
 
-        var warm = ColorHelper.GetDmxColor(DmxChannelType.DmxWarmWhite);
-        var cool = ColorHelper.GetDmxColor(DmxChannelType.DmxCoolWhite);
+        var warm = ColorHelper.GetDmxColor(DmxChannelType.WarmWhite);
+        var cool = ColorHelper.GetDmxColor(DmxChannelType.ColdWhite);
 
         // Clamping keeps the mix between the two endpoint colours and within byte range.
         temperature = Math.Clamp(temperature, 0, 1);
@@ -283,17 +283,17 @@ public class LightSettingsModel : INotifyPropertyChanged
         // Light types not listed here get only the level attribute.
         switch (lightType)
         {
-            case LightType.RGB:
+            case LightType.Rgb:
             case LightType.HSI:
             case LightType.NVDP:
                 attributes.Add(new AttributeModel { Attribute = "Color", Value = color });
                 break;
 
-            case LightType.RGBW:
+            case LightType.RgbW:
                 attributes.Add(new AttributeModel { Attribute = "Temperature", Value = Temperature });
                 break;
 
-            case LightType.RGBCCT:
+            case LightType.RgbCct:
                 // RGBCCT sends exactly one of Color or Temperature, selected by the mode.
                 if (RgbCctModeIsColor)
                     attributes.Add(new AttributeModel { Attribute = "Color", Value = color });

@@ -107,7 +107,7 @@ public class LogicLogMessage
     public string? Source { get; set; }
     public bool IsOperatorAction { get; set; }
     public string? Message { get; set; }
-    public bool IsMajorEvent => LogLevel == LogicLogLevel.error ||
+    public bool IsMajorEvent => LogLevel == LogicLogLevel.Error ||
         EventKind != LogicLogEventKind.None || IsOperatorAction;
     /// <summary>Compact timestamp used when the navigation shows activity.</summary>
     public string NavigationTime => TimestampLocal?.ToString("HH:mm:ss") ??
@@ -115,9 +115,9 @@ public class LogicLogMessage
 
     /// <summary>Activity summary; other logic messages show their message text.</summary>
     public string NavigationText => string.IsNullOrEmpty(ComponentName) ||
-        (EventKind & (LogicLogEventKind.Active | LogicLogEventKind.Completed)) == 0
+        (EventKind & (LogicLogEventKind.ComponentActivated | LogicLogEventKind.ComponentCompleted)) == 0
         ? Message!
-        : ((EventKind & LogicLogEventKind.Completed) != 0 ? "Completed" : "Active") +
+        : ((EventKind & LogicLogEventKind.ComponentCompleted) != 0 ? "Completed" : "Active") +
             ": " + ComponentName + (IsOperatorAction ? " — by Operator" : "");
 }
 

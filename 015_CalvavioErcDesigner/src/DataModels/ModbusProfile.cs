@@ -51,7 +51,7 @@ public class ModbusProfileChannel : INotifyPropertyChanged
     private double _rawValueAtFullScale = 1;
     public double RawValueAtFullScale { get => _rawValueAtFullScale; set => SetField(ref _rawValueAtFullScale, value); }
 
-    public bool UsesRegisters => DataArea is ModbusDataArea.HoldingRegisters or ModbusDataArea.InputRegisters;
+    public bool UsesRegisters => DataArea is ModbusDataArea.HoldingRegister or ModbusDataArea.InputRegister;
     public bool UsesNormalizedRange => ResourceType is ResourceType.Temperature or ResourceType.Proportion;
 
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -13,14 +13,14 @@ internal static class ObjectGridProperties
     {
         LightModel light => light.LightType switch
         {
-            LightType.LightNotUsed => "",
+            LightType.None => "",
             LightType.SingleColor => "Single color",
             LightType.Dimmer => "Dimmer",
             LightType.Function => "Function",
             LightType.Position => "Position",
             _ => light.LightType.ToString().ToUpperInvariant()
         },
-        ExternalObjectModel external when external.ObjectType != SmartObjectType.SmartObjectTypeNotUsed => Names.Convert(external.ObjectType, typeof(string), null, CultureInfo.CurrentCulture)?.ToString() ?? "",
+        ExternalObjectModel external when external.ObjectType != SmartObjectType.None => Names.Convert(external.ObjectType, typeof(string), null, CultureInfo.CurrentCulture)?.ToString() ?? "",
         _ => "",
     };
 

@@ -48,14 +48,14 @@ public class ObjectTimeBarModel : INotifyPropertyChanged
         if (infoModel.ResourceTypes.Any(rt => rt == _objectModel.ResourceType))
         {
             // check external object model type
-            if (_objectModel.ResourceType == ErcBasics.Types.ResourceType.ResourceExternalObject)
+            if (_objectModel.ResourceType == ErcBasics.Types.ResourceType.SmartObject)
             {
                 var eom = _objectModel as ExternalObjectModel;
                 return infoModel.ExternalObjectTypes.Any(eot => eot == eom.ObjectType);
             }
 
             // check light model type
-            if (_objectModel.ResourceType == ErcBasics.Types.ResourceType.ResourceOutputLight)
+            if (_objectModel.ResourceType == ErcBasics.Types.ResourceType.Light)
             {
                 var eom = _objectModel as LightModel;
                 return infoModel.LightTypes.Any(eot => eot == eom.LightType);

@@ -12,7 +12,7 @@ public class OutputModel : ObjectModel
     private bool _invert;
 
     // Properties
-    public override ResourceType ResourceType => ResourceType.ResourceOutput;
+    public override ResourceType ResourceType => ResourceType.Output;
 
     public CommandModel TestCommand => _testCommand;
 

@@ -28,7 +28,7 @@ public class QuickControlModel : INotifyPropertyChanged
     private bool _availableWhenGameRunning = true;
     private bool _availableWhenGameStopped = true;
     private QuickControlKeyModifiers _modifiers;
-    private QuickControlTriggerType _triggerType = QuickControlTriggerType.Key;
+    private QuickControlTriggerType _triggerType = QuickControlTriggerType.KeyboardShortcut;
     private QuickControlCommandType _commandType;
     private QuickControlTargetType _targetType;
     private LogicComponentModel _target;
@@ -117,8 +117,8 @@ public class QuickControlModel : INotifyPropertyChanged
     /// </summary>
     public QuickControlTriggerType[] AvailableTriggerTypes =>
         IsSelectedRoutingHold
-            ? [QuickControlTriggerType.Key]
-            : [QuickControlTriggerType.Key, QuickControlTriggerType.Condition];
+            ? [QuickControlTriggerType.KeyboardShortcut]
+            : [QuickControlTriggerType.KeyboardShortcut, QuickControlTriggerType.HardwareCondition];
 
     public string Key
     {
@@ -261,7 +261,7 @@ public class QuickControlModel : INotifyPropertyChanged
                         TargetType = picked.PresentationType switch
                         {
                             PresentationType.Button => QuickControlTargetType.Button,
-                            PresentationType.ButtonFeedback => QuickControlTargetType.LED,
+                            PresentationType.Button => QuickControlTargetType.LED,
                             _ => QuickControlTargetType.Display,
                         };
                         Target = picked;
@@ -289,7 +289,6 @@ public class QuickControlModel : INotifyPropertyChanged
             switch (t.PresentationType)
             {
                 case PresentationType.Button:
-                case PresentationType.ButtonFeedback:
                 case PresentationType.Display:
                     yield return t;
                     break;
@@ -394,12 +393,12 @@ public class QuickControlModel : INotifyPropertyChanged
                 return;
 
             // A hint only matters for the specific-hint control, so any other control drops it.
-            if (value != GameHostControl.SpecificHint)
+            if (value != GameHostControl.ShowSpecificHint)
                 SpecificHint = null;
             // Keeps the trigger inside AvailableTriggerTypes: a routing hold offers only the key
             // trigger, so a condition trigger is switched back to a key.
             if (IsSelectedRoutingHold)
-                TriggerType = QuickControlTriggerType.Key;
+                TriggerType = QuickControlTriggerType.KeyboardShortcut;
 
             NotifyPropertyChanged(nameof(SelectSpecificHint));
             NotifyPropertyChanged(nameof(SelectMicrophoneDestination));
@@ -411,11 +410,11 @@ public class QuickControlModel : INotifyPropertyChanged
     }
 
     public bool SelectSpecificHint =>
-        CommandType == QuickControlCommandType.HostControl &&
-        GameHostControl == GameHostControl.SpecificHint;
+        CommandType == QuickControlCommandType.GameHost &&
+        GameHostControl == GameHostControl.ShowSpecificHint;
 
     public bool SelectMicrophoneDestination =>
-        CommandType == QuickControlCommandType.HostControl &&
+        CommandType == QuickControlCommandType.GameHost &&
         GameHostControl is GameHostControl.MicrophoneEnableForTarget or GameHostControl.MicrophoneRouteToDestination;
 
     /// <summary>
@@ -423,11 +422,11 @@ public class QuickControlModel : INotifyPropertyChanged
     /// host command.
     /// </summary>
     public bool IsMicrophoneHold =>
-        CommandType == QuickControlCommandType.HostControl &&
+        CommandType == QuickControlCommandType.GameHost &&
         GameHostControl is GameHostControl.MicrophonePushToTalk or GameHostControl.MicrophoneEnableForTarget or GameHostControl.MicrophoneRoutingHold;
 
     private bool IsSelectedRoutingHold =>
-        CommandType == QuickControlCommandType.HostControl &&
+        CommandType == QuickControlCommandType.GameHost &&
         GameHostControl == GameHostControl.MicrophoneRoutingHold;
 
     public string MicrophoneDestinationId
@@ -481,7 +480,7 @@ public class QuickControlModel : INotifyPropertyChanged
         {
             // A condition trigger lists every condition joined by " AND ", and each condition
             // falls back to its ObjectId when it has no Expression.
-            if (TriggerType == QuickControlTriggerType.Condition)
+            if (TriggerType == QuickControlTriggerType.HardwareCondition)
                 return Conditions.Count == 0 ? "No condition" : string.Join(" AND ", Conditions.Select(condition => condition.Expression ?? condition.ObjectId));
 
             if (string.IsNullOrWhiteSpace(Key))
@@ -513,10 +512,10 @@ public class QuickControlModel : INotifyPropertyChanged
             // A host control is unconfigured when none is chosen, or when it is the specific-hint
             // control and no hint is selected. The hint name is added only in the hint case.
             if (GameHostControl == GameHostControl.None ||
-                (GameHostControl == GameHostControl.SpecificHint && SpecificHint == null))
+                (GameHostControl == GameHostControl.ShowSpecificHint && SpecificHint == null))
                 return "Not configured";
 
-            return GameHostControl == GameHostControl.SpecificHint
+            return GameHostControl == GameHostControl.ShowSpecificHint
                 ? $"{GetDisplayName(GameHostControl)}: {SpecificHint.Name}"
                 : GetDisplayName(GameHostControl);
         }
@@ -577,9 +576,9 @@ public class QuickControlModel : INotifyPropertyChanged
         var presentationType = TargetType switch
         {
             QuickControlTargetType.Button => PresentationType.Button,
-            QuickControlTargetType.LED => PresentationType.ButtonFeedback,
+            QuickControlTargetType.LED => PresentationType.Button,
             QuickControlTargetType.Display => PresentationType.Display,
-            _ => PresentationType.Undefined,
+            _ => PresentationType.None,
         };
 
         AvailableTargets.Clear();
@@ -603,7 +602,7 @@ public class QuickControlModel : INotifyPropertyChanged
                 [QuickControlFunction.PressMomentary, QuickControlFunction.PressToggle, QuickControlFunction.Unlock, QuickControlFunction.Lock],
             PresentationType.Button =>
                 [QuickControlFunction.PressMomentary, QuickControlFunction.PressToggle, QuickControlFunction.Lock],
-            PresentationType.ButtonFeedback =>
+            PresentationType.Button =>
                 [QuickControlFunction.On, QuickControlFunction.Off, QuickControlFunction.Lock],
             PresentationType.Display =>
                 [QuickControlFunction.SetDigits, QuickControlFunction.Clear],
@@ -645,7 +644,7 @@ public class QuickControlModel : INotifyPropertyChanged
                 GameHostControl.EndBossHint,
                 GameHostControl.StartHint,
                 GameHostControl.EndHint,
-                GameHostControl.SpecificHint,
+                GameHostControl.ShowSpecificHint,
                 GameHostControl.StartMusicFadeIn,
                 GameHostControl.FadeDownAmbience,
                 GameHostControl.EndMusicFadeOut,
@@ -707,7 +706,7 @@ public class QuickControlModel : INotifyPropertyChanged
                 GameHostControl.EndBossHint or
                 GameHostControl.StartHint or
                 GameHostControl.EndHint or
-                GameHostControl.SpecificHint or
+                GameHostControl.ShowSpecificHint or
                 GameHostControl.StartMusicFadeIn or
                 GameHostControl.FadeDownAmbience or
                 GameHostControl.EndMusicFadeOut

@@ -6,7 +6,7 @@ namespace Calvavio.ErcDesigner.DataModels
 {
     public class RfidModel : ObjectModel
     {
-        public override ResourceType ResourceType => ResourceType.Rfid;
+        public override ResourceType ResourceType => ResourceType.RfidReader;
 
         private string _rawValue = null!;
         public string RawValue

@@ -45,7 +45,7 @@ public sealed class RoomHierarchyRow : INotifyPropertyChanged
     public string SubtypeName => Item.GridSubtype;
 
     public string TypeName => Item is LogicComponentModel logic
-        ? logic.PresentationType switch { PresentationType.Logic => "Logic", PresentationType.OperationThread => "Operation", var x => x.ToString() }
+        ? logic.PresentationType switch { PresentationType.Logic => "Logic", PresentationType.Operation => "Operation", var x => x.ToString() }
         : TypeNameConverter.Convert(Item.ResourceType, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture)?.ToString() ?? "";
 
     public string DeviceId => Item is LightModel light

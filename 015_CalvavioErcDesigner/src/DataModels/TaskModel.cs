@@ -83,18 +83,18 @@ public class TaskModel : INotifyPropertyChanged
         var gameState = ConnectionService.Instance.ConnectionModel.GameState;
         var isRoomInConfiguration = gameState is GameState.Configured_Ready or GameState.Configured_InProgress;
         var isRoomNotInConfiguration = gameState is GameState.NotConfigured_Ready or GameState.NotConfigured_InProgress;
-        var emulationMode = _presentationType is PresentationType.Logic or PresentationType.Operation or PresentationType.OperationThread or PresentationType.Start;
+        var emulationMode = _presentationType is PresentationType.Logic or PresentationType.Operation or PresentationType.Start;
 
         TaskStateText = TaskState switch {
-            TaskState.NotReady => "Not Ready",
-            TaskState.Ready => isRoomInConfiguration ? "Inactive" : "Ready",
+            TaskState.Unready => "Not Ready",
+            TaskState.Inactive => isRoomInConfiguration ? "Inactive" : "Ready",
             TaskState.Active => "Active",
             TaskState.Completed => "Completed",
             _ => throw new NotImplementedException()
         };
 
         CanComplete = emulationMode && TaskState == TaskState.Active;
-        CanActivate = emulationMode && isRoomInConfiguration && TaskState == TaskState.Ready;
+        CanActivate = emulationMode && isRoomInConfiguration && TaskState == TaskState.Inactive;
 
         // Handling tasks that can only being used individually.
         // These are: Activate, Complete, Reset
@@ -102,8 +102,8 @@ public class TaskModel : INotifyPropertyChanged
         CanReset = emulationMode && TaskState is TaskState.Active or TaskState.Completed;
 
         var newShowTestStartButtons = 
-            (_presentationType is PresentationType.Logic or PresentationType.Operation or PresentationType.OperationThread || _isRoomStart) && 
-            TaskState is TaskState.NotReady or TaskState.Ready && 
+            (_presentationType is PresentationType.Logic or PresentationType.Operation || _isRoomStart) && 
+            TaskState is TaskState.Unready or TaskState.Inactive && 
             isRoomNotInConfiguration;
 
         if (_showTestStartButtons != newShowTestStartButtons) {

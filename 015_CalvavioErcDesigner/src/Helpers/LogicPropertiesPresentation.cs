@@ -32,7 +32,7 @@ public static class LogicPropertiesPresentation
     {
         if (component == null) return [];
         var tabs = new List<string> { PrimaryTab(component) };
-        if (component.PresentationType == PresentationType.PuzzleLogic)
+        if (component.PresentationType == PresentationType.Puzzle)
             tabs.Add(ConditionalEffects);
         if (component.IsInteractiveTask)
             tabs.Add(GamehostInformation);
@@ -44,7 +44,7 @@ public static class LogicPropertiesPresentation
     }
 
     internal static string CompletionLabel(LogicComponentModel component) =>
-        component.PresentationType == PresentationType.PuzzleLogic ? SolvedCondition : ActionCondition;
+        component.PresentationType == PresentationType.Puzzle ? SolvedCondition : ActionCondition;
 
     internal static string CompletionMode(LogicComponentModel component)
     {
@@ -57,10 +57,10 @@ public static class LogicPropertiesPresentation
         {
             (PresentationType.Task, EventType.Start) => EffectsAtStart,
             (PresentationType.Task, EventType.Complete) => ThenEffects,
-            (PresentationType.PuzzleLogic, EventType.Start) => EffectsAtStart,
-            (PresentationType.PuzzleLogic, EventType.Complete) => ThenEffects,
-            (PresentationType.PuzzleLogic, EventType.Change) => ThenEffects,
-            (PresentationType.PuzzleLogic, EventType.Reset) => EffectsOnReset,
+            (PresentationType.Puzzle, EventType.Start) => EffectsAtStart,
+            (PresentationType.Puzzle, EventType.Complete) => ThenEffects,
+            (PresentationType.Puzzle, EventType.Change) => ThenEffects,
+            (PresentationType.Puzzle, EventType.Reset) => EffectsOnReset,
             (PresentationType.InteractiveTask, EventType.Start) => EffectsAtStart,
             (PresentationType.Wait, EventType.Start) => EffectsAtStart,
             (PresentationType.Wait, EventType.Reset) => EffectsOnReset,

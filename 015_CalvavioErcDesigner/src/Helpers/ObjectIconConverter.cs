@@ -49,18 +49,18 @@ internal sealed class ObjectIconConverter : IMultiValueConverter
 
     private static string? TypeIcon(ResourceType type) => type switch
     {
-        ResourceType.GpInput => "Input",
-        ResourceType.GpOutput => "Output",
+        ResourceType.Input => "Input",
+        ResourceType.Output => "Output",
         ResourceType.VirtualLight => "Light",
         ResourceType.Actuator => "Actuator",
-        ResourceType.Rfid => "RFID",
+        ResourceType.RfidReader => "RFID",
         ResourceType.Sensor => "Sensor",
         ResourceType.TextInput => "TextInput",
         ResourceType.SmartObject => "SmartObject",
-        ResourceType.Variable => "Variable",
-        ResourceType.Lock => "Lock",
-        ResourceType.Switch => "Switch",
-        ResourceType.Operation => "Operation",
+        ResourceType.InternalObject => "Variable",
+        ResourceType.LogicComponentLock => "Lock",
+        ResourceType.LogicComponentSwitch => "Switch",
+        ResourceType.LogicComponentOperation => "Operation",
         _ => null,
     };
 

@@ -37,9 +37,9 @@ namespace Calvavio.ErcDesigner.Services
         {
             return objectType switch
             {
-                SmartObjectType.Audio => "AudioFiles",
-                SmartObjectType.Video => "VideoFiles",
-                SmartObjectType.Image => "ImageFiles",
+                SmartObjectType.AudioPlayer => "AudioFiles",
+                SmartObjectType.VideoPlayer => "VideoFiles",
+                SmartObjectType.ImageViewer => "ImageFiles",
                 _ => "None",
             };
         }

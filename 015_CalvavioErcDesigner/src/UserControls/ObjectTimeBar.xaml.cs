@@ -422,17 +422,17 @@ namespace Calvavio.ErcDesigner.UserControls
             {
                 switch (ObjectTimeBarModel.ObjectModel.ResourceType)
                 {
-                    case ResourceType.OutputObject:
+                    case ResourceType.Output:
                         UpdateOutputEffectBar(fullWidth);
                         break;
-                    case ResourceType.LightObject:
+                    case ResourceType.Light:
                         UpdateLightEffectBar(fullWidth);
                         break;
                     case ResourceType.AudioVideoObject
                         when ObjectTimeBarModel.ObjectModel is ControlObjectModel:
                         UpdateAudioVideoEffectBar(fullWidth);
                         break;
-                    case ResourceType.ExternalObject
+                    case ResourceType.SmartObject
                         when ObjectTimeBarModel.ObjectModel is ExternalObjectModel externalObject:
                         switch (externalObject.ObjectType)
                         {
@@ -443,8 +443,8 @@ namespace Calvavio.ErcDesigner.UserControls
                             case SmartObjectType.AudioMatrix:
                                 UpdateAudioVideoEffectBar(fullWidth);
                                 break;
-                            case SmartObjectType.Video:
-                            case SmartObjectType.Image:
+                            case SmartObjectType.VideoPlayer:
+                            case SmartObjectType.ImageViewer:
                             case SmartObjectType.Pdf:
                             case SmartObjectType.InternalCamera:
                             case SmartObjectType.ExternalCamera:
@@ -453,7 +453,7 @@ namespace Calvavio.ErcDesigner.UserControls
                                 break;
                         }
                         break;
-                    case ResourceType.VariableObject:
+                    case ResourceType.InternalObject:
                         UpdateVariableEffectBar(fullWidth);
                         break;
                     case ResourceType.StorageObject:

@@ -43,15 +43,15 @@ namespace Calvavio.ErcDesigner.ViewModels
 
         internal static string GetDefaultDeviceName(DeviceType type) => type switch
         {
-            DeviceType.DmxBox => "DMX-Box",
-            DeviceType.SBusBox => "SBUS-Box",
+            DeviceType.CalvavioDmxBox => "DMX-Box",
+            DeviceType.CalvavioSBusBox => "SBUS-Box",
             DeviceType.HueBridge => "Hue-Bridge",
-            DeviceType.AudioBox => "Audio-Box",
-            DeviceType.MediaBox => "Media-Box",
+            DeviceType.CalvavioAudioBox => "Audio-Box",
+            DeviceType.CalvavioMediaBox => "Media-Box",
             DeviceType.CustomIoBox => "Custom-IO-Box",
             DeviceType.CustomSmartBox => "Custom-Smart-Box",
-            DeviceType.ModbusGateway => "Modbus-Gateway",
-            DeviceType.MQTTDevice => "MQTT-Device",
+            DeviceType.ModbusTcpGateway => "Modbus-Gateway",
+            DeviceType.MqttDevice => "MQTT-Device",
             DeviceType.GenericDevice => "Device",
             _ => type.ToString(),
         };
@@ -78,9 +78,9 @@ namespace Calvavio.ErcDesigner.ViewModels
             bool includeAll = projectType != ErcBasics.Types.ProjectType.Binding;
 
             Items = ProfileManager.Instance.DeviceProfiles
-                .Where(dp => includeAll || dp.DeviceType == DeviceType.SBusBox)
-                .Where(dp => Preferences.EnableModbus || dp.DeviceType != DeviceType.ModbusGateway)
-                .Where(dp => (Preferences.EnableMqttConnector && projectType == ErcBasics.Types.ProjectType.Trigger) || dp.DeviceType != DeviceType.MQTTDevice)
+                .Where(dp => includeAll || dp.DeviceType == DeviceType.CalvavioSBusBox)
+                .Where(dp => Preferences.EnableModbus || dp.DeviceType != DeviceType.ModbusTcpGateway)
+                .Where(dp => (Preferences.EnableMqttConnector && projectType == ErcBasics.Types.ProjectType.Trigger) || dp.DeviceType != DeviceType.MqttDevice)
                 .Select(profile => new CheckItemModel<DeviceProfile>(profile))
                 .ToArray();
 

@@ -91,14 +91,14 @@ public class CreateExternalChannelViewModel : INotifyPropertyChanged
         _existingChannels = existingChannels;
         _creationNames = creationNames;
 
-        if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.AudioBox)
+        if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.CalvavioAudioBox)
         {
             ResourceTypes = new[]
             {
                 ResourceType.ExternalGenericMqtt
             };
         }
-        else if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.MQTTDevice)
+        else if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.MqttDevice)
         {
             ResourceTypes = new[]
             {
@@ -154,24 +154,24 @@ public class CreateExternalChannelViewModel : INotifyPropertyChanged
             case ResourceType.InternalDmx:
                 Items.AddRange(Enum.GetValues(typeof(LightType))
                     .Cast<LightType>()
-                    .Where(x => x != LightType.Undefined && x != LightType.Vibrant)
+                    .Where(x => x != LightType.None && x != LightType.Vibrant)
                     .Select(x => new CheckItemModel<Enum>(x)));
                 break;
             case ResourceType.ExternalGenericMqtt:
-                if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.MQTTDevice)
+                if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.MqttDevice)
                 {
                     SmartObjectType[] types = [
                         SmartObjectType.HintViewer,
                         SmartObjectType.Relay,
                         SmartObjectType.Gpio,
-                        SmartObjectType.Timer,
+                        SmartObjectType.TimeViewer,
                         SmartObjectType.SceneSelector,
                         SmartObjectType.LabelControl];
                     Items.AddRange(types
                         .Where(x => x != SmartObjectType.HintViewer || !hintViewerExists)
                         .Select(x => new CheckItemModel<Enum>(x)));
                 }
-                else if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.AudioBox)
+                else if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.CalvavioAudioBox)
                 {
                     Items.Add(new CheckItemModel<Enum>(SmartObjectType.Relay));
                     Items.Add(new CheckItemModel<Enum>(SmartObjectType.Schedule));
@@ -182,7 +182,7 @@ public class CreateExternalChannelViewModel : INotifyPropertyChanged
                 {
                     Items.AddRange(Enum.GetValues(typeof(SmartObjectType))
                         .Cast<SmartObjectType>()
-                        .Where(x => x != SmartObjectType.Undefined
+                        .Where(x => x != SmartObjectType.None
                             && x != SmartObjectType.Schedule
                             && x != SmartObjectType.CounterModel
                             && (x != SmartObjectType.HintViewer || !hintViewerExists))

@@ -27,14 +27,14 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
     public IReadOnlyList<ObjectCreationType> Types { get; } =
     [
         new(ResourceType.PositionControl, NameHelper.GetEnumName(ResourceType.PositionControl), "PositionControl"),
-        new(ResourceType.InputObject, "Input", "InputObject"),
+        new(ResourceType.Input, "Input", "InputObject"),
         new(ResourceType.Light, "Light", "Light"),
-        new(ResourceType.OutputObject, "Output", "OutputObject"),
-        new(ResourceType.RfidObject, "RFID Reader", "RfidObject"),
-        new(ResourceType.SensorObject, "Sensor", "SensorObject"),
+        new(ResourceType.Output, "Output", "OutputObject"),
+        new(ResourceType.RfidReader, "RFID Reader", "RfidObject"),
+        new(ResourceType.Sensor, "Sensor", "SensorObject"),
         new(ResourceType.Object, "Smart Object", "Object"),
         new(ResourceType.TextInput, "Text Input", "TextInput"),
-        new(ResourceType.Variable, "Variable", "Variable")
+        new(ResourceType.InternalObject, "Variable", "Variable")
     ];
     public CreateObjectViewModel(RoomDirector director, ResourceType? type = null,
         RoomOrganizationNodeModel? group = null, RoomOrganizationNodeModel? subgroup = null,
@@ -164,16 +164,16 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
         {
             created = SelectedType!.Value switch
             {
-                ResourceType.InputObject => _director.InputViewModel.NewItem(ObjectId),
-                ResourceType.OutputObject => _director.OutputViewModel.NewItem(ObjectId),
+                ResourceType.Input => _director.InputViewModel.NewItem(ObjectId),
+                ResourceType.Output => _director.OutputViewModel.NewItem(ObjectId),
                 ResourceType.Light when IsDmxGroup => _director.DmxGroupViewModel.NewItem(ObjectId, LightType),
                 ResourceType.Light => _director.LightViewModel.NewItem(LightType, ObjectId),
                 ResourceType.PositionControl => _director.ControlObjectViewModel.NewItem(ObjectId),
-                ResourceType.RfidObject => _director.RfidViewModel.NewItem(ObjectId),
-                ResourceType.SensorObject => _director.SensorViewModel.NewItem(ObjectId),
+                ResourceType.RfidReader => _director.RfidViewModel.NewItem(ObjectId),
+                ResourceType.Sensor => _director.SensorViewModel.NewItem(ObjectId),
                 ResourceType.TextInput => _director.TextInputViewModel.NewItem(ObjectId),
                 ResourceType.Object => _director.ExternalObjectViewModel.NewItem(SmartType, ObjectId),
-                ResourceType.Variable => _director.InternalObjectViewModel.NewItem(InternalObjectType.Variable, ObjectId),
+                ResourceType.InternalObject => _director.InternalObjectViewModel.NewItem(InternalObjectType.Variable, ObjectId),
                 _ => throw new InvalidOperationException("Choose an object type.")
             };
             created.Group = ReferenceEquals(SelectedGroup, _director.RoomOverviewViewModel.Root) ? null : SelectedGroup.Id;

@@ -104,7 +104,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     // their stored Value and operator are left unchanged and only ObjectId is
                     // written.
                     case ResourceType.DmxChannel:
-                    case ResourceType.Text:
+                    case ResourceType.TextInput:
                     case ResourceType.Calvavio:
                     case ResourceType.DmxScene:
                         break;
@@ -125,7 +125,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     case ResourceType.Language:
                         this._textValue = conditionModel.Value;
                         break;
-                    case ResourceType.Rfid:
+                    case ResourceType.RfidReader:
                         // A tag name that is not in the list leaves the token null, which
                         // ValidateFields then rejects.
                         this._selectedToken = RfidTokenList.FirstOrDefault(t => t.Name == conditionModel.Value);
@@ -160,7 +160,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                         _conditionModel.Value = this._textValue ?? string.Empty;
                         _conditionModel.ConditionOperator = (ConditionOperator)this._selectedOperator;
                         break;
-                    case ResourceType.Rfid:
+                    case ResourceType.RfidReader:
                         _conditionModel.Value = this._selectedToken?.Name;
                         // Tag conditions always use Equals, whatever operator is selected.
                         _conditionModel.ConditionOperator = ConditionOperator.Equals;
@@ -181,7 +181,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             // is selected.
             switch (this._selectedObject!.ResourceType)
             {
-                case ResourceType.Rfid:
+                case ResourceType.RfidReader:
                     if (string.IsNullOrEmpty(this._selectedToken?.Name))
                     {
                         RadMessageBox.Show("You need to choose an Rfid tag", System.Windows.MessageBoxButton.OK, false);

@@ -62,7 +62,7 @@ internal sealed class EditLightEffectViewModel : INotifyPropertyChanged
 			option.Value == (hasColor ? (hasIntensity ? LightPatternChannelSelection.IntensityAndColorOrTemperature : LightPatternChannelSelection.ColorOrTemperatureOnly) : LightPatternChannelSelection.IntensityOnly));
 
 		AvailableLights = RoomDirector.Instance.ObjectCollection.OfType<LightModel>()
-			.Where(light => light.LightType != LightType.Undefined &&
+			.Where(light => light.LightType != LightType.None &&
 				light.DeviceChannel?.LightType == light.LightType &&
 				light.DeviceChannel.Device?.DmxApplicable == true &&
 				string.Equals(light.DeviceChannel.AssignedObjectId, light.Id, StringComparison.Ordinal))
@@ -98,7 +98,7 @@ internal sealed class EditLightEffectViewModel : INotifyPropertyChanged
 		}
 	}
 
-	public string PatternTestWarning => SelectedLight?.Light.LightType == LightType.Ct &&
+	public string PatternTestWarning => SelectedLight?.Light.LightType == LightType.Cct &&
 		LightEffectChannels.HasRgbColor(_definition)
 			? "This light only supports white temperatures. RGB colors in this pattern will be skipped."
 			: null;
@@ -150,13 +150,13 @@ internal sealed class EditLightEffectViewModel : INotifyPropertyChanged
 		set => SetField(ref _testSpeedFactor, Math.Clamp(value, 0.5, 2.0));
 	}
 	public bool ShowTestStartColor => PatternHasIntensity && !PatternHasColorOrTemperature &&
-		SelectedLight?.Light.LightType is LightType.Rgb or LightType.Rgbw or LightType.Hs
-			or LightType.Ct or LightType.RgbCct;
+		SelectedLight?.Light.LightType is LightType.Rgb or LightType.RgbW or LightType.Hs
+			or LightType.Cct or LightType.RgbCct;
 	public bool ShowTestStartRgb => ShowTestStartColor &&
-		(SelectedLight.Light.LightType is LightType.Rgb or LightType.Rgbw or LightType.Hs ||
+		(SelectedLight.Light.LightType is LightType.Rgb or LightType.RgbW or LightType.Hs ||
 			SelectedLight.Light.LightType == LightType.RgbCct && TestStartRgbCctModeIsColor);
 	public bool ShowTestStartTemperature => ShowTestStartColor &&
-		(SelectedLight.Light.LightType == LightType.Ct ||
+		(SelectedLight.Light.LightType == LightType.Cct ||
 			SelectedLight.Light.LightType == LightType.RgbCct && !TestStartRgbCctModeIsColor);
 	public bool ShowTestStartRgbCctMode => ShowTestStartColor && SelectedLight.Light.LightType == LightType.RgbCct;
 	public bool ShowTestStartIntensity => !PatternHasIntensity && PatternHasColorOrTemperature;

@@ -122,7 +122,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 ResourceType = ResourceType.DOSpace,
                 DataArea = ModbusDataArea.Coil,
                 RegisterAddress = lastChannelAddress == null
-                    ? AddressBase == ModbusAddressBase.Address1 ? 1 : 0
+                    ? AddressBase == ModbusAddressBase.OneBased ? 1 : 0
                     : lastChannelAddress.RegisterAddress + GetRegisterCount(lastChannelAddress),
                 DataType = ModbusDataType.Boolean,
                 BitIndex = -1,
@@ -180,7 +180,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     return false;
                 }
 
-                var zeroBasedRegister = AddressBase == ModbusAddressBase.Address1
+                var zeroBasedRegister = AddressBase == ModbusAddressBase.OneBased
                     ? channel.RegisterAddress - 1
                     : channel.RegisterAddress;
                 var registerCount = channel.DataArea is ModbusDataArea.Coil or ModbusDataArea.DiscreteInput ? 1 : GetRegisterCount(channel);
@@ -258,7 +258,7 @@ namespace Calvavio.ErcDesigner.ViewModels
 
         private static int GetRegisterCount(ModbusProfileChannel channel)
         {
-            return channel.DataType is ModbusDataType.DoubleWord or ModbusDataType.SignedDoubleWord or ModbusDataType.Float32 ? 2 : 1;
+            return channel.DataType is ModbusDataType.UInt32 or ModbusDataType.Int32 or ModbusDataType.Float32 ? 2 : 1;
         }
 
         private static ModbusProfileChannel CloneChannel(ModbusProfileChannel channel)

@@ -23,7 +23,7 @@ namespace Calvavio.ErcDesigner.ViewModels
         private readonly ObservableCollection<ExternalObjectModel> _itemCollection = new ObservableCollection<ExternalObjectModel>();
         public ObservableCollection<ExternalObjectModel> ItemCollection { get { return _itemCollection; } }
 
-        public override Calvavio.ErcBasics.Types.ResourceType ResourceType { get { return Calvavio.ErcBasics.Types.ResourceType.ExternalObject; } }
+        public override Calvavio.ErcBasics.Types.ResourceType ResourceType { get { return Calvavio.ErcBasics.Types.ResourceType.SmartObject; } }
         public override string ResourceCollectionName { get { return "Smart Objects"; } }
 
         protected override void SetupFilter()
@@ -66,7 +66,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                         configuredExternalObject.DeviceId,
                         configuredExternalObject.ChannelId,
                         configuredExternalObject.Id,
-                        Calvavio.ErcBasics.Types.ResourceType.ExternalObject,
+                        Calvavio.ErcBasics.Types.ResourceType.SmartObject,
                         configuredExternalObject.ObjectType)
                 };
                 // Each scene id comes from the last matching Scene command in its default list,

@@ -490,10 +490,10 @@ public class LogicComponentViewModel : INotifyPropertyChanged
 
     public void CheckSystemStateAvailable(string id, string name, Point initialPosition)
     {
-        if (ItemCollection.Any(lc => lc.PresentationType == PresentationType.SystemState && lc.Id == id))
+        if (ItemCollection.Any(lc => lc.PresentationType == PresentationType.System && lc.Id == id))
             return;
 
-        LogicComponentModel component = new(id, PresentationType.SystemState, [], StartConditionType.Run)
+        LogicComponentModel component = new(id, PresentationType.System, [], StartConditionType.Run)
         {
             Name = name
         };
@@ -662,7 +662,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 AddOptionalEvents(existingEvents, allEvents, EventType.SolutionFocus);
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskCancelled);
                 break;
-            case PresentationType.Info:
+            case PresentationType.Informative:
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskStarted);
                 break;
             case PresentationType.Lock:
@@ -673,7 +673,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 AddOptionalEvents(existingEvents, allEvents, EventType.LockOpened);
                 AddOptionalEvents(existingEvents, allEvents, EventType.LockClosed);
                 break;
-            case PresentationType.SystemState:
+            case PresentationType.System:
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskStarted);
                 if (id == "RoomStart") AddOptionalEvents(existingEvents, allEvents, EventType.SolutionFocus);
                 break;

@@ -25,7 +25,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
     public QuickControlTriggerType[] TriggerTypes { get; } =
     [
         QuickControlTriggerType.KeyPressedOnce,
-        QuickControlTriggerType.KeyPressed,
+        QuickControlTriggerType.KeyboardShortcut,
         QuickControlTriggerType.KeyReleased,
         QuickControlTriggerType.GameRunning
     ];
@@ -137,8 +137,8 @@ public class QuickControlViewModel : INotifyPropertyChanged
                 Function = item.CommandType == QuickControlCommandType.DeviceControl ? item.Function : QuickControlFunction.Open,
                 UnlockDurationSeconds = item.CommandType == QuickControlCommandType.DeviceControl && item.Function == QuickControlFunction.Unlock
                     ? item.UnlockDurationSeconds : 0,
-                GameHostControl = item.CommandType == QuickControlCommandType.GameHostControl ? item.GameHostControl : GameHostControl.ToggleFullscreen,
-                HintId = item.CommandType == QuickControlCommandType.GameHostControl && item.GameHostControl == GameHostControl.PlayHint ? item.SpecificHintId : null,
+                GameHostControl = item.CommandType == QuickControlCommandType.GameHost ? item.GameHostControl : GameHostControl.ToggleFullscreen,
+                HintId = item.CommandType == QuickControlCommandType.GameHost && item.GameHostControl == GameHostControl.PlayHint ? item.SpecificHintId : null,
                 Attributes = item.CommandAttributes
             }
         })];
@@ -191,7 +191,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
             Name = "New Quick Control",
             AvailableWhenGameRunning = true,
             AvailableWhenGameStopped = true,
-            TriggerType = QuickControlTriggerType.KeyPressed
+            TriggerType = QuickControlTriggerType.KeyboardShortcut
         };
         item.SetTargets(Targets);
         item.SetHints(_hints);

@@ -31,7 +31,7 @@ public class RfidViewModel : ResourceViewModelBase
         }
     }
 
-    public override ResourceType ResourceType => ResourceType.Rfid;
+    public override ResourceType ResourceType => ResourceType.RfidReader;
     public override string ResourceCollectionName => "RFID Readers";
 
     public override void SetRoom(RoomModel room)
@@ -42,7 +42,7 @@ public class RfidViewModel : ResourceViewModelBase
                 Id = cfgRfid.Id,
                 Group = cfgRfid.Group,
                 Subgroup = cfgRfid.Subgroup,
-                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(cfgRfid.DeviceId, cfgRfid.ChannelId, cfgRfid.Id, ResourceType.Rfid)
+                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(cfgRfid.DeviceId, cfgRfid.ChannelId, cfgRfid.Id, ResourceType.RfidReader)
             });
 
         foreach (var t in room.LogicConfiguration.RfidTokens)

@@ -71,8 +71,8 @@ namespace Calvavio.ErcDesigner.ViewModels
         /// Both button groups start as the Switch type. A group is swapped for a new record on
         /// every change, so bindings see a new instance.
         /// </summary>
-        public CfgEmergencyButtons RoomEmergencyButtons { get; private set; } = new() { ButtonType = EmergencyButtonType.Switch };
-        public CfgEmergencyButtons HostEmergencyButtons { get; private set; } = new() { ButtonType = EmergencyButtonType.Switch };
+        public CfgEmergencyButtons RoomEmergencyButtons { get; private set; } = new() { ButtonType = EmergencyButtonType.Latching };
+        public CfgEmergencyButtons HostEmergencyButtons { get; private set; } = new() { ButtonType = EmergencyButtonType.Latching };
         /// <summary>
         /// Each setter normalizes before storing and then notifies. Assigning null stores an empty
         /// array, and ids that differ only in case collapse into one.
@@ -178,7 +178,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             // A blank message becomes null. Line breaks become spaces and the ends are trimmed, so
             // "Help\r\nnow " becomes "Help now".
             string? alarmMessage = string.IsNullOrWhiteSpace(buttons.AlarmMessage) ? null : buttons.AlarmMessage.ReplaceLineEndings(" ").Trim();
-            bool hasValues = buttons.ButtonType == EmergencyButtonType.Momentary || buttons.InputIds.Length > 0 || buttons.LockOverride != EmergencySwitchAction.NoChange || buttons.AudioMuteOverride != EmergencySwitchAction.NoChange || buttons.EmergencyLights != EmergencySwitchAction.NoChange || buttons.WorkLights != EmergencySwitchAction.NoChange;
+            bool hasValues = buttons.ButtonType == EmergencyButtonType.Momentary || buttons.InputIds.Length > 0 || buttons.LockOverride != EmergencySwitchAction.LeaveUnchanged || buttons.AudioMuteOverride != EmergencySwitchAction.LeaveUnchanged || buttons.EmergencyLights != EmergencySwitchAction.LeaveUnchanged || buttons.WorkLights != EmergencySwitchAction.LeaveUnchanged;
             // A group that is kept is saved as a copy with its own InputIds array and the cleaned
             // message.
             return hasValues || alarmMessage != null ? buttons with { InputIds = [.. buttons.InputIds], AlarmMessage = alarmMessage } : null;
@@ -203,7 +203,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             // Only HoldOnUntilManuallyCleared needs a prompt, and only when the switch is not
             // already shown both while the game is stopped and while it runs. A declined prompt
             // returns before anything is written.
-            if (action == EmergencySwitchAction.HoldOnUntilManuallyCleared && !IsEmergencySwitchAlwaysVisible(target))
+            if (action == EmergencySwitchAction.TurnOnUntilCleared && !IsEmergencySwitchAlwaysVisible(target))
             {
                 string switchName = EmergencySwitchName(target);
                 if (!confirm($"{switchName} will stay on until it is manually switched off. Enable visibility in Game Host and Prepper while the game is stopped and running?"))
@@ -242,7 +242,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             {
                 // Collects the switches set to HoldOnUntilReleased. LatchingResponses offers that
                 // action and MomentaryResponses does not.
-                EmergencySwitch[] switchesToChange = [.. Enum.GetValues<EmergencySwitch>().Where(target => GetEmergencyResponse(buttons, target) == EmergencySwitchAction.HoldOnUntilReleased)];
+                EmergencySwitch[] switchesToChange = [.. Enum.GetValues<EmergencySwitch>().Where(target => GetEmergencyResponse(buttons, target) == EmergencySwitchAction.TurnOn)];
                 if (switchesToChange.Length > 0)
                 {
                     string switches = string.Join(", ", switchesToChange.Select(EmergencySwitchName));
@@ -345,8 +345,8 @@ namespace Calvavio.ErcDesigner.ViewModels
         /// </summary>
         public static IReadOnlyList<EmergencyResponseChoice> MomentaryResponses { get; } =
         [
-            new(EmergencySwitchAction.NoChange, "Leave unchanged"),
-            new(EmergencySwitchAction.HoldOnUntilManuallyCleared, "Turn on until manually switched off")
+            new(EmergencySwitchAction.LeaveUnchanged, "Leave unchanged"),
+            new(EmergencySwitchAction.TurnOnUntilCleared, "Turn on until manually switched off")
         ];
         /// <summary>
         /// Reuses the two instances from MomentaryResponses and puts the release choice between
@@ -355,7 +355,7 @@ namespace Calvavio.ErcDesigner.ViewModels
         public static IReadOnlyList<EmergencyResponseChoice> LatchingResponses { get; } =
         [
             MomentaryResponses[0],
-            new(EmergencySwitchAction.HoldOnUntilReleased, "Turn on until the button is released"),
+            new(EmergencySwitchAction.TurnOn, "Turn on until the button is released"),
             MomentaryResponses[1]
         ];
         /// <summary>
@@ -518,12 +518,12 @@ namespace Calvavio.ErcDesigner.ViewModels
         /// </summary>
         public bool HintImmediately
         {
-            get => HintDeliveryMode == HintDeliveryMode.Immediately;
+            get => HintDeliveryMode == HintDeliveryMode.Immediate;
             set
             {
                 if (value)
                 {
-                    HintDeliveryMode = HintDeliveryMode.Immediately;
+                    HintDeliveryMode = HintDeliveryMode.Immediate;
                 }
             }
         }
@@ -894,7 +894,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             lcfg.HostEmergencyButtons = SaveEmergencyButtons(HostEmergencyButtons);
             // Each group now carries its own type, so the room-wide value is reset to Switch, the
             // type LoadEmergencyButtons gives a group that is missing.
-            lcfg.EmergencyButtonType = EmergencyButtonType.Switch;
+            lcfg.EmergencyButtonType = EmergencyButtonType.Latching;
         }
         /// <summary>
         /// Null when there is no title and neither flag is set. Otherwise returns a copy with the

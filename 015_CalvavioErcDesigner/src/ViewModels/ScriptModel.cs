@@ -70,7 +70,7 @@ public class ScriptModel : INotifyPropertyChanged
             var roomDirector = RoomDirector.Instance;
             var objectStream = roomDirector.ObjectCollection
                 .Where(item => _resourceCollection.Any(r => r.ResourceType == item.ResourceType)
-                               && item.ResourceType != ResourceType.ResourceUnknown && !(item is ExternalObjectModel { ObjectType: SmartObjectType.SmartObjectPolyDevice }))
+                               && item.ResourceType != ResourceType.Undefined && !(item is ExternalObjectModel { ObjectType: SmartObjectType.SmartObjectPolyDevice }))
                 .Concat(roomDirector.LogicComponentViewModel.LockCollection)
                 .Concat(roomDirector.LogicComponentViewModel.SwitchCollection)
                 .Concat(roomDirector.LogicComponentViewModel.OperationCollection);
@@ -102,13 +102,13 @@ public class ScriptModel : INotifyPropertyChanged
 
         switch (model.ResourceType)
         {
-            case ResourceType.ResourceLock:
+            case ResourceType.LogicComponentLock:
                 CurrentLock = (LogicComponentModel) model;
                 break;
-            case ResourceType.ResourceSwitch:
+            case ResourceType.LogicComponentSwitch:
                 CurrentSwitch = (LogicComponentModel) model;
                 break;
-            case ResourceType.ResourceOperation:
+            case ResourceType.LogicComponentOperation:
                 CurrentOperation = (LogicComponentModel) model;
                 break;
             default:
@@ -131,9 +131,9 @@ public class ScriptModel : INotifyPropertyChanged
     {
         _presentationType = presentationType;
         _resourceCollection =  RoomDirector.Instance.ResourceViewModels.Where(m => m.ResourceType != ResourceType.Resource).Union([
-            new GenericResourceViewModel(ResourceType.ResourceLock, "Locks"),
-            new GenericResourceViewModel(ResourceType.ResourceSwitch, "Switches"),
-            new GenericResourceViewModel(ResourceType.ResourceOperation, "Operations"),
+            new GenericResourceViewModel(ResourceType.LogicComponentLock, "Locks"),
+            new GenericResourceViewModel(ResourceType.LogicComponentSwitch, "Switches"),
+            new GenericResourceViewModel(ResourceType.LogicComponentOperation, "Operations"),
         ]).ToList();
 
         _objectCollection = new ListCollectionView(new WeakObservableListSource(RoomDirector.Instance.ObjectCollection))
@@ -153,7 +153,7 @@ public class ScriptModel : INotifyPropertyChanged
                         if (CurrentObject == null || commandInfo.ResourceTypes.All(rt => rt != CurrentObject.ResourceType))
                             return false;
 
-                        if (CurrentObject.ResourceType is ResourceType.ResourceExternalObject)
+                        if (CurrentObject.ResourceType is ResourceType.SmartObject)
                         {
                             var externalObjectModel = CurrentObject as ExternalObjectModel;
                             return commandInfo.ExternalObjectTypes.Any(eot => eot == externalObjectModel.ObjectType);
@@ -440,7 +440,7 @@ public class ScriptModel : INotifyPropertyChanged
             if (_currentResourceView is not null)
             {
                 var rt = _currentResourceView.ResourceType;
-                IsObjectResourceType = rt is not (ResourceType.ResourceLock or ResourceType.ResourceSwitch or ResourceType.ResourceOperation);
+                IsObjectResourceType = rt is not (ResourceType.LogicComponentLock or ResourceType.LogicComponentSwitch or ResourceType.LogicComponentOperation);
             }
             _objectCollection.Refresh();
             _commandCollection.Refresh();
@@ -567,13 +567,13 @@ public class ScriptModel : INotifyPropertyChanged
         string id = null;
         switch (CurrentResourceView.ResourceType)
         {
-            case ResourceType.ResourceLock:
+            case ResourceType.LogicComponentLock:
                 id = _currentLock?.Name;
                 break;
-            case ResourceType.ResourceSwitch:
+            case ResourceType.LogicComponentSwitch:
                 id = _currentSwitch?.Name;
                 break;
-            case ResourceType.ResourceOperation:
+            case ResourceType.LogicComponentOperation:
                 id = _currentOperation?.Name;
                 break;
             default:

@@ -12,7 +12,7 @@ public class SensorViewModel : ResourceViewModelBase
 {
     public ObservableCollection<SensorModel> ItemCollection => _itemCollection;
 
-    public override ResourceType ResourceType => ResourceType.Sensors;
+    public override ResourceType ResourceType => ResourceType.Sensor;
 
     public override string ResourceCollectionName => "Sensors";
 
@@ -25,7 +25,7 @@ public class SensorViewModel : ResourceViewModelBase
                 Id = cfg.Id,
                 Group = cfg.Group,
                 Subgroup = cfg.Subgroup,
-                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(cfg.DeviceId, cfg.ChannelId, cfg.Id, ResourceType.Sensors),
+                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(cfg.DeviceId, cfg.ChannelId, cfg.Id, ResourceType.Sensor),
             };
 
             var sensorSetup = room.LogicConfiguration.SensorSetups.FirstOrDefault(x => x.Id == cfg.Id);

@@ -12,7 +12,7 @@ public class TextInputViewModel : ResourceViewModelBase
     public ObservableCollection<TextInputModel> ItemCollection => _itemCollection;
 
     public override string ResourceCollectionName => "Text Inputs";
-    public override ResourceType ResourceType => ResourceType.TextInputs;
+    public override ResourceType ResourceType => ResourceType.TextInput;
 
     public override void SetRoom(RoomModel room)
     {
@@ -23,7 +23,7 @@ public class TextInputViewModel : ResourceViewModelBase
                 Id = cfg.Id,
                 Group = cfg.Group,
                 Subgroup = cfg.Subgroup,
-                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(cfg.DeviceId, cfg.ChannelId, cfg.Id, ResourceType.TextInputs),
+                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(cfg.DeviceId, cfg.ChannelId, cfg.Id, ResourceType.TextInput),
             });
         }
     }

@@ -1142,7 +1142,7 @@ Work item rules:
                 if(component.LockType != LockType.MechanicalLockWithPulseRelease)
                 {
                     result["doorPositionCondition"] = component.HasDoorPositionCondition &&
-                        component.DoorPositionCondition != DoorPositionConditionType.NoCondition
+                        component.DoorPositionCondition != DoorPositionConditionType.None
                         ? component.DoorPositionCondition.ToString() : "Don't care";
                 }
                 result["readyCondition"] = AiLockIoKnowledge.ReadyState(component);

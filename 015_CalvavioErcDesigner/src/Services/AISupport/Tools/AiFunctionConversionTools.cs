@@ -436,15 +436,15 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
         {
             var logicComponentViewModel = RoomDirector.Instance.LogicComponentViewModel;
             IEnumerable<LogicComponentModel> logicComponents = Array.Empty<LogicComponentModel>();
-            if (command.ResourceTypes.Contains(ResourceType.LogicOperation))
+            if (command.ResourceTypes.Contains(ResourceType.LogicComponentOperation))
             {
                 logicComponents = logicComponents.Concat(logicComponentViewModel.OperationCollection);
             }
-            if (command.ResourceTypes.Contains(ResourceType.LogicLock))
+            if (command.ResourceTypes.Contains(ResourceType.LogicComponentLock))
             {
                 logicComponents = logicComponents.Concat(logicComponentViewModel.LockCollection);
             }
-            if (command.ResourceTypes.Contains(ResourceType.LogicSwitch))
+            if (command.ResourceTypes.Contains(ResourceType.LogicComponentSwitch))
             {
                 logicComponents = logicComponents.Concat(logicComponentViewModel.SwitchCollection);
             }

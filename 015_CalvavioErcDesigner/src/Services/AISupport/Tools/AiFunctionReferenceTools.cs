@@ -127,7 +127,7 @@ internal static class AiFunctionReferenceTools
 		else
 		{
 			var usesLogicComponentName = command.ResourceTypes.Any(type =>
-				type is ResourceType.Operation or ResourceType.Timer or ResourceType.ArmingInput);
+				type is ResourceType.LogicComponentOperation or ResourceType.Timer or ResourceType.ArmingInput);
 
 			parameters.Add(Parameter(
 				usesLogicComponentName ? "name" : "objectId",
@@ -529,8 +529,8 @@ internal static class AiFunctionReferenceTools
 
 		return command.ResourceTypes.Select(type => type switch
 		{
-			ResourceType.Variable => "Variable",
-			ResourceType.Operation => "Operation",
+			ResourceType.InternalObject => "Variable",
+			ResourceType.LogicComponentOperation => "Operation",
 			ResourceType.Timer => "Lock",
 			ResourceType.ArmingInput => "Switch",
 			_ => NameHelper.GetEnumName(type),

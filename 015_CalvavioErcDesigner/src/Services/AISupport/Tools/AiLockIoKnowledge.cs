@@ -68,7 +68,7 @@ internal static class AiLockIoKnowledge
 				ReadyStateMeaning = ReadyState(component),
 				HasDoorPositionCondition = component.HasDoorPositionCondition,
 				DoorPositionMeaning = !component.HasDoorPositionCondition ||
-				                     component.DoorPositionCondition == DoorPositionConditionType.DontCare
+				                     component.DoorPositionCondition == DoorPositionConditionType.None
 					? "Don't care"
 					: component.DoorPositionCondition.ToString(),
 				CombinationLogic = "AND; without Input ID door position is Don't care"

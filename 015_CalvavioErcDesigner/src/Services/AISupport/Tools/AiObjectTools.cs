@@ -181,7 +181,7 @@ Controllable Logic Component targets:
 	private static bool IsSupportedProjectObject(ObjectModel objectModel) {
 		ResourceType resourceType = objectModel.ResourceType;
 		return resourceType is ResourceType.Input or ResourceType.RfidReader or ResourceType.Sensor or ResourceType.TextInput or
-				ResourceType.Output or ResourceType.Light or ResourceType.Position or ResourceType.SmartObject or ResourceType.Variable;
+				ResourceType.Output or ResourceType.Light or ResourceType.Position or ResourceType.SmartObject or ResourceType.InternalObject;
 	}
 
 	private static bool ObjectMatchesType(ObjectModel objectModel, string requestedType) {
@@ -271,21 +271,21 @@ Controllable Logic Component targets:
 
 	private static string GetLogicComponentTargetType(LogicComponentModel logicComponent) {
 		if (logicComponent.IsLock) {
-			return nameof(ResourceType.Lock);
+			return nameof(ResourceType.LogicComponentLock);
 		}
 
 		if (logicComponent.IsSwitch) {
-			return nameof(ResourceType.Switch);
+			return nameof(ResourceType.LogicComponentSwitch);
 		}
 
-		return nameof(ResourceType.Operation);
+		return nameof(ResourceType.LogicComponentOperation);
 	}
 
 	private static ResourceType GetLogicComponentResourceType(string targetType) {
 		return NormalizeTypeName(targetType) switch {
-			"LOCK" => ResourceType.Lock,
-			"SWITCH" => ResourceType.Switch,
-			_ => ResourceType.Operation
+			"LOCK" => ResourceType.LogicComponentLock,
+			"SWITCH" => ResourceType.LogicComponentSwitch,
+			_ => ResourceType.LogicComponentOperation
 		};
 	}
 
@@ -343,7 +343,7 @@ Controllable Logic Component targets:
 				returnType = "string",
 				description = "RFID tag value as a string. Known tags are translated to their configured token name; no tag is '-'."
 			},
-			ResourceType.Variable => new {
+			ResourceType.InternalObject => new {
 				available = true,
 				valueType = "string",
 				returnType = "string",
@@ -386,7 +386,7 @@ Controllable Logic Component targets:
 			ResourceType.Output,
 			ResourceType.Light,
 			ResourceType.Position,
-			ResourceType.Variable
+			ResourceType.InternalObject
 		];
 
 		foreach (var resourceType in supportedResourceTypes) {
@@ -407,7 +407,7 @@ Controllable Logic Component targets:
 			SmartObjectType.AudioInput,
 			SmartObjectType.CustomViewer,
 			SmartObjectType.CustomHandler,
-			SmartObjectType.HueScene
+			SmartObjectType.HueSceneController
 		];
 
 		foreach (var smartObjectType in smartObjectTypes) {
@@ -444,9 +444,9 @@ Controllable Logic Component targets:
 
 		var normalizedTargetType = NormalizeTypeName(targetType);
 		string[] logicComponentTargetTypes = [
-			nameof(ResourceType.Lock),
-			nameof(ResourceType.Switch),
-			nameof(ResourceType.Operation),
+			nameof(ResourceType.LogicComponentLock),
+			nameof(ResourceType.LogicComponentSwitch),
+			nameof(ResourceType.LogicComponentOperation),
 			"Trigger"
 		];
 
@@ -454,7 +454,7 @@ Controllable Logic Component targets:
 			if (NormalizeTypeName(candidateTargetType) == normalizedTargetType ||
 					NormalizeTypeName(candidateTargetType + "s") == normalizedTargetType) {
 				displayName = candidateTargetType == "Trigger"
-						? nameof(ResourceType.Operation)
+						? nameof(ResourceType.LogicComponentOperation)
 						: candidateTargetType;
 				return true;
 			}

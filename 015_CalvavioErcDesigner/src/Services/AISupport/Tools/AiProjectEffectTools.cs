@@ -98,7 +98,7 @@ static class AiProjectEffectTools
         var arguments = new Dictionary<string, object?>();
 
         /* Return the human-readable logic component name for Lock, Switch and Operation commands. */
-        var usesLogicComponentReference = command.CommandInfo.ResourceTypes.Any(type => type is ResourceType.Lock or ResourceType.Switch or ResourceType.Operation);
+        var usesLogicComponentReference = command.CommandInfo.ResourceTypes.Any(type => type is ResourceType.LogicComponentLock or ResourceType.LogicComponentSwitch or ResourceType.LogicComponentOperation);
         arguments[usesLogicComponentReference ? "name" : "objectId"] = usesLogicComponentReference ? GetLogicComponentName(command.ObjectId) : command.ObjectId;
         arguments["startTimeSecs"] = command.CommandPointInTime.TotalSeconds;
 

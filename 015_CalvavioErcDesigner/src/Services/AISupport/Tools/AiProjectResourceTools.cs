@@ -114,8 +114,8 @@ internal static class AiProjectResourceTools
             }
 
             var duration = mediaType.Equals("Audio", StringComparison.OrdinalIgnoreCase)
-                ? MediaService.GetDuration(SmartObjectType.AudioMedia, physicalFileName)
-                : MediaService.GetDuration(SmartObjectType.VideoMedia, physicalFileName);
+                ? MediaService.GetDuration(SmartObjectType.AudioPlayer, physicalFileName)
+                : MediaService.GetDuration(SmartObjectType.VideoPlayer, physicalFileName);
 
             var durationSecs = duration > TimeSpan.Zero
                 ? Math.Round(duration.TotalSeconds, 3)

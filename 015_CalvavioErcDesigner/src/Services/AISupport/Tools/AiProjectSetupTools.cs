@@ -333,14 +333,14 @@ internal static class AiProjectSetupTools {
         // standard alarm message and every response Unchanged. Room and host buttons therefore
         // always have the same shape.
         static object DescribeButtons(CfgEmergencyButtons? buttons) => new {
-            type = (buttons?.ButtonType ?? EmergencyButtonType.Single).ToString(),
+            type = (buttons?.ButtonType ?? EmergencyButtonType.Momentary).ToString(),
             inputIds = buttons?.InputIds ?? [],
             message = buttons?.AlarmMessage ?? "Emergency button activated.",
             responses = new {
-                emergencyLockOverride = (buttons?.LockOverride ?? EmergencySwitchAction.Unchanged).ToString(),
-                audioMuteOverride = (buttons?.AudioMuteOverride ?? EmergencySwitchAction.Unchanged).ToString(),
-                emergencyLights = (buttons?.EmergencyLights ?? EmergencySwitchAction.Unchanged).ToString(),
-                workLight = (buttons?.WorkLights ?? EmergencySwitchAction.Unchanged).ToString()
+                emergencyLockOverride = (buttons?.LockOverride ?? EmergencySwitchAction.LeaveUnchanged).ToString(),
+                audioMuteOverride = (buttons?.AudioMuteOverride ?? EmergencySwitchAction.LeaveUnchanged).ToString(),
+                emergencyLights = (buttons?.EmergencyLights ?? EmergencySwitchAction.LeaveUnchanged).ToString(),
+                workLight = (buttons?.WorkLights ?? EmergencySwitchAction.LeaveUnchanged).ToString()
             }
         };
 
@@ -370,7 +370,7 @@ internal static class AiProjectSetupTools {
     /// counts as assignable to hardware.
     /// </summary>
     private static bool IsHardwareAssignableObject(ObjectModel projectObject) {
-        return projectObject.ResourceType is >= ResourceType.Lock and <= ResourceType.External;
+        return projectObject.ResourceType is >= ResourceType.LogicComponentLock and <= ResourceType.SmartObject;
     }
 
     /// <summary>
@@ -392,8 +392,8 @@ internal static class AiProjectSetupTools {
     /// </summary>
     private static string? GetChannelObjectType(DeviceChannelModel channel) {
         return channel.ResourceType switch {
-            ResourceType.None => null,
-            ResourceType.External => channel.ExternalObjectType.GetEnumName(),
+            ResourceType.Undefined => null,
+            ResourceType.SmartObject => channel.ExternalObjectType.GetEnumName(),
             ResourceType.Light => channel.LightType.GetEnumName(),
             _ => channel.ResourceType.GetEnumName()
         };
