@@ -32,6 +32,7 @@ namespace Calvavio.ErcDesigner.DataModels
         /// </summary>
         private readonly LightType _lightType;
         private bool _monitor;
+        private bool _isColorActualValue;
         private double? _lightLevelFraction;
         /// <summary>
         /// Null means no live colour status is known, so the white-mode and DynamicCCT checks below
@@ -315,6 +316,19 @@ namespace Calvavio.ErcDesigner.DataModels
                 {
                     _monitor = value;
                     NotifyPropertyChanged(nameof(Monitor));
+                }
+            }
+        }
+
+        public bool IsColorActualValue
+        {
+            get => _isColorActualValue;
+            set
+            {
+                if (value != _isColorActualValue)
+                {
+                    _isColorActualValue = value;
+                    NotifyPropertyChanged(nameof(IsColorActualValue));
                 }
             }
         }

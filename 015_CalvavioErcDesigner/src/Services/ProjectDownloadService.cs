@@ -61,6 +61,19 @@ namespace Calvavio.ErcDesigner.Services
         private ProjectDownloadList _fileList = new() { Files = [] };
 
         /// <summary>
+        /// Fills the catalog list with the catalog's templates that have a title and a file name.
+        /// </summary>
+        public async Task RefreshFileListAsync()
+        {
+            var snapshot = await _resources.GetTemplatesAsync();
+            _fileList.Files = snapshot.Templates.Where(template => !string.IsNullOrWhiteSpace(template.Title) && !string.IsNullOrWhiteSpace(template.File?.Filename))
+                .Select(template => new ProjectDownloadDescription { Id = template.Id, Title = template.Title, Description = template.Description,
+                    FileName = template.File!.Filename, File = template.File, Modified = template.ModifiedAt.UtcDateTime,
+                    ProjectType = Calvavio.ErcBasics.Types.ProjectType.Full,
+                    IsCached = snapshot.IsCached }).ToArray();
+        }
+
+        /// <summary>
         /// Downloads a cataloged template to a temporary file and extracts it.
         /// </summary>
         /// <param name="file">A template present in the catalog list.</param>

@@ -91,6 +91,18 @@ namespace Calvavio.ErcDesigner.ViewModels
             };
         }   
 
+        internal async Task HandleConfigFinishedAsync()
+        {
+            foreach (var item in _itemCollection)
+            {
+                if (item.ResetSettings != null)
+                {
+                    item.UseResetValue();
+                    await item.SendTestCommandOnChangeAsync(force: true);
+                }
+            }
+        }
+
         private async void UpdateTimer_Tick(object sender, EventArgs e)
         {
             // A send longer than 125 ms makes the following ticks return at once rather than queue
