@@ -1788,7 +1788,7 @@ namespace Calvavio.ErcDesigner
         internal async Task<bool> SaveRoomAsync(bool isAutoSave = true, bool makeBackup = true)
         {
             using var operation = await EnterProjectOperationAsync(isAutoSave);
-            return operation != null && await SaveProjectCoreAsync(isAutoSave ? ProjectSaveIntent.AutoSave : ProjectSaveIntent.Manual, makeBackup);
+            return operation != null && await SaveProjectCoreAsync(isAutoSave ? ProjectSaveIntent.Recovery : ProjectSaveIntent.Manual, makeBackup);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace Calvavio.ErcBasicsUi.Helpers
         /// Looks up the key "enum_{Type}_{Value}" in the current UI culture and falls back to the
         /// raw enum name.
         /// </summary>
-        public static string GetEnumName(Enum enumValue)
+        public static string GetEnumName(this Enum enumValue)
         {
             var enumName = enumValue.GetType().Name;
             var enumString = enumValue.ToString();

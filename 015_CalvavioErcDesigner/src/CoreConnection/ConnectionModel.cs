@@ -421,8 +421,8 @@ namespace Calvavio.ErcDesigner.CoreConnection
 					// later change of that setting takes effect only on the next recompute.
 					StartGameEnabled = RoomDirector.Instance.RoomSettingsViewModel.ProjectType == ProjectType.AdCampaign;
 					// In test operation the start step shows as checked for any game state in
-					// which a game is under way, including Suspended.
-					StartGameChecked = _gameState is GameState.Running or GameState.Starting or GameState.Completing or GameState.Suspended;
+					// which a game is under way.
+					StartGameChecked = _gameState is GameState.Running or GameState.RunningFailed;
 					ActivateLiveEnabled = false;
 					ActivateLiveChecked = false;
 					PublishEnabled = false;

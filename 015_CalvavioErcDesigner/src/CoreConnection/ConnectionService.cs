@@ -126,7 +126,7 @@ internal class ConnectionService
                 var revision = _effectSequenceRevision;
                 var session = _effectSequenceSession;
                 var api = GetConnectedCoreApi();
-                if (!await RoomDirector.Instance.SaveRoomAsync(quiet: true, includeBackups: true))
+                if (!await RoomDirector.Instance.SaveRoomAsync(isAutoSave: true, makeBackup: true))
                 {
                     throw new InvalidOperationException(
                         "The project snapshot could not be protected. Check the storage status before updating the test configuration.");
@@ -616,7 +616,7 @@ internal class ConnectionService
     {
         foreach (var device in RoomDirector.Instance.DeviceViewModel.ItemCollection)
         {
-            device.ConnectionState = DeviceConnectionState.Invalid;
+            device.ConnectionState = DeviceConnectionState.Unknown;
         }
     }
 
@@ -720,7 +720,7 @@ internal class ConnectionService
             if (_hubConnector != null && _hubConnector.ConnectionState == HubConnectionState.Connected)
             {
                 RoomDirector.Instance.LogicsConsoleViewModel.SelectedConfiguration = "Test";
-                if (!await RoomDirector.Instance.SaveRoomAsync(quiet: true, includeBackups: true))
+                if (!await RoomDirector.Instance.SaveRoomAsync(isAutoSave: true, makeBackup: true))
                 {
                     throw new InvalidOperationException(
                         "The project snapshot could not be protected. Check the storage status before loading configuration.");
@@ -782,7 +782,7 @@ internal class ConnectionService
             if (_hubConnector != null && _hubConnector.ConnectionState == HubConnectionState.Connected &&
                     _model.TestMode == TestMode.Configured)
             {
-                if (!await RoomDirector.Instance.SaveRoomAsync(quiet: true, includeBackups: true))
+                if (!await RoomDirector.Instance.SaveRoomAsync(isAutoSave: true, makeBackup: true))
                 {
                     throw new InvalidOperationException(
                         "The project snapshot could not be protected. Check the storage status before loading logics.");
@@ -827,7 +827,7 @@ internal class ConnectionService
                 await _effectSequenceUpdateGate.WaitAsync();
                 try
                 {
-                    await RoomDirector.Instance.SaveRoomAsync(quiet: true, includeBackups: true);
+                    await RoomDirector.Instance.SaveRoomAsync(isAutoSave: true, makeBackup: true);
                     await StopGameAsync();
                     await GetConnectedCoreApi().StopLogicsAsync();
                 }
@@ -1022,7 +1022,7 @@ internal class ConnectionService
                     MessageBoxButton.OKCancel);
                 if (result == MessageBoxResult.OK)
                 {
-                    if (!await RoomDirector.Instance.SaveRoomAsync(quiet: true, includeBackups: true))
+                    if (!await RoomDirector.Instance.SaveRoomAsync(isAutoSave: true, makeBackup: true))
                     {
                         throw new InvalidOperationException(
                             "The project snapshot could not be protected. Check the storage status before publishing.");

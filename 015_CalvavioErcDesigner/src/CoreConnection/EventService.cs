@@ -194,7 +194,7 @@ internal class EventService
                         if (light.IsColorActualValue)
                         {
                             System.Drawing.Color color = (System.Drawing.Color) light.Value!;
-                            light.ColorValue = new SolidColorBrush(ColorConverter.ToMediaColor(color));
+                            light.ColorValue = new SolidColorBrush(Calvavio.ErcBasicsUi.Converters.ColorConverter.ToMediaColor(color));
                         }
                     }
 

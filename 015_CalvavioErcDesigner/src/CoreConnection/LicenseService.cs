@@ -365,7 +365,7 @@ class LicenseService
                 "Use a cloud account with an active license. Enter the activation code shown by Cloud.",
                 request.DirectUrl,
                 request.CodeSymbolCount,
-                includeQrCode: false);
+                digitsOnly: false);
 
             var dialog = new RequestSignatureDialog(viewModel) { Owner = System.Windows.Application.Current.MainWindow };
             if (dialog.ShowDialog() != true)

@@ -103,6 +103,20 @@ namespace Calvavio.ErcDesigner.Services
             Load(filePath);
         }
 
+        /// <summary>
+        /// The trimmed name, which becomes the file name; a name a file cannot carry is refused.
+        /// </summary>
+        private static string NormalizeEffectName(string effectName)
+        {
+            string name = effectName?.Trim() ?? string.Empty;
+            if (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            {
+                throw new ArgumentException("A Light Pattern name must be a valid file name.", nameof(effectName));
+            }
+
+            return name;
+        }
+
         public static string GetEffectName(string fileName) => Path.GetFileNameWithoutExtension(fileName);
     }
 }
