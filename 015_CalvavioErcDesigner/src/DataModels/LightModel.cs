@@ -32,6 +32,7 @@ namespace Calvavio.ErcDesigner.DataModels
         /// </summary>
         private readonly LightType _lightType;
         private bool _monitor;
+        private bool _isColorActualValue;
         private double? _lightLevelFraction;
         /// <summary>
         /// Null means no live colour status is known, so the white-mode and DynamicCCT checks below
@@ -288,7 +289,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 // Colour is reported as HSV only for hue-capable types, and a DynamicCCT light
                 // qualifies only while its live status says it is not in white mode.
                 if (Value is System.Drawing.Color color && LightSettingsModel.HasHueSaturation(LightType)
-                    && (LightType != LightType.DynamicCCT || _liveLightColor is { IsWhite: false }))
+                    && (LightType != LightType.Cct || _liveLightColor is { IsWhite: false }))
                 {
                     // The brightness from the colour stands in for the level only when no live
                     // level fraction is known.
@@ -315,6 +316,19 @@ namespace Calvavio.ErcDesigner.DataModels
                 {
                     _monitor = value;
                     NotifyPropertyChanged(nameof(Monitor));
+                }
+            }
+        }
+
+        public bool IsColorActualValue
+        {
+            get => _isColorActualValue;
+            set
+            {
+                if (value != _isColorActualValue)
+                {
+                    _isColorActualValue = value;
+                    NotifyPropertyChanged(nameof(IsColorActualValue));
                 }
             }
         }
