@@ -62,6 +62,32 @@ internal sealed partial class AiChatHistoryStore
         }
     }
 
+    private void WritePending()
+    {
+        while (true)
+        {
+            KeyValuePair<string, string> entry;
+            lock (_gate)
+            {
+                if (_pending.Count == 0)
+                {
+                    _running = false;
+                    return;
+                }
+                entry = _pending.First();
+                _pending.Remove(entry.Key);
+            }
+            try
+            {
+                WriteAtomically(entry.Key, entry.Value);
+            }
+            catch (Exception ex)
+            {
+                lock (_gate) _writeFailure = ex;
+            }
+        }
+    }
+
     private static void WriteAtomically(string path, string json)
     {
         // The GUID suffix keeps concurrent writes to one path from sharing a temporary file, and

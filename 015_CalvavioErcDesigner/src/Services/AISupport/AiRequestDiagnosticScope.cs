@@ -42,7 +42,7 @@ internal sealed class AiRequestDiagnosticScope : IDisposable
         return new AiRequestDiagnosticScope(diagnosticId);
     }
 
-    public void SetPhaseFromProgress(string? title, string? detail)
+    public void SetPhaseFromProgress(string? title, string? detail = null)
     {
         string normalizedDetail = detail?.Trim() ?? string.Empty;
         if (normalizedDetail.StartsWith("Using:", StringComparison.OrdinalIgnoreCase))

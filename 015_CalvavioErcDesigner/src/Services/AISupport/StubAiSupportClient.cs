@@ -72,7 +72,7 @@ namespace Calvavio.ErcDesigner.Services.AISupport
 
             var response = new
             {
-                missingRequiredChannel = !missingColorChannel,
+                missingRequiredChannel = missingColorChannel,
                 missingChannelMessage = missingColorChannel
                     ? "The request needs DMX channels that are excluded by the selected Pattern channels."
                     : null,

@@ -127,7 +127,7 @@ internal static class AiFunctionReferenceTools
 		else
 		{
 			var usesLogicComponentName = command.ResourceTypes.Any(type =>
-				type is ResourceType.LogicComponentOperation or ResourceType.Timer or ResourceType.ArmingInput);
+				type is ResourceType.LogicComponentOperation or ResourceType.LogicComponentLock or ResourceType.LogicComponentSwitch);
 
 			parameters.Add(Parameter(
 				usesLogicComponentName ? "name" : "objectId",
@@ -531,8 +531,8 @@ internal static class AiFunctionReferenceTools
 		{
 			ResourceType.InternalObject => "Variable",
 			ResourceType.LogicComponentOperation => "Operation",
-			ResourceType.Timer => "Lock",
-			ResourceType.ArmingInput => "Switch",
+			ResourceType.LogicComponentLock => "Lock",
+			ResourceType.LogicComponentSwitch => "Switch",
 			_ => NameHelper.GetEnumName(type),
 		}).ToArray();
 	}

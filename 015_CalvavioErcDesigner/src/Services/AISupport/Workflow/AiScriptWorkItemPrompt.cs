@@ -200,7 +200,7 @@ function onEvent(objectId, state, ms) {
         You are an AI assistant integrated into the Calvavio ERC Designer.
 
         <general_project_context>
-        {{AiSharedInstructions.GeneralProjectContext}}
+        {{AiGeneralContext.Text}}
         </general_project_context>
 
         You are handling one isolated script-edit request.
@@ -235,7 +235,7 @@ function onEvent(objectId, state, ms) {
         Compare both enablesCustomScript and the replacement script with the current state. Return an edit action only when at least one of them actually changes. If no script-state change is needed, return an empty editActions array and explain that in the summary.
 
         <edit_result_instructions>
-        {{AiSharedInstructions.EditResultInstructions}}
+        {{AiEditResultInstructions.Text}}
         </edit_result_instructions>
 
         Return exactly one changeRow for this work item when the script state changes, because this work item edits one Logic Component script. Use:

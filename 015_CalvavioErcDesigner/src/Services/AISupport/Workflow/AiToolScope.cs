@@ -19,5 +19,6 @@ public enum AiToolScope
     EditGameHostInformation,
     EditConditionalEvents,
     EditEffectSequence,
-    EditScript
+    EditScript,
+    Unknown
 }
