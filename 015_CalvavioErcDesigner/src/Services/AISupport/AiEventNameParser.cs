@@ -19,7 +19,7 @@ internal static class AiEventNameParser
 
     internal static EventModel? Find(LogicComponentModel component, AiEventSelector selector)
     {
-        return selector.EventType == EventType.Unknown ? null : component.ApplicableEvents.FirstOrDefault(item => item.EventType == selector.EventType && (selector.EventType != EventType.Conditional || item.ConditionId == selector.ConditionId));
+        return selector.EventType == EventType.Unknown ? null : component.ApplicableEvents.FirstOrDefault(item => item.EventType == selector.EventType && (selector.EventType != EventType.Condition || item.ConditionId == selector.ConditionId));
     }
 
     internal static AiEventSelector Parse(string? eventName, LogicComponentModel? component = null)
@@ -30,7 +30,7 @@ internal static class AiEventNameParser
             string path = string.Join(" → ", presented.Split('→', StringSplitOptions.TrimEntries));
             foreach (EventModel candidate in component.ApplicableEvents)
             {
-                string presentation = candidate.EventType == EventType.Conditional
+                string presentation = candidate.EventType == EventType.Condition
                     ? LogicPropertiesPresentation.ConditionalEffectLabel(candidate)
                     : LogicPropertiesPresentation.EffectLabel(component.PresentationType, candidate.EventType);
                 if (string.Equals(presented, presentation, StringComparison.OrdinalIgnoreCase) ||
@@ -39,7 +39,7 @@ internal static class AiEventNameParser
             }
         }
         string normalized = new string((eventName ?? string.Empty).Where(character => !char.IsWhiteSpace(character)).ToArray()).ToUpperInvariant();
-        if (TryNormalizeConditionId(normalized, out string? conditionId)) return new(EventType.Conditional, conditionId);
+        if (TryNormalizeConditionId(normalized, out string? conditionId)) return new(EventType.Condition, conditionId);
         int opening = normalized.LastIndexOf('(');
         if (opening >= 0 && normalized.EndsWith(')') &&
             TryNormalizeConditionId(normalized[(opening + 1)..^1], out conditionId))
@@ -58,7 +58,7 @@ internal static class AiEventNameParser
             "RESET" => new(EventType.Reset, null),
             "START" => new(EventType.Start, null),
             "STOP" => new(EventType.Stop, null),
-            "CONDITION" or "CONDITIONALEFFECT" or "CONDITIONALEFFECTS" => new(EventType.Conditional, conditionId),
+            "CONDITION" or "CONDITIONALEFFECT" or "CONDITIONALEFFECTS" => new(EventType.Condition, conditionId),
             _ => new(EventType.Unknown, null)
         };
     }

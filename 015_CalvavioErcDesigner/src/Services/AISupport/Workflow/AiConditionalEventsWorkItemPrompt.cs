@@ -407,7 +407,7 @@ internal static class AiConditionalEventsWorkItemPrompt
         }
 
         var conditionalEvents = logicComponent.Events
-            .Where(item => item.EventType == EventType.OnCondition)
+            .Where(item => item.EventType == EventType.Condition)
             .OrderBy(item => TryParseConditionId(item.ConditionId), StringComparer.CurrentCultureIgnoreCase)
             .Select(CreateConditionalEventResult)
             .ToArray();
