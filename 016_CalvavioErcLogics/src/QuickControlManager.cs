@@ -73,9 +73,9 @@ internal sealed class QuickControlManager : IActionSubscriber
             HandleInvokeAction(action);
             return;
         }
-        // Watched objects only matter through LogicUpdate actions; other action types from them
+        // Watched objects only matter through ValueChanged actions; other action types from them
         // are ignored.
-        if (action.ActionType != ActionType.LogicUpdate) return;
+        if (action.ActionType != ActionType.ValueChanged) return;
         foreach (var control in _controls.Values)
         {
             if (!control.IsHardwareCondition || !control.Watches(action.ObjectId)) continue;

@@ -107,20 +107,28 @@ public class LogicMasterTests
     }
 
     [Fact]
-    public void QuickControlInvokedByIdUnlocksItsLock()
+    public void QuickControlsRunByIdAndByHardwareCondition()
     {
         var door = Task("Door", PresentationType.Lock);
         door.OutputId = "DoorMagnet";
         var logic = new LogicConfiguration
         {
             LogicComponents = [door],
-            QuickControls = [new CfgQuickControl { Id = "Q1", Name = "Open door", Command = new() { TargetId = "Door", Function = QuickControlFunction.Unlock } }],
+            QuickControls =
+            [
+                new CfgQuickControl { Id = "Q1", Name = "Open door", Command = new() { TargetId = "Door", Function = QuickControlFunction.Unlock } },
+                new CfgQuickControl { Id = "Q2", Name = "Lock on key", Command = new() { TargetId = "Door", Function = QuickControlFunction.Lock },
+                    Trigger = new() { TriggerType = QuickControlTriggerType.HardwareCondition, Conditions = [Equal("Key", "1")] } },
+            ],
         };
-        using var host = new LogicsHost(logic, Resources([], "DoorMagnet"));
+        using var host = new LogicsHost(logic, Resources(["Key"], "DoorMagnet"));
 
         host.Action("QuickControlManager", ActionType.InvokeQuickControl, ("QuickControlId", "Q1"));
-
         Assert.True(host.Sent("DoorMagnet", CommandType.Off));
+
+        // A hardware condition runs its quick control when it turns true.
+        host.Input("Key", 1);
+        Assert.True(host.Sent("DoorMagnet", CommandType.On));
     }
 
     [Fact]
