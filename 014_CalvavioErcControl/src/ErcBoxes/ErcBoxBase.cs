@@ -90,7 +90,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
     }
 
     public void SendMessage(UdpBoxMessage message, string nodeId = null) {
-      if (message.MessageType == UdpPacketMessageType.Configuration || message.MessageType == UdpPacketMessageType.Command) {
+      if (IsConfiguration(message.MessageType) || message.MessageType == UdpPacketMessageType.Command) {
         ushort id = _boxManager.GetNextMessageId();
         message.MessageId = id;
         var pending = new PendingMessage {
@@ -151,8 +151,8 @@ namespace Calvavio.ErcControl.ErcBoxes {
 
     private bool HasConfigurationPending() {
       lock (_pendingMessageLock) {
-        return _pendingQueue.Any(message => message.Message.MessageType == UdpPacketMessageType.Configuration) ||
-               _inflight.Any(message => message.Message.MessageType == UdpPacketMessageType.Configuration);
+        return _pendingQueue.Any(message => IsConfiguration(message.Message.MessageType)) ||
+               _inflight.Any(message => IsConfiguration(message.Message.MessageType));
       }
     }
 
@@ -163,6 +163,13 @@ namespace Calvavio.ErcControl.ErcBoxes {
       }
     }
 
+
+    /// <summary>
+    /// The message each box kind sends from SendConfiguration: Configuration for I/O and DMX boxes,
+    /// MultiNodeConfiguration for S-Bus boxes, MediaServerDescription for media and audio boxes.
+    /// </summary>
+    private static bool IsConfiguration(UdpPacketMessageType type) =>
+      type is UdpPacketMessageType.Configuration or UdpPacketMessageType.MultiNodeConfiguration or UdpPacketMessageType.MediaServerDescription;
 
     internal static bool ShouldScheduleConfiguration(bool clientConfigured, bool configurationPending) {
       return !clientConfigured && !configurationPending;
@@ -201,7 +208,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
             RequeueNodeToBack(inflight);
           }
 
-          if (releasedMessageType == UdpPacketMessageType.Configuration && message.MessageType == UdpPacketMessageType.ResultOk) {
+          if (IsConfiguration(releasedMessageType) && message.MessageType == UdpPacketMessageType.ResultOk) {
             if (!_clientConfigured) {
               _clientConfigured = true;
               configurationAcknowledged = true;

@@ -3,7 +3,8 @@
  * layout of Calvavio.ExternalUdpInterface.UdpBoxMessage and the discovery exchange described in
  * 014's UdpBoxManager. It answers a Status request with its description (box type, version,
  * flags, hardware id, nodes), takes identify and set-IP requests, acknowledges Configuration,
- * MultiNodeConfiguration, Command and CompactMessageForNode messages with ResultOk and the same
+ * MultiNodeConfiguration, MediaServerDescription, Command and CompactMessageForNode messages with
+ * ResultOk and the same
  * MessageId, keeps the last DMX frame (ErcDmxOwl), and can send an ErcLink update (input state)
  * to the manager that talked to it last.
  */
@@ -95,6 +96,7 @@ public sealed class ErcBoxStandIn : IDisposable
         break;
       case UdpPacketMessageType.Configuration:
       case UdpPacketMessageType.MultiNodeConfiguration:
+      case UdpPacketMessageType.MediaServerDescription:
       case UdpPacketMessageType.Command:
       case UdpPacketMessageType.CompactMessageForNode:
         Acknowledged.Enqueue(message);
