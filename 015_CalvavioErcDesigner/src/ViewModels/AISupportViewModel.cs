@@ -567,7 +567,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             if (result.Plan?.CreationProposal is not null && result.Plan.Clarification is null)
             {
                 result = await _workItemOrchestrator.RunAnalyzerAsync(prompt, conversationContext, cancellationToken,
-                    UpdateProgress, allowCreationProposal: true);
+                    UpdateProgress, requireCreationConfirmation: true);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (!isCurrent())
                     throw new OperationCanceledException(cancellationToken);
@@ -1104,8 +1104,8 @@ namespace Calvavio.ErcDesigner.ViewModels
             {
                 viewModel.CurrentView = logicComponent.PresentationType switch
                 {
-                    PresentationType.LockllComponent => LogicViewType.LockView,
-                    PresentationType.SwClient => LogicViewType.SwitchView,
+                    PresentationType.Lock => LogicViewType.LockView,
+                    PresentationType.Switch => LogicViewType.SwitchView,
                     PresentationType.Trigger => LogicViewType.TriggerView,
                     _ => LogicViewType.LogicView
                 };

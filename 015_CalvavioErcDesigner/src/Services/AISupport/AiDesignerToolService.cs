@@ -1139,7 +1139,7 @@ Work item rules:
                 result["lockOutputId"] = component.IsVirtual ? null : component.OutputId;
                 result["lockType"] = component.LockType.ToString();
                 result["feedbackInputId"] = component.InputId;
-                if(component.LockType != LockType.MechanicalLockWithPulseRelease)
+                if(component.LockType != LockType.Mechanical)
                 {
                     result["doorPositionCondition"] = component.HasDoorPositionCondition &&
                         component.DoorPositionCondition != DoorPositionConditionType.None
@@ -1150,7 +1150,7 @@ Work item rules:
                 result["resetDefault"] = NameHelper.GetEnumName(component.ResetDefault);
                 result["showWhenGameStopped"] = component.ShowTriggerGameStopped;
                 result["showWhenGameRunning"] = component.ShowTriggerGameRunning;
-                if(component.LockType == LockType.MechanicalLockWithPulseRelease)
+                if(component.LockType == LockType.Mechanical)
                 {
                     result["pulseDurationMilliseconds"] = component.LockPulseDurationMs;
                 }

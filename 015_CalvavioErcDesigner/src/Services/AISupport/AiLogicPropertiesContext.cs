@@ -25,12 +25,12 @@ namespace Calvavio.ErcDesigner.Services.AISupport
             {
                 scriptPath = component.PresentationType switch
                 {
-                    PresentationType.Triggers => "Component Flow → Solved Condition → Edit",
-                    PresentationType.Parameter => "Properties → Add script → Edit",
+                    PresentationType.Puzzle => "Component Flow → Solved Condition → Edit",
+                    PresentationType.Operation => "Properties → Add script → Edit",
                     _ => null
                 };
             }
-            string? artificialIntelligencePath = component.PresentationType == PresentationType.Triggers && component.UseCustomScript ? "Properties → Use custom script → Edit" : null;
+            string? artificialIntelligencePath = component.PresentationType == PresentationType.Puzzle && component.UseCustomScript ? "Properties → Use custom script → Edit" : null;
             string? waitPath = component.IsExperience ? "Component Flow → Wait" : null;
             var applicableEffects = component.ApplicableEvents.Select(effectEvent => new
             {

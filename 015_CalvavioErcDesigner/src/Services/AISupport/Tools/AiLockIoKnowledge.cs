@@ -15,7 +15,7 @@ internal static class AiLockIoKnowledge
 		return component.StartCondition switch
 		{
 			StartConditionType.DontCare => "Don't care",
-			StartConditionType.On => component.LockReadyOnLabel,
+			StartConditionType.Solved => component.LockReadyOnLabel,
 			_ => component.LockReadyOffLabel
 		};
 	}

@@ -181,7 +181,7 @@ Controllable Logic Component targets:
 	private static bool IsSupportedProjectObject(ObjectModel objectModel) {
 		ResourceType resourceType = objectModel.ResourceType;
 		return resourceType is ResourceType.Input or ResourceType.RfidReader or ResourceType.Sensor or ResourceType.TextInput or
-				ResourceType.Output or ResourceType.Light or ResourceType.Position or ResourceType.SmartObject or ResourceType.InternalObject;
+				ResourceType.Output or ResourceType.Light or ResourceType.Actuator or ResourceType.SmartObject or ResourceType.InternalObject;
 	}
 
 	private static bool ObjectMatchesType(ObjectModel objectModel, string requestedType) {
@@ -385,7 +385,7 @@ Controllable Logic Component targets:
 			ResourceType.Sensor,
 			ResourceType.Output,
 			ResourceType.Light,
-			ResourceType.Position,
+			ResourceType.Actuator,
 			ResourceType.InternalObject
 		];
 

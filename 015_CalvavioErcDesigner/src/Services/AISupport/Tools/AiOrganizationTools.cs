@@ -34,7 +34,7 @@ static class AiOrganizationTools
         };
     }
 
-    internal static string ComponentType(LogicComponentModel item) => item.PresentationType == PresentationType.Virtual ? "Operation" : item.PresentationType.ToString();
+    internal static string ComponentType(LogicComponentModel item) => item.PresentationType == PresentationType.Operation ? "Operation" : item.PresentationType.ToString();
 
     static IEnumerable<object> Members(string? groupId, string? subgroupId)
     {

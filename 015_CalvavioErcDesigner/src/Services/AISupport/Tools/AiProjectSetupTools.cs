@@ -366,11 +366,11 @@ internal static class AiProjectSetupTools {
     }
 
     /// <summary>
-    /// Depends on the numeric order of ResourceType: any value from Lock to External inclusive
+    /// Depends on the numeric order of ResourceType: any value from Input to SmartObject inclusive
     /// counts as assignable to hardware.
     /// </summary>
     private static bool IsHardwareAssignableObject(ObjectModel projectObject) {
-        return projectObject.ResourceType is >= ResourceType.LogicComponentLock and <= ResourceType.SmartObject;
+        return projectObject.ResourceType is >= ResourceType.Input and <= ResourceType.SmartObject;
     }
 
     /// <summary>
@@ -406,7 +406,7 @@ internal static class AiProjectSetupTools {
     /// </summary>
     private static string? GetGroupLabel(DeviceModel? device, string? groupName) {
         if (device == null || string.IsNullOrWhiteSpace(groupName)) return null;
-        if (device.DeviceType == DeviceType.MagicDishPod) return "Pod";
+        if (device.DeviceType is DeviceType.LumaViewPod or DeviceType.LumaViewPodHdmi) return "Pod";
         return device.DmxApplicable ? "Fixture" : "Group";
     }
 
