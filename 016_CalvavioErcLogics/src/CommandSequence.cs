@@ -282,7 +282,9 @@ namespace Calvavio.ErcLogics
 				|| command.CommandType == CommandType.ChangeListPosition
 				|| command.CommandType == CommandType.StopTask
 				|| command.CommandType == CommandType.StopAllTasks
-				|| command.CommandType == CommandType.ParallelTask)
+				|| command.CommandType == CommandType.ParallelTask
+				|| command.CommandType is CommandType.StartOperation or CommandType.CancelOperation or CommandType.LockOperation
+					or CommandType.UnlockOperation or CommandType.SwitchOnOperation or CommandType.SwitchOffOperation)
 			{
 				// Visual-task effects are handed as action to the target logic component.
 				var action = PrepareAction(command);
@@ -321,7 +323,17 @@ namespace Calvavio.ErcLogics
 
 		private DispatchableAction PrepareAction(CommandDefinition command)
 		{
-			var actionType = Enum.Parse<ActionType>(command.CommandType.ToString());
+			// The operation commands that effects aim at a task are the task actions of the same meaning.
+			var actionType = command.CommandType switch
+			{
+				CommandType.StartOperation => ActionType.Launch,
+				CommandType.CancelOperation => ActionType.Cancel,
+				CommandType.LockOperation => ActionType.Lock,
+				CommandType.UnlockOperation => ActionType.Unlock,
+				CommandType.SwitchOnOperation => ActionType.SwitchOn,
+				CommandType.SwitchOffOperation => ActionType.SwitchOff,
+				_ => Enum.Parse<ActionType>(command.CommandType.ToString())
+			};
 			var action = new DispatchableAction("VisualTaskManager", actionType);
 
 			action.AddAttribute("TaskId", command.ObjectId);

@@ -68,13 +68,15 @@ public class LogicMasterTests
     {
         var first = Task("Safe", PresentationType.Puzzle, "GameStart");
         first.SolvedConditions = [Equal("Code", "1")];
-        first.Events = [new CfgEvent { EventType = EventType.Completed, Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.On }] }];
+        first.Events = [new CfgEvent { EventType = EventType.Completed, Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.On },
+            new CfgCommand { ObjectId = "FanSwitch", CommandType = CommandType.SwitchOnOperation }] }];
         var second = Task("Chest", PresentationType.Puzzle, "Safe");
         second.SolvedConditions = [Equal("Key", "1")];
         var logic = GameFlow();
-        logic.LogicComponents = [.. logic.LogicComponents, first, second, Task("LampSwitch", PresentationType.Switch)];
+        logic.LogicComponents = [.. logic.LogicComponents, first, second, Task("FanSwitch", PresentationType.Switch), Task("LampSwitch", PresentationType.Switch)];
+        logic.LogicComponents[^2].OutputId = "Fan";
         logic.LogicComponents[^1].OutputId = "Lamp";
-        using var host = new LogicsHost(logic, Resources(["Code", "Key"], "Lamp"));
+        using var host = new LogicsHost(logic, Resources(["Code", "Key"], "Lamp", "Fan"));
 
         host.Action("GameController", ActionType.StartGame);
         host.Tick();
@@ -84,6 +86,7 @@ public class LogicMasterTests
         host.Input("Code", 1);
         Assert.Equal(TaskState.Completed, host.Task("Safe").TaskState);
         Assert.True(host.Sent("Lamp", CommandType.On));
+        Assert.True(host.Sent("Fan", CommandType.On)); // the effect switched the FanSwitch task on
         host.Tick();
         Assert.Equal(TaskState.Active, host.Task("Chest").TaskState);
 
