@@ -853,7 +853,7 @@ namespace Calvavio.ErcDesigner
             MicrophoneViewModel.RenameObject(oldId, newId);
             DmxSceneLibrary.RenameObject(oldId, newId);
             if (objectModel is ExternalObjectModel external &&
-                (external.ObjectType is SmartObjectType.SceneController or SmartObjectType.ShortcutSettings))
+                (external.ObjectType is SmartObjectType.DmxSceneController or SmartObjectType.Room))
             {
                 _hintViewModel.RenameSceneController(oldId, newId);
             }
@@ -870,7 +870,7 @@ namespace Calvavio.ErcDesigner
             {
                 _roomSettingsViewModel.UpdateEmergencyInputReferences(oldId, newId);
             }
-            else if (objectModel is ExternalObjectModel { ObjectType: SmartObjectType.Player })
+            else if (objectModel is ExternalObjectModel { ObjectType: SmartObjectType.AudioPlayer })
             {
                 _roomSettingsViewModel.UpdateAudioMuteExcludedPlayerReference(oldId, newId);
             }

@@ -8,5 +8,7 @@ namespace Calvavio.ErcBasics.Types
         Full = 0,
         Mqtt = 1,
         MqttSbusOnly = 2,
+        AdCampaign = 3,
+        GameHost = 4,
     }
 }

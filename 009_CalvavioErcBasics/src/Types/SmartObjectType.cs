@@ -22,6 +22,7 @@ namespace Calvavio.ErcBasics.Types
 
         AudioInput,
         DmxSceneController,
-        AudioOutput
+        AudioOutput,
+        Room
     }
 }

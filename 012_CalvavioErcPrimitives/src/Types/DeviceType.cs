@@ -57,6 +57,7 @@ CustomIoBox=32,
     RobotElectronicsETH484=203,
     DmxPar=204,
     DmxRgbBar=205,
+    GameHost=206,
     /// <summary>
     /// None uses 9999, well above every device value, so it cannot collide with one.
     /// </summary>

@@ -56,7 +56,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 // Virtual IO and scene controllers have no physical channel, so they skip
                 // LinkDeviceChannel and keep a null DeviceChannel.
                 bool isVirtualIo = configuredExternalObject.ObjectType is Calvavio.ErcBasics.Types.SmartObjectType.VirtualIo
-                    or Calvavio.ErcBasics.Types.SmartObjectType.SceneController;
+                    or Calvavio.ErcBasics.Types.SmartObjectType.DmxSceneController;
                 var eo = new ExternalObjectModel(configuredExternalObject.ObjectType)
                 {
                     Id = configuredExternalObject.Id,
@@ -101,7 +101,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 id = baseId + suffix;
                 suffix++;
             }
-            NewItem(Calvavio.ErcBasics.Types.SmartObjectType.SceneController, id);
+            NewItem(Calvavio.ErcBasics.Types.SmartObjectType.DmxSceneController, id);
         }
 
         public override void CloseRoom()

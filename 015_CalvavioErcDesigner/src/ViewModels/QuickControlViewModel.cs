@@ -24,27 +24,41 @@ public class QuickControlViewModel : INotifyPropertyChanged
 
     public QuickControlTriggerType[] TriggerTypes { get; } =
     [
-        QuickControlTriggerType.KeyPressedOnce,
         QuickControlTriggerType.KeyboardShortcut,
-        QuickControlTriggerType.KeyReleased,
-        QuickControlTriggerType.GameRunning
+        QuickControlTriggerType.HardwareCondition
     ];
 
     public QuickControlTargetType[] TargetTypes { get; } =
     [
         QuickControlTargetType.Lock,
         QuickControlTargetType.Switch,
-        QuickControlTargetType.CombinedDevice
+        QuickControlTargetType.Operation
     ];
 
     public GameHostControlCategory[] GameHostCategories { get; } =
     [
-        GameHostControlCategory.MediaControl,
-        GameHostControlCategory.GameControl,
-        GameHostControlCategory.RoomControl
+        GameHostControlCategory.General,
+        GameHostControlCategory.Hints,
+        GameHostControlCategory.ActiveTasks
     ];
 
     public string[] KeyOptions { get; } = BuildKeyOptions();
+
+    public QuickControlViewModel(ObservableCollection<LogicComponentModel> locks, ObservableCollection<LogicComponentModel> switches,
+        ObservableCollection<LogicComponentModel> operations, ObservableCollection<HintModel> hints)
+    {
+        _locks = locks;
+        _switches = switches;
+        _operations = operations;
+        _hints = hints;
+        ItemCollection = [];
+        Targets = [];
+        _locks.CollectionChanged += TargetCollection_CollectionChanged;
+        _switches.CollectionChanged += TargetCollection_CollectionChanged;
+        _operations.CollectionChanged += TargetCollection_CollectionChanged;
+        _hints.CollectionChanged += Hints_CollectionChanged;
+        RebuildTargets();
+    }
 
     public QuickControlModel? SelectedItem
     {
@@ -71,19 +85,19 @@ public class QuickControlViewModel : INotifyPropertyChanged
                 Name = cfg.Name,
                 AvailableWhenGameRunning = cfg.AvailableWhenGameRunning,
                 AvailableWhenGameStopped = cfg.AvailableWhenGameStopped,
-                TriggerType = cfg.Trigger?.TriggerType ?? QuickControlTriggerType.KeyPressedOnce,
+                TriggerType = cfg.Trigger?.TriggerType ?? QuickControlTriggerType.KeyboardShortcut,
                 Key = cfg.Trigger?.Key,
                 Modifiers = cfg.Trigger?.Modifiers ?? QuickControlKeyModifiers.None,
-                CommandType = cfg.Command?.CommandType ?? QuickControlCommandType.DeviceControl,
+                CommandType = cfg.Command?.CommandType ?? QuickControlCommandType.Task,
                 CommandAttributes = cfg.Command?.Attributes ?? []
             };
             item.SetTargets(Targets);
             item.SetHints(_hints);
-            if (item.CommandType == QuickControlCommandType.DeviceControl)
+            if (item.CommandType == QuickControlCommandType.Task)
             {
                 item.TargetType = GetTargetType(target);
                 item.TargetId = cfg.Command?.TargetId;
-                item.Function = cfg.Command?.Function ?? QuickControlFunction.Open;
+                item.Function = cfg.Command?.Function ?? QuickControlFunction.None;
                 if (cfg.Command?.UnlockDurationSeconds > 0)
                 {
                     item.UnlockDurationSeconds = cfg.Command.UnlockDurationSeconds;
@@ -91,7 +105,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
             }
             else
             {
-                var gameHostControl = cfg.Command?.GameHostControl ?? GameHostControl.ToggleFullscreen;
+                var gameHostControl = cfg.Command?.GameHostControl ?? GameHostControl.None;
                 item.GameHostCategory = QuickControlModel.GetCategory(gameHostControl);
                 item.GameHostControl = gameHostControl;
                 item.SpecificHintId = cfg.Command?.HintId;
@@ -133,12 +147,12 @@ public class QuickControlViewModel : INotifyPropertyChanged
             Command = new CfgQuickControlCommand
             {
                 CommandType = item.CommandType,
-                TargetId = item.CommandType == QuickControlCommandType.DeviceControl ? item.Target?.Id : null,
-                Function = item.CommandType == QuickControlCommandType.DeviceControl ? item.Function : QuickControlFunction.Open,
-                UnlockDurationSeconds = item.CommandType == QuickControlCommandType.DeviceControl && item.Function == QuickControlFunction.Unlock
+                TargetId = item.CommandType == QuickControlCommandType.Task ? item.Target?.Id : null,
+                Function = item.CommandType == QuickControlCommandType.Task ? item.Function : QuickControlFunction.None,
+                UnlockDurationSeconds = item.CommandType == QuickControlCommandType.Task && item.Function == QuickControlFunction.Unlock
                     ? item.UnlockDurationSeconds : 0,
-                GameHostControl = item.CommandType == QuickControlCommandType.GameHost ? item.GameHostControl : GameHostControl.ToggleFullscreen,
-                HintId = item.CommandType == QuickControlCommandType.GameHost && item.GameHostControl == GameHostControl.PlayHint ? item.SpecificHintId : null,
+                GameHostControl = item.CommandType == QuickControlCommandType.GameHost ? item.GameHostControl : GameHostControl.None,
+                HintId = item.CommandType == QuickControlCommandType.GameHost && item.GameHostControl == GameHostControl.ShowSpecificHint ? item.SpecificHintId : null,
                 Attributes = item.CommandAttributes
             }
         })];
@@ -260,7 +274,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
         return target?.PresentationType switch
         {
             PresentationType.Switch => QuickControlTargetType.Switch,
-            PresentationType.Operation => QuickControlTargetType.CombinedDevice,
+            PresentationType.Operation => QuickControlTargetType.Operation,
             PresentationType.Lock => QuickControlTargetType.Lock,
             _ => default
         };
