@@ -31,6 +31,10 @@ namespace Calvavio.ErcBasics.Types
         Volume,
         Stream,
         HueColorNative,
-        MultiSync
+        MultiSync,
+        LogicComponent,
+        DmxChannel,
+        DmxFixture,
+        DmxScene
     }
 }

@@ -11,7 +11,7 @@ namespace Calvavio.ErcDesigner.DataModels
 	public class InternalObjectModel : ObjectModel
 	{
 		private InternalObjectType _objectType;
-		public override ResourceType ResourceType => ResourceType.LogicalSignal;
+		public override ResourceType ResourceType => ResourceType.InternalObject;
 
 		public InternalObjectType ObjectType
 		{

@@ -46,12 +46,12 @@ public class TaskModel : INotifyPropertyChanged
         
         // Separate inputs and outputs
         var inputs = RoomDirector.Instance.ObjectCollection.Where(model =>
-            model.ResourceType is not ResourceType.IoGroup and not ResourceType.LogicGroup and not ResourceType.OperationsGroup &&
+            model.ResourceType is not ResourceType.LogicComponentSwitch and not ResourceType.LogicComponentLock and not ResourceType.LogicComponentOperation &&
             monitoringObjects.Contains(model.Id)
         ).OrderBy(x => x.Id);
 
         var outputs = RoomDirector.Instance.ObjectCollection.Where(model =>
-            model.ResourceType is ResourceType.IoGroup or ResourceType.LogicGroup or ResourceType.OperationsGroup &&
+            model.ResourceType is ResourceType.LogicComponentSwitch or ResourceType.LogicComponentLock or ResourceType.LogicComponentOperation &&
             monitoringObjects.Contains(model.Id)
         ).OrderBy(x => x.Id);
 

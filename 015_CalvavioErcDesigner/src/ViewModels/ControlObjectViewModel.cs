@@ -58,7 +58,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
     private readonly ObservableCollection<ControlObjectModel> _itemCollection = [];
     public ObservableCollection<ControlObjectModel> ItemCollection => _itemCollection;
 
-    public override ResourceType ResourceType => ResourceType.PositionControl;
+    public override ResourceType ResourceType => ResourceType.Actuator;
     public override string ResourceCollectionName => "Position Controls";
 
     protected override void SetupFilter()
@@ -89,7 +89,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
                 Id = actuator.Id,
                 Group = actuator.Group,
                 Subgroup = actuator.Subgroup,
-                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(actuator.DeviceId, actuator.ChannelId, actuator.Id, ResourceType.PositionControl)
+                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(actuator.DeviceId, actuator.ChannelId, actuator.Id, ResourceType.Actuator)
             });
         }
     }

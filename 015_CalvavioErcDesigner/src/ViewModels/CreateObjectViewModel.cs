@@ -26,13 +26,13 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
     public IReadOnlyList<ObjectCreationType> Types { get; } =
     [
-        new(ResourceType.PositionControl, NameHelper.GetEnumName(ResourceType.PositionControl), "PositionControl"),
+        new(ResourceType.Actuator, NameHelper.GetEnumName(ResourceType.Actuator), "PositionControl"),
         new(ResourceType.Input, "Input", "InputObject"),
         new(ResourceType.Light, "Light", "Light"),
         new(ResourceType.Output, "Output", "OutputObject"),
         new(ResourceType.RfidReader, "RFID Reader", "RfidObject"),
         new(ResourceType.Sensor, "Sensor", "SensorObject"),
-        new(ResourceType.Object, "Smart Object", "Object"),
+        new(ResourceType.SmartObject, "Smart Object", "Object"),
         new(ResourceType.TextInput, "Text Input", "TextInput"),
         new(ResourceType.InternalObject, "Variable", "Variable")
     ];
@@ -59,7 +59,7 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
     public bool CanChooseType { get; }
     public bool CanChooseSubtype => _channel == null;
     public bool IsLight => SelectedType?.Value == ResourceType.Light;
-    public bool IsSmartObject => SelectedType?.Value == ResourceType.Object;
+    public bool IsSmartObject => SelectedType?.Value == ResourceType.SmartObject;
     public bool ShowDmxGroup => IsLight && _channel == null && (_dmxGroupOnly || _director.DeviceViewModel.HasDmxDevices);
     public bool CanChooseDmxGroup => !_dmxGroupOnly;
     public ObjectCreationType? SelectedType
@@ -168,11 +168,11 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
                 ResourceType.Output => _director.OutputViewModel.NewItem(ObjectId),
                 ResourceType.Light when IsDmxGroup => _director.DmxGroupViewModel.NewItem(ObjectId, LightType),
                 ResourceType.Light => _director.LightViewModel.NewItem(LightType, ObjectId),
-                ResourceType.PositionControl => _director.ControlObjectViewModel.NewItem(ObjectId),
+                ResourceType.Actuator => _director.ControlObjectViewModel.NewItem(ObjectId),
                 ResourceType.RfidReader => _director.RfidViewModel.NewItem(ObjectId),
                 ResourceType.Sensor => _director.SensorViewModel.NewItem(ObjectId),
                 ResourceType.TextInput => _director.TextInputViewModel.NewItem(ObjectId),
-                ResourceType.Object => _director.ExternalObjectViewModel.NewItem(SmartType, ObjectId),
+                ResourceType.SmartObject => _director.ExternalObjectViewModel.NewItem(SmartType, ObjectId),
                 ResourceType.InternalObject => _director.InternalObjectViewModel.NewItem(InternalObjectType.Variable, ObjectId),
                 _ => throw new InvalidOperationException("Choose an object type.")
             };
