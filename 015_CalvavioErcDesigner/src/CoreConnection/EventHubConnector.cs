@@ -138,7 +138,7 @@ internal class EventHubConnector : HubConnector
         }
     }
 
-    public async Task InvokeCommand(string id, CommandType commandType, DtoTypedAttribute[] attributeList = null)
+    public async Task InvokeCommand(string id, CommandType commandType, DtoTypedAttribute[] attributeList = null, bool throwOnFailure = false)
     {
         try
         {
@@ -147,6 +147,8 @@ internal class EventHubConnector : HubConnector
         catch (Exception ex)
         {
             TraceLog.Error("Exception in EventHubConnector.InvokeCommand. Exception: " + ex.Message);
+            if (throwOnFailure)
+                throw;
         }
     }
 

@@ -8,7 +8,7 @@ namespace Calvavio.ErcDesigner.Services
     {
         string CoreId { get; }
         bool IsCurrent { get; }
-        Task<DtoLogicLogFile[]> ListAsync(bool production, int? days, CancellationToken token);
-        Task<DtoLogicLogPage> ReadAsync(bool production, string id, long offset, long? length, CancellationToken token);
+        Task<DtoLogicLogFile[]> ListAsync(bool production, int? days = null, CancellationToken token = default);
+        Task<DtoLogicLogPage> ReadAsync(bool production, string id, long offset, long? length = null, CancellationToken token = default);
     }
 }

@@ -29,7 +29,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
         try
         {
             if (SelectedItem is ControlObjectModel item)
-                await item.SendTestCommandOnChangeAsync(sendZero: false);
+                await item.SendTestCommandOnChangeAsync(force: false);
         }
         finally
         {
@@ -47,7 +47,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
         {
             _updateTimer.Start();
             foreach (var item in ItemCollection)
-                await item.SendTestCommandOnChangeAsync(sendZero: true);
+                await item.SendTestCommandOnChangeAsync(force: true);
         }
         else
         {

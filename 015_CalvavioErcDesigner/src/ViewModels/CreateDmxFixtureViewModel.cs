@@ -29,8 +29,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     NamingType,
                     "NewFixture",
                     name => _deviceModel.FixtureList
-                        .Any(item => item.Name == name),
-                    appendIndexWhenUsed: true);
+                        .Any(item => item.Name == name));
                 if (takeSuggestion)
                 {
                     FixtureName = _suggestedName;

@@ -44,8 +44,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     NamingType,
                     "NewModbusDevice",
                     name => _gateway.ModbusDeviceList
-                        .Any(item => item.Name == name),
-                    appendIndexWhenUsed: true);
+                        .Any(item => item.Name == name));
                 if (takeSuggestion)
                 {
                     DeviceName = _suggestedName;

@@ -247,7 +247,7 @@ public class DeviceViewModel : ResourceViewModelBase
         return fixture;
       }).ToArray();
       ObservableCollectionHelper.AddRange(device.FixtureList, fixtures);
-      device.CheckForOverlaps(fireEvent: true);
+      device.CheckForOverlaps(silent: false);
       var modbusDevices = cfgDevice.ModbusDevices.Select(modbusDevice => new ModbusDeviceModel(modbusDevice.ProfileName,
           RoomDirector.Instance.ModbusProfileViewModel.ItemCollection.FirstOrDefault(p => p.Name == modbusDevice.ProfileName))
         {
@@ -538,7 +538,7 @@ public class DeviceViewModel : ResourceViewModelBase
       fixture.TypeLabel = fixture.Channels.Length == 1 ? fixture.Channels[0].TypeName : "Custom";
     }
     device.RefreshChannelFilter();
-    device.CheckForOverlaps(fireEvent: true);
+    device.CheckForOverlaps(silent: false);
   }
 
   public ModbusDeviceModel NewModbusDevice(DeviceModel gateway, ModbusProfile profile, string deviceName, int unitId)
