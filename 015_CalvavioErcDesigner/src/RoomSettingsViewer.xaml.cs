@@ -63,7 +63,7 @@ public partial class RoomSettingsViewer : UserControl
             // The minimum box resolves to TeamCountMinimum and passes true; the maximum box
             // resolves to TeamCountMaximum and passes false, so the view model knows which end was
             // just edited.
-            viewModel.NormalizeTeamCountRange(isMinimumEdit: binding.ResolvedSourcePropertyName == nameof(RoomSettingsViewModel.TeamCountMinimum));
+            viewModel.NormalizeTeamCountRange(minimumEdited: binding.ResolvedSourcePropertyName == nameof(RoomSettingsViewModel.TeamCountMinimum));
         }
     }
 

@@ -1877,7 +1877,7 @@ public class CommandModel : INotifyPropertyChanged
     /// </summary>
     public void SetColorAttribute(Color color)
     {
-        color.ToBasicColor().ColorToHSV(out var hue, out var saturation, out var _);
+        ColorHelper.ColorToHSV(color.ToBasicColor(), out var hue, out var saturation, out var _);
         ColorHueValue = hue;
         ColorSaturationValue = saturation * 100.0;
     }

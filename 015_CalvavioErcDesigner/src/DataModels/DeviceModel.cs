@@ -113,16 +113,16 @@ public class DeviceModel : ObjectModel, IDisposable
     /// </summary>
     public bool ExternalObjectApplicable =>
         _deviceType == DeviceType.SmartDevice || _deviceType == DeviceType.Visualizer ||
-        _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.AudioPlayer ||
-        _deviceType == DeviceType.MediaPlayer || _deviceType == DeviceType.MqttServer;
+        _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.CalvavioAudioBox ||
+        _deviceType == DeviceType.CalvavioMediaBox || _deviceType == DeviceType.MqttDevice;
 
-    public bool IsWebPlayer => _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.MediaPlayer;
+    public bool IsWebPlayer => _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.CalvavioMediaBox;
 
     public bool DmxApplicable => _deviceType == DeviceType.DmxEnttecPro || _deviceType == DeviceType.LumaViewPodHdmi;
 
     public bool ModbusApplicable => _deviceType == DeviceType.ModbusTcpGateway;
 
-    public bool MqttApplicable => _deviceType == DeviceType.MqttServer;
+    public bool MqttApplicable => _deviceType == DeviceType.MqttDevice;
 
     /// <summary>
     /// LumaViewPod exposes nodes as sub-devices, the DMX types expose fixtures, and the Modbus
@@ -152,9 +152,9 @@ public class DeviceModel : ObjectModel, IDisposable
     /// standard settings, while an audio player has them only when it is not ASIO, so this and
     /// HasAsioAudioSettings never both hold for an audio player.
     /// </summary>
-    public bool HasStandardAudioSettings => _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.AudioPlayer && !_isAsioAudio;
+    public bool HasStandardAudioSettings => _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.CalvavioAudioBox && !_isAsioAudio;
 
-    public bool HasAsioAudioSettings => _deviceType == DeviceType.AudioPlayer && _isAsioAudio;
+    public bool HasAsioAudioSettings => _deviceType == DeviceType.CalvavioAudioBox && _isAsioAudio;
 
     public ObservableCollection<DeviceNodeModel> NodeList { get { return _nodeList; } }
 
@@ -186,7 +186,7 @@ public class DeviceModel : ObjectModel, IDisposable
         {
             _port = 502;
         }
-        else if (_deviceType == DeviceType.MqttServer)
+        else if (_deviceType == DeviceType.MqttDevice)
         {
             _port = 1883;
             _ipAddress = "localhost";
@@ -901,7 +901,7 @@ public class DeviceModel : ObjectModel, IDisposable
     public void CheckWebPlayerFiles(string baseDirectoryName)
     {
         // Other device types get no files.
-        if ((DeviceType == DeviceType.MediaPlayer) || (DeviceType == DeviceType.WebPlayer))
+        if ((DeviceType == DeviceType.CalvavioMediaBox) || (DeviceType == DeviceType.WebPlayer))
         {
             if (!Directory.Exists(baseDirectoryName))
             {
@@ -1041,7 +1041,7 @@ public class DeviceModel : ObjectModel, IDisposable
             AudioSettingsOverview = !string.IsNullOrEmpty(first?.AudioCardId) ? $"{first.AudioCardId}: {first.MasterVolume}%" : "Default";
         }
 
-        if (_deviceType == DeviceType.AudioPlayer)
+        if (_deviceType == DeviceType.CalvavioAudioBox)
         {
             // Walks the filtered view, so only channels that the current filter includes receive
             // the updated outputs.

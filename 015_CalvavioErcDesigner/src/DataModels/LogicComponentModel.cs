@@ -85,6 +85,8 @@ namespace Calvavio.ErcDesigner.DataModels
             }
         }
 
+        internal long PendingListSortOrder { get; set; }
+
         public override ResourceType ResourceType
         {
             get

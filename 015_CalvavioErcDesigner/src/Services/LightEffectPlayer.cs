@@ -113,23 +113,23 @@ namespace Calvavio.ErcDesigner.Services
             var attributes = new List<DtoTypedAttribute>();
             if (settings?.ByteValue is int rawValue)
             {
-                attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.ByteValue), rawValue));
+                attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.ByteValue, rawValue));
             }
             else if (settings != null)
             {
                 if (settings.Intensity != null)
                 {
-                    attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.Intensity), settings.Intensity.Value));
+                    attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.Intensity, settings.Intensity.Value));
                 }
             }
 
             if (settings?.Temperature != null)
             {
-                attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.Temperature), settings.Temperature.Value));
+                attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.Temperature, settings.Temperature.Value));
             }
             else if (settings?.Color != null)
             {
-                attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.Color), settings.Color.Value));
+                attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.Color, settings.Color.Value));
             }
 
             return attributes.ToArray();
@@ -147,16 +147,16 @@ namespace Calvavio.ErcDesigner.Services
             var attributes = new List<DtoTypedAttribute>();
             if (frame.Intensity != null)
             {
-                attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.Intensity), frame.Intensity.Value));
+                attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.Intensity, frame.Intensity.Value));
             }
 
             if (frame.Temperature != null)
             {
-                attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.Temperature), frame.Temperature.Value));
+                attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.Temperature, frame.Temperature.Value));
             }
             else if (!string.IsNullOrWhiteSpace(frame.Color))
             {
-                attributes.Add(DtoTypedAttribute.FromValue(nameof(DtoAttributes.Color), ColorHelper.Parse(frame.Color!)));
+                attributes.Add(DtoTypedAttribute.FromValue(BuiltInAttributeKeys.Color, ColorHelper.Parse(frame.Color!)));
             }
 
             return ConnectionService.Instance.HubConnector.InvokeCommand(lightId, CommandType.HardSetOutputAttributes, attributes.ToArray());

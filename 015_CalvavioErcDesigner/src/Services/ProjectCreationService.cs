@@ -19,7 +19,7 @@ internal static class ProjectCreationService
         {
             var roomConfig = await initialize(target);
             roomConfig.ResourceConfiguration.RoomName = name;
-            roomConfig.SaveConfiguration(Path.Combine(target, BasicInfo.RoomConfigurationFileName));
+            File.WriteAllBytes(Path.Combine(target, BasicInfo.RoomConfigurationFileName), roomConfig.ToFileBytes(true));
             MetadataModel.CreateFromConfiguration(roomConfig.ResourceConfiguration).WriteToJson(target);
             return roomConfig;
         }
