@@ -290,6 +290,15 @@ namespace Calvavio.ErcDesigner.DataModels
         }
 
 
+        /// <summary>
+        /// A Hue channel carries its one resource type as its only capability, so both change together.
+        /// </summary>
+        internal void SetHueResourceType(ResourceType resourceType)
+        {
+            _capabilities[0] = resourceType;
+            ResourceType = resourceType;
+        }
+
         public Enum SubType
         {
             get { return _subType; }
@@ -540,7 +549,7 @@ namespace Calvavio.ErcDesigner.DataModels
             AudioInputSettings settings = _audioPlayerConfig.AudioInputSettings;
             try
             {
-                (_, double _, List<string> inputNames) = await CoreConnection.ConnectionService.Instance.GetAudioCapabilities(model.HardwareId);
+                (_, _, List<string> inputNames) = await CoreConnection.ConnectionService.Instance.GetAudioCapabilities(model.HardwareId);
                 List<string> uniqueNames = inputNames
                     .Append(settings.AudioInputDeviceId)
                     .Where(x => !string.IsNullOrWhiteSpace(x))

@@ -137,7 +137,7 @@ public class ObjectControlModel : INotifyPropertyChanged
         {
             Task.Run(async () =>
            {
-               _ = await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationStop, null);
+               await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationStop, null);
            });
         }
     }
@@ -151,23 +151,23 @@ public class ObjectControlModel : INotifyPropertyChanged
     {
         switch (_objectModel.ResourceType)
         {
-            case ResourceType.ResourceBinary:
+            case ResourceType.Input:
                 {
                     var value = _isMomentaryDown || _injectedDigitalValue ? (uint)1 : 0;
-                    await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationUpdateValue, DtoTypedAttribute.FromValue("Value", value));
+                    await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationUpdateValue, [DtoTypedAttribute.FromValue("Value", value)]);
                     break;
                 }
 
-            case ResourceType.ResourceInteger:
+            case ResourceType.Sensor:
                 {
-                    await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationUpdateValue, DtoTypedAttribute.FromValue("Value", new Interpreted { RawValue = _injectedStateValue, Value = _injectedStateValue }));
+                    await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationUpdateValue, [DtoTypedAttribute.FromValue("Value", new Interpreted { RawValue = _injectedStateValue, Value = _injectedStateValue })]);
                     break;
                 }
 
-            case ResourceType.ResourceRfidToken:
+            case ResourceType.RfidReader:
                 {
                     string token = _injectedRfidToken?.Token ?? "-";
-                    await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationUpdateValue, DtoTypedAttribute.FromValue("Value", token));
+                    await ConnectionService.Instance.HubConnector.InvokeCommand(_objectModel.Id, CommandType.CommandSimulationUpdateValue, [DtoTypedAttribute.FromValue("Value", token)]);
                     break;
                 }
 

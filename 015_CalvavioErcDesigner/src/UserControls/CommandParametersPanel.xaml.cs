@@ -94,7 +94,7 @@ namespace Calvavio.ErcDesigner.UserControls
         /// if the sender is not a TextBox, and the null-conditional skips the update when Text has
         /// no binding.
         /// </summary>
-        private void ValueInput_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void ByteValueInput_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (e.Key == System.Windows.Input.Key.Enter)
             {

@@ -35,7 +35,7 @@ internal sealed class EditLightEffectViewModel : INotifyPropertyChanged
 
 	private static CommandModel CreateTestStartValueCommand()
 	{
-		CommandModel commandModel = new LightModel(LightType.Dimmer).TestCommand;
+		CommandModel commandModel = new LightModel(LightType.Dimmer, null, null).TestCommand;
 
 		commandModel.PercentageAttribute = 100;
 

@@ -150,7 +150,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                         // only on DMX lights. Any other non-Configured mode just stops the timer.
                         if (mode == TestMode.Disconnected || mode == TestMode.Connected)
                         {
-                            foreach (LightModel light in _itemCollection.Where(light => light.IsDmxLight))
+                            foreach (LightModel light in _itemCollection.Where(item => item.IsDmxLight))
                             {
                                 light.LightLevelFraction = null;
                                 light.LiveLightColor = null;
