@@ -28,7 +28,7 @@ namespace Calvavio.ErcDesigner.DataModels
 		/// Only these three types are offered for choosing, but Type can still hold others such as
 		/// Audio, and ShowPlayerText and MediaOrLights handle that case.
 		/// </summary>
-		private static readonly HintType[] HintTypes = [HintType.Audio, HintType.Text, HintType.Scene];
+		private static readonly HintType[] HintTypes = [HintType.Audio, HintType.Text, HintType.Light];
 		public event PropertyChangedEventHandler? PropertyChanged;
 		private void NotifyPropertyChanged([CallerMemberName] string propertyName = "")
 		{
@@ -197,7 +197,7 @@ namespace Calvavio.ErcDesigner.DataModels
 		/// </summary>
 		public string? MediaOrLights => Type switch
 		{
-			HintType.Scene => _lightScenes.Count == 1 ? "1 scene" : $"{_lightScenes.Count} scenes",
+			HintType.Light => _lightScenes.Count == 1 ? "1 scene" : $"{_lightScenes.Count} scenes",
 			HintType.Audio => string.Join(", ", new[] { VideoFileName, AudioFileName, ImageFileName }.Where(file => !string.IsNullOrWhiteSpace(file))),
 			_ => null,
 		};

@@ -145,7 +145,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                             {
                                 Name = "Scene",
                                 Value = sceneId.ToString(),
-                                DataType = Calvavio.ErcBasics.Types.DataType.None
+                                DataType = Calvavio.ErcBasics.Types.DataType.Unknown
                             }]
                     });
                 }

@@ -78,7 +78,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 {
                     Name = cfg.Name,
                     Type = type,
-                    HasLegacyPlayerText = type == HintType.PlayerText && cfg.TextList?.Any(text => !string.IsNullOrWhiteSpace(text)) == true,
+                    HasLegacyPlayerText = type == HintType.Text && cfg.TextList?.Any(text => !string.IsNullOrWhiteSpace(text)) == true,
                     Explanation = cfg.Explanation,
                     AudioFileName = cfg.AudioFileName,
                     ImageFileName = cfg.ImageFileName,
@@ -120,10 +120,10 @@ namespace Calvavio.ErcDesigner.ViewModels
                     Name = item.Name,
                     Type = item.Type,
                     TextList = item.ShowPlayerText ? item.TextList : null,
-                    AudioFileName = item.Type == HintType.PlayerText ? item.AudioFileName : null,
-                    ImageFileName = item.Type == HintType.PlayerText ? item.ImageFileName : null,
-                    VideoFileName = item.Type == HintType.PlayerText ? item.VideoFileName : null,
-                    Explanation = item.Type is HintType.Light or HintType.PlayerText ? item.Explanation : null,
+                    AudioFileName = item.Type == HintType.Text ? item.AudioFileName : null,
+                    ImageFileName = item.Type == HintType.Text ? item.ImageFileName : null,
+                    VideoFileName = item.Type == HintType.Text ? item.VideoFileName : null,
+                    Explanation = item.Type is HintType.Light or HintType.Text ? item.Explanation : null,
                     LightScenes = item.Type == HintType.Light ? item.GetLightScenes() : null,
                     RelatedTaskId = item.RelatedTask?.Id
                 });

@@ -641,7 +641,7 @@ public class LogicsConsoleViewModel : INotifyPropertyChanged
 		var levelText = logMessage.LogLevel switch
 		{
 
-			LogicLogLevel.Trace or LogicLogLevel.Debug or LogicLogLevel.Information => "[INF]",
+			LogicLogLevel.UserInfo or LogicLogLevel.ScriptInfo or LogicLogLevel.GameInfo => "[INF]",
 			LogicLogLevel.Warning => "[WRN]",
 			LogicLogLevel.Error => "[ERR]",
 			_ => "[...]"
