@@ -789,12 +789,11 @@ namespace Calvavio.ErcDesigner.ViewModels
             // array.
             EmergencyLightOutputs = lcfg.EmergencyOutputs?.Lights;
             // Unlock lock ids are kept only when they match, case-insensitively, a logic component
-            // shown as a light switch. Other ids are dropped on load.
-            var lightIds = lcfg.LogicComponents?.Where(component => component.PresentationType == PresentationType.LightSwitch).Select(component => component.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
-            EmergencyUnlockLocks = lcfg.EmergencyOutputs?.UnlockLocks?.Where(lightIds.Contains).ToArray();
-            // Excluded players are kept only when they match an ActuatorControl external object,
-            // case-insensitively.
-            var actuatorIds = cfg.ExternalObjects?.Where(item => item.ObjectType == SmartObjectType.ActuatorControl).Select(item => item.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
+            // shown as a lock. Other ids are dropped on load.
+            var lockIds = lcfg.LogicComponents?.Where(component => component.PresentationType == PresentationType.Lock).Select(component => component.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
+            EmergencyUnlockLocks = lcfg.EmergencyOutputs?.UnlockLocks?.Where(lockIds.Contains).ToArray();
+            // Excluded players are kept only when they match an actuator, case-insensitively.
+            var actuatorIds = cfg.Actuators?.Select(item => item.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
             AudioMuteExcludedPlayers = lcfg.EmergencyOutputs?.AudioMuteExcludedPlayers?.Where(actuatorIds.Contains).ToArray();
             var visibility = lcfg.EmergencyOutputs?.LightSwitchVisibility;
             // with {} makes a shallow copy, so edits do not change the loaded record. A missing
