@@ -30,8 +30,8 @@ namespace Calvavio.ErcDesigner.DataModels
         string _name;
         StartConditionType _startCondition;
         DoorPositionConditionType _doorPositionCondition;
-        SwitchDefaultType _startDefault = SwitchDefaultType.Default;
-        SwitchDefaultType _resetDefault = SwitchDefaultType.Active;
+        SwitchDefaultType _startDefault = SwitchDefaultType.IsUnchanged;
+        SwitchDefaultType _resetDefault = SwitchDefaultType.IsOn;
         int _estimatedDurationSeconds;
         int _absoluteDurationSeconds;
         double _solvedDelaySeconds;
@@ -118,7 +118,7 @@ namespace Calvavio.ErcDesigner.DataModels
                                   _presentationType == PresentationType.Experience || _presentationType == PresentationType.System;
 
         public bool IsVirtual => (_presentationType == PresentationType.Lock && _lockType == LockType.Virtual) ||
-                                (_presentationType == PresentationType.Switch && _switchType == SwitchType.Pulse);
+                                (_presentationType == PresentationType.Switch && _switchType == SwitchType.Virtual);
 
         public bool HasEvents => _presentationType == PresentationType.Action || _presentationType == PresentationType.Puzzle ||
                                  _presentationType == PresentationType.System || _presentationType == PresentationType.Experience ||
@@ -414,7 +414,7 @@ namespace Calvavio.ErcDesigner.DataModels
 
                     if (string.IsNullOrWhiteSpace(value))
                         DoorPositionCondition = DoorPositionConditionType.None;
-                    else if (wasEmpty && IsLock && LockType == LockType.Normal)
+                    else if (wasEmpty && IsLock && LockType == LockType.ElectroMagnetic)
                         DoorPositionCondition = DoorPositionConditionType.Closed;
 
                     NotifyPropertyChanged(nameof(HasDoorPositionCondition));

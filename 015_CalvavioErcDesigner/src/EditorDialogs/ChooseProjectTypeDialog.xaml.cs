@@ -35,7 +35,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs
 			}
 			else if (this.MqttSbusRadio.IsChecked == true)
 			{
-				this._viewModel.SelectedProjectType = ProjectType.MqttSbus;
+				this._viewModel.SelectedProjectType = ProjectType.MqttSbusOnly;
 			}
 
 			this.DialogResult = true;

@@ -61,8 +61,8 @@ public sealed class RoomOrganizationTracker
     private void ModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName is nameof(ObjectModel.Group) or nameof(ObjectModel.Subgroup)
-            or nameof(ObjectModel.OutputId) or nameof(ObjectModel.LockType)
-            or nameof(ObjectModel.Id) or nameof(ObjectModel.Name) or nameof(ObjectModel.InputId))
+            or nameof(LogicComponentModel.OutputId) or nameof(LogicComponentModel.LockType)
+            or nameof(ObjectModel.Id) or nameof(ObjectModel.Name) or nameof(LogicComponentModel.InputId))
         {
             Refresh();
         }

@@ -75,12 +75,12 @@ namespace Calvavio.ErcDesigner.ViewModels
 
             var projectType = RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType;
 
-            bool includeAll = projectType != ErcBasics.Types.ProjectType.Binding;
+            bool includeAll = projectType != ErcBasics.Types.ProjectType.MqttSbusOnly;
 
             Items = ProfileManager.Instance.DeviceProfiles
                 .Where(dp => includeAll || dp.DeviceType == DeviceType.CalvavioSBusBox)
                 .Where(dp => Preferences.EnableModbus || dp.DeviceType != DeviceType.ModbusTcpGateway)
-                .Where(dp => (Preferences.EnableMqttConnector && projectType == ErcBasics.Types.ProjectType.Trigger) || dp.DeviceType != DeviceType.MqttDevice)
+                .Where(dp => (Preferences.EnableMqttConnector && projectType == ErcBasics.Types.ProjectType.Mqtt) || dp.DeviceType != DeviceType.MqttDevice)
                 .Select(profile => new CheckItemModel<DeviceProfile>(profile))
                 .ToArray();
 

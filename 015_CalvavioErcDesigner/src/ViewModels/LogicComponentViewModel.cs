@@ -493,7 +493,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
         if (ItemCollection.Any(lc => lc.PresentationType == PresentationType.System && lc.Id == id))
             return;
 
-        LogicComponentModel component = new(id, PresentationType.System, [], StartConditionType.Run)
+        LogicComponentModel component = new(id, PresentationType.System, [], StartConditionType.DontCare)
         {
             Name = name
         };
@@ -579,7 +579,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 SwitchType = item.SwitchType,
                 InputId = item.IsLock ? item.InputId : null,
                 DoorPositionCondition = item.HasDoorPositionCondition ? item.DoorPositionCondition : DoorPositionConditionType.None,
-                LockPulseDuration = TimeSpan.FromMilliseconds(item.LockType == LockType.Pulse ? item.LockPulseDurationMs : 0),
+                LockPulseDuration = TimeSpan.FromMilliseconds(item.LockType == LockType.Switch ? item.LockPulseDurationMs : 0),
                 ShowTriggerGameRunning = item.ShowTriggerGameRunning,
                 ShowTriggerGameStopped = item.ShowTriggerGameStopped,
                 TriggersOnGameFail = item.TriggersOnGameFail,
@@ -936,7 +936,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
         }
 
         List<EventModel> fullEventList = BuildFullEventList([], presentationType, id);
-        LogicComponentModel logicComponent = new(id, presentationType, fullEventList.ToArray(), StartConditionType.Run)
+        LogicComponentModel logicComponent = new(id, presentationType, fullEventList.ToArray(), StartConditionType.DontCare)
         {
             Name = presentationType is PresentationType.Switch or PresentationType.Lock or PresentationType.Operation
                 ? RoomDirector.Instance.CreationNames.Suggest(
