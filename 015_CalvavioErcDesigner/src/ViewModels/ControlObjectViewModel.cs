@@ -29,7 +29,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
         try
         {
             if (SelectedItem is ControlObjectModel item)
-                await item.SendTestCommandOnChangeAsync(sendZero: false);
+                await item.SendTestCommandOnChangeAsync(force: false);
         }
         finally
         {
@@ -47,7 +47,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
         {
             _updateTimer.Start();
             foreach (var item in ItemCollection)
-                await item.SendTestCommandOnChangeAsync(sendZero: true);
+                await item.SendTestCommandOnChangeAsync(force: true);
         }
         else
         {
@@ -58,7 +58,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
     private readonly ObservableCollection<ControlObjectModel> _itemCollection = [];
     public ObservableCollection<ControlObjectModel> ItemCollection => _itemCollection;
 
-    public override ResourceType ResourceType => ResourceType.PositionControl;
+    public override ResourceType ResourceType => ResourceType.Actuator;
     public override string ResourceCollectionName => "Position Controls";
 
     protected override void SetupFilter()
@@ -89,7 +89,7 @@ public class ControlObjectViewModel : ResourceViewModelBase
                 Id = actuator.Id,
                 Group = actuator.Group,
                 Subgroup = actuator.Subgroup,
-                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(actuator.DeviceId, actuator.ChannelId, actuator.Id, ResourceType.PositionControl)
+                DeviceChannel = RoomDirector.Instance.LinkDeviceChannel(actuator.DeviceId, actuator.ChannelId, actuator.Id, ResourceType.Actuator)
             });
         }
     }
