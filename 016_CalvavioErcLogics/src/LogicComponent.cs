@@ -98,7 +98,7 @@ namespace Calvavio.ErcLogics
             _presentationType is PresentationType.Puzzle
                 or PresentationType.Action
                 or PresentationType.Experience
-                or PresentationType.Script
+                or PresentationType.Operation
                 or PresentationType.System;
 
         public bool HasSolvedConditions => _solvedConditions.Length > 0;
@@ -559,7 +559,7 @@ namespace Calvavio.ErcLogics
         /// </summary>
         private bool AreConditionsSolved()
         {
-            if (_presentationType == PresentationType.Script)
+            if (_presentationType == PresentationType.Operation)
                 return _scriptAgent?.IsFinished() is not false;
 
             if (ManualCompletion)
@@ -996,7 +996,7 @@ namespace Calvavio.ErcLogics
         /// </summary>
         private void LogLogic(string message, bool isOperatorAction = false, LogicLogEventKind eventKind = LogicLogEventKind.None)
         {
-            string category = _presentationType == PresentationType.Script
+            string category = _presentationType == PresentationType.Operation
                 ? "Operation"
                 : _presentationType.ToString();
 

@@ -18,7 +18,6 @@ namespace Calvavio.ErcBasics.Types
         Audio = 10,
         Video = 11,
         Light = 12,
-        Script = 13,
         OperationalSwitch = 14,
         TaskGroup = 15,
         Process = 16,

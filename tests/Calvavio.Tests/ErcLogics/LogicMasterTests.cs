@@ -99,7 +99,7 @@ public class LogicMasterTests
     {
         var logic = new LogicConfiguration
         {
-            LogicComponents = [Scripted("Show", PresentationType.Script, "function onActivate() { setActive('Lamp', 0); } function isFinished() { return false; }")],
+            LogicComponents = [Scripted("Show", PresentationType.Operation, "function onActivate() { setActive('Lamp', 0); } function isFinished() { return false; }")],
         };
         using var host = new LogicsHost(logic, Resources([], "Lamp"));
 
