@@ -7,7 +7,11 @@ namespace Calvavio.ErcBasics.Types
     {
         General = 0,
         Hints = 1,
-        ActiveTasks = 2
+        ActiveTasks = 2,
+        Recording = 3,
+        SpecialFunctions = 4,
+        Microphone = 5,
+        World = 6
     }
 
     /// <summary>
@@ -49,6 +53,28 @@ namespace Calvavio.ErcBasics.Types
         HoldSelectedMicrophoneRouting = 24,
         StartMicrophone = 25,
         CancelMicrophone = 26,
-        Microphone = 27
+        Microphone = 27,
+        StartRecording = 28,
+        ConfigureNextRecording = 29,
+        StopRecording = 30,
+        PlayRecording = 31,
+        ConfigureRecordingPlayback = 32,
+        StopRecordingPlayback = 33,
+        ToggleRecordingPlayback = 34,
+        StopAllPlayback = 35,
+        ShowPrompt = 36,
+        HidePrompt = 37,
+        StartBossHint = 38,
+        EndBossHint = 39,
+        StartMusicFadeIn = 40,
+        FadeDownAmbience = 41,
+        EndMusicFadeOut = 42,
+        PartyMicrophoneEnable = 43,
+        PartyMicrophoneDisable = 44,
+        MicrophoneClearDestination = 45,
+        MicrophoneRouteToDestination = 46,
+        EnableMobileLink = 47,
+        DisableMobileLink = 48,
+        MobileLinkSendToGame = 49
     }
 }

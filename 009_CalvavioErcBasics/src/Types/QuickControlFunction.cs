@@ -17,5 +17,7 @@ namespace Calvavio.ErcBasics.Types
         UnlockTemporarily,
         Activate,
         Release,
+        SetDigits,
+        Clear,
     }
 }

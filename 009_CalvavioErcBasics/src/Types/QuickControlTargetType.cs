@@ -9,5 +9,8 @@ namespace Calvavio.ErcBasics.Types
         Lock,
         Switch,
         Operation,
+        Button,
+        LED,
+        Display,
     }
 }

@@ -188,7 +188,7 @@ public class QuickControlModel : INotifyPropertyChanged
             // control and hint. Any other type drops the target (the TargetType setter clears it)
             // and the function, then rebuilds the host control list, which may select the first
             // control of the current category.
-            if (value == QuickControlCommandType.DirectControl)
+            if (value == QuickControlCommandType.Task)
             {
                 GameHostControl = GameHostControl.None;
                 SpecificHint = null;
@@ -240,7 +240,7 @@ public class QuickControlModel : INotifyPropertyChanged
                 RoomDirector.Instance.RoomOverviewViewModel,
                 new Calvavio.ErcDesigner.ViewModels.ObjectPickerState(),
                 Target,
-                forEditing: true);
+                alignSelection: true);
             _targetPicker.PropertyChanged += (_, e) =>
             {
                 // Only a change of SelectedObject is handled, and only when this model is not
@@ -261,7 +261,7 @@ public class QuickControlModel : INotifyPropertyChanged
                         TargetType = picked.PresentationType switch
                         {
                             PresentationType.Button => QuickControlTargetType.Button,
-                            PresentationType.Button => QuickControlTargetType.LED,
+                            PresentationType.Light => QuickControlTargetType.LED,
                             _ => QuickControlTargetType.Display,
                         };
                         Target = picked;
@@ -289,7 +289,8 @@ public class QuickControlModel : INotifyPropertyChanged
             switch (t.PresentationType)
             {
                 case PresentationType.Button:
-                case PresentationType.Display:
+                case PresentationType.Light:
+                case PresentationType.Display7:
                     yield return t;
                     break;
             }
@@ -415,7 +416,7 @@ public class QuickControlModel : INotifyPropertyChanged
 
     public bool SelectMicrophoneDestination =>
         CommandType == QuickControlCommandType.GameHost &&
-        GameHostControl is GameHostControl.MicrophoneEnableForTarget or GameHostControl.MicrophoneRouteToDestination;
+        GameHostControl is GameHostControl.StartMicrophoneToSelectedPaInterface or GameHostControl.MicrophoneRouteToDestination;
 
     /// <summary>
     /// True for the push-to-talk, enable-for-target and routing-hold controls, and only under a
@@ -423,11 +424,11 @@ public class QuickControlModel : INotifyPropertyChanged
     /// </summary>
     public bool IsMicrophoneHold =>
         CommandType == QuickControlCommandType.GameHost &&
-        GameHostControl is GameHostControl.MicrophonePushToTalk or GameHostControl.MicrophoneEnableForTarget or GameHostControl.MicrophoneRoutingHold;
+        GameHostControl is GameHostControl.Microphone or GameHostControl.StartMicrophoneToSelectedPaInterface or GameHostControl.HoldSelectedMicrophoneRouting;
 
     private bool IsSelectedRoutingHold =>
         CommandType == QuickControlCommandType.GameHost &&
-        GameHostControl == GameHostControl.MicrophoneRoutingHold;
+        GameHostControl == GameHostControl.HoldSelectedMicrophoneRouting;
 
     public string MicrophoneDestinationId
     {
@@ -504,7 +505,7 @@ public class QuickControlModel : INotifyPropertyChanged
         {
             // A direct control counts as configured only when it has both a target and a function.
             // The text is the target name, a colon, then ControlSummary.
-            if (CommandType == QuickControlCommandType.DirectControl)
+            if (CommandType == QuickControlCommandType.Task)
                 return Target != null && Function != QuickControlFunction.None
                     ? $"{Target.Name}: {ControlSummary}"
                     : "Not configured";
@@ -522,7 +523,7 @@ public class QuickControlModel : INotifyPropertyChanged
     }
 
     public string CommandCategorySummary =>
-        CommandType == QuickControlCommandType.DirectControl
+        CommandType == QuickControlCommandType.Task
             ? GetDisplayName(TargetType)
             : GetDisplayName(GameHostCategory);
 
@@ -531,7 +532,7 @@ public class QuickControlModel : INotifyPropertyChanged
     /// function's display name followed by " (5 s)".
     /// </summary>
     public string ControlSummary =>
-        CommandType == QuickControlCommandType.DirectControl
+        CommandType == QuickControlCommandType.Task
             ? Function == QuickControlFunction.Unlock
                 ? $"{GetDisplayName(Function)} ({UnlockDurationSeconds} s)"
                 : GetDisplayName(Function)
@@ -576,8 +577,8 @@ public class QuickControlModel : INotifyPropertyChanged
         var presentationType = TargetType switch
         {
             QuickControlTargetType.Button => PresentationType.Button,
-            QuickControlTargetType.LED => PresentationType.Button,
-            QuickControlTargetType.Display => PresentationType.Display,
+            QuickControlTargetType.LED => PresentationType.Light,
+            QuickControlTargetType.Display => PresentationType.Display7,
             _ => PresentationType.None,
         };
 
@@ -594,17 +595,17 @@ public class QuickControlModel : INotifyPropertyChanged
     private void UpdateAvailableFunctions()
     {
         AvailableFunctions.Clear();
-        // Buttons whose LockType is CommandHolder get no Unlock function. With no target the list
+        // Buttons whose LockType is Virtual get no Unlock function. With no target the list
         // stays empty.
         QuickControlFunction[] functions = Target?.PresentationType switch
         {
-            PresentationType.Button when Target.LockType != LockType.CommandHolder =>
-                [QuickControlFunction.PressMomentary, QuickControlFunction.PressToggle, QuickControlFunction.Unlock, QuickControlFunction.Lock],
+            PresentationType.Button when Target.LockType != LockType.Virtual =>
+                [QuickControlFunction.Activate, QuickControlFunction.Toggle, QuickControlFunction.Unlock, QuickControlFunction.Lock],
             PresentationType.Button =>
-                [QuickControlFunction.PressMomentary, QuickControlFunction.PressToggle, QuickControlFunction.Lock],
-            PresentationType.Button =>
+                [QuickControlFunction.Activate, QuickControlFunction.Toggle, QuickControlFunction.Lock],
+            PresentationType.Light =>
                 [QuickControlFunction.On, QuickControlFunction.Off, QuickControlFunction.Lock],
-            PresentationType.Display =>
+            PresentationType.Display7 =>
                 [QuickControlFunction.SetDigits, QuickControlFunction.Clear],
             _ => Array.Empty<QuickControlFunction>(),
         };
@@ -642,8 +643,8 @@ public class QuickControlModel : INotifyPropertyChanged
                 GameHostControl.HidePrompt,
                 GameHostControl.StartBossHint,
                 GameHostControl.EndBossHint,
-                GameHostControl.StartHint,
-                GameHostControl.EndHint,
+                GameHostControl.ShowSelectedHint,
+                GameHostControl.HideActiveHint,
                 GameHostControl.ShowSpecificHint,
                 GameHostControl.StartMusicFadeIn,
                 GameHostControl.FadeDownAmbience,
@@ -651,16 +652,16 @@ public class QuickControlModel : INotifyPropertyChanged
             },
             GameHostControlCategory.Microphone => new[]
             {
-                GameHostControl.MicrophoneEnable,
+                GameHostControl.StartMicrophone,
                 GameHostControl.PartyMicrophoneEnable,
                 GameHostControl.PartyMicrophoneDisable,
-                GameHostControl.MicrophoneRevokeAll,
+                GameHostControl.CancelMicrophone,
                 GameHostControl.MicrophoneClearDestination,
-                GameHostControl.MicrophoneRoutingHold,
+                GameHostControl.HoldSelectedMicrophoneRouting,
                 GameHostControl.MicrophoneRouteToDestination,
-                GameHostControl.MicrophoneEnableForTarget,
-                GameHostControl.MicrophonePushToTalk,
-                GameHostControl.MicrophoneReleaseDestination,
+                GameHostControl.StartMicrophoneToSelectedPaInterface,
+                GameHostControl.Microphone,
+                GameHostControl.StopMicrophoneToSelectedPaInterface,
             },
             GameHostControlCategory.World => new[]
             {
@@ -681,10 +682,8 @@ public class QuickControlModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Maps a control back to its category with the same groupings as the lists above. The
-    /// microphone check is a numeric range between PushToTalk and RoutingHold, so it depends on the
-    /// order of the enum values. Any control matching no group, None included, falls back to
-    /// Recording.
+    /// Maps a control back to its category with the same groupings as the lists above. Any control
+    /// matching no group, None included, falls back to Recording.
     /// </summary>
     public static GameHostControlCategory GetCategory(GameHostControl control) =>
         control is GameHostControl.StartRecording or
@@ -704,14 +703,23 @@ public class QuickControlModel : INotifyPropertyChanged
                 GameHostControl.HidePrompt or
                 GameHostControl.StartBossHint or
                 GameHostControl.EndBossHint or
-                GameHostControl.StartHint or
-                GameHostControl.EndHint or
+                GameHostControl.ShowSelectedHint or
+                GameHostControl.HideActiveHint or
                 GameHostControl.ShowSpecificHint or
                 GameHostControl.StartMusicFadeIn or
                 GameHostControl.FadeDownAmbience or
                 GameHostControl.EndMusicFadeOut
             ? GameHostControlCategory.SpecialFunctions
-            : control is >= GameHostControl.MicrophonePushToTalk and <= GameHostControl.MicrophoneRoutingHold
+            : control is GameHostControl.StartMicrophone or
+                GameHostControl.PartyMicrophoneEnable or
+                GameHostControl.PartyMicrophoneDisable or
+                GameHostControl.CancelMicrophone or
+                GameHostControl.MicrophoneClearDestination or
+                GameHostControl.HoldSelectedMicrophoneRouting or
+                GameHostControl.MicrophoneRouteToDestination or
+                GameHostControl.StartMicrophoneToSelectedPaInterface or
+                GameHostControl.Microphone or
+                GameHostControl.StopMicrophoneToSelectedPaInterface
             ? GameHostControlCategory.Microphone
             : GameHostControlCategory.Recording;
 

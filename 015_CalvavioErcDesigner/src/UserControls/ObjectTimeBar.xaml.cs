@@ -428,7 +428,7 @@ namespace Calvavio.ErcDesigner.UserControls
                     case ResourceType.Light:
                         UpdateLightEffectBar(fullWidth);
                         break;
-                    case ResourceType.AudioVideoObject
+                    case ResourceType.Actuator
                         when ObjectTimeBarModel.ObjectModel is ControlObjectModel:
                         UpdateAudioVideoEffectBar(fullWidth);
                         break;
@@ -439,16 +439,11 @@ namespace Calvavio.ErcDesigner.UserControls
                             case SmartObjectType.AudioInput:
                                 UpdateAudioInputEffectBar(fullWidth);
                                 break;
-                            case SmartObjectType.VideoMatrix:
-                            case SmartObjectType.AudioMatrix:
+                            case SmartObjectType.AudioOutput:
                                 UpdateAudioVideoEffectBar(fullWidth);
                                 break;
                             case SmartObjectType.VideoPlayer:
                             case SmartObjectType.ImageViewer:
-                            case SmartObjectType.Pdf:
-                            case SmartObjectType.InternalCamera:
-                            case SmartObjectType.ExternalCamera:
-                            case SmartObjectType.Presentation:
                                 UpdateStaticMediaEffectBar(fullWidth);
                                 break;
                         }
@@ -456,9 +451,9 @@ namespace Calvavio.ErcDesigner.UserControls
                     case ResourceType.InternalObject:
                         UpdateVariableEffectBar(fullWidth);
                         break;
-                    case ResourceType.StorageObject:
-                    case ResourceType.Control4Object:
-                    case ResourceType.OtdrObject:
+                    case ResourceType.LogicComponentSwitch:
+                    case ResourceType.LogicComponentLock:
+                    case ResourceType.LogicComponentOperation:
                         UpdateTaskControl(fullWidth);
                         break;
                 }
@@ -558,10 +553,10 @@ namespace Calvavio.ErcDesigner.UserControls
                 return GetCurrentLightColor(actualColor, actualBrightness, actualTemperature, usesTemperature);
 
             if (frame.Intensity.HasValue) actualBrightness = frame.Intensity.Value * model.PercentageAttribute;
-            const LightType colorOnlyTemperature = LightType.HueWhite;
+            const LightType colorOnlyTemperature = LightType.Cct;
             if (frame.Temperature.HasValue)
             {
-                usesTemperature = lightType is not (LightType.Hue or LightType.HueGradient or LightType.HueWhite or LightType.DmxRgbCctDimmer);
+                usesTemperature = lightType is not (LightType.Cct or LightType.RgbCct);
                 if (usesTemperature)
                     actualTemperature = frame.Temperature.Value * 100d;
                 else

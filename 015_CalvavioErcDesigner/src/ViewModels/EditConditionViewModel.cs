@@ -71,13 +71,13 @@ namespace Calvavio.ErcDesigner.ViewModels
         {
             this._conditionModel = conditionModel;
 
-            // The filter keeps objects whose ResourceType lies between Bool and Timer in enum
-            // order, or is Language. Objects of any other type cannot be chosen in this dialog.
+            // The filter keeps inputs, outputs, variables and text inputs. Objects of any other type
+            // cannot be chosen in this dialog.
             this._objectCollection = new ListCollectionView(RoomDirector.Instance.ObjectCollection)
             {
                 Filter = item =>
                     item is Calvavio.ErcDesigner.DataModels.ObjectModel obj &&
-                    obj.ResourceType is >= ResourceType.Bool and <= ResourceType.Timer or ResourceType.Language
+                    obj.ResourceType is ResourceType.Input or ResourceType.InternalObject or ResourceType.Output or ResourceType.TextInput
             };
             this._objectCollection.SortDescriptions.Add(new SortDescription("Id", ListSortDirection.Ascending));
 
@@ -104,25 +104,18 @@ namespace Calvavio.ErcDesigner.ViewModels
                     // their stored Value and operator are left unchanged and only ObjectId is
                     // written.
                     case ResourceType.DmxChannel:
-                    case ResourceType.TextInput:
-                    case ResourceType.Calvavio:
+                    case ResourceType.System:
                     case ResourceType.DmxScene:
                         break;
 
-                    // An IntLabel condition always starts from 0 rather than from the stored
-                    // Value.
-                    case ResourceType.IntLabel:
-                        _intValue = 0;
-                        break;
-                    case ResourceType.Bool:
-                    case ResourceType.Integer:
-                    case ResourceType.Timer:
+                    case ResourceType.Input:
+                    case ResourceType.InternalObject:
+                    case ResourceType.Output:
                         // A Value that does not parse leaves _intValue at 0, because TryParse sets
                         // it to 0 on failure.
                         int.TryParse(conditionModel.Value, out _intValue);
                         break;
-                    case ResourceType.NevoAction:
-                    case ResourceType.Language:
+                    case ResourceType.TextInput:
                         this._textValue = conditionModel.Value;
                         break;
                     case ResourceType.RfidReader:
@@ -146,24 +139,22 @@ namespace Calvavio.ErcDesigner.ViewModels
             {
                 switch (this._selectedObject.ResourceType)
                 {
-                    case ResourceType.Bool:
-                    case ResourceType.Integer:
-                    case ResourceType.Timer:
-                    case ResourceType.IntLabel:
+                    case ResourceType.Input:
+                    case ResourceType.InternalObject:
+                    case ResourceType.Output:
                         // Written with ToString and read back with int.TryParse in the
                         // constructor.
                         _conditionModel.Value = this._intValue.ToString();
                         _conditionModel.ConditionOperator = (ConditionOperator)this._selectedOperator;
                         break;
-                    case ResourceType.NevoAction:
-                    case ResourceType.Language:
+                    case ResourceType.TextInput:
                         _conditionModel.Value = this._textValue ?? string.Empty;
                         _conditionModel.ConditionOperator = (ConditionOperator)this._selectedOperator;
                         break;
                     case ResourceType.RfidReader:
                         _conditionModel.Value = this._selectedToken?.Name;
                         // Tag conditions always use Equals, whatever operator is selected.
-                        _conditionModel.ConditionOperator = ConditionOperator.Equals;
+                        _conditionModel.ConditionOperator = ConditionOperator.Equal;
                         break;
                 }
             }
@@ -207,12 +198,12 @@ namespace Calvavio.ErcDesigner.ViewModels
                 }
 
                 // These flags are recomputed on every set, even when the object is unchanged.
-                this.SelectedIsIo = this._selectedObject?.ResourceType is ResourceType.Bool or ResourceType.Timer;
-                this.SelectedIsString = this._selectedObject?.ResourceType is ResourceType.NevoAction or ResourceType.Language;
+                this.SelectedIsIo = this._selectedObject?.ResourceType is ResourceType.Input or ResourceType.Output;
+                this.SelectedIsString = this._selectedObject?.ResourceType is ResourceType.TextInput;
                 // Operator indexes above 1 have no entry in StringSymbols, so choosing a text
                 // object falls back to Equals.
                 if (this.SelectedIsString && this._selectedOperator > 1)
-                    this.SelectedOperator = (int)ConditionOperator.Equals;
+                    this.SelectedOperator = (int)ConditionOperator.Equal;
             }
         }
 
