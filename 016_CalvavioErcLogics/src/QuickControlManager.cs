@@ -225,7 +225,7 @@ internal sealed class QuickControlManager : IActionSubscriber
 
     /// <summary>
     /// A game host command needs a function other than None; Hint also needs a HintId, and
-    /// StartMicrophone or PushToTalk also need a microphone destination.
+    /// StartMicrophone or HoldSelectedMicrophoneRouting also need a microphone destination.
     /// </summary>
     internal static bool IsValidGameHostCommand(CfgQuickControlCommand? command) =>
         command is { CommandType: QuickControlCommandType.GameHost, GameHostControl: not GameHostControl.None } &&
