@@ -257,6 +257,8 @@ namespace Calvavio.ErcBasics.Types
         VisualTask,
         Volume,
         VolumeDown,
-        VolumeUp
+        VolumeUp,
+        PlayAudio,
+        Vibrate
     }
 }

@@ -59,7 +59,15 @@ namespace Calvavio.ErcBasics.Types
         Cmy,
         Function,
         Position,
-        Ultraviolet
+        Ultraviolet,
+        DayLight,
+        HSI,
+        NVDP,
+        Relay,
+        Vibrant,
+        Hue,
+        HueGradient,
+        HueWhite
     }
 
 }

@@ -23,6 +23,20 @@ namespace Calvavio.ErcBasics.Types
         AudioInput,
         DmxSceneController,
         AudioOutput,
-        Room
+        Room,
+        Rtsp,
+        Show,
+        Browser,
+        SmartSkin,
+        Overlay,
+        Interaction,
+        Rendering,
+        SmartObjectPolyDevice,
+        Relay,
+        Gpio,
+        SceneSelector,
+        LabelControl,
+        Schedule,
+        CounterModel
     }
 }

@@ -58,6 +58,13 @@ CustomIoBox=32,
     DmxPar=204,
     DmxRgbBar=205,
     GameHost=206,
+    GenericDevice=207,
+    Metro=208,
+    Metro1=209,
+    HueGroup=210,
+    Visualizer=211,
+    CoreLightModule=212,
+    AudioGateway=213,
     /// <summary>
     /// None uses 9999, well above every device value, so it cannot collide with one.
     /// </summary>

@@ -715,7 +715,7 @@ public class CommandModel : INotifyPropertyChanged
                 // never the temperature.
                 case LightType.Rgb:
                 case LightType.RgbW:
-                case LightType.DmxRgbwCct:
+                case LightType.RgbCct:
                     IsDmxTypeRgb = true;
 
                     switch (ColorPropChangeMode)
@@ -736,8 +736,7 @@ public class CommandModel : INotifyPropertyChanged
 
                     break;
 
-                case LightType.Generic:
-                case LightType.Dmx:
+                case LightType.Dimmer:
                 case LightType.Function:
                     PercentageAttributeApplicable = true;
                     break;
@@ -2053,7 +2052,7 @@ public class CommandModel : INotifyPropertyChanged
             bool hasIntensity = LightEffectChannels.HasIntensity(definition);
             bool hasColor = LightEffectChannels.HasColorOrTemperature(definition);
             // Preview-capable here means a light type that can show color or temperature.
-            bool previewCapable = light.LightType is LightType.Rgb or LightType.RgbW or LightType.Cct or LightType.RgbCct or LightType.DmxRgbwCct;
+            bool previewCapable = light.LightType is LightType.Rgb or LightType.RgbW or LightType.Cct or LightType.RgbCct;
             if (light.LightType == LightType.Cct && LightEffectChannels.HasRgbColor(definition))
             {
                 AddPatternWarning("This Light only supports white temperatures. RGB colors in this Pattern will be skipped.");

@@ -454,9 +454,9 @@ namespace Calvavio.ErcDesigner.DataModels
             }
             ChannelName += DisplayName;
             FullName = Device.Id + "." + ChannelName;
-            HasAudioOutputSettings = _device.DeviceType == DeviceType.ZPi5 && _resourceType == ResourceType.SmartObject
+            HasAudioOutputSettings = _device.DeviceType == DeviceType.CalvavioAudioBox && _resourceType == ResourceType.SmartObject
                 && (_externalObjectType == SmartObjectType.AudioPlayer || _externalObjectType == SmartObjectType.AudioPlayerPackage);
-            HasAudioInputSettings = _device.DeviceType == DeviceType.ZPi5 && _resourceType == ResourceType.SmartObject && _externalObjectType == SmartObjectType.AudioInput;
+            HasAudioInputSettings = _device.DeviceType == DeviceType.CalvavioAudioBox && _resourceType == ResourceType.SmartObject && _externalObjectType == SmartObjectType.AudioInput;
         }
 
 

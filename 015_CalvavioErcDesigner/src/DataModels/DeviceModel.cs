@@ -96,7 +96,7 @@ public class DeviceModel : ObjectModel, IDisposable
             // Only the two pod types can take a fixed address, and only when the discovered box
             // reports interface version 3 or higher. With no hardware info, the lifted comparison
             // null >= 3 yields false.
-            if (_deviceType == DeviceType.LumaViewPod || _deviceType == DeviceType.LumaViewPodHdmi)
+            if (_deviceType == DeviceType.CalvavioSBusBox || _deviceType == DeviceType.CalvavioDmxBox)
             {
                 return _hardwareInfo?.BoxInterfaceVersion >= 3;
             }
@@ -112,13 +112,13 @@ public class DeviceModel : ObjectModel, IDisposable
     /// build on this flag, and AddressApplicable excludes it.
     /// </summary>
     public bool ExternalObjectApplicable =>
-        _deviceType == DeviceType.SmartDevice || _deviceType == DeviceType.Visualizer ||
+        _deviceType == DeviceType.CustomSmartBox || _deviceType == DeviceType.Visualizer ||
         _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.CalvavioAudioBox ||
         _deviceType == DeviceType.CalvavioMediaBox || _deviceType == DeviceType.MqttDevice;
 
     public bool IsWebPlayer => _deviceType == DeviceType.WebPlayer || _deviceType == DeviceType.CalvavioMediaBox;
 
-    public bool DmxApplicable => _deviceType == DeviceType.DmxEnttecPro || _deviceType == DeviceType.LumaViewPodHdmi;
+    public bool DmxApplicable => _deviceType == DeviceType.DmxEnttecPro || _deviceType == DeviceType.CalvavioDmxBox;
 
     public bool ModbusApplicable => _deviceType == DeviceType.ModbusTcpGateway;
 
@@ -128,7 +128,7 @@ public class DeviceModel : ObjectModel, IDisposable
     /// LumaViewPod exposes nodes as sub-devices, the DMX types expose fixtures, and the Modbus
     /// gateway exposes Modbus devices. SelectedSubDeviceName follows the same split.
     /// </summary>
-    public bool HasSubDevices => DmxApplicable || ModbusApplicable || _deviceType == DeviceType.LumaViewPod;
+    public bool HasSubDevices => DmxApplicable || ModbusApplicable || _deviceType == DeviceType.CalvavioSBusBox;
 
     /// <summary>
     /// Checkbox text matching the sub-device kind; every other type, including the DMX types, uses
@@ -136,14 +136,14 @@ public class DeviceModel : ObjectModel, IDisposable
     /// </summary>
     public string ChannelFilterText => _deviceType switch
     {
-        DeviceType.LumaViewPod => "Show channels for selected pod only",
+        DeviceType.CalvavioSBusBox => "Show channels for selected pod only",
         DeviceType.ModbusTcpGateway => "Show channels for selected Modbus device only",
         _ => "Show channels for selected fixture only"
     };
 
     public bool CanAddChannels => ExternalObjectApplicable;
 
-    public bool SubTypeApplicable => _deviceType == DeviceType.HueBridge || ExternalObjectApplicable || DmxApplicable || _deviceType == DeviceType.LumaViewPod;
+    public bool SubTypeApplicable => _deviceType == DeviceType.HueBridge || ExternalObjectApplicable || DmxApplicable || _deviceType == DeviceType.CalvavioSBusBox;
 
     public bool AddressApplicable => _deviceType != DeviceType.HueBridge && !ExternalObjectApplicable && !DmxApplicable;
 

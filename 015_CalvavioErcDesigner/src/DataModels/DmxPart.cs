@@ -152,30 +152,24 @@ namespace Calvavio.ErcDesigner.DataModels
                 case ResourceType.Light:
                     switch (_lightType)
                     {
-                        case LightType.ConventionalRGBDimmer:
+                        case LightType.Rgb:
                             AssignedChannels = $"Red={ChannelAddress(DmxChannelType.Red)}, Green={ChannelAddress(DmxChannelType.Green)}, " +
                                                $"Blue={ChannelAddress(DmxChannelType.Blue)}, Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional:true)}";
                             break;
-                        case LightType.ConventionalRGBWDimmer:
+                        case LightType.RgbW:
                             AssignedChannels = $"Red={ChannelAddress(DmxChannelType.Red)}, Green={ChannelAddress(DmxChannelType.Green)}, " +
                                                $"Blue={ChannelAddress(DmxChannelType.Blue)}, White={ChannelAddress(DmxChannelType.White)}, " +
                                                $"Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional: true)}";
                             break;
-                        case LightType.GenericRGBWDimmer:
-                            AssignedChannels = $"Red={ChannelAddress(DmxChannelType.Red)}, Green={ChannelAddress(DmxChannelType.Green)}, " +
-                                               $"Blue={ChannelAddress(DmxChannelType.Blue)}, " +
-                                               $"Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional: true)}";
-                            break;
-                        case LightType.GenericRGBW:
-                        case LightType.GenericRGB:
+                        case LightType.SingleColor:
                             AssignedChannels = $"Channel={StaticChannelAddress()}";
                             break;
-                        case LightType.GenericCWWW:
+                        case LightType.Cct:
                             AssignedChannels = $"ColdWhite={ChannelAddress(DmxChannelType.ColdWhite)}, " +
                                                $"WarmWhite={ChannelAddress(DmxChannelType.WarmWhite)}, " +
                                                $"Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional: true)}";
                             break;
-                        case LightType.GenericCWWWDimmer:
+                        case LightType.RgbCct:
                             AssignedChannels = $"Red={ChannelAddress(DmxChannelType.Red)}, Green={ChannelAddress(DmxChannelType.Green)}, " +
                                                $"Blue={ChannelAddress(DmxChannelType.Blue)}, ColdWhite={ChannelAddress(DmxChannelType.ColdWhite)}, " +
                                                $"WarmWhite={ChannelAddress(DmxChannelType.WarmWhite)}, Dimmer={ChannelAddress(DmxChannelType.Dimmer, optional:true)}";

@@ -187,7 +187,7 @@ namespace Calvavio.ErcDesigner.DataModels
 
 		internal static bool IsSceneLight(LightModel light) =>
 			light.DeviceChannel?.Device?.DeviceType == DeviceType.CoreLightModule
-			&& light.LightType is not LightType.None and not LightType.Switch;
+			&& light.LightType is not LightType.None and not LightType.Relay;
 
 		internal void Resolve(LightModel? light)
 		{

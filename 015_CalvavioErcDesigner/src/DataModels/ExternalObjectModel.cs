@@ -99,7 +99,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 case SmartObjectType.Rtsp:
                     _testCommand = new CommandModel(this, CommandType.StartMedia);
                     break;
-                case SmartObjectType.Media:
+                case SmartObjectType.VideoPlayer:
                     _testCommand = new CommandModel(this, CommandType.StartMedia);
                     break;
                 case SmartObjectType.Show:
@@ -235,7 +235,7 @@ namespace Calvavio.ErcDesigner.DataModels
                     StartName = @"Play";
                     StopName = @"Stop";
                     break;
-                case SmartObjectType.Media:
+                case SmartObjectType.VideoPlayer:
                     IsPausable = true;
                     IsStoppable = true;
                     StartName = @"Play";
@@ -266,7 +266,7 @@ namespace Calvavio.ErcDesigner.DataModels
             switch (ObjectType)
             {
                 case SmartObjectType.Rtsp:
-                case SmartObjectType.Media:
+                case SmartObjectType.VideoPlayer:
                     parameters.Add(DtoTypedAttribute.FromValue("MediaFile", _testCommand!.MediaFileAttribute));
                     // The percentage becomes a fraction, e.g. 75 gives a volume of 0.75.
                     parameters.Add(DtoTypedAttribute.FromValue("Volume", _testCommand.PercentageAttribute / 100.0));
@@ -293,7 +293,7 @@ namespace Calvavio.ErcDesigner.DataModels
             switch (ObjectType)
             {
                 case SmartObjectType.Rtsp:
-                case SmartObjectType.Media:
+                case SmartObjectType.VideoPlayer:
                     commandType = CommandType.StopMedia;
                     break;
                 case SmartObjectType.Show:

@@ -64,9 +64,9 @@ namespace Calvavio.ErcDesigner.DataModels
         /// fallbacks in StatusSwatch and StatusText are skipped for them.
         /// </summary>
         internal bool UsesDmxLevelStatus => IsDmxLight &&
-            (LightType == LightType.Dimmer || LightType == LightType.Presence || LightType == LightType.DayLight);
+            (LightType == LightType.Dimmer || LightType == LightType.Function || LightType == LightType.DayLight);
 
-        public bool IsFunction => LightType == LightType.Presence || LightType == LightType.DayLight;
+        public bool IsFunction => LightType == LightType.Function || LightType == LightType.DayLight;
 
         /// <summary>
         /// DayLight lights keep no work-light or demo overrides; LoadOverrideValues and

@@ -52,7 +52,7 @@ public class ModbusProfileChannel : INotifyPropertyChanged
     public double RawValueAtFullScale { get => _rawValueAtFullScale; set => SetField(ref _rawValueAtFullScale, value); }
 
     public bool UsesRegisters => DataArea is ModbusDataArea.HoldingRegister or ModbusDataArea.InputRegister;
-    public bool UsesNormalizedRange => ResourceType is ResourceType.Temperature or ResourceType.Proportion;
+    public bool UsesNormalizedRange => ResourceType is ResourceType.Sensor or ResourceType.Actuator;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 

@@ -561,7 +561,7 @@ namespace Calvavio.ErcDesigner.UserControls
             const LightType colorOnlyTemperature = LightType.HueWhite;
             if (frame.Temperature.HasValue)
             {
-                usesTemperature = lightType is not (LightType.Hue or LightType.HueGradient or LightType.HueWhite or LightType.DmxRgbCctDimmer);
+                usesTemperature = lightType is not (LightType.Hue or LightType.HueGradient or LightType.HueWhite or LightType.RgbCct);
                 if (usesTemperature)
                     actualTemperature = frame.Temperature.Value * 100d;
                 else

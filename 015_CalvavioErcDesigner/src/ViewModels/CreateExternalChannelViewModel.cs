@@ -53,7 +53,7 @@ public class CreateExternalChannelViewModel : INotifyPropertyChanged
         var takeSuggestion = ChannelName == null || ChannelName == _suggestedName;
         _suggestedName = _creationNames.Suggest(
             NamingType,
-            (SelectedItem?.Item ?? SelectedResourceType) is ResourceType type && type == ResourceType.InternalPositionControl
+            (SelectedItem?.Item ?? SelectedResourceType) is ResourceType type && type == ResourceType.Actuator
                 ? "PositionControl"
                 : (SelectedItem?.Item ?? SelectedResourceType).ToString(),
             ChannelNameExists);
@@ -95,36 +95,36 @@ public class CreateExternalChannelViewModel : INotifyPropertyChanged
         {
             ResourceTypes = new[]
             {
-                ResourceType.ExternalGenericMqtt
+                ResourceType.SmartObject
             };
         }
         else if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.MqttDevice)
         {
             ResourceTypes = new[]
             {
-                ResourceType.ExternalGenericMqtt,
-                ResourceType.GenericAudioStream,
-                ResourceType.InternalPositionControl,
-                ResourceType.ExternalModbus,
-                ResourceType.ExternalPivaControlInput,
-                ResourceType.ExternalPivaControlOutput,
+                ResourceType.SmartObject,
+                ResourceType.Stream,
+                ResourceType.Actuator,
+                ResourceType.DigitalIO,
+                ResourceType.Input,
+                ResourceType.Output,
             };
         }
         else
         {
             ResourceTypes = new[]
             {
-                ResourceType.ExternalGenericMqtt,
-                ResourceType.GenericAudioStream,
-                ResourceType.InternalPositionControl,
-                ResourceType.InternalDmx,
-                ResourceType.ExternalModbus,
-                ResourceType.ExternalPivaControlInput,
-                ResourceType.ExternalPivaControlOutput,
-                ResourceType.ExternalSacnDmx,
+                ResourceType.SmartObject,
+                ResourceType.Stream,
+                ResourceType.Actuator,
+                ResourceType.Light,
+                ResourceType.DigitalIO,
+                ResourceType.Input,
+                ResourceType.Output,
+                ResourceType.DmxChannel,
             };
         }
-        _selectedResourceType = ResourceType.ExternalGenericMqtt;
+        _selectedResourceType = ResourceType.SmartObject;
         Items = new ObservableCollection<CheckItemModel<Enum>>();
         SetSubCollection();
     }
@@ -151,13 +151,13 @@ public class CreateExternalChannelViewModel : INotifyPropertyChanged
         switch (SelectedResourceType)
         {
 
-            case ResourceType.InternalDmx:
+            case ResourceType.Light:
                 Items.AddRange(Enum.GetValues(typeof(LightType))
                     .Cast<LightType>()
                     .Where(x => x != LightType.None && x != LightType.Vibrant)
                     .Select(x => new CheckItemModel<Enum>(x)));
                 break;
-            case ResourceType.ExternalGenericMqtt:
+            case ResourceType.SmartObject:
                 if (_deviceType == Calvavio.ErcPrimitives.Types.DeviceType.MqttDevice)
                 {
                     SmartObjectType[] types = [

@@ -21,7 +21,7 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
     private string _objectId = "";
     private string? _suggestion;
     private bool _isDmxGroup;
-    private LightType _lightType = LightType.White_Warm;
+    private LightType _lightType = LightType.SingleColor;
     private SmartObjectType _smartType = SmartObjectType.Generic;
     public event PropertyChangedEventHandler? PropertyChanged;
     public IReadOnlyList<ObjectCreationType> Types { get; } =
@@ -52,7 +52,7 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
         _group = Groups.Contains(group) ? group! : director.RoomOverviewViewModel.Root;
         _subgroup = Subgroups.Contains(subgroup) ? subgroup! : _general;
         _isDmxGroup = dmxGroupOnly;
-        _lightType = channel?.LightType ?? LightType.White_Warm;
+        _lightType = channel?.LightType ?? LightType.SingleColor;
         _smartType = channel?.ExternalObjectType ?? SmartObjectType.Generic;
         SuggestName();
     }

@@ -150,10 +150,10 @@ internal sealed class EditLightEffectViewModel : INotifyPropertyChanged
 		set => SetField(ref _testSpeedFactor, Math.Clamp(value, 0.5, 2.0));
 	}
 	public bool ShowTestStartColor => PatternHasIntensity && !PatternHasColorOrTemperature &&
-		SelectedLight?.Light.LightType is LightType.Rgb or LightType.RgbW or LightType.Hs
+		SelectedLight?.Light.LightType is LightType.Rgb or LightType.RgbW or LightType.HSI
 			or LightType.Cct or LightType.RgbCct;
 	public bool ShowTestStartRgb => ShowTestStartColor &&
-		(SelectedLight.Light.LightType is LightType.Rgb or LightType.RgbW or LightType.Hs ||
+		(SelectedLight.Light.LightType is LightType.Rgb or LightType.RgbW or LightType.HSI ||
 			SelectedLight.Light.LightType == LightType.RgbCct && TestStartRgbCctModeIsColor);
 	public bool ShowTestStartTemperature => ShowTestStartColor &&
 		(SelectedLight.Light.LightType == LightType.Cct ||

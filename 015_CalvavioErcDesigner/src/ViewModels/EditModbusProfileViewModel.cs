@@ -14,10 +14,10 @@ namespace Calvavio.ErcDesigner.ViewModels
     {
         private static readonly ResourceType[] _resourceTypes =
         [
-            ResourceType.DISpace,
-            ResourceType.DOSpace,
-            ResourceType.AISpace,
-            ResourceType.AOSpace
+            ResourceType.Input,
+            ResourceType.Output,
+            ResourceType.Sensor,
+            ResourceType.Actuator
         ];
 
         private readonly ModbusProfile _profile;
@@ -119,7 +119,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             var channel = new ModbusProfileChannel
             {
                 ChannelAddress = Channels.Count == 0 ? 1 : Channels.Max(item => item.ChannelAddress) + 1,
-                ResourceType = ResourceType.DOSpace,
+                ResourceType = ResourceType.Output,
                 DataArea = ModbusDataArea.Coil,
                 RegisterAddress = lastChannelAddress == null
                     ? AddressBase == ModbusAddressBase.OneBased ? 1 : 0
@@ -143,7 +143,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 return;
             }
 
-            if (channel.ResourceType is ResourceType.DOSpace or ResourceType.AOSpace)
+            if (channel.ResourceType is ResourceType.Output or ResourceType.Actuator)
             {
                 channel.DataArea = channel.DataArea switch
                 {
@@ -190,7 +190,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     return false;
                 }
 
-                if (channel.ResourceType is ResourceType.DOSpace or ResourceType.AOSpace && channel.DataArea is ModbusDataArea.DiscreteInput or ModbusDataArea.InputRegister)
+                if (channel.ResourceType is ResourceType.Output or ResourceType.Actuator && channel.DataArea is ModbusDataArea.DiscreteInput or ModbusDataArea.InputRegister)
                 {
                     errorMessage = $"ERC channel {channel.ChannelAddress} is writable and cannot use the read-only {channel.DataArea} area.";
                     return false;
@@ -220,7 +220,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                     }
                 }
 
-                if (channel.ResourceType is ResourceType.AISpace or ResourceType.AOSpace && channel.RawValueAtZero == channel.RawValueAtFullScale)
+                if (channel.ResourceType is ResourceType.Sensor or ResourceType.Actuator && channel.RawValueAtZero == channel.RawValueAtFullScale)
                 {
                     errorMessage = $"The 0% and 100% raw values for ERC channel {channel.ChannelAddress} must be different.";
                     return false;

@@ -160,7 +160,7 @@ public sealed class MicrophoneViewModel:INotifyPropertyChanged
          // a destination cannot duck itself. Example: with the input on box A and the destination
          // on "Out1", Out1 on box A is dropped while Out1 on box B stays. When no input is
          // resolved, nothing is dropped by this rule.
-         var ids=choices.Where(item=>item.ObjectType==SmartObjectType.AudioPlayer&&item.DeviceChannel?.Device?.DeviceType==DeviceType.MicrophoneRouting&&(!ReferenceEquals(item.DeviceChannel.Device,microphoneBox)||item.DeviceChannel.ExternalObjectName!=destination.AudioPlayerChannel)).OrderBy(item=>item.Name).ToArray();
+         var ids=choices.Where(item=>item.ObjectType==SmartObjectType.AudioPlayer&&item.DeviceChannel?.Device?.DeviceType==DeviceType.CalvavioAudioBox&&(!ReferenceEquals(item.DeviceChannel.Device,microphoneBox)||item.DeviceChannel.ExternalObjectName!=destination.AudioPlayerChannel)).OrderBy(item=>item.Name).ToArray();
          var result=new List<DuckingChoice>();
          result.AddRange(ids.Select(item=>new DuckingChoice(item.Id,item.Name,destination.DuckingObjectIds)));
          // Selected ids that are not among the offered players stay visible as unavailable, so

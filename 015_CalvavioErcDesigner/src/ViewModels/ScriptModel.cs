@@ -130,7 +130,7 @@ public class ScriptModel : INotifyPropertyChanged
     public ScriptModel(PresentationType presentationType)
     {
         _presentationType = presentationType;
-        _resourceCollection =  RoomDirector.Instance.ResourceViewModels.Where(m => m.ResourceType != ResourceType.Resource).Union([
+        _resourceCollection =  RoomDirector.Instance.ResourceViewModels.Where(m => m.ResourceType != ResourceType.Undefined).Union([
             new GenericResourceViewModel(ResourceType.LogicComponentLock, "Locks"),
             new GenericResourceViewModel(ResourceType.LogicComponentSwitch, "Switches"),
             new GenericResourceViewModel(ResourceType.LogicComponentOperation, "Operations"),
@@ -226,28 +226,28 @@ public class ScriptModel : INotifyPropertyChanged
             var parameters = new List<string> {$"'{_command.ObjectId}'", _command.TriggerTimeSeconds.ToString("0.##", CultureInfo.InvariantCulture)};
             switch (_currentCommand.CommandType)
             {
-                case Operation:
+                case StartOperation:
                     parameters.Add(_command.ValueAttribute.ToString());
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
-                case PlaySound:
+                case ExternalObjectAudioPlay:
                     parameters.Add(QuoteJsString(_command.ParamAttribute));
                     break;
                 case Vibrate:
                     parameters.Add(_command.ValueAttribute.ToString());
                     break;
-                case Wait:
+                case Delay:
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
-                case SmartSetLight:
+                case SetLightState:
                     parameters.Add(_command.ColorAttributeApplicable ? _command.ColorAttribute.ToHexNoAlpha() : "null");
                     parameters.Add(_command.TemperatureAttributeApplicable ? _command.TemperatureAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
-                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SmartSetLight or SmartTransitionLight ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
+                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SetLightState or FadeLight ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
                     break;
-                case SmartTransitionLight:
+                case FadeLight:
                     parameters.Add(_command.ColorAttributeApplicable ? _command.ColorAttribute.ToHexNoAlpha() : "null");
                     parameters.Add(_command.TemperatureAttributeApplicable ? _command.TemperatureAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
-                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SmartSetLight or SmartTransitionLight ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
+                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SetLightState or FadeLight ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case PlayLightPattern:
@@ -256,10 +256,10 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.UseByteValue ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     parameters.Add(_command.SpeedFactorAttribute.ToString("0.00", CultureInfo.InvariantCulture));
                     break;
-                case SetKnob:
+                case SetActuatorPosition:
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture): "null");
                     break;
-                case TransitionKnob:
+                case MoveActuatorPosition:
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
@@ -269,28 +269,28 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     parameters.Add(_command.LoopMediaAttribute.ToString().ToLower());
                     break;
-                case FadeMedia:
-                case FadeInMedia:
+                case FadeVolume:
+                case MediaPause:
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
-                case SetMediaMasterStrength:
+                case SetMediaDuckingLevel:
                     parameters.Add(_command.Percentage2Attribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case PlayAudio:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     break;
-                case TextToSpeech:
+                case AudioPlayerTextToSpeech:
                     parameters.Add($"'{_command.MediaFileAttribute}'");
                     break;
-                case WriteMessage:
+                case DisplayMsg:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     break;
-                case CustomExternalObjectCommand:
+                case CustomHandler:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     break;
-                case CustomExternalObjectSysCommand:
+                case Execute:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     break;
             }
@@ -311,8 +311,8 @@ public class ScriptModel : INotifyPropertyChanged
         return _command.UseByteValue && _command.PercentageAttributeApplicable
             ? _currentCommand.CommandType switch
             {
-                SmartSetLight => "setLightByte",
-                SmartTransitionLight => "transitionLightByte",
+                SetLightState => "setLightByte",
+                FadeLight => "transitionLightByte",
                 PlayLightPattern => "playPatternByte",
                 _ => GetScriptFunctionName(_currentCommand)
             }
@@ -326,25 +326,25 @@ public class ScriptModel : INotifyPropertyChanged
             var parameters = new List<string> {IsObjectResourceType ? "objectId" : "name", "startTimeSecs"};
             switch (_currentCommand.CommandType)
             {
-                case Operation:
+                case StartOperation:
                     parameters.Add("repeatCount");
                     parameters.Add("repeatInterval");
                     break;
-                case PlaySound:
+                case ExternalObjectAudioPlay:
                     parameters.Add("value");
                     break;
                 case Vibrate:
                     parameters.Add("intValue");
                     break;
-                case Wait:
+                case Delay:
                     parameters.Add("durationSecs");
                     break;
-                case SmartSetLight:
+                case SetLightState:
                     parameters.Add("rgbColor");
                     parameters.Add("temperature");
                     parameters.Add(_command.UseByteValue && _command.PercentageAttributeApplicable ? "byteValue" : "intensity");
                     break;
-                case SmartTransitionLight:
+                case FadeLight:
                     parameters.Add("rgbColor");
                     parameters.Add("temperature");
                     parameters.Add(_command.UseByteValue && _command.PercentageAttributeApplicable ? "byteValue" : "intensity");
@@ -356,10 +356,10 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.UseByteValue ? "byteValue" : "masterIntensity");
                     parameters.Add("speedFactor");
                     break;
-                case SetKnob:
+                case SetActuatorPosition:
                     parameters.Add("percentage");
                     break;
-                case TransitionKnob:
+                case MoveActuatorPosition:
                     parameters.Add("percentage");
                     parameters.Add("durationSecs");
                     break;
@@ -369,28 +369,28 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add("volume");
                     parameters.Add("loop");
                     break;
-                case FadeMedia:
-                case FadeInMedia:
+                case FadeVolume:
+                case MediaPause:
                     parameters.Add("volume");
                     parameters.Add("durationSecs");
                     break;
-                case SetMediaMasterStrength:
+                case SetMediaDuckingLevel:
                     parameters.Add("level");
                     break;
                 case PlayAudio:
                     parameters.Add("audioPlayerChannel");
                     parameters.Add("volume");
                     break;
-                case TextToSpeech:
+                case AudioPlayerTextToSpeech:
                     parameters.Add("mediaFile");
                     break;
-                case WriteMessage:
+                case DisplayMsg:
                     parameters.Add("text");
                     break;
-                case CustomExternalObjectCommand:
+                case CustomHandler:
                     parameters.Add("scene");
                     break;
-                case CustomExternalObjectSysCommand:
+                case Execute:
                     parameters.Add("customParams");
                     break;
             }
@@ -413,13 +413,13 @@ public class ScriptModel : INotifyPropertyChanged
     {
         return command.CommandType switch
         {
-            Operation => "launchOperation",
+            StartOperation => "launchOperation",
             CancelOperation => "cancelOperation",
-            Lock => "lock",
-            Unlock => "unlock",
-            SwitchOn => "switchOn",
-            SwitchOff => "switchOff",
-            PulseTrain => "pulseTrain",
+            LockOperation => "lock",
+            UnlockOperation => "unlock",
+            SwitchOnOperation => "switchOn",
+            SwitchOffOperation => "switchOff",
+            PulseBinaryOutput => "pulseTrain",
             _ => command.CommandCamelCaseName
         };
     }

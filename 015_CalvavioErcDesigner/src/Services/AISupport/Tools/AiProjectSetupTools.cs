@@ -406,7 +406,7 @@ internal static class AiProjectSetupTools {
     /// </summary>
     private static string? GetGroupLabel(DeviceModel? device, string? groupName) {
         if (device == null || string.IsNullOrWhiteSpace(groupName)) return null;
-        if (device.DeviceType is DeviceType.LumaViewPod or DeviceType.LumaViewPodHdmi) return "Pod";
+        if (device.DeviceType is DeviceType.CalvavioSBusBox or DeviceType.CalvavioDmxBox) return "Pod";
         return device.DmxApplicable ? "Fixture" : "Group";
     }
 
