@@ -553,10 +553,10 @@ namespace Calvavio.ErcDesigner.UserControls
                 return GetCurrentLightColor(actualColor, actualBrightness, actualTemperature, usesTemperature);
 
             if (frame.Intensity.HasValue) actualBrightness = frame.Intensity.Value * model.PercentageAttribute;
-            const LightType colorOnlyTemperature = LightType.Cct;
+            const LightType colorOnlyTemperature = LightType.HueWhite;
             if (frame.Temperature.HasValue)
             {
-                usesTemperature = lightType is not (LightType.Cct or LightType.RgbCct);
+                usesTemperature = lightType is not (LightType.Hue or LightType.HueGradient or LightType.HueWhite or LightType.RgbCct);
                 if (usesTemperature)
                     actualTemperature = frame.Temperature.Value * 100d;
                 else
