@@ -102,6 +102,27 @@ public abstract class HubConnector
     }
 
     /// <summary>
+    /// Starts the connection, trying again every two seconds until the core answers or the token
+    /// is cancelled.
+    /// </summary>
+    public async Task StartWhenReachableAsync(CancellationToken token)
+    {
+        while (true)
+        {
+            try
+            {
+                await StartAsync().ConfigureAwait(false);
+                return;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                Serilog.Log.Information("Core {Core} not reached: {Reason}", _url, ex.Message);
+                await Task.Delay(TimeSpan.FromSeconds(2), token).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
     /// Stops the connection; the Closed handler then reports Disconnected.
     /// </summary>
     public Task StopAsync() => _hubConnection.StopAsync();

@@ -75,19 +75,7 @@ public static class Program
             };
 
             status.SetControl("Verbinding maken…");
-            while (true)
-            {
-                try
-                {
-                    await connector.StartAsync();
-                    break;
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    Log.Information("Core {Core} not reached: {Reason}", coreUrl, ex.Message);
-                    await Task.Delay(TimeSpan.FromSeconds(2), token);
-                }
-            }
+            await connector.StartWhenReachableAsync(token);
             try
             {
                 await Task.Delay(Timeout.Infinite, token);

@@ -93,19 +93,7 @@ public static class Program
         {
             var udp = endpoint.RunAsync(token);
             status.SetControl("Connecting");
-            while (true)
-            {
-                try
-                {
-                    await connector.StartAsync();
-                    break;
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    Log.Information("Core {Core} not reached: {Reason}", coreUrl, ex.Message);
-                    await Task.Delay(TimeSpan.FromSeconds(2), token);
-                }
-            }
+            await connector.StartWhenReachableAsync(token);
             await udp;
             return 0;
         }
