@@ -29,7 +29,7 @@ namespace Calvavio.ErcDesigner
 
             }.ShowDialog() == true)
             {
-                this.mainGridView.SelectedItem = RoomDirector.Instance.InternalObjectViewModel.NewItem(InternalObjectType.SIGNED_16, viewModel.ObjectId);
+                this.mainGridView.SelectedItem = RoomDirector.Instance.InternalObjectViewModel.NewItem(InternalObjectType.Variable, viewModel.ObjectId);
                 this.mainGridView.CurrentItem = this.mainGridView.SelectedItem;
                 this.mainGridView.ScrollIntoView(this.mainGridView.SelectedItem);
             }

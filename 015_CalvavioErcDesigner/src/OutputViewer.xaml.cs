@@ -60,7 +60,7 @@ namespace Calvavio.ErcDesigner
         private async void BtnSet_Click(object sender, RoutedEventArgs e)
         {
             string objectName = (sender as Telerik.Windows.Controls.RadButton).Tag.ToString();
-            await ConnectionService.Instance.HubConnector.InvokeCommand(objectName, CommandType.AtfOuputSet, null);
+            await ConnectionService.Instance.HubConnector.InvokeCommand(objectName, CommandType.AtfOutputSet, null);
             if (mainGridView.SelectedItem != null)
             {
                 (mainGridView.SelectedItem as OutputModel).TestCommand.ValueAttribute = 1;

@@ -31,6 +31,19 @@ namespace Calvavio.ErcBasics.Types
         ContactControlMatrix = 24,
         Bell = 25,
         Intercom = 26,
+        // Component types the Designer's older views name (no type above means the same).
+        Task = 27,
+        FullTask = 28,
+        VerificationTask = 29,
+        InteractiveTask = 30,
+        Wait = 31,
+        GPAC = 32,
+        GShow = 33,
+        Timer = 34,
+        Avatar = 35,
+        GEvents = 36,
+        GEnv = 37,
+        GSound = 38,
     }
 
 }

@@ -35,6 +35,9 @@ namespace Calvavio.ErcBasics.Types
         LogicComponent,
         DmxChannel,
         DmxFixture,
-        DmxScene
+        DmxScene,
+        Group,
+        RoomObjectEffect,
+        UnitSetup
     }
 }

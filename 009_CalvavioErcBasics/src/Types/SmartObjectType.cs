@@ -37,6 +37,8 @@ namespace Calvavio.ErcBasics.Types
         SceneSelector,
         LabelControl,
         Schedule,
-        CounterModel
+        CounterModel,
+        AudioPlayerPackage,
+        VirtualIo
     }
 }

@@ -715,7 +715,6 @@ public class CommandModel : INotifyPropertyChanged
                 // never the temperature.
                 case LightType.Rgb:
                 case LightType.RgbW:
-                case LightType.RgbCct:
                     IsDmxTypeRgb = true;
 
                     switch (ColorPropChangeMode)
@@ -1490,7 +1489,7 @@ public class CommandModel : INotifyPropertyChanged
             ? room.DeviceViewModel.ChannelCollection
                 .Where(channel =>
                     ReferenceEquals(channel.Device, audioBox)
-                    && channel.ResourceType == ResourceType.AudioPlayer
+                    && channel.ResourceType == ResourceType.SmartObject
                     && channel.ExternalObjectType == SmartObjectType.AudioPlayer)
                 .Select(channel => channel.ExternalObjectName)
             : [];

@@ -81,7 +81,7 @@ namespace Calvavio.ErcDesigner.DataModels
                     .Concat(Variables.Cast<ObjectModel>()),
                 RoomDirector.Instance.RoomOverviewViewModel,
                 new ObjectPickerState(),
-                includeRoom: true);
+                selectedObject: null);
 
         public event PropertyChangedEventHandler PropertyChanged;
         public event System.EventHandler<CancelEventArgs> CommitEditsRequested;

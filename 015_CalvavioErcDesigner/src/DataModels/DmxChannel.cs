@@ -120,7 +120,7 @@ namespace Calvavio.ErcDesigner.DataModels
 
         private void UpdateAttribute()
         {
-            if (_channelType == DmxChannelType.CustomAttribute)
+            if (_channelType == DmxChannelType.Unknown)
             {
                 Attribute = _customType;
             }

@@ -37,7 +37,7 @@ public class TaskModel : INotifyPropertyChanged
     public void Setup(LogicComponentModel lc) {
         Clear();
         _presentationType = lc.PresentationType;
-        _isRoomStart = lc.PresentationType == PresentationType.Start && lc.Id == "RoomStart";
+        _isRoomStart = lc.PresentationType == PresentationType.System && lc.Id == "RoomStart";
 
         // Inputs and outputs (not resources inside objects)
         var monitoringObjects = lc.ObjectsToMonitor.Distinct().ToList(); // ET-113: remove duplicates from objects to monitor
@@ -81,9 +81,9 @@ public class TaskModel : INotifyPropertyChanged
 
     public void HandleGameStateUpdated() {
         var gameState = ConnectionService.Instance.ConnectionModel.GameState;
-        var isRoomInConfiguration = gameState is GameState.Configured_Ready or GameState.Configured_InProgress;
-        var isRoomNotInConfiguration = gameState is GameState.NotConfigured_Ready or GameState.NotConfigured_InProgress;
-        var emulationMode = _presentationType is PresentationType.Logic or PresentationType.Operation or PresentationType.Start;
+        var isRoomInConfiguration = gameState is GameState.Ready or GameState.Running;
+        var isRoomNotInConfiguration = gameState is GameState.Unknown or GameState.Stopped;
+        var emulationMode = _presentationType is PresentationType.Logic or PresentationType.Operation || _isRoomStart;
 
         TaskStateText = TaskState switch {
             TaskState.Unready => "Not Ready",

@@ -55,7 +55,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs {
     private void AllDevices_Checked(object sender, RoutedEventArgs e) {
       if (_model != null) {
         _model.UseDiscoveredHardware = false;
-        _model.DeviceType = _model.SelectedItem?.Item.DeviceType ?? DeviceType.unknown;
+        _model.DeviceType = _model.SelectedItem?.Item.DeviceType ?? default(DeviceType);
       }
     }
 
@@ -66,7 +66,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs {
 
       _model.UseDiscoveredHardware = true;
       _model.DiscoveredDevices.SelectedItem = _model.DiscoveredDevices.Items.FirstOrDefault(item => item.IsChecked);
-      _model.DeviceType = _model.DiscoveredDevices.SelectedItem?.Item.DeviceType ?? DeviceType.unknown;
+      _model.DeviceType = _model.DiscoveredDevices.SelectedItem?.Item.DeviceType ?? default(DeviceType);
     }
   }
 }

@@ -55,7 +55,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs {
     private void AllNodes_Checked(object sender, RoutedEventArgs e) {
       if (_model != null) {
         _model.UseDiscoveredHardware = false;
-        _model.NodeType = _model.SelectedItem?.Item.DeviceNodeType ?? DeviceNodeType.none;
+        _model.NodeType = _model.SelectedItem?.Item.DeviceNodeType ?? DeviceNodeType.Unknown;
       }
     }
 
@@ -64,7 +64,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs {
       if (_model != null) {
         _model.UseDiscoveredHardware = true;
         _model.DiscoveredNodes.SelectedItem = _model.DiscoveredNodes.Items.FirstOrDefault(item => item.IsChecked);
-        _model.NodeType = _model.DiscoveredNodes.SelectedItem?.Item.NodeType ?? DeviceNodeType.none;
+        _model.NodeType = _model.DiscoveredNodes.SelectedItem?.Item.NodeType ?? DeviceNodeType.Unknown;
       }
     }
 

@@ -325,9 +325,9 @@ public partial class EditLightEffectDialog :
             default:
                 MessageBox.Show(
                     connection.ConnectionModel.TestMode ==
-                        TestMode.NotConnected ||
+                        TestMode.Disconnected ||
                         connection.ConnectionModel.TestMode ==
-                            TestMode.ConnectingToTest ?
+                            TestMode.Connecting ?
                         "Connect the Designer to the ERC Core before testing a Light Pattern." :
                         "Light Patterns can only be tested after Load Setup and before loading Logics or activating Live.",
                     "Could not test Light Pattern");

@@ -43,8 +43,8 @@ public static class AiChatContextMenu
         RoomOrganizationNodeModel group => "group " + group.Name,
         LogicComponentModel component => (component.PresentationType switch
         {
-            PresentationType.LogicComponent => "logic",
-            PresentationType.OperationComponent => "operation",
+            PresentationType.Logic => "logic",
+            PresentationType.Operation => "operation",
             _ => component.PresentationType.ToString().ToLowerInvariant()
         }) + " " + component.Name,
         ObjectModel obj => "object " + obj.Name,

@@ -51,7 +51,7 @@ internal sealed class ObjectIconConverter : IMultiValueConverter
     {
         ResourceType.Input => "Input",
         ResourceType.Output => "Output",
-        ResourceType.VirtualLight => "Light",
+        ResourceType.Light => "Light",
         ResourceType.Actuator => "Actuator",
         ResourceType.RfidReader => "RFID",
         ResourceType.Sensor => "Sensor",

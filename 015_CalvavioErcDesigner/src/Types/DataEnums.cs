@@ -74,7 +74,8 @@ namespace Calvavio.ErcDesigner.Types
         Name,
         SolvedConditions,
         GameHostNote,
-        ConditionalEffects
+        ConditionalEffects,
+        Events
     }
 
 

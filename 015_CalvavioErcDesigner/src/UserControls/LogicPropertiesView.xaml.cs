@@ -295,21 +295,21 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.StartCondition = ErcBasics.Types.StartConditionType.UnsolvedAtStart;
+            Model.CurrentLogicComponent.StartCondition = ErcBasics.Types.StartConditionType.Unsolved;
         }
     }
     private void SolvedRadioButton_Checked(object sender, RoutedEventArgs e)
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.StartCondition = ErcBasics.Types.StartConditionType.SolvedAtStart;
+            Model.CurrentLogicComponent.StartCondition = ErcBasics.Types.StartConditionType.Solved;
         }
     }
     private void DontCareRadioButton_Checked(object sender, RoutedEventArgs e)
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.StartCondition = ErcBasics.Types.StartConditionType.None;
+            Model.CurrentLogicComponent.StartCondition = ErcBasics.Types.StartConditionType.DontCare;
         }
     }
 
@@ -317,7 +317,7 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.ResetDefault = ErcBasics.Types.SwitchDefaultType.SwitchIsOn;
+            Model.CurrentLogicComponent.ResetDefault = ErcBasics.Types.SwitchDefaultType.IsOn;
         }
     }
 
@@ -325,7 +325,7 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.ResetDefault = ErcBasics.Types.SwitchDefaultType.SwitchIsOff;
+            Model.CurrentLogicComponent.ResetDefault = ErcBasics.Types.SwitchDefaultType.IsOff;
         }
     }
 
@@ -333,7 +333,7 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.ResetDefault = ErcBasics.Types.SwitchDefaultType.Unchanged;
+            Model.CurrentLogicComponent.ResetDefault = ErcBasics.Types.SwitchDefaultType.IsUnchanged;
         }
     }
 
@@ -341,7 +341,7 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.StartDefault = ErcBasics.Types.SwitchDefaultType.SwitchIsOn;
+            Model.CurrentLogicComponent.StartDefault = ErcBasics.Types.SwitchDefaultType.IsOn;
         }
     }
 
@@ -349,7 +349,7 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.StartDefault = ErcBasics.Types.SwitchDefaultType.SwitchIsOff;
+            Model.CurrentLogicComponent.StartDefault = ErcBasics.Types.SwitchDefaultType.IsOff;
         }
     }
 
@@ -357,7 +357,7 @@ public partial class LogicPropertiesView : UserControl
     {
         if (Model?.CurrentLogicComponent != null)
         {
-            Model.CurrentLogicComponent.StartDefault = ErcBasics.Types.SwitchDefaultType.Unchanged;
+            Model.CurrentLogicComponent.StartDefault = ErcBasics.Types.SwitchDefaultType.IsUnchanged;
         }
     }
 

@@ -183,7 +183,7 @@ public partial class LogicsPropertiesPanel : UserControl
 
         component.ActionPerformedBy = manualCompletion
             ? ActionPerformer.Actor
-            : ActionPerformer.AllPlayers;
+            : ActionPerformer.Player;
     }
 
     private void ClearOutput_Click(object sender, RoutedEventArgs args)

@@ -29,9 +29,9 @@ public class CreateDeviceNodeViewModel : IDisposable, INotifyPropertyChanged
 
     internal static string GetDefaultPodName(DeviceNodeType type) => type switch
     {
-        DeviceNodeType.io => "IO-Pod",
-        DeviceNodeType.rfid => "RFID-Pod",
-        DeviceNodeType.control => "Control-Pod",
+        DeviceNodeType.Controller12Ch => "IO-Pod",
+        DeviceNodeType.RFID4Reader => "RFID-Pod",
+        DeviceNodeType.ResourceController => "Control-Pod",
         DeviceNodeType.Multi_Pod or DeviceNodeType.NonStandard or DeviceNodeType.Unknown => "Multi-Pod",
         _ => "Pod"
     };

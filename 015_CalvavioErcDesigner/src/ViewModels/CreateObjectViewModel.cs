@@ -22,7 +22,7 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
     private string? _suggestion;
     private bool _isDmxGroup;
     private LightType _lightType = LightType.SingleColor;
-    private SmartObjectType _smartType = SmartObjectType.Generic;
+    private SmartObjectType _smartType = SmartObjectType.None;
     public event PropertyChangedEventHandler? PropertyChanged;
     public IReadOnlyList<ObjectCreationType> Types { get; } =
     [
@@ -53,7 +53,7 @@ public sealed class CreateObjectViewModel : INotifyPropertyChanged
         _subgroup = Subgroups.Contains(subgroup) ? subgroup! : _general;
         _isDmxGroup = dmxGroupOnly;
         _lightType = channel?.LightType ?? LightType.SingleColor;
-        _smartType = channel?.ExternalObjectType ?? SmartObjectType.Generic;
+        _smartType = channel?.ExternalObjectType ?? SmartObjectType.None;
         SuggestName();
     }
     public bool CanChooseType { get; }

@@ -39,7 +39,7 @@ internal sealed record DesignerRunSelection(
 
     public bool Matches(DtoGameInfo info)
     {
-        if (info.GameState is not GameState.Running and not GameState.Paused)
+        if (info.GameState is not GameState.Running)
             return false;
         if ((info.MissingGameSettings?.Length ?? 0) > 0)
             return false;

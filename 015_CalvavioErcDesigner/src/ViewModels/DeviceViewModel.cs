@@ -206,7 +206,7 @@ public class DeviceViewModel : ResourceViewModelBase
           audioDto.AudioOutputSettingsList.Add(audioOutputSettingsModel);
         }
 
-        if (ch.ResourceType == ResourceType.Audio && ch.ExternalObjectType == SmartObjectType.AudioInput)
+        if (ch.ResourceType == ResourceType.SmartObject && ch.ExternalObjectType == SmartObjectType.AudioInput)
         {
           if (ch.AudioInputSettings != null)
           {
@@ -391,7 +391,7 @@ public class DeviceViewModel : ResourceViewModelBase
     foreach (var channel in deviceProfile.Channels)
     {
       var generateChannel = GenerateChannel(deviceModel, channel.GroupName, channel.ExternalObjectName, channel.Address, channel.Capabilities);
-      if (channel.Capabilities.Contains(ResourceType.Audio))
+      if (channel.Capabilities.Contains(ResourceType.SmartObject))
       {
         if (channel.ObjectType != null)
         {
@@ -456,7 +456,7 @@ public class DeviceViewModel : ResourceViewModelBase
     {
       var generateChannel = GenerateChannel(
         deviceModel, nodeName, channel.ExternalObjectName, channel.Address, channel.Capabilities, controllerId, variantId);
-      if (channel.Capabilities.Contains(ResourceType.Audio))
+      if (channel.Capabilities.Contains(ResourceType.SmartObject))
       {
         if (channel.ObjectType != null)
         {

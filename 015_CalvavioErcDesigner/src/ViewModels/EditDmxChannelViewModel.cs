@@ -32,9 +32,9 @@ public class EditDmxChannelViewModel : INotifyPropertyChanged
                 return;
             Entry.LightType = value;
             // Changing the light type resets both dimmer flags and sets the scalar type back to
-            // Byte.
+            // Dimmer.
             Entry.DimmerFirst = Entry.DimmerLast = false;
-            Entry.ScalarType = DmxChannelType.Byte;
+            Entry.ScalarType = DmxChannelType.Dimmer;
             Notify();
         }
     }

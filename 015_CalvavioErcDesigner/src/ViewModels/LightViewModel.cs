@@ -150,10 +150,10 @@ namespace Calvavio.ErcDesigner.ViewModels
                         // only on DMX lights. Any other non-Configured mode just stops the timer.
                         if (mode == TestMode.Disconnected || mode == TestMode.Connected)
                         {
-                            foreach (LightModel light in _itemCollection.Where(item => item.IsDmxLight))
+                            foreach (LightModel dmxLight in _itemCollection.Where(item => item.IsDmxLight))
                             {
-                                light.LightLevelFraction = null;
-                                light.LiveLightColor = null;
+                                dmxLight.LightLevelFraction = null;
+                                dmxLight.LiveLightColor = null;
                             }
                         }
                         break;
@@ -174,7 +174,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 // SetAttributes command with the final flag true. Lights are awaited one after
                 // another, not in parallel.
                 await light.SendResetTestCommandAsync((id, attributes) => hub.InvokeCommand(
-                    id, Types.CommandType.SetAttributes, attributes, true));
+                    id, CommandType.Send, attributes, true));
             }
         }
 
@@ -189,7 +189,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 else
                 {
                     // The send is started with preferColorSetLight set and not awaited.
-                    _ = light.SendTestCommandOnChangeAsync(preferColorSetLight: true);
+                    _ = light.SendTestCommandOnChangeAsync(force: true);
                 }
             }
         }
@@ -337,7 +337,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             commands.Add(new CfgCommand
             {
                 ObjectId = objectId,
-                CommandType = Types.CommandType.SetAttributes,
+                CommandType = CommandType.Send,
                 Attributes = settings.GetAttributes(lightType)
                     .Select(attribute =>
                     {

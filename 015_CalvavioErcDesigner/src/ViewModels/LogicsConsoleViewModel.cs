@@ -663,7 +663,7 @@ public class LogicsConsoleViewModel : INotifyPropertyChanged
 			IsOperatorAction = logMessage.IsOperatorAction,
 			Message = FormatMessage(logMessage)
 		};
-		if ((message.EventKind & LogicLogEventKinds.ConfigurationTransition) != 0)
+		if ((message.EventKind & LogicLogEventKind.RunStarted) != 0)
 		{
 
 			var followCurrentRun = IsFollowingTail && (Runs.Count == 1 || _selectedRun == _currentRun);

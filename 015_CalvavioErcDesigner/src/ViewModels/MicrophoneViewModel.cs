@@ -194,7 +194,7 @@ public sealed class MicrophoneViewModel:INotifyPropertyChanged
       {
          var box=_audioInput?.DeviceChannel?.Device;
          // Yields nothing when there is no resolved input or the input has no device.
-         return box==null?[]:_devices.ChannelCollection.Where(channel=>ReferenceEquals(channel.Device,box)&&channel.ResourceType==ResourceType.AudioStream&&channel.ExternalObjectType==SmartObjectType.AudioPlayer).Select(channel=>channel.ExternalObjectName);
+         return box==null?[]:_devices.ChannelCollection.Where(channel=>ReferenceEquals(channel.Device,box)&&channel.ResourceType==ResourceType.SmartObject&&channel.ExternalObjectType==SmartObjectType.AudioPlayer).Select(channel=>channel.ExternalObjectName);
       }
    }
    static string UnavailableLabel(string id)=>$"{id} (unavailable)";

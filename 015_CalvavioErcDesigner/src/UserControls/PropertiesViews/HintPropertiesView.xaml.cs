@@ -29,7 +29,7 @@ namespace Calvavio.ErcDesigner.UserControls.PropertiesViews
       if (sender is not ItemsControl itemsControl ||
           !itemsControl.IsVisible ||
           itemsControl.DataContext is not HintModel hint ||
-          hint.Type != Calvavio.ErcBasics.Types.HintType.LightScene)
+          hint.Type != Calvavio.ErcBasics.Types.HintType.Light)
       {
         return;
       }

@@ -390,7 +390,7 @@ Field explanations:
             solvedConditions = component.SolvedConditions
                 .Select(CreateConditionResult)
                 .ToArray(),
-            solvedConditionMatch = component.ConditionMatch.ToString(),
+            solvedConditionMatch = component.SolvedConditionMatch.ToString(),
             solvedDelaySeconds = component.SolvedDelaySeconds,
             readyCondition = NameHelper.GetEnumName(component.StartCondition)
         };
