@@ -22,7 +22,7 @@ namespace Calvavio.ErcDesigner
                 ObjectId = RoomDirector.Instance.CreateNewObjectId("ActuatorObject")
             };
 
-            if (new CreateObjectDialog(viewModel)
+            if (new RenameObjectDialog(viewModel)
             {
                 Header = "New Actuator Object",
                 Owner = Application.Current.MainWindow,

@@ -23,7 +23,7 @@ namespace Calvavio.ErcDesigner
                 ObjectId = RoomDirector.Instance.CreateNewObjectId("InputObject")
             };
 
-            if (new CreateObjectDialog(viewModel)
+            if (new RenameObjectDialog(viewModel)
             {
                 Header = "New Input Object",
                 Owner = Application.Current.MainWindow,

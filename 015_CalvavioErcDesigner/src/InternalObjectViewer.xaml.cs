@@ -22,7 +22,7 @@ namespace Calvavio.ErcDesigner
                 ObjectId = RoomDirector.Instance.CreateNewObjectId("Variable")
             };
 
-            if (new CreateObjectDialog(viewModel)
+            if (new RenameObjectDialog(viewModel)
             {
                 Header = "New Variable",
                 Owner = Application.Current.MainWindow,

@@ -520,7 +520,7 @@ namespace Calvavio.ErcDesigner
 
         private void SelectDefaultPane()
         {
-            if (RoomDirector.Instance.RoomSettingsViewModel.ProjectType == Calvavio.ErcBasics.Types.ProjectType.LogicProject)
+            if (RoomDirector.Instance.RoomSettingsViewModel.ProjectType == Calvavio.ErcBasics.Types.ProjectType.Full)
             {
                 logicsPane.IsSelected = true;
                 SelectView(Types.LogicViewType.LogicView, logicsView.SelectedLogicComponent);

@@ -22,7 +22,7 @@ namespace Calvavio.ErcDesigner
             {
                 ObjectId = RoomDirector.Instance.CreateNewObjectId("OutputObject")
             };
-            var dlg = new CreateObjectDialog(objectModel)
+            var dlg = new RenameObjectDialog(objectModel)
             {
                 Header = "New Output Object",
                 Owner = Application.Current.MainWindow

@@ -437,7 +437,7 @@ public partial class RoomOverviewViewer
         var items = _dragItems ??
                     (grid.SelectedItems.Contains(row) ? grid.SelectedItems.OfType<RoomHierarchyRow>().Select(r => r.Item).Distinct().ToArray() : [row.Item]);
         _dragItems = null;
-        if (!GridModel.CanMoveItems(items, GridModel.SelectedGroup)) return;
+        if (!GridModel.CanMoveItems(items, GridModel.SelectedGroup, null)) return;
         e.Handled = true;
         DragDrop.DoDragDrop(grid, CreatePlacementDragData(items), DragDropEffects.Move);
     }

@@ -43,7 +43,7 @@ public partial class RoomSettingsViewer : UserControl
     {
         // Opens the shared preferences dialog with the advanced-features flag set, modal over the
         // main window.
-        var dialog = new EditPreferences(RoomDirector.Instance.Preferences, discoverAdvancedFeatures: true)
+        var dialog = new EditPreferences(RoomDirector.Instance.Preferences, openAdvancedFeatures: true)
         {
             Owner = Application.Current.MainWindow
         };

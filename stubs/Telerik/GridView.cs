@@ -330,7 +330,7 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Register(
             nameof(Foreground), typeof(Brush), typeof(GridViewDataColumn));
 
-        public BindingBase DataMemberBinding { get; set; }
+        public Binding DataMemberBinding { get; set; }
         public bool IsReadOnly { get; set; }
         public bool IsSortable { get; set; } = true;
         public Style CellContentStyle { get; set; }
@@ -341,7 +341,7 @@ namespace Telerik.Windows.Controls
             set => SetValue(ForegroundProperty, value);
         }
 
-        internal string MemberPath => SortMemberPath ?? (DataMemberBinding as Binding)?.Path?.Path;
+        internal string MemberPath => SortMemberPath ?? DataMemberBinding?.Path?.Path;
 
         private protected override DataTemplate CreateDefaultContentTemplate()
         {

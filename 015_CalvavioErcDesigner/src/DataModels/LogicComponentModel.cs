@@ -35,6 +35,7 @@ namespace Calvavio.ErcDesigner.DataModels
         int _estimatedDurationSeconds;
         int _absoluteDurationSeconds;
         double _solvedDelaySeconds;
+        ConditionMatch _solvedConditionMatch;
         bool _isCalculatedDuration;
         bool _manualCompletion;
         ActionPerformer _actionPerformedBy;
@@ -273,6 +274,19 @@ namespace Calvavio.ErcDesigner.DataModels
                 {
                     _estimatedDurationSeconds = value;
                     NotifyPropertyChanged(nameof(EstimatedDurationSeconds));
+                }
+            }
+        }
+
+        public ConditionMatch SolvedConditionMatch
+        {
+            get => _solvedConditionMatch;
+            set
+            {
+                if (value != _solvedConditionMatch)
+                {
+                    _solvedConditionMatch = value;
+                    NotifyPropertyChanged(nameof(SolvedConditionMatch));
                 }
             }
         }

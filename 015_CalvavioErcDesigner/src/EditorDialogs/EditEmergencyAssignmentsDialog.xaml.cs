@@ -125,8 +125,8 @@ namespace Calvavio.ErcDesigner.EditorDialogs
         {
             // Accepts only a drag payload started by this dialog's own picker, and only for an
             // object that could still be added; anything else yields null.
-            return data.GetData(typeof(ObjectPickerDrag))
-                is ObjectPickerDrag drag &&
+            return data.GetData(typeof(TimelineObjectDrag))
+                is TimelineObjectDrag drag &&
                 ReferenceEquals(drag.Owner, Picker) &&
                 CanAdd(drag.Item)
                     ? drag.Item

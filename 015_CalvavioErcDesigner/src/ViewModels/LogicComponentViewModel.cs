@@ -62,6 +62,10 @@ public class LogicComponentViewModel : INotifyPropertyChanged
     public ObservableCollection<LogicComponentModel> OperationCollection => _operationCollection;
     private LogicComponentModel[] AllComponents => ItemCollection.Union(_lockCollection).Union(_switchCollection).Union(_operationCollection).ToArray();
 
+    /// <summary>True when an effect sequence of any component plays the DMX scene with this reference.</summary>
+    internal bool ReferencesDmxScene(string reference) => AllComponents.Any(component => component.Events.Any(e =>
+        e.CommandSequenceModel.Commands.Any(command => command.IsPlayDmxSceneCommand && command.ParamAttribute == reference)));
+
     public PresentationType[] PresentationTypes => _presentationTypes;
 
     public static ObservableCollection<OutputModel> Outputs => RoomDirector.Instance.OutputViewModel.ItemCollection;
@@ -434,6 +438,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 Name = cfgLogicComponent.Title,
                 EstimatedDurationSeconds = (int)cfgLogicComponent.Duration.TotalSeconds,
                 SolvedDelaySeconds = cfgLogicComponent.SolvedDelay.TotalSeconds,
+                SolvedConditionMatch = cfgLogicComponent.SolvedConditionMatch,
                 AbsoluteDurationSeconds = (int)cfgLogicComponent.ExperienceDuration.TotalSeconds,
                 IsCalculatedDuration = cfgLogicComponent.CalculatedExperienceDuration,
                 OutputId = cfgLogicComponent.OutputId,
@@ -572,6 +577,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 ResetDefault = item.ResetDefault,
                 Duration = TimeSpan.FromSeconds(item.EstimatedDurationSeconds),
                 SolvedDelay = TimeSpan.FromSeconds(item.SolvedDelaySeconds),
+                SolvedConditionMatch = item.SolvedConditionMatch,
                 ExperienceDuration = TimeSpan.FromSeconds(item.AbsoluteDurationSeconds),
                 CalculatedExperienceDuration = item.IsCalculatedDuration,
                 OutputId = item.IsVirtual ? null : item.OutputId,

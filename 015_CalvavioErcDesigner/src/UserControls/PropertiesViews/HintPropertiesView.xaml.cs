@@ -20,6 +20,14 @@ namespace Calvavio.ErcDesigner.UserControls.PropertiesViews
       InitializeComponent();
     }
 
+    private void ClearRelatedTask_Click(object sender, RoutedEventArgs? e)
+    {
+      if (SelectedHint != null)
+      {
+        SelectedHint.RelatedTask = null;
+      }
+    }
+
     /// <summary>
     /// Leaves the list untouched unless the sender is a visible ItemsControl bound to a light-scene
     /// hint, so hidden panels and other hint types are not rebuilt.
