@@ -5,6 +5,7 @@ using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcGameHost;
 using Calvavio.ErcGameHost.CoreConnection;
 using Calvavio.ErcGameHost.Services;
+using Calvavio.ErcPrimitives.Types;
 using Calvavio.Tests.CoreServer;
 
 namespace Calvavio.Desktop.Tests.GameHost;
@@ -19,14 +20,28 @@ public class GameHostTests
     public async Task TheGameHostLoadsTheRunningConfigurationAndRunsTheGame()
     {
         await using var core = await CoreServerHost.StartAsync();
+        // The device that holds the microphone input, on the hub as the boxes' web side is.
+        await using var device = await core.ConnectAsync();
+        await device.Invoke(ErcCoreHubFunctionNames.RegisterExternalService, "Audio1");
         await core.Api.ApplyDefaultConfigAsync(new DtoConfiguration
         {
-            ResourceConfiguration = CoreServerHost.Xml(new ResourceConfiguration { RoomName = "Game room" }),
+            ResourceConfiguration = CoreServerHost.Xml(new ResourceConfiguration
+            {
+                RoomName = "Game room",
+                Devices = [new CfgDevice { Id = "Audio1", Type = DeviceType.WebPlayer,
+                    Channels = [new CfgDeviceChannel { Id = 1, Address = 1, ExternalObjectName = "Microphone", ResourceType = ResourceType.SmartObject }] }],
+                ExternalObjects = [new CfgExternalObject { Id = "Mic", DeviceId = "Audio1", ChannelId = 1, ObjectType = SmartObjectType.AudioInput }]
+            }),
             LogicConfiguration = CoreServerHost.Xml(new LogicConfiguration
             {
                 Languages = ["Dutch", "English"],
                 HintDuration = TimeSpan.FromSeconds(3),
-                Hints = [new CfgHint { Id = "H1", Name = "Look up", TextList = ["Look up"] }]
+                Hints = [new CfgHint { Id = "H1", Name = "Look up", TextList = ["Look up"] }],
+                // The run begins at RoomStart; GameStart, after it, starts the escape clock.
+                LogicComponents = [new CfgLogicComponent { Id = "RoomStart", PresentationType = PresentationType.System },
+                    new CfgLogicComponent { Id = "GameStart", PresentationType = PresentationType.System, Dependencies = [new CfgDependency { ReferenceId = "RoomStart" }] }],
+                MicrophoneAudioInputId = "Mic",
+                MicrophoneDestinations = [new CfgMicrophoneDestination { Id = "Hall", AudioPlayerChannel = "Speaker" }]
             })
         });
 
@@ -44,6 +59,13 @@ public class GameHostTests
         await GameService.AddTimeAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.GameInfo.GameCorrectionTime == TimeSpan.FromMinutes(1)), "the added minute");
 
+        // The pause button: the core pauses only a running escape clock, and resumes it.
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.GameInfo.TimeRunning), "the escape clock started by GameStart");
+        await GameService.PauseGameTimeAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.GameInfo.IsPaused && !room.GameInfo.TimeRunning), "the paused game");
+        await GameService.ResumeGameTimeAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(!room.GameInfo.IsPaused && room.GameInfo.TimeRunning), "the resumed game");
+
         await GameService.Instance.ResetGameAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(GameService.Instance.GameIsStopped), "the reset game");
 
@@ -52,6 +74,17 @@ public class GameHostTests
         Assert.True(room.Model.HintPanelViewModel.ActualHintVisible);
         Assert.Equal("Try the red box", HintService.Instance.LastHint!.GetLanguageBasedText());
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(!room.Model.HintPanelViewModel.ActualHintVisible), "the hint hidden after its duration");
+
+        // The microphone route chosen in the Game Host opens the device's input on its channel, and closes.
+        var microphone = MicrophoneService.Instance;
+        Assert.Equal("Hall", Assert.Single(microphone.Available).Id);
+        await microphone.SendAsync("Hall", true);
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(microphone.ActiveDestinationId == "Hall"), "the open route in game info");
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(device.Requests.Any(r => r.Command is { CommandType: nameof(CommandType.SimpleAudioOpenChannel), ControlName: "Microphone" } c
+            && c.Attributes["AudioPlayerChannel"] == "Speaker")), "the open channel at the device");
+        await microphone.SendAsync(null, false);
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(microphone.ActiveDestinationId == null), "the closed route in game info");
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(device.Requests.Any(r => r.Command?.CommandType == nameof(CommandType.SimpleAudioCloseChannel))), "the closed channel at the device");
 
         await room.StopConfigurationAsync();
         Assert.Null(room.Configuration);
