@@ -10,5 +10,6 @@ namespace Calvavio.ErcBasics.Types
         MqttSbusOnly = 2,
         AdCampaign = 3,
         GameHost = 4,
+        Installed = 5,
     }
 }

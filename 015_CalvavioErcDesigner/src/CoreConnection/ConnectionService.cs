@@ -773,7 +773,7 @@ internal class ConnectionService
     {
         try
         {
-            if (RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType != ProjectType.Full &&
+            if (RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType != ProjectType.Installed &&
                 !LicenseService.Instance.LicenseModel.LicenseActive)
             {
                 RadMessageBox.Show("Loading logics failed. There is no active (trial) license found.");
@@ -905,7 +905,7 @@ internal class ConnectionService
     {
         try
         {
-            if (RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType != ProjectType.Full &&
+            if (RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType != ProjectType.Installed &&
                 !LicenseService.Instance.LicenseModel.LicenseActive)
             {
                 RadMessageBox.Show("Activate game failed. There is no active (trial) license found.");
@@ -1056,7 +1056,7 @@ internal class ConnectionService
     {
         try
         {
-            if (RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType != ProjectType.Full &&
+            if (RoomDirector.Instance.CurrentRoom.ResourceConfiguration.ProjectType != ProjectType.Installed &&
                 !LicenseService.Instance.LicenseModel.LicenseActive)
             {
                 RadMessageBox.Show("Activating live game failed. There is no active (trial) license found.");
