@@ -82,6 +82,7 @@ namespace Calvavio.ErcGameHost
             MicrophoneService.Instance.Changed += MicrophoneAvailabilityChanged;
             this.microphoneSelectionPanel.DestinationSelected += MicrophoneDestinationSelected;
             this._model.PropertyChanged += RoomViewModel_PropertyChanged;
+            RoomManager.Instance.ShortcutsChanged += RoomManager.ApplyShortcuts;
             if (this._model.LightStatusList is INotifyCollectionChanged lightStatusChanged)
                 lightStatusChanged.CollectionChanged += LightStatusList_CollectionChanged;
             HideMenuPanel();
@@ -184,6 +185,7 @@ namespace Calvavio.ErcGameHost
             this._model.HintPanelViewModel.PropertyChanged -= HintPanelViewModel_PropertyChanged;
             MicrophoneService.Instance.Changed -= MicrophoneAvailabilityChanged;
             this._model.PropertyChanged -= RoomViewModel_PropertyChanged;
+            RoomManager.Instance.ShortcutsChanged -= RoomManager.ApplyShortcuts;
             if (this._model.LightStatusList is INotifyCollectionChanged lightStatusChanged)
                 lightStatusChanged.CollectionChanged -= LightStatusList_CollectionChanged;
             TraceLog.Info("----- ErcGameHost Stopped -----");

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
@@ -16,8 +17,11 @@ namespace Calvavio.Desktop.Tests.GameHost;
 /// </summary>
 public class GameHostTests
 {
+    // As in the program, one thread (the UI thread there) runs the walk and every core message RoomManager posts, in order.
     [Fact]
-    public async Task TheGameHostLoadsTheRunningConfigurationAndRunsTheGame()
+    public void TheGameHostLoadsTheRunningConfigurationAndRunsTheGame() => OneThread.Run(WalkAsync);
+
+    private static async Task WalkAsync()
     {
         await using var core = await CoreServerHost.StartAsync();
         // The device that holds the microphone input, on the hub as the boxes' web side is.
@@ -39,19 +43,36 @@ public class GameHostTests
                 Hints = [new CfgHint { Id = "H1", Name = "Look up", TextList = ["Look up"] }],
                 // The run begins at RoomStart; GameStart, after it, starts the escape clock.
                 LogicComponents = [new CfgLogicComponent { Id = "RoomStart", PresentationType = PresentationType.System },
-                    new CfgLogicComponent { Id = "GameStart", PresentationType = PresentationType.System, Dependencies = [new CfgDependency { ReferenceId = "RoomStart" }] }],
+                    new CfgLogicComponent { Id = "GameStart", PresentationType = PresentationType.System, Dependencies = [new CfgDependency { ReferenceId = "RoomStart" }] },
+                    new CfgLogicComponent { Id = "HallLight", PresentationType = PresentationType.Light }],
+                QuickControls = [new CfgQuickControl { Id = "Q1", Name = "Hall light on",
+                    Trigger = new() { TriggerType = QuickControlTriggerType.KeyboardShortcut, Key = "F5", Modifiers = QuickControlKeyModifiers.Control },
+                    Command = new() { TargetId = "HallLight", Function = QuickControlFunction.On } }],
                 MicrophoneAudioInputId = "Mic",
                 MicrophoneDestinations = [new CfgMicrophoneDestination { Id = "Hall", AudioPlayerChannel = "Speaker" }]
             })
         });
 
-        Assert.True(await ConnectionService.Instance.ConnectAsync(core.BaseUrl));
+        // The room runs before the Game Host connects (the core's start messages would race its own load).
+        await core.Api.LoadAndStartSavedConfigurationAsync();
+        // Created before the core connects, as MainWindow does, so core messages are posted to this thread.
         var room = RoomManager.Instance;
-        await room.LoadAndStartConfigurationAsync();
+        Assert.True(await ConnectionService.Instance.ConnectAsync(core.BaseUrl));
+        // The configuration's keyboard shortcuts go to the window's key handler (MainWindow).
+        LogicConfiguration? shortcuts = null;
+        room.ShortcutsChanged += configuration => shortcuts = configuration;
+        await room.LoadConfigurationAsync();
         Assert.NotNull(room.Configuration);
         Assert.Equal(TimeSpan.FromSeconds(3), room.HintDuration);
         Assert.Equal("H1", Assert.Single(room.Model.AllHints).Id);
         Assert.Equal("Game room", room.Model.RoomName);
+
+        // Ctrl+F5 of the configuration: the key handler forwards a task quick control over the hub
+        // (QuickControlShortcutService.TryHandle; its WPF key table can't load here), and the core's logics run it.
+        var shortcut = Assert.Single(shortcuts!.QuickControls);
+        Assert.Equal(("F5", QuickControlKeyModifiers.Control), (shortcut.Trigger.Key, shortcut.Trigger.Modifiers));
+        await ConnectionService.Instance.ConnectionHubConnector!.InvokeQuickControlAsync(shortcut.Id);
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(device.LogMessages.Any(m => m.Subject == "Quick Control" && m.Message.StartsWith("Execute: Hall light on"))), "the quick control run by the core");
 
         await GameService.Instance.StartGameAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(GameService.Instance.GameIsRunning), "the running game in GameInfoModel");
@@ -88,7 +109,33 @@ public class GameHostTests
 
         await room.StopConfigurationAsync();
         Assert.Null(room.Configuration);
+        Assert.Null(shortcuts);
         Assert.Equal(ErcMode.DesignerOrNone, (await core.Api.GetStatusAsync()).ErcMode);
         await room.StopAsync();
+    }
+
+    private sealed class OneThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public static void Run(Func<Task> body)
+        {
+            var context = new OneThread();
+            SetSynchronizationContext(context);
+            try
+            {
+                var task = body();
+                while (!task.IsCompleted)
+                    if (context._queue.TryTake(out var item, 100))
+                        item.Callback(item.State);
+                task.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SetSynchronizationContext(null);
+            }
+        }
     }
 }
