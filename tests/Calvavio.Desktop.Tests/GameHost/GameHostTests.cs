@@ -53,16 +53,15 @@ public class GameHostTests
             })
         });
 
-        // The room runs before the Game Host connects (the core's start messages would race its own load).
-        await core.Api.LoadAndStartSavedConfigurationAsync();
         // Created before the core connects, as MainWindow does, so core messages are posted to this thread.
         var room = RoomManager.Instance;
         Assert.True(await ConnectionService.Instance.ConnectAsync(core.BaseUrl));
         // The configuration's keyboard shortcuts go to the window's key handler (MainWindow).
         LogicConfiguration? shortcuts = null;
         room.ShortcutsChanged += configuration => shortcuts = configuration;
-        await room.LoadConfigurationAsync();
-        Assert.NotNull(room.Configuration);
+        // The room is started elsewhere (the Designer's Live): the Game Host loads it once the core is Active.
+        await core.Api.LoadAndStartSavedConfigurationAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Configuration != null), "the configuration of the started room");
         Assert.Equal(TimeSpan.FromSeconds(3), room.HintDuration);
         Assert.Equal("H1", Assert.Single(room.Model.AllHints).Id);
         Assert.Equal("Game room", room.Model.RoomName);

@@ -26,6 +26,10 @@ internal class EventHubConnector : HubConnector
             dataPoint => RoomManager.Instance.Post(() => RoomManager.Instance.SetDataPoint(dataPoint)));
         _hubConnection.On(ErcCoreHubFunctionNames.NotifyConfigFinished,
             () => RoomManager.Instance.Post(async () => await RoomManager.Instance.LoadConfigurationAsync()));
+        // A quick control whose command is a Game Host control, fired in the core (hardware condition
+        // or a box button), runs here.
+        _hubConnection.On<string>(nameof(HubNotifications.NotifyGameHostQuickControl),
+            quickControlId => RoomManager.Instance.Post(async () => await Services.GameHostControlService.Instance.ExecuteAsync(quickControlId)));
     }
 
     private async Task InvokeAsync(string method, params object?[] arguments)
