@@ -33,8 +33,6 @@ namespace Calvavio.ErcBasics.Types
         Intercom = 26,
         // Component types the Designer's older views name (no type above means the same).
         Task = 27,
-        FullTask = 28,
-        VerificationTask = 29,
         InteractiveTask = 30,
         Wait = 31,
         GPAC = 32,

@@ -43,10 +43,10 @@ namespace Calvavio.ErcDesigner.ViewModels
         public HintViewModel(ObservableCollection<LogicComponentModel> componentCollection)
         {
             // The view wraps the shared component collection, so tasks added or removed elsewhere
-            // show up here; only Task, FullTask and VerificationTask components pass the filter.
+            // show up here; only the players' tasks (Puzzle, Action and Experience) pass the filter.
             _hintableTasks = new ListCollectionView(componentCollection)
             {
-                Filter = item => (item as LogicComponentModel)?.PresentationType is PresentationType.Task or PresentationType.FullTask or PresentationType.VerificationTask
+                Filter = item => (item as LogicComponentModel)?.PresentationType is PresentationType.Puzzle or PresentationType.Action or PresentationType.Experience
             };
             componentCollection.CollectionChanged += ComponentCollection_CollectionChanged;
         }
