@@ -56,6 +56,7 @@ internal abstract class FixturePart
     {
         switch (command.CommandType)
         {
+            case CommandType.Send:
             case CommandType.SetValue:
             case CommandType.SetValues:
             case CommandType.Fade:

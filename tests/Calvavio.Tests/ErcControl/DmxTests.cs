@@ -49,6 +49,9 @@ public class DmxTests
 
             ErcControlHost.WaitUntil(() => box.LastDmxFrame is { } frame && frame[9] == 255 && frame[10] == 128 && frame[11] == 0, "the box frame");
             ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Enttec frame");
+            // The Designer's light test sends the light's values as a Send command.
+            ErcControlHost.Command("Spot", CommandType.Send, new() { ["ByteValue"] = 64 });
+            ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 64, "the Designer's light test");
             host.Get<DmxSceneControllerService>().Stop();
         }
         finally
