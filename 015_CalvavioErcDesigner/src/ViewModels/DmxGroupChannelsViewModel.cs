@@ -70,7 +70,7 @@ public sealed class DmxGroupChannelsViewModel
     }
 
     private static bool IsCompatibleDmxChannel(DeviceChannelModel channel, HashSet<LightType> compatibleTypes) =>
-        channel is { Device.DmxApplicable: true, ResourceType: ResourceType.DmxChannel } &&
+        channel is { Device.DmxApplicable: true, ResourceType: ResourceType.Light } &&
         compatibleTypes.Contains(channel.LightType);
 
     private static void MoveChannels(

@@ -83,9 +83,9 @@ namespace Calvavio.ErcDesigner.ViewModels
         {
             var room = new List<CfgDmxPersonality>();
             // Built-ins are dropped on save, and so is any template with a channel whose
-            // ResourceType is not DmxChannel. Only Name, Title, IsBuiltIn and Channels are
+            // ResourceType is not Light. Only Name, Title, IsBuiltIn and Channels are
             // written, so DmxChannels and DmxParts are not carried into the saved entry.
-            foreach (var item in this._itemCollection.Where(t => !t.IsBuiltIn && t.GetChannels().All(c => c.ResourceType == ResourceType.DmxChannel)))
+            foreach (var item in this._itemCollection.Where(t => !t.IsBuiltIn && t.GetChannels().All(c => c.ResourceType == ResourceType.Light)))
             {
                 room.Add(new CfgDmxPersonality
                 {
@@ -110,11 +110,11 @@ namespace Calvavio.ErcDesigner.ViewModels
             if (templates is not null)
             {
                 // Keeps a configured template only if it has more than one channel, all its
-                // channels are DmxChannel resources, and its name is not yet in the list. A
+                // channels are Light resources, and its name is not yet in the list. A
                 // one-channel template, for example, is never offered.
                 var missing = templates
                     .Where(p => p.GetChannels().Length > 1)
-                    .Where(p => p.GetChannels().All(c => c.ResourceType == ResourceType.DmxChannel))
+                    .Where(p => p.GetChannels().All(c => c.ResourceType == ResourceType.Light))
                     .Where(p => !_itemCollection.Any(c => c.Name == p.Name)).ToArray();
                 // Marking them built-in makes SaveRoom skip them and makes a later SetRoom ignore
                 // any that were stored.

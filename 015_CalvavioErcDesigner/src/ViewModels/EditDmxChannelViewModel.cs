@@ -17,7 +17,7 @@ public class EditDmxChannelViewModel : INotifyPropertyChanged
 
     public CfgDmxChannelDefinition Entry { get; }
     public IReadOnlyList<LightType> Types => DmxChannelLayout.BasicTypes;
-    public bool CanChangeType => Entry.ResourceType == ResourceType.DmxChannel;
+    public bool CanChangeType => Entry.ResourceType == ResourceType.Light;
     public string Name { get => Entry.Name; set => Entry.Name = value; }
     /// <summary>
     /// Setting StartChannel 1 stores Offset 0.
