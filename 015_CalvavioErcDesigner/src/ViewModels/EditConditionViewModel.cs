@@ -71,13 +71,13 @@ namespace Calvavio.ErcDesigner.ViewModels
         {
             this._conditionModel = conditionModel;
 
-            // The filter keeps inputs, outputs, variables and text inputs. Objects of any other type
-            // cannot be chosen in this dialog.
+            // The filter keeps inputs, outputs, variables, text inputs and RFID readers. Objects of
+            // any other type cannot be chosen in this dialog.
             this._objectCollection = new ListCollectionView(RoomDirector.Instance.ObjectCollection)
             {
                 Filter = item =>
                     item is Calvavio.ErcDesigner.DataModels.ObjectModel obj &&
-                    obj.ResourceType is ResourceType.Input or ResourceType.InternalObject or ResourceType.Output or ResourceType.TextInput
+                    obj.ResourceType is ResourceType.Input or ResourceType.InternalObject or ResourceType.Output or ResourceType.TextInput or ResourceType.RfidReader
             };
             this._objectCollection.SortDescriptions.Add(new SortDescription("Id", ListSortDirection.Ascending));
 
