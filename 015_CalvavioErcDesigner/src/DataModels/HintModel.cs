@@ -23,12 +23,12 @@ namespace Calvavio.ErcDesigner.DataModels
 		private bool _isTaskDependent;
 		private string[] _textList = [];
 
-		private HintType _type = HintType.Audio;
+		private HintType _type = HintType.Text;
 		/// <summary>
-		/// Only these three types are offered for choosing, but Type can still hold others such as
-		/// Audio, and ShowPlayerText and MediaOrLights handle that case.
+		/// Only text and light hints are offered for choosing, but Type can still hold others such
+		/// as Media, and ShowPlayerText and MediaOrLights handle that case.
 		/// </summary>
-		private static readonly HintType[] HintTypes = [HintType.Audio, HintType.Text, HintType.Light];
+		private static readonly HintType[] HintTypes = [HintType.Text, HintType.Light];
 		public event PropertyChangedEventHandler? PropertyChanged;
 		private void NotifyPropertyChanged([CallerMemberName] string propertyName = "")
 		{
@@ -122,10 +122,10 @@ namespace Calvavio.ErcDesigner.DataModels
 		internal bool HasLegacyPlayerText { private get; init; }
 
 		/// <summary>
-		/// &amp;&amp; binds tighter than ||, so Voice always shows the text, Audio shows it only
+		/// &amp;&amp; binds tighter than ||, so Text always shows the text, Media shows it only
 		/// with legacy text, and other types never do.
 		/// </summary>
-		public bool ShowPlayerText => Type == HintType.Audio || Type == HintType.Audio && HasLegacyPlayerText;
+		public bool ShowPlayerText => Type == HintType.Text || Type == HintType.Media && HasLegacyPlayerText;
 
 		public string? VideoFileName
 		{
@@ -184,11 +184,11 @@ namespace Calvavio.ErcDesigner.DataModels
 		}
 
 		/// <summary>
-		/// Voice shows TextList joined by newlines, and Audio with legacy text shows it only when
+		/// Text shows TextList joined by newlines, and Media with legacy text shows it only when
 		/// Explanation is blank; otherwise Explanation is shown.
 		/// </summary>
 		public string? HintOrExplanation
-			=> ShowPlayerText && (Type is HintType.Audio || string.IsNullOrWhiteSpace(Explanation))
+			=> ShowPlayerText && (Type is HintType.Text || string.IsNullOrWhiteSpace(Explanation))
 				? string.Join("\n", TextList)
 				: Explanation;
 
@@ -198,7 +198,7 @@ namespace Calvavio.ErcDesigner.DataModels
 		public string? MediaOrLights => Type switch
 		{
 			HintType.Light => _lightScenes.Count == 1 ? "1 scene" : $"{_lightScenes.Count} scenes",
-			HintType.Audio => string.Join(", ", new[] { VideoFileName, AudioFileName, ImageFileName }.Where(file => !string.IsNullOrWhiteSpace(file))),
+			HintType.Media => string.Join(", ", new[] { VideoFileName, AudioFileName, ImageFileName }.Where(file => !string.IsNullOrWhiteSpace(file))),
 			_ => null,
 		};
 
