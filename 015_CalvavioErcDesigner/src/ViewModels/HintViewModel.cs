@@ -78,7 +78,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 {
                     Name = cfg.Name,
                     Type = type,
-                    HasLegacyPlayerText = type == HintType.Text && cfg.TextList?.Any(text => !string.IsNullOrWhiteSpace(text)) == true,
+                    HasLegacyPlayerText = type == HintType.Media && cfg.TextList?.Any(text => !string.IsNullOrWhiteSpace(text)) == true,
                     Explanation = cfg.Explanation,
                     AudioFileName = cfg.AudioFileName,
                     ImageFileName = cfg.ImageFileName,
@@ -112,18 +112,18 @@ namespace Calvavio.ErcDesigner.ViewModels
             foreach (var item in _itemCollection)
             {
                 // Fields are saved only where they apply to the hint type: the text list when
-                // ShowPlayerText is set, media for PlayerText, the explanation for Light and
-                // PlayerText, and scenes for Light. All other fields are written as null.
+                // ShowPlayerText is set, media for Media, the explanation for Light and
+                // Media, and scenes for Light. All other fields are written as null.
                 hints.Add(new Calvavio.ErcBasics.Config.CfgHint
                 {
                     Id = item.Id,
                     Name = item.Name,
                     Type = item.Type,
                     TextList = item.ShowPlayerText ? item.TextList : null,
-                    AudioFileName = item.Type == HintType.Text ? item.AudioFileName : null,
-                    ImageFileName = item.Type == HintType.Text ? item.ImageFileName : null,
-                    VideoFileName = item.Type == HintType.Text ? item.VideoFileName : null,
-                    Explanation = item.Type is HintType.Light or HintType.Text ? item.Explanation : null,
+                    AudioFileName = item.Type == HintType.Media ? item.AudioFileName : null,
+                    ImageFileName = item.Type == HintType.Media ? item.ImageFileName : null,
+                    VideoFileName = item.Type == HintType.Media ? item.VideoFileName : null,
+                    Explanation = item.Type is HintType.Light or HintType.Media ? item.Explanation : null,
                     LightScenes = item.Type == HintType.Light ? item.GetLightScenes() : null,
                     RelatedTaskId = item.RelatedTask?.Id
                 });
