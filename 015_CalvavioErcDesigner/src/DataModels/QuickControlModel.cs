@@ -626,6 +626,36 @@ public class QuickControlModel : INotifyPropertyChanged
         // list.
         GameHostControl[] controls = GameHostCategory switch
         {
+            GameHostControlCategory.General => new[]
+            {
+                GameHostControl.StartGame,
+                GameHostControl.ResetGame,
+                GameHostControl.AddTime,
+                GameHostControl.SubtractTime,
+                GameHostControl.ToggleProgressOverride,
+                GameHostControl.SelectNextLanguage,
+                GameHostControl.ConfirmDialog,
+                GameHostControl.CancelDialog,
+            },
+            GameHostControlCategory.Hints => new[]
+            {
+                GameHostControl.OpenRoomHintList,
+                GameHostControl.OpenPuzzleHintList,
+                GameHostControl.CloseHintList,
+                GameHostControl.SelectNextHint,
+                GameHostControl.SelectPreviousHint,
+                GameHostControl.ShowSelectedHint,
+                GameHostControl.ShowSpecificHint,
+                GameHostControl.RepeatLastHint,
+                GameHostControl.HideActiveHint,
+                GameHostControl.FocusCustomHintInput,
+            },
+            GameHostControlCategory.ActiveTasks => new[]
+            {
+                GameHostControl.SelectNextActiveTask,
+                GameHostControl.SelectPreviousActiveTask,
+                GameHostControl.CompleteSelectedActiveTask,
+            },
             GameHostControlCategory.Recording => new[]
             {
                 GameHostControl.StartRecording,
@@ -682,11 +712,18 @@ public class QuickControlModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Maps a control back to its category with the same groupings as the lists above. Any control
-    /// matching no group, None included, falls back to Recording.
+    /// Maps a control back to its category with the same groupings as the lists above (the general,
+    /// hint and active-task controls by their number ranges). Any control matching no group, None
+    /// included, falls back to Recording.
     /// </summary>
     public static GameHostControlCategory GetCategory(GameHostControl control) =>
-        control is GameHostControl.StartRecording or
+        control is >= GameHostControl.StartGame and <= GameHostControl.CancelDialog
+            ? GameHostControlCategory.General
+            : control is >= GameHostControl.OpenRoomHintList and <= GameHostControl.FocusCustomHintInput
+            ? GameHostControlCategory.Hints
+            : control is >= GameHostControl.SelectNextActiveTask and <= GameHostControl.CompleteSelectedActiveTask
+            ? GameHostControlCategory.ActiveTasks
+            : control is GameHostControl.StartRecording or
             GameHostControl.ConfigureNextRecording or
             GameHostControl.StopRecording or
             GameHostControl.PlayRecording or
