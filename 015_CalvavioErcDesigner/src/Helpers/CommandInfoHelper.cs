@@ -57,6 +57,23 @@ namespace Calvavio.ErcDesigner.Helpers
                     ExternalObjectTypes = new SmartObjectType[]{ SmartObjectType.CustomHandler }},
                 new CommandInfoModel() { CommandType = CommandType.TriggerScene, CommandCategory = CommandCategoryType.Scene, ResourceTypes = [ ResourceType.SmartObject ],
                     ExternalObjectTypes = new SmartObjectType[]{ SmartObjectType.CustomHandler } },
+                // The commands the objects' test panels and the DMX scene command build; without resource
+                // types they are not offered in effect sequences.
+                new CommandInfoModel() { CommandType = CommandType.Send, CommandCategory = CommandCategoryType.Light },
+                new CommandInfoModel() { CommandType = CommandType.StaticLight, CommandCategory = CommandCategoryType.Light },
+                new CommandInfoModel() { CommandType = CommandType.CommandOutputMonostable, CommandCategory = CommandCategoryType.Duration },
+                new CommandInfoModel() { CommandType = CommandType.SetPosition, CommandCategory = CommandCategoryType.Percentage },
+                new CommandInfoModel() { CommandType = CommandType.StartMedia, CommandCategory = CommandCategoryType.Media },
+                new CommandInfoModel() { CommandType = CommandType.ExternalObjectAudioPlay, CommandCategory = CommandCategoryType.Media },
+                new CommandInfoModel() { CommandType = CommandType.ExternalObjectImageOpen, CommandCategory = CommandCategoryType.Image },
+                new CommandInfoModel() { CommandType = CommandType.ExternalObjectTextDisplayOpen, CommandCategory = CommandCategoryType.Text },
+                new CommandInfoModel() { CommandType = CommandType.ExternalObjectHintOpen, CommandCategory = CommandCategoryType.Text },
+                new CommandInfoModel() { CommandType = CommandType.ExternalObjectClickCounterOpen, CommandCategory = CommandCategoryType.ParameterLess },
+                new CommandInfoModel() { CommandType = CommandType.StartBrowser, CommandCategory = CommandCategoryType.ParameterLess },
+                new CommandInfoModel() { CommandType = CommandType.StartShowLoaded, CommandCategory = CommandCategoryType.ParameterLess },
+                new CommandInfoModel() { CommandType = CommandType.StartSmartSkinActive, CommandCategory = CommandCategoryType.ParameterLess },
+                new CommandInfoModel() { CommandType = CommandType.TriggerInteraction, CommandCategory = CommandCategoryType.ParameterLess },
+                new CommandInfoModel() { CommandType = CommandType.PlayScene, CommandCategory = CommandCategoryType.Scene },
                 new CommandInfoModel() { CommandType = CommandType.Assign, CommandCategory = CommandCategoryType.ParameterLess, ResourceTypes = [ ResourceType.LogicComponentOperation, ResourceType.LogicComponentLock, ResourceType.InternalObject, ResourceType.LogicComponentSwitch ] },
             };
 
