@@ -1,5 +1,5 @@
 /*
- * Plays stored DMX scenes on LED control board lights when an RGB or white node gets a scene
+ * Plays stored DMX scenes on DMX device lights when a DMX scene controller gets a scene
  * command, and turns scenes into override values for hints. Start indexes eligible lights, scenes
  * and nodes and subscribes to each node. HandleCommand then dispatches a pattern or static values
  * per light. One lock guards all three lookups, and Start clears them through Stop, so a restart
@@ -22,7 +22,7 @@ public sealed class DmxSceneControllerService(LightPatternLibrary patterns) : IC
 	private readonly HashSet<string> _controllerIds = new(StringComparer.Ordinal);
 	private readonly Dictionary<Guid, CfgDmxScene> _scenes = [];
 	/// <summary>
-	/// Maps light id to type, only for lights on LED control boards and excluding Dimmer and Motor;
+	/// Maps light id to type, only for lights on DMX devices and excluding Dimmer and Position;
 	/// both scene paths ignore lights not listed here.
 	/// </summary>
 	private readonly Dictionary<string, LightType> _lights = new(StringComparer.Ordinal);
@@ -120,7 +120,10 @@ public sealed class DmxSceneControllerService(LightPatternLibrary patterns) : IC
 
 	public void HandleCommand(DispatchableCommand command)
 	{
-		if (command.CommandType is not (CommandType.ActivateDmxScene or CommandType.FadeDmxScene)) return;
+		// The Designer stores a scene command as PlayScene/PlayDmxScene (sequences) or Scene (room
+		// defaults), with the same Scene and Duration attributes.
+		if (command.CommandType is not (CommandType.ActivateDmxScene or CommandType.FadeDmxScene
+		    or CommandType.PlayScene or CommandType.PlayDmxScene or CommandType.Scene)) return;
 		using var _ = _sync.EnterScope();
 		if (!_controllerIds.Contains(command.ObjectId)) return;
 
@@ -189,7 +192,7 @@ public sealed class DmxSceneControllerService(LightPatternLibrary patterns) : IC
 	{
 		Color? color = null;
 		double? temperature = null;
-		// Cct always uses a temperature, with .5 for a non-finite value. SingleColorTemperature
+		// Cct always uses a temperature, with .5 for a non-finite value. RgbCct
 		// uses one only when no colour is set. The colour types take the colour only when it is
 		// '#' plus six characters that parse, otherwise white. Other types get neither.
 		if (type == LightType.Cct || type == LightType.RgbCct && light.Color is null)

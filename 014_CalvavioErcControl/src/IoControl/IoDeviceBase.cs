@@ -451,7 +451,10 @@ internal class OutDiscrete : OutputBase
     {
         switch (command.CommandType)
         {
+            // The logics send On/Off/Pulse (locks and switches) and OutputOnOff (emergency lights)
+            // for the same jobs as SetHigh/SetLow/PulseOutput/SetDigital.
             case CommandType.SetDigital:
+            case CommandType.OutputOnOff:
                 if (command.TryGetAttribute<int>(BuiltInAttributeKeys.Value, out int outValue))
                 {
                     SetOutput(outValue, suppressValueLog: true);
@@ -464,16 +467,19 @@ internal class OutDiscrete : OutputBase
                 break;
 
             case CommandType.SetHigh:
+            case CommandType.On:
                 SetOutput(GetDigitalValue(1), suppressValueLog: true);
                 ReportCommand(command.CommandType, _actualValue, isOperatorRequest: command.IsOperatorRequest);
                 break;
 
             case CommandType.SetLow:
+            case CommandType.Off:
                 SetOutput(GetDigitalValue(0), suppressValueLog: true);
                 ReportCommand(command.CommandType, _actualValue, isOperatorRequest: command.IsOperatorRequest);
                 break;
 
             case CommandType.PulseOutput:
+            case CommandType.Pulse:
                 if (command.TryGetAttribute<TimeSpan>(BuiltInAttributeKeys.Duration, out TimeSpan duration))
                 {
                     Pulse(duration, GetDigitalValue(1), command.IsOperatorRequest);

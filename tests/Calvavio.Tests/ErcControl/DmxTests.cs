@@ -45,7 +45,8 @@ public class DmxTests
             host.Load(configuration);
             ErcControlHost.WaitUntil(() => host.Module().ConnectionState == DeviceConnectionState.Connected, "the DMX box connection");
 
-            ErcControlHost.Command("Scenes", CommandType.ActivateDmxScene, new() { ["Scene"] = sceneId.ToString() });
+            // The Designer stores a sequence's scene command as PlayScene.
+            ErcControlHost.Command("Scenes", CommandType.PlayScene, new() { ["Scene"] = sceneId.ToString() });
 
             ErcControlHost.WaitUntil(() => box.LastDmxFrame is { } frame && frame[9] == 255 && frame[10] == 128 && frame[11] == 0, "the box frame");
             ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Enttec frame");
