@@ -31,11 +31,13 @@ namespace Calvavio.ErcControl.IoControl
             switch (command.CommandType)
             {
                 case CommandType.StartSimulation:
+                case CommandType.CommandSimulationStart:
                     // Nothing is published on entering simulation, so the last hardware value
                     // stays visible until a NewInValue command arrives.
                     _isSimulated = true;
                     break;
                 case CommandType.StopSimulation:
+                case CommandType.CommandSimulationStop:
                     if (_isSimulated)
                     {
                         // Leaving simulation republishes the hardware value, so the data point
@@ -45,6 +47,7 @@ namespace Calvavio.ErcControl.IoControl
                     }
                     break;
                 case CommandType.NewInValue:
+                case CommandType.CommandSimulationUpdateValue:
                     if (_isSimulated)
                     {
                         command.TryGetAttribute<object>("Value", out _simulatedValue);
