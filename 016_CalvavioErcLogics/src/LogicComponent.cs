@@ -702,20 +702,20 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// Activates the script agent, then starts the first Active event sequence in list order,
-        /// if any.
+        /// Activates the script agent, then starts the first Active (the Designer's TaskStarted) event
+        /// sequence in list order, if any.
         /// </summary>
         internal void OnActivate()
         {
             _scriptAgent?.Activate();
 
-            _eventList.FirstOrDefault(ev => ev.EventType == EventType.Active)
+            _eventList.FirstOrDefault(ev => ev.EventType is EventType.Active or EventType.TaskStarted)
                 ?.StartCommandSequence();
         }
 
         internal void OnCompleted()
         {
-            _eventList.FirstOrDefault(ev => ev.EventType == EventType.Completed)
+            _eventList.FirstOrDefault(ev => ev.EventType is EventType.Completed or EventType.TaskEnded)
                 ?.StartCommandSequence();
         }
 
@@ -887,7 +887,7 @@ namespace Calvavio.ErcLogics
 
                 LogLogic("Started: " + Title, EventSourceContext.Current == "Operator");
 
-                if (_eventList.FirstOrDefault(ev => ev.EventType == EventType.Launch) is not { } evt)
+                if (_eventList.FirstOrDefault(ev => ev.EventType is EventType.Launch or EventType.LockOpened) is not { } evt)
                     return;
 
                 evt.StartCommandSequence(reapeatCount, repeatInterval, callerList);
@@ -906,7 +906,7 @@ namespace Calvavio.ErcLogics
         {
             TaskState = TaskState.Inactive;
             LogLogic("Cancelled: " + Title);
-            _eventList.FirstOrDefault(ev => ev.EventType == EventType.Launch)
+            _eventList.FirstOrDefault(ev => ev.EventType is EventType.Launch or EventType.LockOpened)
                 ?.StopCommandSequence();
         }
 
@@ -962,7 +962,7 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// Acts only on a real change. Turning on stops the Stop sequence and starts the Start
+        /// Acts only on a real change. Turning on stops the Stop (the Designer's LockClosed) sequence and starts the Start (LockOpened)
         /// sequence, and turning off does the reverse.
         /// </summary>
         private void SetVirtualState(bool isOn)
@@ -970,9 +970,9 @@ namespace Calvavio.ErcLogics
             if (!SetSwitchState(isOn))
                 return;
 
-            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Stop : EventType.Start))
+            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Stop : EventType.Start) || ev.EventType == (isOn ? EventType.LockClosed : EventType.LockOpened))
                 ?.StopCommandSequence();
-            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Start : EventType.Stop))
+            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Start : EventType.Stop) || ev.EventType == (isOn ? EventType.LockOpened : EventType.LockClosed))
                 ?.StartCommandSequence();
         }
 

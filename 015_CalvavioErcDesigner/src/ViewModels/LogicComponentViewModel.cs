@@ -662,7 +662,9 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskStarted);
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskEnded);
                 break;
-            case PresentationType.Task:
+            case PresentationType.Puzzle:
+            case PresentationType.Action:
+            case PresentationType.Experience:
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskStarted);
                 AddOptionalEvents(existingEvents, allEvents, EventType.TaskEnded);
                 AddOptionalEvents(existingEvents, allEvents, EventType.SolutionFocus);

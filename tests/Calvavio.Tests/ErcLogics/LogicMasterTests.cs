@@ -68,7 +68,8 @@ public class LogicMasterTests
     {
         var first = Task("Safe", PresentationType.Puzzle, "GameStart");
         first.SolvedConditions = [Equal("Code", "1")];
-        first.Events = [new CfgEvent { EventType = EventType.Completed, Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.On },
+        // The Designer names a task's completion sequence TaskEnded.
+        first.Events = [new CfgEvent { EventType = EventType.TaskEnded, Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.On },
             new CfgCommand { ObjectId = "FanSwitch", CommandType = CommandType.SwitchOnOperation }] }];
         var second = Task("Chest", PresentationType.Puzzle, "Safe");
         second.SolvedConditions = [Equal("Key", "1")];
