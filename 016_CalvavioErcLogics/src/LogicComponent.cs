@@ -720,13 +720,13 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// Unlike the lifecycle hooks, every Event entry is considered, and each whose conditions
+        /// Unlike the lifecycle hooks, every Event entry (the Designer's OnCondition) is considered, and each whose conditions
         /// match the object id is started.
         /// </summary>
         internal void OnEvent(string objectId)
         {
 
-            foreach (var ev in _eventList.Where(ev => ev.EventType == EventType.Event))
+            foreach (var ev in _eventList.Where(ev => ev.EventType is EventType.Event or EventType.OnCondition))
             {
                 if (ev.MatchesConditionsFor(objectId))
                     ev.StartCommandSequence();

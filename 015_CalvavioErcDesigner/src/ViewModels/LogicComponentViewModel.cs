@@ -689,6 +689,9 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 AddOptionalEvents(existingEvents, allEvents, EventType.LockOpened);
                 break;
         }
+        // Conditional effects belong to every type; the others left over are reported and dropped.
+        allEvents.AddRange(existingEvents.Where(evt => evt.EventType == EventType.OnCondition));
+        existingEvents.RemoveAll(evt => evt.EventType == EventType.OnCondition);
 
         return allEvents;
     }

@@ -73,6 +73,9 @@ public class LogicMasterTests
             new CfgCommand { ObjectId = "FanSwitch", CommandType = CommandType.SwitchOnOperation }] }];
         var second = Task("Chest", PresentationType.Puzzle, "Safe");
         second.SolvedConditions = [Equal("Key", "1")];
+        // A conditional effect as the Designer writes it (OnCondition with its conditions).
+        second.Events = [new CfgEvent { EventType = EventType.OnCondition, ConditionId = "1", Conditions = [Equal("Code", "2")],
+            Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.Off }] }];
         var logic = GameFlow();
         logic.LogicComponents = [.. logic.LogicComponents, first, second, Task("FanSwitch", PresentationType.Switch), Task("LampSwitch", PresentationType.Switch)];
         logic.LogicComponents[^2].OutputId = "Fan";
@@ -93,6 +96,8 @@ public class LogicMasterTests
 
         host.Input("Lamp", 1); // the device reports the output back
         Assert.True(host.Task("LampSwitch").IsOn);
+        host.Input("Code", 2);
+        Assert.True(host.Sent("Lamp", CommandType.Off));
     }
 
     [Fact]
