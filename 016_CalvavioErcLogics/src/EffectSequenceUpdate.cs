@@ -54,7 +54,7 @@ public sealed class EffectSequenceUpdate
                 }
 
                 string sequenceId = $"{editedComponent.Id}.{editedEvent.EventType}";
-                if (editedEvent.EventType == EventType.Condition)
+                if (editedEvent.EventType is EventType.Condition or EventType.OnCondition)
                 {
                     sequenceId += $".{editedEvent.ConditionId}";
                 }

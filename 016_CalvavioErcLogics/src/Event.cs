@@ -36,9 +36,9 @@ internal class Event
         _conditions = [.. cfgEvent.Conditions.Select(c => new Condition(c))];
 
         _sequenceId = $"{ownerId}.{_eventType}";
-        // Condition events append the condition id, so owner "r1" with condition "c2" gives
-        // "r1.Condition.c2", keeping several condition events of one owner distinct.
-        if (_eventType == EventType.Condition) _sequenceId += "." + cfgEvent.ConditionId;
+        // Condition events (the Designer's OnCondition) append the condition id, so owner "r1" with
+        // condition "c2" gives "r1.Condition.c2", keeping several condition events of one owner distinct.
+        if (_eventType is EventType.Condition or EventType.OnCondition) _sequenceId += "." + cfgEvent.ConditionId;
 
         string dsc = $"{ownerName} ({_eventType})";
         CommandSequence commandSequence = new(_sequenceId, dsc, cfgEvent.Commands);

@@ -73,9 +73,10 @@ public class LogicMasterTests
             new CfgCommand { ObjectId = "FanSwitch", CommandType = CommandType.SwitchOnOperation }] }];
         var second = Task("Chest", PresentationType.Puzzle, "Safe");
         second.SolvedConditions = [Equal("Key", "1")];
-        // A conditional effect as the Designer writes it (OnCondition with its conditions).
+        // Conditional effects as the Designer writes them (OnCondition, numbered, with their conditions).
         second.Events = [new CfgEvent { EventType = EventType.OnCondition, ConditionId = "1", Conditions = [Equal("Code", "2")],
-            Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.Off }] }];
+            Commands = [new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.Off }] },
+            new CfgEvent { EventType = EventType.OnCondition, ConditionId = "2", Conditions = [Equal("Code", "3")], Commands = [] }];
         var logic = GameFlow();
         logic.LogicComponents = [.. logic.LogicComponents, first, second, Task("FanSwitch", PresentationType.Switch), Task("LampSwitch", PresentationType.Switch)];
         logic.LogicComponents[^2].OutputId = "Fan";
