@@ -57,6 +57,7 @@ internal abstract class FixturePart
         switch (command.CommandType)
         {
             case CommandType.Send:
+            case CommandType.HardSetOutputAttributes:
             case CommandType.SetValue:
             case CommandType.SetValues:
             case CommandType.Fade:

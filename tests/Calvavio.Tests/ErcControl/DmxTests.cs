@@ -53,6 +53,9 @@ public class DmxTests
             // The Designer's light test sends the light's values as a Send command.
             ErcControlHost.Command("Spot", CommandType.Send, new() { ["ByteValue"] = 64 });
             ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 64, "the Designer's light test");
+            // The Designer's light effect test sets the light's values with HardSetOutputAttributes.
+            ErcControlHost.Command("Spot", CommandType.HardSetOutputAttributes, new() { ["Intensity"] = .5 });
+            ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Designer's light effect test");
             host.Get<DmxSceneControllerService>().Stop();
         }
         finally
