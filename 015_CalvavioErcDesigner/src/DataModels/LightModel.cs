@@ -582,7 +582,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 TraceLog.Error("Exception on sending test command. Exception: " + ex.Message);
             }
         }
-        private Task SendTestSettingsAsync(EventHubConnector hub, LightSettingsModel settings)
+        internal Task SendTestSettingsAsync(EventHubConnector hub, LightSettingsModel settings)
         {
             // Sends the settings' attributes for this light's type as a Send command addressed by
             // Id.

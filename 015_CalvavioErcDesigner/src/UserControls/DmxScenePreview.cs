@@ -1,4 +1,3 @@
-using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.CoreConnection;
 using Calvavio.ErcDesigner.DataModels;
 
@@ -17,8 +16,7 @@ namespace Calvavio.ErcDesigner.UserControls
             if (editor is null || light.Light is null || hub is null)
                 return Task.CompletedTask;
             cancellationToken.ThrowIfCancellationRequested();
-            var settings = LightSettingsModel.FromCommand(editor);
-            return hub.InvokeCommand(light.ObjectId, CommandType.Send, settings.GetTestCommandAttributes(light.Light.LightType), false);
+            return light.Light.SendTestSettingsAsync(hub, LightSettingsModel.FromCommand(editor));
         }
     }
 }
