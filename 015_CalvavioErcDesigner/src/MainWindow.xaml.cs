@@ -211,6 +211,25 @@ namespace Calvavio.ErcDesigner
       await RoomDirector.Instance.CreateRoomAsync(
         (e.Source as RadButton)?.Tag?.ToString());
 
+    private async void LogicsConsoleRefresh_Click(object sender, RoutedEventArgs e) =>
+      await RoomDirector.Instance.LogicsConsoleViewModel.RefreshFilesAsync();
+
+    private async void LogicsConsoleOpen_Click(object sender, RoutedEventArgs e) =>
+      await RoomDirector.Instance.LogicsConsoleViewModel.OpenSelectedFileAsync();
+
+    private async void LogicsConsoleLoadEarlier_Click(object sender, RoutedEventArgs e) =>
+      await RoomDirector.Instance.LogicsConsoleViewModel.LoadEarlierMessagesAsync();
+
+    private async void LogicsConsolePreviousPage_Click(object sender, RoutedEventArgs e) =>
+      await RoomDirector.Instance.LogicsConsoleViewModel.ChangePageAsync(false);
+
+    private async void LogicsConsoleNextPage_Click(object sender, RoutedEventArgs e) =>
+      await RoomDirector.Instance.LogicsConsoleViewModel.ChangePageAsync(true);
+
+    private void LogicsConsoleClose_Click(object sender, RoutedEventArgs e) =>
+      RoomDirector.Instance.LogicsConsoleViewModel.CloseDocument(
+        RoomDirector.Instance.LogicsConsoleViewModel.SelectedDocument);
+
     private async void LoadConfigButton_Click(object sender, RoutedEventArgs e)
     {
       if (((RadToggleButton)sender).IsChecked == true)
