@@ -163,6 +163,9 @@ namespace Calvavio.ErcDesigner
       prefWindow.ShowDialog();
     }
 
+    private void CloudButton_Click(object sender, RoutedEventArgs e) =>
+      new CalvavioCloudDialog(new CloudLoginService()) { Owner = this }.ShowDialog();
+
     [SuppressMessage(
       "Usage",
       "VSTHRD100:Avoid async void methods",
