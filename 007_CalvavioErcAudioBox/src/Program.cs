@@ -1,14 +1,18 @@
 /*
  * The Audio Box runtime. Settings come from appsettings.json beside the program, the environment
  * and "--Key=value" arguments: Core:Url (the core's base address), DeviceId (this box's device id in
- * the room project, by default the computer name), AudioCards (the cards of this machine for the
- * card stand-in, "Id:outputs[:asio];..."), AudioOutput:RecordFile (where the card stand-in records
- * what it plays), Media:Directory and AudioStartup:DetectionDelaySeconds.
+ * the room project, by default the computer name), HardwareId (the id the core finds the box by over
+ * the box protocol, by default the computer name), Box:Port (UDP port of the box protocol, 50100),
+ * AudioCards (the cards of this machine for the card stand-in, "Id:outputs[:asio];..."),
+ * AudioOutput:RecordFile (where the card stand-in records what it plays), Media:Directory and
+ * AudioStartup:DetectionDelaySeconds.
  */
 using Calvavio.AudioCardOutput;
 using Calvavio.ErcAudioBox.Models;
 using Calvavio.ErcAudioBox.Services;
 using Calvavio.ErcCoreWebClient;
+using Calvavio.ErcPrimitives.Types;
+using Calvavio.ExternalUdpInterface;
 using Calvavio.Logging;
 using Microsoft.Extensions.Configuration;
 using Serilog;
@@ -43,6 +47,7 @@ public static class Program
         try
         {
             var deviceId = configuration["DeviceId"] ?? Environment.MachineName;
+            var hardwareId = configuration["HardwareId"] ?? Environment.MachineName;
             var coreUrl = configuration["Core:Url"] ?? "http://127.0.0.1:5000/";
             if (!coreUrl.EndsWith('/')) coreUrl += "/";
             var core = new Uri(coreUrl);
@@ -53,7 +58,11 @@ public static class Program
             var cards = AudioCard.Detect(configuration["AudioCards"]);
             status.SetDetectedDevices(cards.Select(c => new AudioCardModel { Id = c.Id, IsAsio = c.IsAsio, OutputCount = c.OutputCount }));
 
-            using var service = new ApiConnectionService(deviceId, status, cards, configuration["AudioOutput:RecordFile"],
+            // The core finds the box over the box protocol and builds its driver for it; the driver then serves the box over the hub.
+            using var endpoint = new BoxUdpEndpoint(int.Parse(configuration["Box:Port"] ?? "50100"), DeviceType.CalvavioAudioBox, hardwareId);
+            endpoint.IdentifyRequested += on => { if (on) status.Identify("Identify"); else status.StopIdentify(); };
+            var udp = endpoint.RunAsync(token);
+            using var service = new ApiConnectionService(deviceId, hardwareId, status, cards, configuration["AudioOutput:RecordFile"],
                 configuration["Media:Directory"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Calvavio", "AudioBox", "Media"));
             var connector = new EventHubConnector(service, deviceId, coreUrl + "EventHub", status);
             service.Connector = connector;
@@ -84,6 +93,7 @@ public static class Program
             {
             }
             await connector.StopAsync();
+            await udp;
             return 0;
         }
         catch (OperationCanceledException)

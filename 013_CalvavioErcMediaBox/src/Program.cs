@@ -8,6 +8,8 @@
  */
 using System.Diagnostics;
 using Calvavio.ErcMediaBox.Services;
+using Calvavio.ErcPrimitives.Types;
+using Calvavio.ExternalUdpInterface;
 using Calvavio.Logging;
 using Microsoft.Extensions.Configuration;
 using Serilog;
@@ -44,7 +46,7 @@ public static class Program
             process = null;
         }
 
-        using var endpoint = new MediaBoxUdpEndpoint(int.Parse(configuration["Box:Port"] ?? "50100"), hardwareId);
+        using var endpoint = new BoxUdpEndpoint(int.Parse(configuration["Box:Port"] ?? "50100"), DeviceType.CalvavioMediaBox, hardwareId);
         endpoint.IdentifyRequested += status.Identify;
         endpoint.ConfigureRequested += (numericId, host) =>
         {

@@ -1,7 +1,7 @@
 /*
  * Serves the core's requests to this audio box. Configure takes the box's audio set-up from the
  * core (cards, players with their output routing), starts a driver for each configured card that
- * this machine has, publishes the box's audio capabilities and answers Configured. Commands play,
+ * this machine has, publishes the box's audio capabilities under its hardware id and answers Configured. Commands play,
  * stop or set the volume of a player; the media files come from the core and are kept in the media
  * folder. The audio mute override silences every player except the excepted ones.
  */
@@ -17,7 +17,7 @@ using Serilog;
 
 namespace Calvavio.ErcAudioBox.Services;
 
-public sealed class ApiConnectionService(string deviceId, AudioBoxStatus status, IReadOnlyList<AudioCardInfo> cards,
+public sealed class ApiConnectionService(string deviceId, string hardwareId, AudioBoxStatus status, IReadOnlyList<AudioCardInfo> cards,
     string? recordFile, string mediaDirectory) : IDisposable
 {
     private readonly object _gate = new();
@@ -126,7 +126,8 @@ public sealed class ApiConnectionService(string deviceId, AudioBoxStatus status,
 
         try
         {
-            await api.PublishAudioCapabilitiesAsync(deviceId, new DtoAudioCapabilities
+            // Under the box's id, which the Designer asks by (the device's HardwareId).
+            await api.PublishAudioCapabilitiesAsync(hardwareId, new DtoAudioCapabilities
             {
                 OperatingSystem = RuntimeInformation.OSDescription,
                 AudioCards = [.. cards.Select(c => new DtoAudioCard { AudioCardId = c.Id, AudioCardName = c.Id, IsAsio = c.IsAsio, OutputCount = c.OutputCount })],

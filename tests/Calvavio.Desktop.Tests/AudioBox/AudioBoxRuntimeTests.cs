@@ -1,4 +1,5 @@
-using Calvavio.DeviceStandIns;
+using System.Net;
+using System.Net.Sockets;
 using Calvavio.ErcAudioBox;
 using Calvavio.ErcAudioBox.AudioCore;
 using Calvavio.ErcAudioBox.Services;
@@ -16,18 +17,20 @@ namespace Calvavio.Desktop.Tests.AudioBox;
 public class AudioBoxRuntimeTests
 {
     [Fact]
-    public async Task TheRuntimeRegistersAnswersTheCoreAndFollowsItsMode()
+    public async Task TheCoreFindsTheBoxOverTheBoxProtocolAndConfiguresIt()
     {
-        // The box's presence in the box protocol (UDP) is the stand-in; the runtime is the box's hub side.
-        using var box = new ErcBoxStandIn("AB01", (byte)DeviceType.CalvavioAudioBox);
-        await using var core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = box.Port.ToString() });
+        var boxPort = FreeUdpPort();
+        await using var core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = boxPort.ToString() });
         var folder = Directory.CreateTempSubdirectory("audiobox-").FullName;
         var status = new AudioBoxStatus(new PlaybackSettings());
         using var stop = new CancellationTokenSource();
-        var runtime = Program.RunAsync([$"--Core:Url={core.BaseUrl}", "--DeviceId=Audio1", "--AudioStartup:DetectionDelaySeconds=0",
-            $"--Logging:Directory={folder}", $"--Media:Directory={Path.Combine(folder, "media")}"], status, stop.Token);
+        var runtime = Program.RunAsync([$"--Core:Url={core.BaseUrl}", "--DeviceId=Audio1", "--HardwareId=AB01", $"--Box:Port={boxPort}",
+            "--AudioStartup:DetectionDelaySeconds=0", $"--Logging:Directory={folder}", $"--Media:Directory={Path.Combine(folder, "media")}"], status, stop.Token);
 
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.OperationalState == "Connected"), "the connection to the core");
+        await CoreServerHost.WaitUntilAsync(async () => (await core.Api.GetDiscoveredDevicesAsync()).Any(b => b.BoxId == "AB01" && b.DeviceType == nameof(DeviceType.CalvavioAudioBox)), "the box discovered");
+        await core.Api.IdentifyDeviceAsync("AB01");
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.IsIdentifying), "the identify shown");
         await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
         {
             Devices = [new CfgDevice { Id = "Audio1", Type = DeviceType.CalvavioAudioBox, HardwareId = "AB01" }]
@@ -77,7 +80,7 @@ public class AudioBoxRuntimeTests
     /// </summary>
     private sealed class Room : IAsyncDisposable
     {
-        private readonly ErcBoxStandIn _box = new("AB01", (byte)DeviceType.CalvavioAudioBox);
+        private readonly int _boxPort = FreeUdpPort();
         private readonly CancellationTokenSource _stop = new();
         private readonly string _record = Path.Combine(Directory.CreateTempSubdirectory("audiobox-").FullName, "card.txt");
         private CoreServerHost? _core;
@@ -87,7 +90,7 @@ public class AudioBoxRuntimeTests
 
         public async Task StartAsync()
         {
-            var core = _core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = _box.Port.ToString() });
+            var core = _core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = _boxPort.ToString() });
             var wav = new MemoryStream();
             using (var writer = new WaveFileWriter(wav, new WaveFormat(8000, 16, 1)))
                 writer.Write(new byte[320000], 0, 320000);
@@ -95,10 +98,11 @@ public class AudioBoxRuntimeTests
 
             var status = new AudioBoxStatus(new PlaybackSettings());
             var folder = Path.GetDirectoryName(_record)!;
-            _runtime = Program.RunAsync([$"--Core:Url={core.BaseUrl}", "--DeviceId=Audio1", "--AudioStartup:DetectionDelaySeconds=0",
+            _runtime = Program.RunAsync([$"--Core:Url={core.BaseUrl}", "--DeviceId=Audio1", "--HardwareId=AB01", $"--Box:Port={_boxPort}", "--AudioStartup:DetectionDelaySeconds=0",
                 "--AudioCards=Card1:2", $"--AudioOutput:RecordFile={_record}", $"--Logging:Directory={folder}",
                 $"--Media:Directory={Path.Combine(folder, "media")}"], status, _stop.Token);
             await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.OperationalState == "Connected"), "the connection to the core");
+            await CoreServerHost.WaitUntilAsync(async () => (await core.Api.GetDiscoveredDevicesAsync()).Any(b => b.BoxId == "AB01"), "the box discovered");
 
             await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
             {
@@ -144,8 +148,13 @@ public class AudioBoxRuntimeTests
             if (_runtime is not null) Assert.Equal(0, await _runtime);
             if (Hub is not null) await Hub.DisposeAsync();
             if (_core is not null) await _core.DisposeAsync();
-            _box.Dispose();
         }
+    }
+
+    private static int FreeUdpPort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 
     [Fact]
