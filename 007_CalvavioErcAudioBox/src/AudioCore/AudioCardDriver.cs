@@ -1,5 +1,6 @@
 /*
- * Driver of one audio card: one output bus per card output, each with the card's master volume.
+ * Driver of one audio card: one output bus per card output, each with the card's master volume. The
+ * card opens with the buffer length of the box's playback profile.
  * A clip routed to a bus plays on the card output (stubs/AudioCardOutput stands in for the card).
  */
 using Calvavio.AudioCardOutput;
@@ -7,13 +8,13 @@ using NAudio.Wave;
 
 namespace Calvavio.ErcAudioBox.AudioCore;
 
-public sealed class AudioCardDriver(string audioCardId, int outputChannelCount, double masterVolume, string? recordFile)
+public sealed class AudioCardDriver(string audioCardId, int outputChannelCount, double masterVolume, string? recordFile, int bufferMilliseconds)
     : AudioDeviceDriver(audioCardId, outputChannelCount)
 {
     private readonly Dictionary<int, OutputBus> _buses = [];
     private AudioCard? _card;
 
-    public override void Initialize() => _card = new AudioCard(AudioCardId, OutputChannelCount, recordFile);
+    public override void Initialize() => _card = new AudioCard(AudioCardId, OutputChannelCount, recordFile, bufferMilliseconds);
 
     public override OutputBus GetOrCreateOutputBus(int outputChannel)
     {

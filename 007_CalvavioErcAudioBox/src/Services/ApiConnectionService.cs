@@ -1,9 +1,11 @@
 /*
  * Serves the core's requests to this audio box. Configure takes the box's audio set-up from the
- * core (cards, players with their output routing), starts a driver for each configured card that
- * this machine has, publishes the box's audio capabilities under its hardware id and answers Configured. Commands play,
- * stop or set the volume of a player; the media files come from the core and are kept in the media
- * folder. The audio mute override silences every player except the excepted ones.
+ * core (cards, players with their output routing, audio inputs), starts a driver for each configured
+ * card that this machine has with the buffer length of the saved playback profile, publishes the
+ * box's audio capabilities under its hardware id and answers Configured. Commands play, pause, stop
+ * or fade the volume of a player, under each name a room sends them by; the operator microphone's
+ * commands route an audio input to a player's outputs. The media files come from the core and are
+ * kept in the media folder. The audio mute override silences every player except the excepted ones.
  */
 using System.Globalization;
 using System.Runtime.InteropServices;
@@ -12,6 +14,8 @@ using Calvavio.CommandInterface.Dtos;
 using Calvavio.CommandInterface.Types;
 using Calvavio.ErcAudioBox.AudioCore;
 using Calvavio.ErcBasics.Dtos;
+using Calvavio.ErcBasics.Helpers;
+using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
 using Serilog;
 
@@ -27,6 +31,9 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
     private bool _useReleasedConfig;
     private AudioCardDriver[] _drivers = [];
     private Dictionary<string, AudioPlayer> _players = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> _inputs = new(StringComparer.OrdinalIgnoreCase);
+    private AudioPlayer[] _microphone = [];
+    private CancellationTokenSource _microphoneDelay = new();
     private HashSet<string> _muteExceptions = new(StringComparer.OrdinalIgnoreCase);
     private bool _muted;
 
@@ -92,7 +99,7 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
             return;
         }
         var profile = status.PlaybackSettings.Profile;
-        Log.Information("Configuring audio with the {Profile} playback profile ({Ahead} ms ahead)", profile, profile.AheadMilliseconds());
+        Log.Information("Configuring audio with the {Profile} playback profile ({Ahead} ms ahead, ASIO {Asio} ms)", profile, profile.AheadMilliseconds(), profile.AsioMilliseconds());
 
         var cardSettings = configuration.AudioCardSettingsList ?? [];
         status.ApplyDevices(cardSettings);
@@ -102,7 +109,8 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
             var id = CardId(settings.AudioCardId);
             var card = cards.FirstOrDefault(c => c.Id == id && c.IsAsio == settings.IsAsio);
             if (card is null || drivers.ContainsKey(id)) continue;
-            var driver = new AudioCardDriver(id, card.OutputCount, settings.MasterVolume, recordFile);
+            var driver = new AudioCardDriver(id, card.OutputCount, settings.MasterVolume, recordFile,
+                card.IsAsio ? profile.AsioMilliseconds() : profile.AheadMilliseconds());
             driver.Initialize();
             drivers[id] = driver;
             status.SetDeviceState(settings.AudioCardId, $"Active · {card.OutputCount} outputs");
@@ -119,6 +127,7 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
             _useReleasedConfig = serverInfo.UseReleasedConfig;
             _drivers = [.. drivers.Values];
             _players = players;
+            _inputs = (configuration.AudioInputs ?? []).ToDictionary(i => i.Name, i => i.AudioInputDeviceId, StringComparer.OrdinalIgnoreCase);
         }
         ApplyMute();
         status.SetConfiguration("Gereed");
@@ -143,6 +152,12 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
 
     private async Task ExecuteAsync(DtoCommand command)
     {
+        var attributes = command.Attributes ?? [];
+        if (command.CommandType is "SimpleAudioOpenChannel" or "SimpleAudioPlayWithDelayedMicrophone" or "SimpleAudioCloseChannel")
+        {
+            await RouteMicrophoneAsync(command.CommandType, command.ControlName, attributes);
+            return;
+        }
         AudioPlayer? player;
         lock (_gate) _players.TryGetValue(command.ControlName ?? "", out player);
         if (player is null)
@@ -150,27 +165,80 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
             Log.Warning("Command {CommandType} for unknown player {Player}", command.CommandType, command.ControlName);
             return;
         }
-        var attributes = command.Attributes ?? [];
         double? volume = attributes.TryGetValue("Volume", out var text) &&
             double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : null;
+        var fade = attributes.TryGetValue("Duration", out var duration) && duration.TryToObject(DataType.TimeSpan, out var time) ? (TimeSpan)time! : TimeSpan.Zero;
         switch (command.CommandType)
         {
-            case "Media" or "MediaPlay" or "ExternalObjectAudioPlay":
+            // The Designer's test panel sends StartMedia; its effects start the player with VideoStart, with no file to go on from a pause.
+            case "Media" or "MediaPlay" or "ExternalObjectAudioPlay" or "StartMedia" or "VideoStart" when attributes.ContainsKey("MediaFile"):
                 player.Play(await GetMediaFileAsync(attributes["MediaFile"]), volume);
+                break;
+            case "VideoStart":
+                player.Resume();
+                break;
+            case "VideoPause":
+                player.Pause();
                 break;
             case "ShowHint" when !string.IsNullOrEmpty(attributes.GetValueOrDefault("HintAudioFile")):
                 player.Play(await GetMediaFileAsync(attributes["HintAudioFile"]), volume);
                 break;
-            case "Stop" or "MediaStop" or "AudioPlayerStop" or "ExternalObjectAudioStop" or "Hide":
+            case "Stop" or "MediaStop" or "AudioPlayerStop" or "ExternalObjectAudioStop" or "Hide" or "StopMedia" or "VideoStop":
                 player.Stop();
                 break;
-            case "AudioPlayerVolume" when volume is not null:
-                player.SetVolume(volume.Value);
+            // Script fadeVolume sends Volume with its Duration.
+            case "AudioPlayerVolume" or "Volume" when volume is not null:
+                player.SetVolume(volume.Value, fade);
+                break;
+            // The Designer's effect fades the player out (to a Volume, where one is given).
+            case "AudioFade":
+                player.SetVolume(volume ?? 0, fade);
                 break;
             default:
                 Log.Warning("Command {CommandType} is not supported by the Audio Box", command.CommandType);
                 break;
         }
+    }
+
+    /// <summary>
+    /// The operator microphone's commands name the box's audio input and, to open, the destination
+    /// player (AudioPlayerChannel): the input plays on the player's outputs, after the start sound
+    /// (MediaFile) and its delay (MicrophoneOpenDelay, milliseconds) where one is given, until closed.
+    /// </summary>
+    private async Task RouteMicrophoneAsync(string commandType, string? input, IReadOnlyDictionary<string, string> attributes)
+    {
+        AudioPlayer? destination;
+        string? device;
+        AudioPlayer[] open;
+        CancellationTokenSource delay;
+        lock (_gate)
+        {
+            (open, delay) = (_microphone, _microphoneDelay);
+            (_microphone, _microphoneDelay) = ([], new());
+            _players.TryGetValue(attributes.GetValueOrDefault("AudioPlayerChannel") ?? "", out destination);
+            _inputs.TryGetValue(input ?? "", out device);
+        }
+        delay.Cancel();
+        foreach (var route in open) route.Stop();
+        if (commandType == "SimpleAudioCloseChannel") return;
+        if (destination is null || device is null)
+        {
+            Log.Warning("Microphone {Input} cannot be routed to player {Player}", input, attributes.GetValueOrDefault("AudioPlayerChannel"));
+            return;
+        }
+        var microphone = destination.OnSameOutputs(device);
+        if (commandType == "SimpleAudioOpenChannel")
+        {
+            microphone.PlayInput(device);
+            lock (_gate) _microphone = [microphone];
+            return;
+        }
+        var sound = destination.OnSameOutputs(device);
+        sound.Play(await GetMediaFileAsync(attributes["MediaFile"]), null);
+        CancellationTokenSource opening;
+        lock (_gate) (_microphone, opening) = ([sound, microphone], _microphoneDelay);
+        var milliseconds = int.TryParse(attributes.GetValueOrDefault("MicrophoneOpenDelay"), CultureInfo.InvariantCulture, out var value) ? value : 0;
+        _ = Task.Delay(milliseconds, opening.Token).ContinueWith(_ => microphone.PlayInput(device), opening.Token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
     }
 
     /// <summary>The file from the core, kept in the media folder; a "[Language]" prefix is dropped.</summary>
@@ -204,7 +272,9 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
         AudioPlayer[] players;
         lock (_gate)
         {
-            (drivers, players) = (_drivers, [.. _players.Values]);
+            (drivers, players) = (_drivers, [.. _players.Values, .. _microphone]);
+            _microphoneDelay.Cancel();
+            _microphone = [];
             _drivers = [];
             _players = new(StringComparer.OrdinalIgnoreCase);
         }

@@ -1,10 +1,12 @@
 /*
  * Stands in for the audio card outputs that the Audio Box plays on (ASIO cards and the Windows
  * audio device, reached in the shipped box through an audio engine library that is not served
- * here). Detect lists the cards named by a setting instead of asking the drivers. A card pulls the
- * samples of each clip it plays in real time, as the card's driver would, and writes each start,
- * volume change, end and stop as a line "Event<TAB>card<TAB>output<TAB>file<TAB>volume" to its
- * record file, so a run can read back what would have sounded.
+ * here). Detect lists the cards named by a setting instead of asking the drivers, and OpenInput
+ * gives silence for an audio input (a microphone). A card opens with the buffer length the box asks
+ * for and pulls one buffer of the samples of each clip it plays per buffer length, in real time, as
+ * the card's driver would. It writes its opening as "Open<TAB>card<TAB>buffer milliseconds" and each
+ * start, volume change, end and stop as a line "Event<TAB>card<TAB>output<TAB>file<TAB>volume" to
+ * its record file, so a run can read back what would have sounded.
  */
 using System.Globalization;
 using NAudio.Wave;
@@ -21,13 +23,16 @@ public sealed class AudioCard : IDisposable
     private readonly string? _recordFile;
     private readonly List<PlayingClip> _clips = [];
     private readonly Timer _render;
+    private readonly int _bufferMilliseconds;
 
-    public AudioCard(string id, int outputCount, string? recordFile)
+    public AudioCard(string id, int outputCount, string? recordFile, int bufferMilliseconds)
     {
         Id = id;
         OutputCount = outputCount;
         _recordFile = recordFile;
-        _render = new Timer(_ => Render(), null, 10, 10);
+        _bufferMilliseconds = bufferMilliseconds;
+        Record(string.Join('\t', "Open", id, bufferMilliseconds.ToString(CultureInfo.InvariantCulture)));
+        _render = new Timer(_ => Render(), null, bufferMilliseconds, bufferMilliseconds);
     }
 
     public string Id { get; }
@@ -46,12 +51,15 @@ public sealed class AudioCard : IDisposable
                 parts.Length > 2 && parts[2].Equals("asio", StringComparison.OrdinalIgnoreCase)))
             .ToArray();
 
+    /// <summary>An audio input of this machine: silence, for as long as it is open.</summary>
+    public static ISampleProvider OpenInput(string audioInputDeviceId) => new SilenceProvider(new WaveFormat(48000, 16, 1)).ToSampleProvider();
+
     /// <summary>Starts a clip on one output; volume is read while it plays.</summary>
     public PlayingClip Play(int outputChannel, string file, ISampleProvider samples, Func<float> volume)
     {
         if (outputChannel < 0 || outputChannel >= OutputCount)
             throw new ArgumentOutOfRangeException(nameof(outputChannel));
-        var clip = new PlayingClip(this, outputChannel, file, samples, volume);
+        var clip = new PlayingClip(this, outputChannel, file, samples, volume, _bufferMilliseconds);
         lock (_clips) _clips.Add(clip);
         Record("Play", clip, clip.Volume);
         return clip;
@@ -86,11 +94,12 @@ public sealed class AudioCard : IDisposable
         }
     }
 
-    private void Record(string what, PlayingClip clip, float volume)
+    private void Record(string what, PlayingClip clip, float volume) => Record(string.Join('\t', what, Id,
+        clip.OutputChannel.ToString(CultureInfo.InvariantCulture), clip.File, volume.ToString("0.###", CultureInfo.InvariantCulture)));
+
+    private void Record(string line)
     {
         if (_recordFile is null) return;
-        var line = string.Join('\t', what, Id, clip.OutputChannel.ToString(CultureInfo.InvariantCulture), clip.File,
-            volume.ToString("0.###", CultureInfo.InvariantCulture));
         lock (RecordGate) File.AppendAllText(_recordFile, line + Environment.NewLine);
     }
 
@@ -111,7 +120,7 @@ public sealed class PlayingClip
     private readonly Func<float> _volume;
     private readonly float[] _block;
 
-    internal PlayingClip(AudioCard card, int outputChannel, string file, ISampleProvider samples, Func<float> volume)
+    internal PlayingClip(AudioCard card, int outputChannel, string file, ISampleProvider samples, Func<float> volume, int bufferMilliseconds)
     {
         _card = card;
         OutputChannel = outputChannel;
@@ -119,8 +128,8 @@ public sealed class PlayingClip
         _samples = samples;
         _volume = volume;
         Volume = volume();
-        // 10 ms of samples per render tick.
-        _block = new float[Math.Max(1, samples.WaveFormat.SampleRate / 100 * samples.WaveFormat.Channels)];
+        // One buffer of samples per render tick.
+        _block = new float[Math.Max(1, samples.WaveFormat.SampleRate * bufferMilliseconds / 1000 * samples.WaveFormat.Channels)];
     }
 
     public int OutputChannel { get; }

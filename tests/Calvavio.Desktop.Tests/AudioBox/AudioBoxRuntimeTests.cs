@@ -75,10 +75,12 @@ public class AudioBoxRuntimeTests
 
     /// <summary>
     /// The runtime on its card "Card1" (two outputs) serving a running room whose players Music and
-    /// Alarm play on outputs 1 and 2; the Alarm's actuator is excepted from the audio mute. The
-    /// core holds a 20 s WAV "tone.wav" in the Audio files; the card records to a file.
+    /// Alarm play on outputs 1 and 2; the Alarm's actuator is excepted from the audio mute; the
+    /// operator microphone (the box's input "Mic" of device "Mic1") speaks to the Music player. The
+    /// core holds a 20 s WAV "tone.wav" and a 1 s MP3 "tone.mp3" in the Audio files; the card
+    /// records to a file.
     /// </summary>
-    private sealed class Room : IAsyncDisposable
+    internal sealed class Room : IAsyncDisposable
     {
         private readonly int _boxPort = FreeUdpPort();
         private readonly CancellationTokenSource _stop = new();
@@ -88,15 +90,22 @@ public class AudioBoxRuntimeTests
 
         public TestHubConnector Hub { get; private set; } = null!;
 
-        public async Task StartAsync()
+        public CoreServerHost Core => _core!;
+
+        public async Task StartAsync(PlaybackProfile profile = PlaybackProfile.Stable)
         {
             var core = _core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = _boxPort.ToString() });
             var wav = new MemoryStream();
             using (var writer = new WaveFileWriter(wav, new WaveFormat(8000, 16, 1)))
                 writer.Write(new byte[320000], 0, 320000);
             await core.Api.FileUploadFileAsync("Audio", false, 0, 0, new FileParameter(new MemoryStream(wav.ToArray()), "tone.wav", "audio/wav"));
+            // 40 silent MPEG-1 layer III frames (128 kbit/s, 44.1 kHz, mono): a header, then side information and data all zero.
+            byte[] frame = [0xFF, 0xFB, 0x90, 0xC0, .. new byte[413]];
+            await core.Api.FileUploadFileAsync("Audio", false, 0, 0, new FileParameter(new MemoryStream([.. Enumerable.Repeat(frame, 40).SelectMany(f => f)]), "tone.mp3", "audio/mpeg"));
 
-            var status = new AudioBoxStatus(new PlaybackSettings());
+            var settings = new PlaybackSettings();
+            settings.Save(profile);
+            var status = new AudioBoxStatus(settings);
             var folder = Path.GetDirectoryName(_record)!;
             _runtime = Program.RunAsync([$"--Core:Url={core.BaseUrl}", "--DeviceId=Audio1", "--HardwareId=AB01", $"--Box:Port={_boxPort}", "--AudioStartup:DetectionDelaySeconds=0",
                 "--AudioCards=Card1:2", $"--AudioOutput:RecordFile={_record}", $"--Logging:Directory={folder}",
@@ -110,10 +119,12 @@ public class AudioBoxRuntimeTests
                 {
                     Id = "Audio1", Type = DeviceType.CalvavioAudioBox, HardwareId = "AB01",
                     AudioCards = [new CfgAudioCardSettings { AudioCardId = "Card1", MasterVolume = 100 }],
-                    Channels = [Player(1, "Music"), Player(2, "Alarm")]
+                    Channels = [Player(1, "Music"), Player(2, "Alarm"), new CfgDeviceChannel { Id = 3, Address = 3, ExternalObjectName = "Mic",
+                        ResourceType = ResourceType.SmartObject, AudioInputSettings = new() { AudioInputDeviceId = "Mic1" } }]
                 }],
                 ExternalObjects = [new CfgExternalObject { Id = "MusicPlayer", DeviceId = "Audio1", ChannelId = 1, ObjectType = SmartObjectType.AudioPlayer },
-                    new CfgExternalObject { Id = "AlarmPlayer", DeviceId = "Audio1", ChannelId = 2, ObjectType = SmartObjectType.AudioPlayer }],
+                    new CfgExternalObject { Id = "AlarmPlayer", DeviceId = "Audio1", ChannelId = 2, ObjectType = SmartObjectType.AudioPlayer },
+                    new CfgExternalObject { Id = "MicInput", DeviceId = "Audio1", ChannelId = 3, ObjectType = SmartObjectType.AudioInput }],
                 Actuators = [new CfgActuator { Id = "AlarmActuator", DeviceId = "Audio1", ChannelId = 2 }]
             }));
             await core.Api.StartModulesAsync();
@@ -121,7 +132,9 @@ public class AudioBoxRuntimeTests
             await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration
             {
                 Languages = ["English"],
-                EmergencyOutputs = new() { AudioMuteExcludedPlayers = ["AlarmActuator"], AudioMuteOverrideVisibility = new() }
+                EmergencyOutputs = new() { AudioMuteExcludedPlayers = ["AlarmActuator"], AudioMuteOverrideVisibility = new() },
+                MicrophoneAudioInputId = "MicInput",
+                MicrophoneDestinations = [new CfgMicrophoneDestination { Id = "ToMusic", Name = "Music", AudioPlayerChannel = "Music" }]
             }));
             await core.Api.StartLogicsAsync();
             await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.OperationalState == "Operational"), "the core's active mode");
