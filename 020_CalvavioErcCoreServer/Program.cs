@@ -77,6 +77,8 @@ public static class Program
         builder.Services.AddSingleton(sp => new LogicLogFileStore(sp.GetRequiredService<ErcCoreService>().LogicLogDirectory));
 
         var app = builder.Build();
+        // wwwroot: the hub client of the web pages (erchub.js).
+        app.UseStaticFiles();
         app.MapControllers();
         app.MapControllerRoute("default", "{controller}/{action=Index}");
         app.MapHub<EventHub>("/EventHub");

@@ -51,7 +51,8 @@ public static class Program
             var request = $"{numericId}@{host}";
             var url = mediaUrl.Replace("{host}", host).Replace("{port}", mediaPort).Replace("{id}", numericId.ToString());
             void Open() => browser.Open(url, () => process is { HasExited: false }, Stop,
-                () => process = Process.Start(browserProgram, browserArguments.Replace("{url}", url)));
+                // Through the shell, so that a browser not on PATH (msedge) is found.
+                () => process = Process.Start(new ProcessStartInfo(browserProgram, browserArguments.Replace("{url}", url)) { UseShellExecute = true }));
             var acceptance = transition.Begin(request, out var generation);
             // The core repeats its description: the same request only restarts a browser that has ended.
             if (acceptance == ConfigurationAcceptance.Duplicate)

@@ -9,6 +9,8 @@ namespace Calvavio.ErcBasics.Types
         Image,
         Video,
         Language,
-        LightEffect
+        LightEffect,
+        // The files of a Media Box or Web Player page, named "<deviceId>_<file>" (the Designer's upload).
+        Device
     }
 }
