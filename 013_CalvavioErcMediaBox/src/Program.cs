@@ -31,7 +31,8 @@ public static class Program
         var mediaUrl = configuration["Media:Url"] ?? "http://{host}:{port}/ExternalServiceWeb?numId={id}";
         var mediaPort = configuration["Media:Port"] ?? new Uri(coreUrl).Port.ToString();
         var browserProgram = configuration["Browser:Program"] ?? "msedge.exe";
-        var browserArguments = configuration["Browser:Arguments"] ?? "--kiosk {url} --edge-kiosk-type=fullscreen";
+        // Nobody touches the box's screen: without the autoplay policy the page's media would not start.
+        var browserArguments = configuration["Browser:Arguments"] ?? "--kiosk {url} --edge-kiosk-type=fullscreen --autoplay-policy=no-user-gesture-required";
 
         status.SetIdentity(hardwareId);
         status.SetDevices([], OperatingSystem.IsWindows());
