@@ -2,7 +2,7 @@
 // device (the id in its address, /ExternalServiceWeb/<deviceId>/mediaplayer.html) and answers the
 // core's requests: Configure (answered Configured), HeartBeatChallenge (HeartBeatReply), Reset,
 // and ExecuteCommand for its players: videos, sounds, images and texts, and the hints of its hint
-// viewer. Each player (the command's ControlName) is one full-screen layer; the media files come
+// viewer. The commands come under the Designer's names (PlayMedia, ...) and the scripts' (Media, ...). Each player (the command's ControlName) is one full-screen layer; the media files come
 // from the core (Media/<file>).
 const deviceId = decodeURIComponent(location.pathname.split('/')[2]);
 const statusLine = document.getElementById('status');
@@ -40,21 +40,28 @@ function execute(command) {
   const attributes = command.attributes || {};
   switch (command.commandType) {
     case 'PlayMedia':
-      play(layer(command.controlName, command.channelSubType === 'AudioPlayer' ? 'audio' : 'video'), attributes.MediaFile, attributes);
+    case 'Media':
+      // The Designer's position is a time span (milliseconds), a script's a number of seconds.
+      play(layer(command.controlName, command.channelSubType === 'AudioPlayer' ? 'audio' : 'video'), attributes.MediaFile, attributes,
+        command.commandType === 'Media' ? 1 : 1000);
       break;
     case 'FadeVolume':
+    case 'Volume':
       if (layers[command.controlName] && attributes.Volume) layers[command.controlName].volume = parseFloat(attributes.Volume);
       break;
     case 'ShowImage':
+    case 'Image':
       layer(command.controlName, 'img').src = mediaUrl(attributes.MediaFile);
       break;
     case 'ShowText':
+    case 'Text':
       layer(command.controlName, 'div').textContent = attributes.Text || '';
       break;
     case 'ShowHint':
       showHint(layer(command.controlName, 'div'), attributes);
       break;
     case 'StopMedia':
+    case 'Stop':
     case 'StopShow':
     case 'Hide':
     case 'ClearText':
@@ -93,11 +100,11 @@ function mediaUrl(file) {
   return 'Media/' + encodeURIComponent(name);
 }
 
-function play(element, file, attributes) {
+function play(element, file, attributes, positionUnitsPerSecond) {
   element.src = mediaUrl(file);
   element.loop = /^true$/i.test(attributes.Loop || '');
   if (attributes.Volume) element.volume = parseFloat(attributes.Volume);
-  element.currentTime = (parseInt(attributes.Position, 10) || 0) / 1000;
+  element.currentTime = (parseFloat(attributes.Position) || 0) / positionUnitsPerSecond;
   element.play().catch(error => console.error('Playing ' + file + ' failed: ' + error));
 }
 
@@ -108,6 +115,6 @@ function showHint(element, attributes) {
   }
   const media = attributes.HintVideoFile || attributes.HintAudioFile;
   if (media) {
-    play(element.appendChild(document.createElement(attributes.HintVideoFile ? 'video' : 'audio')), media, attributes);
+    play(element.appendChild(document.createElement(attributes.HintVideoFile ? 'video' : 'audio')), media, attributes, 1000);
   }
 }
