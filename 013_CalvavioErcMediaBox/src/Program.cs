@@ -33,7 +33,8 @@ public static class Program
         var mediaUrl = configuration["Media:Url"] ?? "http://{host}:{port}/ExternalServiceWeb?numId={id}";
         var mediaPort = configuration["Media:Port"] ?? new Uri(coreUrl).Port.ToString();
         var browserProgram = configuration["Browser:Program"] ?? "msedge.exe";
-        var browserArguments = configuration["Browser:Arguments"] ?? "--kiosk {url} --edge-kiosk-type=fullscreen";
+        // Nobody touches the box's screen: without the autoplay policy the page's media would not start.
+        var browserArguments = configuration["Browser:Arguments"] ?? "--kiosk {url} --edge-kiosk-type=fullscreen --autoplay-policy=no-user-gesture-required";
 
         status.SetIdentity(hardwareId);
         status.SetDevices([], OperatingSystem.IsWindows());
@@ -53,7 +54,8 @@ public static class Program
             var request = $"{numericId}@{host}";
             var url = mediaUrl.Replace("{host}", host).Replace("{port}", mediaPort).Replace("{id}", numericId.ToString());
             void Open() => browser.Open(url, () => process is { HasExited: false }, Stop,
-                () => process = Process.Start(browserProgram, browserArguments.Replace("{url}", url)));
+                // Through the shell, so that a browser not on PATH (msedge) is found.
+                () => process = Process.Start(new ProcessStartInfo(browserProgram, browserArguments.Replace("{url}", url)) { UseShellExecute = true }));
             var acceptance = transition.Begin(request, out var generation);
             // The core repeats its description: the same request only restarts a browser that has ended.
             if (acceptance == ConfigurationAcceptance.Duplicate)
