@@ -75,6 +75,48 @@ namespace Calvavio.ErcDesigner
             }
         }
 
+        /// <summary>
+        /// Opens the assignment dialog for the emergency list named by the button's Tag and stores
+        /// the accepted ids in the room settings.
+        /// </summary>
+        private void EditEmergencyAssignments_Click(object sender, RoutedEventArgs e)
+        {
+            var director = RoomDirector.Instance;
+            var settings = director.RoomSettingsViewModel;
+            if (director.CurrentRoom == null || !director.ProjectContentEditingEnabled)
+            {
+                return;
+            }
+
+            var tag = (string)((FrameworkElement)sender).Tag;
+            var (title, label, candidates, assigned) = tag switch
+            {
+                "Lights" => ("Emergency Lights Switch", "outputs", director.OutputViewModel.ItemCollection.Cast<ObjectModel>(), settings.EmergencyLightOutputs),
+                "Locks" => ("Emergency Lock Override Switch", "locks", director.LogicComponentViewModel.LockCollection, settings.EmergencyUnlockLocks),
+                "Players" => ("Audio Mute Override Switch", "players", director.ControlObjectViewModel.ItemCollection, settings.AudioMuteExcludedPlayers),
+                "RoomButtons" => ("Room Emergency Buttons", "inputs", director.InputViewModel.ItemCollection, settings.RoomEmergencyButtons.InputIds),
+                _ => ("Game Host Emergency Buttons", "inputs", director.InputViewModel.ItemCollection, settings.HostEmergencyButtons.InputIds),
+            };
+            var dialog = new EditorDialogs.EditEmergencyAssignmentsDialog(title, label, director.RoomOverviewViewModel, candidates, assigned)
+            {
+                Owner = Application.Current.MainWindow
+            };
+            dialog.ShowDialog();
+            if (dialog.AcceptedIds is not { } ids)
+            {
+                return;
+            }
+
+            switch (tag)
+            {
+                case "Lights": settings.EmergencyLightOutputs = ids; break;
+                case "Locks": settings.EmergencyUnlockLocks = ids; break;
+                case "Players": settings.AudioMuteExcludedPlayers = ids; break;
+                case "RoomButtons": settings.SetEmergencyButtonInputs(false, ids); break;
+                default: settings.SetEmergencyButtonInputs(true, ids); break;
+            }
+        }
+
         internal RadPane NavigationPane => _activeResourcePane;
         internal event System.EventHandler NavigationPaneChanged;
 
