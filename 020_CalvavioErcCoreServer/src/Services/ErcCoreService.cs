@@ -32,7 +32,7 @@ namespace Calvavio.ErcCoreServer.Services;
 /// Requests are serialized by one lock; calls into the running logics go through the action
 /// dispatcher's thread.
 /// </summary>
-public class ErcCoreService
+public class ErcCoreService : IControlEventService
 {
     private const string ResourceFileName = "ResourceConfiguration.xml";
     private const string LogicFileName = "LogicConfiguration.xml";
@@ -72,6 +72,7 @@ public class ErcCoreService
         _gameInfoService = gameInfoService;
         _dmxGroupManager = dmxGroupManager;
         _dmxSceneControllerService = dmxSceneControllerService;
+        _udpBoxManager.BoxDiscovered += HandleDiscoveredDevice;
 
         LogicLogDirectory = configuration["LogicLog:Directory"] is { Length: > 0 } logDirectory
             ? logDirectory
@@ -376,6 +377,18 @@ public class ErcCoreService
             Log.Information("Modules started. Room: {RoomName}, devices: {Count}", rc.RoomName, _modules.Count);
             NotifyStatus();
             _eventNotifier.NotifyConfigFinished();
+        }
+    }
+
+    /// <summary>A box found after the modules started gets its driver from the module that names it.</summary>
+    public void HandleDiscoveredDevice(string hardwareId)
+    {
+        lock (_sync)
+        {
+            foreach (var module in _modules)
+            {
+                module.HandleDiscoveredDevice(hardwareId);
+            }
         }
     }
 

@@ -82,8 +82,8 @@ public class FileService(ErcCoreService ercCoreService) : IFileService
             {
                 await file.CopyToAsync(stream);
             }
-            File.SetLastWriteTimeUtc(path, DateTimeOffset.FromUnixTimeMilliseconds(modifiedTimeUtc).UtcDateTime);
             File.SetCreationTimeUtc(path, DateTimeOffset.FromUnixTimeMilliseconds(creationTimeUtc).UtcDateTime);
+            File.SetLastWriteTimeUtc(path, DateTimeOffset.FromUnixTimeMilliseconds(modifiedTimeUtc).UtcDateTime);
         }
         catch (Exception ex)
         {

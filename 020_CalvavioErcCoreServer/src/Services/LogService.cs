@@ -32,13 +32,13 @@ namespace Calvavio.ErcCoreServer.Services
                 using (var stream = new FileStream(filePath, FileMode.Create))
                 {
                     await file.CopyToAsync(stream);
-
-                    var lastModifiedDate = DateTimeOffset.FromUnixTimeMilliseconds(modifiedTimeUtc).DateTime;
-                    var creationDate = DateTimeOffset.FromUnixTimeMilliseconds(creationTimeUtc).DateTime;
-
-                    File.SetLastWriteTimeUtc(filePath, lastModifiedDate);
-                    File.SetCreationTimeUtc(filePath, creationDate);
                 }
+
+                var lastModifiedDate = DateTimeOffset.FromUnixTimeMilliseconds(modifiedTimeUtc).DateTime;
+                var creationDate = DateTimeOffset.FromUnixTimeMilliseconds(creationTimeUtc).DateTime;
+
+                File.SetCreationTimeUtc(filePath, creationDate);
+                File.SetLastWriteTimeUtc(filePath, lastModifiedDate);
             }
             catch (Exception ex)
             {

@@ -18,15 +18,17 @@ namespace Calvavio.DeviceStandIns;
 
 public sealed class ErcBoxStandIn : IDisposable
 {
-  private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+  private readonly UdpClient _udp;
   private readonly CancellationTokenSource _cts = new();
   private readonly string _hardwareId;
   private readonly byte _boxType;
   private IPEndPoint? _manager;
 
   /// <param name="boxType">The DeviceType value the box reports (e.g. 32 for an I/O box).</param>
-  public ErcBoxStandIn(string hardwareId, byte boxType, byte version = 1)
+  /// <param name="port">The loopback port to listen on (0: one the system chooses).</param>
+  public ErcBoxStandIn(string hardwareId, byte boxType, byte version = 1, int port = 0)
   {
+    _udp = new(new IPEndPoint(IPAddress.Loopback, port));
     _hardwareId = hardwareId;
     _boxType = boxType;
     Version = version;
