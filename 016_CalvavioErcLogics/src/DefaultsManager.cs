@@ -78,7 +78,7 @@ internal class DefaultsManager
                 {
                     _defaultResetCommands.Add (new CommandDefinition()
                     {
-                        CommandType= ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOff : CommandType.SwitchOn),
+                        CommandType= ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation),
                         ObjectId = lc.Id
                     });
                 }
@@ -86,7 +86,7 @@ internal class DefaultsManager
                 {
                     _defaultStartCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOff : CommandType.SwitchOn),
+                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation),
                         ObjectId = lc.Id
                     });
                 }
@@ -99,7 +99,7 @@ internal class DefaultsManager
                 {
                     _defaultResetCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.LedOff : CommandType.LedOn),
+                        CommandType = ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation),
                         ObjectId = lc.Id
                     });
                 }
@@ -107,7 +107,7 @@ internal class DefaultsManager
                 {
                     _defaultStartCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.LedOff : CommandType.LedOn),
+                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation),
                         ObjectId = lc.Id
                     });
                 }
