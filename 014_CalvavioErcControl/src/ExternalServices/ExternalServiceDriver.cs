@@ -115,7 +115,7 @@ namespace Calvavio.ErcControl.ExternalServices
                                         case ResourceType.Flag:
                                             dataType = DataType.Boolean;
                                             break;
-                                        case ResourceType.Input:
+                                        case ResourceType.TextInput:
                                             dataType = DataType.String;
                                             break;
                                     }

@@ -489,7 +489,7 @@ public sealed class ModbusTcpDriver : DriverBase
         foreach (PendingWrite write in writes)
         {
             object ercValue = write.Channel.ResourceType == ResourceType.Actuator
-                ? write.ErcValue
+                ? (object)write.ErcValue
                 : checked((int)Math.Round(write.ErcValue));
             lock (_queueLock)
             {

@@ -73,6 +73,7 @@ internal static class MqttChannelProtocol
         switch (channel.ResourceType)
         {
             case ResourceType.AudioInput:
+            case ResourceType.Input:
             case ResourceType.Output:
                 if (value.ValueKind is JsonValueKind.True or JsonValueKind.False)
                 {
