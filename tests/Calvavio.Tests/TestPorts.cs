@@ -1,6 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
 
+// The logics, the data points and the command dispatcher are process-wide singletons that the
+// ErcControl, ErcLogics and CoreServer collections each start: they run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Calvavio.Tests;
 
 internal static class TestPorts
