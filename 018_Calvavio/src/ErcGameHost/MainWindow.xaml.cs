@@ -194,7 +194,30 @@ namespace Calvavio.ErcGameHost
         private void RoomViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(RoomViewModel.PrepperQrCodeVisible))
+            {
                 UpdateBottomPanelState();
+                if (this._model.PrepperQrCodeVisible)
+                    _ = LoadPrepperQrCodeAsync();
+            }
+        }
+
+        /// <summary>
+        /// The setup QR code is the core's PNG, fetched each time the panel opens.
+        /// </summary>
+        private async Task LoadPrepperQrCodeAsync()
+        {
+            if (CoreConnection.ConnectionService.Instance.ErcCoreApi is not { } api)
+                return;
+            try
+            {
+                byte[] png = await api.GetPrepperQrCodeAsync();
+                this.prepperQrImage.Source = System.Windows.Media.Imaging.BitmapFrame.Create(new System.IO.MemoryStream(png),
+                    System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+            }
+            catch (Exception ex)
+            {
+                TraceLog.Error(ex);
+            }
         }
 
         private void LightStatusList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
