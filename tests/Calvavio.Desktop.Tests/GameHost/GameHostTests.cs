@@ -113,15 +113,17 @@ public class GameHostTests
         await room.StopAsync();
     }
 
-    private sealed class OneThread : SynchronizationContext
+    // RoomManager keeps the context it was created on, so every Game Host walk runs on this one.
+    internal sealed class OneThread : SynchronizationContext
     {
+        private static readonly OneThread Shared = new();
         private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
 
         public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
 
         public static void Run(Func<Task> body)
         {
-            var context = new OneThread();
+            var context = Shared;
             SetSynchronizationContext(context);
             try
             {
