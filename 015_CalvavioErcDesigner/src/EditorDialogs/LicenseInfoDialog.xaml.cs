@@ -9,7 +9,12 @@ namespace Calvavio.ErcDesigner.EditorDialogs
 {
     public partial class LicenseInfoDialog : System.ComponentModel.INotifyPropertyChanged
     {
-        public Calvavio.ErcBasicsUi.Models.LicenseModel License => LicenseService.Instance.LicenseModel;
+        /// <summary>
+        /// The Designer's licence model, or the one handed over by a client with its own core
+        /// connection (the Game Host).
+        /// </summary>
+        public Calvavio.ErcBasicsUi.Models.LicenseModel License => _license ?? LicenseService.Instance.LicenseModel;
+        private readonly Calvavio.ErcBasicsUi.Models.LicenseModel? _license;
         public CloudConnectionState Cloud => CloudConnectionState.Instance;
         public LicenseClientContext Connection => LicenseClientContext.Instance.ConnectionModel;
         public string ServerName => Connection.SelectedServer?.ComputerName ?? "Calvavio Server";
@@ -50,8 +55,9 @@ namespace Calvavio.ErcDesigner.EditorDialogs
         private bool _busy;
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        public LicenseInfoDialog()
+        public LicenseInfoDialog(Calvavio.ErcBasicsUi.Models.LicenseModel? license = null)
         {
+            _license = license;
             InitializeComponent();
             MaxHeight = Math.Max(360, SystemParameters.WorkArea.Height - 80);
             DataContext = this;

@@ -45,7 +45,8 @@ internal class ConnectionService
 
     /// <summary>
     /// Connects to the core at baseUrl ("http://host:port/"): the REST client first, then the hub,
-    /// where the Game Host joins the game controllers' group and asks for the current state.
+    /// where the Game Host joins the game controllers' group and asks for the current state (again
+    /// after each reconnect).
     /// Returns false when the core cannot be reached.
     /// </summary>
     internal async Task<bool> ConnectAsync(string baseUrl)
@@ -56,28 +57,45 @@ internal class ConnectionService
             var api = new ErcCoreApi(baseUrl, new HttpClient());
             await api.GetStatusAsync();
             var connector = new EventHubConnector(api.BaseUrl + "EventHub");
+            // On every connect, also when the hub reconnects by itself (the core has forgotten the
+            // group then), the group is joined and the state asked for again.
+            connector.OnConnectionStateChanged += async e =>
+            {
+                if (e.ConnectionState != HubConnectionState.Connected)
+                    return;
+                await connector.JoinGroup("GameControllers");
+                await connector.RequestErcStatus();
+                await connector.RequestGameInfo();
+                await connector.RequestTaskStatus();
+                await connector.RequestDataPoints();
+            };
             await connector.StartAsync();
             ErcCoreApi = api;
             ConnectionHubConnector = connector;
-            await connector.JoinGroup("GameControllers");
-            await connector.RequestErcStatus();
-            await connector.RequestGameInfo();
-            await connector.RequestTaskStatus();
-            await connector.RequestDataPoints();
-            try
-            {
-                LicenseModel.UpdateFromDto(await api.GetLicenseInfoAsync());
-            }
-            catch (Exception ex)
-            {
-                Log.Warning("License info not available: {Message}", ex.Message);
-            }
+            await UpdateLicenseInfoAsync();
             return true;
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Exception connecting to the core at {BaseUrl}.", baseUrl);
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Reads the connected core's licence into LicenseModel (the licence dialog shows it).
+    /// </summary>
+    internal async Task UpdateLicenseInfoAsync()
+    {
+        if (ErcCoreApi is not { } api)
+            return;
+        try
+        {
+            LicenseModel.UpdateFromDto(await api.GetLicenseInfoAsync());
+        }
+        catch (Exception ex)
+        {
+            Log.Warning("License info not available: {Message}", ex.Message);
         }
     }
 
