@@ -104,7 +104,24 @@ namespace Calvavio.ErcGameHost
         {
             UpdateAdaptiveLayout(this.layoutRoot.ActualWidth, this.layoutRoot.ActualHeight);
             UpdateBottomPanelState(false);
+            // The preferences were read with RoomManager. Maximizing makes Window_StateChanged
+            // switch to borderless fullscreen.
+            if (RoomManager.Instance.Preferences.FullscreenStartMode != FullscreenStartMode.Off)
+                WindowState = WindowState.Maximized;
+            _ = ShowNewVersionNoticeAsync();
             await RoomManager.Instance.StartAsync();
+        }
+
+        /// <summary>
+        /// The version check (set up by App) tells of a newer Game Host unless the preferences
+        /// turn such notices off.
+        /// </summary>
+        private static async Task ShowNewVersionNoticeAsync()
+        {
+            await ErcBasicsUi.Helpers.VersionChecker.Instance.LoadVersionInfoAsync();
+            var version = ErcBasicsUi.Helpers.VersionChecker.Instance.VersionModel;
+            if (RoomManager.Instance.Preferences.ShowNewVersionNotifications && version.IsNewerAppVersionAvailable == true)
+                ErcBasicsUi.Helpers.ReleaseHistoryLinks.ShowUpdate(version.AppUpdateNotification, ApplicationType.GameHost);
         }
 
         private void LayoutRoot_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -420,21 +437,27 @@ namespace Calvavio.ErcGameHost
             {
                 HideMenuPanel();
                 // The current settings are kept before the dialog edits the shared Preferences
-                // object. StorePreferences runs after the modal dialog closes, whatever its
-                // result.
+                // object. OK stores the edits, Cancel puts the kept settings back.
                 RoomManager.Instance.Preferences.KeepOriginalSettings();
                 EditorDialogs.EditPreferences editWindow = new(RoomManager.Instance.Preferences)
                 {
                     Owner = this
                 };
-                editWindow.ShowDialog();
-                RoomManager.Instance.StorePreferences();
+                if (editWindow.ShowDialog() == true)
+                    RoomManager.Instance.StorePreferences();
+                else
+                    RoomManager.Instance.Preferences.RestoreOriginalSettings();
             }
         }
 
-        private void LicenseInfoButton_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// The dialog shows the licence of the core this Game Host is connected to, read again as
+        /// it opens.
+        /// </summary>
+        private async void LicenseInfoButton_Click(object sender, RoutedEventArgs e)
         {
-            new ErcDesigner.EditorDialogs.LicenseInfoDialog() { Owner = this }.ShowDialog();
+            await CoreConnection.ConnectionService.Instance.UpdateLicenseInfoAsync();
+            new ErcDesigner.EditorDialogs.LicenseInfoDialog(CoreConnection.ConnectionService.Instance.LicenseModel) { Owner = this }.ShowDialog();
         }
 
         /// <summary>

@@ -26,12 +26,24 @@ namespace Calvavio.ErcGameHost
         public LicenseModel LicenseModel => ConnectionService.Instance.LicenseModel;
         /// <summary>
         /// Call before editing starts so a later accept can tell whether the password settings
-        /// changed.
+        /// changed, and a cancel can put every setting back (RestoreOriginalSettings).
         /// </summary>
         public void KeepOriginalSettings()
         {
             _orgUsePassword = _usePassword;
             _orgPassword = _password;
+            _orgSettings = (FullscreenStartMode, AutoStart, OverrideIdleTimeoutMinutes, ShowNewVersionNotifications, SelectedServer);
+        }
+
+        /// <summary>
+        /// The dialog edits this model directly; its Cancel puts back the settings kept when it
+        /// opened.
+        /// </summary>
+        public void RestoreOriginalSettings()
+        {
+            (FullscreenStartMode, AutoStart, OverrideIdleTimeoutMinutes, ShowNewVersionNotifications, SelectedServer) = _orgSettings;
+            UsePassword = _orgUsePassword;
+            Password = _orgPassword;
         }
         public event PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string? name = null)
@@ -136,6 +148,7 @@ namespace Calvavio.ErcGameHost
 
         private bool _orgUsePassword;
         private string _orgPassword;
+        private (FullscreenStartMode, bool, int, bool, DiscoveredServer) _orgSettings = (default, false, 1, true, null);
 
         private DiscoveredServer _selectedServer;
         public DiscoveredServer SelectedServer

@@ -25,6 +25,17 @@ internal partial class RoomManager
         autoStart = Preferences.AutoStart;
     }
 
+    /// <summary>
+    /// The core chosen in the preferences is kept by name; its address comes with the discovery's
+    /// answer (requests every 3 s), waited for up to ten seconds before the setting "Core:Url" is
+    /// taken instead.
+    /// </summary>
+    private partial async Task WaitForPreferredCoreAsync()
+    {
+        for (int i = 0; i < 40 && Preferences.SelectedServer is { } server && !System.Net.IPAddress.TryParse(server.IpAddress, out _); i++)
+            await Task.Delay(250);
+    }
+
     partial void GetOverrideIdleTimeout(ref int minutes) => minutes = Preferences.OverrideIdleTimeoutMinutes;
 
     public void StorePreferences() => _preferencesService.StorePreferences();
