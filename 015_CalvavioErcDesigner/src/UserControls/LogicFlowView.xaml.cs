@@ -115,7 +115,7 @@ namespace Calvavio.ErcDesigner.UserControls
 
         void NewReaction_Click(object sender, RoutedEventArgs args)
         {
-            if (RoomDirector.Instance.LogicEditEnabled && Component is { PresentationType: PresentationType.GPAC } target)
+            if (RoomDirector.Instance.LogicEditEnabled && Component is { PresentationType: PresentationType.GPAC or PresentationType.Puzzle } target)
             {
                 var reaction = target.CreateOnConditionEvent();
                 EditReactionConditions(reaction);
@@ -238,6 +238,14 @@ namespace Calvavio.ErcDesigner.UserControls
                         steps.Add(Effect(EventType.On, "Sequence"));
                         steps.Add(Effect(EventType.Off, "Sequence"));
                     }
+                    break;
+                default:
+                    // The types the Designer creates (Puzzle, Action, Lock, Operation, ...) hold other events than the
+                    // cases above name: their completion conditions and one effects step per event they hold.
+                    if (component.IsInteractiveTask)
+                        steps.Add(Step(LogicPropertiesPresentation.CompletionLabel(component), "Condition", kind: FlowStepKind.Condition));
+                    steps.AddRange(component.Events.Where(item => item.EventType != EventType.OnCondition)
+                        .Select(item => Step(item.Title ?? item.EventType.ToString(), "Sequence", item.EventType)));
                     break;
             }
             flowSteps.ItemsSource = steps;
