@@ -192,7 +192,7 @@ namespace Calvavio.ErcDesigner.UserControls
             {
                 var conditionIcon = (System.Windows.Media.Geometry)FindResource("LogicFlowReactionConditionIcon");
                 var effectsIcon = (System.Windows.Media.Geometry)FindResource("LogicFlowSequenceIcon");
-                flowSteps.ItemsSource = component.PresentationType == PresentationType.GPAC
+                flowSteps.ItemsSource = component.PresentationType is PresentationType.GPAC or PresentationType.Puzzle
                     ? component.Events.Where(item => item.EventType == EventType.OnCondition).SelectMany(item => new[]
                     {
                         new FlowStep(LogicPropertiesPresentation.ConditionalEffectLabel(item), conditionIcon, component, item, FlowStepKind.ReactionCondition, 0, 10, false, false),
