@@ -36,7 +36,7 @@ public class BuiltInAttributeKeys
     /// Paths under these file keys are relative to the folder named in the trailing comment, not
     /// absolute paths.
     /// </summary>
-    public const string PatternFile = "PatternFile"; // relative to Global.StoragePath/Patterns
+    public const string PatternFile = "PatternFile"; // a LightEffect file of the configuration the core runs
     public const string SpeedFactor = "SpeedFactor";
     public const string Scene = "Scene";
     public const string Hint = "Hint"; // for GameHost a hint message object can be passed as this attribute

@@ -1485,7 +1485,7 @@ internal class ConnectionService
         await SyncMediaFilesWithServerAsync(FileCategory.Video, useReleasedConfig);
         await SyncMediaFilesWithServerAsync(FileCategory.Audio, useReleasedConfig);
         await SyncMediaFilesWithServerAsync(FileCategory.Image, useReleasedConfig);
-        await SyncMediaFilesWithServerAsync(FileCategory.Language, useReleasedConfig);
+        await SyncMediaFilesWithServerAsync(FileCategory.LightEffect, useReleasedConfig);
     }
 
     private async Task SyncMediaFilesWithServerAsync(FileCategory fileCategory, bool useReleasedConfig)

@@ -51,6 +51,7 @@ public class ErcCoreService : IControlEventService
     private readonly GameInfoService _gameInfoService;
     private readonly DmxGroupManager _dmxGroupManager;
     private readonly DmxSceneControllerService _dmxSceneControllerService;
+    private readonly LightPatternLibrary _lightPatternLibrary;
     private readonly Lock _sync = new();
     private readonly List<ControlModule> _modules = [];
     private ErcConnectorResponder? _discoveryResponder;
@@ -58,7 +59,8 @@ public class ErcCoreService : IControlEventService
     public ErcCoreService(IServiceProvider serviceProvider, IConfiguration configuration, IEventNotifier eventNotifier,
         IExternalServiceWebHub externalServiceWebHub, IMqttMessageRouter mqttMessageRouter, MqttService mqttService,
         ControlModuleFactory controlModuleFactory, UdpBoxManager udpBoxManager, HueBridgeManager hueBridgeManager,
-        GameInfoService gameInfoService, DmxGroupManager dmxGroupManager, DmxSceneControllerService dmxSceneControllerService)
+        GameInfoService gameInfoService, DmxGroupManager dmxGroupManager, DmxSceneControllerService dmxSceneControllerService,
+        LightPatternLibrary lightPatternLibrary)
     {
         _serviceProvider = serviceProvider;
         _configuration = configuration;
@@ -72,6 +74,7 @@ public class ErcCoreService : IControlEventService
         _gameInfoService = gameInfoService;
         _dmxGroupManager = dmxGroupManager;
         _dmxSceneControllerService = dmxSceneControllerService;
+        _lightPatternLibrary = lightPatternLibrary;
         _udpBoxManager.BoxDiscovered += HandleDiscoveredDevice;
 
         LogicLogDirectory = configuration["LogicLog:Directory"] is { Length: > 0 } logDirectory
@@ -355,6 +358,7 @@ public class ErcCoreService : IControlEventService
                 CommandDispatcher.Instance.Start();
                 _gameInfoService.Start(UsingReleasedConfig);
                 _dmxGroupManager.Start(rc);
+                _lightPatternLibrary.PatternDirectory = FileService.CategoryDirectory(FileCategory.LightEffect, UsingReleasedConfig);
                 _dmxSceneControllerService.Start(rc);
                 foreach (var device in rc.Devices)
                 {

@@ -13,7 +13,7 @@ namespace Calvavio.ErcCoreServer.Services;
 /// </summary>
 public class FileService(ErcCoreService ercCoreService) : IFileService
 {
-    private static string CategoryDirectory(FileCategory fileCategory, bool useReleasedConfig) =>
+    internal static string CategoryDirectory(FileCategory fileCategory, bool useReleasedConfig) =>
         Path.Combine(ErcCoreService.ConfigDirectory(useReleasedConfig), fileCategory.ToString());
 
     private static string FilePath(FileCategory fileCategory, bool useReleasedConfig, string fileName) =>
