@@ -23,6 +23,7 @@ namespace Calvavio.TcpMultiConnectInterface
         private bool _receiveThreadFinished = false;
         private readonly Thread _sendThread;
         private readonly AutoResetEvent _sendSignal;
+        private readonly ManualResetEventSlim _receiveAllowed = new ManualResetEventSlim(false);
         private bool _sendThreadFinished = false;
         private readonly ConnectionBase _owner;
         private bool stopped;
@@ -58,11 +59,15 @@ namespace Calvavio.TcpMultiConnectInterface
             TraceLog.Info($"Communicator created for client {tcpClient.Client.RemoteEndPoint}");
         }
 
+        /// <summary>Lets the receive thread pass on messages, once the owner's subscribers are attached to MessageReceived.</summary>
+        public void StartReceiving() => _receiveAllowed.Set();
+
         public void Stop()
         {
             if (!stopped)
             {
                 stopped = true;
+                _receiveAllowed.Set();
                 if (_tcpClient != null)
                 {
                     _tcpClient.Close();
@@ -88,6 +93,7 @@ namespace Calvavio.TcpMultiConnectInterface
 
         protected void Receive()
         {
+            _receiveAllowed.Wait();
             TraceLog.Info($"Thread Started. Endpoint: {RemoteEndpoint}");
             bool isDisconnected = false;
             while (Connected && !isDisconnected)

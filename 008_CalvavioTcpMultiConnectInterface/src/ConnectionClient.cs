@@ -66,6 +66,7 @@ namespace Calvavio.TcpMultiConnectInterface
                         {
                             _communicator = new Communicator(_tcpClient, this);
                             CommunicatorStateChanged?.Invoke(this, new CommunicatorEventArgs() { Communicator = _communicator, CommunicatorState = CommunicatorEventArgs.State.Started });
+                            _communicator.StartReceiving();
                             _connectionSignal.WaitOne();
                         }
                     }

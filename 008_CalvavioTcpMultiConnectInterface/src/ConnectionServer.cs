@@ -75,6 +75,7 @@ namespace Calvavio.TcpMultiConnectInterface
                                 _messageReceiverList.Add(communicator);
                             }
                             CommunicatorStateChanged?.Invoke(this, new CommunicatorEventArgs() { Communicator = communicator, CommunicatorState = CommunicatorEventArgs.State.Started });
+                            communicator.StartReceiving();
                             TraceLog.Info($"Communicator {communicator.RemoteEndpoint} added. EndPoints: {string.Join(", ", _messageReceiverList.Select(x => x.RemoteEndpoint.ToString()))}");
                         }
                     }
