@@ -14,6 +14,7 @@ namespace Calvavio.TcpMultiConnectInterface
         private readonly TcpListener _tcpListener;
         private readonly int _portNum;
         private Thread _listenerThread;
+        private volatile bool _stopped;
 
         public event EventHandler<CommunicatorEventArgs> CommunicatorStateChanged;
 
@@ -29,6 +30,7 @@ namespace Calvavio.TcpMultiConnectInterface
             if (_listenerThread == null)
             {
                 TraceLog.Info("Listener Starting");
+                _stopped = false;
                 _listenerThread = new Thread(Listen);
                 _listenerThread.Start();
             }
@@ -36,6 +38,8 @@ namespace Calvavio.TcpMultiConnectInterface
 
         public void Stop()
         {
+            // Ends the listen loop also when the listener thread is not waiting in AcceptTcpClient.
+            _stopped = true;
             List<Communicator> messageReceiverListCopy = new List<Communicator>();
             lock (_messageReceiverList)
             {
@@ -57,16 +61,15 @@ namespace Calvavio.TcpMultiConnectInterface
         {
             TraceLog.Info($"Started listen on *.*.*.*:{_portNum}");
             _tcpListener.Start();
-            bool stopped = false;
 
-            while (!stopped)
+            while (!_stopped)
             {
                 try
                 {
                     TcpClient tcpClient = _tcpListener.AcceptTcpClient();
                     if (tcpClient != null)
                     {
-                        if (!stopped)
+                        if (!_stopped)
                         {
                             Communicator communicator = new Communicator(tcpClient, this);
 
@@ -89,12 +92,12 @@ namespace Calvavio.TcpMultiConnectInterface
                     if (ex.SocketErrorCode == SocketError.Interrupted)
                     {
                         TraceLog.Info("Thread interrupted, thread will end");
-                        stopped = true;
+                        _stopped = true;
                     }
                     else
                     {
                         TraceLog.Info(ex.Message);
-                        if (!stopped)
+                        if (!_stopped)
                         {
                             Thread.Sleep(5000);
                         }
@@ -103,7 +106,7 @@ namespace Calvavio.TcpMultiConnectInterface
                 catch (Exception ex)
                 {
                     TraceLog.Info(ex.Message);
-                    if (!stopped)
+                    if (!_stopped)
                     {
                         Thread.Sleep(5000);
                     }

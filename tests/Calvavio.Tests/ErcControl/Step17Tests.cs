@@ -95,10 +95,11 @@ public class Step17Tests
                 new CfgModbusProfileChannel { ChannelAddress = 1, ResourceType = ResourceType.Output, DataArea = ModbusDataArea.Coil, RegisterAddress = 5 }] }],
             Outputs = [new CfgInputOutput { Id = "Valve", DeviceId = "Gw", ChannelId = 1 }],
         });
-        ErcControlHost.WaitUntil(() => host.Module().ConnectionState == DeviceConnectionState.Connected, "the gateway connection");
+        // The writes wait for the device's first answered poll.
+        ErcControlHost.WaitUntil(() => host.Module().ConnectionState == DeviceConnectionState.Connected && server.RequestCount > 0, "the gateway's first poll");
 
         // A pulse sets no value itself: the output's value is the one the written coils confirm.
-        ErcControlHost.Command("Valve", CommandType.PulseOutput, new() { ["Duration"] = TimeSpan.FromMilliseconds(500) });
+        ErcControlHost.Command("Valve", CommandType.PulseOutput, new() { ["Duration"] = TimeSpan.FromSeconds(1) });
         ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Valve"), 1), "the confirmed pulse start");
         ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Valve"), 0), "the confirmed pulse end");
     }

@@ -64,4 +64,26 @@ public class ConnectionTests
             server2?.Stop();
         }
     }
+
+    [Fact]
+    public void StopEndsTheServerAlsoWhileItIsTakingAConnection()
+    {
+        int port = TestPorts.GetFree();
+        var server = new ConnectionServer(port, CommunicationDirectionType.Both, EnLengthEncoding.BigEndian);
+        using var taking = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        server.CommunicatorStateChanged += (_, e) =>
+        {
+            if (e.CommunicatorState == CommunicatorEventArgs.State.Started) { taking.Set(); release.Wait(Timeout); }
+        };
+        server.Start();
+        using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+        Assert.True(taking.Wait(Timeout));
+
+        // The listener is closed while its thread is still handing on the new connection.
+        var stop = Task.Run(server.Stop);
+        Thread.Sleep(200);
+        release.Set();
+        Assert.True(stop.Wait(Timeout), "Stop did not return");
+    }
 }
