@@ -77,7 +77,14 @@ public class ConnectionTests
             if (e.CommunicatorState == CommunicatorEventArgs.State.Started) { taking.Set(); release.Wait(Timeout); }
         };
         server.Start();
-        using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+        // The server listens once its thread runs.
+        System.Net.Sockets.TcpClient client = null;
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            try { client = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }, Timeout));
+        using var _ = client;
         Assert.True(taking.Wait(Timeout));
 
         // The listener is closed while its thread is still handing on the new connection.
