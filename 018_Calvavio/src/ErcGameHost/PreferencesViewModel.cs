@@ -148,7 +148,7 @@ namespace Calvavio.ErcGameHost
 
         private bool _orgUsePassword;
         private string _orgPassword;
-        private (FullscreenStartMode, bool, int, bool, DiscoveredServer) _orgSettings = (default, false, 1, true, null);
+        private (FullscreenStartMode, bool, int, bool, DiscoveredServer) _orgSettings;
 
         private DiscoveredServer _selectedServer;
         public DiscoveredServer SelectedServer

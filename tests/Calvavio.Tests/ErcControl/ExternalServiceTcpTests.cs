@@ -16,15 +16,8 @@ public class ExternalServiceTcpTests
     public void ServiceIsConfiguredCommandedAndReportsAState()
     {
         var port = TestPorts.GetFree();
-        var listener = new ConnectionListener(port);
         var requests = new ConcurrentQueue<DtoRequest>();
-        listener.RequestReceived += (_, e) =>
-        {
-            requests.Enqueue(e.Request);
-            if (e.Request.RequestType == RequestType.HeartBeatChallenge)
-                listener.SendMessage(new DtoResponse { ResponseType = ResponseType.HeartBeatReply });
-        };
-        listener.Start();
+        var listener = StartService(port, requests);
         try
         {
             using var host = new ErcControlHost();
@@ -50,5 +43,19 @@ public class ExternalServiceTcpTests
         {
             listener.Stop();
         }
+    }
+
+    /// <summary>A TCP service on the port: it records the core's requests and answers its heartbeat.</summary>
+    internal static ConnectionListener StartService(int port, ConcurrentQueue<DtoRequest> requests)
+    {
+        var listener = new ConnectionListener(port);
+        listener.RequestReceived += (_, e) =>
+        {
+            if (e.Request.RequestType == RequestType.HeartBeatChallenge)
+                listener.SendMessage(new DtoResponse { ResponseType = ResponseType.HeartBeatReply });
+            requests.Enqueue(e.Request);
+        };
+        listener.Start();
+        return listener;
     }
 }

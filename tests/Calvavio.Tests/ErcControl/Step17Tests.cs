@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using Calvavio.DeviceStandIns;
 using Calvavio.ErcBasics.Config;
@@ -19,17 +20,8 @@ public class Step17Tests
     public void ATcpServicesInputStateReachesItsDataPoint()
     {
         var port = TestPorts.GetFree();
-        var listener = new ConnectionListener(port);
-        var heartbeats = 0;
-        listener.RequestReceived += (_, e) =>
-        {
-            if (e.Request.RequestType == RequestType.HeartBeatChallenge)
-            {
-                listener.SendMessage(new DtoResponse { ResponseType = ResponseType.HeartBeatReply });
-                heartbeats++;
-            }
-        };
-        listener.Start();
+        var requests = new ConcurrentQueue<DtoRequest>();
+        var listener = ExternalServiceTcpTests.StartService(port, requests);
         try
         {
             using var host = new ErcControlHost();
@@ -42,7 +34,7 @@ public class Step17Tests
                 }],
                 Inputs = [new CfgInputOutput { Id = "DoorContact", DeviceId = "Service", ChannelId = 1 }],
             });
-            ErcControlHost.WaitUntil(() => heartbeats > 0, "the heartbeat");
+            ErcControlHost.WaitUntil(() => requests.Any(r => r.RequestType == RequestType.HeartBeatChallenge), "the heartbeat");
 
             listener.SendMessage(new DtoResponse { ResponseType = ResponseType.StateChange, ObjectInfo = new DtoObjectInfo { ControlName = "Door", ObjectState = "1" } });
             ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("DoorContact"), 1), "the reported input state");
