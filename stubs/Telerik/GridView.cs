@@ -3,9 +3,12 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Telerik.Windows.Controls.GridView;
@@ -20,7 +23,10 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// A list view showing its Columns through a WPF GridView. Clicking a header sorts by that column
-    /// (through SortDescriptors); DataLoaded follows each change of the items.
+    /// (through SortDescriptors); DataLoaded follows each change of the items. A grid that declares no
+    /// Columns generates one per public property of its item type while AutoGenerateColumns is on (the
+    /// default); such a cell is an editor where the property can be set from text (a check box for a bool,
+    /// a combo box for an enum) and the grid is not IsReadOnly.
     /// </summary>
     [System.Windows.Markup.ContentProperty(nameof(Columns))]
     public class RadGridView : DataControl
@@ -42,6 +48,9 @@ namespace Telerik.Windows.Controls
             nameof(IsGroupExpanded), typeof(bool), typeof(RadGridView), new PropertyMetadata(true));
 
         private bool _dataLoadedQueued;
+        private bool _autoGenerateColumns = true;
+        private Type _generatedType;
+        private List<GridViewColumn> _generatedColumns = [];
 
         public RadGridView()
         {
@@ -94,7 +103,12 @@ namespace Telerik.Windows.Controls
             set => SetValue(IsGroupExpandedProperty, value);
         }
 
-        public bool AutoGenerateColumns { get; set; }
+        public bool AutoGenerateColumns
+        {
+            get => _autoGenerateColumns;
+            set { _autoGenerateColumns = value; RebuildColumns(); }
+        }
+
         public bool ShowGroupPanel { get; set; }
         public bool ShowGroupFooters { get; set; }
         public bool IsReadOnly { get; set; }
@@ -147,6 +161,7 @@ namespace Telerik.Windows.Controls
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
+            GenerateColumns();
             ApplySort();
             QueueDataLoaded();
         }
@@ -154,6 +169,8 @@ namespace Telerik.Windows.Controls
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
+            if (_generatedType == null)
+                GenerateColumns();
             QueueDataLoaded();
         }
 
@@ -169,11 +186,36 @@ namespace Telerik.Windows.Controls
             }));
         }
 
+        private IEnumerable<GridViewColumn> ShownColumns =>
+            (Columns.Count == 0 && AutoGenerateColumns ? _generatedColumns : (IEnumerable<GridViewColumn>)Columns).Where(c => c.IsVisible);
+
+        /// <summary>The item type is the source's element type, or else the first item's type.</summary>
+        private void GenerateColumns()
+        {
+            if (Columns.Count > 0 || !AutoGenerateColumns)
+                return;
+            var source = ItemsSource is ICollectionView view ? view.SourceCollection : ItemsSource;
+            var type = source?.GetType().GetInterfaces()
+                .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+                ?.GetGenericArguments()[0];
+            if (type == null || type == typeof(object))
+                type = base.Items.Count > 0 ? base.Items[0]?.GetType() : null;
+            if (type == _generatedType)
+                return;
+            _generatedType = type;
+            _generatedColumns = type == null ? [] : type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.GetMethod?.IsPublic == true && p.GetIndexParameters().Length == 0)
+                .DistinctBy(p => p.Name)
+                .Select(p => (GridViewColumn)GridViewDataColumn.Generate(p, this))
+                .ToList();
+            RebuildColumns();
+        }
+
         internal void RebuildColumns()
         {
             var view = (WpfGridView)View;
             view.Columns.Clear();
-            foreach (var column in Columns.Where(c => c.IsVisible))
+            foreach (var column in ShownColumns)
             {
                 var wpfColumn = new WpfGridViewColumn
                 {
@@ -199,7 +241,7 @@ namespace Telerik.Windows.Controls
             if (!CanUserSortColumns || e.OriginalSource is not GridViewColumnHeader { Column: { } wpfColumn })
                 return;
             var view = (WpfGridView)View;
-            var column = Columns.Where(c => c.IsVisible).ElementAtOrDefault(view.Columns.IndexOf(wpfColumn));
+            var column = ShownColumns.ElementAtOrDefault(view.Columns.IndexOf(wpfColumn));
             if (column is not GridViewDataColumn { IsSortable: true })
                 return;
 
@@ -343,6 +385,44 @@ namespace Telerik.Windows.Controls
 
         internal string MemberPath => SortMemberPath ?? DataMemberBinding?.Path?.Path;
 
+        /// <summary>The generated column of a property: an editor where the property can be set, else its text.</summary>
+        internal static GridViewDataColumn Generate(PropertyInfo property, RadGridView owner)
+        {
+            var column = new GridViewDataColumn
+            {
+                Header = property.Name,
+                DataMemberBinding = new Binding(property.Name),
+                IsReadOnly = owner.IsReadOnly || property.SetMethod?.IsPublic != true,
+                Owner = owner
+            };
+            var type = property.PropertyType;
+            var binding = new Binding(property.Name) { Mode = BindingMode.TwoWay };
+            FrameworkElementFactory editor;
+            if (column.IsReadOnly)
+                return column;
+            if (type == typeof(bool))
+            {
+                editor = new FrameworkElementFactory(typeof(CheckBox));
+                editor.SetBinding(ToggleButton.IsCheckedProperty, binding);
+            }
+            else if (type.IsEnum)
+            {
+                editor = new FrameworkElementFactory(typeof(ComboBox));
+                editor.SetValue(ItemsControl.ItemsSourceProperty, Enum.GetValues(type));
+                editor.SetBinding(Selector.SelectedItemProperty, binding);
+            }
+            else if (TypeDescriptor.GetConverter(type).CanConvertFrom(typeof(string)))
+            {
+                editor = new FrameworkElementFactory(typeof(TextBox));
+                editor.SetBinding(TextBox.TextProperty, binding);
+            }
+            else
+                return column;
+            column.CellTemplate = new DataTemplate { VisualTree = editor };
+            column.CellTemplate.Seal();
+            return column;
+        }
+
         private protected override DataTemplate CreateDefaultContentTemplate()
         {
             if (DataMemberBinding == null)
@@ -412,6 +492,23 @@ namespace Telerik.Windows.Controls.GridView
     public class GridViewRow : ListViewItem
     {
         public object Item => DataContext;
+
+        /// <summary>
+        /// Focus going to an editor in one of its cells selects the row alone (with Ctrl or Shift: too), as a
+        /// click on the row does; the editor takes the click itself.
+        /// </summary>
+        public GridViewRow()
+        {
+            AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((_, e) =>
+            {
+                if (e.NewFocus == this || IsSelected)
+                    return;
+                if (ItemsControl.ItemsControlFromItemContainer(this) is ListBox { SelectionMode: not SelectionMode.Single } list
+                    && Keyboard.Modifiers == ModifierKeys.None)
+                    list.UnselectAll();
+                IsSelected = true;
+            }), true);
+        }
     }
 
     public class GridViewCellBase : ContentControl { }
