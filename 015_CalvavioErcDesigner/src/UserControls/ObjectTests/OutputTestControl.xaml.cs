@@ -41,9 +41,9 @@ public partial class OutputTestControl
         }
         // Returns an already-completed task when the DataContext is not an OutputModel. The static
         // lambda captures nothing and resolves ConnectionService.Instance's HubConnector on each
-        // call.
+        // call; with no hub (not connected) it sends nothing, as OutputModel.SendTestCommandAsync.
         return SetStateAsync(output, active, static (id, command) =>
-            ConnectionService.Instance.HubConnector.InvokeCommand(id, command));
+            ConnectionService.Instance.HubConnector?.InvokeCommand(id, command) ?? Task.CompletedTask);
     }
 
     internal static async Task SetStateAsync(
