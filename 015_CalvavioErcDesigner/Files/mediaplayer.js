@@ -2,8 +2,12 @@
 // device (the id in its address, /ExternalServiceWeb/<deviceId>/mediaplayer.html) and answers the
 // core's requests: Configure (answered Configured), HeartBeatChallenge (HeartBeatReply), Reset,
 // and ExecuteCommand for its players: videos, sounds, images and texts, and the hints of its hint
-// viewer. The commands come under the Designer's names (PlayMedia, ...) and the scripts' (Media, ...). Each player (the command's ControlName) is one full-screen layer; the media files come
-// from the core (Media/<file>).
+// viewer. The commands come under the names each sender uses, as the Audio Box takes them: the
+// Designer's effects (PlayMedia, VideoPause, VideoStart without a file to go on, StopMedia,
+// FadeVolume) and test panel (StartMedia, StopMedia), the scripts' (Media, Stop, Volume, Image,
+// Text, Hide), the Game Host's hints (ShowHint, Hide) and earlier effects (VideoStop, AudioFade).
+// Each player (the command's ControlName) is one full-screen layer, brought to the top when it
+// shows something; the media files come from the core (Media/<file>).
 const deviceId = decodeURIComponent(location.pathname.split('/')[2]);
 const statusLine = document.getElementById('status');
 const layers = {};
@@ -38,39 +42,73 @@ function respond(responseType) {
 
 function execute(command) {
   const attributes = command.attributes || {};
+  const name = command.controlName;
+  const player = layers[name];
   switch (command.commandType) {
+    case 'VideoStart':
+      if (!attributes.MediaFile) {
+        if (player && player.play) player.play().catch(error => console.error('Resuming ' + name + ' failed: ' + error));
+        break;
+      }
+    // falls through: a VideoStart with a file plays it
     case 'PlayMedia':
     case 'Media':
+    case 'StartMedia':
       // The Designer's position is a time span (milliseconds), a script's a number of seconds.
-      play(layer(command.controlName, command.channelSubType === 'AudioPlayer' ? 'audio' : 'video'), attributes.MediaFile, attributes,
+      play(layer(name, command.channelSubType === 'AudioPlayer' ? 'audio' : 'video'), attributes.MediaFile, attributes,
         command.commandType === 'Media' ? 1 : 1000);
+      break;
+    case 'VideoPause':
+      if (player && player.pause) player.pause();
       break;
     case 'FadeVolume':
     case 'Volume':
-      if (layers[command.controlName] && attributes.Volume) layers[command.controlName].volume = parseFloat(attributes.Volume);
+    case 'AudioFade':
+      // An AudioFade without a volume fades out.
+      if (player && (attributes.Volume || command.commandType === 'AudioFade')) fade(player, parseFloat(attributes.Volume || '0'), attributes.Duration);
       break;
     case 'ShowImage':
     case 'Image':
-      layer(command.controlName, 'img').src = mediaUrl(attributes.MediaFile);
+      layer(name, 'img').src = mediaUrl(attributes.MediaFile);
       break;
     case 'ShowText':
     case 'Text':
-      layer(command.controlName, 'div').textContent = attributes.Text || '';
+      layer(name, 'div').textContent = attributes.Text || '';
       break;
     case 'ShowHint':
-      showHint(layer(command.controlName, 'div'), attributes);
+      showHint(layer(name, 'div'), attributes);
       break;
     case 'StopMedia':
     case 'Stop':
+    case 'VideoStop':
     case 'StopShow':
     case 'Hide':
     case 'ClearText':
-      remove(command.controlName);
+      // A stop with a volume fades to it over its duration first.
+      if (player && attributes.Volume) fade(player, parseFloat(attributes.Volume), attributes.Duration, () => { if (layers[name] === player) remove(name); });
+      else remove(name);
       break;
   }
 }
 
-// The player's layer, made anew when it shows another kind of content.
+// Goes from the element's volume to the given one over the duration (milliseconds), then calls done.
+function fade(element, volume, duration, done) {
+  clearInterval(element.fading);
+  const from = element.volume, start = performance.now(), milliseconds = parseFloat(duration) || 0;
+  const step = () => {
+    const part = milliseconds > 0 ? Math.min(1, (performance.now() - start) / milliseconds) : 1;
+    element.volume = Math.min(1, Math.max(0, from + (volume - from) * part));
+    if (part === 1) {
+      clearInterval(element.fading);
+      if (done) done();
+    }
+  };
+  element.fading = setInterval(step, 50);
+  step();
+}
+
+// The player's layer, made anew when it shows another kind of content, and put above the others.
+let shown = 0;
 function layer(name, tag) {
   let element = layers[name];
   if (!element || element.tagName.toLowerCase() !== tag) {
@@ -79,6 +117,7 @@ function layer(name, tag) {
     element.className = tag === 'div' ? 'layer text' : 'layer';
     document.body.appendChild(element);
   }
+  element.style.zIndex = ++shown;
   return element;
 }
 
@@ -101,6 +140,7 @@ function mediaUrl(file) {
 }
 
 function play(element, file, attributes, positionUnitsPerSecond) {
+  clearInterval(element.fading);
   element.src = mediaUrl(file);
   element.loop = /^true$/i.test(attributes.Loop || '');
   if (attributes.Volume) element.volume = parseFloat(attributes.Volume);

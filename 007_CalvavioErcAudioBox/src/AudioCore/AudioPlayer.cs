@@ -88,6 +88,18 @@ public sealed class AudioPlayer(string name, IReadOnlyList<AudioOutputRouting> o
         lock (_gate) StopPlaying();
     }
 
+    /// <summary>Fades to the given volume, then stops the clip of this moment (one started meanwhile plays on).</summary>
+    public void Stop(double volume, TimeSpan fade)
+    {
+        Track[] fading;
+        lock (_gate)
+        {
+            SetVolume(volume, fade);
+            fading = [.. _playing];
+        }
+        _ = Task.Delay(fade).ContinueWith(_ => { lock (_gate) if (fading.Length > 0 && fading.All(_playing.Contains)) StopPlaying(); }, TaskScheduler.Default);
+    }
+
     private float Level
     {
         get

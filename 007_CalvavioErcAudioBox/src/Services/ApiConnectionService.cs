@@ -170,8 +170,8 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
         var fade = attributes.TryGetValue("Duration", out var duration) && duration.TryToObject(DataType.TimeSpan, out var time) ? (TimeSpan)time! : TimeSpan.Zero;
         switch (command.CommandType)
         {
-            // The Designer's test panel sends StartMedia; its effects start the player with VideoStart, with no file to go on from a pause.
-            case "Media" or "MediaPlay" or "ExternalObjectAudioPlay" or "StartMedia" or "VideoStart" when attributes.ContainsKey("MediaFile"):
+            // The Designer's effects send PlayMedia, its test panel StartMedia, the scripts Media; VideoStart with no file goes on from a pause.
+            case "Media" or "PlayMedia" or "MediaPlay" or "ExternalObjectAudioPlay" or "StartMedia" or "VideoStart" when attributes.ContainsKey("MediaFile"):
                 player.Play(await GetMediaFileAsync(attributes["MediaFile"]), volume);
                 break;
             case "VideoStart":
@@ -183,11 +183,18 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
             case "ShowHint" when !string.IsNullOrEmpty(attributes.GetValueOrDefault("HintAudioFile")):
                 player.Play(await GetMediaFileAsync(attributes["HintAudioFile"]), volume);
                 break;
+            // A text, image or video hint has nothing to play here.
+            case "ShowHint":
+                break;
+            // The Designer's StopMedia and script stopMedia with a Volume fade to it over their Duration, then stop.
+            case "Stop" or "MediaStop" or "AudioPlayerStop" or "ExternalObjectAudioStop" or "Hide" or "StopMedia" or "VideoStop" when volume is not null:
+                player.Stop(volume.Value, fade);
+                break;
             case "Stop" or "MediaStop" or "AudioPlayerStop" or "ExternalObjectAudioStop" or "Hide" or "StopMedia" or "VideoStop":
                 player.Stop();
                 break;
-            // Script fadeVolume sends Volume with its Duration.
-            case "AudioPlayerVolume" or "Volume" when volume is not null:
+            // The Designer's FadeVolume and script fadeVolume (Volume) send the Volume with its Duration.
+            case "AudioPlayerVolume" or "Volume" or "FadeVolume" when volume is not null:
                 player.SetVolume(volume.Value, fade);
                 break;
             // The Designer's effect fades the player out (to a Volume, where one is given).

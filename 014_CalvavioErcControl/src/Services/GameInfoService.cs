@@ -1,7 +1,8 @@
 /*
  * Mirrors the current game's state into System data points. Once Start subscribes to the
- * GameController id, SetGameInfo commands replace the stored game info and rewrite the points,
- * while ClearGameInfo drops it. Both raise GameStatusChanged only when the game state changes. A
+ * GameController id, SetGameInfo commands (the game controller's PushGameStatus) replace the stored
+ * game info and rewrite the points, while ClearGameInfo (the game controller's GameStop when the
+ * logics stop) drops it. Both raise GameStatusChanged only when the game state changes. A
  * clock snapshot from the previous update decides the third argument passed with the time-based
  * points, which is true when the clock jumped rather than just ticked.
  */
@@ -60,7 +61,7 @@ public class GameInfoService : ICommandSubscriber
     public void HandleCommand(DispatchableCommand command)
     {
         var changed = false;
-        if (command.CommandType == CommandType.SetGameInfo)
+        if (command.CommandType is CommandType.SetGameInfo or CommandType.PushGameStatus)
         {
             lock (_lock)
             {
@@ -74,7 +75,7 @@ public class GameInfoService : ICommandSubscriber
                 }
             }
         }
-        else if (command.CommandType == CommandType.ClearGameInfo)
+        else if (command.CommandType is CommandType.ClearGameInfo or CommandType.GameStop)
         {
             lock (_lock)
             {

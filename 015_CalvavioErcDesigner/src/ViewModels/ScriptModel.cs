@@ -270,6 +270,7 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.LoopMediaAttribute.ToString().ToLower());
                     break;
                 case FadeVolume:
+                case StopMedia:
                 case MediaPause:
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
@@ -370,6 +371,7 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add("loop");
                     break;
                 case FadeVolume:
+                case StopMedia:
                 case MediaPause:
                     parameters.Add("volume");
                     parameters.Add("durationSecs");

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Calvavio.ErcAudioBox.AudioCore;
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
@@ -22,13 +23,29 @@ public class AudioBoxRoomCommandsTests
     {
         await using var room = new Room();
         await room.StartAsync();
-        await InvokeAsync(room, "MusicPlayer", CommandType.MediaPlay, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"));
+        // As CommandModel writes PlayMedia (no volume change chosen).
+        await InvokeAsync(room, "MusicPlayer", CommandType.PlayMedia, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"),
+            DtoTypedAttribute.FromValue("Position", TimeSpan.Zero), DtoTypedAttribute.FromValue("Loop", false));
         await WaitForLineAsync(room, "Play\tCard1\t0\ttone.wav\t1", "the music playing");
 
         await InvokeAsync(room, "MusicPlayer", CommandType.VideoPause);
         await WaitForLineAsync(room, "Stop\tCard1\t0\ttone.wav\t1", "the music paused");
         await InvokeAsync(room, "MusicPlayer", CommandType.VideoStart);
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Count(l => l == "Play\tCard1\t0\ttone.wav\t1") == 2), "the music going on");
+    }
+
+    [Fact]
+    public async Task AStopWithAVolumeFadesToItBeforeItStops()
+    {
+        await using var room = new Room();
+        await room.StartAsync();
+        await InvokeAsync(room, "MusicPlayer", CommandType.Media, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"));
+        await WaitForLineAsync(room, "Play\tCard1\t0\ttone.wav\t1", "the music playing");
+
+        await InvokeAsync(room, "MusicPlayer", CommandType.StopMedia, DtoTypedAttribute.FromValue("Volume", 0.25), DtoTypedAttribute.FromValue("Duration", TimeSpan.FromMilliseconds(600)));
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Any(l => l.StartsWith("Stop\t"))), "the music stopped");
+        // At the stop the card had its last block (100 ms) at the end of the fade.
+        Assert.InRange(double.Parse(room.Lines().First(l => l.StartsWith("Stop\t")).Split('\t')[4], CultureInfo.InvariantCulture), 0.25, 0.5);
     }
 
     [Fact]

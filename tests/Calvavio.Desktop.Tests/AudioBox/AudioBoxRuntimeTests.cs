@@ -31,6 +31,10 @@ public class AudioBoxRuntimeTests
         await CoreServerHost.WaitUntilAsync(async () => (await core.Api.GetDiscoveredDevicesAsync()).Any(b => b.BoxId == "AB01" && b.DeviceType == nameof(DeviceType.CalvavioAudioBox)), "the box discovered");
         await core.Api.IdentifyDeviceAsync("AB01");
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.IsIdentifying), "the identify shown");
+        // The core ends the identify of the boxes whose status says they identify.
+        await CoreServerHost.WaitUntilAsync(async () => (await core.Api.GetDiscoveredDevicesAsync()).Any(b => b.BoxId == "AB01" && b.IsIndicating), "the identify in the box's status");
+        await core.Api.StopIdentifyDeviceAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(!status.Snapshot.IsIdentifying), "the identify ended");
         await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
         {
             Devices = [new CfgDevice { Id = "Audio1", Type = DeviceType.CalvavioAudioBox, HardwareId = "AB01" }]

@@ -83,6 +83,38 @@ public class ErcCoreTests
     }
 
     [Fact]
+    public async Task AViewerShowsTheTextInTheLanguageOfTheRunningLogics()
+    {
+        await using var core = await CoreServerHost.StartAsync();
+        await using var player = await core.ConnectAsync();
+        await player.Invoke(ErcCoreHubFunctionNames.RegisterExternalService, "Player1");
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice { Id = "Player1", Type = DeviceType.WebPlayer,
+                Channels = [new CfgDeviceChannel { Id = 1, Address = 1, ExternalObjectName = "Sign", ResourceType = ResourceType.SmartObject }] }],
+            ExternalObjects = [new CfgExternalObject { Id = "Sign", DeviceId = "Player1", ChannelId = 1, ObjectType = SmartObjectType.TextViewer }]
+        }));
+        await core.Api.StartModulesAsync();
+        await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration { Languages = ["English", "Deutsch"] }));
+        await core.Api.StartLogicsAsync();
+        await player.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "GameController", nameof(ActionType.SetLanguage), new[] { DtoTypedAttribute.FromValue("Language", "Deutsch") });
+        // The game controller's game info reaches the core's system variables.
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(player.DataPoints.Any(d => d.ObjectId == "System.Language" && d.Value == "Deutsch")), "the language in the system variables");
+
+        async Task<string> ShowTextAsync()
+        {
+            player.Requests.Clear();
+            await player.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Sign", nameof(CommandType.ShowText), new[] { DtoTypedAttribute.FromValue("Text", "[English]Welcome;[Deutsch]Willkommen") });
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(player.Requests.Any(r => r.Command != null)), "the text at the player");
+            return player.Requests.First(r => r.Command != null).Command.Attributes["Text"];
+        }
+        Assert.Equal("Willkommen", await ShowTextAsync());
+        // Once the logics stop, no game gives a language.
+        await core.Api.StopLogicsAsync();
+        Assert.Equal("Welcome", await ShowTextAsync());
+    }
+
+    [Fact]
     public async Task AReleasedConfigurationStartsAgainFromDisk()
     {
         using var box = new ErcBoxStandIn("IO01", (byte)DeviceType.CustomIoBox);
