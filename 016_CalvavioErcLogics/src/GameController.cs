@@ -27,7 +27,7 @@ namespace Calvavio.ErcLogics
     /// GameController and VisualTaskManager channels at priority One, and every handler ignores
     /// input while it is not started.
     /// </summary>
-    public class GameController : IActionSubscriber
+    public class GameController : IActionSubscriber, ICommandSubscriber
     {
         /// <summary>
         /// Backing field for GameState. GameIsRunning treats both GameRunning and GameFailed as
@@ -168,6 +168,7 @@ namespace Calvavio.ErcLogics
             ActionDispatcher.Instance.Subscribe("System", this);
             ActionDispatcher.Instance.Subscribe("GameController", this);
             ActionDispatcher.Instance.Subscribe("VisualTaskManager", this);
+            CommandDispatcher.Instance.Subscribe("GameHostAlert", this);
 
             BeginUpdate();
             try
@@ -230,11 +231,24 @@ namespace Calvavio.ErcLogics
             ActionDispatcher.Instance.Unsubscribe("System", this);
             ActionDispatcher.Instance.Unsubscribe("GameController", this);
             ActionDispatcher.Instance.Unsubscribe("VisualTaskManager", this);
-            ActionDispatcher.Instance.Unsubscribe("GameHostAlert", this);
+            CommandDispatcher.Instance.Unsubscribe("GameHostAlert", this);
             GameState = GameState.Stopped;
 
             CommandDispatcher.Instance.DispatchCommand(
                 new DispatchableCommand("GameController", CommandType.GameStop));
+        }
+
+        /// <summary>
+        /// The Game Host's "Close operator panel" (and the older name of that command) clears the
+        /// alert it shows.
+        /// </summary>
+        public void HandleCommand(DispatchableCommand command)
+        {
+            if (command.CommandType is not (CommandType.CloseGameHostOperatorPanel or CommandType.AlertPanelClose))
+                return;
+            ErcControl.DataPointManager.Instance.SetDataPointValue(BuiltInObjectIds.GameHostAlert, false);
+            ErcControl.DataPointManager.Instance.SetDataPointValue(BuiltInObjectIds.GameHostAlertText, "");
+            ErcControl.DataPointManager.Instance.SetDataPointValue(BuiltInObjectIds.GameHostAlertLevel, SeverityLevel.None);
         }
 
         /// <summary>

@@ -59,13 +59,14 @@ public class CfgQuickControlCommand
 
     /// <summary>
     /// The is pattern binds tighter than &amp;&amp;, so this is true only for GameHost commands
-    /// whose control is one of the three microphone controls. XmlSerializer skips it because it has
-    /// only a getter, and JSON skips it through JsonIgnore.
+    /// whose control is one of the three microphone holds the Designer offers (push-to-talk, start
+    /// to the selected destination, hold of the selected routing). XmlSerializer skips it because it
+    /// has only a getter, and JSON skips it through JsonIgnore.
     /// </summary>
     [JsonIgnore]
     public bool IsMicrophoneHold =>
         CommandType == QuickControlCommandType.GameHost &&
-        GameHostControl is GameHostControl.StartMicrophoneToSelectedPaInterface
-            or GameHostControl.StopMicrophoneToSelectedPaInterface
+        GameHostControl is GameHostControl.Microphone
+            or GameHostControl.StartMicrophoneToSelectedPaInterface
             or GameHostControl.HoldSelectedMicrophoneRouting;
 }

@@ -11,13 +11,16 @@ namespace Calvavio.ErcDesigner.EditorDialogs
     {
         /// <summary>
         /// The Designer's licence model, or the one handed over by a client with its own core
-        /// connection (the Game Host).
+        /// connection (the Game Host), with that connection (its core's REST client, null while
+        /// it is not connected).
         /// </summary>
         public Calvavio.ErcBasicsUi.Models.LicenseModel License => _license ?? LicenseService.Instance.LicenseModel;
         private readonly Calvavio.ErcBasicsUi.Models.LicenseModel? _license;
+        private readonly Calvavio.ErcCoreWebClient.ErcCoreApi? _core;
         public CloudConnectionState Cloud => CloudConnectionState.Instance;
         public LicenseClientContext Connection => LicenseClientContext.Instance.ConnectionModel;
-        public string ServerName => Connection.SelectedServer?.ComputerName ?? "Calvavio Server";
+        private bool Connected => _license == null ? Connection.Connected : _core != null;
+        public string ServerName => (_license == null ? Connection.SelectedServer?.ComputerName : _core == null ? null : new Uri(_core.BaseUrl).Host) ?? "Calvavio Server";
 
         public bool CanRenewLegacy => Connection.Connected && License.StatusAvailable && License.CertificateKind == "legacy";
 
@@ -43,7 +46,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs
             License.LongMessage;
 
         public string CloudGuidance =>
-            Connection.Connected ? (Cloud.IsConnected ?
+            Connected ? (Cloud.IsConnected ?
             "Restore an existing subscription, purchase a license or assign an available license to this server. Start here for normal license changes." :
             (Cloud.CanSignIn ? "This server is not linked to Cloud. Link it to your account first, then assign a license. You can also manage your account in the Cloud portal." : "Cloud status is unavailable. Check the server connection and Cloud settings, or contact Calvavio for help.")) :
             "Connect to your Calvavio Server to check its license and Cloud link.";
@@ -55,9 +58,10 @@ namespace Calvavio.ErcDesigner.EditorDialogs
         private bool _busy;
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        public LicenseInfoDialog(Calvavio.ErcBasicsUi.Models.LicenseModel? license = null)
+        public LicenseInfoDialog(Calvavio.ErcBasicsUi.Models.LicenseModel? license = null, Calvavio.ErcCoreWebClient.ErcCoreApi? core = null)
         {
             _license = license;
+            _core = core;
             InitializeComponent();
             MaxHeight = Math.Max(360, SystemParameters.WorkArea.Height - 80);
             DataContext = this;
@@ -74,7 +78,12 @@ namespace Calvavio.ErcDesigner.EditorDialogs
                 PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(property));
         }
 
-        private async Task RefreshAsync() { await Cloud.RefreshAsync(); await LicenseService.Instance.UpdateLicenseInfoAsync(); }
+        private async Task RefreshAsync()
+        {
+            // A handed-over licence is read again from its own core.
+            if (_license != null) { if (_core != null) License.UpdateFromDto(await _core.GetLicenseInfoAsync()); return; }
+            await Cloud.RefreshAsync(); await LicenseService.Instance.UpdateLicenseInfoAsync();
+        }
 
         private async Task RunAsync(string progress, Func<Task> action)
         {

@@ -407,9 +407,9 @@ namespace Calvavio.ErcGameHost
 
         private async void BtnOperatorPanelClose_Click(object sender, RoutedEventArgs e)
         {
-            // Sends CloseGameHostOperatorPanel over the hub connector. Nothing changes locally
-            // here.
-            await CoreConnection.ConnectionService.Instance.ConnectionHubConnector.InvokeCommand("GameHostAlert", CommandType.CloseGameHostOperatorPanel, null);
+            // Sends CloseGameHostOperatorPanel over the hub connector (nothing without a
+            // connection). Nothing changes locally here.
+            await (CoreConnection.ConnectionService.Instance.ConnectionHubConnector?.InvokeCommand("GameHostAlert", CommandType.CloseGameHostOperatorPanel, null) ?? Task.CompletedTask);
         }
 
         private void MenuButton_Click(object sender, RoutedEventArgs e)
@@ -451,13 +451,13 @@ namespace Calvavio.ErcGameHost
         }
 
         /// <summary>
-        /// The dialog shows the licence of the core this Game Host is connected to, read again as
-        /// it opens.
+        /// The dialog shows the licence of the core this Game Host is connected to, and that core's
+        /// name, read again as it opens.
         /// </summary>
         private async void LicenseInfoButton_Click(object sender, RoutedEventArgs e)
         {
             await CoreConnection.ConnectionService.Instance.UpdateLicenseInfoAsync();
-            new ErcDesigner.EditorDialogs.LicenseInfoDialog(CoreConnection.ConnectionService.Instance.LicenseModel) { Owner = this }.ShowDialog();
+            new ErcDesigner.EditorDialogs.LicenseInfoDialog(CoreConnection.ConnectionService.Instance.LicenseModel, CoreConnection.ConnectionService.Instance.ErcCoreApi) { Owner = this }.ShowDialog();
         }
 
         /// <summary>

@@ -4,7 +4,9 @@ using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcGameHost;
+using Calvavio.ErcControl;
 using Calvavio.ErcGameHost.CoreConnection;
+using Calvavio.ErcGameHost.Models;
 using Calvavio.ErcGameHost.Services;
 using Calvavio.ErcPrimitives.Types;
 using Calvavio.Tests.CoreServer;
@@ -32,7 +34,7 @@ public class GameHostTests
             ResourceConfiguration = CoreServerHost.Xml(new ResourceConfiguration
             {
                 RoomName = "Game room",
-                Devices = [new CfgDevice { Id = "Audio1", Type = DeviceType.WebPlayer,
+                Devices = [new CfgDevice { Id = "Audio1", Type = DeviceType.WebPlayer, Nodes = [new CfgDeviceNode { Name = "Amp" }],
                     Channels = [new CfgDeviceChannel { Id = 1, Address = 1, ExternalObjectName = "Microphone", ResourceType = ResourceType.SmartObject }] }],
                 ExternalObjects = [new CfgExternalObject { Id = "Mic", DeviceId = "Audio1", ChannelId = 1, ObjectType = SmartObjectType.AudioInput }]
             }),
@@ -44,7 +46,8 @@ public class GameHostTests
                 // The run begins at RoomStart; GameStart, after it, starts the escape clock.
                 LogicComponents = [new CfgLogicComponent { Id = "RoomStart", PresentationType = PresentationType.System },
                     new CfgLogicComponent { Id = "GameStart", PresentationType = PresentationType.System, Dependencies = [new CfgDependency { ReferenceId = "RoomStart" }] },
-                    new CfgLogicComponent { Id = "HallLight", PresentationType = PresentationType.Light }],
+                    new CfgLogicComponent { Id = "HallLight", PresentationType = PresentationType.Light },
+                    new CfgLogicComponent { Id = "Search", PresentationType = PresentationType.System, SolvedDelay = TimeSpan.FromMinutes(1), Dependencies = [new CfgDependency { ReferenceId = "GameStart" }] }],
                 QuickControls = [new CfgQuickControl { Id = "Q1", Name = "Hall light on",
                     Trigger = new() { TriggerType = QuickControlTriggerType.KeyboardShortcut, Key = "F5", Modifiers = QuickControlKeyModifiers.Control },
                     Command = new() { TargetId = "HallLight", Function = QuickControlFunction.On } }],
@@ -65,6 +68,16 @@ public class GameHostTests
         Assert.Equal(TimeSpan.FromSeconds(3), room.HintDuration);
         Assert.Equal("H1", Assert.Single(room.Model.AllHints).Id);
         Assert.Equal("Game room", room.Model.RoomName);
+        // The device strip: the device with its node (not yet connected).
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Model.DeviceList.Any(d => d.Id == "Audio1" && d.NodeList.Any(n => n.Name == "Amp" && n.ConnectionState == DeviceConnectionState.Disconnected))), "the device's node");
+        // A task tile (made here, as the tiles' WPF views can't load) for a task active for a minute after GameStart.
+        var tile = new TaskModel(PresentationType.System) { Id = "Search" };
+        room.Model.InteractiveTaskList.Add(tile);
+
+        // "Close operator panel" (MainWindow) clears the alert (which nothing in the code raises) in the core.
+        DataPointManager.Instance.SetDataPointValue(BuiltInObjectIds.GameHostAlertText, "Door jammed");
+        await ConnectionService.Instance.ConnectionHubConnector!.InvokeCommand("GameHostAlert", CommandType.CloseGameHostOperatorPanel, null);
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(DataPointManager.Instance.GetDataPoint(BuiltInObjectIds.GameHostAlertText)?.Value is ""), "the cleared alert");
 
         // Ctrl+F5 of the configuration: the key handler forwards a task quick control over the hub
         // (QuickControlShortcutService.TryHandle; its WPF key table can't load here), and the core's logics run it.
@@ -75,6 +88,7 @@ public class GameHostTests
 
         await GameService.Instance.StartGameAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(GameService.Instance.GameIsRunning), "the running game in GameInfoModel");
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(tile.TaskState == TaskState.Active && tile.CurrentDuration >= TimeSpan.FromSeconds(2)), "the task's time since its activation");
 
         await GameService.AddTimeAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.GameInfo.GameCorrectionTime == TimeSpan.FromMinutes(1)), "the added minute");

@@ -26,6 +26,8 @@ public class DeviceModel : INotifyPropertyChanged
 
     public DeviceNodeModel[] NodeList => _nodeList;
 
+    internal void AddNode(DeviceNodeModel node) => _nodeList = [.. _nodeList, node];
+
     public event PropertyChangedEventHandler PropertyChanged;
 
     private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")

@@ -1,8 +1,10 @@
 /*
  * Runs a quick control whose command is a Game Host control (CfgQuickControlCommand.GameHostControl)
- * on this Game Host: game, language, hint and task commands through the services, hint and
- * microphone list commands and the open dialog through the main window (ExecuteInWindowAsync, so
- * the other commands run without WPF).
+ * on this Game Host: game, language, hint, task and microphone routing commands through the
+ * services, hint and microphone list commands and the open dialog through the main window
+ * (ExecuteInWindowAsync, so the other commands run without WPF). The microphone holds run from the
+ * keys (QuickControlShortcutService); recording, prompt, boss hint, music fade, party microphone
+ * and mobile link controls have no implementation here and do nothing.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -64,7 +66,12 @@ internal class GameHostControlService
                     await VisualTasksService.Instance.ExecuteFunctionAsync(selectedTask, selectedTask.FunctionAvailability);
                 break;
             case GameHostControl.CancelMicrophone:
+            case GameHostControl.MicrophoneClearDestination:
+            case GameHostControl.StopMicrophoneToSelectedPaInterface:
                 await MicrophoneService.Instance.SendAsync(null, false);
+                break;
+            case GameHostControl.MicrophoneRouteToDestination:
+                await MicrophoneService.Instance.SendAsync(quickControl.Command.MicrophoneDestinationId, true);
                 break;
             default:
                 await ExecuteInWindowAsync(quickControl.Command.GameHostControl);

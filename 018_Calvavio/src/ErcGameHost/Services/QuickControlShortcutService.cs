@@ -135,9 +135,10 @@ namespace Calvavio.ErcGameHost.Services
                     var destination = control == GameHostControl.HoldSelectedMicrophoneRouting
                         ? (Application.Current?.MainWindow as MainWindow)?.SelectedRoutingForHold
                         : quickControl.Command.MicrophoneDestinationId;
-                    // Room-on needs no destination and sends null. The other hold controls do
-                    // nothing without one.
-                    if (control != GameHostControl.StartMicrophoneToSelectedPaInterface && string.IsNullOrEmpty(destination))
+                    // Push-to-talk and the start to the selected destination without a
+                    // destination send null (the core follows the room). The selected-routing hold
+                    // does nothing without one.
+                    if (control == GameHostControl.HoldSelectedMicrophoneRouting && string.IsNullOrEmpty(destination))
                     {
                         return true;
                     }
@@ -147,7 +148,7 @@ namespace Calvavio.ErcGameHost.Services
                     // repeats send no extra "on" and the new id is dropped.
                     if (_microphonePresses.TryAdd(key, pressId))
                     {
-                        MicrophoneService.Instance.SendAsync(control == GameHostControl.StartMicrophoneToSelectedPaInterface ? null : destination, true, pressId);
+                        MicrophoneService.Instance.SendAsync(string.IsNullOrEmpty(destination) ? null : destination, true, pressId);
                     }
 
                     return true;
