@@ -24,8 +24,8 @@ namespace Calvavio.ErcLogics
 {
     /// <summary>
     /// Created lazily as a single instance. Between Start and Stop it is subscribed to the System,
-    /// GameController and VisualTaskManager channels at priority One, and every handler ignores
-    /// input while it is not started.
+    /// GameController and VisualTaskManager channels at priority One (and to the GameHostAlert
+    /// commands), and every handler ignores input while it is not started.
     /// </summary>
     public class GameController : IActionSubscriber, ICommandSubscriber
     {
