@@ -48,10 +48,13 @@ namespace Calvavio.ErcDesigner.Helpers
                 // Effects saved under the earlier names still load (the players take them); they are not offered.
                 new CommandInfoModel() { CommandType = CommandType.VideoStop, CommandCategory = CommandCategoryType.Media },
                 new CommandInfoModel() { CommandType = CommandType.AudioFade, CommandCategory = CommandCategoryType.DuckingLevel },
-                new CommandInfoModel() { CommandType = CommandType.DisplayPattern, CommandCategory = CommandCategoryType.Image, ResourceTypes = [ ResourceType.SmartObject ],
+                // The viewers' effects are the commands CommandModel writes the image file and the text for.
+                new CommandInfoModel() { CommandType = CommandType.ShowImage, CommandCategory = CommandCategoryType.Image, ResourceTypes = [ ResourceType.SmartObject ],
                     ExternalObjectTypes = new SmartObjectType[]{ SmartObjectType.ImageViewer } },
-                new CommandInfoModel() { CommandType = CommandType.DisplayMsg, CommandCategory = CommandCategoryType.Text, ResourceTypes = [ ResourceType.SmartObject ],
+                new CommandInfoModel() { CommandType = CommandType.ShowText, CommandCategory = CommandCategoryType.Text, ResourceTypes = [ ResourceType.SmartObject ],
                     ExternalObjectTypes = new SmartObjectType[]{ SmartObjectType.TextViewer } },
+                new CommandInfoModel() { CommandType = CommandType.DisplayPattern, CommandCategory = CommandCategoryType.Image },
+                new CommandInfoModel() { CommandType = CommandType.DisplayMsg, CommandCategory = CommandCategoryType.Text },
                 new CommandInfoModel() { CommandType = CommandType.DisplayNext, CommandCategory = CommandCategoryType.ParameterLess, ResourceTypes = [ ResourceType.SmartObject ],
                     ExternalObjectTypes = new SmartObjectType[]{ SmartObjectType.ImageViewer, SmartObjectType.TextViewer } },
                 new CommandInfoModel() { CommandType = CommandType.DisplayPrev, CommandCategory = CommandCategoryType.ParameterLess, ResourceTypes = [ ResourceType.SmartObject ],

@@ -283,9 +283,11 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     break;
                 case AudioPlayerTextToSpeech:
+                case ShowImage:
                     parameters.Add($"'{_command.MediaFileAttribute}'");
                     break;
                 case DisplayMsg:
+                case ShowText:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     break;
                 case CustomHandler:
@@ -384,9 +386,11 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add("volume");
                     break;
                 case AudioPlayerTextToSpeech:
+                case ShowImage:
                     parameters.Add("mediaFile");
                     break;
                 case DisplayMsg:
+                case ShowText:
                     parameters.Add("text");
                     break;
                 case CustomHandler:
