@@ -109,6 +109,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
                 item.GameHostCategory = QuickControlModel.GetCategory(gameHostControl);
                 item.GameHostControl = gameHostControl;
                 item.SpecificHintId = cfg.Command?.HintId;
+                item.MicrophoneDestinationId = cfg.Command?.MicrophoneDestinationId;
             }
             foreach (var condition in cfg.Trigger?.Conditions ?? [])
             {
@@ -153,6 +154,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
                     ? item.UnlockDurationSeconds : 0,
                 GameHostControl = item.CommandType == QuickControlCommandType.GameHost ? item.GameHostControl : GameHostControl.None,
                 HintId = item.CommandType == QuickControlCommandType.GameHost && item.GameHostControl == GameHostControl.ShowSpecificHint ? item.SpecificHintId : null,
+                MicrophoneDestinationId = item.SelectMicrophoneDestination ? item.MicrophoneDestinationId : null,
                 Attributes = item.CommandAttributes
             }
         })];
