@@ -239,12 +239,11 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// The Game Host's "Close operator panel" (and the older name of that command) clears the
-        /// alert it shows.
+        /// The Game Host's "Close operator panel" clears the alert it shows.
         /// </summary>
         public void HandleCommand(DispatchableCommand command)
         {
-            if (command.CommandType is not (CommandType.CloseGameHostOperatorPanel or CommandType.AlertPanelClose))
+            if (command.CommandType != CommandType.CloseGameHostOperatorPanel)
                 return;
             ErcControl.DataPointManager.Instance.SetDataPointValue(BuiltInObjectIds.GameHostAlert, false);
             ErcControl.DataPointManager.Instance.SetDataPointValue(BuiltInObjectIds.GameHostAlertText, "");
