@@ -88,16 +88,29 @@ public sealed class AudioPlayer(string name, IReadOnlyList<AudioOutputRouting> o
         lock (_gate) StopPlaying();
     }
 
-    /// <summary>Fades to the given volume, then stops the clip of this moment (one started meanwhile plays on).</summary>
+    /// <summary>
+    /// Fades to the given volume, then stops the clip of this moment (one started meanwhile plays on)
+    /// and gives the player back its volume of before the stop: the fade was the stopped clip's.
+    /// </summary>
     public void Stop(double volume, TimeSpan fade)
     {
         Track[] fading;
+        float before;
         lock (_gate)
         {
+            before = _volume;
             SetVolume(volume, fade);
             fading = [.. _playing];
         }
-        _ = Task.Delay(fade).ContinueWith(_ => { lock (_gate) if (fading.Length > 0 && fading.All(_playing.Contains)) StopPlaying(); }, TaskScheduler.Default);
+        _ = Task.Delay(fade).ContinueWith(_ =>
+        {
+            lock (_gate)
+                if (fading.Length > 0 && fading.All(_playing.Contains))
+                {
+                    StopPlaying();
+                    SetVolume(before);
+                }
+        }, TaskScheduler.Default);
     }
 
     private float Level

@@ -46,6 +46,11 @@ public class AudioBoxRoomCommandsTests
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Any(l => l.StartsWith("Stop\t"))), "the music stopped");
         // At the stop the card had its last block (100 ms) at the end of the fade.
         Assert.InRange(double.Parse(room.Lines().First(l => l.StartsWith("Stop\t")).Split('\t')[4], CultureInfo.InvariantCulture), 0.25, 0.5);
+
+        // The fade was the stopped sound's: the next one plays at the volume of before the stop.
+        await InvokeAsync(room, "MusicPlayer", CommandType.Media, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"));
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Count(l => l.StartsWith("Play\t")) == 2), "the music playing again");
+        Assert.Equal("Play\tCard1\t0\ttone.wav\t1", room.Lines().Last(l => l.StartsWith("Play\t")));
     }
 
     [Fact]
