@@ -8,7 +8,8 @@ using Calvavio.ExternalUdpInterface;
 namespace Calvavio.ErcDesigner.CoreConnection;
 
 /// <summary>
-/// Small UI-context facade exposing the connected Core identity and ErcCoreApi.
+/// Small UI-context facade exposing the connected Core identity and ErcCoreApi: the Designer's
+/// connection, or the one a client with its own (the Game Host) hands in with UseConnection.
 /// </summary>
 public sealed class LicenseClientContext : INotifyPropertyChanged
 {
@@ -42,13 +43,31 @@ public sealed class LicenseClientContext : INotifyPropertyChanged
             Notify();
     }
 
-    public ErcCoreApi? ErcCoreApi => ConnectionService.Instance.ErcCoreApi;
+    private bool _client;
+    private ErcCoreApi? _clientApi;
+    private HubConnector? _clientHub;
+    private DiscoveredServer? _clientServer;
 
-    public HubConnector? HubConnector => ConnectionService.Instance.HubConnector;
+    /// <summary>
+    /// A client with its own core connection (the Game Host) hands in its REST client and hub as it
+    /// connects, both null as it disconnects; from then on they are exposed instead of the
+    /// Designer's. Called on the client's UI thread.
+    /// </summary>
+    public void UseConnection(ErcCoreApi? api, HubConnector? hubConnector)
+    {
+        (_client, _clientApi, _clientHub) = (true, api, hubConnector);
+        _clientServer = api == null ? null : new DiscoveredServer { ComputerName = new Uri(api.BaseUrl).Host };
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedServer)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Connected)));
+    }
 
-    public DiscoveredServer? SelectedServer => ConnectionService.Instance.ConnectionModel.SelectedServer;
+    public ErcCoreApi? ErcCoreApi => _client ? _clientApi : ConnectionService.Instance.ErcCoreApi;
 
-    public bool Connected => ConnectionService.Instance.ConnectionModel.Connected;
+    public HubConnector? HubConnector => _client ? _clientHub : ConnectionService.Instance.HubConnector;
+
+    public DiscoveredServer? SelectedServer => _client ? _clientServer : ConnectionService.Instance.ConnectionModel.SelectedServer;
+
+    public bool Connected => _client ? _clientApi != null : ConnectionService.Instance.ConnectionModel.Connected;
 
     public string CloudPortalUrl =>
         RoomDirector.Instance.Configuration["CloudPortalUrl"]
@@ -66,6 +85,11 @@ public sealed class LicenseClientContext : INotifyPropertyChanged
 
     public bool TryGetConnectedCoreBaseUrl(out string? baseUrl)
     {
+        if (_client)
+        {
+            baseUrl = _clientApi?.BaseUrl;
+            return baseUrl != null;
+        }
         return ConnectionService.Instance.TryGetConnectedCoreBaseUrl(out baseUrl);
     }
 }

@@ -11,16 +11,13 @@ namespace Calvavio.ErcDesigner.EditorDialogs
     {
         /// <summary>
         /// The Designer's licence model, or the one handed over by a client with its own core
-        /// connection (the Game Host), with that connection (its core's REST client, null while
-        /// it is not connected).
+        /// connection (the Game Host), whose connection Connection then exposes.
         /// </summary>
         public Calvavio.ErcBasicsUi.Models.LicenseModel License => _license ?? LicenseService.Instance.LicenseModel;
         private readonly Calvavio.ErcBasicsUi.Models.LicenseModel? _license;
-        private readonly Calvavio.ErcCoreWebClient.ErcCoreApi? _core;
         public CloudConnectionState Cloud => CloudConnectionState.Instance;
         public LicenseClientContext Connection => LicenseClientContext.Instance.ConnectionModel;
-        private bool Connected => _license == null ? Connection.Connected : _core != null;
-        public string ServerName => (_license == null ? Connection.SelectedServer?.ComputerName : _core == null ? null : new Uri(_core.BaseUrl).Host) ?? "Calvavio Server";
+        public string ServerName => Connection.SelectedServer?.ComputerName ?? "Calvavio Server";
 
         public bool CanRenewLegacy => Connection.Connected && License.StatusAvailable && License.CertificateKind == "legacy";
 
@@ -46,7 +43,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs
             License.LongMessage;
 
         public string CloudGuidance =>
-            Connected ? (Cloud.IsConnected ?
+            Connection.Connected ? (Cloud.IsConnected ?
             "Restore an existing subscription, purchase a license or assign an available license to this server. Start here for normal license changes." :
             (Cloud.CanSignIn ? "This server is not linked to Cloud. Link it to your account first, then assign a license. You can also manage your account in the Cloud portal." : "Cloud status is unavailable. Check the server connection and Cloud settings, or contact Calvavio for help.")) :
             "Connect to your Calvavio Server to check its license and Cloud link.";
@@ -58,10 +55,9 @@ namespace Calvavio.ErcDesigner.EditorDialogs
         private bool _busy;
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        public LicenseInfoDialog(Calvavio.ErcBasicsUi.Models.LicenseModel? license = null, Calvavio.ErcCoreWebClient.ErcCoreApi? core = null)
+        public LicenseInfoDialog(Calvavio.ErcBasicsUi.Models.LicenseModel? license = null)
         {
             _license = license;
-            _core = core;
             InitializeComponent();
             MaxHeight = Math.Max(360, SystemParameters.WorkArea.Height - 80);
             DataContext = this;
@@ -80,9 +76,10 @@ namespace Calvavio.ErcDesigner.EditorDialogs
 
         private async Task RefreshAsync()
         {
+            await Cloud.RefreshAsync();
             // A handed-over licence is read again from its own core.
-            if (_license != null) { if (_core != null) License.UpdateFromDto(await _core.GetLicenseInfoAsync()); return; }
-            await Cloud.RefreshAsync(); await LicenseService.Instance.UpdateLicenseInfoAsync();
+            if (_license == null) await LicenseService.Instance.UpdateLicenseInfoAsync();
+            else if (Connection.ErcCoreApi is { } core) License.UpdateFromDto(await core.GetLicenseInfoAsync());
         }
 
         private async Task RunAsync(string progress, Func<Task> action)

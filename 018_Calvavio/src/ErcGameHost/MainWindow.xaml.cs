@@ -457,7 +457,7 @@ namespace Calvavio.ErcGameHost
         private async void LicenseInfoButton_Click(object sender, RoutedEventArgs e)
         {
             await CoreConnection.ConnectionService.Instance.UpdateLicenseInfoAsync();
-            new ErcDesigner.EditorDialogs.LicenseInfoDialog(CoreConnection.ConnectionService.Instance.LicenseModel, CoreConnection.ConnectionService.Instance.ErcCoreApi) { Owner = this }.ShowDialog();
+            new ErcDesigner.EditorDialogs.LicenseInfoDialog(CoreConnection.ConnectionService.Instance.LicenseModel) { Owner = this }.ShowDialog();
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcGameHost;
 using Calvavio.ErcControl;
+using Calvavio.ErcDesigner.Services.Cloud;
 using Calvavio.ErcGameHost.CoreConnection;
 using Calvavio.ErcGameHost.Models;
 using Calvavio.ErcGameHost.Services;
@@ -59,6 +60,12 @@ public class GameHostTests
         // Created before the core connects, as MainWindow does, so core messages are posted to this thread.
         var room = RoomManager.Instance;
         Assert.True(await ConnectionService.Instance.ConnectAsync(core.BaseUrl));
+        // The licence dialog's Cloud state asks the Game Host's core (CloudConnectionState's request; its WPF
+        // timer can't load here): connected, Cloud configured and not linked, so it reads "not linked" and offers Link.
+        Assert.True(ErcDesigner.CoreConnection.LicenseClientContext.Instance.Connected);
+        var cloud = await new CloudLoginService().GetStatusAsync();
+        Assert.True(cloud!.IsConfigured);
+        Assert.False(cloud.IsLinked || cloud.IsLoggedIn);
         // The configuration's keyboard shortcuts go to the window's key handler (MainWindow).
         LogicConfiguration? shortcuts = null;
         room.ShortcutsChanged += configuration => shortcuts = configuration;

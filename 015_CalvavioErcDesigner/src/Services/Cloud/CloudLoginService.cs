@@ -154,7 +154,7 @@ public sealed class CloudLoginService
     };
 
     private static bool TryGetCoreUrl(out string baseUrl) =>
-        ConnectionService.Instance.TryGetConnectedCoreBaseUrl(out baseUrl) && !string.IsNullOrWhiteSpace(baseUrl);
+        LicenseClientContext.Instance.TryGetConnectedCoreBaseUrl(out baseUrl) && !string.IsNullOrWhiteSpace(baseUrl);
 
     private static HttpClient CreateClient(string baseUrl) =>
         new() { BaseAddress = new Uri(baseUrl, UriKind.Absolute) };

@@ -72,6 +72,8 @@ internal class ConnectionService
             await connector.StartAsync();
             ErcCoreApi = api;
             ConnectionHubConnector = connector;
+            // The licence dialog and its Cloud parts (the Designer's) act on this core.
+            ErcDesigner.CoreConnection.LicenseClientContext.Instance.UseConnection(api, connector);
             await UpdateLicenseInfoAsync();
             return true;
         }
@@ -104,6 +106,7 @@ internal class ConnectionService
         var connector = ConnectionHubConnector;
         ConnectionHubConnector = null;
         ErcCoreApi = null;
+        ErcDesigner.CoreConnection.LicenseClientContext.Instance.UseConnection(null, null);
         if (connector != null)
             await connector.StopAsync();
     }
