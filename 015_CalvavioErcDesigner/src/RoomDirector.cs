@@ -870,7 +870,7 @@ namespace Calvavio.ErcDesigner
             {
                 _roomSettingsViewModel.UpdateEmergencyInputReferences(oldId, newId);
             }
-            else if (objectModel is ControlObjectModel)
+            else if (objectModel is ExternalObjectModel { ObjectType: SmartObjectType.AudioPlayer })
             {
                 _roomSettingsViewModel.UpdateAudioMuteExcludedPlayerReference(oldId, newId);
             }

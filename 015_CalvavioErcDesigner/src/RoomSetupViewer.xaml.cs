@@ -93,7 +93,7 @@ namespace Calvavio.ErcDesigner
             {
                 "Lights" => ("Emergency Lights Switch", "outputs", director.OutputViewModel.ItemCollection.Cast<ObjectModel>(), settings.EmergencyLightOutputs),
                 "Locks" => ("Emergency Lock Override Switch", "locks", director.LogicComponentViewModel.LockCollection, settings.EmergencyUnlockLocks),
-                "Players" => ("Audio Mute Override Switch", "players", director.ControlObjectViewModel.ItemCollection, settings.AudioMuteExcludedPlayers),
+                "Players" => ("Audio Mute Override Switch", "players", director.ExternalObjectViewModel.ItemCollection.Where(item => item.ObjectType == ErcBasics.Types.SmartObjectType.AudioPlayer && item.DeviceChannel?.Device?.DeviceType == ErcPrimitives.Types.DeviceType.CalvavioAudioBox), settings.AudioMuteExcludedPlayers),
                 "RoomButtons" => ("Room Emergency Buttons", "inputs", director.InputViewModel.ItemCollection, settings.RoomEmergencyButtons.InputIds),
                 _ => ("Game Host Emergency Buttons", "inputs", director.InputViewModel.ItemCollection, settings.HostEmergencyButtons.InputIds),
             };

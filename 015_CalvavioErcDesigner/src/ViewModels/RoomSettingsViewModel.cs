@@ -792,9 +792,11 @@ namespace Calvavio.ErcDesigner.ViewModels
             // shown as a lock. Other ids are dropped on load.
             var lockIds = lcfg.LogicComponents?.Where(component => component.PresentationType == PresentationType.Lock).Select(component => component.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
             EmergencyUnlockLocks = lcfg.EmergencyOutputs?.UnlockLocks?.Where(lockIds.Contains).ToArray();
-            // Excluded players are kept only when they match an actuator, case-insensitively.
-            var actuatorIds = cfg.Actuators?.Select(item => item.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
-            AudioMuteExcludedPlayers = lcfg.EmergencyOutputs?.AudioMuteExcludedPlayers?.Where(actuatorIds.Contains).ToArray();
+            // Excluded players are kept only when they match, case-insensitively, an audio player
+            // smart object on an Audio Box's channel.
+            var audioBoxIds = cfg.Devices?.Where(device => device.Type == Calvavio.ErcPrimitives.Types.DeviceType.CalvavioAudioBox).Select(device => device.Id).ToHashSet() ?? [];
+            var playerIds = cfg.ExternalObjects?.Where(item => item.ObjectType == SmartObjectType.AudioPlayer && item.DeviceId is not null && audioBoxIds.Contains(item.DeviceId)).Select(item => item.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? [];
+            AudioMuteExcludedPlayers = lcfg.EmergencyOutputs?.AudioMuteExcludedPlayers?.Where(playerIds.Contains).ToArray();
             var visibility = lcfg.EmergencyOutputs?.LightSwitchVisibility;
             // with {} makes a shallow copy, so edits do not change the loaded record. A missing
             // section becomes a default object.

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Calvavio.CommandInterface.Dtos;
 using Calvavio.ErcBasics.Config;
+using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl;
 using Calvavio.ErcControl.ExternalServices;
 using Serilog;
@@ -75,8 +76,8 @@ public sealed class ExternalServiceWebHub(EventNotifier notifier) : IExternalSer
     }
 
     /// <summary>
-    /// For each device, the names of its channels that drive an actuator listed as excluded from
-    /// the audio mute; sent to the devices that are connected now.
+    /// For each device, the names of its channels that hold an audio player smart object listed as
+    /// excluded from the audio mute; sent to the devices that are connected now.
     /// </summary>
     public void ConfigureAudioMuteExceptions(ResourceConfiguration resources, CfgEmergencyOutputs emergencyOutputs)
     {
@@ -84,8 +85,8 @@ public sealed class ExternalServiceWebHub(EventNotifier notifier) : IExternalSer
         var exceptions = new Dictionary<string, string[]>();
         foreach (var device in resources?.Devices ?? [])
         {
-            exceptions[device.Id] = (resources.Actuators ?? [])
-                .Where(a => a.DeviceId == device.Id && excluded.Contains(a.Id))
+            exceptions[device.Id] = (resources.ExternalObjects ?? [])
+                .Where(a => a.ObjectType == SmartObjectType.AudioPlayer && a.DeviceId == device.Id && excluded.Contains(a.Id))
                 .Select(a => device.Channels.FirstOrDefault(c => c.Id == a.ChannelId)?.ExternalObjectName)
                 .Where(name => !string.IsNullOrEmpty(name))
                 .ToArray();

@@ -79,7 +79,7 @@ public class AudioBoxRuntimeTests
 
     /// <summary>
     /// The runtime on its card "Card1" (two outputs) serving a running room whose players Music and
-    /// Alarm play on outputs 1 and 2; the Alarm's actuator is excepted from the audio mute; the
+    /// Alarm play on outputs 1 and 2; the Alarm's player is excepted from the audio mute; the
     /// operator microphone (the box's input "Mic" of device "Mic1") speaks to the Music player. The
     /// core holds a 20 s WAV "tone.wav" and a 1 s MP3 "tone.mp3" in the Audio files; the card
     /// records to a file.
@@ -128,15 +128,14 @@ public class AudioBoxRuntimeTests
                 }],
                 ExternalObjects = [new CfgExternalObject { Id = "MusicPlayer", DeviceId = "Audio1", ChannelId = 1, ObjectType = SmartObjectType.AudioPlayer },
                     new CfgExternalObject { Id = "AlarmPlayer", DeviceId = "Audio1", ChannelId = 2, ObjectType = SmartObjectType.AudioPlayer },
-                    new CfgExternalObject { Id = "MicInput", DeviceId = "Audio1", ChannelId = 3, ObjectType = SmartObjectType.AudioInput }],
-                Actuators = [new CfgActuator { Id = "AlarmActuator", DeviceId = "Audio1", ChannelId = 2 }]
+                    new CfgExternalObject { Id = "MicInput", DeviceId = "Audio1", ChannelId = 3, ObjectType = SmartObjectType.AudioInput }]
             }));
             await core.Api.StartModulesAsync();
             await CoreServerHost.WaitUntilAsync(() => Task.FromResult(status.Snapshot.Configuration == "Gereed"), "the box configured");
             await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration
             {
                 Languages = ["English"],
-                EmergencyOutputs = new() { AudioMuteExcludedPlayers = ["AlarmActuator"], AudioMuteOverrideVisibility = new() },
+                EmergencyOutputs = new() { AudioMuteExcludedPlayers = ["AlarmPlayer"], AudioMuteOverrideVisibility = new() },
                 MicrophoneAudioInputId = "MicInput",
                 MicrophoneDestinations = [new CfgMicrophoneDestination { Id = "ToMusic", Name = "Music", AudioPlayerChannel = "Music" }]
             }));
