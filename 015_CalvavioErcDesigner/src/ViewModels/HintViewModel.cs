@@ -43,10 +43,11 @@ namespace Calvavio.ErcDesigner.ViewModels
         public HintViewModel(ObservableCollection<LogicComponentModel> componentCollection)
         {
             // The view wraps the shared component collection, so tasks added or removed elsewhere
-            // show up here; only the players' tasks (Puzzle, Action and Experience) pass the filter.
+            // show up here; only puzzles pass the filter, as the Game Host lists the hints of the
+            // active puzzles.
             _hintableTasks = new ListCollectionView(componentCollection)
             {
-                Filter = item => (item as LogicComponentModel)?.PresentationType is PresentationType.Puzzle or PresentationType.Action or PresentationType.Experience
+                Filter = item => (item as LogicComponentModel)?.PresentationType is PresentationType.Puzzle
             };
             componentCollection.CollectionChanged += ComponentCollection_CollectionChanged;
         }
