@@ -1418,7 +1418,7 @@ internal class ConnectionService
         {
             if (_hubConnector != null && _hubConnector.ConnectionState == HubConnectionState.Connected)
             {
-                var dtoHint = new DtoHint { Text = hintModel.Text, AudioFile = hintModel.AudioFileName, ImageFile = hintModel.ImageFileName, VideoFile = hintModel.VideoFileName };
+                var dtoHint = new DtoHint { Text = hintModel.Text, AudioFile = hintModel.AudioFileName, ImageFile = hintModel.ImageFileName, VideoFile = hintModel.VideoFileName, LightScenes = hintModel.Type == HintType.Light ? hintModel.GetLightScenes() : null };
                 await GetConnectedCoreApi().ShowHintAsync(dtoHint);
             }
         }

@@ -12,4 +12,7 @@ public class DtoHint
     public string ImageFile { get; set; }
 
     public string VideoFile { get; set; }
+
+    /// <summary>The scenes of a light hint (controller id and scene id).</summary>
+    public Calvavio.ErcBasics.Config.CfgHintScene[] LightScenes { get; set; }
 }

@@ -9,6 +9,7 @@ using Calvavio.ErcControl.Dispatcher;
 using Calvavio.ErcControl.DmxControl;
 using Calvavio.ErcControl.ErcBoxes;
 using Calvavio.ErcControl.ExternalServices;
+using Calvavio.ErcControl.Lighting;
 using Calvavio.ErcControl.PhilipsHue;
 using Calvavio.ErcControl.Services;
 using Calvavio.ErcCoreServer.Dtos;
@@ -54,6 +55,10 @@ public class ErcCoreService : IControlEventService
     private readonly LightPatternLibrary _lightPatternLibrary;
     private readonly Lock _sync = new();
     private readonly List<ControlModule> _modules = [];
+    /// <summary>The lights and Hue bridges that the shown light hint's scenes hold.</summary>
+    private string[] _hintLights = [];
+    private HueBridgeDevice[] _hintBridges = [];
+    private int _hintVersion;
     private ErcConnectorResponder? _discoveryResponder;
 
     public ErcCoreService(IServiceProvider serviceProvider, IConfiguration configuration, IEventNotifier eventNotifier,
@@ -418,6 +423,7 @@ public class ErcCoreService : IControlEventService
                 }
             }
             _modules.Clear();
+            (_hintLights, _hintBridges) = ([], []);
             _mqttService.Stop();
             _dmxSceneControllerService.Stop();
             _dmxGroupManager.Stop();
@@ -557,7 +563,10 @@ public class ErcCoreService : IControlEventService
         }
     }
 
-    /// <summary>Shows a hint on every hint viewer of the room's external service devices.</summary>
+    /// <summary>
+    /// Shows a hint on every hint viewer of the room's external service devices and applies its light
+    /// scenes until the room's hint duration has passed or the next hint replaces them.
+    /// </summary>
     public void ShowHint(DtoHint dtoHint)
     {
         if (dtoHint == null)
@@ -578,7 +587,61 @@ public class ErcCoreService : IControlEventService
             {
                 device.SendHint(hint);
             }
+            ApplyHintScenes(dtoHint.LightScenes ?? []);
+            int version = ++_hintVersion;
+            _ = Task.Delay(LogicConfiguration?.HintDuration ?? TimeSpan.FromSeconds(10)).ContinueWith(_ =>
+            {
+                lock (_sync)
+                {
+                    if (version == _hintVersion)
+                        ApplyHintScenes([]);
+                }
+            });
         }
+    }
+
+    /// <summary>
+    /// Sets the hint overrides of the scenes: a DMX scene controller's scene on the DMX lights it holds,
+    /// a Hue scene on the bridge of its controller. What the previous hint's scenes held and these do
+    /// not is released.
+    /// </summary>
+    private void ApplyHintScenes(CfgHintScene[] scenes)
+    {
+        var lights = new Dictionary<string, LightingOverrideValue>(StringComparer.OrdinalIgnoreCase);
+        var bridges = new Dictionary<HueBridgeDevice, Guid>();
+        foreach (var scene in scenes)
+        {
+            if (_dmxSceneControllerService.TryGetHintScene(scene.ControllerId, scene.SceneId, out var targets, out var error))
+            {
+                foreach (var (objectId, value) in targets)
+                    lights[objectId] = value;
+            }
+            else if (ResourceConfiguration?.ExternalObjects.FirstOrDefault(o => o.Id == scene.ControllerId)?.DeviceId is { } deviceId
+                && _modules.OfType<HueBridgeDevice>().FirstOrDefault(m => m.Id == deviceId) is { } bridge)
+            {
+                bridges[bridge] = scene.SceneId;
+            }
+            else
+            {
+                Log.Warning("Hint scene {SceneId} of {ControllerId} not applied: {Error}", scene.SceneId, scene.ControllerId, error);
+            }
+        }
+        var outputs = _modules.OfType<DmxDevice>().ToArray();
+        foreach (var objectId in _hintLights.Where(id => !lights.ContainsKey(id)))
+        {
+            foreach (var output in outputs.Where(o => o.HasOverrideTarget(objectId)))
+                output.SetLightingOverride([objectId], LightingOverrideSource.Hint, null!, TimeSpan.Zero);
+        }
+        foreach (var bridge in _hintBridges.Where(b => !bridges.ContainsKey(b)))
+            bridge.SetHintSceneOverride(null);
+        foreach (var (objectId, value) in lights)
+        {
+            foreach (var output in outputs.Where(o => o.HasOverrideTarget(objectId)))
+                output.SetLightingOverride([objectId], LightingOverrideSource.Hint, value, TimeSpan.Zero);
+        }
+        foreach (var (bridge, sceneId) in bridges)
+            bridge.SetHintSceneOverride(sceneId);
+        (_hintLights, _hintBridges) = ([.. lights.Keys], [.. bridges.Keys]);
     }
 
     #endregion

@@ -37,6 +37,10 @@ namespace Calvavio.ErcGameHost.Models
         private readonly string? _audioFile;
         private readonly string? _explanation;
         private readonly string? _relatedTaskId;
+        /// <summary>
+        /// The scenes a Light hint applies; empty for the other types.
+        /// </summary>
+        private readonly CfgHintScene[] _lightScenes = [];
 
         /// <summary>
         /// Cached display strings, rebuilt together by UpdateInfoText.
@@ -55,8 +59,8 @@ namespace Calvavio.ErcGameHost.Models
             _name = cfgHint.Name;
 
             // The effective type decides which content is kept. Text and Combined keep the text
-            // list (null becomes empty), only Combined keeps media, and explanation and task id
-            // are always kept.
+            // list (null becomes empty), only Combined keeps media, only Light keeps its scenes,
+            // and explanation and task id are always kept.
             Type = cfgHint.GetEffectiveType();
             _textList = Type == HintType.Text || Type == HintType.Media ? cfgHint.TextList ?? [] : [];
             _videoFile = Type == HintType.Media ? cfgHint.VideoFileName : null;
@@ -64,6 +68,7 @@ namespace Calvavio.ErcGameHost.Models
             _audioFile = Type == HintType.Media ? cfgHint.AudioFileName : null;
             _explanation = cfgHint.Explanation;
             _relatedTaskId = cfgHint.RelatedTaskId;
+            _lightScenes = Type == HintType.Light ? cfgHint.LightScenes ?? [] : [];
 
             // Must run last, because the details read the fields assigned above.
             UpdateInfoText();
@@ -131,6 +136,11 @@ namespace Calvavio.ErcGameHost.Models
         /// Gets the audio file name of the hint.
         /// </summary>
         public string? AudioFile => _audioFile;
+
+        /// <summary>
+        /// Gets the light scenes of the hint (controller id and scene id).
+        /// </summary>
+        public CfgHintScene[] LightScenes => _lightScenes;
 
         /// <summary>
         /// Gets the related logic component's unique identifier of the hint.

@@ -1,6 +1,6 @@
 /*
- * Sends hints to the room's hint viewers through the core and shows the sent hint in the operator
- * window for RoomManager.HintDuration.
+ * Sends hints to the room's hint viewers (and a light hint's scenes to its scene controllers)
+ * through the core and shows the sent hint in the operator window for RoomManager.HintDuration.
  */
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcGameHost.CoreConnection;
@@ -59,7 +59,8 @@ internal class HintService
             Text = hint.GetLanguageBasedText() ?? "",
             AudioFile = hint.AudioFile,
             ImageFile = hint.ImageFile,
-            VideoFile = hint.VideoFile
+            VideoFile = hint.VideoFile,
+            LightScenes = hint.LightScenes
         });
         await Task.Delay(RoomManager.Instance.HintDuration);
         if (version == _showVersion)
