@@ -3,6 +3,7 @@ namespace Calvavio.ErcLogics;
 // Condition.cs
 //
 using System;
+using System.Globalization;
 
 using Calvavio.ErcBasics;
 using Calvavio.ErcBasics.Config;
@@ -92,10 +93,18 @@ internal class Condition
                 //------------------------------------------------
                 if (comparableValue is string actualAsString)
                 {
+                    // Variables are kept as strings; where both sides are numbers, the order
+                    // operators compare them as numbers.
+                    bool numbers = double.TryParse(actualAsString, NumberStyles.Float, CultureInfo.InvariantCulture, out double actualAsNumber)
+                        & double.TryParse(_value, NumberStyles.Float, CultureInfo.InvariantCulture, out double expectedAsNumber);
                     return _operator switch
                     {
                         ConditionOperator.Equal => (actualAsString == _value) ,
                         ConditionOperator.NotEqual => (actualAsString != _value) ,
+                        ConditionOperator.Greater => numbers && actualAsNumber > expectedAsNumber ,
+                        ConditionOperator.GreaterOrEqual => numbers && actualAsNumber >= expectedAsNumber ,
+                        ConditionOperator.Less => numbers && actualAsNumber < expectedAsNumber ,
+                        ConditionOperator.LessOrEqual => numbers && actualAsNumber <= expectedAsNumber ,
                         _ => false ,
                     };
                 }
