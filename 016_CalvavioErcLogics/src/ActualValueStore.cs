@@ -146,7 +146,7 @@ namespace Calvavio.ErcLogics
 			}
 
 			if (dataPoint.ResourceType == ResourceType.Input || dataPoint.ResourceType == ResourceType.Sensor
-				|| dataPoint.ResourceType == ResourceType.Sensor || dataPoint.ResourceType == ResourceType.RfidReader
+				|| dataPoint.ResourceType == ResourceType.TextInput || dataPoint.ResourceType == ResourceType.RfidReader
 				|| dataPoint.ResourceType == ResourceType.InternalObject || dataPoint.ResourceType == ResourceType.SmartObject || dataPoint.ResourceType == ResourceType.Output)
 			{
 				var resource = dataPoint.ResourceType == ResourceType.InternalObject ? "Variable" : dataPoint.ResourceType.ToString();
