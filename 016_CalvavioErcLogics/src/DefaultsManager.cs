@@ -10,7 +10,7 @@ using Calvavio.ErcControl;
 
 /// <summary>
 /// Manages default reset and start commands.
-/// Collects them from the logic configuration, switches, lamps and variables.
+/// Collects them from the logic configuration, switches, locks, lamps and variables.
 /// </summary>
 internal class DefaultsManager
 {
@@ -71,14 +71,14 @@ internal class DefaultsManager
                 _defaultStartCommands.Add(CommandDefinition.CreateFromConfig(cfgCommand));
             }
 
-            // Setting Switches
-            foreach (CfgLogicComponent lc in logicConfiguration.LogicComponents.Where(lc => lc.PresentationType == PresentationType.Switch))
+            // Setting Switches and Locks (on for a lock is locked)
+            foreach (CfgLogicComponent lc in logicConfiguration.LogicComponents.Where(lc => lc.PresentationType is PresentationType.Switch or PresentationType.Lock))
             {
                 if (lc.ResetDefault != SwitchDefaultType.IsUnchanged)
                 {
                     _defaultResetCommands.Add (new CommandDefinition()
                     {
-                        CommandType= ((lc.ResetDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation),
+                        CommandType= DefaultCommand(lc.PresentationType, lc.ResetDefault),
                         ObjectId = lc.Id
                     });
                 }
@@ -86,7 +86,7 @@ internal class DefaultsManager
                 {
                     _defaultStartCommands.Add(new CommandDefinition()
                     {
-                        CommandType = ((lc.StartDefault == SwitchDefaultType.IsOff) ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation),
+                        CommandType = DefaultCommand(lc.PresentationType, lc.StartDefault),
                         ObjectId = lc.Id
                     });
                 }
@@ -177,5 +177,12 @@ internal class DefaultsManager
             commandSequence.Start();
         }
     }
+
+    /// <summary>
+    /// The command CommandSequence routes to a switch (SwitchOn/SwitchOff) or a lock (Lock/Unlock).
+    /// </summary>
+    private static CommandType DefaultCommand(PresentationType presentationType, SwitchDefaultType value) => presentationType == PresentationType.Lock
+        ? (value == SwitchDefaultType.IsOff ? CommandType.UnlockOperation : CommandType.LockOperation)
+        : (value == SwitchDefaultType.IsOff ? CommandType.SwitchOffOperation : CommandType.SwitchOnOperation);
     #endregion
 }
