@@ -40,7 +40,7 @@ namespace Calvavio.ErcLogics
         private readonly DoorPositionConditionType _doorPositionCondition;
         /// <summary>
         /// Null until a door reading has been seen. It is only set for switchable locks whose lock
-        /// type is not Switch, either from the initial data point or from later Read actions on the
+        /// type is not Mechanical, either from the initial data point or from later Read actions on the
         /// input id.
         /// </summary>
         private bool? _doorClosed;
@@ -276,7 +276,7 @@ namespace Calvavio.ErcLogics
                 // Seeds the door state from the current data point when its value is an int,
                 // nonzero meaning closed, so readiness can be judged before the first Read action.
                 // Any other value leaves _doorClosed null.
-                if (_presentationType == PresentationType.Lock && _lockType != LockType.Switch && LogicMaster.Instance.DataPointManager?.GetDataPoint(_inputId)?.Value is int door)
+                if (_presentationType == PresentationType.Lock && _lockType != LockType.Mechanical && LogicMaster.Instance.DataPointManager?.GetDataPoint(_inputId)?.Value is int door)
                     _doorClosed = door != 0;
                 ActionDispatcher.Instance.Subscribe(_inputId, this);
             }
@@ -452,7 +452,7 @@ namespace Calvavio.ErcLogics
             get
             {
                 if (_presentationType == PresentationType.Lock &&
-                        _lockType != LockType.Switch &&
+                        _lockType != LockType.Mechanical &&
                         _doorPositionCondition != DoorPositionConditionType.None &&
                         (
                             string.IsNullOrEmpty(_inputId) ||
@@ -617,7 +617,7 @@ namespace Calvavio.ErcLogics
         /// A system tick first closes an expired timed unlock. While running, every action, ticks
         /// included, re-checks the solve state, which is what advances delayed and time-based
         /// solves. Read actions update the door state for door-checked locks and the on/off state
-        /// from the input for Switch-type locks, or from the output for everything else.
+        /// from the input for Mechanical locks, or from the output for everything else.
         /// </summary>
         public void HandleAction(DispatchableAction action)
         {
@@ -642,7 +642,7 @@ namespace Calvavio.ErcLogics
             if (action.ActionType == ActionType.ValueChanged)
             {
                 if (_presentationType == PresentationType.Lock &&
-                    _lockType != LockType.Switch &&
+                    _lockType != LockType.Mechanical &&
                     action.ObjectId == _inputId &&
                     action.TryGetAttribute<DataPoint>("Value", out var dp) &&
                     dp.Value is int doorValue)
@@ -656,9 +656,9 @@ namespace Calvavio.ErcLogics
                     }
                 }
 
-                // Switch-type locks take their state from the input because SetOutput only pulses
+                // Mechanical locks take their state from the input because SetOutput only pulses
                 // their output; all other components mirror the output value.
-                if (_presentationType == PresentationType.Lock && _lockType == LockType.Switch)
+                if (_presentationType == PresentationType.Lock && _lockType == LockType.Mechanical)
                 {
                     if (action.ObjectId == _inputId &&
                         action.TryGetAttribute<DataPoint>("Value", out var dp1) &&
@@ -795,11 +795,11 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// Timed unlocks are offered only for switchable locks that are not of the Switch type,
+        /// Timed unlocks are offered only for switchable locks that are not Mechanical,
         /// since those are the only ones whose LockOpen is followed by a tick-driven LockClose.
         /// </summary>
         internal bool CanUnlockTemporarily =>
-            _presentationType == PresentationType.Lock && _lockType != LockType.Switch;
+            _presentationType == PresentationType.Lock && _lockType != LockType.Mechanical;
 
         /// <summary>
         /// Virtual components have no physical output, so null is returned for them.
@@ -808,7 +808,7 @@ namespace Calvavio.ErcLogics
 
         /// <summary>
         /// Turning the override on opens the lock with the output held and clears any timed unlock.
-        /// Turning it off closes non-Switch locks with the hold released; Switch-type locks only
+        /// Turning it off closes non-Mechanical locks with the hold released; Mechanical locks only
         /// have their output hold released and are not closed.
         /// </summary>
         internal void SetEmergencyLockOverride(bool active)
@@ -819,7 +819,7 @@ namespace Calvavio.ErcLogics
             {
                 LockOpen(null, outputHold: true);
             }
-            else if (_lockType != LockType.Switch)
+            else if (_lockType != LockType.Mechanical)
             {
                 LockClose(false);
             }
@@ -911,7 +911,7 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// Virtual components only change in-memory state. Switch-type locks send a pulse of the
+        /// Virtual components only change in-memory state. Mechanical locks send a pulse of the
         /// configured length only when opening; closing sends nothing and, when an input exists,
         /// just records the state. Other components send On or Off and record the state. When
         /// outputHold is given, the command goes through SetOutputHold instead of plain dispatch.
@@ -932,7 +932,7 @@ namespace Calvavio.ErcLogics
                 return;
             }
 
-            if (_presentationType == PresentationType.Lock && _lockType == LockType.Switch)
+            if (_presentationType == PresentationType.Lock && _lockType == LockType.Mechanical)
             {
                 if (!isOn && !string.IsNullOrEmpty(_outputId))
                 {

@@ -329,7 +329,7 @@ public class CfgLogicComponent : CfgOrganizedItem
     public SwitchType SwitchType { get; set; } = SwitchType.Latched;
 
     /// <summary>
-    /// For MomentarySwitch locks: how long the lock is held open (pulsed).
+    /// For Mechanical locks: how long the release pulse holds the lock open.
     /// </summary>
     [XmlIgnore]
     public TimeSpan LockPulseDuration { get; set; } = TimeSpan.Zero;

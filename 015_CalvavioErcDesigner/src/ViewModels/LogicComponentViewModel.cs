@@ -585,7 +585,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
                 SwitchType = item.SwitchType,
                 InputId = item.IsLock ? item.InputId : null,
                 DoorPositionCondition = item.HasDoorPositionCondition ? item.DoorPositionCondition : DoorPositionConditionType.None,
-                LockPulseDuration = TimeSpan.FromMilliseconds(item.LockType == LockType.Switch ? item.LockPulseDurationMs : 0),
+                LockPulseDuration = TimeSpan.FromMilliseconds(item.LockType == LockType.Mechanical ? item.LockPulseDurationMs : 0),
                 ShowTriggerGameRunning = item.ShowTriggerGameRunning,
                 ShowTriggerGameStopped = item.ShowTriggerGameStopped,
                 TriggersOnGameFail = item.TriggersOnGameFail,

@@ -102,7 +102,7 @@ internal sealed class AiComponentCreationService
         {
             component.LockType = Enum.Parse<LockType>(offer.Proposal.Mode);
         }
-        if (type == PresentationType.Lock && component.LockType == LockType.ElectroMagnetic) { component.LockPulseDurationMs = 250; }
+        if (type == PresentationType.Lock && component.LockType == LockType.Mechanical) { component.LockPulseDurationMs = LogicComponentModel.DefaultMechanicalLockPulseDurationMs; }
         if (type == PresentationType.Switch) { component.SwitchType = Enum.Parse<SwitchType>(offer.Proposal.Mode); }
         component.OutputId = offer.Proposal.OutputId;
         component.InputId = offer.Proposal.InputId;
