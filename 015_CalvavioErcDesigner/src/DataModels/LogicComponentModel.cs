@@ -487,7 +487,7 @@ namespace Calvavio.ErcDesigner.DataModels
             if (!IsLockOrSwitch)
                 return true;
 
-            return IsVirtual && eventType is EventType.OnActivate or EventType.OnDeactivate;
+            return IsVirtual && eventType is EventType.LockOpened or EventType.LockClosed;
         }
 
         public int LockPulseDurationMs
