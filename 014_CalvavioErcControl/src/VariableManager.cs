@@ -86,9 +86,12 @@ public class VariableManager : ICommandSubscriber
             return;
         }
 
-        if (command.ContainsAttribute("Param"))
+        // The Designer's variable test and the logics send Param; its effects and the script's
+        // setValue send the value as Value.
+        var name = command.ContainsAttribute("Param") ? "Param" : "Value";
+        if (command.ContainsAttribute(name))
         {
-            var val = command.GetAttribute<object>("Param")?.ToString() ?? string.Empty;
+            var val = command.GetAttribute<object>(name)?.ToString() ?? string.Empty;
             DataPointManager.Instance.SetDataPointValue(command.ObjectId, val);
         }
     }

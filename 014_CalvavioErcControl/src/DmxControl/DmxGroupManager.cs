@@ -80,6 +80,7 @@ namespace Calvavio.ErcControl.DmxControl
         public void HandleCommand(DispatchableCommand command)
         {
             if (command.CommandType != Calvavio.ErcBasics.Types.CommandType.SetValue &&
+                command.CommandType != Calvavio.ErcBasics.Types.CommandType.SetValues &&
                 command.CommandType != Calvavio.ErcBasics.Types.CommandType.Fade)
             {
                 return;

@@ -452,11 +452,12 @@ internal class OutDiscrete : OutputBase
         switch (command.CommandType)
         {
             // The logics send On/Off/Pulse (locks and switches) and OutputOnOff (emergency lights),
-            // and the Designer's output test CommandOutputMonostable, for the same jobs as
-            // SetHigh/SetLow/PulseOutput/SetDigital.
+            // the Designer's output test CommandOutputMonostable and its effects (and the script's
+            // setValue) SetValue, for the same jobs as SetHigh/SetLow/PulseOutput/SetDigital.
             case CommandType.SetDigital:
             case CommandType.OutputOnOff:
             case CommandType.CommandOutputMonostable:
+            case CommandType.SetValue:
                 if (command.TryGetAttribute<int>(BuiltInAttributeKeys.Value, out int outValue))
                 {
                     SetOutput(outValue, suppressValueLog: true);

@@ -48,7 +48,8 @@ internal class ServoController : ICommandSubscriber, IDisposable
             return;
         }
 
-        if (command.CommandType == CommandType.MoveImmediate)
+        // The Designer's actuator effects send SetRelativeOutput(Prop), as to an OutActuator.
+        if (command.CommandType is CommandType.MoveImmediate or CommandType.SetRelativeOutput)
         {
             if (command.TryGetAttribute<double>("Proportion", out var proportion))
             {
@@ -57,7 +58,7 @@ internal class ServoController : ICommandSubscriber, IDisposable
             }
         }
         else if
-            (command.CommandType == CommandType.MoveOverTime)
+            (command.CommandType is CommandType.MoveOverTime or CommandType.SetRelativeOutputProp)
         {
             if (command.TryGetAttribute<TimeSpan>("Duration", out var duration)
                 && command.TryGetAttribute<double>("Proportion", out var proportion))
