@@ -62,7 +62,7 @@ public class CommandModel : INotifyPropertyChanged
     /// start time.
     /// </summary>
     internal bool UsesCompletionTime =>
-        _commandInfo.CommandType is CommandType.UpdateLightSmooth or CommandType.ShowPercentageSmooth or CommandType.FadeVolume
+        _commandInfo.CommandType is CommandType.Fade or CommandType.SetRelativeOutputProp or CommandType.FadeVolume
         || (_commandInfo.CommandType == CommandType.StopMedia && _volumePropChangeMode == VolumePropChangeModeType.Volume);
 
     /// <summary>
@@ -159,21 +159,21 @@ public class CommandModel : INotifyPropertyChanged
                 SetDurationAttribute(attributeArray);
                 break;
 
-            case CommandType.RepeatingPulse:
+            case CommandType.PulseOutputRepeating:
                 SetDurationAttribute(attributeArray);
                 SetDuration2Attribute(attributeArray);
                 break;
 
-            case CommandType.UpdateLight:
+            case CommandType.SetValues:
                 SetLightAttributes(attributeArray);
                 break;
 
-            case CommandType.UpdateLightSmooth:
+            case CommandType.Fade:
                 SetLightAttributes(attributeArray);
                 SetDurationAttribute(attributeArray);
                 break;
 
-            case CommandType.PlayPattern:
+            case CommandType.PlayLightPattern:
                 SetPatternFileAttribute(attributeArray);
                 SetLoopAttribute(attributeArray);
                 ReadLightValue(attributeArray);
@@ -190,11 +190,11 @@ public class CommandModel : INotifyPropertyChanged
                 UpdatePatternDetails();
                 break;
 
-            case CommandType.ShowPercentage:
+            case CommandType.SetRelativeOutput:
                 SetPercentageAttribute(attributeArray, "Proportion");
                 break;
 
-            case CommandType.ShowPercentageSmooth:
+            case CommandType.SetRelativeOutputProp:
                 SetPercentageAttribute(attributeArray, "Proportion");
                 SetDurationAttribute(attributeArray);
                 break;
@@ -238,7 +238,7 @@ public class CommandModel : INotifyPropertyChanged
                 SetParamAttribute(attributeArray, "Text");
                 break;
 
-            case CommandType.EnableInput:
+            case CommandType.SimpleAudioOpenChannel:
                 SetVolumeAttribute(attributeArray);
                 SetParamAttribute(attributeArray, "AudioPlayerChannel");
                 break;
@@ -255,7 +255,7 @@ public class CommandModel : INotifyPropertyChanged
                 SetDurationAttribute(attributeArray);
                 break;
 
-            case CommandType.RepeatCommands:
+            case CommandType.StartOperation:
                 // The repeat count shares _valueAttribute with SetValue.
                 SetValueAttribute(attributeArray, "RepeatCount");
                 SetDurationAttribute(attributeArray);
@@ -486,13 +486,13 @@ public class CommandModel : INotifyPropertyChanged
     {
         // The hue and saturation setters rebuild ColorAttribute from both values. The default is
         // therefore hue 36 at 70% saturation and full brightness, with the light at 30%.
-        if (commandType is CommandType.UpdateLight or CommandType.UpdateLightSmooth)
+        if (commandType is CommandType.SetValues or CommandType.Fade)
         {
             PercentageAttribute = 30.0;
             ColorHueValue = 36.0;
             ColorSaturationValue = 70.0;
         }
-        else if (commandType == CommandType.PlayPattern)
+        else if (commandType == CommandType.PlayLightPattern)
         {
             // Pattern defaults are percent mode at 100% master intensity, no loop and normal
             // speed.
@@ -516,9 +516,9 @@ public class CommandModel : INotifyPropertyChanged
             var byteValueApplicable = ByteValueApplicable;
             ObjectId = objectId;
             CommandInfo = CommandInfoHelper.CommandInfoList[commandType];
-            // Defaults apply only when switching into PlayPattern from another type, not when an
+            // Defaults apply only when switching into PlayLightPattern from another type, not when an
             // existing pattern command merely changes its object.
-            var patternSelected = previousCommandType != commandType && commandType == CommandType.PlayPattern;
+            var patternSelected = previousCommandType != commandType && commandType == CommandType.PlayLightPattern;
             if (patternSelected)
             {
                 ApplyDefaultSettings(commandType);
@@ -526,7 +526,7 @@ public class CommandModel : INotifyPropertyChanged
             EnableAttributes();
             // The byte unit is forced only when entering a pattern, when coming from a type
             // without a light value, or when the previous target lacked byte support. Moving from
-            // UpdateLight to UpdateLightSmooth on a byte-capable light therefore keeps the chosen
+            // SetValues to Fade on a byte-capable light therefore keeps the chosen
             // unit.
             if (patternSelected || !IsLightValueCommand(previousCommandType) || !byteValueApplicable)
             {
@@ -536,7 +536,7 @@ public class CommandModel : INotifyPropertyChanged
     }
 
     private static bool IsLightValueCommand(CommandType type) =>
-        type is CommandType.UpdateLight or CommandType.UpdateLightSmooth or CommandType.PlayPattern;
+        type is CommandType.SetValues or CommandType.Fade or CommandType.PlayLightPattern;
 
     /// <summary>
     /// Only ever switches byte mode on and never off. The UseByteValue setter converts the current
@@ -558,7 +558,7 @@ public class CommandModel : INotifyPropertyChanged
     public void EnableAttributes()
     {
         // The pattern file list is rebuilt on every call, and it is cleared when the type is not
-        // PlayPattern.
+        // PlayLightPattern.
         SetPatternFileCollection();
         // With a test object, the cast yields null unless the object is an ExternalObjectModel,
         // which leaves the external type unset.
@@ -593,20 +593,20 @@ public class CommandModel : INotifyPropertyChanged
         // Switches on the field, which already holds any PlayScene replacement made above.
         switch (_commandInfo.CommandType)
         {
-            case CommandType.UpdateLight:
+            case CommandType.SetValues:
                 EnableLightAttributes();
                 break;
-            case CommandType.UpdateLightSmooth:
+            case CommandType.Fade:
                 EnableLightAttributes();
                 break;
-            case CommandType.PlayPattern:
+            case CommandType.PlayLightPattern:
                 _byteValueApplicable = true;
                 PercentageAttributeApplicable = true;
                 break;
-            case CommandType.ShowPercentage:
+            case CommandType.SetRelativeOutput:
                 PercentageAttributeApplicable = true;
                 break;
-            case CommandType.ShowPercentageSmooth:
+            case CommandType.SetRelativeOutputProp:
                 PercentageAttributeApplicable = true;
                 break;
             case CommandType.PlayMedia:
@@ -619,7 +619,7 @@ public class CommandModel : INotifyPropertyChanged
                 CanEnableVolumeChange = true;
                 PercentageAttributeApplicable = VolumePropChangeMode == VolumePropChangeModeType.Volume;
                 break;
-            case CommandType.EnableInput:
+            case CommandType.SimpleAudioOpenChannel:
                 CanEnableVolumeChange = true;
                 PercentageAttributeApplicable = VolumePropChangeMode == VolumePropChangeModeType.Volume;
                 break;
@@ -765,23 +765,23 @@ public class CommandModel : INotifyPropertyChanged
                 attributes.Add(CreateDurationAttribute());
                 break;
 
-            case CommandType.RepeatingPulse:
+            case CommandType.PulseOutputRepeating:
                 attributes.Add(CreateDurationAttribute());
                 attributes.Add(CreateAttribute("Duration2", TimeSpan.FromSeconds(_durationAttribute2)));
                 break;
 
-            case CommandType.UpdateLight:
+            case CommandType.SetValues:
                 AddLightAttributes(attributes);
                 break;
 
-            case CommandType.UpdateLightSmooth:
+            case CommandType.Fade:
                 // The Duration written is the transition length in seconds. The trigger time
                 // itself is not an attribute.
                 AddLightAttributes(attributes);
                 attributes.Add(CreateDurationAttribute());
                 break;
 
-            case CommandType.PlayPattern:
+            case CommandType.PlayLightPattern:
                 attributes.Add(CreateAttribute("PatternFile", _patternFileAttribute));
                 attributes.Add(CreateAttribute("Loop", _loopMediaAttribute));
                 // Can throw InvalidOperationException when byte mode is on for a target without
@@ -790,11 +790,11 @@ public class CommandModel : INotifyPropertyChanged
                 attributes.Add(CreateAttribute("SpeedFactor", _speedFactorAttribute));
                 break;
 
-            case CommandType.ShowPercentage:
+            case CommandType.SetRelativeOutput:
                 attributes.Add(CreateAttribute("Proportion", _percentageAttribute / 100.0));
                 break;
 
-            case CommandType.ShowPercentageSmooth:
+            case CommandType.SetRelativeOutputProp:
                 attributes.Add(CreateAttribute("Proportion", _percentageAttribute / 100.0));
                 attributes.Add(CreateDurationAttribute());
                 break;
@@ -828,7 +828,7 @@ public class CommandModel : INotifyPropertyChanged
                 attributes.Add(CreateAttribute("Text", _paramAttribute));
                 break;
 
-            case CommandType.EnableInput:
+            case CommandType.SimpleAudioOpenChannel:
                 AddVolumeAttribute(attributes);
                 attributes.Add(CreateAttribute("AudioPlayerChannel", _paramAttribute));
                 break;
@@ -848,7 +848,7 @@ public class CommandModel : INotifyPropertyChanged
                 }
                 break;
 
-            case CommandType.RepeatCommands:
+            case CommandType.StartOperation:
                 attributes.Add(CreateAttribute("RepeatCount", _valueAttribute));
                 attributes.Add(CreateDurationAttribute());
                 break;
@@ -913,7 +913,7 @@ public class CommandModel : INotifyPropertyChanged
         {
             endTime += _mediaDuration - TimeSpan.FromSeconds(_positionAttribute);
         }
-        else if (CommandInfo.CommandType == CommandType.PlayPattern)
+        else if (CommandInfo.CommandType == CommandType.PlayLightPattern)
         {
             // The pattern length already includes the speed factor.
             endTime += _patternDuration;
@@ -1454,7 +1454,7 @@ public class CommandModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Mirrors ParamAttribute for the audio channel picker. Empty selections and non-EnableInput
+    /// Mirrors ParamAttribute for the audio channel picker. Empty selections and non-SimpleAudioOpenChannel
     /// commands are ignored, so clearing the picker never erases the stored channel.
     /// </summary>
     public string? SelectedAudioPlayerChannel
@@ -1473,7 +1473,7 @@ public class CommandModel : INotifyPropertyChanged
     /// Builds the picker's channel names: audio player channels that carry audio objects on the
     /// same audio box as the target, plus the current selection so it always appears. Blanks are
     /// dropped, exact duplicates are removed and the rest is sorted ignoring case, so "b", "A", "b"
-    /// and current "c" give A, b, c. Non-EnableInput commands get an empty list.
+    /// and current "c" give A, b, c. Non-SimpleAudioOpenChannel commands get an empty list.
     /// </summary>
     internal string[] GetAudioPlayerChannels()
     {
@@ -1583,15 +1583,15 @@ public class CommandModel : INotifyPropertyChanged
 
     public bool HasPatternWarning => !String.IsNullOrWhiteSpace(PatternWarning);
 
-    public bool IsLightCommand => CommandInfo.CommandType is CommandType.UpdateLight or CommandType.UpdateLightSmooth;
+    public bool IsLightCommand => CommandInfo.CommandType is CommandType.SetValues or CommandType.Fade;
 
-    public bool IsTransitionLightCommand => CommandInfo.CommandType is CommandType.UpdateLightSmooth;
+    public bool IsTransitionLightCommand => CommandInfo.CommandType is CommandType.Fade;
 
-    public bool IsPlayPatternCommand => CommandInfo.CommandType is CommandType.PlayPattern;
+    public bool IsPlayPatternCommand => CommandInfo.CommandType is CommandType.PlayLightPattern;
 
     public bool IsPulseCommand => CommandInfo.CommandType is CommandType.Pulse;
 
-    public bool IsRepeatingPulseCommand => CommandInfo.CommandType is CommandType.RepeatingPulse;
+    public bool IsRepeatingPulseCommand => CommandInfo.CommandType is CommandType.PulseOutputRepeating;
 
     public bool IsValueCommand => CommandInfo.CommandType is CommandType.SetValue;
 
@@ -1605,7 +1605,7 @@ public class CommandModel : INotifyPropertyChanged
 
     public bool IsDuckingLevelCommand => CommandInfo.CommandType is CommandType.SetDuckLevel;
 
-    public bool IsEnableInputCommand => CommandInfo.CommandType is CommandType.EnableInput;
+    public bool IsEnableInputCommand => CommandInfo.CommandType is CommandType.SimpleAudioOpenChannel;
 
     public bool IsExecuteCommand => CommandInfo.CommandType is CommandType.Execute;
 
@@ -1622,11 +1622,11 @@ public class CommandModel : INotifyPropertyChanged
 
     public bool IsShowTextCommand => CommandInfo.CommandType is CommandType.ShowText;
 
-    public bool IsTaskActionLaunchCommand => CommandInfo.CommandType is CommandType.RepeatCommands;
+    public bool IsTaskActionLaunchCommand => CommandInfo.CommandType is CommandType.StartOperation;
 
-    public bool IsPercentageCommand => CommandInfo.CommandType is CommandType.ShowPercentage or CommandType.ShowPercentageSmooth;
+    public bool IsPercentageCommand => CommandInfo.CommandType is CommandType.SetRelativeOutput or CommandType.SetRelativeOutputProp;
 
-    public bool IsTransitionPercentageCommand => CommandInfo.CommandType is CommandType.ShowPercentageSmooth;
+    public bool IsTransitionPercentageCommand => CommandInfo.CommandType is CommandType.SetRelativeOutputProp;
 
     public bool ColorAttributeApplicable
     {
@@ -1998,14 +1998,14 @@ public class CommandModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Uses the same scheme for pattern files, but only for PlayPattern commands; for other types
+    /// Uses the same scheme for pattern files, but only for PlayLightPattern commands; for other types
     /// the list is cleared.
     /// </summary>
     private void SetPatternFileCollection()
     {
         _patternSource?.Dispose();
         _patternSource = null;
-        if (CommandInfo.CommandType != CommandType.PlayPattern)
+        if (CommandInfo.CommandType != CommandType.PlayLightPattern)
         {
             PatternFiles = null;
             return;
@@ -2026,7 +2026,7 @@ public class CommandModel : INotifyPropertyChanged
     private void UpdatePatternWarning()
     {
         PatternWarning = null;
-        if (CommandInfo.CommandType != CommandType.PlayPattern)
+        if (CommandInfo.CommandType != CommandType.PlayLightPattern)
         {
             return;
         }
@@ -2096,7 +2096,7 @@ public class CommandModel : INotifyPropertyChanged
     {
         PatternDuration = TimeSpan.Zero;
         PatternFinalFrame = null;
-        if (CommandInfo.CommandType != CommandType.PlayPattern || String.IsNullOrWhiteSpace(_patternFileAttribute))
+        if (CommandInfo.CommandType != CommandType.PlayLightPattern || String.IsNullOrWhiteSpace(_patternFileAttribute))
         {
             return;
         }

@@ -477,11 +477,11 @@ namespace Calvavio.ErcDesigner.UserControls
                 var bar = new Rectangle { Height = effectBar.ActualHeight, Width = Math.Max(0, fullWidth - xPos) };
                 switch (command.CommandInfo.CommandType)
                 {
-                    case CommandType.LightOn:
+                    case CommandType.SetValues:
                         bar.Fill = new SolidColorBrush(command.GetResultingColor(ref rgbColor, ref realBrightness, ref realTemperature));
                         UpdateLightColorMode(command, ref temperatureMode);
                         break;
-                    case CommandType.LightOff:
+                    case CommandType.Fade:
                         var brush = new LinearGradientBrush { StartPoint = new Point(0, 0.5), EndPoint = new Point(1, 0.5) };
                         var percentage = TimeBarList.SecondsToPixels(command.DurationAttribute, _scalePixelsPerSecond) /
                                          bar.Width;
@@ -492,7 +492,7 @@ namespace Calvavio.ErcDesigner.UserControls
                         brush.GradientStops.Add(new GradientStop(color, 1));
                         bar.Fill = brush;
                         break;
-                    case CommandType.LightEffect:
+                    case CommandType.PlayLightPattern:
                         var currentColor = command.LoopMediaAttribute
                             ? GetCurrentLightColor(rgbColor, realBrightness, realTemperature, temperatureMode)
                             : ApplyPatternFinalFrame(command,
@@ -644,22 +644,22 @@ namespace Calvavio.ErcDesigner.UserControls
                 var xPos = TimeBarList.SecondsToPixels(command.TriggerTimeSeconds, _scalePixelsPerSecond);
                 switch (command.CommandInfo.CommandType)
                 {
-                    case CommandType.OutputValue:
+                    case CommandType.SetValue:
                         var value = command.ValueAttribute;
                         AddGridAndTextBlock(value.ToString(), command.ValueAttribute > 0, xPos);
                         break;
-                    case CommandType.OutputOn:
+                    case CommandType.On:
                         AddGridAndTextBlock("1", true, xPos);
                         break;
-                    case CommandType.OutputOff:
+                    case CommandType.Off:
                         AddGridAndTextBlock("0", false, xPos);
                         break;
-                    case CommandType.OutputTimedClosed:
+                    case CommandType.Pulse:
                         AddGridAndTextBlock("1", true, xPos);
                         var closedXPos = TimeBarList.SecondsToPixels(command.TriggerTimeSeconds + command.DurationAttribute, _scalePixelsPerSecond);
                         AddGridAndTextBlock("0", false, closedXPos);
                         break;
-                    case CommandType.OutputPulse:
+                    case CommandType.PulseOutputRepeating:
                         var endPos = i + 1 < ordered.Length
                             ? Math.Min(fullWidth,
                                 TimeBarList.SecondsToPixels(ordered[i + 1].TriggerTimeSeconds, _scalePixelsPerSecond))
@@ -737,9 +737,9 @@ namespace Calvavio.ErcDesigner.UserControls
             {
                 var command = ordered[i];
                 var xPos = TimeBarList.SecondsToPixels(command.TriggerTimeSeconds, _scalePixelsPerSecond);
-                if (command.CommandInfo.CommandType == CommandType.VariableSet)
+                if (command.CommandInfo.CommandType == CommandType.SetValue)
                 {
-                    AddGridAndTextBlock(command.ParamAttribute, xPos);
+                    AddGridAndTextBlock(command.ValueAttribute.ToString(), xPos);
                 }
             }
         }
@@ -789,13 +789,13 @@ namespace Calvavio.ErcDesigner.UserControls
                 Canvas.SetLeft(block, xPos);
                 switch (command.CommandInfo.CommandType)
                 {
-                    case CommandType.AudioOn:
+                    case CommandType.SimpleAudioOpenChannel:
                         var percentage = command.PercentageAttributeApplicable
                             ? command.PercentageAttribute / 100
                             : 0;
                         AddGridLine(percentage, xPos);
                         break;
-                    case CommandType.AudioOff:
+                    case CommandType.SimpleAudioCloseChannel:
                         AddGridLine(0, xPos);
                         break;
                 }
@@ -815,7 +815,7 @@ namespace Calvavio.ErcDesigner.UserControls
             foreach (var command in ordered)
             {
                 var xPos = TimeBarList.SecondsToPixels(command.TriggerTimeSeconds, _scalePixelsPerSecond);
-                var isVolumeFade = command.CommandInfo.CommandType == CommandType.AudioFadePercentage;
+                var isVolumeFade = command.CommandInfo.CommandType == CommandType.SetRelativeOutputProp;
                 var timedVolumeFade = isVolumeFade && command.PercentageAttributeApplicable && double.IsFinite(command.DurationAttribute) && command.DurationAttribute > 0;
                 var fadeStart = TimeBarList.SecondsToPixels(command.CommandPointInTime.TotalSeconds, _scalePixelsPerSecond);
                 if (command.CommandInfo.CommandType != CommandType.AudioOff &&
@@ -849,7 +849,7 @@ namespace Calvavio.ErcDesigner.UserControls
                     effectBar.Children.Add(block);
                     Canvas.SetLeft(block, isVolumeFade ? fadeStart : xPos);
 
-                    if (command.CommandInfo.CommandType == CommandType.ShowMedia)
+                    if (command.CommandInfo.CommandType == CommandType.PlayMedia)
                     {
                         var grid = new Grid {Height = effectBar.ActualHeight};
                         var textBlock = new TextBlock
@@ -1041,8 +1041,8 @@ namespace Calvavio.ErcDesigner.UserControls
 
                 var textToDisplay = model.CommandInfo.CommandType switch
                 {
-                    CommandType.ShowMedia or CommandType.EmbedMedia => model.MediaFileAttribute,
-                    CommandType.HueSceneRecall => model.Device?.HueScenes?.FirstOrDefault(sc => sc.Id.ToString() == model.ParamAttribute)?.Name,
+                    CommandType.PlayMedia or CommandType.ShowImage => model.MediaFileAttribute,
+                    CommandType.PlayScene => model.Device?.HueScenes?.FirstOrDefault(sc => sc.Id.ToString() == model.ParamAttribute)?.Name,
                     _ => model.ParamAttribute
                 };
                 var grid = new Grid {Height = effectBar.ActualHeight};
