@@ -146,7 +146,7 @@ public class ScriptModel : INotifyPropertyChanged
         {
             Filter = item =>
             {
-                if (item is CommandInfoModel commandInfo)
+                if (item is CommandInfoModel commandInfo && GetScriptFunctionName(commandInfo) is not null)
                 {
                     if (IsObjectResourceType)
                     {
@@ -200,6 +200,7 @@ public class ScriptModel : INotifyPropertyChanged
             case nameof(CommandModel.ParamAttribute):
             case nameof(CommandModel.PositionAttribute):
             case nameof(CommandModel.DurationAttribute):
+            case nameof(CommandModel.DurationAttribute2):
             case nameof(CommandModel.UseByteValue):
             case nameof(CommandModel.ByteValue):
             case nameof(CommandModel.PercentageAttribute):
@@ -239,15 +240,25 @@ public class ScriptModel : INotifyPropertyChanged
                 case Delay:
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
-                case SetLightState:
-                    parameters.Add(_command.ColorAttributeApplicable ? _command.ColorAttribute.ToHexNoAlpha() : "null");
-                    parameters.Add(_command.TemperatureAttributeApplicable ? _command.TemperatureAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
-                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SetLightState or FadeLight ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
+                case SetValue:
+                    parameters.Add(_command.ValueAttribute.ToString());
                     break;
-                case FadeLight:
+                case Pulse:
+                    parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
+                    break;
+                case PulseOutputRepeating:
+                    parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
+                    parameters.Add(_command.DurationAttribute2.ToString("0.###", CultureInfo.InvariantCulture));
+                    break;
+                case SetValues:
                     parameters.Add(_command.ColorAttributeApplicable ? _command.ColorAttribute.ToHexNoAlpha() : "null");
                     parameters.Add(_command.TemperatureAttributeApplicable ? _command.TemperatureAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
-                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SetLightState or FadeLight ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
+                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SetValues or Fade ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
+                    break;
+                case Fade:
+                    parameters.Add(_command.ColorAttributeApplicable ? _command.ColorAttribute.ToHexNoAlpha() : "null");
+                    parameters.Add(_command.TemperatureAttributeApplicable ? _command.TemperatureAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
+                    parameters.Add(_command.PercentageAttributeApplicable ? (_command.UseByteValue && _currentCommand.CommandType is SetValues or Fade ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture)) : "null");
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case PlayLightPattern:
@@ -256,10 +267,10 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.UseByteValue ? _command.ByteValue.ToString(CultureInfo.InvariantCulture) : _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     parameters.Add(_command.SpeedFactorAttribute.ToString("0.00", CultureInfo.InvariantCulture));
                     break;
-                case SetActuatorPosition:
+                case SetRelativeOutput:
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture): "null");
                     break;
-                case MoveActuatorPosition:
+                case SetRelativeOutputProp:
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
@@ -278,7 +289,7 @@ public class ScriptModel : INotifyPropertyChanged
                 case SetMediaDuckingLevel:
                     parameters.Add(_command.Percentage2Attribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
-                case PlayAudio:
+                case SimpleAudioOpenChannel:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     break;
@@ -290,7 +301,8 @@ public class ScriptModel : INotifyPropertyChanged
                 case ShowText:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     break;
-                case CustomHandler:
+                case PlayScene:
+                case PlayDmxScene:
                     parameters.Add($"'{_command.ParamAttribute}'");
                     break;
                 case Execute:
@@ -314,8 +326,8 @@ public class ScriptModel : INotifyPropertyChanged
         return _command.UseByteValue && _command.PercentageAttributeApplicable
             ? _currentCommand.CommandType switch
             {
-                SetLightState => "setLightByte",
-                FadeLight => "transitionLightByte",
+                SetValues => "setLightByte",
+                Fade => "transitionLightByte",
                 PlayLightPattern => "playPatternByte",
                 _ => GetScriptFunctionName(_currentCommand)
             }
@@ -342,12 +354,22 @@ public class ScriptModel : INotifyPropertyChanged
                 case Delay:
                     parameters.Add("durationSecs");
                     break;
-                case SetLightState:
+                case SetValue:
+                    parameters.Add("value");
+                    break;
+                case Pulse:
+                    parameters.Add("durationSecs");
+                    break;
+                case PulseOutputRepeating:
+                    parameters.Add("durationSecs");
+                    parameters.Add("duration2Secs");
+                    break;
+                case SetValues:
                     parameters.Add("rgbColor");
                     parameters.Add("temperature");
                     parameters.Add(_command.UseByteValue && _command.PercentageAttributeApplicable ? "byteValue" : "intensity");
                     break;
-                case FadeLight:
+                case Fade:
                     parameters.Add("rgbColor");
                     parameters.Add("temperature");
                     parameters.Add(_command.UseByteValue && _command.PercentageAttributeApplicable ? "byteValue" : "intensity");
@@ -359,10 +381,10 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.UseByteValue ? "byteValue" : "masterIntensity");
                     parameters.Add("speedFactor");
                     break;
-                case SetActuatorPosition:
+                case SetRelativeOutput:
                     parameters.Add("percentage");
                     break;
-                case MoveActuatorPosition:
+                case SetRelativeOutputProp:
                     parameters.Add("percentage");
                     parameters.Add("durationSecs");
                     break;
@@ -381,7 +403,7 @@ public class ScriptModel : INotifyPropertyChanged
                 case SetMediaDuckingLevel:
                     parameters.Add("level");
                     break;
-                case PlayAudio:
+                case SimpleAudioOpenChannel:
                     parameters.Add("audioPlayerChannel");
                     parameters.Add("volume");
                     break;
@@ -393,7 +415,8 @@ public class ScriptModel : INotifyPropertyChanged
                 case ShowText:
                     parameters.Add("text");
                     break;
-                case CustomHandler:
+                case PlayScene:
+                case PlayDmxScene:
                     parameters.Add("scene");
                     break;
                 case Execute:
@@ -415,6 +438,10 @@ public class ScriptModel : INotifyPropertyChanged
     private static string QuoteJsString(string value) =>
         $"'{(value ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'")}'";
 
+    /// <summary>
+    /// The script function (registered by the core's ScriptAgent) that sends the command; null when
+    /// no script function does, so the builder does not offer it (an unknown call stops the script).
+    /// </summary>
     private static string GetScriptFunctionName(CommandInfoModel command)
     {
         return command.CommandType switch
@@ -425,8 +452,17 @@ public class ScriptModel : INotifyPropertyChanged
             UnlockOperation => "unlock",
             SwitchOnOperation => "switchOn",
             SwitchOffOperation => "switchOff",
-            PulseBinaryOutput => "pulseTrain",
-            _ => command.CommandCamelCaseName
+            PulseOutputRepeating => "pulseTrain",
+            SetValues => "setLight",
+            Fade => "transitionLight",
+            PlayLightPattern => "playPattern",
+            SetRelativeOutput => "setPercentage",
+            SetRelativeOutputProp => "transitionPercentage",
+            SimpleAudioOpenChannel => "enableInput",
+            SimpleAudioCloseChannel => "disableInput",
+            PlayScene or PlayDmxScene => "playScene",
+            SetValue or Pulse or PlayMedia or StopMedia or FadeVolume or ShowImage or ShowText or Execute => command.CommandCamelCaseName,
+            _ => null
         };
     }
 
