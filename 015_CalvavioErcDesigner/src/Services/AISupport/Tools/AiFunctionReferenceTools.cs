@@ -273,24 +273,24 @@ internal static class AiFunctionReferenceTools
 				Parameter("value", "Value", "string",
 					"Value stored in the Variable.")
 			},
-			CommandType.SetIntegerOutputValue => new[]
+			CommandType.SetIntegerOutputValue or CommandType.SetValue => new[]
 			{
 				Parameter("intValue", "Value", "integer",
 					"Integer value assigned to the Output.")
 			},
-			CommandType.ActivateOutputForDuration => new[]
+			CommandType.ActivateOutputForDuration or CommandType.Pulse => new[]
 			{
 				Parameter("durationSecs", "Duration (seconds)", "number",
 					minimum: 0, unit: "seconds")
 			},
-			CommandType.PulseBinaryOutput => new[]
+			CommandType.PulseBinaryOutput or CommandType.PulseOutputRepeating => new[]
 			{
 				Parameter("durationSecs", "Pulse duration (seconds)", "number",
 					minimum: 0, unit: "seconds"),
 				Parameter("repeatIntervalSecs", "Repeat interval (seconds)", "number",
 					minimum: 0, unit: "seconds")
 			},
-			CommandType.SetLightState => new[]
+			CommandType.SetLightState or CommandType.SetValues => new[]
 			{
 				Parameter("rgbColor", "RGB color", "color",
 					"HTML color value for the Light, such as #0000FF for blue. Null means the color is not changed.",
@@ -305,7 +305,7 @@ internal static class AiFunctionReferenceTools
 					"brightness is specified.",
 					minimum: 0, maximum: 100, unit: "percent", nullable: true)
 			},
-			CommandType.FadeLight => new[]
+			CommandType.FadeLight or CommandType.Fade => new[]
 			{
 				Parameter("rgbColor", "RGB color", "color",
 					"Target HTML color value for the Light, such as #0000FF for blue. Null means the color is not changed. " +
@@ -343,12 +343,12 @@ internal static class AiFunctionReferenceTools
 					minimum: 0.5,
 					maximum: 2)
 			},
-			CommandType.SetActuatorPosition => new[]
+			CommandType.SetActuatorPosition or CommandType.SetRelativeOutput => new[]
 			{
 				Parameter("percentage", "Percentage", "number",
 					minimum: 0, maximum: 100, unit: "percent")
 			},
-			CommandType.MoveActuatorPosition => new[]
+			CommandType.MoveActuatorPosition or CommandType.SetRelativeOutputProp => new[]
 			{
 				Parameter("percentage", "Percentage", "number",
 					minimum: 0, maximum: 100, unit: "percent"),
@@ -368,7 +368,7 @@ internal static class AiFunctionReferenceTools
 					minimum: 0,
 					unit: "seconds")
 			},
-			CommandType.MediaPlay => new[]
+			CommandType.MediaPlay or CommandType.PlayMedia => new[]
 			{
 				Parameter("mediaFile", "Media file", "mediaFile",
 					"Use Project_GetMediaFiles to retrieve valid media files and durationSecs when available. " +
@@ -380,7 +380,7 @@ internal static class AiFunctionReferenceTools
 					minimum: 0, maximum: 100, unit: "percent", nullable: true),
 				Parameter("loop", "Loop", "boolean")
 			},
-			CommandType.MediaStop or CommandType.MediaPause => new[]
+			CommandType.MediaStop or CommandType.MediaPause or CommandType.StopMedia or CommandType.FadeVolume => new[]
 			{
 				Parameter("volume", "Volume", "number",
 					minimum: 0, maximum: 100, unit: "percent", nullable: true),
@@ -392,26 +392,26 @@ internal static class AiFunctionReferenceTools
 				Parameter("level", "Ducking level", "number",
 					minimum: 0, maximum: 100, unit: "percent")
 			},
-			CommandType.MediaShowImage => new[]
+			CommandType.MediaShowImage or CommandType.ShowImage => new[]
 			{
 				Parameter("mediaFile", "Image file", "imageFile",
 					referenceTool: "Project_GetMediaFiles")
 			},
-			CommandType.MediaShowText => new[]
+			CommandType.MediaShowText or CommandType.ShowText => new[]
 			{
 				Parameter("text", "Text", "string")
 			},
-			CommandType.EnableAudioInput => new[]
+			CommandType.EnableAudioInput or CommandType.SimpleAudioOpenChannel => new[]
 			{
 				Parameter("audioPlayerChannel", "Audio player channel", "string"),
 				Parameter("volume", "Volume", "number",
 					minimum: 0, maximum: 100, unit: "percent", nullable: true)
 			},
-			CommandType.CustomHandler => new[]
+			CommandType.CustomHandler or CommandType.Execute => new[]
 			{
 				Parameter("customParams", "Custom parameters", "string")
 			},
-			CommandType.SetHueLightScene => new[]
+			CommandType.SetHueLightScene or CommandType.PlayScene or CommandType.PlayDmxScene => new[]
 			{
 				Parameter("scene", "Hue scene", "string")
 			},
@@ -482,7 +482,15 @@ internal static class AiFunctionReferenceTools
 			CommandType.UnlockOperation => "unlock",
 			CommandType.SwitchOnOperation => "switchOn",
 			CommandType.SwitchOffOperation => "switchOff",
-			CommandType.PulseBinaryOutput => "pulseTrain",
+			CommandType.PulseBinaryOutput or CommandType.PulseOutputRepeating => "pulseTrain",
+			CommandType.SetValues => "setLight",
+			CommandType.Fade => "transitionLight",
+			CommandType.PlayLightPattern => "playPattern",
+			CommandType.SetRelativeOutput => "setPercentage",
+			CommandType.SetRelativeOutputProp => "transitionPercentage",
+			CommandType.SimpleAudioOpenChannel => "enableInput",
+			CommandType.SimpleAudioCloseChannel => "disableInput",
+			CommandType.PlayScene or CommandType.PlayDmxScene => "playScene",
 			_ => command.CommandCamelCaseName,
 		};
 
@@ -518,7 +526,17 @@ internal static class AiFunctionReferenceTools
 			CommandType.UnlockOperation or
 			CommandType.SwitchOnOperation or
 			CommandType.SwitchOffOperation or
-			CommandType.PulseBinaryOutput;
+			CommandType.PulseBinaryOutput or
+			CommandType.PulseOutputRepeating or
+			CommandType.SetValues or
+			CommandType.Fade or
+			CommandType.PlayLightPattern or
+			CommandType.SetRelativeOutput or
+			CommandType.SetRelativeOutputProp or
+			CommandType.SimpleAudioOpenChannel or
+			CommandType.SimpleAudioCloseChannel or
+			CommandType.PlayScene or
+			CommandType.PlayDmxScene;
 
 	private static string[] GetTargetTypes(CommandInfoModel command)
 	{
@@ -544,44 +562,46 @@ internal static class AiFunctionReferenceTools
 		commandType switch
 		{
 			CommandType.GetObjectState => "Returns the current state value of an Object.",
-			CommandType.ActivateOutput => "Sets an Output active.",
-			CommandType.DeactivateOutput => "Sets an Output inactive.",
+			CommandType.ActivateOutput or CommandType.On => "Sets an Output active.",
+			CommandType.DeactivateOutput or CommandType.Off => "Sets an Output inactive.",
 			CommandType.SetIntegerOutputValue => "Sets an Output to an integer value.",
+			CommandType.SetValue => "Sets an Output or a Variable to an integer value.",
 			CommandType.SetVariableValue => "Stores a string value in a Variable.",
-			CommandType.ActivateOutputForDuration => "Activates an Output for a duration.",
-			CommandType.PulseBinaryOutput => "Repeatedly pulses an Output.",
-			CommandType.SetLightState => "Sets the supported Light color, temperature and intensity values.",
-			CommandType.FadeLight => "Transitions a Light to the supported color, temperature and intensity values.",
+			CommandType.ActivateOutputForDuration or CommandType.Pulse => "Activates an Output for a duration.",
+			CommandType.PulseBinaryOutput or CommandType.PulseOutputRepeating => "Repeatedly pulses an Output.",
+			CommandType.SetLightState or CommandType.SetValues => "Sets the supported Light color, temperature and intensity values.",
+			CommandType.FadeLight or CommandType.Fade => "Transitions a Light to the supported color, temperature and intensity values.",
 			CommandType.PlayLightPattern => "Plays a Light Pattern on a DMX Light with optional master intensity and playback speed. A non-looping Pattern leaves its final channel values active.",
-			CommandType.SetActuatorPosition => "Sets an Actuator to a percentage position.",
-			CommandType.MoveActuatorPosition => "Moves an Actuator to a percentage position over a duration.",
+			CommandType.SetActuatorPosition or CommandType.SetRelativeOutput => "Sets an Actuator to a percentage position.",
+			CommandType.MoveActuatorPosition or CommandType.SetRelativeOutputProp => "Moves an Actuator to a percentage position over a duration.",
 			CommandType.StartOperation => "Starts an existing Operation and optionally repeats its On Start Effect Sequence. The Operation may currently have an empty On Start Effect Sequence, use a script, or be configured later; only the target's existence is required.",
 			CommandType.CancelOperation => "Stops a running Operation and its pending or future Effects. Effects already dispatched are not reversed.",
 			CommandType.LockOperation => "Locks a Lock.",
 			CommandType.UnlockOperation => "Unlocks a Lock.",
 			CommandType.SwitchOnOperation => "Turns a Switch on.",
 			CommandType.SwitchOffOperation => "Turns a Switch off.",
-			CommandType.MediaPlay => "Starts playing an audio or video file.",
-			CommandType.MediaStop => "Stops audio or video playback.",
-			CommandType.MediaPause => "Changes audio or video volume over a duration.",
+			CommandType.MediaPlay or CommandType.PlayMedia => "Starts playing an audio or video file.",
+			CommandType.MediaStop or CommandType.StopMedia => "Stops audio or video playback.",
+			CommandType.MediaPause or CommandType.FadeVolume => "Changes audio or video volume over a duration.",
 			CommandType.SetMediaDuckingLevel => "Sets the audio ducking level.",
-			CommandType.MediaShowImage => "Displays an image file.",
-			CommandType.MediaShowText => "Displays text.",
+			CommandType.MediaShowImage or CommandType.ShowImage => "Displays an image file.",
+			CommandType.MediaShowText or CommandType.ShowText => "Displays text.",
 			CommandType.MediaShowView => "Shows a custom or time view.",
 			CommandType.MediaHideView => "Hides the current view.",
-			CommandType.EnableAudioInput => "Enables an Audio Input.",
-			CommandType.DisableAudioInput => "Disables an Audio Input.",
-			CommandType.CustomHandler => "Executes a Custom Handler.",
-			CommandType.SetHueLightScene => "Activates a Philips Hue scene.",
+			CommandType.EnableAudioInput or CommandType.SimpleAudioOpenChannel => "Enables an Audio Input.",
+			CommandType.DisableAudioInput or CommandType.SimpleAudioCloseChannel => "Disables an Audio Input.",
+			CommandType.CustomHandler or CommandType.Execute => "Executes a Custom Handler.",
+			CommandType.SetHueLightScene or CommandType.PlayScene => "Activates a Philips Hue scene.",
+			CommandType.PlayDmxScene => "Activates a DMX scene.",
 			_ => commandType.ToString(),
 		};
 
 	private static string[] GetNotes(CommandType commandType) =>
 		commandType switch
 		{
-			CommandType.SetLightState or CommandType.FadeLight =>
+			CommandType.SetLightState or CommandType.FadeLight or CommandType.SetValues or CommandType.Fade =>
 				["Available parameters depend on the target Light subtype. Null means that property is not changed."],
-			CommandType.MediaPlay =>
+			CommandType.MediaPlay or CommandType.PlayMedia =>
 				["The media file must exist in the project and match the target player type."],
 			CommandType.PlayLightPattern =>
 				["The Pattern file must exist in Project Assets. A Set Light, Transition Light or new Play Pattern command replaces the running Pattern on the target Light."],

@@ -128,36 +128,44 @@ static class AiProjectEffectTools
                 arguments["value"] = command.ParamAttribute;
                 break;
             case CommandType.Value:
+            case CommandType.SetValue:
                 arguments["intValue"] = command.ValueAttribute;
                 break;
             case CommandType.Delay:
+            case CommandType.Pulse:
                 arguments["durationSecs"] = command.DurationAttribute;
                 break;
             case CommandType.Repeat:
+            case CommandType.PulseOutputRepeating:
                 arguments["durationSecs"] = command.DurationAttribute;
                 arguments["repeatIntervalSecs"] = command.DurationAttribute2;
                 break;
             case CommandType.LightColor:
+            case CommandType.SetValues:
                 AddLightArguments(arguments, command);
                 break;
             case CommandType.LightColorTransition:
+            case CommandType.Fade:
                 AddLightArguments(arguments, command);
                 arguments["durationSecs"] = command.DurationAttribute;
                 break;
-            case CommandType.PlayPattern:
+            case CommandType.PlayLightPattern:
                 arguments["patternFile"] = command.PatternFileAttribute;
                 arguments["loop"] = command.LoopMediaAttribute;
                 arguments["masterIntensity"] = command.PercentageAttribute;
                 arguments["speedFactor"] = command.SpeedFactorAttribute;
                 break;
             case CommandType.LightIntensity:
+            case CommandType.SetRelativeOutput:
                 arguments["percentage"] = command.PercentageAttribute;
                 break;
             case CommandType.LightIntensityTransition:
+            case CommandType.SetRelativeOutputProp:
                 arguments["percentage"] = command.PercentageAttribute;
                 arguments["durationSecs"] = command.DurationAttribute;
                 break;
             case CommandType.Loop:
+            case CommandType.StartOperation:
                 arguments["repeatCount"] = command.ValueAttribute;
                 arguments["repeatInterval"] = command.DurationAttribute;
                 break;
@@ -168,10 +176,12 @@ static class AiProjectEffectTools
                 arguments["loop"] = command.LoopMediaAttribute;
                 break;
             case CommandType.AudioPlayerVolume:
+            case CommandType.StopMedia:
                 arguments["volume"] = command.PercentageAttributeApplicable ? command.PercentageAttribute : null;
                 arguments["durationSecs"] = command.DurationAttribute;
                 break;
             case CommandType.AudioPlayerMasterVolume:
+            case CommandType.FadeVolume:
                 arguments["volume"] = command.PercentageAttribute;
                 arguments["durationSecs"] = command.DurationAttribute;
                 break;
@@ -179,19 +189,25 @@ static class AiProjectEffectTools
                 arguments["level"] = command.Percentage2Attribute;
                 break;
             case CommandType.AlternateMedia:
+            case CommandType.ShowImage:
                 arguments["mediaFile"] = command.MediaFileAttribute;
                 break;
             case CommandType.AudioPlayerTextToSpeech:
+            case CommandType.ShowText:
                 arguments["text"] = command.ParamAttribute;
                 break;
             case CommandType.AudioPlayerStop:
+            case CommandType.SimpleAudioOpenChannel:
                 arguments["audioPlayerChannel"] = command.ParamAttribute;
                 arguments["volume"] = command.PercentageAttributeApplicable ? command.PercentageAttribute : null;
                 break;
             case CommandType.Custom:
+            case CommandType.Execute:
                 arguments["customParams"] = command.ParamAttribute;
                 break;
             case CommandType.CallScene:
+            case CommandType.PlayScene:
+            case CommandType.PlayDmxScene:
                 arguments["scene"] = command.ParamAttribute;
                 break;
         }
