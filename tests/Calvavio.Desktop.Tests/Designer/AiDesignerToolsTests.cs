@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Calvavio.ErcDesigner.Services.AISupport;
+using Calvavio.ErcDesigner.Services.AISupport.Tools;
 using Calvavio.ErcDesigner.Services.AISupport.Workflow;
 using Xunit;
 
@@ -26,5 +28,22 @@ public class AiDesignerToolsTests
         Assert.StartsWith("This is the local stub client.", result.AssistantMessage);
         Assert.Null(result.EditProposal);
         Assert.Equal(["Thinking..."], phases);
+    }
+
+    [Fact]
+    public void APlayMediaCallWithItsFileValidatesAndTakesTheScriptsSixArguments()
+    {
+        // Without objectId: checking it reads the open project (RoomDirector, which needs WPF).
+        var request = new AiToolRequest { ToolName = "Function_ValidateJson", Arguments = new()
+        {
+            ["FunctionJson"] = JsonSerializer.SerializeToElement("""
+                {"function":"playMedia","arguments":{"startTimeSecs":0,"mediaFile":"intro.mp4","startPosSecs":0,"volume":null,"loop":false}}
+                """),
+        } };
+
+        using var result = JsonDocument.Parse(new AiDesignerToolService().Execute(request).Output!);
+
+        Assert.Equal(["Missing required argument 'objectId'."], result.RootElement.GetProperty("errors").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(6, AiFunctionReferenceTools.GetFunctionParameters(AiFunctionReferenceTools.GetCommand("playMedia")!).Count);
     }
 }
