@@ -147,7 +147,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                 {
-                    CommandType = CommandType.UpdParam,
+                    CommandType = CommandType.SetValue,
                     ObjectId = objectId,
                     PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                     Attributes =
@@ -198,7 +198,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                 {
-                    CommandType = CommandType.PulseTrain,
+                    CommandType = CommandType.PulseOutputRepeating,
                     ObjectId = objectId,
                     PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                     Attributes =
@@ -244,7 +244,7 @@ namespace Calvavio.ErcLogics
                 AddCommand(
                     new CommandDefinition()
                         {
-                            CommandType = CommandType.ShowLight,
+                            CommandType = CommandType.SetValues,
                             ObjectId = objectId,
                             PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                             Attributes = settings
@@ -290,7 +290,7 @@ namespace Calvavio.ErcLogics
                 AddCommand(
                     new CommandDefinition()
                     {
-                        CommandType = CommandType.ShowLightTransition,
+                        CommandType = CommandType.Fade,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes = settings
@@ -366,7 +366,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                 {
-                    CommandType = durationSecs == null ? CommandType.ShowLight : CommandType.ShowLightTransition,
+                    CommandType = durationSecs == null ? CommandType.SetValues : CommandType.Fade,
                     ObjectId = objectId,
                     PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                     Attributes = settings
@@ -396,7 +396,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.PatternPlay,
+                        CommandType = CommandType.PlayLightPattern,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes = new Dictionary<string, object>
@@ -428,7 +428,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.PatternPlay,
+                        CommandType = CommandType.PlayLightPattern,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes =
@@ -457,7 +457,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.SetPercentage,
+                        CommandType = CommandType.SetRelativeOutput,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes = settings
@@ -480,7 +480,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.TransitionPercentage,
+                        CommandType = CommandType.SetRelativeOutputProp,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes = settings
@@ -665,7 +665,7 @@ namespace Calvavio.ErcLogics
         {
             var settings = new Dictionary<string, object>
             {
-                { "Param", audioPlayerChannel }
+                { "AudioPlayerChannel", audioPlayerChannel }
             };
             if (volume != null)
             {
@@ -675,7 +675,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.OpInput,
+                        CommandType = CommandType.SimpleAudioOpenChannel,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes = settings
@@ -692,7 +692,7 @@ namespace Calvavio.ErcLogics
             AddCommand(
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.StopOpInput,
+                        CommandType = CommandType.SimpleAudioCloseChannel,
                         ObjectId = objectId,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs)
                     });
@@ -781,33 +781,31 @@ namespace Calvavio.ErcLogics
         }
 
         /// <summary>
-        /// Queues a command to lock the specified named logic counter at the specified start time.
+        /// Queues a command to lock the specified named lock at the specified start time.
         /// </summary>
-        /// <param name="name">The name of the logic counter.</param>
+        /// <param name="name">The name of the lock.</param>
         /// <param name="startTimeSecs">The scheduled start time for the command.</param>
-        /// <remarks>The named logic counter must be displayable and support "Logic Counting".</remarks>
         public static void Lock(string name, double startTimeSecs)
         {
-            AddLogicsCommand(name, PresentationType.Logic,
+            AddLogicsCommand(name, PresentationType.Lock,
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.Lock,
+                        CommandType = CommandType.LockOperation,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs)
                     });
         }
 
         /// <summary>
-        /// Queues a command to unlock the specified named logic counter at the specified start time.
+        /// Queues a command to unlock the specified named lock at the specified start time.
         /// </summary>
-        /// <param name="name">The name of the logic counter.</param>
+        /// <param name="name">The name of the lock.</param>
         /// <param name="startTimeSecs">The scheduled start time for the command.</param>
-        /// <remarks>The named logic counter must be displayable and support "Logic Counting".</remarks>
         public static void Unlock(string name, double startTimeSecs)
         {
-            AddLogicsCommand(name, PresentationType.Logic,
+            AddLogicsCommand(name, PresentationType.Lock,
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.Unlock,
+                        CommandType = CommandType.UnlockOperation,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs)
                     });
         }
@@ -823,7 +821,7 @@ namespace Calvavio.ErcLogics
             AddLogicsCommand(name, PresentationType.Switch,
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.SwitchOn,
+                        CommandType = CommandType.SwitchOnOperation,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs)
                     });
         }
@@ -839,7 +837,7 @@ namespace Calvavio.ErcLogics
             AddLogicsCommand(name, PresentationType.Switch,
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.SwitchOff,
+                        CommandType = CommandType.SwitchOffOperation,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs)
                     });
         }
@@ -856,7 +854,7 @@ namespace Calvavio.ErcLogics
             AddLogicsCommand(name, PresentationType.Operation,
                 new CommandDefinition()
                     {
-                        CommandType = CommandType.LaunchOperation,
+                        CommandType = CommandType.StartOperation,
                         PointInTime = TimeSpan.FromSeconds(startTimeSecs),
                         Attributes =
                         {

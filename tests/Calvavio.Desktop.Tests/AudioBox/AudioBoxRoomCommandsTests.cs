@@ -1,5 +1,6 @@
 using System.Globalization;
 using Calvavio.ErcAudioBox.AudioCore;
+using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
@@ -80,6 +81,20 @@ public class AudioBoxRoomCommandsTests
         await WaitForLineAsync(room, "Play\tCard1\t0\tMic1\t1", "the microphone on the music's output");
 
         await room.Hub.Invoke("SetMicrophone", "press1", "ToMusic", false);
+        await WaitForLineAsync(room, "Stop\tCard1\t0\tMic1\t1", "the microphone closed");
+    }
+
+    [Fact]
+    public async Task AScriptsEnableInputSpeaksOnThePlayerUntilDisabled()
+    {
+        await using var room = new Room();
+        await room.StartAsync(PlaybackProfile.Stable, new CfgLogicComponent
+        {
+            Id = "Show", Title = "Show", PresentationType = PresentationType.Operation, UseCustomScript = true,
+            Script = "function onActivate() { enableInput('MicInput', 0, 'Music', null); disableInput('MicInput', 1); } function isFinished() { return false; }"
+        });
+        await room.Hub.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "VisualTaskManager", nameof(ActionType.Launch), new[] { DtoTypedAttribute.FromValue("TaskId", "Show") });
+        await WaitForLineAsync(room, "Play\tCard1\t0\tMic1\t1", "the microphone on the music's output");
         await WaitForLineAsync(room, "Stop\tCard1\t0\tMic1\t1", "the microphone closed");
     }
 

@@ -82,7 +82,7 @@ public class AudioBoxRuntimeTests
     /// Alarm play on outputs 1 and 2; the Alarm's actuator is excepted from the audio mute; the
     /// operator microphone (the box's input "Mic" of device "Mic1") speaks to the Music player. The
     /// core holds a 20 s WAV "tone.wav" and a 1 s MP3 "tone.mp3" in the Audio files; the card
-    /// records to a file.
+    /// records to a file. The tasks given to StartAsync join the room's logics.
     /// </summary>
     internal sealed class Room : IAsyncDisposable
     {
@@ -96,7 +96,7 @@ public class AudioBoxRuntimeTests
 
         public CoreServerHost Core => _core!;
 
-        public async Task StartAsync(PlaybackProfile profile = PlaybackProfile.Stable)
+        public async Task StartAsync(PlaybackProfile profile = PlaybackProfile.Stable, params CfgLogicComponent[] tasks)
         {
             var core = _core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = _boxPort.ToString() });
             var wav = new MemoryStream();
@@ -136,6 +136,7 @@ public class AudioBoxRuntimeTests
             await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration
             {
                 Languages = ["English"],
+                LogicComponents = tasks,
                 EmergencyOutputs = new() { AudioMuteExcludedPlayers = ["AlarmActuator"], AudioMuteOverrideVisibility = new() },
                 MicrophoneAudioInputId = "MicInput",
                 MicrophoneDestinations = [new CfgMicrophoneDestination { Id = "ToMusic", Name = "Music", AudioPlayerChannel = "Music" }]

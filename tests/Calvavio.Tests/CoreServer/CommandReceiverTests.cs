@@ -1,0 +1,118 @@
+using System.Text;
+using Calvavio.DeviceStandIns;
+using Calvavio.ErcBasics.Config;
+using Calvavio.ErcBasics.Dtos;
+using Calvavio.ErcBasics.Types;
+using Calvavio.ErcCoreWebClient;
+using Calvavio.ErcPrimitives.Types;
+using Calvavio.ExternalUdpInterface;
+using FTD2XX_NET;
+
+namespace Calvavio.Tests.CoreServer;
+
+/// <summary>What the core's scripts send reaches the receivers.</summary>
+[Collection("CoreServer")]
+public class CommandReceiverTests
+{
+    /// <summary>An I/O box with the outputs DoorMagnet, FanRelay, SirenRelay, Beacon (addresses 1-4) and the actuator Flap (5).</summary>
+    private static ResourceConfiguration IoRoom() => new()
+    {
+        Devices = [new CfgDevice
+        {
+            Id = "Box1", Type = DeviceType.CustomIoBox, HardwareId = "IO01",
+            Channels = [.. Enumerable.Range(1, 5).Select(id => new CfgDeviceChannel { Id = id, Address = id, ResourceType = id == 5 ? ResourceType.Actuator : ResourceType.Output })]
+        }],
+        Outputs = [.. new[] { "DoorMagnet", "FanRelay", "SirenRelay", "Beacon" }.Select((id, i) => new CfgInputOutput { Id = id, DeviceId = "Box1", ChannelId = i + 1 })],
+        Actuators = [new CfgActuator { Id = "Flap", DeviceId = "Box1", ChannelId = 5 }],
+    };
+
+    private static async Task<CoreServerHost> StartAsync(ErcBoxStandIn box, ResourceConfiguration resources, LogicConfiguration logic)
+    {
+        var core = await CoreServerHost.StartAsync(new() { ["BoxSettings:Port"] = box.Port.ToString() });
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(resources));
+        await core.Api.FileUploadFileAsync("LightEffect", false, 0, 0, new FileParameter(new MemoryStream(Encoding.UTF8.GetBytes(
+            """{"version":1,"frameRate":10,"loop":true,"frames":[{"color":"#FF8000"}]}""")), "Glow.rxeffect", "application/json"));
+        await core.Api.StartModulesAsync();
+        await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(logic));
+        await core.Api.StartLogicsAsync();
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(box.Acknowledged.Any(m => m.MessageType == UdpPacketMessageType.Configuration)), "the box configured");
+        return core;
+    }
+
+    /// <summary>The values the hub reported for an object include these, in this order.</summary>
+    private static bool Reported(TestHubConnector hub, string objectId, params string[] values) =>
+        InOrder(hub.DataPoints.Where(d => d.ObjectId == objectId).Select(d => d.Value), values);
+
+    private static bool InOrder<T>(IEnumerable<T> seen, T[] expected) =>
+        seen.Aggregate(0, (found, item) => found < expected.Length && Equals(item, expected[found]) ? found + 1 : found) == expected.Length;
+
+    [Fact]
+    public async Task TheScriptFunctionsReachTheirReceivers()
+    {
+        var ftdiFile = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable(FTDI.OutputVariable, ftdiFile);
+        try
+        {
+            var resources = IoRoom();
+            resources.Devices = [.. resources.Devices, new CfgDevice
+            {
+                Id = "Usb", Type = DeviceType.DmxEnttecPro, HardwareId = "DMX1",
+                Fixtures = [new CfgDmxFixture { Name = "Fx", DmxChannel = 1, Channels = [new CfgDmxChannelDefinition { Name = "L", LightType = LightType.Rgb }] }],
+                Channels = [new CfgDeviceChannel { Id = 1, GroupName = "Fx", ExternalObjectName = "L", ResourceType = ResourceType.Light, LightType = LightType.Rgb }],
+            }];
+            resources.Lights = [new CfgLight { Id = "Lamp", LightType = LightType.Rgb, DeviceId = "Usb", ChannelId = 1 }];
+            resources.InternalObjects = [new CfgInternalObject { Id = "Code" }];
+            var logic = new LogicConfiguration
+            {
+                LogicComponents =
+                [
+                    new CfgLogicComponent { Id = "Door", Title = "Door", PresentationType = PresentationType.Lock, OutputId = "DoorMagnet" },
+                    new CfgLogicComponent { Id = "Fan", Title = "Fan", PresentationType = PresentationType.Switch, OutputId = "FanRelay" },
+                    new CfgLogicComponent { Id = "Siren", Title = "Siren", PresentationType = PresentationType.Operation, Events = [new CfgEvent
+                        { EventType = EventType.Launch, Commands = [new CfgCommand { ObjectId = "SirenRelay", CommandType = CommandType.SetHigh }] }] },
+                    new CfgLogicComponent { Id = "Show", Title = "Show", PresentationType = PresentationType.Operation, UseCustomScript = true, Script = """
+                        function onActivate() {
+                            setLight('Lamp', 0, 0x0000FF, null, 100); transitionLight('Lamp', 1, 0x00FF00, null, 100, 0.1);
+                            playPattern('Lamp', 2, 'Glow.rxeffect', true, 100, 1);
+                            setPercentage('Flap', 0, 25); transitionPercentage('Flap', 1, 50, 0.1);
+                            pulseTrain('Beacon', 0, 1, 1);
+                            setVariable('Code', 0, '1234');
+                            lock('Door', 0); unlock('Door', 1);
+                            switchOn('Fan', 0); switchOff('Fan', 1);
+                            launchOperation('Siren', 0, 1, 1);
+                        }
+                        function isFinished() { return false; }
+                        """ },
+                ],
+            };
+            using var box = new ErcBoxStandIn("IO01", (byte)DeviceType.CustomIoBox);
+            await using var core = await StartAsync(box, resources, logic);
+            await using var hub = await core.ConnectAsync();
+
+            await hub.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "VisualTaskManager", nameof(ActionType.Launch), new[] { DtoTypedAttribute.FromValue("TaskId", "Show") });
+
+            // setLight, transitionLight and playPattern on the DMX channels (R, G, B).
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(InOrder(EnttecColors(ftdiFile), [(0, 0, 255), (0, 255, 0), (255, 128, 0)])), "the light's colours");
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "Flap", "0.25", "0.5")), "the actuator's proportions");
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.DataPoints.Any(d => d.ObjectId == "Beacon" && d.OutputPulse is { Repeating: true })), "the pulse train");
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "Code", "1234")), "the variable");
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "DoorMagnet", "1", "0")), "the lock closed and opened");
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "FanRelay", "1", "0")), "the switch on and off");
+            await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "SirenRelay", "1")), "the operation's effect");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(FTDI.OutputVariable, null);
+        }
+        File.Delete(ftdiFile);
+    }
+
+    /// <summary>The first three channels of each whole Enttec packet written so far (7E 06 lenLo lenHi, start code 0, 512 channels, E7).</summary>
+    private static IEnumerable<(int, int, int)> EnttecColors(string file)
+    {
+        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        var bytes = new byte[stream.Length];
+        stream.ReadExactly(bytes);
+        return bytes.Chunk(4 + 513 + 1).Where(packet => packet.Length == 518).Select(packet => ((int)packet[5], (int)packet[6], (int)packet[7])).ToArray();
+    }
+}
