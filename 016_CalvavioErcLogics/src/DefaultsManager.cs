@@ -123,7 +123,7 @@ internal class DefaultsManager
                 {
                     _defaultResetCommands.Add(new CommandDefinition()
                     {
-                        CommandType = CommandType.VariableInit,
+                        CommandType = CommandType.SetValue,
                         ObjectId = dataPoint.Value.Id,
                         Attributes = new Dictionary<string, object>() { { "Param", string.Empty } }
                     });

@@ -84,9 +84,10 @@ public class HueBridgeDevice : ControlModule, ICommandSubscriber, ILightingOverr
     public void HandleCommand(DispatchableCommand command)
     {
         // Only light-on commands are validated here; other types are queued unchecked and filtered
-        // in ApplyCommand.
-        if ((command.CommandType == CommandType.SetLightOn ||
-            command.CommandType == CommandType.DynamicLightOn) &&
+        // in ApplyCommand. The Designer's light test and light defaults send Send, the scripts
+        // SetValues, for SetLightOn; the scripts send Fade for DynamicLightOn.
+        if (command.CommandType is CommandType.SetLightOn or CommandType.DynamicLightOn or CommandType.Send
+                or CommandType.SetValues or CommandType.Fade &&
             !LightCommandValue.IsValid(command, false))
         {
             Log.Warning("Rejected invalid light value for Hue object {ObjectId}", command.ObjectId);
@@ -313,9 +314,10 @@ public class HueBridgeDevice : ControlModule, ICommandSubscriber, ILightingOverr
 
             return;
         }
-        // Light objects accept only the two light-on command types; anything else is ignored.
+        // Light objects accept only the light-on command types; anything else is ignored.
         if (!_lights.TryGetValue(command.ObjectId, out var light) ||
-            command.CommandType != CommandType.SetLightOn && command.CommandType != CommandType.DynamicLightOn)
+            command.CommandType is not (CommandType.SetLightOn or CommandType.DynamicLightOn or CommandType.Send
+                or CommandType.SetValues or CommandType.Fade))
         {
             return;
         }
@@ -326,9 +328,9 @@ public class HueBridgeDevice : ControlModule, ICommandSubscriber, ILightingOverr
             : null;
         Color? color = command.TryGetAttribute("Color", out Color colorValue) ? colorValue : null;
         double? temperature = command.TryGetAttribute("Temperature", out double tempValue) ? tempValue : null;
-        // A duration is only honoured for DynamicLightOn; SetLightOn ignores any Duration
+        // A duration is only honoured for DynamicLightOn and Fade; SetLightOn ignores any Duration
         // attribute.
-        var dynamicDuration = command.CommandType == CommandType.DynamicLightOn &&
+        var dynamicDuration = command.CommandType is CommandType.DynamicLightOn or CommandType.Fade &&
                               command.TryGetAttribute("Duration", out TimeSpan duration)
             ? (TimeSpan?)duration
             : null;

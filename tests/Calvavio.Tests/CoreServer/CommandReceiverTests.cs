@@ -2,15 +2,18 @@ using System.Text;
 using Calvavio.DeviceStandIns;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
+using Calvavio.ErcBasics.Helpers;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcPrimitives.Types;
 using Calvavio.ExternalUdpInterface;
 using FTD2XX_NET;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace Calvavio.Tests.CoreServer;
 
-/// <summary>What the core's scripts send reaches the receivers.</summary>
+/// <summary>What the core's scripts and the Designer's light defaults send reaches the receivers.</summary>
 [Collection("CoreServer")]
 public class CommandReceiverTests
 {
@@ -114,5 +117,51 @@ public class CommandReceiverTests
         var bytes = new byte[stream.Length];
         stream.ReadExactly(bytes);
         return bytes.Chunk(4 + 513 + 1).Where(packet => packet.Length == 518).Select(packet => ((int)packet[5], (int)packet[6], (int)packet[7])).ToArray();
+    }
+
+    [Fact]
+    public async Task AHueLightTakesItsResetDefaultAndAScriptsFadeAndTheVariablesAreReset()
+    {
+        await using var bridge = new HueBridgeStandIn { LinkButtonPressed = true };
+        var lightId = Guid.NewGuid();
+        bridge.Add("light", new { id = lightId.ToString(), on = new { on = false }, dimming = new { brightness = 0.0 }, metadata = new { name = "Lamp" } });
+        await bridge.StartAsync();
+        await using var discovery = await CoreServiceRouteTests.LoopbackHttp.StartAsync(app =>
+            app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+        await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
+        await using var hub = await core.ConnectAsync();
+        // The Designer's room setup links the bridge with its button pressed.
+        var auth = await core.Api.FindBridgeWithButtonPressedAsync();
+
+        await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice
+            {
+                Id = "Hue", Type = DeviceType.HueBridge, HardwareId = auth.BridgeId, HueApiKey = auth.ApiKey,
+                Channels = [new CfgDeviceChannel { Id = 1, ResourceType = ResourceType.Light, LightType = LightType.Hue, HueDeviceId = lightId, HueDeviceType = "light" }]
+            }],
+            Lights = [new CfgLight { Id = "Lamp", LightType = LightType.Hue, DeviceId = "Hue", ChannelId = 1 }],
+            InternalObjects = [new CfgInternalObject { Id = "Code" }],
+        }));
+        await core.Api.StartModulesAsync();
+        // As LightViewModel.SaveDefault writes a Hue light's reset settings (its level only).
+        var intensity = TypeHelper.ToStringAndType(0.5, out var dataType);
+        var logic = new LogicConfiguration();
+        logic.ResetDefaults.Commands.Add(new CfgCommand { ObjectId = "Lamp", CommandType = CommandType.Send, Attributes = [new CfgAttribute { Name = "Intensity", Value = intensity, DataType = dataType }] });
+        await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(logic));
+        await core.Api.StartLogicsAsync();
+        // The Designer's variable test.
+        await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Code", nameof(CommandType.SetValue), new[] { DtoTypedAttribute.FromValue("Param", "1234") });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "Code", "1234")), "the variable set");
+
+        bool BridgeGot(double brightness) => bridge.Puts.Any(p => p.Id == lightId && p.Body["dimming"]?["brightness"]?.GetValue<double>() == brightness);
+
+        await hub.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "GameController", nameof(ActionType.ResetGame), Array.Empty<DtoTypedAttribute>());
+
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(BridgeGot(50)), "the light's reset default at the bridge");
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "Code", "1234", "")), "the variable reset");
+        // A script's transitionLight.
+        await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Lamp", nameof(CommandType.Fade), new[] { DtoTypedAttribute.FromValue("Intensity", 0.25), DtoTypedAttribute.FromValue("Duration", TimeSpan.FromSeconds(1)) });
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(BridgeGot(25)), "the script's fade at the bridge");
     }
 }

@@ -222,7 +222,7 @@ public class CoreServiceRouteTests
     }
 
     /// <summary>A small HTTP server on a free loopback port (outside hosts the core calls).</summary>
-    private sealed class LoopbackHttp(WebApplication app) : IAsyncDisposable
+    internal sealed class LoopbackHttp(WebApplication app) : IAsyncDisposable
     {
         public string Url { get; } = app.Urls.First() + "/";
 
