@@ -31,7 +31,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 if (_lastSendPercentage != _testCommand.PercentageAttribute || force)
                 {
                     _lastSendPercentage = _testCommand.PercentageAttribute;
-                    commandType = CommandType.SetPosition;
+                    commandType = CommandType.SetRelativeOutput;
                     attributes.Add(DtoTypedAttribute.FromValue("Proportion", _testCommand.PercentageAttribute / 100d));
                 }
 

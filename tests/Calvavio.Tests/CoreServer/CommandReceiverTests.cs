@@ -13,7 +13,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace Calvavio.Tests.CoreServer;
 
-/// <summary>What the core's scripts and the Designer's light defaults send reaches the receivers.</summary>
+/// <summary>What the core's scripts and the Designer's object tests and light defaults send reaches the receivers.</summary>
 [Collection("CoreServer")]
 public class CommandReceiverTests
 {
@@ -117,6 +117,25 @@ public class CommandReceiverTests
         var bytes = new byte[stream.Length];
         stream.ReadExactly(bytes);
         return bytes.Chunk(4 + 513 + 1).Where(packet => packet.Length == 518).Select(packet => ((int)packet[5], (int)packet[6], (int)packet[7])).ToArray();
+    }
+
+    [Fact]
+    public async Task TheDesignersOutputAndActuatorTestsReachTheBox()
+    {
+        using var box = new ErcBoxStandIn("IO01", (byte)DeviceType.CustomIoBox);
+        await using var core = await StartAsync(box, IoRoom(), new LogicConfiguration());
+        await using var hub = await core.ConnectAsync();
+
+        // OutputTestControl's Set and Reset, ControlObjectModel's position (PercentageAttribute / 100).
+        await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Beacon", nameof(CommandType.SetHigh), null);
+        await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Beacon", nameof(CommandType.SetLow), null);
+        await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, "Flap", nameof(CommandType.SetRelativeOutput), new[] { DtoTypedAttribute.FromValue("Proportion", 40 / 100d) });
+
+        // Each command at the box: the channel index, then the box command.
+        bool BoxGot(int address, params byte[] commands) => InOrder(box.Acknowledged
+            .Where(m => m.MessageType == UdpPacketMessageType.Command && m.Data[0] == address - 1).Select(m => m.Data[1]), commands);
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(BoxGot(4, 1, 0)), "SetHigh and SetLow at the box");
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "Flap", "0.4") && BoxGot(5, 3)), "the actuator's proportion at the box");
     }
 
     [Fact]

@@ -1,8 +1,8 @@
 /*
- * Code-behind for the output test control. The Set and Reset buttons send a Set or Reset command
- * for the OutputModel bound as DataContext, then record the state in the output's test command
- * value. The static overload receives the send step as a delegate, so it can run without the
- * shared hub connection.
+ * Code-behind for the output test control. The Set and Reset buttons send SetHigh or SetLow (the
+ * names the core's outputs take) for the OutputModel bound as DataContext, then record the state
+ * in the output's test command value. The static overload receives the send step as a delegate,
+ * so it can run without the shared hub connection.
  */
 using System;
 using System.Threading.Tasks;
@@ -53,7 +53,7 @@ public partial class OutputTestControl
     {
         // ValueAttribute is written only after the send completes, so an exception from send
         // leaves it unchanged. Active maps to 1 and inactive to 0.
-        await send(output.Id, active ? CommandType.Set : CommandType.Reset);
+        await send(output.Id, active ? CommandType.SetHigh : CommandType.SetLow);
         output.TestCommand.ValueAttribute = active ? 1 : 0;
     }
 }
