@@ -73,20 +73,22 @@ namespace Calvavio.ErcGameHost.Models
         public VisualTask VisualTask { get; set; }
         private bool _isVisable = true;
         private bool _isOnPlayableRoute = true;
-        private readonly ICollectionView _inputStatusList;
-        private readonly ICollectionView _outputStatusList;
-        public ICollectionView InputStatusList => _inputStatusList;
-        public ICollectionView OutputStatusList => _outputStatusList;
+        private readonly string[] _monitoringObjects = [];
+        private ICollectionView? _inputStatusList;
+        private ICollectionView? _outputStatusList;
+        // Both views share the room's status list; inputs are everything except outputs. They are
+        // made when first read, so a tile is built from its configuration without WPF.
+        public ICollectionView InputStatusList => _inputStatusList ??= StatusView(status => status.ResourceType != ResourceType.Output);
+        public ICollectionView OutputStatusList => _outputStatusList ??= StatusView(status => status.ResourceType == ResourceType.Output);
         public bool IsSwitchable => PresentationType == PresentationType.Lock || PresentationType == PresentationType.Switch;
         /// <summary>
         /// Door feedback exists only for doors that name an input whose status can be looked up.
         /// </summary>
         public bool HasDoorFeedback => PresentationType == PresentationType.Lock && !string.IsNullOrWhiteSpace(_inputId);
         /// <summary>
-        /// A missing view counts as empty, so only tasks with at least one matched monitoring
-        /// object show a monitor.
+        /// Only tasks with at least one matched monitoring object show a monitor.
         /// </summary>
-        public bool HasMonitoring => !(_inputStatusList?.IsEmpty ?? true) || !(_outputStatusList?.IsEmpty ?? true);
+        public bool HasMonitoring => !InputStatusList.IsEmpty || !OutputStatusList.IsEmpty;
         public bool HasSolution => !string.IsNullOrEmpty(SolutionNote) || !string.IsNullOrEmpty(SolutionImageName);
         public bool HasDetails => HasMonitoring || HasSolution;
         /// <summary>
@@ -138,27 +140,24 @@ namespace Calvavio.ErcGameHost.Models
             }
             // Duplicate monitoring ids are removed before filtering, so each object is matched
             // only once.
-            var monitoringObjects = lc.MonitoringObjects.Distinct().ToArray();
-            var idSort = new SortDescription("Id", ListSortDirection.Ascending);
-            // Both views share the room's status list; inputs are everything except outputs, and
-            // each view is sorted by id so the order stays stable as statuses are added.
-            _inputStatusList = new ListCollectionView(RoomManager.Instance.Model.StatusList)
-            {
-                Filter = item => item is StatusModel status &&
-                    status.ResourceType != ResourceType.Output &&
-                    monitoringObjects.Contains(status.Id)
-            };
-            _inputStatusList.SortDescriptions.Add(idSort);
-            _outputStatusList = new ListCollectionView(RoomManager.Instance.Model.StatusList)
-            {
-                Filter = item => item is StatusModel status &&
-                    status.ResourceType == ResourceType.Output &&
-                    monitoringObjects.Contains(status.Id)
-            };
-            _outputStatusList.SortDescriptions.Add(idSort);
+            _monitoringObjects = lc.MonitoringObjects.Distinct().ToArray();
             // Called again here because the base constructor ran before the lock type and input id
             // were set, and the door logic depends on them.
             DetermineAppearance();
+        }
+
+        /// <summary>
+        /// The room's status entries of this task's monitoring objects that match, sorted by id so
+        /// the order stays stable as statuses are added.
+        /// </summary>
+        private ICollectionView StatusView(Func<StatusModel, bool> match)
+        {
+            var view = new ListCollectionView(RoomManager.Instance.Model.StatusList)
+            {
+                Filter = item => item is StatusModel status && match(status) && _monitoringObjects.Contains(status.Id)
+            };
+            view.SortDescriptions.Add(new SortDescription("Id", ListSortDirection.Ascending));
+            return view;
         }
 
         public TimeSpan CurrentDuration
