@@ -277,8 +277,9 @@ internal sealed class EmergencyControlManager : IActionSubscriber
         if (!_controls.ContainsKey(id))
             return false;
 
-        if (action is not (ActionType.TaskDeactivate or ActionType.TaskActivate)) return true;
-        var active = action == ActionType.TaskActivate;
+        // The Game Host's switch tiles and the Prepper page send SwitchOn/SwitchOff.
+        if (action is not (ActionType.TaskDeactivate or ActionType.TaskActivate or ActionType.SwitchOn or ActionType.SwitchOff)) return true;
+        var active = action is ActionType.TaskActivate or ActionType.SwitchOn;
         if (id == "System.EmergencyLights")
         {
             _requestedEmergencyLights = active;
