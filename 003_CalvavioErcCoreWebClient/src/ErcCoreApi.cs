@@ -68,8 +68,12 @@ public class ErcCoreApi
     public Task StopLogicsAsync(CancellationToken cancellationToken = default)
         => SendAsync(HttpMethod.Post, "api/ErcCore/StopLogics", null, cancellationToken);
 
-    public Task StartGameAsync(CancellationToken cancellationToken = default)
-        => SendAsync(HttpMethod.Post, "api/ErcCore/StartGame", null, cancellationToken);
+    /// <summary>
+    /// While an emergency override is on, the core starts only with its id confirmed; the result
+    /// then lists the active overrides.
+    /// </summary>
+    public Task<DtoStartGameResult> StartGameAsync(string[]? confirmedOverrideIds = null, CancellationToken cancellationToken = default)
+        => PostAsync<DtoStartGameResult>("api/ErcCore/StartGame", Json(confirmedOverrideIds ?? []), cancellationToken);
 
     public Task StopGameAsync(CancellationToken cancellationToken = default)
         => SendAsync(HttpMethod.Post, "api/ErcCore/StopGame", null, cancellationToken);

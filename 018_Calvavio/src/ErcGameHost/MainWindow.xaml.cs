@@ -22,6 +22,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Microsoft.Extensions.Configuration;
+using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcGameHost.Dialogs;
 using Calvavio.ErcGameHost.Models;
@@ -83,6 +84,7 @@ namespace Calvavio.ErcGameHost
             this.microphoneSelectionPanel.DestinationSelected += MicrophoneDestinationSelected;
             this._model.PropertyChanged += RoomViewModel_PropertyChanged;
             RoomManager.Instance.ShortcutsChanged += RoomManager.ApplyShortcuts;
+            GameService.Instance.ConfirmStartOverrides = ConfirmStartOverrides;
             if (this._model.LightStatusList is INotifyCollectionChanged lightStatusChanged)
                 lightStatusChanged.CollectionChanged += LightStatusList_CollectionChanged;
             HideMenuPanel();
@@ -203,10 +205,20 @@ namespace Calvavio.ErcGameHost
             MicrophoneService.Instance.Changed -= MicrophoneAvailabilityChanged;
             this._model.PropertyChanged -= RoomViewModel_PropertyChanged;
             RoomManager.Instance.ShortcutsChanged -= RoomManager.ApplyShortcuts;
+            GameService.Instance.ConfirmStartOverrides = null;
             if (this._model.LightStatusList is INotifyCollectionChanged lightStatusChanged)
                 lightStatusChanged.CollectionChanged -= LightStatusList_CollectionChanged;
             TraceLog.Info("----- ErcGameHost Stopped -----");
         }
+
+        /// <summary>
+        /// The core starts a game while emergency overrides are on only once they are confirmed,
+        /// and then switches them off; one held by an emergency button stays and refuses the start.
+        /// </summary>
+        private static bool ConfirmStartOverrides(DtoActiveStartOverride[] overrides) =>
+            MessageBox.Show("These overrides are on and will be switched off:\n" +
+                string.Join("\n", overrides.Select(item => item.HeldByEmergencyButton ? item.Title + " (held by an emergency button)" : item.Title)) +
+                "\n\nStart the game?", "Start game", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
 
         private void RoomViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {

@@ -65,11 +65,11 @@ public sealed class ErcCoreController(ErcCoreService ercCore) : ExtendedControll
 
     [HttpPost("StartGame")]
     [ProducesResponseType(typeof(DtoStartGameResult), 200)]
-    public async Task<IActionResult> StartGame()
+    public async Task<IActionResult> StartGame([FromBody] string[]? confirmedOverrideIds = null)
     {
         try
         {
-            return Ok(await ercCore.StartGameAsync());
+            return Ok(await ercCore.StartGameAsync(confirmedOverrideIds));
         }
         catch (ServiceException ex)
         {

@@ -521,11 +521,15 @@ public class ErcCoreService : IControlEventService
 
     #region Game and tests
 
-    public async Task<DtoStartGameResult> StartGameAsync()
+    /// <summary>
+    /// Starts the game; while an emergency override is on, only with its id confirmed, else the
+    /// result lists the active overrides.
+    /// </summary>
+    public async Task<DtoStartGameResult> StartGameAsync(string[]? confirmedOverrideIds = null)
     {
         RequireLogics();
         DtoStartGameResult result = null!;
-        await ActionDispatcher.Instance.InvokeAsync(() => result = GameController.RequestGameStart([], false));
+        await ActionDispatcher.Instance.InvokeAsync(() => result = GameController.RequestGameStart(confirmedOverrideIds ?? [], false));
         return result;
     }
 

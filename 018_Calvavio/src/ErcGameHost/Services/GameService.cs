@@ -1,7 +1,9 @@
 /*
  * The game master's game commands: start and reset go to the core's REST routes, time and pause
- * go to the game controller over the hub.
+ * go to the game controller over the hub. A start the core refuses while emergency overrides are
+ * on is asked again with them confirmed once the operator confirms them (MainWindow).
  */
+using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcGameHost.CoreConnection;
 using Serilog;
@@ -19,12 +21,21 @@ internal class GameService
     /// </summary>
     public bool GameIsStopped => RoomManager.Instance.GameInfo.GameState is GameState.Stopped or GameState.Ready;
 
+    /// <summary>
+    /// Asks the operator to confirm the overrides that are on; MainWindow sets it.
+    /// </summary>
+    internal Func<DtoActiveStartOverride[], bool>? ConfirmStartOverrides { get; set; }
+
     public async Task StartGameAsync()
     {
         try
         {
             if (ConnectionService.Instance.ErcCoreApi is { } api)
-                await api.StartGameAsync();
+            {
+                var result = await api.StartGameAsync();
+                if (!result.Started && result.ActiveOverrides.Length > 0 && ConfirmStartOverrides?.Invoke(result.ActiveOverrides) == true)
+                    await api.StartGameAsync(result.ActiveOverrides.Select(item => item.Id).ToArray());
+            }
         }
         catch (Exception ex)
         {
