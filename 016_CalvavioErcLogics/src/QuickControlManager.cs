@@ -202,7 +202,7 @@ internal sealed class QuickControlManager : IActionSubscriber
     /// <summary>
     /// Maps a function to an action only for a matching target type; any other pair, e.g. Activate
     /// on a Light, gives Unknown and is logged as an error. On a Lock, Toggle unlocks when IsOn is
-    /// true and locks otherwise.
+    /// true and locks otherwise; on a Light or Switch it switches off when IsOn is true.
     /// </summary>
     internal static ActionType ResolveActionType(
         QuickControlFunction function,
@@ -211,10 +211,12 @@ internal sealed class QuickControlManager : IActionSubscriber
     {
         QuickControlFunction.Activate when targetType == PresentationType.Button => ActionType.OnTouched,
         QuickControlFunction.Release when targetType == PresentationType.Button => ActionType.OnReleased,
-        QuickControlFunction.On when targetType == PresentationType.Light => ActionType.SwitchOn,
-        QuickControlFunction.Off when targetType == PresentationType.Light => ActionType.SwitchOff,
-        QuickControlFunction.Toggle when targetType == PresentationType.Light =>
+        QuickControlFunction.On when targetType is PresentationType.Light or PresentationType.Switch => ActionType.SwitchOn,
+        QuickControlFunction.Off when targetType is PresentationType.Light or PresentationType.Switch => ActionType.SwitchOff,
+        QuickControlFunction.Toggle when targetType is PresentationType.Light or PresentationType.Switch =>
             targetIsOn ? ActionType.SwitchOff : ActionType.SwitchOn,
+        QuickControlFunction.LaunchOperation when targetType == PresentationType.Operation => ActionType.Launch,
+        QuickControlFunction.CancelOperation when targetType == PresentationType.Operation => ActionType.Cancel,
         QuickControlFunction.Toggle when targetType == PresentationType.Lock =>
             targetIsOn ? ActionType.Unlock : ActionType.Lock,
         QuickControlFunction.Lock when targetType == PresentationType.Lock => ActionType.Lock,

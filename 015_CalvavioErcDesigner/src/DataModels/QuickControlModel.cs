@@ -256,10 +256,13 @@ public class QuickControlModel : INotifyPropertyChanged
                         // TargetType is set before Target because its setter clears Target and
                         // refilters the list. Setting Target second makes the picked object
                         // survive, since it now matches the new type. Candidates from
-                        // PickerTargets are only buttons, button feedback or displays, so the
-                        // fallback arm covers displays.
+                        // PickerTargets are only locks, switches, operations, buttons, button
+                        // feedback or displays, so the fallback arm covers displays.
                         TargetType = picked.PresentationType switch
                         {
+                            PresentationType.Lock => QuickControlTargetType.Lock,
+                            PresentationType.Switch => QuickControlTargetType.Switch,
+                            PresentationType.Operation => QuickControlTargetType.Operation,
                             PresentationType.Button => QuickControlTargetType.Button,
                             PresentationType.Light => QuickControlTargetType.LED,
                             _ => QuickControlTargetType.Display,
@@ -288,6 +291,9 @@ public class QuickControlModel : INotifyPropertyChanged
         {
             switch (t.PresentationType)
             {
+                case PresentationType.Lock:
+                case PresentationType.Switch:
+                case PresentationType.Operation:
                 case PresentationType.Button:
                 case PresentationType.Light:
                 case PresentationType.Display7:
@@ -528,12 +534,12 @@ public class QuickControlModel : INotifyPropertyChanged
             : GetDisplayName(GameHostCategory);
 
     /// <summary>
-    /// Unlock is the only function that shows its duration. With a duration of 5 it reads the
-    /// function's display name followed by " (5 s)".
+    /// The timed unlock is the only function that shows its duration. With a duration of 5 it reads
+    /// the function's display name followed by " (5 s)".
     /// </summary>
     public string ControlSummary =>
         CommandType == QuickControlCommandType.Task
-            ? Function == QuickControlFunction.Unlock
+            ? Function == QuickControlFunction.UnlockTemporarily
                 ? $"{GetDisplayName(Function)} ({UnlockDurationSeconds} s)"
                 : GetDisplayName(Function)
             : GetDisplayName(GameHostControl);
@@ -576,6 +582,9 @@ public class QuickControlModel : INotifyPropertyChanged
         // target type maps to Undefined.
         var presentationType = TargetType switch
         {
+            QuickControlTargetType.Lock => PresentationType.Lock,
+            QuickControlTargetType.Switch => PresentationType.Switch,
+            QuickControlTargetType.Operation => PresentationType.Operation,
             QuickControlTargetType.Button => PresentationType.Button,
             QuickControlTargetType.LED => PresentationType.Light,
             QuickControlTargetType.Display => PresentationType.Display7,
@@ -595,10 +604,18 @@ public class QuickControlModel : INotifyPropertyChanged
     private void UpdateAvailableFunctions()
     {
         AvailableFunctions.Clear();
-        // Buttons whose LockType is Virtual get no Unlock function. With no target the list
-        // stays empty.
+        // Buttons whose LockType is Virtual get no Unlock function, and locks of the Switch type
+        // no timed unlock (the core relocks only the others). With no target the list stays empty.
         QuickControlFunction[] functions = Target?.PresentationType switch
         {
+            PresentationType.Lock when Target.LockType != LockType.Switch =>
+                [QuickControlFunction.Lock, QuickControlFunction.Unlock, QuickControlFunction.UnlockTemporarily, QuickControlFunction.Toggle],
+            PresentationType.Lock =>
+                [QuickControlFunction.Lock, QuickControlFunction.Unlock, QuickControlFunction.Toggle],
+            PresentationType.Switch =>
+                [QuickControlFunction.On, QuickControlFunction.Off, QuickControlFunction.Toggle],
+            PresentationType.Operation =>
+                [QuickControlFunction.LaunchOperation, QuickControlFunction.CancelOperation],
             PresentationType.Button when Target.LockType != LockType.Virtual =>
                 [QuickControlFunction.Activate, QuickControlFunction.Toggle, QuickControlFunction.Unlock, QuickControlFunction.Lock],
             PresentationType.Button =>

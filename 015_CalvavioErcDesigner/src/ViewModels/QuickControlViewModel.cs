@@ -150,7 +150,7 @@ public class QuickControlViewModel : INotifyPropertyChanged
                 CommandType = item.CommandType,
                 TargetId = item.CommandType == QuickControlCommandType.Task ? item.Target?.Id : null,
                 Function = item.CommandType == QuickControlCommandType.Task ? item.Function : QuickControlFunction.None,
-                UnlockDurationSeconds = item.CommandType == QuickControlCommandType.Task && item.Function == QuickControlFunction.Unlock
+                UnlockDurationSeconds = item.CommandType == QuickControlCommandType.Task && item.Function == QuickControlFunction.UnlockTemporarily
                     ? item.UnlockDurationSeconds : 0,
                 GameHostControl = item.CommandType == QuickControlCommandType.GameHost ? item.GameHostControl : GameHostControl.None,
                 HintId = item.CommandType == QuickControlCommandType.GameHost && item.GameHostControl == GameHostControl.ShowSpecificHint ? item.SpecificHintId : null,

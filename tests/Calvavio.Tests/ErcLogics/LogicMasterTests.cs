@@ -142,6 +142,35 @@ public class LogicMasterTests
     }
 
     [Fact]
+    public void QuickControlsSwitchASwitchAndLaunchAndCancelAnOperation()
+    {
+        var fan = Task("Fan", PresentationType.Switch);
+        fan.OutputId = "FanOut";
+        var logic = new LogicConfiguration
+        {
+            LogicComponents = [fan, Scripted("Show", PresentationType.Operation, "function onActivate() { } function isFinished() { return false; }")],
+            QuickControls =
+            [
+                new CfgQuickControl { Id = "On", Command = new() { TargetId = "Fan", Function = QuickControlFunction.On } },
+                new CfgQuickControl { Id = "Off", Command = new() { TargetId = "Fan", Function = QuickControlFunction.Off } },
+                new CfgQuickControl { Id = "Launch", Command = new() { TargetId = "Show", Function = QuickControlFunction.LaunchOperation } },
+                new CfgQuickControl { Id = "Cancel", Command = new() { TargetId = "Show", Function = QuickControlFunction.CancelOperation } },
+            ],
+        };
+        using var host = new LogicsHost(logic, Resources([], "FanOut"));
+        void Invoke(string id) => host.Action("QuickControlManager", ActionType.InvokeQuickControl, ("QuickControlId", id));
+
+        Invoke("On");
+        Invoke("Off");
+        Assert.True(host.Sent("FanOut", CommandType.On));
+        Assert.True(host.Sent("FanOut", CommandType.Off));
+        Invoke("Launch");
+        Assert.Equal(TaskState.Active, host.Task("Show").TaskState);
+        Invoke("Cancel");
+        Assert.Equal(TaskState.Inactive, host.Task("Show").TaskState);
+    }
+
+    [Fact]
     public void LatchingEmergencyButtonKeepsTheEmergencyLightsOnAfterRelease()
     {
         var logic = new LogicConfiguration
