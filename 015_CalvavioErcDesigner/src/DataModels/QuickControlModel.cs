@@ -604,11 +604,11 @@ public class QuickControlModel : INotifyPropertyChanged
     private void UpdateAvailableFunctions()
     {
         AvailableFunctions.Clear();
-        // Buttons whose LockType is Virtual get no Unlock function, and locks of the Switch type
-        // no timed unlock (the core relocks only the others). With no target the list stays empty.
+        // Buttons whose LockType is Virtual get no Unlock function, and Mechanical locks no timed
+        // unlock (the core relocks only the others). With no target the list stays empty.
         QuickControlFunction[] functions = Target?.PresentationType switch
         {
-            PresentationType.Lock when Target.LockType != LockType.Switch =>
+            PresentationType.Lock when Target.LockType != LockType.Mechanical =>
                 [QuickControlFunction.Lock, QuickControlFunction.Unlock, QuickControlFunction.UnlockTemporarily, QuickControlFunction.Toggle],
             PresentationType.Lock =>
                 [QuickControlFunction.Lock, QuickControlFunction.Unlock, QuickControlFunction.Toggle],
