@@ -932,7 +932,7 @@ internal class ConnectionService
                     try
                     {
                         await launcher.StartAsync(
-                            attributes => connector.EnqueueAction("GameController", ActionType.StartGame, attributes, true),
+                            attributes => connector.EnqueueAction("GameController", ActionType.SetGameSettings, attributes, true),
                             async () =>
                             {
                                 EnsureRunContextUnchanged();

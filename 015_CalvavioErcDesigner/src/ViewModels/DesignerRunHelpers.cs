@@ -39,7 +39,8 @@ internal sealed record DesignerRunSelection(
 
     public bool Matches(DtoGameInfo info)
     {
-        if (info.GameState is not GameState.Running)
+        // Confirmed between runs, in the states in which the core takes a start.
+        if (info.GameState is not (GameState.Stopped or GameState.Ready))
             return false;
         if ((info.MissingGameSettings?.Length ?? 0) > 0)
             return false;
