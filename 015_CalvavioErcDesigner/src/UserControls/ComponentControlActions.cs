@@ -2,8 +2,8 @@
  * Sends one test action to a component, but only while the connection is in TestOperational mode.
  * Otherwise it returns quietly. StartGame goes through StartGameAsync. Every other action except
  * Enable first flushes pending effect sequence edits, then checks the mode again and enqueues the
- * action to VisualTaskManager with the component Id as TaskId. Any failure is logged and shown in
- * a message box.
+ * action to VisualTaskManager with the component Id as TaskId (PauseTime and ResumeTime to the
+ * GameController, which keeps the game time). Any failure is logged and shown in a message box.
  */
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcBasics.Types;
@@ -52,7 +52,8 @@ namespace Calvavio.ErcDesigner.UserControls
                     return;
                 }
 
-                await service.HubConnector.EnqueueAction("VisualTaskManager", actionType, [
+                string channel = actionType is ActionType.PauseTime or ActionType.ResumeTime ? "GameController" : "VisualTaskManager";
+                await service.HubConnector.EnqueueAction(channel, actionType, [
                     DtoTypedAttribute.FromValue("TaskId", model.Id)
                 ], true);
             }

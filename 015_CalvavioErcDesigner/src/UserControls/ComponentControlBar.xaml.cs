@@ -2,8 +2,8 @@
  * Toolbar code-behind in which each button sends one fixed ActionType for the LogicComponentModel
  * in its DataContext. All buttons go through SendActionAsync to the shared
  * ComponentControlActions.SendAsync, so the test mode check, error handling and message box are
- * the same as in the component rows. Some button names differ from their actions: Complete sends
- * PreDone, single test sends Execute, and run-from-here sends StartGame.
+ * the same as in the component rows. Some button names differ from their actions: Activate sends
+ * Start, single test sends StartTaskTest (the core's test start), and run-from-here sends StartGame.
  */
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.CoreConnection;
@@ -46,17 +46,17 @@ namespace Calvavio.ErcDesigner.UserControls
         /// </summary>
         private async void ActivateButton_Click(object sender, RoutedEventArgs e)
         {
-            await SendActionAsync(ActionType.Activate);
+            await SendActionAsync(ActionType.Start);
         }
 
         private async void CompleteButton_Click(object sender, RoutedEventArgs e)
         {
-            await SendActionAsync(ActionType.PreDone);
+            await SendActionAsync(ActionType.Complete);
         }
 
         private async void SingleTestButton_Click(object sender, RoutedEventArgs e)
         {
-            await SendActionAsync(ActionType.Execute);
+            await SendActionAsync(ActionType.StartTaskTest);
         }
 
         private async void RunFromHereButton_Click(object sender, RoutedEventArgs e)
