@@ -1,10 +1,10 @@
 /*
- * Sorts the task components (puzzle, action, experience, operation) into presentation groups and
- * reports one combined state per group. The constructor places each component by its subgroup's
- * parent group or its own group, and sends unknown or missing groups to the unnamed group "".
- * Observe keeps a running number for the order in which groups became active, and Snapshot reads
- * it. Neither method stores component states; both ask the caller's state function for each member
- * Id.
+ * Sorts bell, hint and intercom components, and the tasks the Designer places in room groups
+ * (puzzle, action, experience, operation), into presentation groups and reports one combined state
+ * per group. The constructor places each component by its subgroup's parent group or its own
+ * group, and sends unknown or missing groups to the unnamed group "". Observe keeps a running
+ * number for the order in which groups became active, and Snapshot reads it. Neither method stores
+ * component states; both ask the caller's state function for each member Id.
  */
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
@@ -37,7 +37,8 @@ internal sealed class PresentationGroupStates
 		var subgroupGroups = groups.SelectMany(group => (group.Subgroups ?? []).Select(subgroup => (subgroup.Id, group.Id))).ToDictionary(pair => pair.Item1, pair => pair.Item2, StringComparer.Ordinal);
 		foreach (var component in configuration.LogicComponents ?? [])
 		{
-			if (component.PresentationType is not (PresentationType.Puzzle or PresentationType.Action or PresentationType.Experience or PresentationType.Operation))
+			if (component.PresentationType is not (PresentationType.Bell or PresentationType.Hint or PresentationType.Intercom
+				or PresentationType.Puzzle or PresentationType.Action or PresentationType.Experience or PresentationType.Operation))
 				continue;
 			// A known subgroup takes precedence over the component's own Group.
 			var group = component.Subgroup != null && subgroupGroups.TryGetValue(component.Subgroup, out var resolved) ? resolved : component.Group;
