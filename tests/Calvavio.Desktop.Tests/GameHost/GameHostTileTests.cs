@@ -84,11 +84,6 @@ public class GameHostTileTests
         Assert.True(await ConnectionService.Instance.ConnectAsync(core.BaseUrl));
         await core.Api.LoadAndStartSavedConfigurationAsync();
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Configuration != null && room.GameInfo.GameState == GameState.Ready), "the started room, ready");
-        // RoomManager builds the tiles with WPF collection views, which can't load here: the tiles
-        // are made by hand and the microphone list loaded from the configuration RoomManager read.
-        foreach (var component in room.Configuration!.LogicComponents.Where(component => component.PresentationType != PresentationType.System))
-            room.Model.InteractiveTaskList.Add(new TaskModel(component.PresentationType) { Id = component.Id });
-        MicrophoneService.Instance.Load(room.Configuration);
         await body(room);
         await room.StopConfigurationAsync();
         await room.StopAsync();
