@@ -42,7 +42,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
     }
 
     public override void SetProportion(DeviceChannel channel, double value, TimeSpan transitionDuration) {
-      short proportionValue = (short)(value * 32767);
+      short proportionValue = (short)(value * 511);
       SendCommand(BoxCommandType.SetProportion, channel.Address, proportionValue, (ushort)transitionDuration.TotalMilliseconds);
       channel.CurrentState = (int)(value * int.MaxValue);
     }

@@ -136,6 +136,9 @@ public class CommandReceiverTests
             .Where(m => m.MessageType == UdpPacketMessageType.Command && m.Data[0] == address - 1).Select(m => m.Data[1]), commands);
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(BoxGot(4, 1, 0)), "SetHigh and SetLow at the box");
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Reported(hub, "Flap", "0.4") && BoxGot(5, 3)), "the actuator's proportion at the box");
+        // SetProportion carries a 10-bit signed value (full scale 511) in the top bits of three bytes.
+        var proportion = box.Acknowledged.Last(m => m.MessageType == UdpPacketMessageType.Command && m.Data[1] == 3).Data;
+        Assert.Equal((int)(0.4 * 511), ((proportion[2] << 16) | (proportion[3] << 8) | proportion[4]) >> 14);
     }
 
     [Fact]
