@@ -238,13 +238,11 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.ValueAttribute.ToString());
                     break;
                 case Delay:
+                case Pulse:
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case SetValue:
                     parameters.Add(_command.ValueAttribute.ToString());
-                    break;
-                case Pulse:
-                    parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case PulseOutputRepeating:
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
@@ -352,13 +350,11 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add("intValue");
                     break;
                 case Delay:
+                case Pulse:
                     parameters.Add("durationSecs");
                     break;
                 case SetValue:
                     parameters.Add("value");
-                    break;
-                case Pulse:
-                    parameters.Add("durationSecs");
                     break;
                 case PulseOutputRepeating:
                     parameters.Add("durationSecs");
