@@ -103,7 +103,7 @@ public class DesignerEffectsTests
                 foreach (var (id, value) in expected)
                     await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Equals(Value(id), value)), $"{id} at {value}");
                 await CoreServerHost.WaitUntilAsync(() => Task.FromResult(DataPointManager.Instance.GetDataPoint("Bell")?.OutputPulse?.HighDuration == TimeSpan.FromSeconds(5)), "the Bell's pulse");
-                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128 && frame[1] == 200), "the lights' DMX channels");
+                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Calvavio.Tests.ErcControl.ErcControlHost.LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128 && frame[1] == 200), "the lights' DMX channels");
                 Assert.NotNull(Value("Washes"));
             }
 
@@ -133,16 +133,5 @@ public class DesignerEffectsTests
             CommandType.SimpleAudioOpenChannel, CommandType.SimpleAudioCloseChannel, CommandType.SetValue, CommandType.Pulse, CommandType.PulseOutputRepeating,
             CommandType.SetRelativeOutput, CommandType.SetRelativeOutputProp, CommandType.PlayScene, CommandType.PlayDmxScene, CommandType.Execute];
         Assert.All(coreNames, name => Assert.True(CommandInfoHelper.CommandInfoList.ContainsKey(name), $"{name} loads"));
-    }
-
-    /// <summary>The channels of the last whole Enttec packet (as DmxTests reads them).</summary>
-    private static byte[]? LastEnttecFrame(string file)
-    {
-        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var bytes = new byte[stream.Length];
-        stream.ReadExactly(bytes);
-        const int packet = 4 + 513 + 1;
-        var start = (bytes.Length / packet - 1) * packet;
-        return start < 0 ? null : bytes[(start + 5)..(start + 517)];
     }
 }

@@ -49,13 +49,13 @@ public class DmxTests
             ErcControlHost.Command("Scenes", CommandType.PlayScene, new() { ["Scene"] = sceneId.ToString() });
 
             ErcControlHost.WaitUntil(() => box.LastDmxFrame is { } frame && frame[9] == 255 && frame[10] == 128 && frame[11] == 0, "the box frame");
-            ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Enttec frame");
+            ErcControlHost.WaitUntil(() => ErcControlHost.LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Enttec frame");
             // The Designer's light test sends the light's values as a Send command.
             ErcControlHost.Command("Spot", CommandType.Send, new() { ["ByteValue"] = 64 });
-            ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 64, "the Designer's light test");
+            ErcControlHost.WaitUntil(() => ErcControlHost.LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 64, "the Designer's light test");
             // The Designer's light effect test sets the light's values with HardSetOutputAttributes.
             ErcControlHost.Command("Spot", CommandType.HardSetOutputAttributes, new() { ["Intensity"] = .5 });
-            ErcControlHost.WaitUntil(() => LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Designer's light effect test");
+            ErcControlHost.WaitUntil(() => ErcControlHost.LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128, "the Designer's light effect test");
             host.Get<DmxSceneControllerService>().Stop();
         }
         finally
@@ -63,21 +63,6 @@ public class DmxTests
             Environment.SetEnvironmentVariable(FTDI.OutputVariable, null);
         }
         File.Delete(ftdiFile);
-    }
-
-    /// <summary>The channels of the last whole Enttec packet: 7E 06 lenLo lenHi, start code 0, 512 channels, E7.</summary>
-    private static byte[]? LastEnttecFrame(string file)
-    {
-        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var bytes = new byte[stream.Length];
-        stream.ReadExactly(bytes);
-        const int packet = 4 + 513 + 1;
-        var start = (bytes.Length / packet - 1) * packet;
-        if (start < 0)
-            return null;
-        Assert.Equal(new byte[] { 0x7E, 6, 0x01, 0x02, 0 }, bytes[start..(start + 5)]);
-        Assert.Equal(0xE7, bytes[start + packet - 1]);
-        return bytes[(start + 5)..(start + 517)];
     }
 
     [Fact]

@@ -33,6 +33,21 @@ internal sealed class ErcControlHost : IDisposable
         DataPointManager.Instance.Init(Services.GetRequiredService<IEventNotifier>());
     }
 
+    /// <summary>The channels of the last whole Enttec packet: 7E 06 lenLo lenHi, start code 0, 512 channels, E7.</summary>
+    internal static byte[]? LastEnttecFrame(string file)
+    {
+        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        var bytes = new byte[stream.Length];
+        stream.ReadExactly(bytes);
+        const int packet = 4 + 513 + 1;
+        var start = (bytes.Length / packet - 1) * packet;
+        if (start < 0)
+            return null;
+        Assert.Equal(new byte[] { 0x7E, 6, 0x01, 0x02, 0 }, bytes[start..(start + 5)]);
+        Assert.Equal(0xE7, bytes[start + packet - 1]);
+        return bytes[(start + 5)..(start + 517)];
+    }
+
     public ServiceProvider Services { get; }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
