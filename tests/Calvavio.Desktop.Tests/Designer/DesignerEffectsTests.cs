@@ -102,7 +102,9 @@ public class DesignerEffectsTests
                 (string, object)[] expected = [("Relay", 1), ("Valve", 0.4), ("Var", "7"), ("Magnet", 1), ("Fan", 1), ("Horn", 1)];
                 foreach (var (id, value) in expected)
                     await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Equals(Value(id), value)), $"{id} at {value}");
-                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(DataPointManager.Instance.GetDataPoint("Bell")?.OutputPulse?.HighDuration == TimeSpan.FromSeconds(5)), "the Bell's pulse");
+                // As reported: the box's connection, which may come after its configuration, sends the
+                // outputs' states again and ends the pulse's record.
+                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.DataPoints.Any(d => d.ObjectId == "Bell" && d.OutputPulse?.HighDuration == TimeSpan.FromSeconds(5))), "the Bell's pulse");
                 await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Calvavio.Tests.ErcControl.ErcControlHost.LastEnttecFrame(ftdiFile) is { } frame && frame[0] == 128 && frame[1] == 200), "the lights' DMX channels");
                 Assert.NotNull(Value("Washes"));
             }
