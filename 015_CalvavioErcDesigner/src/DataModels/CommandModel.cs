@@ -593,6 +593,8 @@ public class CommandModel : INotifyPropertyChanged
         // Switches on the field, which already holds any PlayScene replacement made above.
         switch (_commandInfo.CommandType)
         {
+            // A DMX scene light's editor takes the light's own values, as SetValues does.
+            case CommandType.StaticLight:
             case CommandType.SetValues:
                 EnableLightAttributes();
                 break;
