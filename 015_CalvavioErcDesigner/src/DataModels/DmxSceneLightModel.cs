@@ -185,9 +185,13 @@ namespace Calvavio.ErcDesigner.DataModels
 			DraftPatternSpeedFactor = PatternSpeedFactor;
 		}
 
+		/// <summary>
+		/// The lights the core plays in scenes (DmxSceneControllerService.Start): on a DMX device,
+		/// Dimmer and Position left out.
+		/// </summary>
 		internal static bool IsSceneLight(LightModel light) =>
-			light.DeviceChannel?.Device?.DeviceType == DeviceType.CoreLightModule
-			&& light.LightType is not LightType.None and not LightType.Relay;
+			light.DeviceChannel?.Device?.DmxApplicable == true
+			&& light.LightType is not LightType.Dimmer and not LightType.Position;
 
 		internal void Resolve(LightModel? light)
 		{
