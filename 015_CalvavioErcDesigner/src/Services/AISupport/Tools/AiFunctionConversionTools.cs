@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcDesigner.DataModels;
+using Calvavio.ErcDesigner.Helpers;
 using Calvavio.ErcDesigner.ViewModels;
 
 namespace Calvavio.ErcDesigner.Services.AISupport.Tools
@@ -420,9 +421,11 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
                 return true;
             }
 
+            // playScene names the Hue and the DMX scene rows; the target's type picks the row.
             if (item is ExternalObjectModel externalItem &&
                 command.ExternalObjectTypes.Length > 0 &&
-                !command.ExternalObjectTypes.Contains(externalItem.ObjectType))
+                !CommandInfoHelper.CommandInfoList.Values.Any(row => row.ExternalObjectTypes.Contains(externalItem.ObjectType) &&
+                    AiFunctionReferenceTools.GetFunctionName(row) == AiFunctionReferenceTools.GetFunctionName(command)))
             {
                 error = $"ObjectId '{objectId}' has smart object type '{externalItem.ObjectType}', which is not compatible with function '{AiFunctionReferenceTools.GetFunctionName(command)}'.";
                 return true;
