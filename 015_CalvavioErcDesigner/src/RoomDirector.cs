@@ -853,7 +853,7 @@ namespace Calvavio.ErcDesigner
             MicrophoneViewModel.RenameObject(oldId, newId);
             DmxSceneLibrary.RenameObject(oldId, newId);
             if (objectModel is ExternalObjectModel external &&
-                (external.ObjectType is SmartObjectType.DmxSceneController or SmartObjectType.Room))
+                (external.ObjectType is SmartObjectType.DmxSceneController or SmartObjectType.HueSceneController))
             {
                 _hintViewModel.RenameSceneController(oldId, newId);
             }

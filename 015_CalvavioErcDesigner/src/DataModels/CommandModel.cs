@@ -687,6 +687,7 @@ public class CommandModel : INotifyPropertyChanged
                     break;
 
                 case LightType.Cct:
+                case LightType.HueWhite:
                     // CCT-only lights cannot take RGB, so temperature mode is forced. If that
                     // value changes, its setter re-enters this method once more.
                     RgbCctModeIsColor = false;
@@ -712,9 +713,11 @@ public class CommandModel : INotifyPropertyChanged
                     break;
 
                 // RGBW and RGBW+CCT lights are treated like RGB here: only the color is offered,
-                // never the temperature.
+                // never the temperature; so are the Hue colour lights.
                 case LightType.Rgb:
                 case LightType.RgbW:
+                case LightType.Hue:
+                case LightType.HueGradient:
                     IsDmxTypeRgb = true;
 
                     switch (ColorPropChangeMode)

@@ -3,8 +3,8 @@
  * constructor fixes the object type, folding DmxSceneControllerV4 into DmxSceneController, picks a
  * test command for types that have one, and sets captions and pause/stop flags through
  * SetApplicableProperties. SendStartAsync builds type-specific parameters from the test command
- * and invokes it over the hub connection; SendStopAsync sends the matching stop command. Room
- * objects also carry four default scene ids, each raising its own change notification.
+ * and invokes it over the hub connection; SendStopAsync sends the matching stop command. Hue scene
+ * controllers also carry four default scene ids, each raising its own change notification.
  */
 using System;
 using System.Collections.Generic;
@@ -44,7 +44,7 @@ namespace Calvavio.ErcDesigner.DataModels
         /// Rendering objects count as testable even though they get no test command.
         /// </summary>
         public bool HasMediaTest => TestCommand is not null || ObjectType == SmartObjectType.Rendering;
-        public bool HasSceneDefaults => ObjectType == SmartObjectType.Room;
+        public bool HasSceneDefaults => ObjectType == SmartObjectType.HueSceneController;
 
         public Guid ResetSceneId
         {

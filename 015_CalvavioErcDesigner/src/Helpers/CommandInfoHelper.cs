@@ -11,7 +11,8 @@ namespace Calvavio.ErcDesigner.Helpers
     {
         public static Dictionary<CommandType, CommandInfoModel> CommandInfoList { get; private set; }
 
-        private static readonly LightType[] ValueLightTypes = [ LightType.Dimmer, LightType.Function, LightType.Rgb, LightType.RgbW, LightType.Cct, LightType.RgbCct ];
+        private static readonly LightType[] ValueLightTypes = [ LightType.Dimmer, LightType.Function, LightType.Rgb, LightType.RgbW, LightType.Cct, LightType.RgbCct,
+            LightType.Hue, LightType.HueGradient, LightType.HueWhite ];
 
         static CommandInfoHelper()
         {
@@ -25,8 +26,8 @@ namespace Calvavio.ErcDesigner.Helpers
                 new CommandInfoModel() { CommandType = CommandType.OnDelay, CommandCategory = CommandCategoryType.Duration, ResourceTypes = [ ResourceType.DmxScene ] },
                 new CommandInfoModel() { CommandType = CommandType.OffDelay, CommandCategory = CommandCategoryType.Duration2, ResourceTypes = [ ResourceType.DmxScene ] },
                 // Each kind's effects are the commands its receiver in the core executes and CommandModel
-                // fills: the DMX lights' fixture parts (a value on the light types whose value
-                // CommandModel edits; patterns on DMX light types), the outputs, actuators (and servos),
+                // fills: the DMX lights' fixture parts and the Hue bridge's lights (a value on the light
+                // types whose value CommandModel edits; patterns on DMX light types), the outputs, actuators (and servos),
                 // variables, the tasks CommandSequence routes the Lock/Switch/Operation commands to, the
                 // Audio Box's inputs, custom handlers and the scene controllers.
                 new CommandInfoModel() { CommandType = CommandType.SetValues, CommandCategory = CommandCategoryType.Light, ResourceTypes = [ ResourceType.Light ], LightTypes = ValueLightTypes },

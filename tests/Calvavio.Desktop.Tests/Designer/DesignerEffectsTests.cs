@@ -24,7 +24,7 @@ namespace Calvavio.Desktop.Tests.Designer;
 public class DesignerEffectsTests
 {
     /// <summary>The row's command, checked to be offered for the kind as ObjectTimeBarModel offers rows.</summary>
-    private static CommandType Offered(CommandType type, ResourceType kind, SmartObjectType? smartObject = null, LightType? light = null)
+    internal static CommandType Offered(CommandType type, ResourceType kind, SmartObjectType? smartObject = null, LightType? light = null)
     {
         var row = CommandInfoHelper.CommandInfoList[type];
         Assert.True(row.ResourceTypes.Contains(kind) && (smartObject is null || row.ExternalObjectTypes.Contains(smartObject.Value))
@@ -32,7 +32,7 @@ public class DesignerEffectsTests
         return type;
     }
 
-    private static CfgCommand Effect(string objectId, CommandType type, params (string Name, object Value)[] attributes) => new()
+    internal static CfgCommand Effect(string objectId, CommandType type, params (string Name, object Value)[] attributes) => new()
     {
         ObjectId = objectId, CommandType = type,
         Attributes = [.. attributes.Select(a => new CfgAttribute { Name = a.Name, Value = a.Value.ToStringAndType(out var dataType), DataType = dataType })],
