@@ -56,6 +56,14 @@ internal abstract class FixturePart
     {
         switch (command.CommandType)
         {
+            // An output on a DMX device: the Designer's effects send On/Off, its output test SetHigh/SetLow.
+            case CommandType.On:
+            case CommandType.SetHigh:
+            case CommandType.Off:
+            case CommandType.SetLow:
+                StopPattern();
+                _intensity.SetValue(command.CommandType is CommandType.On or CommandType.SetHigh ? 1 : 0);
+                break;
             case CommandType.Send:
             case CommandType.HardSetOutputAttributes:
             case CommandType.SetValue:

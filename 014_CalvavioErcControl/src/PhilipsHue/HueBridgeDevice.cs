@@ -298,7 +298,7 @@ public class HueBridgeDevice : ControlModule, ICommandSubscriber, ILightingOverr
             var value = GetOutputValue(command);
             if (value is not null)
             {
-                // Example: DigitalOn gives true; with Invert false, true == false is false, so 1
+                // Example: On gives true; with Invert false, true == false is false, so 1
                 // is sent, and with Invert true, 0 is sent.
                 HueBridgeDriver!.SetOutput(relay.Channel, value == relay.Invert ? 0 : 1);
             }
@@ -343,13 +343,14 @@ public class HueBridgeDevice : ControlModule, ICommandSubscriber, ILightingOverr
 
     internal static bool? GetOutputValue(DispatchableCommand command)
     {
-        // SetDigitalOutput maps any non-zero Value to true; without a Value attribute the result
-        // is null and ApplyCommand sends nothing.
+        // The Designer's effects send On/Off/SetValue and its output test SetHigh/SetLow.
+        // SetDigitalOutput and SetValue map any non-zero Value to true; without a Value attribute
+        // the result is null and ApplyCommand sends nothing.
         return command.CommandType switch
         {
-            CommandType.DigitalOn => true,
-            CommandType.DigitalOff => false,
-            CommandType.SetDigitalOutput when command.TryGetAttribute("Value", out int value) => value != 0,
+            CommandType.DigitalOn or CommandType.On or CommandType.SetHigh => true,
+            CommandType.DigitalOff or CommandType.Off or CommandType.SetLow => false,
+            CommandType.SetDigitalOutput or CommandType.SetValue when command.TryGetAttribute("Value", out int value) => value != 0,
             _ => null
         };
     }

@@ -7,6 +7,7 @@ using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcPrimitives.Types;
 using Calvavio.ExternalUdpInterface;
+using Calvavio.Tests.ErcControl;
 using FTD2XX_NET;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -139,6 +140,55 @@ public class CommandReceiverTests
         // SetProportion carries a 10-bit signed value (full scale 511) in the top bits of three bytes.
         var proportion = box.Acknowledged.Last(m => m.MessageType == UdpPacketMessageType.Command && m.Data[1] == 3).Data;
         Assert.Equal((int)(0.4 * 511), ((proportion[2] << 16) | (proportion[3] << 8) | proportion[4]) >> 14);
+    }
+
+    [Fact]
+    public async Task TheDesignersOnOffAndTestReachAHueRelayAndADmxOutput()
+    {
+        var ftdiFile = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable(FTDI.OutputVariable, ftdiFile);
+        try
+        {
+            await using var bridge = new HueBridgeStandIn { LinkButtonPressed = true };
+            var plugId = Guid.NewGuid();
+            bridge.Add("light", new { id = plugId.ToString(), on = new { on = false }, metadata = new { name = "Plug" } });
+            await bridge.StartAsync();
+            await using var discovery = await CoreServiceRouteTests.LoopbackHttp.StartAsync(app =>
+                app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+            await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
+            await using var hub = await core.ConnectAsync();
+            var auth = await core.Api.FindBridgeWithButtonPressedAsync();
+            // A Hue on/off device is imported as an Output; an Output placed on a DMX fixture's channel.
+            await core.Api.SetResourceConfigAsync(CoreServerHost.Xml(new ResourceConfiguration
+            {
+                Devices =
+                [
+                    new CfgDevice { Id = "Hue", Type = DeviceType.HueBridge, HardwareId = auth.BridgeId, HueApiKey = auth.ApiKey,
+                        Channels = [new CfgDeviceChannel { Id = 1, ResourceType = ResourceType.Output, HueDeviceId = plugId, HueDeviceType = "light" }] },
+                    new CfgDevice { Id = "Usb", Type = DeviceType.DmxEnttecPro, HardwareId = "DMX1",
+                        Fixtures = [new CfgDmxFixture { Name = "Fx", DmxChannel = 1, Channels = [new CfgDmxChannelDefinition { Name = "O", ResourceType = ResourceType.Output }] }],
+                        Channels = [new CfgDeviceChannel { Id = 1, GroupName = "Fx", ExternalObjectName = "O", ResourceType = ResourceType.Output }] },
+                ],
+                Outputs = [new CfgInputOutput { Id = "Plug", DeviceId = "Hue", ChannelId = 1 }, new CfgInputOutput { Id = "Smoke", DeviceId = "Usb", ChannelId = 1 }],
+            }));
+            await core.Api.StartModulesAsync();
+
+            // The effects' On/Off, then the output test's Set/Reset.
+            bool?[] plug = [];
+            foreach (var (type, on) in new[] { (CommandType.On, true), (CommandType.Off, false), (CommandType.SetHigh, true), (CommandType.SetLow, false) })
+            {
+                foreach (var id in new[] { "Plug", "Smoke" })
+                    await hub.Invoke(ErcCoreHubFunctionNames.InvokeCommand, id, type.ToString(), null);
+                plug = [.. plug, on];
+                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(InOrder(bridge.Puts.Where(p => p.Id == plugId).Select(p => p.Body["on"]?["on"]?.GetValue<bool>()), plug)), $"{type} at the bridge");
+                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(ErcControlHost.LastEnttecFrame(ftdiFile) is { } frame && frame[0] == (on ? 255 : 0)), $"{type} in the DMX frame");
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(FTDI.OutputVariable, null);
+        }
+        File.Delete(ftdiFile);
     }
 
     [Fact]
