@@ -963,16 +963,17 @@ namespace Calvavio.ErcLogics
 
         /// <summary>
         /// Acts only on a real change. Turning on stops the Stop (the Designer's LockClosed) sequence and starts the Start (LockOpened)
-        /// sequence, and turning off does the reverse.
+        /// sequence, and turning off does the reverse; a lock is on when locked, so it runs LockOpened as it goes off.
         /// </summary>
         private void SetVirtualState(bool isOn)
         {
             if (!SetSwitchState(isOn))
                 return;
 
-            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Stop : EventType.Start) || ev.EventType == (isOn ? EventType.LockClosed : EventType.LockOpened))
+            var opened = isOn != (_presentationType == PresentationType.Lock);
+            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Stop : EventType.Start) || ev.EventType == (opened ? EventType.LockClosed : EventType.LockOpened))
                 ?.StopCommandSequence();
-            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Start : EventType.Stop) || ev.EventType == (isOn ? EventType.LockOpened : EventType.LockClosed))
+            _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.Start : EventType.Stop) || ev.EventType == (opened ? EventType.LockOpened : EventType.LockClosed))
                 ?.StartCommandSequence();
         }
 

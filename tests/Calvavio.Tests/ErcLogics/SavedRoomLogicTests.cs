@@ -7,7 +7,7 @@ namespace Calvavio.Tests.ErcLogics;
 
 /// <summary>Rooms with the fields the Designer's SaveRoom writes, read back as the core's upload does.</summary>
 [Collection("ErcLogics")]
-public class Step27LogicTests
+public class SavedRoomLogicTests
 {
     private static CfgLogicComponent Component(string id, PresentationType type, params string[] dependsOn) => new()
     {
@@ -114,5 +114,25 @@ public class Step27LogicTests
         Assert.Equal(TaskState.Inactive, host.Task("Gate").TaskState);
         host.Action("VisualTaskManager", ActionType.Lock, ("TaskId", "Gate"));
         Assert.True(host.Sent("GateMagnet", CommandType.On));
+    }
+
+    [Fact]
+    public void AVirtualLockRunsItsOpenedEffectsAsItUnlocksAndAVirtualSwitchAsItGoesOn()
+    {
+        CfgEvent Effect(EventType type, string outputId) => new() { EventType = type, Commands = [new CfgCommand { ObjectId = outputId, CommandType = CommandType.On }] };
+        var door = Component("Door", PresentationType.Lock);
+        door.LockType = LockType.Virtual;
+        door.Events = [Effect(EventType.LockOpened, "Opened"), Effect(EventType.LockClosed, "Closed")];
+        var fan = Component("Fan", PresentationType.Switch);
+        fan.SwitchType = SwitchType.Virtual;
+        fan.Events = [Effect(EventType.LockOpened, "FanOn")];
+        using var host = Start(new ResourceConfiguration { Outputs = [.. new[] { "Opened", "Closed", "FanOn" }.Select(id => new CfgInputOutput { Id = id })] }, door, fan);
+
+        host.Action("VisualTaskManager", ActionType.Lock, ("TaskId", "Door"));
+        ErcControlHost.WaitUntil(() => host.Sent("Closed", CommandType.On), "the lock's closed effect as it locks");
+        host.Action("VisualTaskManager", ActionType.Unlock, ("TaskId", "Door"));
+        ErcControlHost.WaitUntil(() => host.Sent("Opened", CommandType.On), "the lock's opened effect as it unlocks");
+        host.Action("VisualTaskManager", ActionType.SwitchOn, ("TaskId", "Fan"));
+        ErcControlHost.WaitUntil(() => host.Sent("FanOn", CommandType.On), "the switch's on effect");
     }
 }
