@@ -1,8 +1,9 @@
 /*
  * Models one event handler: a fixed event type, an optional condition id, a list of conditions
  * with a match mode, and the command sequence to run. The Title shown for the handler is derived
- * from the type and the condition id and is recomputed whenever the id changes. Replacing the
- * command sequence asks the shared connection service to schedule an effect sequence update.
+ * from the type, the condition id and the component's type, and is recomputed whenever these
+ * change. Replacing the command sequence asks the shared connection service to schedule an effect
+ * sequence update.
  */
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -23,6 +24,7 @@ namespace Calvavio.ErcDesigner.DataModels
         private ConditionMatch _conditionMatch;
         // Private member for _eventType
         private EventType _eventType;
+        private PresentationType _presentationType;
         private string _title;
         private string? _conditionId;
 
@@ -107,15 +109,25 @@ namespace Calvavio.ErcDesigner.DataModels
 
         internal void SetConditionId(string? conditionId)
         {
-            // Only Condition events carry an id; for any other type, or an unchanged id, this does
-            // nothing.
-            if (_eventType != EventType.Condition || _conditionId == conditionId)
+            // Only Condition events (the Designer's OnCondition) carry an id; for any other type, or an
+            // unchanged id, this does nothing.
+            if (_eventType is not (EventType.Condition or EventType.OnCondition) || _conditionId == conditionId)
             {
                 return;
             }
 
             _conditionId = conditionId;
             NotifyPropertyChanged(nameof(ConditionId));
+            UpdateTitle();
+        }
+
+        /// <summary>
+        /// The component's type names what a LockOpened/LockClosed event means (a lock's unlock, a
+        /// switch's turning on, an operation's run).
+        /// </summary>
+        internal void SetPresentationType(PresentationType presentationType)
+        {
+            _presentationType = presentationType;
             UpdateTitle();
         }
 
@@ -130,7 +142,16 @@ namespace Calvavio.ErcDesigner.DataModels
                 EventType.Completed => "On Completed",
                 EventType.Started => "On Start",
                 EventType.Stopped => "On Stop",
-                EventType.Condition => string.IsNullOrWhiteSpace(ConditionId) ? "On Condition" : "On Condition (" + ConditionId + ")",
+                EventType.TaskStarted => "On Activate",
+                EventType.TaskEnded => "On Completed",
+                EventType.SolutionFocus => "On Solution Focus",
+                EventType.TaskCancelled => "On Cancelled",
+                EventType.LockOpened when _presentationType == PresentationType.Lock => "On Unlocked",
+                EventType.LockClosed when _presentationType == PresentationType.Lock => "On Locked",
+                EventType.LockOpened when _presentationType == PresentationType.Switch => "On Turned On",
+                EventType.LockClosed when _presentationType == PresentationType.Switch => "On Turned Off",
+                EventType.LockOpened when _presentationType == PresentationType.Operation => "On Start",
+                EventType.Condition or EventType.OnCondition => string.IsNullOrWhiteSpace(ConditionId) ? "On Condition" : "On Condition (" + ConditionId + ")",
                 _ => "Unknown EventType"
             };
         }

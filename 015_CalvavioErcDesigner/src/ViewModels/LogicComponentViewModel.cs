@@ -692,6 +692,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
         // Conditional effects belong to every type; the others left over are reported and dropped.
         allEvents.AddRange(existingEvents.Where(evt => evt.EventType == EventType.OnCondition));
         existingEvents.RemoveAll(evt => evt.EventType == EventType.OnCondition);
+        allEvents.ForEach(evt => evt.SetPresentationType(presentationType));
 
         return allEvents;
     }
