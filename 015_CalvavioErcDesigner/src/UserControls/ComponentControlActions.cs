@@ -1,8 +1,9 @@
 /*
  * Sends one test action to a component, but only while the connection is in TestOperational mode.
- * Otherwise it returns quietly. StartGame goes through StartGameAsync. Every other action except
- * Enable first flushes pending effect sequence edits, then checks the mode again and enqueues the
- * action to VisualTaskManager with the component Id as TaskId (PauseTime and ResumeTime to the
+ * Otherwise it returns quietly. StartGame goes through StartGameAsync and Stop through
+ * StopGameAsync (the game controls of a test run). Every other action except Enable first flushes
+ * pending effect sequence edits, then checks the mode again and enqueues the action to
+ * VisualTaskManager with the component Id as TaskId (PauseTime and ResumeTime to the
  * GameController, which keeps the game time). Any failure is logged and shown in a message box.
  */
 using Calvavio.ErcBasics.Dtos;
@@ -35,6 +36,12 @@ namespace Calvavio.ErcDesigner.UserControls
                 if (actionType == ActionType.StartGame)
                 {
                     await service.StartGameAsync(model.Id);
+                    return;
+                }
+
+                if (actionType == ActionType.Stop)
+                {
+                    await service.StopGameAsync();
                     return;
                 }
 
