@@ -20,6 +20,7 @@ public sealed class AudioPlayer(string name, IReadOnlyList<AudioOutputRouting> o
     private long _fadeStart;
     private TimeSpan _fade;
     private bool _muted;
+    private float? _beforeStop;
 
     public string Name => name;
 
@@ -35,7 +36,7 @@ public sealed class AudioPlayer(string name, IReadOnlyList<AudioOutputRouting> o
     }, volume);
 
     /// <summary>Routes an audio input of this machine (the operator's microphone) to the player's outputs.</summary>
-    public void PlayInput(string audioInputDeviceId) => Play(audioInputDeviceId, () => (AudioCard.OpenInput(audioInputDeviceId), null), null);
+    public void PlayInput(string audioInputDeviceId, double? volume) => Play(audioInputDeviceId, () => (AudioCard.OpenInput(audioInputDeviceId), null), volume);
 
     /// <summary>Another player on the same outputs (the microphone's route to this player's outputs).</summary>
     public AudioPlayer OnSameOutputs(string routeName) => new(routeName, outputs, resolver);
@@ -89,28 +90,19 @@ public sealed class AudioPlayer(string name, IReadOnlyList<AudioOutputRouting> o
     }
 
     /// <summary>
-    /// Fades to the given volume, then stops the clip of this moment (one started meanwhile plays on)
-    /// and gives the player back its volume of before the stop: the fade was the stopped clip's.
+    /// Fades to the given volume, then stops the clip of this moment. The fade is that clip's: once it
+    /// stops (at the fade's end, or as a clip is started meanwhile), the player has its volume of before the stop.
     /// </summary>
     public void Stop(double volume, TimeSpan fade)
     {
         Track[] fading;
-        float before;
         lock (_gate)
         {
-            before = _volume;
+            _beforeStop ??= _volume;
             SetVolume(volume, fade);
             fading = [.. _playing];
         }
-        _ = Task.Delay(fade).ContinueWith(_ =>
-        {
-            lock (_gate)
-                if (fading.Length > 0 && fading.All(_playing.Contains))
-                {
-                    StopPlaying();
-                    SetVolume(before);
-                }
-        }, TaskScheduler.Default);
+        _ = Task.Delay(fade).ContinueWith(_ => { lock (_gate) if (fading.Length > 0 && fading.All(_playing.Contains)) StopPlaying(); }, TaskScheduler.Default);
     }
 
     private float Level
@@ -134,6 +126,8 @@ public sealed class AudioPlayer(string name, IReadOnlyList<AudioOutputRouting> o
             track.Source?.Dispose();
         }
         _playing.Clear();
+        if (_beforeStop is { } before) SetVolume(before);
+        _beforeStop = null;
     }
 
     private sealed class Track(AudioOutputRouting output, string file, VolumeSampleProvider samples, IDisposable? source)

@@ -153,9 +153,11 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
     private async Task ExecuteAsync(DtoCommand command)
     {
         var attributes = command.Attributes ?? [];
+        double? volume = attributes.TryGetValue("Volume", out var text) &&
+            double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : null;
         if (command.CommandType is "SimpleAudioOpenChannel" or "SimpleAudioPlayWithDelayedMicrophone" or "SimpleAudioCloseChannel")
         {
-            await RouteMicrophoneAsync(command.CommandType, command.ControlName, attributes);
+            await RouteMicrophoneAsync(command.CommandType, command.ControlName, attributes, volume);
             return;
         }
         AudioPlayer? player;
@@ -165,8 +167,6 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
             Log.Warning("Command {CommandType} for unknown player {Player}", command.CommandType, command.ControlName);
             return;
         }
-        double? volume = attributes.TryGetValue("Volume", out var text) &&
-            double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : null;
         var fade = attributes.TryGetValue("Duration", out var duration) && duration.TryToObject(DataType.TimeSpan, out var time) ? (TimeSpan)time! : TimeSpan.Zero;
         switch (command.CommandType)
         {
@@ -209,10 +209,11 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
 
     /// <summary>
     /// The operator microphone's commands name the box's audio input and, to open, the destination
-    /// player (AudioPlayerChannel): the input plays on the player's outputs, after the start sound
-    /// (MediaFile) and its delay (MicrophoneOpenDelay, milliseconds) where one is given, until closed.
+    /// player (AudioPlayerChannel): the input plays on the player's outputs (at the Volume where one is
+    /// given), after the start sound (MediaFile) and its delay (MicrophoneOpenDelay, milliseconds) where
+    /// one is given, until closed.
     /// </summary>
-    private async Task RouteMicrophoneAsync(string commandType, string? input, IReadOnlyDictionary<string, string> attributes)
+    private async Task RouteMicrophoneAsync(string commandType, string? input, IReadOnlyDictionary<string, string> attributes, double? volume)
     {
         AudioPlayer? destination;
         string? device;
@@ -236,7 +237,7 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
         var microphone = destination.OnSameOutputs(device);
         if (commandType == "SimpleAudioOpenChannel")
         {
-            microphone.PlayInput(device);
+            microphone.PlayInput(device, volume);
             lock (_gate) _microphone = [microphone];
             return;
         }
@@ -245,7 +246,7 @@ public sealed class ApiConnectionService(string deviceId, string hardwareId, Aud
         CancellationTokenSource opening;
         lock (_gate) (_microphone, opening) = ([sound, microphone], _microphoneDelay);
         var milliseconds = int.TryParse(attributes.GetValueOrDefault("MicrophoneOpenDelay"), CultureInfo.InvariantCulture, out var value) ? value : 0;
-        _ = Task.Delay(milliseconds, opening.Token).ContinueWith(_ => microphone.PlayInput(device), opening.Token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
+        _ = Task.Delay(milliseconds, opening.Token).ContinueWith(_ => microphone.PlayInput(device, volume), opening.Token, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
     }
 
     /// <summary>The file from the core, kept in the media folder; a "[Language]" prefix is dropped.</summary>

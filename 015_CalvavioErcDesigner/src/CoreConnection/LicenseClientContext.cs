@@ -69,8 +69,11 @@ public sealed class LicenseClientContext : INotifyPropertyChanged
 
     public bool Connected => _client ? _clientApi != null : ConnectionService.Instance.ConnectionModel.Connected;
 
+    /// <summary>The settings of a client with its own (the Game Host's appsettings.json), handed in at its start.</summary>
+    public IConfiguration? ClientSettings { get; set; }
+
     public string CloudPortalUrl =>
-        RoomDirector.Instance.Configuration["CloudPortalUrl"]
+        (ClientSettings ?? RoomDirector.Instance.Configuration)["CloudPortalUrl"]
         ?? throw new System.InvalidOperationException("CloudPortalUrl is required.");
 
     public void ClearCachedAiToken() => CoreCloudAiAccessTokenProvider.ClearCachedToken();

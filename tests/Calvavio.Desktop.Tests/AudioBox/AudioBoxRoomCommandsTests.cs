@@ -52,6 +52,16 @@ public class AudioBoxRoomCommandsTests
         await InvokeAsync(room, "MusicPlayer", CommandType.Media, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"));
         await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Count(l => l.StartsWith("Play\t")) == 2), "the music playing again");
         Assert.Equal("Play\tCard1\t0\ttone.wav\t1", room.Lines().Last(l => l.StartsWith("Play\t")));
+
+        // A clip started during a fading stop (the Designer's PlayMedia, no volume) plays at the volume of before the stop, and stays at it.
+        await InvokeAsync(room, "AlarmPlayer", CommandType.Media, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"));
+        await WaitForLineAsync(room, "Play\tCard1\t1\ttone.wav\t1", "the alarm playing");
+        await InvokeAsync(room, "AlarmPlayer", CommandType.StopMedia, DtoTypedAttribute.FromValue("Volume", 0.1), DtoTypedAttribute.FromValue("Duration", TimeSpan.FromSeconds(2)));
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Any(l => l.StartsWith("Volume\tCard1\t1\t"))), "the alarm fading");
+        await InvokeAsync(room, "AlarmPlayer", CommandType.PlayMedia, DtoTypedAttribute.FromValue("MediaFile", "tone.wav"));
+        await CoreServerHost.WaitUntilAsync(() => Task.FromResult(room.Lines().Any(l => l.StartsWith("Stop\tCard1\t1\t"))), "the faded alarm stopped");
+        await Task.Delay(2500);
+        Assert.Equal(["Play\tCard1\t1\ttone.wav\t1"], room.Lines().Where(l => l.Contains("\tCard1\t1\t")).SkipWhile(l => !l.StartsWith("Stop\t")).Skip(1));
     }
 
     [Fact]
@@ -96,11 +106,12 @@ public class AudioBoxRoomCommandsTests
         await room.StartAsync(PlaybackProfile.Stable, new CfgLogicComponent
         {
             Id = "Show", Title = "Show", PresentationType = PresentationType.Operation, UseCustomScript = true,
-            Script = "function onActivate() { enableInput('MicInput', 0, 'Music', null); disableInput('MicInput', 1); } function isFinished() { return false; }"
+            Script = "function onActivate() { enableInput('MicInput', 0, 'Music', 50); disableInput('MicInput', 1); } function isFinished() { return false; }"
         });
         await room.Hub.Invoke(ErcCoreHubFunctionNames.EnqueueAction, "VisualTaskManager", nameof(ActionType.Launch), new[] { DtoTypedAttribute.FromValue("TaskId", "Show") });
-        await WaitForLineAsync(room, "Play\tCard1\t0\tMic1\t1", "the microphone on the music's output");
-        await WaitForLineAsync(room, "Stop\tCard1\t0\tMic1\t1", "the microphone closed");
+        // At its volume (50%), as the Designer's effect gives one too.
+        await WaitForLineAsync(room, "Play\tCard1\t0\tMic1\t0.5", "the microphone on the music's output");
+        await WaitForLineAsync(room, "Stop\tCard1\t0\tMic1\t0.5", "the microphone closed");
     }
 
     [Fact]

@@ -66,6 +66,9 @@ public class GameHostTests
         var cloud = await new CloudLoginService().GetStatusAsync();
         Assert.True(cloud!.IsConfigured);
         Assert.False(cloud.IsLinked || cloud.IsLoggedIn);
+        // Its "Open Calvavio Cloud" opens the portal of the Game Host's settings (set here: the tests' appsettings.json is the core's).
+        RoomManager.Settings["CloudPortalUrl"] = "http://127.0.0.1:5080";
+        Assert.Equal("http://127.0.0.1:5080", ErcDesigner.CoreConnection.LicenseClientContext.Instance.CloudPortalUrl);
         // The configuration's keyboard shortcuts go to the window's key handler (MainWindow).
         LogicConfiguration? shortcuts = null;
         room.ShortcutsChanged += configuration => shortcuts = configuration;

@@ -31,6 +31,8 @@ internal class ConnectionService
             ? new IPEndPoint(address, settings.GetValue("Core:DiscoveryPort", 50101))
             : null;
         _ercConnector = new ErcConnectorService(new ErcLogger(), discovery);
+        // The licence dialog (the Designer's) opens the Cloud portal of these settings ("CloudPortalUrl").
+        ErcDesigner.CoreConnection.LicenseClientContext.Instance.ClientSettings = settings;
     }
 
     public ErcConnectorModel ErcConnectorModel => _ercConnector.Model;
