@@ -7,10 +7,8 @@ using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcPrimitives.Types;
 using Calvavio.Tests.CoreServer;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging;
 using static Calvavio.Desktop.Tests.Designer.DesignerEffectsTests;
 
 namespace Calvavio.Desktop.Tests.Designer;
@@ -29,13 +27,9 @@ public class DesignerHueScenesTests
         bridge.Add("scene", new { id = alarm.ToString(), metadata = new { name = "Alarm" },
             actions = new[] { new { target = new { rid = lampId.ToString(), rtype = "light" }, action = new { dimming = new { brightness = 30.0 } } } } });
         await bridge.StartAsync();
-        var discoveryBuilder = WebApplication.CreateSlimBuilder();
-        discoveryBuilder.Logging.ClearProviders();
-        discoveryBuilder.WebHost.UseUrls("http://127.0.0.1:0");
-        await using var discovery = discoveryBuilder.Build();
-        discovery.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } }));
-        await discovery.StartAsync();
-        await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Urls.First() + "/" });
+        await using var discovery = await LoopbackHttp.StartAsync(app =>
+            app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+        await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
         await using var hub = await core.ConnectAsync();
         var auth = await core.Api.FindBridgeWithButtonPressedAsync();
 

@@ -10,7 +10,7 @@ using Calvavio.ExternalUdpInterface;
 namespace Calvavio.Tests.CoreServer;
 
 [Collection("CoreServer")]
-public class Step17CoreTests
+public class BoxStartAndUploadTests
 {
     [Fact]
     public async Task ABoxThatAnswersAfterTheModulesStartedGetsItsOutputCommands()

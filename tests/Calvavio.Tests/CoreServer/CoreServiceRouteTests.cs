@@ -9,10 +9,8 @@ using Calvavio.ErcBasics.Types;
 using Calvavio.ErcCoreWebClient;
 using Calvavio.ErcPrimitives.Types;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.Logging;
 
 namespace Calvavio.Tests.CoreServer;
 
@@ -219,28 +217,5 @@ public class CoreServiceRouteTests
         }
 
         public async ValueTask DisposeAsync() => await _hubConnection.DisposeAsync();
-    }
-
-    /// <summary>A small HTTP server on a free loopback port (outside hosts the core calls).</summary>
-    internal sealed class LoopbackHttp(WebApplication app) : IAsyncDisposable
-    {
-        public string Url { get; } = app.Urls.First() + "/";
-
-        public static async Task<LoopbackHttp> StartAsync(Action<WebApplication> map)
-        {
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            var app = builder.Build();
-            map(app);
-            await app.StartAsync();
-            return new LoopbackHttp(app);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-        }
     }
 }

@@ -14,7 +14,7 @@ using CommandType = Calvavio.ErcBasics.Types.CommandType;
 namespace Calvavio.Tests.ErcControl;
 
 [Collection("ErcControl")]
-public class Step17Tests
+public class DeviceStateTests
 {
     [Fact]
     public void ATcpServicesInputStateReachesItsDataPoint()

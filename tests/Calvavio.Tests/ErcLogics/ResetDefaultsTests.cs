@@ -5,7 +5,7 @@ using Calvavio.Tests.ErcControl;
 namespace Calvavio.Tests.ErcLogics;
 
 [Collection("ErcLogics")]
-public class Step17DefaultsTests
+public class ResetDefaultsTests
 {
     [Fact]
     public void ResetGameSetsTheLightsOutputToItsResetDefault()
