@@ -27,8 +27,7 @@ public class DesignerHueScenesTests
         bridge.Add("scene", new { id = alarm.ToString(), metadata = new { name = "Alarm" },
             actions = new[] { new { target = new { rid = lampId.ToString(), rtype = "light" }, action = new { dimming = new { brightness = 30.0 } } } } });
         await bridge.StartAsync();
-        await using var discovery = await LoopbackHttp.StartAsync(app =>
-            app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+        await using var discovery = await LoopbackHttp.HueDiscoveryAsync(bridge);
         await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
         await using var hub = await core.ConnectAsync();
         var auth = await core.Api.FindBridgeWithButtonPressedAsync();

@@ -153,8 +153,7 @@ public class CommandReceiverTests
             var plugId = Guid.NewGuid();
             bridge.Add("light", new { id = plugId.ToString(), on = new { on = false }, metadata = new { name = "Plug" } });
             await bridge.StartAsync();
-            await using var discovery = await LoopbackHttp.StartAsync(app =>
-                app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+            await using var discovery = await LoopbackHttp.HueDiscoveryAsync(bridge);
             await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
             await using var hub = await core.ConnectAsync();
             var auth = await core.Api.FindBridgeWithButtonPressedAsync();
@@ -198,8 +197,7 @@ public class CommandReceiverTests
         var lightId = Guid.NewGuid();
         bridge.Add("light", new { id = lightId.ToString(), on = new { on = false }, dimming = new { brightness = 0.0 }, metadata = new { name = "Lamp" } });
         await bridge.StartAsync();
-        await using var discovery = await LoopbackHttp.StartAsync(app =>
-            app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+        await using var discovery = await LoopbackHttp.HueDiscoveryAsync(bridge);
         await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
         await using var hub = await core.ConnectAsync();
         // The Designer's room setup links the bridge with its button pressed.

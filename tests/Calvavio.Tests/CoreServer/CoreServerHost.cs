@@ -1,11 +1,13 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
+using Calvavio.DeviceStandIns;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Dtos;
 using Calvavio.ErcCoreWebClient;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 
@@ -121,6 +123,10 @@ internal sealed class LoopbackHttp(WebApplication app) : IAsyncDisposable
         await app.StartAsync();
         return new LoopbackHttp(app);
     }
+
+    /// <summary>The internet Hue discovery answering with the bridge stand-in, so no mDNS browse runs.</summary>
+    public static Task<LoopbackHttp> HueDiscoveryAsync(HueBridgeStandIn bridge) => StartAsync(app =>
+        app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
 
     public async ValueTask DisposeAsync()
     {

@@ -51,9 +51,7 @@ public class CoreServiceRouteTests
         var lightId = Guid.NewGuid();
         bridge.Add("light", new { id = lightId.ToString(), metadata = new { name = "Lamp" } });
         await bridge.StartAsync();
-        // The internet discovery answers with the bridge, so no mDNS browse runs.
-        await using var discovery = await LoopbackHttp.StartAsync(app =>
-            app.MapGet("/", () => Results.Json(new[] { new Dictionary<string, object> { ["id"] = "b1", ["internalipaddress"] = bridge.Address } })));
+        await using var discovery = await LoopbackHttp.HueDiscoveryAsync(bridge);
         await using var core = await CoreServerHost.StartAsync(new() { ["HueBridgeDiscoveryUrl"] = discovery.Url });
 
         var auth = await core.Api.FindBridgeWithButtonPressedAsync();
