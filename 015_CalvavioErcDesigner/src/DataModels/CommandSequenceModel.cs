@@ -646,7 +646,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 }
 
                 sequenceId = logicComponent.Id + "." + logicComponent.CurrentEvent.EventType;
-                if (logicComponent.CurrentEvent.EventType == EventType.Condition)
+                if (logicComponent.CurrentEvent.EventType is EventType.Condition or EventType.OnCondition)
                 {
                     sequenceId += "." + logicComponent.CurrentEvent.ConditionId;
                 }

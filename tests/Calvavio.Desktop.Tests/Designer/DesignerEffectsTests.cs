@@ -84,7 +84,7 @@ public class DesignerEffectsTests
                     Effect("Door", Offered(CommandType.LockOperation, ResourceType.LogicComponentLock)),
                     Effect("FanSwitch", Offered(CommandType.SwitchOnOperation, ResourceType.LogicComponentSwitch)),
                     Effect("Siren", Offered(CommandType.StartOperation, ResourceType.LogicComponentOperation), ("RepeatCount", 0), ("Duration", TimeSpan.Zero)),
-                ] }];
+                ] }, new CfgEvent { EventType = EventType.OnCondition, ConditionId = "1", Commands = [Effect("Var", CommandType.SetValue, ("Value", 9))] }];
                 var siren = new CfgLogicComponent { Id = "Siren", Title = "Siren", PresentationType = PresentationType.Operation,
                     Events = [new CfgEvent { EventType = EventType.Launch, Commands = [Effect("Horn", Offered(CommandType.On, ResourceType.Output))] }] };
                 await core.Api.SetLogicConfigAsync(CoreServerHost.Xml(new LogicConfiguration
@@ -102,6 +102,11 @@ public class DesignerEffectsTests
                 (string, object)[] expected = [("Relay", 1), ("Valve", 0.4), ("Var", "7"), ("Magnet", 1), ("Fan", 1), ("Horn", 1)];
                 foreach (var (id, value) in expected)
                     await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Equals(Value(id), value)), $"{id} at {value}");
+                // A conditional effect's Test: CommandSequenceModel.SendStartAsync names it as GetRuntimeSequenceId builds it
+                // and ConnectionService.TestCommandSequence sends it on (both need WPF), the core runs it under that id only.
+                await Assert.ThrowsAnyAsync<Exception>(() => core.Api.TestCommandSequenceAsync("Show.OnCondition", 0, 0));
+                await core.Api.TestCommandSequenceAsync("Show.OnCondition.1", 0, 0);
+                await CoreServerHost.WaitUntilAsync(() => Task.FromResult(Equals(Value("Var"), "9")), "the conditional effect's Var");
                 // As reported: the box's connection, which may come after its configuration, sends the
                 // outputs' states again and ends the pulse's record.
                 await CoreServerHost.WaitUntilAsync(() => Task.FromResult(hub.DataPoints.Any(d => d.ObjectId == "Bell" && d.OutputPulse?.HighDuration == TimeSpan.FromSeconds(5))), "the Bell's pulse");
