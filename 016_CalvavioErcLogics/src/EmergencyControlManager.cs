@@ -523,9 +523,10 @@ internal sealed class EmergencyControlManager : IActionSubscriber
         (ids ?? []).Where(id => !string.IsNullOrWhiteSpace(id)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// ActivateScene commands become scene entries, OutputAnalog commands become light entries, and
-    /// other command types are ignored; a later command for the same object id replaces an earlier
-    /// one.
+    /// ActivateScene and Scene commands (the Designer's, a Hue scene controller's scene) become scene
+    /// entries, OutputAnalog and Send commands (the Designer's, a light's value) become light
+    /// entries, and other command types are ignored; a later command for the same object id replaces
+    /// an earlier one.
     /// </summary>
     private static PresetValues ReadPreset(CfgDefaults? defaults)
     {
@@ -534,7 +535,7 @@ internal sealed class EmergencyControlManager : IActionSubscriber
         {
             if (command is null || string.IsNullOrWhiteSpace(command.ObjectId))
                 continue;
-            if (command.CommandType == CommandType.ActivateScene)
+            if (command.CommandType is CommandType.ActivateScene or CommandType.Scene)
             {
                 var sceneId = command.Attributes?.FirstOrDefault(attribute => attribute.Name == "Scene")?.Value;
                 // Unparseable scene ids and the empty Guid are skipped.
@@ -542,7 +543,7 @@ internal sealed class EmergencyControlManager : IActionSubscriber
                     values.Scenes[command.ObjectId] = scene;
                 continue;
             }
-            if (command.CommandType != CommandType.OutputAnalog)
+            if (command.CommandType is not (CommandType.OutputAnalog or CommandType.Send))
                 continue;
             try
             {

@@ -88,7 +88,9 @@ public class ErcCoreService : IControlEventService
 
         DataPointManager.Instance.Init(eventNotifier);
         LogicMaster.Instance.Init(eventNotifier, DataPointManager.Instance, mqttMessageRouter,
-            applyAudioMuteOverride: externalServiceWebHub.SetAudioMuteOverride);
+            applyRoomLightOverride: ApplyRoomLightOverride,
+            applyAudioMuteOverride: externalServiceWebHub.SetAudioMuteOverride,
+            applyRoomSceneOverride: ApplyRoomSceneOverride);
     }
 
     #region State
@@ -646,6 +648,21 @@ public class ErcCoreService : IControlEventService
         foreach (var (bridge, sceneId) in bridges)
             bridge.SetHintSceneOverride(sceneId);
         (_hintLights, _hintBridges) = ([.. lights.Keys], [.. bridges.Keys]);
+    }
+
+    /// <summary>A work or demo light preset's value for a light (null clears it) on the modules that hold it.</summary>
+    private void ApplyRoomLightOverride(string objectId, LightingOverrideValue? value)
+    {
+        foreach (var output in _modules.OfType<ILightingOverrideOutput>().Where(o => o.HasOverrideTarget(objectId)))
+            output.SetLightingOverride([objectId], LightingOverrideSource.RoomPreset, value!, TimeSpan.Zero);
+    }
+
+    /// <summary>A work or demo light preset's Hue scene (null clears it) on the bridge of its scene controller.</summary>
+    private void ApplyRoomSceneOverride(string objectId, Guid? sceneId)
+    {
+        if (ResourceConfiguration?.ExternalObjects.FirstOrDefault(o => o.Id == objectId)?.DeviceId is { } deviceId
+            && _modules.OfType<HueBridgeDevice>().FirstOrDefault(m => m.Id == deviceId) is { } bridge)
+            bridge.SetRoomSceneOverride(objectId, sceneId);
     }
 
     #endregion
