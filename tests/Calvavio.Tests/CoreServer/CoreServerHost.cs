@@ -144,6 +144,7 @@ internal sealed class TestHubConnector : HubConnector, IAsyncDisposable
         _hubConnection.On<DtoErcCoreStatus>(ErcCoreHubFunctionNames.NotifyErcStatus, Statuses.Enqueue);
         _hubConnection.On<DtoDataPointStatus>(ErcCoreHubFunctionNames.NotifyDataPoint, DataPoints.Enqueue);
         _hubConnection.On<DtoLogicLogMessage>(ErcCoreHubFunctionNames.LogicLogMessage, LogMessages.Enqueue);
+        _hubConnection.On<DtoTaskStatus>(ErcCoreHubFunctionNames.NotifyTaskState, TaskStates.Enqueue);
         _hubConnection.On<Calvavio.CommandInterface.Dtos.DtoRequest>(ErcCoreHubFunctionNames.ExternalServiceRequest, Requests.Enqueue);
     }
 
@@ -156,6 +157,8 @@ internal sealed class TestHubConnector : HubConnector, IAsyncDisposable
     public ConcurrentQueue<DtoDataPointStatus> DataPoints { get; } = new();
 
     public ConcurrentQueue<DtoLogicLogMessage> LogMessages { get; } = new();
+
+    public ConcurrentQueue<DtoTaskStatus> TaskStates { get; } = new();
 
     public Task Invoke(string method, params object?[] arguments) => _hubConnection.InvokeCoreAsync(method, arguments);
 
