@@ -57,18 +57,18 @@ public static class LogicPropertiesPresentation
         {
             (PresentationType.Task, EventType.Start) => EffectsAtStart,
             (PresentationType.Task, EventType.Complete) => ThenEffects,
-            (PresentationType.Puzzle, EventType.Start) => EffectsAtStart,
-            (PresentationType.Puzzle, EventType.Complete) => ThenEffects,
-            (PresentationType.Puzzle, EventType.Change) => ThenEffects,
+            (PresentationType.Puzzle, EventType.Start or EventType.TaskStarted) => EffectsAtStart,
+            (PresentationType.Puzzle, EventType.Complete or EventType.TaskEnded) => ThenEffects,
+            (PresentationType.Puzzle, EventType.Change or EventType.OnCondition) => ThenEffects,
             (PresentationType.Puzzle, EventType.Reset) => EffectsOnReset,
             (PresentationType.InteractiveTask, EventType.Start) => EffectsAtStart,
             (PresentationType.Wait, EventType.Start) => EffectsAtStart,
             (PresentationType.Wait, EventType.Reset) => EffectsOnReset,
-            (PresentationType.Operation, EventType.Unlock) => EffectsAtStart,
-            (PresentationType.Lock, EventType.Unlock) => "Effects when locked",
-            (PresentationType.Lock, EventType.FinalUnlock) => "Effects when unlocked",
-            (PresentationType.Switch, EventType.Unlock) => "Effects when turned on",
-            (PresentationType.Switch, EventType.FinalUnlock) => "Effects when turned off",
+            (PresentationType.Operation, EventType.Unlock or EventType.LockOpened) => EffectsAtStart,
+            (PresentationType.Lock, EventType.Unlock or EventType.LockClosed) => "Effects when locked",
+            (PresentationType.Lock, EventType.FinalUnlock or EventType.LockOpened) => "Effects when unlocked",
+            (PresentationType.Switch, EventType.Unlock or EventType.LockOpened) => "Effects when turned on",
+            (PresentationType.Switch, EventType.FinalUnlock or EventType.LockClosed) => "Effects when turned off",
             _ => null
         };
 
@@ -78,14 +78,14 @@ public static class LogicPropertiesPresentation
     internal static string ConditionalEffectLabel(string conditionId) => $"Conditional effect {conditionId}";
 
     internal static string EventTab(LogicComponentModel component, EventModel effectEvent) =>
-        effectEvent.EventType == EventType.Change ? ConditionalEffects : PrimaryTab(component);
+        effectEvent.EventType is EventType.Change or EventType.OnCondition ? ConditionalEffects : PrimaryTab(component);
 
     internal static string? EffectPath(LogicComponentModel component, EventModel effectEvent)
     {
         var action = EffectLabel(component.PresentationType, effectEvent.EventType);
         if (action == null) return null;
         var tab = EventTab(component, effectEvent);
-        return effectEvent.EventType != EventType.Change
+        return effectEvent.EventType is not (EventType.Change or EventType.OnCondition)
             ? $"{tab} → {action}"
             : $"{tab} → {ConditionalEffectLabel(effectEvent)} → {action}";
     }

@@ -1,4 +1,9 @@
+using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Calvavio.ErcBasics.Types;
+using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcDesigner.Services.AISupport;
 using Calvavio.ErcDesigner.Services.AISupport.Tools;
 using Calvavio.ErcDesigner.Services.AISupport.Workflow;
@@ -45,5 +50,41 @@ public class AiDesignerToolsTests
 
         Assert.Equal(["Missing required argument 'objectId'."], result.RootElement.GetProperty("errors").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal(6, AiFunctionReferenceTools.GetFunctionParameters(AiFunctionReferenceTools.GetCommand("playMedia")!).Count);
+    }
+
+    /// <summary>
+    /// A Puzzle with the events LogicComponentViewModel.BuildFullEventList and CreateOnConditionEvent build, titled by
+    /// EventModel. Their constructors (CommandSequenceModel, ScriptModel), TryApply's and GetEffectSequence's lookup of
+    /// the component (RoomDirector) and the effects (CommandSequenceModel, which ApplyOperation's ReplaceEffectSequence
+    /// clears) need WPF: the models are made uninitialized, ReplaceEffectSequence is followed up to its AiEventNameParser.Find,
+    /// and the conditional edits go to ApplyConditionalEvent as ApplyOperation hands them on.
+    /// </summary>
+    [Fact]
+    public void TheAssistantFindsReadsAndEditsTheEventsTheDesignerBuilds()
+    {
+        T Make<T>(params (string Field, object? Value)[] fields)
+        {
+            var model = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
+            foreach (var (field, value) in fields) typeof(T).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(model, value);
+            return model;
+        }
+        var events = new ObservableCollection<EventModel>(new[] { EventType.TaskStarted, EventType.TaskEnded, EventType.SolutionFocus, EventType.OnCondition }
+            .Select(type => Make<EventModel>(("_eventType", type), ("_conditionId", type == EventType.OnCondition ? "1" : null), ("_conditions", new ObservableCollection<ConditionModel> { new() }))));
+        var puzzle = Make<LogicComponentModel>(("_presentationType", PresentationType.Puzzle), ("_events", events));
+        foreach (var item in events) item.SetPresentationType(PresentationType.Puzzle);
+        var conditional = events[3];
+
+        Assert.All(events, item => Assert.Same(item, AiEventNameParser.Find(puzzle, item.Title)));
+        Assert.Same(events[1], AiEventNameParser.Find(puzzle, "Completed"));
+        Assert.Same(conditional, AiEventNameParser.Find(puzzle, "Conditional effect 1"));
+        Assert.Equal(["Component Flow → Effects at start", "Component Flow → THEN do Effects", "Conditional Effects → Conditional effect 1 → THEN do Effects"],
+            JsonSerializer.SerializeToElement(AiLogicPropertiesContext.Describe(puzzle)).GetProperty("applicableEffects").EnumerateArray().Select(e => e.GetProperty("designerPath").GetString()));
+
+        void Edit(string kind) => typeof(AiEditApplicationService).GetMethod("ApplyConditionalEvent", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null,
+            [puzzle, kind, JsonSerializer.SerializeToElement(new { conditionId = "1", afterConditions = Array.Empty<object>() })]);
+        Edit("UpdateConditionalEvent");
+        Assert.Empty(conditional.Conditions);
+        Edit("DeleteConditionalEvent");
+        Assert.DoesNotContain(conditional, puzzle.Events);
     }
 }

@@ -1225,7 +1225,7 @@ Work item rules:
     private static Object CreateEventResult(LogicComponentModel component, EventModel eventModel)
     {
         var effectPath = LogicPropertiesPresentation.EffectPath(component, eventModel);
-        if(eventModel.EventType != EventType.Condition)
+        if(eventModel.EventType is not (EventType.Condition or EventType.OnCondition))
         {
             return new
             {

@@ -19,8 +19,22 @@ internal static class AiEventNameParser
 
     internal static EventModel? Find(LogicComponentModel component, AiEventSelector selector)
     {
-        return selector.EventType == EventType.Unknown ? null : component.ApplicableEvents.FirstOrDefault(item => item.EventType == selector.EventType && (selector.EventType != EventType.Condition || item.ConditionId == selector.ConditionId));
+        EventType designerType = DesignerEventType(component, selector.EventType);
+        return selector.EventType == EventType.Unknown ? null : component.ApplicableEvents.FirstOrDefault(item => (item.EventType == selector.EventType || item.EventType == designerType) && (designerType != EventType.OnCondition || item.ConditionId == selector.ConditionId));
     }
+
+    /// <summary>
+    /// The type the Designer builds (LogicComponentViewModel.BuildFullEventList, CreateOnConditionEvent) for an
+    /// older event name; EventModel titles these On Activate, On Start, On Completed and On Condition (n).
+    /// </summary>
+    private static EventType DesignerEventType(LogicComponentModel component, EventType eventType) => eventType switch
+    {
+        EventType.Activate => EventType.TaskStarted,
+        EventType.Start => component.IsOperation ? EventType.LockOpened : EventType.TaskStarted,
+        EventType.Complete => EventType.TaskEnded,
+        EventType.Condition => EventType.OnCondition,
+        _ => eventType
+    };
 
     internal static AiEventSelector Parse(string? eventName, LogicComponentModel? component = null)
     {
@@ -30,10 +44,11 @@ internal static class AiEventNameParser
             string path = string.Join(" → ", presented.Split('→', StringSplitOptions.TrimEntries));
             foreach (EventModel candidate in component.ApplicableEvents)
             {
-                string presentation = candidate.EventType == EventType.Condition
+                string presentation = candidate.EventType is EventType.Condition or EventType.OnCondition
                     ? LogicPropertiesPresentation.ConditionalEffectLabel(candidate)
                     : LogicPropertiesPresentation.EffectLabel(component.PresentationType, candidate.EventType);
                 if (string.Equals(presented, presentation, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(presented, candidate.Title, StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(path, LogicPropertiesPresentation.EffectPath(component, candidate), StringComparison.OrdinalIgnoreCase))
                     return new(candidate.EventType, candidate.ConditionId);
             }

@@ -28,7 +28,7 @@ static class AiProjectEffectTools
         {
             return JsonSerializer.Serialize(new
             {
-                error = "not_found",
+                status = "not_found",
                 logicComponentName = normalizedComponentName,
                 message = $"Logic Component '{normalizedComponentName}' was not found. Use Project_GetLogicComponents to search the project."
             }, JsonOptions);
@@ -38,20 +38,20 @@ static class AiProjectEffectTools
         {
             return JsonSerializer.Serialize(new
             {
-                error = "effect_sequences_not_available",
+                status = "effect_sequences_not_available",
                 logicComponentName = component.Name,
                 eventName = eventName?.Trim(),
-                effectCalls = Array.Empty<string>(),
+                effects = Array.Empty<string>(),
                 message = $"Logic Component '{component.Name}' is not Virtual. Select Virtual in Designer before configuring sequences on the Effects tab."
             }, JsonOptions);
         }
 
         var selector = AiEventNameParser.Parse(eventName, component);
-        if (selector.EventType == EventType.Condition && string.IsNullOrWhiteSpace(selector.ConditionId))
+        if (selector.EventType is EventType.Condition or EventType.OnCondition && string.IsNullOrWhiteSpace(selector.ConditionId))
         {
             return JsonSerializer.Serialize(new
             {
-                error = "missing_event_number",
+                status = "missing_event_number",
                 logicComponentName = component.Name,
                 eventType = "On Condition",
                 message = "Specify the number shown on the Conditional Effects tab, for example Conditional effect 1. Use Project_GetLogicComponentDetails to retrieve the available entries."
@@ -63,7 +63,7 @@ static class AiProjectEffectTools
         {
             return JsonSerializer.Serialize(new
             {
-                error = "invalid_event",
+                status = "invalid_event",
                 logicComponentName = component.Name,
                 eventName = eventName?.Trim(),
                 availableEvents = component.ApplicableEvents.Select(item => item.Title).ToArray(),
@@ -79,8 +79,8 @@ static class AiProjectEffectTools
             logicComponentName = component.Name,
             eventName = evt.Title,
             eventYamlPath = LogicPropertiesPresentation.EffectPath(component, evt),
-            conditionEventNumber = evt.EventType == EventType.Condition ? evt.ConditionId : null,
-            effectCalls
+            conditionId = evt.EventType is EventType.Condition or EventType.OnCondition ? evt.ConditionId : null,
+            effects = effectCalls
         }, JsonOptions);
     }
 

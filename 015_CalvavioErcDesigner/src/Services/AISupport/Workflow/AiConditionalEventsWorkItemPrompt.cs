@@ -407,7 +407,7 @@ internal static class AiConditionalEventsWorkItemPrompt
         }
 
         var conditionalEvents = logicComponent.Events
-            .Where(item => item.EventType == EventType.Condition)
+            .Where(item => item.EventType is EventType.Condition or EventType.OnCondition)
             .OrderBy(item => TryParseConditionId(item.ConditionId), StringComparer.CurrentCultureIgnoreCase)
             .Select(CreateConditionalEventResult)
             .ToArray();
