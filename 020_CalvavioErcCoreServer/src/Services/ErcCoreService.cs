@@ -622,8 +622,7 @@ public class ErcCoreService : IControlEventService
                 foreach (var (objectId, value) in targets)
                     lights[objectId] = value;
             }
-            else if (ResourceConfiguration?.ExternalObjects.FirstOrDefault(o => o.Id == scene.ControllerId)?.DeviceId is { } deviceId
-                && _modules.OfType<HueBridgeDevice>().FirstOrDefault(m => m.Id == deviceId) is { } bridge)
+            else if (SceneControllerBridge(scene.ControllerId) is { } bridge)
             {
                 bridges[bridge] = scene.SceneId;
             }
@@ -660,10 +659,15 @@ public class ErcCoreService : IControlEventService
     /// <summary>A work or demo light preset's Hue scene (null clears it) on the bridge of its scene controller.</summary>
     private void ApplyRoomSceneOverride(string objectId, Guid? sceneId)
     {
-        if (ResourceConfiguration?.ExternalObjects.FirstOrDefault(o => o.Id == objectId)?.DeviceId is { } deviceId
-            && _modules.OfType<HueBridgeDevice>().FirstOrDefault(m => m.Id == deviceId) is { } bridge)
+        if (SceneControllerBridge(objectId) is { } bridge)
             bridge.SetRoomSceneOverride(objectId, sceneId);
     }
+
+    /// <summary>The Hue bridge module of a scene controller (the device its external object is on).</summary>
+    private HueBridgeDevice? SceneControllerBridge(string controllerId) =>
+        ResourceConfiguration?.ExternalObjects.FirstOrDefault(o => o.Id == controllerId)?.DeviceId is { } deviceId
+            ? _modules.OfType<HueBridgeDevice>().FirstOrDefault(m => m.Id == deviceId)
+            : null;
 
     #endregion
 
