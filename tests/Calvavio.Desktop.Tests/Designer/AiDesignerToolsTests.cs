@@ -62,12 +62,6 @@ public class AiDesignerToolsTests
     [Fact]
     public void TheAssistantFindsReadsAndEditsTheEventsTheDesignerBuilds()
     {
-        T Make<T>(params (string Field, object? Value)[] fields)
-        {
-            var model = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
-            foreach (var (field, value) in fields) typeof(T).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(model, value);
-            return model;
-        }
         var events = new ObservableCollection<EventModel>(new[] { EventType.TaskStarted, EventType.TaskEnded, EventType.SolutionFocus, EventType.OnCondition }
             .Select(type => Make<EventModel>(("_eventType", type), ("_conditionId", type == EventType.OnCondition ? "1" : null), ("_conditions", new ObservableCollection<ConditionModel> { new() }))));
         var puzzle = Make<LogicComponentModel>(("_presentationType", PresentationType.Puzzle), ("_events", events));
@@ -86,5 +80,27 @@ public class AiDesignerToolsTests
         Assert.Empty(conditional.Conditions);
         Edit("DeleteConditionalEvent");
         Assert.DoesNotContain(conditional, puzzle.Events);
+    }
+
+    /// <summary>The prompts' On Start/On Stop of a virtual lock (locked/unlocked) and switch (on/off), as the Designer builds them.</summary>
+    [Fact]
+    public void AVirtualLocksAndSwitchsOnStartAndOnStopAreFound()
+    {
+        foreach (var (type, onStart, onStop) in new[] { (PresentationType.Lock, EventType.LockClosed, EventType.LockOpened), (PresentationType.Switch, EventType.LockOpened, EventType.LockClosed) })
+        {
+            var events = new ObservableCollection<EventModel>(new[] { EventType.LockOpened, EventType.LockClosed }.Select(item => Make<EventModel>(("_eventType", item))));
+            var component = Make<LogicComponentModel>(("_presentationType", type), ("_lockType", LockType.Virtual), ("_switchType", SwitchType.Virtual), ("_events", events));
+            foreach (var item in events) item.SetPresentationType(type);
+
+            Assert.Equal(onStart, AiEventNameParser.Find(component, "On Start")?.EventType);
+            Assert.Equal(onStop, AiEventNameParser.Find(component, "On Stop")?.EventType);
+        }
+    }
+
+    private static T Make<T>(params (string Field, object? Value)[] fields)
+    {
+        var model = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
+        foreach (var (field, value) in fields) typeof(T).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(model, value);
+        return model;
     }
 }

@@ -25,12 +25,14 @@ internal static class AiEventNameParser
 
     /// <summary>
     /// The type the Designer builds (LogicComponentViewModel.BuildFullEventList, CreateOnConditionEvent) for an
-    /// older event name; EventModel titles these On Activate, On Start, On Completed and On Condition (n).
+    /// older event name; EventModel titles these On Activate, On Start, On Completed and On Condition (n). A virtual
+    /// lock's On Start is its becoming locked and On Stop unlocked; a switch's On Start is on and On Stop off.
     /// </summary>
     private static EventType DesignerEventType(LogicComponentModel component, EventType eventType) => eventType switch
     {
         EventType.Activate => EventType.TaskStarted,
-        EventType.Start => component.IsOperation ? EventType.LockOpened : EventType.TaskStarted,
+        EventType.Start => component.IsOperation || component.IsSwitch ? EventType.LockOpened : component.IsLock ? EventType.LockClosed : EventType.TaskStarted,
+        EventType.Stop => component.IsLock ? EventType.LockOpened : component.IsSwitch ? EventType.LockClosed : eventType,
         EventType.Complete => EventType.TaskEnded,
         EventType.Condition => EventType.OnCondition,
         _ => eventType
