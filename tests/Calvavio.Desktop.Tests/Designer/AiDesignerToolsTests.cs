@@ -87,4 +87,23 @@ public class AiDesignerToolsTests
         Edit("DeleteConditionalEvent");
         Assert.DoesNotContain(conditional, puzzle.Events);
     }
+
+    /// <summary>
+    /// GetEffectSequence's CommandModel and the edit's Color converter are WPF types (PresentationCore); the colour goes as
+    /// far as it runs without them: a script's setLight read back as GetEffectSequence writes a colour, then checked
+    /// unchanged and as a new colour (a null objectId keeps the open project, RoomDirector, out).
+    /// </summary>
+    [Fact]
+    public void ALightColourIsReadBackAndCheckedAsTheSchemasHtmlColour()
+    {
+        JsonElement Run(string tool, string argument, string value) => JsonDocument.Parse(new AiDesignerToolService().Execute(new AiToolRequest
+            { ToolName = tool, Arguments = new() { [argument] = JsonSerializer.SerializeToElement(value) } }).Output!).RootElement;
+        string effect = Run("Function_ConvertJavascriptToJson", "Javascript", "setLight(null, 0, 0x0000FF, null, 100)").GetProperty("normalizedFunction").GetRawText();
+
+        Assert.Contains("\"rgbColor\":\"#0000FF\"", effect);
+        string[] Errors(string color) => Run("Function_ValidateJson", "FunctionJson", effect.Replace("#0000FF", color)).GetProperty("errors").EnumerateArray().Select(e => e.GetString()!).ToArray();
+        Assert.Equal(["Argument 'objectId' cannot be null."], Errors("#0000FF"));
+        Assert.Equal(["Argument 'objectId' cannot be null."], Errors("#ff8800"));
+        Assert.Equal("Argument 'rgbColor' must be an HTML color #RRGGBB, such as #0000FF for blue.", Errors("0x0000FF")[1]);
+    }
 }

@@ -341,6 +341,12 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
                     }
 
                     normalizedValue = value.GetString() ?? string.Empty;
+                    if (type == "color" && !IsHexColor((string)normalizedValue))
+                    {
+                        errors.Add($"Argument '{name}' must be an HTML color #RRGGBB, such as #0000FF for blue.");
+                        return false;
+                    }
+
                     return true;
             }
         }
@@ -467,7 +473,7 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
                 "integer" => Convert.ToInt32(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
                 "number" => Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString("0.###", CultureInfo.InvariantCulture),
                 "boolean" => ((bool)value).ToString().ToLowerInvariant(),
-                "color" when value is string colorValue && IsHexColor(colorValue) => colorValue,
+                "color" when value is string colorValue && IsHexColor(colorValue) => "0x" + colorValue.Trim().Substring(1),
                 _ => QuoteJavascriptString(value.ToString() ?? string.Empty)
             };
         }
@@ -477,7 +483,8 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
             return $"'{value.Replace("\\", "\\\\").Replace("'", "\\'")}'";
         }
 
-        private static bool IsHexColor(string value)
+        /// <summary>The Function schemas' HTML color, #RRGGBB; scripts write it as 0xRRGGBB (ScriptModel).</summary>
+        private static bool IsHexColor(string value, string prefix = "#")
         {
             if (string.IsNullOrWhiteSpace(value))
             {
@@ -485,10 +492,13 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
             }
 
             var candidate = value.Trim();
-            return candidate.StartsWith("0x", StringComparison.OrdinalIgnoreCase) &&
-                   candidate.Length == 8 &&
-                   candidate.Substring(2).All(Uri.IsHexDigit);
+            return candidate.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
+                   candidate.Length == prefix.Length + 6 &&
+                   candidate.Substring(prefix.Length).All(Uri.IsHexDigit);
         }
+
+        /// <summary>A script's color, 0xRRGGBB (Helper.ToHexNoAlpha), as the Function schemas' #RRGGBB.</summary>
+        internal static string ToHtmlColor(string scriptColor) => "#" + scriptColor.Trim().Substring(2);
 
         private static JavascriptParseResult ParseJavascriptFunctionCall(string javascript)
         {
@@ -608,7 +618,7 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
                     "integer" => int.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture),
                     "number" => double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture),
                     "boolean" => ParseJavascriptBoolean(value),
-                    "color" when IsHexColor(value) => value,
+                    "color" when IsHexColor(value, "0x") => ToHtmlColor(value),
                     _ => ParseJavascriptString(value)
                 };
                 if (convertedValue is int intValue)

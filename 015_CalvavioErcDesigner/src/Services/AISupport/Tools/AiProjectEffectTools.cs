@@ -218,7 +218,7 @@ static class AiProjectEffectTools
     /// </summary>
     static void AddLightArguments(IDictionary<string, object?> arguments, CommandModel command)
     {
-        arguments["rgbColor"] = command.ColorAttributeApplicable ? Helper.ToHexNoAlpha(command.ColorAttribute) : null;
+        arguments["rgbColor"] = command.ColorAttributeApplicable ? AiFunctionConversionTools.ToHtmlColor(Helper.ToHexNoAlpha(command.ColorAttribute)) : null;
         arguments["temperature"] = command.TemperatureAttributeApplicable ? command.TemperatureAttribute : null;
         arguments["intensity"] = command.PercentageAttributeApplicable ? command.PercentageAttribute : null;
     }
