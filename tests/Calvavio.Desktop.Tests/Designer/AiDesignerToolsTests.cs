@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Calvavio.ErcBasics.Types;
+using Calvavio.ErcDesigner;
 using Calvavio.ErcDesigner.DataModels;
 using Calvavio.ErcDesigner.Services.AISupport;
 using Calvavio.ErcDesigner.Services.AISupport.Tools;
@@ -62,12 +63,6 @@ public class AiDesignerToolsTests
     [Fact]
     public void TheAssistantFindsReadsAndEditsTheEventsTheDesignerBuilds()
     {
-        T Make<T>(params (string Field, object? Value)[] fields)
-        {
-            var model = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
-            foreach (var (field, value) in fields) typeof(T).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(model, value);
-            return model;
-        }
         var events = new ObservableCollection<EventModel>(new[] { EventType.TaskStarted, EventType.TaskEnded, EventType.SolutionFocus, EventType.OnCondition }
             .Select(type => Make<EventModel>(("_eventType", type), ("_conditionId", type == EventType.OnCondition ? "1" : null), ("_conditions", new ObservableCollection<ConditionModel> { new() }))));
         var puzzle = Make<LogicComponentModel>(("_presentationType", PresentationType.Puzzle), ("_events", events));
@@ -86,5 +81,77 @@ public class AiDesignerToolsTests
         Assert.Empty(conditional.Conditions);
         Edit("DeleteConditionalEvent");
         Assert.DoesNotContain(conditional, puzzle.Events);
+    }
+
+    /// <summary>
+    /// The schemas' operator names and ConditionOperator's own, on an update (a create's new EventModel needs WPF), and the
+    /// conditional-events context writing the schemas' names; ConditionModel reads the open project's objects, here none.
+    /// </summary>
+    [Fact]
+    public void AConditionalEffectTakesTheSchemasOperatorNames()
+    {
+        using var room = RoomDirector.UseIsolatedInstance(Make<RoomDirector>(("_objectCollection", new ObservableCollection<ObjectModel>())));
+        var conditional = Make<EventModel>(("_eventType", EventType.OnCondition), ("_conditionId", "1"), ("_conditions", new ObservableCollection<ConditionModel>()));
+        var puzzle = Make<LogicComponentModel>(("_presentationType", PresentationType.Puzzle), ("_events", new ObservableCollection<EventModel> { conditional }));
+
+        Apply(puzzle, """
+            {"editActions":[{"kind":"UpdateConditionalEvent","logicComponentName":"Safe","conditionId":"1","afterConditions":[
+             {"objectId":"in1","conditionOperator":"NotEquals","value":"0"},{"objectId":"in1","conditionOperator":"GreaterThanOrEqual","value":"2"},
+             {"objectId":"in1","conditionOperator":"Less","value":"5"}]}]}
+            """);
+
+        Assert.Equal([ConditionOperator.NotEqual, ConditionOperator.GreaterOrEqual, ConditionOperator.Less], conditional.Conditions.Select(c => c.ConditionOperator));
+        var context = typeof(AiConditionalEventsWorkItemPrompt).GetMethod("CreateConditionalEventResult", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [conditional]);
+        Assert.Equal(["NotEquals", "GreaterThanOrEqual", "LessThan"], JsonSerializer.SerializeToElement(context).GetProperty("conditions").EnumerateArray().Select(c => c.GetProperty("conditionOperator").GetString()));
+    }
+
+    /// <summary>
+    /// An answer whose CreateConditionalEvent was refused (so it made no event) also replaces the effects of
+    /// "New On Condition event": that replace is refused instead of reaching the existing conditional effect.
+    /// </summary>
+    [Fact]
+    public void ANewConditionalEffectsReplaceWithoutItsCreateLeavesTheOtherConditionalEffects()
+    {
+        var conditional = Make<EventModel>(("_eventType", EventType.OnCondition), ("_conditionId", "1"));
+        var puzzle = Make<LogicComponentModel>(("_presentationType", PresentationType.Puzzle), ("_name", "Safe"), ("_events", new ObservableCollection<EventModel> { conditional }));
+
+        var refused = Assert.Throws<TargetInvocationException>(() => Apply(puzzle,
+            """{"editActions":[{"kind":"ReplaceEffectSequence","logicComponentName":"Safe","eventName":"New On Condition event","afterEffectSequence":{"effects":[]}}]}"""));
+
+        Assert.Equal("Event 'New On Condition event' was not found on Logic Component 'Safe'.", Assert.IsType<InvalidOperationException>(refused.InnerException).Message);
+    }
+
+    [Fact]
+    public void TheSolvedConditionsAndTheirMatchRuleAreApplied()
+    {
+        using var room = RoomDirector.UseIsolatedInstance(Make<RoomDirector>(("_objectCollection", new ObservableCollection<ObjectModel>())));
+        var puzzle = Make<LogicComponentModel>(("_presentationType", PresentationType.Puzzle), ("_solvedConditions", new ObservableCollection<ConditionModel>()));
+
+        Apply(puzzle, """
+            {"editActions":[{"kind":"UpdateSolvedConditions","logicComponentName":"Safe","afterSolvedConditions":[{"objectId":"dial","conditionOperator":"GreaterThanOrEqual","value":"3"}]},
+             {"kind":"UpdateSolvedConditionMatch","logicComponentName":"Safe","afterSolvedConditionMatch":"Any"}]}
+            """);
+
+        Assert.Equal(("dial", ConditionOperator.GreaterOrEqual, "3"), puzzle.SolvedConditions.Select(c => (c.ObjectId, c.ConditionOperator, c.Value)).Single());
+        Assert.Equal(ConditionMatch.Any, puzzle.SolvedConditionMatch);
+    }
+
+    /// <summary>
+    /// The operations AiWorkItemOrchestrator.CreateEditProposal reads from a work item's answer, applied as TryApply applies
+    /// them (its FindComponent reads LogicComponentViewModel and its Capture the effects, which need WPF).
+    /// </summary>
+    private static void Apply(LogicComponentModel component, string answer)
+    {
+        var operations = typeof(AiWorkItemOrchestrator).GetMethod("ReadOperations", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [JsonDocument.Parse(answer).RootElement, null]);
+        var created = new Dictionary<LogicComponentModel, EventModel>();
+        foreach (var operation in (IEnumerable<AiLogicEditOperation>)operations!)
+            typeof(AiEditApplicationService).GetMethod("ApplyOperation", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [component, operation, created]);
+    }
+
+    private static T Make<T>(params (string Field, object? Value)[] fields)
+    {
+        var model = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
+        foreach (var (field, value) in fields) typeof(T).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(model, value);
+        return model;
     }
 }

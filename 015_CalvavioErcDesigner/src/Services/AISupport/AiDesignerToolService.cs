@@ -1249,7 +1249,7 @@ Work item rules:
         return new
         {
             objectId = condition.ObjectId,
-            conditionOperator = condition.ConditionOperator.ToString(),
+            conditionOperator = AiConditionOperators.Name(condition.ConditionOperator),
             value = condition.Value,
             expression = condition.Expression
         };

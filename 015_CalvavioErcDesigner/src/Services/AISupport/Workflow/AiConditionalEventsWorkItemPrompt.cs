@@ -459,7 +459,7 @@ internal static class AiConditionalEventsWorkItemPrompt
         return new
         {
             objectId = condition.ObjectId,
-            conditionOperator = condition.ConditionOperator.ToString(),
+            conditionOperator = AiConditionOperators.Name(condition.ConditionOperator),
             value = condition.Value,
             displayExpression = condition.Expression,
         };

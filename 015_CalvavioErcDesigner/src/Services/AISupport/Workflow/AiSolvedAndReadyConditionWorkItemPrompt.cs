@@ -433,7 +433,7 @@ Field explanations:
         return new
         {
             objectId = condition.ObjectId,
-            conditionOperator = condition.ConditionOperator.ToString(),
+            conditionOperator = AiConditionOperators.Name(condition.ConditionOperator),
             value = condition.Value,
             expression = condition.Expression
         };

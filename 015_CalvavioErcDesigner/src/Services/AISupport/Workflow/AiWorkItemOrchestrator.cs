@@ -1352,6 +1352,11 @@ Write a concise plain-text answer in the same language as the question. Simple h
                     logicComponentName,
                     CreateObjectPayload("SolvedConditions", GetPropertyOrDefault(action, "afterSolvedConditions")),
                     sourceText);
+            case "UpdateSolvedConditionMatch":
+                return CreateSettingsOperation(
+                    logicComponentName,
+                    CreateObjectPayload("SolvedConditionMatch", GetString(action, "afterSolvedConditionMatch")),
+                    sourceText);
             case "UpdateSolvedDelay":
                 return CreateSettingsOperation(
                     logicComponentName,
