@@ -16,7 +16,7 @@ namespace Calvavio.ErcBasicsUi.Converters
 
             // A null nullable bool passes through as null; a null value of plain bool target still
             // reaches the cast and throws.
-            return value is bool? ? ((bool?)value).HasValue ? !((bool?)value).Value : null : !(bool)value;
+            return value is bool? || (value == null && targetType == typeof(bool?)) ? ((bool?)value).HasValue ? !((bool?)value).Value : null : !(bool)value;
         }
         /// <summary>
         /// Inversion is its own inverse, so ConvertBack repeats Convert.
@@ -26,7 +26,7 @@ namespace Calvavio.ErcBasicsUi.Converters
             if (targetType != typeof(bool) && targetType != typeof(object) && targetType != typeof(bool?))
                 throw new InvalidOperationException("The target must be a boolean or nullable boolean");
 
-            return value is bool? ? ((bool?)value).HasValue ? !((bool?)value).Value : null : !(bool)value;
+            return value is bool? || (value == null && targetType == typeof(bool?)) ? ((bool?)value).HasValue ? !((bool?)value).Value : null : !(bool)value;
         }
     }
 }
