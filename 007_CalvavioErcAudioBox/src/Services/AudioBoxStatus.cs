@@ -66,7 +66,7 @@ public sealed class AudioBoxStatus : ILogEventSink
         {
             var selected = settings.Select(s => (s.IsAsio, AudioCardId: s.AudioCardId ?? (s.IsAsio ? "Unknown ASIO device" : "Default Windows Audio Device"))).ToArray();
             _hasConfiguration = true;
-            _devices = [.. _detected.Where(c => !c.IsAsio || selected.Any(s => !s.IsAsio)).Select(c => c with { Status = selected.Any(s => s.AudioCardId == c.Id && s.IsAsio == c.IsAsio) ? "Starting…" : "Unused" })];
+            _devices = [.. _detected.Where(c => c.IsAsio || selected.Any(s => !s.IsAsio)).Select(c => c with { Status = selected.Any(s => s.AudioCardId == c.Id && s.IsAsio == c.IsAsio) ? "Starting…" : "Unused" })];
             foreach (var s in selected.Where(s => !_devices.Any(c => c.Id == s.AudioCardId && c.IsAsio == s.IsAsio))) _devices = [.. _devices, new(s.AudioCardId ?? "Default Windows Audio Device", "Not found", s.IsAsio)];
         });
     }
