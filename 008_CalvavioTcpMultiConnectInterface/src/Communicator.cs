@@ -28,6 +28,7 @@ namespace Calvavio.TcpMultiConnectInterface
         private readonly ConnectionBase _owner;
         private bool stopped;
         private bool notifiedFinished;
+        private readonly object _finishLock = new object();
         public event EventHandler<MessageReceivedEventArgs> MessageReceived;
         public EndPoint RemoteEndpoint { get; set; }
         public ConnectionBase Owner => _owner;
@@ -171,12 +172,14 @@ namespace Calvavio.TcpMultiConnectInterface
                     else
                     {
                         TraceLog.Error($@"Error in MessageCommunicator, message exceeds max length of > {100} KByte. Message length is {msgLength} bytes. Connection will be aborted.");
+                        _tcpClient.Close();
                         return null;
                     }
                 }
                 else
                 {
                     TraceLog.Error("Thread message length is negative. Connection will be aborted.");
+                    _tcpClient.Close();
                     return null;
                 }
             }
@@ -335,17 +338,20 @@ namespace Calvavio.TcpMultiConnectInterface
         {
             //stop everything
             Stop();
-            if (!notifiedFinished)
+            lock (_finishLock)
             {
-                bool sendThreadFinished = (_sendThread == null || _sendThreadFinished);
-                if (sendThreadFinished)
+                if (!notifiedFinished)
                 {
-                    bool receiveThreadFinished = (_receiveThread == null || _receiveThreadFinished);
-                    if (receiveThreadFinished)
+                    bool sendThreadFinished = (_sendThread == null || _sendThreadFinished);
+                    if (sendThreadFinished)
                     {
-                        notifiedFinished = true;
-                        _owner.CommunicatorFinished(this);
-                        TraceLog.Info($"Communicator Finished. Endpoint: {RemoteEndpoint}");
+                        bool receiveThreadFinished = (_receiveThread == null || _receiveThreadFinished);
+                        if (receiveThreadFinished)
+                        {
+                            notifiedFinished = true;
+                            _owner.CommunicatorFinished(this);
+                            TraceLog.Info($"Communicator Finished. Endpoint: {RemoteEndpoint}");
+                        }
                     }
                 }
             }
