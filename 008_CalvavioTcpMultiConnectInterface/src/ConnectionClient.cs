@@ -29,6 +29,7 @@ namespace Calvavio.TcpMultiConnectInterface
             if (_connectionThread == null)
             {
                 _stopping = false;
+                _connectionSignal?.Dispose();
                 _connectionSignal = new AutoResetEvent(false);
                 _connectionThread = new Thread(Connect);
                 _connectionThread.Start();
@@ -59,6 +60,7 @@ namespace Calvavio.TcpMultiConnectInterface
                 {
                     if (_communicator == null)
                     {
+                        _tcpClient?.Dispose();
                         _tcpClient = new TcpClient() { NoDelay = true };
                         CommunicatorStateChanged?.Invoke(this, new CommunicatorEventArgs() { Communicator = null, CommunicatorState = CommunicatorEventArgs.State.Connecting });
                         _tcpClient.Connect(_server, _port);
@@ -85,6 +87,10 @@ namespace Calvavio.TcpMultiConnectInterface
                 {
                     TraceLog.Info(ex.Message.Replace("could be made because", ":"));
                     CommunicatorStateChanged?.Invoke(this, new CommunicatorEventArgs() { Communicator = null, CommunicatorState = CommunicatorEventArgs.State.Stopped });
+                    if (!_retryToConnect)
+                    {
+                        break;
+                    }
                     if (!_stopping)
                     {
                         Thread.Sleep(2000);
