@@ -434,6 +434,7 @@ public class CfgEvent
     public bool ShouldSerializeTimelineObjectOrder() => TimelineObjectOrder is { Length: not 0 };
     public bool ShouldSerializeCommands() => Commands.Length > 0;
     public bool ShouldSerializeCondition() => Conditions.Length > 0;
+    public bool ShouldSerializeConditions() => Conditions.Length > 0;
     /// <summary>
     /// ConditionId is written only when it is non-empty.
     /// </summary>
