@@ -42,7 +42,7 @@ public sealed class CfgDmxGroup : CfgOrganizedItem
 
     /// <summary>
     /// Reads the "AssignedObjectId" name in both formats. JSON writes it only when non-null, and
-    /// XML never writes it.
+    /// XML only when it is the sole id the group has.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonPropertyName("AssignedObjectId")]
@@ -62,9 +62,10 @@ public sealed class CfgDmxGroup : CfgOrganizedItem
 
     /// <summary>
     /// Keeps the XML serializer from writing the legacy assigned-object
-    /// attribute.
+    /// attribute, unless ObjectId is blank.
     /// </summary>
-    public bool ShouldSerializeLegacyAssignedObjectId() => false;
+    public bool ShouldSerializeLegacyAssignedObjectId() =>
+        string.IsNullOrWhiteSpace(ObjectId) && !string.IsNullOrWhiteSpace(LegacyAssignedObjectId);
 
     /// <summary>
     /// Leaves out the MemberChannels wrapper when the array is empty or null, because the property

@@ -21,8 +21,8 @@ public sealed class CfgDmxGroup : CfgOrganizedItem
     public bool Monitor { get; set; }
 
     /// <summary>
-    /// Older files kept the id under AssignedObjectId; it is still read from them but never written
-    /// again.
+    /// Older files kept the id under AssignedObjectId; it is still read from them and written
+    /// again only when no Id is set.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonPropertyName("AssignedObjectId")]
@@ -45,8 +45,8 @@ public sealed class CfgDmxGroup : CfgOrganizedItem
 
     public bool ShouldSerializeLegacyAssignedObjectId()
     {
-        // Always false, so XML never writes the older attribute back.
-        return false;
+        // XML writes the older attribute back only when it is the sole id the group has.
+        return string.IsNullOrWhiteSpace(ObjectId) && !string.IsNullOrWhiteSpace(LegacyAssignedObjectId);
     }
 
     public bool ShouldSerializeMemberChannels()
