@@ -47,6 +47,11 @@ public class CfgEvent
         return Conditions.Length != 0;
     }
 
+    public bool ShouldSerializeConditions()
+    {
+        return Conditions is { Length: > 0 };
+    }
+
     public bool ShouldSerializeConditionId()
     {
         return !string.IsNullOrEmpty(ConditionId);
