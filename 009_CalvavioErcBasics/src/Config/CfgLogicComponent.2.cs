@@ -167,6 +167,7 @@ public class CfgLogicComponent : CfgOrganizedItem
     /// LockType output.
     /// </summary>
     public bool ShouldSerializeXmlLockType() => LockType != LockType.Open;
+    public bool ShouldSerializeLockType() => LockType != LockType.Open;
     public bool ShouldSerializeSwitchType() => SwitchType != SwitchType.Monostable;
     public bool ShouldSerializeXmlExperienceDuration() => ExperienceDuration != TimeSpan.Zero;
     public bool ShouldSerializeXmlDuration() => Duration != TimeSpan.Zero;

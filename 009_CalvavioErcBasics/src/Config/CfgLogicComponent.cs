@@ -387,6 +387,11 @@ public class CfgLogicComponent : CfgOrganizedItem
         return LockType != LockType.ElectroMagnetic;
     }
 
+    public bool ShouldSerializeLockType()
+    {
+        return LockType != LockType.ElectroMagnetic;
+    }
+
     /// <summary>
     /// Latched is the initial value and is left out of XML.
     /// </summary>
