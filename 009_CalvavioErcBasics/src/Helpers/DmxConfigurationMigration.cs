@@ -155,7 +155,7 @@ public static class DmxConfigurationMigration
                             actuator.DeviceId = null;
                             actuator.ChannelId = 0;
                         }
-                        foreach (var group in config.DmxGroups)
+                        foreach (var group in config.DmxGroups ?? [])
                             group.MemberChannels = (group.MemberChannels ?? [])
                                 .Where(m => m.DeviceId != device.Id || m.ChannelId != channel.Id).ToArray();
                         config.DmxMigrationMessages.Add(
