@@ -94,7 +94,8 @@ namespace Calvavio.ErcBasics.Versioning
         {
             // Detected versions are copied over before the swap so a refresh never loses what the
             // local installation reported.
-            var configured = _catalog.Apps.ToDictionary(app => app.ApplicationType, app => app.CurrentVersion);
+            var configured = _catalog.Apps.GroupBy(app => app.ApplicationType)
+                .ToDictionary(group => group.Key, group => group.First().CurrentVersion);
             foreach (var app in next.Apps)
             {
                 if (configured.TryGetValue(app.ApplicationType, out var current))
