@@ -270,9 +270,16 @@ namespace Calvavio.ErcControl
 
         public void DispatchAll()
         {
-            foreach (var dataPoint in _dataPoints)
+            DataPoint[] dataPoints;
+
+            lock (_dataPoints)
             {
-                DispatchValue(dataPoint.Value);
+                dataPoints = _dataPoints.Values.ToArray(); // Copy data
+            }
+
+            foreach (var dataPoint in dataPoints)
+            {
+                DispatchValue(dataPoint);
             }
         }
     }
