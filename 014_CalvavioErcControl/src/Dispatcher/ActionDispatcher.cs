@@ -218,9 +218,19 @@ public class ActionDispatcher
                 throw new Exception("Error, ObjectId cannot be null.");
             }
 
-            _actionQueue.Enqueue(action);
+            // Enqueued only while started, under the lifecycle lock, so Stop's drain sees every
+            // queued action.
+            lock (_lifecycleLock)
+            {
+                if (!_started)
+                {
+                    return;
+                }
 
-            _itemInQueueResetEvent.Set();
+                _actionQueue.Enqueue(action);
+
+                _itemInQueueResetEvent.Set();
+            }
         }
         catch (Exception e)
         {
