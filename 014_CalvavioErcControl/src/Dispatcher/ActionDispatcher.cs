@@ -105,7 +105,7 @@ public class ActionDispatcher
             // Chrck if the object is instanciated
             if (_instance == null)
             {
-                _instance = new ActionDispatcher();
+                Interlocked.CompareExchange(ref _instance, new ActionDispatcher(), null);
             }
 
             return _instance;

@@ -37,7 +37,7 @@ public class CommandDispatcher
             // Chrck if the object is instanciated
             if (_instance == null)
             {
-                _instance = new CommandDispatcher();
+                System.Threading.Interlocked.CompareExchange(ref _instance, new CommandDispatcher(), null);
             }
             return _instance;
         }
