@@ -26,9 +26,9 @@ namespace Calvavio.ErcControl.DmxControl
 			double remainAmount = 1.0 - cwAmount - wwAmount;
 			remainAmount = Math.Max(0, remainAmount);
 
-			byte finalR = (byte)((originalColor.R * remainAmount) + (cwColor.R * cwAmount) + (wwColor.R * wwAmount));
-			byte finalG = (byte)((originalColor.G * remainAmount) + (cwColor.G * cwAmount) + (wwColor.G * wwAmount));
-			byte finalB = (byte)((originalColor.B * remainAmount) + (cwColor.B * cwAmount) + (wwColor.B * wwAmount));
+			byte finalR = (byte)Math.Min(255.0, (originalColor.R * remainAmount) + (cwColor.R * cwAmount) + (wwColor.R * wwAmount));
+			byte finalG = (byte)Math.Min(255.0, (originalColor.G * remainAmount) + (cwColor.G * cwAmount) + (wwColor.G * wwAmount));
+			byte finalB = (byte)Math.Min(255.0, (originalColor.B * remainAmount) + (cwColor.B * cwAmount) + (wwColor.B * wwAmount));
 
 			return System.Drawing.Color.FromArgb(finalR, finalG, finalB);
 		}
