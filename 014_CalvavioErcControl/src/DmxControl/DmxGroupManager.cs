@@ -30,8 +30,12 @@ namespace Calvavio.ErcControl.DmxControl
                 if (!TryCreateDefinition(configuration, cfgGroup, nonGroupObjectIds, duplicateGroupIds, out var definition))
                     continue;
 
-                _groups.Add(definition.ObjectId, definition);
-                _statusStates.Add(definition.ObjectId, new GroupStatusState(DmxFixturePartFactory.CreateVirtualStatusFixture(definition.ObjectId, definition.LightType)));
+                var statusState = new GroupStatusState(DmxFixturePartFactory.CreateVirtualStatusFixture(definition.ObjectId, definition.LightType));
+                lock (_sync)
+                {
+                    _groups.Add(definition.ObjectId, definition);
+                    _statusStates.Add(definition.ObjectId, statusState);
+                }
                 CommandDispatcher.Instance.Subscribe(definition.ObjectId, this);
             }
         }
