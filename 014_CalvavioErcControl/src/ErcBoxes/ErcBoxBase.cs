@@ -268,7 +268,8 @@ namespace Calvavio.ErcControl.ErcBoxes {
           CheckIfDiscovered();
           ProcessPendingQueueTimeouts();
         }
-        catch (Exception) {
+        catch (Exception ex) {
+          Log.Error(ex, "Connection tick logic failed for BoxId: {BoxId}", HardwareId);
         }
         finally {
           _tickLogicBusy = false;
