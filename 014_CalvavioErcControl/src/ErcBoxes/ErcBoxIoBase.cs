@@ -33,7 +33,7 @@ namespace Calvavio.ErcControl.ErcBoxes {
     public override void Pulse(DeviceChannel channel, int value, TimeSpan duration) {
       var command = value == 0 ? BoxCommandType.PulseLow : BoxCommandType.PulseHigh;
       SendCommand(command, channel.Address, (ushort)duration.TotalMilliseconds, 0);
-      channel.CurrentState = 0;
+      channel.CurrentState = value == 0 ? 1 : 0;
     }
 
     public override void PulseTrain(DeviceChannel channel, TimeSpan durationHigh, TimeSpan durationLow) {

@@ -260,7 +260,7 @@ namespace Calvavio.ErcControl.ErcBoxes
     {
       var commandType = value == 0 ? BoxCommandType.PulseLow : BoxCommandType.PulseHigh;
       SendCommand(commandType, channel.NodeId, channel.Address, (ushort)duration.TotalMilliseconds, 0);
-      channel.CurrentState = 0;
+      channel.CurrentState = value == 0 ? 1 : 0;
     }
 
     public override void PulseTrain(DeviceChannel channel, TimeSpan durationHigh, TimeSpan durationLow)
