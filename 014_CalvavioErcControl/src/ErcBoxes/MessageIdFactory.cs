@@ -12,8 +12,9 @@ namespace Calvavio.ErcControl.ErcBoxes
       var value = Interlocked.Increment(ref _current);
       if (value > UInt16.MaxValue)
       {
-        Interlocked.Exchange(ref _current, 1);
-        return 1;
+        var wrapped = (value - 1) % UInt16.MaxValue + 1;
+        Interlocked.CompareExchange(ref _current, wrapped, value);
+        return (ushort)wrapped;
       }
 
       return (ushort)value;
