@@ -34,6 +34,10 @@ namespace Calvavio.ErcControl.IoControl
                 case CommandType.CommandSimulationStart:
                     // Nothing is published on entering simulation, so the last hardware value
                     // stays visible until a NewInValue command arrives.
+                    if (!_isSimulated)
+                    {
+                        _simulatedValue = Value;
+                    }
                     _isSimulated = true;
                     break;
                 case CommandType.StopSimulation:
