@@ -460,7 +460,7 @@ internal class OutDiscrete : OutputBase
             case CommandType.SetValue:
                 if (command.TryGetAttribute<int>(BuiltInAttributeKeys.Value, out int outValue))
                 {
-                    SetOutput(outValue, suppressValueLog: true);
+                    SetOutput(GetDigitalValue(outValue), suppressValueLog: true);
                     ReportCommand(command.CommandType, outValue, null, command.IsOperatorRequest);
                 }
                 else
