@@ -324,7 +324,9 @@ public sealed class ModbusTcpDriver : DriverBase
                 }
                 catch (SlaveException exception)
                 {
-                    RequeueFailedWrites(deviceWrites);
+                    // Illegal function, address or value (codes 1-3) would be rejected again on every resend.
+                    if (exception.SlaveExceptionCode > 3)
+                        RequeueFailedWrites(deviceWrites);
                     bool deviceStateChanged = SetModbusDeviceState(deviceName, DeviceConnectionState.Disconnected);
                     SetConnectionState(DeviceConnectionState.Connected);
                     if (deviceStateChanged)
