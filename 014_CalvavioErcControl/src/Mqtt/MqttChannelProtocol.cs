@@ -80,21 +80,21 @@ internal static class MqttChannelProtocol
                     converted = value.GetBoolean() ? 1 : 0;
                     return true;
                 }
-                if (value.TryGetInt32(out var raw))
+                if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var raw))
                 {
                     converted = raw;
                     return true;
                 }
                 return false;
             case ResourceType.AudioOutput:
-                if (value.TryGetInt32(out var channelIndex))
+                if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var channelIndex))
                 {
                     converted = channelIndex;
                     return true;
                 }
                 return false;
             case ResourceType.Volume:
-                if (value.TryGetDouble(out var volume))
+                if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var volume))
                 {
                     converted = Math.Clamp(volume, 0, 100) / 100;
                     return true;
