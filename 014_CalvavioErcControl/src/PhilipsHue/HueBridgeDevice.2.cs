@@ -179,11 +179,13 @@ namespace Calvavio.ErcControl.PhilipsHue
                 CommandDispatcher.Instance.Unsubscribe(_sceneControllerObjectId, this);
             }
 
-            _lights.Clear();
             _hueCommandQueue.Clear();
 
             _cancelThread = true;
             _hueCommandEvent.Set();
+            _sendThread?.Join();
+
+            _lights.Clear();
         }
 
         void SetConnectionState(DeviceConnectionState connectionState)
