@@ -108,29 +108,35 @@ public class HueBridgeManager
 
     public DriverBase CreateBridgeDriver(string bridgeId, string apiKey)
     {
-        //check if driver exists
-        var driver = _bridgeDrivers.FirstOrDefault(x => x.HardwareId == bridgeId);
-        if (driver == null)
+        lock (_bridgeDrivers)
         {
-            var bridge = _discoveredBridges.FirstOrDefault(x => x.BridgeId == bridgeId);
-            if(bridge == null)
-                return null;
-
-            driver = _driverFactory.Create(DeviceType.HueBridge, new DriverSettings
+            //check if driver exists
+            var driver = _bridgeDrivers.FirstOrDefault(x => x.HardwareId == bridgeId);
+            if (driver == null)
             {
-                HardwareId = bridgeId,
-                IpAddress = bridge.IpAddress,
-                ApiKey = apiKey
-            });
-            _bridgeDrivers.Add(driver);
-        }
+                var bridge = _discoveredBridges.FirstOrDefault(x => x.BridgeId == bridgeId);
+                if(bridge == null)
+                    return null;
 
-        return driver;
+                driver = _driverFactory.Create(DeviceType.HueBridge, new DriverSettings
+                {
+                    HardwareId = bridgeId,
+                    IpAddress = bridge.IpAddress,
+                    ApiKey = apiKey
+                });
+                _bridgeDrivers.Add(driver);
+            }
+
+            return driver;
+        }
     }
 
     internal void ReleaseBridgeDriver(DriverBase driver)
     {
-        _bridgeDrivers.Remove(driver);
+        lock (_bridgeDrivers)
+        {
+            _bridgeDrivers.Remove(driver);
+        }
     }
 
     public async Task DiscoverBridgesAsync()
