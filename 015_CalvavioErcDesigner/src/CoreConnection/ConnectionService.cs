@@ -52,6 +52,7 @@ internal class ConnectionService
     private string _shownConfigurationLoadError;
     private string _baseUrl;
     private int _connectedDmxSchemaVersion;
+    private HttpClient _httpClient;
 
     // Effect sequences are built interactively; every committed edit schedules a
     // debounced upload of the whole logic configuration into the running Core, so
@@ -468,7 +469,9 @@ internal class ConnectionService
                 {
                     UseDefaultCredentials = false
                 };
+                _httpClient?.Dispose();
                 HttpClient httpClient = new HttpClient(handler);
+                _httpClient = httpClient;
                 _ercCoreApi = new ErcCoreApi(_baseUrl, httpClient);
                 var status = await _ercCoreApi.GetStatusAsync();
                 var version = status?.Version;
@@ -499,6 +502,7 @@ internal class ConnectionService
                 else
                 {
                     _ercCoreApi = null;
+                    _model.TestMode = TestMode.Disconnected;
                     RadMessageBox.Show(VersionChecker.Instance.VersionModel.ServerMismatchNotification);
                 }
             }
