@@ -65,7 +65,10 @@ namespace Calvavio.ErcDesigner.CoreConnection
             {
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Add:
                     var result = e.NewItems.Cast<NodeInfoModel>().Where(hw => MatchesFilter(hw)).ToArray();
-                    ObservableCollectionHelper.AddMultiple(Items, result.Select(av => new CheckItemModel<NodeInfoModel>(av)));
+                    ObservableCollectionHelper.AddMultiple(Items, result.Select(av => new CheckItemModel<NodeInfoModel>(av)
+                    {
+                        Name = av.NodeType.GetEnumName() + " - " + av.NodeId,
+                    }));
                     break;
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                     foreach (NodeInfoModel oldItem in e.OldItems)
