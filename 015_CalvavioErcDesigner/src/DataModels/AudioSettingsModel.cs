@@ -29,7 +29,21 @@ namespace Calvavio.ErcDesigner.DataModels
         public string ConfigurationDisplayName =>
             $"{AudioCardId} ({(AudioOutputCount <= 0 ? "Unavailable" : $"ch={AudioOutputCount}")}, vol:{MasterVolume}%)";
         public bool Enabled { get; set; } = true;
-        public int MasterVolume { get; set; } = 100;
+        private int _masterVolume = 100;
+        public int MasterVolume
+        {
+            get => _masterVolume;
+            set
+            {
+                if (_masterVolume == value)
+                {
+                    return;
+                }
+                _masterVolume = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MasterVolume)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ConfigurationDisplayName)));
+            }
+        }
 
         public event PropertyChangedEventHandler PropertyChanged;
     }
