@@ -304,7 +304,7 @@ namespace Calvavio.ErcDesigner.DataModels
             get { return _subType; }
             private set
             {
-                if (_subType != value)
+                if (!Equals(_subType, value))
                 {
                     _subType = value;
                     NotifyPropertyChanged();
