@@ -591,7 +591,7 @@ namespace Calvavio.ErcDesigner.DataModels
             // Now all channels for HUE lights exist. Check all existing channels and assign HUE device ids
             foreach (HueLightModel light in lightsAndGroups)
             {
-                DeviceChannelModel ch = RoomDirector.Instance.DeviceViewModel.ChannelCollection.FirstOrDefault(ch => ch.Device == this && ch.ExternalObjectName == light.Name);
+                DeviceChannelModel ch = RoomDirector.Instance.DeviceViewModel.ChannelCollection.FirstOrDefault(ch => ch.Device == this && string.Equals(ch.ExternalObjectName, light.Name, StringComparison.OrdinalIgnoreCase));
                 if (ch == null)
                 {
                     continue;
@@ -645,6 +645,7 @@ namespace Calvavio.ErcDesigner.DataModels
                         customizableFilesPath = System.IO.Path.Combine(baseDirectoryName, $"{_customizableFilesDirName}_{i}");
                         i++;
                     }
+                    _customizableFilesDirName = System.IO.Path.GetFileName(customizableFilesPath);
                     System.IO.Directory.CreateDirectory(customizableFilesPath);
                 }
                 else
