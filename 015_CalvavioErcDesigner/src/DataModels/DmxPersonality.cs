@@ -38,7 +38,7 @@ namespace Calvavio.ErcDesigner.DataModels {
       get {
         if (Channels != null)
           return Channels.SelectMany(DmxChannelLayout.Expand).Select(c => new DmxChannel {
-            Offset = c.Offset, Resolution = c.Resolution, PartName = c.PartName, ChannelType = c.ChannelType
+            Offset = c.Offset, Resolution = c.Resolution, PartName = c.PartName, ChannelType = c.ChannelType, CustomType = c.CustomType
           }).ToArray();
         return _legacyChannels;
       }
