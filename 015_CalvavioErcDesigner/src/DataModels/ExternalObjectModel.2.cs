@@ -113,6 +113,7 @@ namespace Calvavio.ErcDesigner.DataModels {
                 _testCommand = new CommandModel(this, CommandType.ExternalObjectImageOpen);
 				break;
 				case SmartObjectType.HintViewer:
+				case SmartObjectType.QrCodeViewer:
 				#pragma warning disable 0618
 				case SmartObjectType.LegacyHint:
 				#pragma warning restore 0618
