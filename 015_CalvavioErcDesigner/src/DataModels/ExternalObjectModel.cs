@@ -41,9 +41,9 @@ namespace Calvavio.ErcDesigner.DataModels
         public bool IsDmxSceneController => ObjectType == SmartObjectType.DmxSceneController;
         public CommandModel? TestCommand => _testCommand;
         /// <summary>
-        /// Rendering objects count as testable even though they get no test command.
+        /// Rendering objects get no test command, so they do not count as testable.
         /// </summary>
-        public bool HasMediaTest => TestCommand is not null || ObjectType == SmartObjectType.Rendering;
+        public bool HasMediaTest => TestCommand is not null;
         public bool HasSceneDefaults => ObjectType == SmartObjectType.HueSceneController;
 
         public Guid ResetSceneId
@@ -253,6 +253,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 case SmartObjectType.Interaction:
                     IsStoppable = true;
                     StartName = @"Execute";
+                    StopName = @"Stop";
                     break;
             }
         }
