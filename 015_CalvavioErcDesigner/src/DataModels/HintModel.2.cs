@@ -38,7 +38,7 @@ namespace Calvavio.ErcDesigner.DataModels {
 					this._text = value;
 					this.NotifyPropertyChanged();
 
-                    this.TextList = this._text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    this.TextList = this._text?.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? Array.Empty<string>();
 				}
 			}
 		}
