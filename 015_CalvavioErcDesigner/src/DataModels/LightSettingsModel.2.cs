@@ -27,6 +27,7 @@ public class LightSettingsModel : INotifyPropertyChanged
             {
                 _byteValue = value;
                 NotifyPropertyChanged();
+                NotifyPropertyChanged(nameof(ValueText));
             }
         }
     }
@@ -86,6 +87,7 @@ public class LightSettingsModel : INotifyPropertyChanged
             {
                 _intensity = value;
                 NotifyPropertyChanged();
+                NotifyPropertyChanged(nameof(ValueText));
             }
         }
     }
