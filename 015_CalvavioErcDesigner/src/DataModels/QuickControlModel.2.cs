@@ -583,17 +583,31 @@ namespace Calvavio.ErcDesigner.DataModels
 
         private static string GetDisplayName(Enum value) => Regex.Replace(value.ToString(), "(?<=[a-z0-9])(?=[A-Z])", " ");
 
+        private readonly List<ConditionModel> _observedConditions = new();
+
         private void Conditions_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                foreach (ConditionModel condition in _observedConditions)
+                    condition.PropertyChanged -= Condition_PropertyChanged;
+                _observedConditions.Clear();
+            }
             if (e.OldItems != null)
             {
                 foreach (ConditionModel condition in e.OldItems.Cast<ConditionModel>())
+                {
                     condition.PropertyChanged -= Condition_PropertyChanged;
+                    _observedConditions.Remove(condition);
+                }
             }
             if (e.NewItems != null)
             {
                 foreach (ConditionModel condition in e.NewItems.Cast<ConditionModel>())
+                {
                     condition.PropertyChanged += Condition_PropertyChanged;
+                    _observedConditions.Add(condition);
+                }
             }
             NotifyPropertyChanged(nameof(TriggerSummary));
         }
