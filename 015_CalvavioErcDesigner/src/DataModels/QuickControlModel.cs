@@ -52,6 +52,10 @@ public class QuickControlModel : INotifyPropertyChanged
     /// </summary>
     private LogicComponentModel[] _allTargets = [];
     private HintModel[] _allHints = [];
+    /// <summary>
+    /// Conditions that currently hold a change handler, so a reset of Conditions can detach them.
+    /// </summary>
+    private readonly List<ConditionModel> _watchedConditions = new List<ConditionModel>();
 
     public ObservableCollection<ConditionModel> Conditions { get; } = new ObservableCollection<ConditionModel>();
 
@@ -792,13 +796,31 @@ public class QuickControlModel : INotifyPropertyChanged
     {
         // Handlers move with the items: removed conditions are detached and added ones attached,
         // so edits to any listed condition refresh the trigger text.
+        if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+        {
+            foreach (var condition in _watchedConditions)
+                condition.PropertyChanged -= Condition_PropertyChanged;
+            _watchedConditions.Clear();
+            foreach (var condition in Conditions)
+            {
+                condition.PropertyChanged += Condition_PropertyChanged;
+                _watchedConditions.Add(condition);
+            }
+        }
+
         if (e.OldItems != null)
             foreach (ConditionModel condition in e.OldItems)
+            {
                 condition.PropertyChanged -= Condition_PropertyChanged;
+                _watchedConditions.Remove(condition);
+            }
 
         if (e.NewItems != null)
             foreach (ConditionModel condition in e.NewItems)
+            {
                 condition.PropertyChanged += Condition_PropertyChanged;
+                _watchedConditions.Add(condition);
+            }
 
         NotifyPropertyChanged(nameof(TriggerSummary));
     }
