@@ -16,7 +16,7 @@ namespace Calvavio.ErcDesigner.Diagram
 
             foreach (var type in logicItems.Select(i => i.ItemType).Distinct())
             {
-                using var gallery = new Gallery
+                var gallery = new Gallery
                 {
                     Header = type
                 };
