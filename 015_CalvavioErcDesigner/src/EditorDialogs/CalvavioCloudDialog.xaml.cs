@@ -171,7 +171,7 @@ namespace Calvavio.ErcDesigner.EditorDialogs
         private void SetBusy(bool busy)
         {
             RefreshButton.IsEnabled = !busy;
-            SignInButton.IsEnabled = _status?.IsConfigured == true && _status?.IsLoggedIn != true;
+            SignInButton.IsEnabled = !busy && (_status?.IsConfigured == true && _status?.IsLoggedIn != true);
             LogoutButton.IsEnabled = !busy && (_status?.IsConfigured == true && _status?.IsLoggedIn == true);
         }
 
