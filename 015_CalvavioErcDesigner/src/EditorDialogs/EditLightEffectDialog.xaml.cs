@@ -28,6 +28,7 @@ public partial class EditLightEffectDialog :
     /// early while it is set.
     /// </summary>
     private bool _isLoadingSetup;
+    private bool _isClosed;
     private readonly LightPatternAiService
         _lightPatternAiService;
 
@@ -211,7 +212,8 @@ public partial class EditLightEffectDialog :
 
         // The setup check comes after the light check, so the user is not asked to load the setup
         // for a test that cannot run.
-        if (!await EnsureSetupLoadedForTestAsync())
+        if (!await EnsureSetupLoadedForTestAsync() ||
+            _isClosed)
         {
             return;
         }
@@ -314,6 +316,13 @@ public partial class EditLightEffectDialog :
                         "Could not test Light Pattern");
                     return false;
                 }
+                catch (Exception exception)
+                {
+                    MessageBox.Show(
+                        exception.Message,
+                        "Could not test Light Pattern");
+                    return false;
+                }
                 finally
                 {
                     // This runs on every exit, including the successful return, so the busy flag
@@ -341,6 +350,7 @@ public partial class EditLightEffectDialog :
     {
         // Closing cancels any running generation or playback; their own finally blocks then reset
         // state and dispose the sources.
+        _isClosed = true;
         _playbackCancellation?.Cancel();
         _generationCancellation?.Cancel();
     }
