@@ -37,7 +37,7 @@ internal static class Validator
         }
         else
         {
-            if (!IPAddress.TryParse(value, out _))
+            if (!string.IsNullOrEmpty(value) && !IPAddress.TryParse(value, out _))
             {
                 isValid = false;
                 errorMessage = "The value entered should be an IP Address.";
@@ -59,7 +59,7 @@ internal static class Validator
         }
         else
         {
-            if (!uint.TryParse(value, out _))
+            if (!string.IsNullOrEmpty(value) && !uint.TryParse(value, out _))
             {
                 isValid = false;
                 errorMessage = "The value entered should be of an (positive) integer type.";
@@ -104,7 +104,7 @@ internal static class Validator
         }
         else
         {
-            if (!double.TryParse(value, System.Globalization.NumberStyles.Float,
+            if (!string.IsNullOrEmpty(value) && !double.TryParse(value, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out _))
             {
                 isValid = false;
@@ -127,7 +127,7 @@ internal static class Validator
         }
         else
         {
-            if (!TimeSpan.TryParse(value, out _))
+            if (!string.IsNullOrEmpty(value) && !TimeSpan.TryParse(value, out _))
             {
                 isValid = false;
                 errorMessage = "The value entered should be a time format like mm:ss.t";
