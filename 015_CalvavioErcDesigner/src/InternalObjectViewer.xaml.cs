@@ -43,7 +43,7 @@ namespace Calvavio.ErcDesigner
                 if (RoomDirector.Instance.IsObjectAllowedToDelete(selectedItem.Id))
                 {
                     RoomDirector.Instance.DeleteObjectReferences(selectedItem.Id);
-                    RoomDirector.Instance.VariableViewModel.DeleteItem(selectedItem);
+                    RoomDirector.Instance.InternalObjectViewModel.DeleteItem(selectedItem);
                 }
             }
         }
