@@ -246,7 +246,10 @@ namespace Calvavio.ErcDesigner
           if (proceedRes == MessageBoxResult.OK)
             await ConnectionService.Instance.StopModulesAsync();
           else
+          {
+            ((RadToggleButton)sender).SetCurrentValue(RadToggleButton.IsCheckedProperty, false);
             return; // Do not start the config module when the operator cancels.
+          }
         }
         await ConnectionService.Instance.StartModulesAsync();
       }
