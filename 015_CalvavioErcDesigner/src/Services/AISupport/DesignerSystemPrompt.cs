@@ -106,7 +106,7 @@ public static class DesignerSystemPrompt
 
         Logic Flow is build of System, Puzzle, Action and Experience logic components nothing else
 
-        Logic Flow is correct when starts with Room Start and ends with Room Finish
+        Logic Flow is correct when starts with Room Start and ends with Game Finish
 
         Effect Sequences
 
