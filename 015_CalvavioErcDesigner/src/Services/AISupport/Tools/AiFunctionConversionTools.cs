@@ -106,7 +106,7 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
             var arguments = (Dictionary<string, object>)validation.NormalizedFunction["arguments"];
             var javascriptArguments = validation.Parameters
                 .OrderBy(parameter => (int)parameter["position"])
-                .Select(parameter => FormatJavascriptArgument((string)parameter["type"], arguments[(string)parameter["name"]]))
+                .Select(parameter => FormatJavascriptArgument((string)parameter["type"], arguments.TryGetValue((string)parameter["name"], out var argumentValue) ? argumentValue : OmittedArgumentDefault((string)parameter["name"])))
                 .ToArray();
 
             return new Dictionary<string, object>
@@ -165,6 +165,11 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
                 ["function"] = functionName,
                 ["arguments"] = arguments
             };
+
+            if (errors.Count == 0)
+            {
+                errors.AddRange(ValidateFunctionSemantics(command, arguments));
+            }
 
             if (errors.Count == 0)
             {
@@ -477,6 +482,14 @@ namespace Calvavio.ErcDesigner.Services.AISupport.Tools
                 _ => QuoteJavascriptString(value.ToString() ?? string.Empty)
             };
         }
+
+        /// <summary>The schemas' documented defaults of the optional (PlayLightPattern) arguments; the script function takes no null there.</summary>
+        private static object? OmittedArgumentDefault(string name) => name switch
+        {
+            "masterIntensity" => 100d,
+            "speedFactor" => 1d,
+            _ => null
+        };
 
         private static string QuoteJavascriptString(string value)
         {
