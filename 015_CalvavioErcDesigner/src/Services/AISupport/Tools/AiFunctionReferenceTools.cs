@@ -92,7 +92,7 @@ internal static class AiFunctionReferenceTools
 			["function", "arguments"]
 		);
 
-		schema["schema"] = "https://json-schema.org/draft/2020-12/schema";
+		schema["$schema"] = "https://json-schema.org/draft/2020-12/schema";
 		schema["examples"] = new object?[] { CreateExample(functionLiteral, parameters) };
 		return AiJsonSchemaHelper.Serialize(schema);
 	}
