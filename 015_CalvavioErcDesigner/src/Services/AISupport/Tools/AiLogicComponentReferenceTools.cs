@@ -29,7 +29,7 @@ internal static class AiLogicComponentReferenceTools
 				Message = $"Logic Component type '{logicComponentType?.Trim()}' does not exist."
 			});
 		}
-		description["schema"] = AiJsonSchemaHelper.Draft202012;
+		description["$schema"] = AiJsonSchemaHelper.Draft202012;
 		return AiJsonSchemaHelper.Serialize(description);
 	}
 
