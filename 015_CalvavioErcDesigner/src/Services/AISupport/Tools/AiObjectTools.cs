@@ -68,7 +68,8 @@ Controllable Logic Component targets:
 	}
 
 	public static string GetObjects(string? objectType) {
-		if (!string.IsNullOrWhiteSpace(objectType) && !TryResolveTargetType(objectType, out _)) {
+		string? resolvedTargetType = null;
+		if (!string.IsNullOrWhiteSpace(objectType) && !TryResolveTargetType(objectType, out resolvedTargetType)) {
 			var invalidTargetType = new {
 				code = "invalid_target_type",
 				targetType = objectType.Trim(),
@@ -84,7 +85,7 @@ Controllable Logic Component targets:
 			results.Add(group);
 		}
 
-		foreach (var group in CreateLogicComponentGroups(objectType)) {
+		foreach (var group in CreateLogicComponentGroups(resolvedTargetType ?? objectType)) {
 			results.Add(group);
 		}
 
