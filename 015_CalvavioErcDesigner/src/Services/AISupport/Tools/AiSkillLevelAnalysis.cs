@@ -108,11 +108,11 @@ internal static class AiSkillLevelAnalysis
                             edge.SkillLevels
                         }).ToArray(),
                     multipleIncomingPrerequisites = active.Where(edge => reached.Contains(edge.SourceId))
-                        .GroupBy(edge => edge.SourceId).Where(group => group.Select(edge => edge.TargetId).Distinct().Count() > 1)
+                        .GroupBy(edge => edge.TargetId).Where(group => group.Select(edge => edge.SourceId).Distinct().Count() > 1)
                         .Select(group => new
                         {
                             target = Label(group.Key),
-                            sources = group.Select(edge => edge.TargetId).Distinct().Select(Label).ToArray()
+                            sources = group.Select(edge => edge.SourceId).Distinct().Select(Label).ToArray()
                         }).ToArray()
                 };
             }).ToArray(),
