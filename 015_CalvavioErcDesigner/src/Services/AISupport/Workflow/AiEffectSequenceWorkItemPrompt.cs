@@ -85,7 +85,7 @@ internal static class AiEffectSequenceWorkItemPrompt
 		          },
 		          "logicComponentType": {
 		            "type": "string",
-		            "enum": ["System", "Puzzle", "Action", "Experience", "Operation"]
+		            "enum": ["System", "Puzzle", "Action", "Experience", "Operation", "Lock", "Switch"]
 		          },
 		          "eventName": {
 		            "type": "string"
