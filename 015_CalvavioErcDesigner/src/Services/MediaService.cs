@@ -50,7 +50,7 @@ namespace Calvavio.ErcDesigner.Services
         /// </summary>
         public static TimeSpan GetDuration(SmartObjectType objectType, string mediaFileName)
         {
-            if (string.IsNullOrEmpty(mediaFileName))
+            if (string.IsNullOrEmpty(mediaFileName) || string.IsNullOrEmpty(MediaManager.Instance.BasePath))
             {
                 return TimeSpan.Zero;
             }
