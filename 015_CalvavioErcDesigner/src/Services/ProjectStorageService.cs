@@ -206,7 +206,9 @@ internal sealed class ProjectStorageService
     {
         var checkedSource = ProjectPathPolicy.GetProjectPath(projectRoot, Path.GetFileName(source));
         var checkedDestination = ProjectPathPolicy.GetProjectPath(projectRoot, Path.GetFileName(destination));
-        if (!ProjectPathPolicy.IsWithin(projectRoot, checkedSource) || !ProjectPathPolicy.IsWithin(projectRoot, checkedDestination))
+        if (!ProjectPathPolicy.IsWithin(projectRoot, checkedSource) || !ProjectPathPolicy.IsWithin(projectRoot, checkedDestination)
+            || !checkedSource.Equals(ProjectPathPolicy.Normalize(source), StringComparison.OrdinalIgnoreCase)
+            || !checkedDestination.Equals(ProjectPathPolicy.Normalize(destination), StringComparison.OrdinalIgnoreCase))
             throw new IOException("Project paths must remain inside the managed project location.");
         ProjectPathPolicy.RequireDisjoint(checkedSource, checkedDestination);
         await Task.Run(() => Directory.Move(checkedSource, checkedDestination));
