@@ -33,7 +33,7 @@ internal sealed class LogicFlowBrushConverter : IMultiValueConverter
             return DependencyProperty.UnsetValue;
         }
 
-        bool darkTheme = values[1] is ThemeType theme && theme == ThemeType.Light;
+        bool darkTheme = values[1] is ThemeType theme && theme != ThemeType.Light;
         var targetColor = darkTheme ? Colors.Black : Colors.White;
         var amount = darkTheme ? 0.37 : 0.32;
 
