@@ -448,10 +448,10 @@ namespace Calvavio.ErcDesigner.UserControls
 
         private void LogicDiagram_Loaded(object sender, RoutedEventArgs e)
         {
-            // Resets the zoom and enables connector manipulation once the diagram is loaded.
+            // Resets the zoom and applies the edit mode to connector manipulation once the diagram is loaded.
             logicDiagram.Zoom = 1;
 
-            logicDiagram.IsConnectorsManipulationEnabled = true;
+            logicDiagram.IsConnectorsManipulationEnabled = RoomDirector.Instance.LogicEditEnabled;
         }
 
         /// <summary>
