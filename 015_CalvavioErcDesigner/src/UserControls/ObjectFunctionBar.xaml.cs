@@ -70,7 +70,7 @@ public partial class ObjectFunctionBar : UserControl
         {
             double x = TimeBarList.SecondsToPixels(previousTriggerTime.Value, ObjectTimeBar.ScalePixelsPerSecond);
             newTime = TimeBarList.PixelsToSeconds(
-                x + (TryFindResource("TriggerPointerWidth") as double?) ?? 10, ObjectTimeBar.ScalePixelsPerSecond);
+                x + ((TryFindResource("TriggerPointerWidth") as double?) ?? 10), ObjectTimeBar.ScalePixelsPerSecond);
         }
 
         // Set default parameters that make sense for the specific command
