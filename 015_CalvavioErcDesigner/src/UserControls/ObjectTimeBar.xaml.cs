@@ -359,7 +359,7 @@ namespace Calvavio.ErcDesigner.UserControls
         /// <summary>
         /// For each self-completing command that counts from the previous one, sets its duration to the gap
         /// between its trigger time and the previous trigger time, less a small inset. Commands that share a
-        /// trigger time are measured against that same time.
+        /// trigger time are all measured against the same previous trigger time.
         /// </summary>
         private void UpdateAllTransitionDurations()
         {
@@ -379,7 +379,7 @@ namespace Calvavio.ErcDesigner.UserControls
                         var next = i + 1;
                         var trigger = _byTime[i].TriggerTimeSeconds;
                         while (next < _byTime.Length && _byTime[next].TriggerTimeSeconds == trigger) next++;
-                        var next0 = next > i + 1 ? trigger : previousGroupTime;
+                        var next0 = previousGroupTime;
                         for (var j = i; j < next; j++)
                             if (_byTime[j].UsesCompletionTime && _byTime[j].DurationFromPrevious)
                                 _byTime[j].DurationAttribute = trigger - next0 - endpointInset;
