@@ -29,7 +29,8 @@ public partial class ScriptEditorControl : UserControl
     {
         if (e.OldValue is ScriptModel oldModel)
         {
-            SaveScript(oldModel);
+            if (oldModel.EditScript)
+                SaveScript(oldModel);
             oldModel.PropertyChanged -= Model_PropertyChanged;
             oldModel.OnRequestSave -= Model_OnRequestSave;
             oldModel.EditScript = false;
