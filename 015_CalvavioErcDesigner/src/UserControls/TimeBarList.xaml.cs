@@ -1071,7 +1071,7 @@ public partial class TimeBarList : System.Windows.Controls.UserControl
 
     private void UserControl_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == Key.Delete)
+        if (e.Key == Key.Delete && e.OriginalSource is not System.Windows.Controls.Primitives.TextBoxBase)
         {
             if (CommandSequenceModel?.SelectedItem is CommandModel selectedCommand)
             {
