@@ -579,7 +579,7 @@ namespace Calvavio.ErcDesigner.ViewModels
             HideIntermediateOutput();
             pendingMessage.ProgressDetailText = string.Empty;
             pendingMessage.Text = result.AssistantMessage;
-            if (result.Plan?.CreationProposal is not null)
+            if (result.Plan?.CreationProposal is not null && result.Plan.Clarification is not null)
                 AttachComponentConfirmation(pendingMessage, result.Plan.CreationProposal, prompt, result.Plan.Clarification);
             else if (result.Plan?.Clarification is not null)
                 AttachClarificationQuestion(pendingMessage, result.Plan.Clarification);
@@ -1538,7 +1538,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                             loadedMessage.IsVisible = !loadedMessage.IsIntermediateOutput;
 
                             // Undo never survives a saved transcript reload.
-                            foreach (var group in loadedMessage.EditProposalChangeGroups)
+                            foreach (var group in loadedMessage.EditProposalChangeGroups ?? [])
                                 group.IsFinalized = true;
                         }
 
@@ -1564,8 +1564,9 @@ namespace Calvavio.ErcDesigner.ViewModels
                     Interlocked.CompareExchange(ref _historyCancellation, null, historyCancellation);
                 }
             }
-            catch
+            catch (Exception exception)
             {
+                Serilog.Log.Warning(exception, "AI chat could not be loaded");
                 // Leave the current transcript untouched if the selected file cannot be read.
             }
         }
