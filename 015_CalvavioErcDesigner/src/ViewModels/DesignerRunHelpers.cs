@@ -48,11 +48,16 @@ internal sealed record DesignerRunSelection(
             return false;
         if (SkillLevel is not null && info.SkillLevel != SkillLevel)
             return false;
-        if (TeamCount is not null && info.TeamCount?.ToString(CultureInfo.InvariantCulture) != TeamCount)
+        if (TeamCount is not null && info.TeamCount?.ToString(CultureInfo.InvariantCulture) != NormalizeCount(TeamCount))
             return false;
 
         return TeamInfo is null || info.TeamInfo == TeamInfo;
     }
+
+    private static string NormalizeCount(string value) =>
+        long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count)
+            ? count.ToString(CultureInfo.InvariantCulture)
+            : value;
 }
 
 internal sealed class DeviceChannelDisplayView : IDisposable
