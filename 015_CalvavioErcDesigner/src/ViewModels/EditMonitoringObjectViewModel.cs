@@ -64,7 +64,8 @@ namespace Calvavio.ErcDesigner.ViewModels
         {
             if (!_logicComponent.SolvedConditions.Any(sc => sc.ObjectId == objectModel.Id) || RadMessageBox.Show("This object is part of the solved condition, you sure you want to remove it?", System.Windows.MessageBoxButton.OKCancel) == System.Windows.MessageBoxResult.OK)
             {
-                ObjectCollection.Add(objectModel);
+                if (objectModel.ResourceType != ResourceType.Group)
+                    ObjectCollection.Add(objectModel);
                 SelectedObjectIds.Remove(objectModel);
                 ObjectPicker.RebuildCandidates();
             }
