@@ -10,6 +10,7 @@ using Calvavio.Logging;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
@@ -861,7 +862,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
             _savedDiagramPosition = Telerik.Windows.Diagrams.Core.Utils.ToPoint((string)topLeft).Value;
             if (e.SerializationInfo["Zoom"] is { } zoomFactor)
             {
-                _savedZoomFactor = double.Parse((string)zoomFactor);
+                _savedZoomFactor = double.Parse((string)zoomFactor, CultureInfo.InvariantCulture);
             }
         }
     }
@@ -1083,7 +1084,7 @@ public class LogicComponentViewModel : INotifyPropertyChanged
             }
             else
             {
-                foreach (LogicComponentModel item in ItemCollection)
+                foreach (LogicComponentModel item in AllComponents)
                     item.TaskModel.Clear();
             }
         }
