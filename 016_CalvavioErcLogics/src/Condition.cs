@@ -124,6 +124,22 @@ internal class Condition
                         _ => false ,
                     };
                 }
+
+                // Handle signed numeric comparisons (int, short)
+                if (comparableValue is long actualAsLong
+                    && long.TryParse(_value, out long expectedAsLong))
+                {
+                    return _operator switch
+                    {
+                        ConditionOperator.Equal => (actualAsLong == expectedAsLong) ,
+                        ConditionOperator.NotEqual => (actualAsLong != expectedAsLong) ,
+                        ConditionOperator.Greater => (actualAsLong > expectedAsLong) ,
+                        ConditionOperator.GreaterOrEqual => (actualAsLong >= expectedAsLong) ,
+                        ConditionOperator.Less => (actualAsLong < expectedAsLong) ,
+                        ConditionOperator.LessOrEqual => (actualAsLong <= expectedAsLong) ,
+                        _ => false ,
+                    };
+                }
                 return false;
             }
             catch (Exception ex)
@@ -146,8 +162,8 @@ internal class Condition
             byte b => (uint)b ,
             ushort us => (uint)us ,
             uint ui => ui , // Already uint
-            int i => (uint)i ,
-            short s => (uint)s ,
+            int i => (long)i ,
+            short s => (long)s ,
             char c => (uint)c ,
             Interpreted interp => interp.Value ,
             string str => str,
