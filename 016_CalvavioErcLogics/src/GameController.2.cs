@@ -914,10 +914,10 @@ public class GameController : IActionSubscriber
             var healthAbs = Math.Abs(health);
             if (health > 0 && healthAbs > expProgress * 0.05)
                 severity = SeverityLevel.Good;
-            else if (health < 0 && healthAbs < expProgress * 0.1)
-                severity = SeverityLevel.GoodRed;
-            else if (health < 0 && healthAbs < expProgress * 0.05)
+            else if (health < 0 && healthAbs > expProgress * 0.1)
                 severity = SeverityLevel.Bad;
+            else if (health < 0 && healthAbs > expProgress * 0.05)
+                severity = SeverityLevel.GoodRed;
             else severity = SeverityLevel.Normal;
 
             var dtoGameInfo = new ErcBasics.Dtos.DtoGameInfo
