@@ -394,7 +394,7 @@ namespace Calvavio.ErcLogics
 				LogLogic("Completed: " + Title, false, LogicLogEventKind.Completion);
 				
 				OnCompleted();
-				_completionTime = GameController.Instance.TotalTimeElapsed;
+				_completionTime = GameController.Instance.TotalEscapeTimeElapsed;
 				TaskState = TaskState.Completed;
 			}
 		}
@@ -649,8 +649,8 @@ namespace Calvavio.ErcLogics
 			if(!string.IsNullOrEmpty(_outputId))
 			{
 				var dispatchableCommand = isOn
-				  ? new DispatchableCommand(_outputId, CommandType.Off)
-				  : new DispatchableCommand(_outputId, CommandType.On);
+				  ? new DispatchableCommand(_outputId, CommandType.On)
+				  : new DispatchableCommand(_outputId, CommandType.Off);
 
 				CommandDispatcher.Instance.DispatchCommand(dispatchableCommand);
 			}
@@ -661,9 +661,9 @@ namespace Calvavio.ErcLogics
 		private void SetVirtualState(bool isOn)
 		{
 			if(!SetSwitchState(isOn)) return;
-			var ev = _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.StateClosed : EventType.StateOpen));
+			var ev = _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.StateOpen : EventType.StateClosed));
 			ev?.StopCommandSequence();
-			ev = _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.StateOpen : EventType.StateClosed));
+			ev = _eventList.FirstOrDefault(ev => ev.EventType == (isOn ? EventType.StateClosed : EventType.StateOpen));
 			ev?.StartCommandSequence();
 		}
 

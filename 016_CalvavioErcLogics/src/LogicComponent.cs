@@ -397,8 +397,7 @@ namespace Calvavio.ErcLogics
             bool wasUsedOnRoute = commitRoute && LogicComponentManager.Instance.CommitIncomingPaths(this);
 
             LogLogic("Activate: " + Title, false, LogicLogEventKind.ComponentActivated);
-            // Activation time comes from total escape time, whereas SetCompleted records
-            // completion from TotalTimeElapsed.
+            // Activation time comes from total escape time, as does the completion time in SetCompleted.
             _activationTime = GameController.Instance.TotalEscapeTimeElapsed;
             if (_presentationType == PresentationType.Experience)
                 _experienceStart = DateTime.UtcNow;
@@ -608,7 +607,7 @@ namespace Calvavio.ErcLogics
             {
                 LogLogic("Completed: " + Title, false, LogicLogEventKind.ComponentCompleted);
                 OnCompleted();
-                _completionTime = GameController.Instance.TotalTimeElapsed;
+                _completionTime = GameController.Instance.TotalEscapeTimeElapsed;
                 TaskState = TaskState.Completed;
             }
         }
