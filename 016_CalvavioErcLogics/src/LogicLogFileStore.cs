@@ -67,8 +67,10 @@ public sealed class LogicLogFileStore
                     }
                     else
                     {
+                        long length = info.Length;
+                        DateTime modifiedUtc = info.LastWriteTimeUtc;
                         file = await ReadMetadataAsync(path, mode, cancellationToken).ConfigureAwait(false);
-                        _metadata[path] = (info.Length, info.LastWriteTimeUtc, file);
+                        _metadata[path] = (length, modifiedUtc, file);
                     }
 
                     DateTimeOffset last = file.LastTimestamp
