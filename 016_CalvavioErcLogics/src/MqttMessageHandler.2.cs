@@ -242,7 +242,7 @@ namespace Calvavio.ErcLogics
                 {
                     return element.TryGetInt32(out int i)
                         ? i
-                        : 0;
+                        : null;
                 }
 
                 if (key == "Color")

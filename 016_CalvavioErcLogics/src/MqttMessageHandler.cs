@@ -277,8 +277,6 @@ namespace Calvavio.ErcLogics
 
         /// <summary>
         /// Returns null to reject a value, and exceptions are caught and logged as rejections too.
-        /// Value and RepeatCount are the exception: a non-integer becomes 0 instead of being
-        /// rejected.
         /// </summary>
         private static object? ConvertToExpectedType(string key, JsonElement element)
         {
@@ -286,7 +284,7 @@ namespace Calvavio.ErcLogics
             {
                 if (key == "Value" || key == "RepeatCount")
                 {
-                    return element.TryGetInt32(out int intVal) ? intVal : 0;
+                    return element.TryGetInt32(out int intVal) ? intVal : null;
                 }
                 else if (key == "Color")
                 {
