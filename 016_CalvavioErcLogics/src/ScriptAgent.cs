@@ -57,6 +57,10 @@ internal class ScriptAgent : IDisposable
     {
         if (!_disposedValue)
         {
+            if (disposing)
+            {
+                _engine.Dispose();
+            }
             _disposedValue = true;
         }
     }
