@@ -907,7 +907,7 @@ namespace Calvavio.ErcLogics
         /// <param name="message">The message.</param>
         public static void ConsoleLog(object message)
         {
-            LogicLogger.LogConsole(_context, message.ToString());
+            LogicLogger.LogConsole(_context, message?.ToString() ?? "null");
         }
 
         #endregion Functions available in Scripts
