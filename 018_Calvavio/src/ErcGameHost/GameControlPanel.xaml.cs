@@ -27,6 +27,17 @@ namespace Calvavio.ErcGameHost
         {
             InitializeComponent();
 
+            // Model subscriptions are released on unload and moved over when the DataContext changes.
+            Unloaded += (_, _) =>
+            {
+                if (Model != null) Model.PropertyChanged -= Model_PropertyChanged;
+            };
+            DataContextChanged += (_, args) =>
+            {
+                if (args.OldValue is GameInfoModel oldModel) oldModel.PropertyChanged -= Model_PropertyChanged;
+                if (IsLoaded) UserControl_Loaded(this, new RoutedEventArgs());
+            };
+
             // Skipped in the designer so the service singletons are not touched there.
             if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
             {
@@ -57,6 +68,7 @@ private GameInfoModel? Model => DataContext as GameInfoModel;
                 UpdateButtonState();
 
                 // Listen for game state changes on the model
+                Model.PropertyChanged -= Model_PropertyChanged;
                 Model.PropertyChanged += Model_PropertyChanged;
             }
         }
