@@ -177,11 +177,18 @@ namespace Calvavio.ErcGameHost
         }
 
         /// <summary>
+        /// Set once the room manager has stopped, so the repeated Close call is let through.
+        /// </summary>
+        private bool _roomManagerStopped;
+
+        /// <summary>
         /// e.Cancel must be set before the first await, because the close decision is taken when
         /// this handler returns synchronously.
         /// </summary>
         private async void Window_Closing(object sender, CancelEventArgs e)
         {
+            if (_roomManagerStopped)
+                return;
             if (RoomManager.Instance.GameInfo.GameIsRunning)
             {
                 if (MessageBox.Show("There is still a game running, are you sure to close?.", "Close ERC",
@@ -191,7 +198,10 @@ namespace Calvavio.ErcGameHost
                     return;
                 }
             }
+            e.Cancel = true;
             await RoomManager.Instance.StopAsync();
+            _roomManagerStopped = true;
+            Dispatcher.InvokeAsync(Close);
         }
 
         /// <summary>

@@ -70,6 +70,10 @@ public partial class MainWindow : Window
     /// animations can tell they are stale.
     /// </summary>
     private int _bottomPanelAnimationVersion;
+    /// <summary>
+    /// Set once the room manager has stopped, so the repeated Close call is let through.
+    /// </summary>
+    private bool _roomManagerStopped;
 
     public MainWindow()
     {
@@ -173,13 +177,20 @@ public partial class MainWindow : Window
 
     private async void Window_Closing(object sender, CancelEventArgs e)
     {
+        if (_roomManagerStopped)
+        {
+            return;
+        }
         // Closing during a running game needs confirmation; answering No sets Cancel before the
         // first await, so the cancellation still takes effect.
         if (RoomManager.Instance.GameInfo.GameIsRunning)
         {
             if (MessageBox.Show("There is still a game running, are you sure to close?.", "Close ERC", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
+                e.Cancel = true;
                 await RoomManager.Instance.StopAsync();
+                _roomManagerStopped = true;
+                Dispatcher.InvokeAsync(Close);
             }
             else
             {
@@ -188,7 +199,10 @@ public partial class MainWindow : Window
         }
         else
         {
+            e.Cancel = true;
             await RoomManager.Instance.StopAsync();
+            _roomManagerStopped = true;
+            Dispatcher.InvokeAsync(Close);
         }
     }
 
