@@ -218,6 +218,7 @@ namespace Calvavio.ErcCoreServer.NodeRed
         }
         private async Task ConnectInternalAsync()
         {
+            IMqttClient client = null;
             try
             {
                 SetConnectionState(DeviceConnectionState.Connecting);
@@ -225,6 +226,7 @@ namespace Calvavio.ErcCoreServer.NodeRed
                 CleanupClient();
 
                 _client = _mqttFactory.CreateMqttClient();
+                client = _client;
 
                 _client.ApplicationMessageReceivedAsync += HandleMessageReceivedAsync;
                 _client.DisconnectedAsync += HandleDisconnectedAsync;
@@ -248,24 +250,38 @@ namespace Calvavio.ErcCoreServer.NodeRed
                         }
                     ).Build();
 
-                await _client.SubscribeAsync(subscribeOptions);
+                await client.SubscribeAsync(subscribeOptions);
 
-                // Publish 'connected' state
-                Publish("erc/state/system", new { connected = true }, retainFlag: false);
+                lock (_sync)
+                {
+                    if (_state != MqttConnectionState.Connecting || _client != client)
+                        return;
 
-                TransitionTo(MqttConnectionState.Connected);
+                    // Publish 'connected' state
+                    Publish("erc/state/system", new { connected = true }, retainFlag: false);
+
+                    TransitionTo(MqttConnectionState.Connected);
+                }
             }
             catch (Exception ex)
             {
                 Log.Warning("MQTT connection failed. Exception: {Exception}", ex.Message);
-                TransitionTo(MqttConnectionState.Disconnected);
+                lock (_sync)
+                {
+                    if (_state == MqttConnectionState.Connecting && _client == client)
+                        TransitionTo(MqttConnectionState.Disconnected);
+                }
             }
         }
 
         private Task HandleDisconnectedAsync(MqttClientDisconnectedEventArgs e)
         {
             Log.Warning("MQTT disconnected: {Reason}", e.ReasonString);
-            TransitionTo(MqttConnectionState.Disconnected);
+            lock (_sync)
+            {
+                if (_state == MqttConnectionState.Connected)
+                    TransitionTo(MqttConnectionState.Disconnected);
+            }
             return Task.CompletedTask;
         }
 
@@ -291,9 +307,16 @@ namespace Calvavio.ErcCoreServer.NodeRed
             {
                 if (_client != null)
                 {
+                    _client.DisconnectedAsync -= HandleDisconnectedAsync;
                     if (_client.IsConnected)
                     {
-                        Publish("erc/state/system", new { connected = false }, retainFlag: false);
+                        var message = new MqttApplicationMessageBuilder()
+                            .WithTopic("erc/state/system")
+                            .WithPayload(JsonSerializer.Serialize(new { connected = false }))
+                            .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce)
+                            .WithRetainFlag(false)
+                            .Build();
+                        _client.PublishAsync(message).Wait(1000);
                         _client.DisconnectAsync().Wait(1000);
                     }
                     _client.Dispose();
