@@ -31,6 +31,7 @@ namespace Calvavio.TcpMultiConnectInterface
             {
                 TraceLog.Info("Listener Starting");
                 _stopped = false;
+                _tcpListener.Start();
                 _listenerThread = new Thread(Listen);
                 _listenerThread.Start();
             }
@@ -60,7 +61,6 @@ namespace Calvavio.TcpMultiConnectInterface
         protected void Listen()
         {
             TraceLog.Info($"Started listen on *.*.*.*:{_portNum}");
-            _tcpListener.Start();
 
             while (!_stopped)
             {

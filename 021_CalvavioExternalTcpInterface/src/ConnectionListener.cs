@@ -35,6 +35,7 @@ namespace Calvavio.ExternalTcpInterface
             catch (Exception ex)
             {
                 TraceLog.Error(ex);
+                throw;
             }
         }
 
