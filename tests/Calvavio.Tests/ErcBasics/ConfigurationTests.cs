@@ -112,4 +112,14 @@ public class ConfigurationTests
         var xml = """<LogicConfiguration GameDuration="soon" />""";
         Assert.Throws<XmlDeserializeException>(() => LogicConfiguration.Deserialize(Xml(xml)));
     }
+
+    [Fact]
+    public void ResourceConfiguration_GroupWithOnlyTheOlderIdKeepsItWhenSaved()
+    {
+        var xml = """<ResourceConfiguration RoomName="Room"><DmxGroups><DmxGroup AssignedObjectId="g7" LightType="Dimmer" /></DmxGroups></ResourceConfiguration>""";
+        var stream = new MemoryStream();
+        ResourceConfiguration.Deserialize(Xml(xml))!.Serialize(stream);
+        stream.Position = 0;
+        Assert.Equal("g7", Assert.Single(ResourceConfiguration.Deserialize(stream)!.DmxGroups).EffectiveObjectId);
+    }
 }
