@@ -93,4 +93,26 @@ public class ConnectionTests
         release.Set();
         Assert.True(stop.Wait(Timeout), "Stop did not return");
     }
+
+    [Fact]
+    public void ServerClosesAConnectionThatSendsANegativeLength()
+    {
+        int port = TestPorts.GetFree();
+        var server = new ConnectionServer(port, CommunicationDirectionType.Both, EnLengthEncoding.LittleEndian);
+        var serverStarted = WatchStarted(h => server.CommunicatorStateChanged += h);
+        try
+        {
+            server.Start();
+            using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+            Assert.True(serverStarted.TryTake(out _, Timeout));
+            var stream = client.GetStream();
+            stream.ReadTimeout = (int)Timeout.TotalMilliseconds;
+            stream.Write(BitConverter.GetBytes(-1));
+            Assert.Equal(0, stream.Read(new byte[1]));
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
 }
