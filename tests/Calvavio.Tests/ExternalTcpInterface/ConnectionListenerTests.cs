@@ -63,6 +63,22 @@ public class ConnectionListenerTests
     }
 
     [Fact]
+    public void StartFailsWhenThePortIsInUse()
+    {
+        int port = TestPorts.GetFree();
+        var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, port);
+        taken.Start();
+        try
+        {
+            Assert.Throws<System.Net.Sockets.SocketException>(() => new ConnectionListener(port).Start());
+        }
+        finally
+        {
+            taken.Stop();
+        }
+    }
+
+    [Fact]
     public void DtoAttributeSerializes()
     {
         Assert.Contains("\"Key\":\"k\"", JsonSerializer.Serialize(new Core.Dtos.DtoAttribute { Key = "k", Value = "v" }));
