@@ -184,4 +184,13 @@ public class AudioBoxRuntimeTests
         File.WriteAllText(path, "\"7\"");
         Assert.Equal(PlaybackProfile.Stable, new PlaybackSettings(path).Profile);
     }
+
+    [Fact]
+    public void AConfigurationOfOnlyAsioCardsStartsTheDetectedCard()
+    {
+        var status = new AudioBoxStatus(new PlaybackSettings());
+        status.SetDetectedDevices([new() { Id = "ASIO1", IsAsio = true, OutputCount = 8 }]);
+        status.ApplyDevices([new() { AudioCardId = "ASIO1", IsAsio = true }]);
+        Assert.Equal("Starting…", Assert.Single(status.Snapshot.Devices).Status);
+    }
 }
