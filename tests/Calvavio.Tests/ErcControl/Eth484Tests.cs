@@ -32,4 +32,27 @@ public class Eth484Tests
         // Output channels 1-8 are the board's relays 9-16.
         ErcControlHost.WaitUntil(() => board.Relays[9], "the relay");
     }
+
+    [Fact]
+    public void SetDigitalOnAnInvertedRelayDrivesItLikeOn()
+    {
+        using var board = new Eth484StandIn();
+        using var host = new ErcControlHost();
+        host.Load(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice
+            {
+                Id = "Eth", Type = DeviceType.RobotElectronicsETH484, IpAddress = "127.0.0.1", Port = board.Port,
+                Channels = [new CfgDeviceChannel { Id = 1, Address = 1, ResourceType = ResourceType.Output }]
+            }],
+            Outputs = [new CfgInputOutput { Id = "Relay", DeviceId = "Eth", ChannelId = 1, Invert = true }],
+        });
+        ErcControlHost.WaitUntil(() => host.Module().ConnectionState == DeviceConnectionState.Connected, "the board connection");
+
+        ErcControlHost.Command("Relay", CommandType.Off);
+        ErcControlHost.WaitUntil(() => board.Relays[9], "the inverted Off");
+        ErcControlHost.Command("Relay", CommandType.SetDigital, new() { ["Value"] = 1 });
+        ErcControlHost.WaitUntil(() => !board.Relays[9], "the inverted SetDigital 1");
+    }
+
 }
