@@ -55,4 +55,29 @@ public class Eth484Tests
         ErcControlHost.WaitUntil(() => !board.Relays[9], "the inverted SetDigital 1");
     }
 
+    [Fact]
+    public void ASimulatedInputKeepsItsLastHardwareValueUntilASimulatedValueArrives()
+    {
+        using var board = new Eth484StandIn();
+        using var host = new ErcControlHost();
+        board.Inputs = 0b10;
+        host.Load(new ResourceConfiguration
+        {
+            Devices = [new CfgDevice
+            {
+                Id = "Eth", Type = DeviceType.RobotElectronicsETH484, IpAddress = "127.0.0.1", Port = board.Port,
+                Channels = [new CfgDeviceChannel { Id = 2, Address = 2, ResourceType = ResourceType.Input },
+                            new CfgDeviceChannel { Id = 3, Address = 3, ResourceType = ResourceType.Input }]
+            }],
+            Inputs = [new CfgInputOutput { Id = "Key", DeviceId = "Eth", ChannelId = 2 },
+                      new CfgInputOutput { Id = "Door", DeviceId = "Eth", ChannelId = 3 }],
+        });
+        ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Key"), 1), "the input value");
+
+        ErcControlHost.Command("Key", CommandType.CommandSimulationStart);
+        // Both inputs change in one poll; the board's inputs are read in address order.
+        board.Inputs = 0b100;
+        ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Door"), 1), "the next poll");
+        Assert.Equal(1, ErcControlHost.Value("Key"));
+    }
 }
