@@ -63,4 +63,13 @@ public class DesignerRunTests
             Assert.Equal(("NL", "Hard", 4, "Designer test"), (info.CurrentLanguage, info.SkillLevel, info.TeamCount, info.TeamInfo));
         Assert.Equal(GameState.Ready, atStart!.GameState);
     }
+
+    /// <summary>The run panel takes "004" (digits only, in range); the core applies it as 4.</summary>
+    [Fact]
+    public void ATeamCountWithLeadingZerosIsConfirmedByTheCoresCount()
+    {
+        var selection = new DesignerRunSelection(null!, null!, "004", null!);
+
+        Assert.True(selection.Matches(new DtoGameInfo { GameState = GameState.Ready, TeamCount = 4 }));
+    }
 }
