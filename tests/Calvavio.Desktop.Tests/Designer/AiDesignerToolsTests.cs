@@ -53,6 +53,39 @@ public class AiDesignerToolsTests
         Assert.Equal(6, AiFunctionReferenceTools.GetFunctionParameters(AiFunctionReferenceTools.GetCommand("playMedia")!).Count);
     }
 
+    /// <summary>A playPattern call without its optional arguments converts with the schema's defaults (100 percent, speed 1).</summary>
+    [Fact]
+    public void APatternCallWithoutItsOptionalArgumentsConvertsToTheScriptCall()
+    {
+        var lamp = (LightModel)RuntimeHelpers.GetUninitializedObject(typeof(LightModel));
+        typeof(ObjectModel).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(lamp, "Lamp");
+        using var room = RoomDirector.UseIsolatedInstance(Make<RoomDirector>(("_objectCollection", new ObservableCollection<ObjectModel> { lamp })));
+        var request = new AiToolRequest { ToolName = "Function_ConvertJsonToJavascript", Arguments = new()
+        {
+            ["FunctionJson"] = JsonSerializer.SerializeToElement("""
+                {"function":"playPattern","arguments":{"objectId":"Lamp","startTimeSecs":2,"patternFile":"Glow.rxeffect","loop":true}}
+                """),
+        } };
+
+        using var result = JsonDocument.Parse(new AiDesignerToolService().Execute(request).Output!);
+
+        Assert.Equal("playPattern('Lamp', 2, 'Glow.rxeffect', true, 100, 1)", result.RootElement.GetProperty("javascript").GetString());
+    }
+
+    /// <summary>Two arrows into one component are its prerequisites; one component's two outgoing arrows are not.</summary>
+    [Fact]
+    public void TheSkillAnalysisNamesATargetsIncomingPrerequisites()
+    {
+        AiSkillLevelAnalysis.Edge Arrow(string from, string to) => new(from, from, to, to, false, []);
+        var analysis = JsonSerializer.SerializeToElement(AiSkillLevelAnalysis.Build(
+            [("RoomStart", "Room Start"), ("A", "A"), ("B", "B"), ("Door", "Door")],
+            [Arrow("RoomStart", "A"), Arrow("RoomStart", "B"), Arrow("A", "Door"), Arrow("B", "Door")], []));
+
+        var prerequisite = Assert.Single(analysis.GetProperty("levels")[0].GetProperty("multipleIncomingPrerequisites").EnumerateArray());
+        Assert.Equal("Door", prerequisite.GetProperty("target").GetProperty("id").GetString());
+        Assert.Equal(["A", "B"], prerequisite.GetProperty("sources").EnumerateArray().Select(source => source.GetProperty("id").GetString()));
+    }
+
     /// <summary>
     /// A Puzzle with the events LogicComponentViewModel.BuildFullEventList and CreateOnConditionEvent build, titled by
     /// EventModel. Their constructors (CommandSequenceModel, ScriptModel), TryApply's and GetEffectSequence's lookup of
