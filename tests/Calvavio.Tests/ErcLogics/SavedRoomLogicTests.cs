@@ -1,3 +1,4 @@
+using Calvavio.ErcBasics;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcControl;
@@ -50,6 +51,19 @@ public class SavedRoomLogicTests
         Assert.Equal(TaskState.Active, host.Task("Count").TaskState);
         Publish("Var2", "10"); // "10" sorts before "3" as text
         Assert.Equal(TaskState.Completed, host.Task("Count").TaskState);
+    }
+
+    [Fact]
+    public void ANegativeSensorValueIsComparedAsANegativeNumber()
+    {
+        var frost = Component("Frost", PresentationType.Puzzle, "GameStart");
+        frost.SolvedConditions = [Condition("Temp", ConditionOperator.Less, "0")];
+        using var host = Start(new ResourceConfiguration { Sensors = [new CfgSensor { Id = "Temp" }] }, frost);
+        host.Action("GameController", ActionType.StartGame);
+        host.Tick();
+
+        Publish("Temp", new Interpreted { RawValue = -5, Value = -5 });
+        Assert.Equal(TaskState.Completed, host.Task("Frost").TaskState);
     }
 
     [Fact]
