@@ -259,4 +259,18 @@ public class LogicMasterTests
         Assert.True(host.Sent("FanRelay", CommandType.On));
         Assert.True(host.Task("Fan").IsOn);
     }
+
+    [Fact]
+    public void AnMqttPulseTrainWithAFractionalValueIsRejected()
+    {
+        using var host = new LogicsHost(new LogicConfiguration(), Resources([], "Relay"), ProjectType.Mqtt);
+
+        host.Action("MqttMessageHandler", ActionType.MqttMessage,
+            ("MqttTopic", "erc/cmd/output/Relay/pulsetrain"), ("MqttPayload", "{\"value\":2.5}"));
+        host.Action("MqttMessageHandler", ActionType.MqttMessage,
+            ("MqttTopic", "erc/cmd/output/Relay/pulsetrain"), ("MqttPayload", "{\"value\":3}"));
+
+        Tests.ErcControl.ErcControlHost.WaitUntil(() => host.Sent("Relay", CommandType.RepeatingPulse), "the valid pulse train");
+        Assert.Equal(3, Assert.Single(host.Commands, command => command.ObjectId == "Relay").GetAttribute<int>("Value"));
+    }
 }
