@@ -102,7 +102,7 @@ internal static class UiDiagnostics
 
     private static void SavePreview(Window window, string path)
     {
-        FrameworkElement panel = (FrameworkElement)((ContentControl)window).Content;
+        FrameworkElement panel = (FrameworkElement)window.Content;
         panel.UpdateLayout();
         var size = new Size(Math.Ceiling(panel.ActualWidth + 48), Math.Ceiling(panel.ActualHeight + 48));
         var drawing = new DrawingVisual();
