@@ -107,7 +107,7 @@ internal sealed class DmxLightingOverride(FixturePart target)
 			var to = ReadValue(source, index, width);
 			// Values are big-endian across width bytes: width 2 going from 256 to 768 at 0.25
 			// gives 384, written as 0x01 then 0x80.
-			var value = (ulong)Math.Round((decimal)from + ((decimal)to - from) * (decimal)fraction);
+			var value = (ulong)Math.Round(from + ((decimal)to - from) * (decimal)fraction);
 			for (var position = width - 1; position >= 0; position--)
 			{
 				frame[index + position] = (byte)value;

@@ -110,7 +110,7 @@ public class RobotElectronicsETH484(string ipAddress, int port) : RobotElectroni
         }
 
         var data = (byte)(set ? RobotElectronicsCommandsETH484.DigitalActive : RobotElectronicsCommandsETH484.DigitalInactive);
-        var bytes = new byte[] { (byte)data, (byte)pin, (byte)Math.Min(pulse.TotalMilliseconds / 100, 255) };
+        var bytes = new byte[] { data, (byte)pin, (byte)Math.Min(pulse.TotalMilliseconds / 100, 255) };
         SendMessage(new MemoryStream(bytes));
     }
 
