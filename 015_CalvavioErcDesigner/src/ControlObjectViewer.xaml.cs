@@ -44,7 +44,7 @@ namespace Calvavio.ErcDesigner
                 {
                     RoomDirector.Instance.DeleteObjectReferences(selectedItem.Id);
 
-                    RoomDirector.Instance.ControlObjectViewModel.DeleteItem(selectedItem as ControlObjectModel);
+                    RoomDirector.Instance.ControlObjectViewModel.DeleteItem(selectedItem);
                 }
             }
         }

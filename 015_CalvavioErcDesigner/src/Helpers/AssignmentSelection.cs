@@ -96,7 +96,7 @@ public static class AssignmentSelection
     private static void Finish(RadComboBox combo, Session session)
     {
         // Runs after RadComboBox's internal closed handling.
-        combo.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, (Action)(() =>
+        combo.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, () =>
         {
             if (combo.GetValue(SessionProperty) != session || GetSubject(combo) != session.Subject)
                 return;
@@ -118,7 +118,7 @@ public static class AssignmentSelection
             }
 
             combo.GetBindingExpression(SelectorProperty(session.Subject))?.UpdateTarget();
-        }));
+        });
     }
 
     private static DependencyProperty SelectorProperty(object? subject)

@@ -176,7 +176,7 @@ namespace Calvavio.ErcDesigner.Services
                     return;
                 }
 
-                _pendingUpdate = dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+                _pendingUpdate = dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
                 {
                     KeyValuePair<string, bool>[] changes;
 
@@ -223,7 +223,7 @@ namespace Calvavio.ErcDesigner.Services
                             Files.Remove(change.Key);
                         }
                     }
-                }));
+                });
             }
         }
 

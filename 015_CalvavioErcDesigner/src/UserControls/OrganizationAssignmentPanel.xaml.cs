@@ -16,7 +16,7 @@ namespace Calvavio.ErcDesigner.UserControls;
 public partial class OrganizationAssignmentPanel : UserControl
 {
     public static readonly DependencyProperty SubjectProperty = DependencyProperty.Register("Subject",
-        typeof(ObjectModel), typeof(OrganizationAssignmentPanel), new PropertyMetadata((object?)null, SubjectChanged));
+        typeof(ObjectModel), typeof(OrganizationAssignmentPanel), new PropertyMetadata(null, SubjectChanged));
 
     public ObjectModel? Subject
     {

@@ -60,7 +60,7 @@ namespace Calvavio.ErcDesigner.ViewModels
                 foreach (var item in e.OldItems)
                 {
                     // If the component being removed is the RelatedTask of any hints, set the RelatedTask to null
-                    foreach (var h in _itemCollection.Where(h => (object?)h.RelatedTask == item))
+                    foreach (var h in _itemCollection.Where(h => h.RelatedTask == item))
                         h.RelatedTask = null;
                 }
             }
