@@ -9,19 +9,19 @@ namespace Calvavio.ErcDesigner.Helpers
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            var flag = true;
+            var allTrue = true;
             foreach (object value in values)
             {
                 if (value is bool boolean)
-                    flag &= boolean;
+                    allTrue &= boolean;
                 else if (value is int number)
-                    flag &= number > 0;
+                    allTrue &= number > 0;
                 else
-                    flag = false;
-                if (!flag)
+                    allTrue = false;
+                if (!allTrue)
                     break;
             }
-            return flag;
+            return allTrue;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

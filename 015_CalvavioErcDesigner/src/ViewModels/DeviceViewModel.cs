@@ -566,14 +566,14 @@ public class DeviceViewModel : ResourceViewModelBase
   public DeviceChannelModel GenerateChannel(DeviceModel deviceModel, string groupName,
     string externalObjectName, int channelAddress, ResourceType[] capabilities, int controllerId = 0, int variantId = 0)
   {
-    int num = 1;
+    int channelId = 1;
     var ids = _channelCollection.Where(c => c.Device == deviceModel).Select(c => c.Id);
     if (ids.Any())
     {
-      num = ids.Max() + 1;
+      channelId = ids.Max() + 1;
     }
 
-    var deviceChannelModel = new DeviceChannelModel(deviceModel, num, capabilities)
+    var deviceChannelModel = new DeviceChannelModel(deviceModel, channelId, capabilities)
     {
       GroupName = groupName,
       ExternalObjectName = externalObjectName,

@@ -1223,13 +1223,13 @@ Write a concise plain-text answer in the same language as the question. Simple h
 
                 if (hasIssue && !hasError)
                 {
-                    string text2 = string.IsNullOrWhiteSpace(result.WorkItem?.InvolvedEvent)
+                    string itemName = string.IsNullOrWhiteSpace(result.WorkItem?.InvolvedEvent)
                         ? result.WorkItem?.LogicComponentName
                         : result.WorkItem?.LogicComponentName + " - " + result.WorkItem?.InvolvedEvent;
                     validationMessages.Add(new AiValidationMessage
                     {
                         Severity = "Error",
-                        Message = "The requested edit for '" + text2 + "' could not be prepared, so no part of this request was applied."
+                        Message = "The requested edit for '" + itemName + "' could not be prepared, so no part of this request was applied."
                     });
                 }
             }
