@@ -130,28 +130,28 @@ internal static class MqttChannelProtocol
         {
             return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
                 ? number * 100
-                : (object)value;
+                : value;
         }
         if (key == "Position")
         {
             return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var position)
                 ? position / 1000
-                : (object)value;
+                : value;
         }
         if (key is "Duration" or "Duration2")
         {
             return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
                 ? number
-                : (object)value;
+                : value;
         }
         if (key is "Value" or "RepeatCount")
         {
             return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)
                 ? number
-                : (object)value;
+                : value;
         }
         if (key == "Loop")
-            return bool.TryParse(value, out var loop) ? loop : (object)value;
+            return bool.TryParse(value, out var loop) ? loop : value;
         return value ?? string.Empty;
     }
 

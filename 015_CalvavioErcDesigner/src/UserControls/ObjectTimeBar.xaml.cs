@@ -582,11 +582,11 @@ namespace Calvavio.ErcDesigner.UserControls
                 var temperature = Math.Clamp(actualTemperature / 100.0, 0.0, 1.0);
                 baseColor = Color.FromRgb(
                     (byte)(CommandModel.ColorWarm.R +
-                           ((int)CommandModel.ColorCool.R - CommandModel.ColorWarm.R) * temperature),
+                           (CommandModel.ColorCool.R - CommandModel.ColorWarm.R) * temperature),
                     (byte)(CommandModel.ColorWarm.G +
-                           ((int)CommandModel.ColorCool.G - CommandModel.ColorWarm.G) * temperature),
+                           (CommandModel.ColorCool.G - CommandModel.ColorWarm.G) * temperature),
                     (byte)(CommandModel.ColorWarm.B +
-                           ((int)CommandModel.ColorCool.B - CommandModel.ColorWarm.B) * temperature));
+                           (CommandModel.ColorCool.B - CommandModel.ColorWarm.B) * temperature));
             }
 
             var brightness = Math.Clamp(actualBrightness / 100.0, 0.0, 1.0);
