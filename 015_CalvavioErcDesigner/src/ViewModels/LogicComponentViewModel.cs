@@ -911,14 +911,14 @@ public class LogicComponentViewModel : INotifyPropertyChanged
 
     public bool ContainsObject(string objectId, List<string> referenceInfoList)
     {
-        bool flag = false;
+        bool contains = false;
         foreach (LogicComponentModel item in AllComponents)
         {
             if (item.ContainsObject(objectId, referenceInfoList))
-                flag = true;
+                contains = true;
         }
 
-        return flag;
+        return contains;
     }
 
     public void RenameObject(string oldObjectId, string newObjectId)
