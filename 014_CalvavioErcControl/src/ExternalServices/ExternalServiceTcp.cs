@@ -30,7 +30,7 @@ namespace Calvavio.ErcControl.ExternalServices
             {
                 case CommunicatorEventArgs.State.Connecting:
                     _connectedReadyForHeartBeat = false;
-                    ConnectionState = DeviceConnectionState.Connected;
+                    ConnectionState = DeviceConnectionState.Connecting;
                     break;
                 case CommunicatorEventArgs.State.Started:
                     _connectedReadyForHeartBeat = true;

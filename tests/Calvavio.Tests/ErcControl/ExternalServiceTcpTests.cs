@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Types;
 using Calvavio.ErcPrimitives.Types;
@@ -38,6 +40,30 @@ public class ExternalServiceTcpTests
 
             listener.SendMessage(new DtoResponse { ResponseType = ResponseType.StateChange, ObjectInfo = new DtoObjectInfo { ControlName = "Video", ObjectState = "0.5" } });
             ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Player"), 0.5), "the reported state");
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void ServiceCountsAsConnectingUntilItsConnectionStands()
+    {
+        // The listener's one-place accept queue is taken, so the core's connect waits unanswered.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(0);
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var queued = new TcpClient();
+        queued.Connect(IPAddress.Loopback, port);
+        try
+        {
+            using var host = new ErcControlHost();
+            host.Load(new ResourceConfiguration { Devices = [new CfgDevice { Id = "Service", Type = DeviceType.CustomService, IpAddress = "127.0.0.1", Port = port }] });
+
+            ErcControlHost.WaitUntil(() => host.Module().ConnectionState == DeviceConnectionState.Connecting, "the connect attempt");
+            Thread.Sleep(500);
+            Assert.Equal(DeviceConnectionState.Connecting, host.Module().ConnectionState);
         }
         finally
         {
