@@ -361,8 +361,8 @@ namespace Calvavio.ErcLogics
         {
             var parentTasks = childTask.TaskDependencies?
                 .Where(td => td.IsApplicable
-                    && td.DependencyType == DependencyType.Implicit).Select(td => _tasks[td.TaskId])
-                .Where(HasApplicablePath) ?? [];
+                    && td.DependencyType == DependencyType.Implicit).Select(td => _tasks.GetValueOrDefault(td.TaskId))
+                .Where(parent => parent != null && HasApplicablePath(parent)) ?? [];
             return parentTasks.ToArray();
         }
 

@@ -115,7 +115,6 @@ public class LogicMaster
 
     public void StartLogics(LogicConfiguration logicConfiguration, ProjectType projectType, string? logDirectory = null, string? roomName = null, bool production = false, ResourceConfiguration? resources = null)
     {
-        _projectType = projectType;
         // Checked before anything is started or stopped, so a throw here leaves the current state
         // untouched.
         if (ActionDispatcher.Instance.Running)
@@ -130,6 +129,7 @@ public class LogicMaster
         if (!_logicsStarted)
         {
             _logicsStarted = true;
+            _projectType = projectType;
 
             LogicLogger.Instance.Start(logDirectory, roomName, production);
             CommandSequenceManager.Instance.Start(logicConfiguration);

@@ -51,10 +51,10 @@ namespace Calvavio.ErcLogics
                 return false;
             }
 
-            state.Value = value;
             // Never wins regardless of immediate.
             if (policy.Mode == DataPointLogMode.Never)
             {
+                state.Value = value;
                 return false;
             }
 
@@ -66,6 +66,7 @@ namespace Calvavio.ErcLogics
                 return false;
             }
 
+            state.Value = value;
             state.LastLogged = now;
 
             return true;

@@ -1,5 +1,6 @@
 using Calvavio.ErcBasics.Config;
 using Calvavio.ErcBasics.Types;
+using Calvavio.ErcControl.Dispatcher;
 using Calvavio.ErcLogics;
 
 namespace Calvavio.Tests.ErcLogics;
@@ -99,6 +100,40 @@ public class LogicMasterTests
         Assert.True(host.Task("LampSwitch").IsOn);
         host.Input("Code", 2);
         Assert.True(host.Sent("Lamp", CommandType.Off));
+    }
+
+    [Fact]
+    public void SolvedTaskCompletesItsSoftParentPastOneThatIsNoTask()
+    {
+        var safe = Task("Safe", PresentationType.Puzzle, "Hall", "Intro");
+        safe.SolvedConditions = [Equal("Code", "1")];
+        var intro = Task("Intro", PresentationType.Experience, "GameStart");
+        intro.ExperienceDuration = TimeSpan.FromHours(1);
+        var logic = GameFlow();
+        logic.LogicComponents = [.. logic.LogicComponents, Task("Hall", PresentationType.TaskGroup), intro, safe];
+        using var host = new LogicsHost(logic, Resources(["Code"]));
+
+        host.Action("GameController", ActionType.StartGame);
+        host.Tick();
+        host.Tick();
+        Assert.Equal(TaskState.Active, host.Task("Safe").TaskState);
+        Assert.Equal(TaskState.Active, host.Task("Intro").TaskState);
+
+        host.Input("Code", 1);
+        Assert.Equal(TaskState.Completed, host.Task("Intro").TaskState);
+    }
+
+    [Fact]
+    public void StartingAnotherKindOfProjectStopsTheRunningGame()
+    {
+        using var host = new LogicsHost(GameFlow());
+        host.Tick();
+        ActionDispatcher.Instance.Stop();
+        LogicMaster.Instance.StartLogics(new LogicConfiguration(), ProjectType.Mqtt);
+        ActionDispatcher.Instance.Start();
+
+        host.Action("GameController", ActionType.StartGame);
+        Assert.NotEqual(GameState.Running, host.Game.GameState);
     }
 
     [Fact]
