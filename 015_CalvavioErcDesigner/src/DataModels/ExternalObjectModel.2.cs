@@ -202,6 +202,7 @@ namespace Calvavio.ErcDesigner.DataModels {
 			case SmartObjectType.TextDisplay:
 			case SmartObjectType.HintViewer:
 			case SmartObjectType.QrCodeViewer:
+			case SmartObjectType.ClickCounter:
 			#pragma warning disable 0618
 			case SmartObjectType.LegacyHint:
 			#pragma warning restore 0618

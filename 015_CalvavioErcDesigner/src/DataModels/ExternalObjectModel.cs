@@ -302,6 +302,7 @@ namespace Calvavio.ErcDesigner.DataModels
                 case SmartObjectType.SmartSkin:
                 case SmartObjectType.Rendering:
                 case SmartObjectType.Overlay:
+                case SmartObjectType.Interaction:
                     commandType = CommandType.StopShow;
                     break;
             }

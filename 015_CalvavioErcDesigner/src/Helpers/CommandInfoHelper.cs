@@ -93,7 +93,7 @@ namespace Calvavio.ErcDesigner.Helpers
                 new CommandInfoModel() { CommandType = CommandType.DisplayNext, CommandCategory = CommandCategoryType.ParameterLess },
                 new CommandInfoModel() { CommandType = CommandType.DisplayPrev, CommandCategory = CommandCategoryType.ParameterLess },
                 new CommandInfoModel() { CommandType = CommandType.VolumeUp, CommandCategory = CommandCategoryType.AudioInput },
-                new CommandInfoModel() { CommandType = CommandType.VolumeDown, CommandCategory = CommandCategoryType.ParameterLess },
+                new CommandInfoModel() { CommandType = CommandType.VolumeDown, CommandCategory = CommandCategoryType.AudioInput },
                 new CommandInfoModel() { CommandType = CommandType.SetConfig, CommandCategory = CommandCategoryType.Custom },
                 new CommandInfoModel() { CommandType = CommandType.TriggerScene, CommandCategory = CommandCategoryType.Scene },
                 // The commands the objects' test panels and the DMX scene command build; without resource

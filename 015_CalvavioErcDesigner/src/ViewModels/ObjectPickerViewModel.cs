@@ -13,7 +13,7 @@ public sealed class ObjectPickerState
 {
     public string GroupId { get; set; } = "";
     public ObjectPickerMode Mode { get; set; }
-    public ResourceType? Type { get; set; }
+    public ObjectPickerType? Type { get; set; }
     public string SearchText { get; set; } = "";
 }
 
@@ -97,8 +97,8 @@ public sealed record ObjectPickerChoice(
                 Types = [.. _choices.Select(c => new ObjectPickerType(c.Item.ResourceType, c.TypeName)).Distinct().OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase)];
                 if (!Groups.Any(a => a.Id == _state.GroupId))
                     _state.GroupId = _hierarchy.Root.Id;
-                if (!Types.Any(t => t.Value == _state.Type))
-                    _state.Type = Types.FirstOrDefault()?.Value;
+                if (!Types.Contains(_state.Type))
+                    _state.Type = Types.FirstOrDefault();
                 if (_selectedObject is not null && !_choices.Any(c => c.Item == _selectedObject))
                 {
                     _selectedObject = null;
@@ -164,12 +164,12 @@ public sealed record ObjectPickerChoice(
         }
         public ObjectPickerType SelectedType
         {
-            get => Types.FirstOrDefault(t => t.Value == _state.Type);
+            get => Types.FirstOrDefault(t => t == _state.Type);
             set
             {
-                if (value == null || !Types.Contains(value) || _state.Type == value.Value)
+                if (value == null || !Types.Contains(value) || _state.Type == value)
                     return;
-                _state.Type = value.Value;
+                _state.Type = value;
                 Refresh(true);
             }
         }
@@ -213,7 +213,7 @@ public sealed record ObjectPickerChoice(
             if (choice is null)
                 return;
             _state.GroupId = choice.Group.Id;
-            _state.Type = choice.Item.ResourceType;
+            _state.Type = new ObjectPickerType(choice.Item.ResourceType, choice.TypeName);
             if (!MatchesSearch(choice))
                 _state.SearchText = "";
         }
@@ -227,7 +227,7 @@ public sealed record ObjectPickerChoice(
             _visibleChoices = [.. _choices.Where(c => _state.Mode switch
             {
                 ObjectPickerMode.Group => c.Group.Id == _state.GroupId,
-                ObjectPickerMode.Type => c.Item.ResourceType == _state.Type,
+                ObjectPickerMode.Type => new ObjectPickerType(c.Item.ResourceType, c.TypeName) == _state.Type,
                 _ => MatchesSearch(c)
             })
                 .OrderBy(c => ByGroup && c.SubgroupName != "(No subgroup)" ? c.SubgroupName : "", StringComparer.OrdinalIgnoreCase)

@@ -273,7 +273,7 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.DurationAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case PlayMedia:
-                    parameters.Add($"'{_command.MediaFileAttribute}'");
+                    parameters.Add(QuoteJsString(_command.MediaFileAttribute));
                     parameters.Add(_command.PositionAttribute.ToString("0.###", CultureInfo.InvariantCulture));
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     parameters.Add(_command.LoopMediaAttribute.ToString().ToLower());
@@ -288,23 +288,23 @@ public class ScriptModel : INotifyPropertyChanged
                     parameters.Add(_command.Percentage2Attribute.ToString("0.###", CultureInfo.InvariantCulture));
                     break;
                 case SimpleAudioOpenChannel:
-                    parameters.Add($"'{_command.ParamAttribute}'");
+                    parameters.Add(QuoteJsString(_command.ParamAttribute));
                     parameters.Add(_command.PercentageAttributeApplicable ? _command.PercentageAttribute.ToString("0.###", CultureInfo.InvariantCulture) : "null");
                     break;
                 case AudioPlayerTextToSpeech:
                 case ShowImage:
-                    parameters.Add($"'{_command.MediaFileAttribute}'");
+                    parameters.Add(QuoteJsString(_command.MediaFileAttribute));
                     break;
                 case DisplayMsg:
                 case ShowText:
-                    parameters.Add($"'{_command.ParamAttribute}'");
+                    parameters.Add(QuoteJsString(_command.ParamAttribute));
                     break;
                 case PlayScene:
                 case PlayDmxScene:
-                    parameters.Add($"'{_command.ParamAttribute}'");
+                    parameters.Add(QuoteJsString(_command.ParamAttribute));
                     break;
                 case Execute:
-                    parameters.Add($"'{_command.ParamAttribute}'");
+                    parameters.Add(QuoteJsString(_command.ParamAttribute));
                     break;
             }
             ConstructedFunction = ConstructedLightFunctionName() + "(" + string.Join(", ", parameters) + ")";
