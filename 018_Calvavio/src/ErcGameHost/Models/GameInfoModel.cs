@@ -612,7 +612,7 @@ public class GameInfoModel : INotifyPropertyChanged
 
     private void UpdateStatePresentation()
     {
-        // A pause only overrides the display while the game counts as running (Running or Pause).
+        // A pause only overrides the display while the game counts as running (Running or RunningFailed).
         if (_isPaused && this.GameIsRunning)
         {
             this.StateText = "Paused";
