@@ -49,10 +49,10 @@ public abstract class RobotElectronicsBase : DriverBase
                 break;
             case CommunicatorEventArgs.State.Started:
             {
-                ConnectionState = DeviceConnectionState.Connected;
                 _communicator = e.Communicator;
                 _communicator.MessageReceived += Communicator_MessageReceived;
                 _communicator.ReadToNewline = _useNewline;
+                ConnectionState = DeviceConnectionState.Connected;
                 RequestBoardStatus();
             }
                 break;

@@ -80,4 +80,35 @@ public class Eth484Tests
         ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Door"), 1), "the next poll");
         Assert.Equal(1, ErcControlHost.Value("Key"));
     }
+
+    [Fact]
+    public void ARelaySwitchedAsSoonAsTheBoardReportsConnectedIsSent()
+    {
+        using var board = new Eth484StandIn();
+        var driver = new Calvavio.ErcControl.RobotElectronics.RobotElectronicsETH484("127.0.0.1", board.Port);
+        driver.Start(new SwitchOnConnect(driver), []);
+        try
+        {
+            ErcControlHost.WaitUntil(() => board.Relays[9], "the relay switched on connect");
+        }
+        finally
+        {
+            driver.Stop();
+        }
+    }
+
+    /// <summary>Switches relay 1 from within the driver's Connected notification, as a module reacting to it would.</summary>
+    private sealed class SwitchOnConnect(Calvavio.ErcControl.RobotElectronics.RobotElectronicsETH484 driver) : Calvavio.ErcControl.IDriverStateHandler
+    {
+        public void ConnectionStateChanged()
+        {
+            if (driver.GetConnectionState() == DeviceConnectionState.Connected)
+                driver.SetPin(1, true, TimeSpan.Zero);
+        }
+
+        public void InputChanged(Calvavio.ErcControl.DeviceChannel channel, object value) { }
+        public void OutputChanged(Calvavio.ErcControl.DeviceChannel channel, object value) { }
+        public void ProcessControllerDependent(Calvavio.ErcControl.ErcBoxes.NodeStatus nodeStatus, byte[] status) { }
+        public int GetNumericId() => 1;
+    }
 }
