@@ -33,6 +33,6 @@ public class ModbusGatewayTests
         ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Door"), 1), "the input value");
         ErcControlHost.Command("Valve", CommandType.SetHigh);
         ErcControlHost.WaitUntil(() => server.Coils[5], "the coil write");
-        Assert.Equal(1, ErcControlHost.Value("Valve"));
+        ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Valve"), 1), "the acknowledged output value");
     }
 }

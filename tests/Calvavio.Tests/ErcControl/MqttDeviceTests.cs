@@ -38,7 +38,7 @@ public class MqttDeviceTests
 
         ErcControlHost.Command("Valve", CommandType.SetHigh);
         ErcControlHost.WaitUntil(() => published.Contains(("erc/channel/cmd/output/Valve/setValue", "{\"value\":1}")), "the output command");
-        Assert.Equal(1, ErcControlHost.Value("Valve"));
+        ErcControlHost.WaitUntil(() => Equals(ErcControlHost.Value("Valve"), 1), "the output value");
 
         await broker.InjectApplicationMessage(new InjectedMqttApplicationMessage(new MqttApplicationMessageBuilder()
             .WithTopic("erc/channel/state/output/Valve").WithPayload("{\"value\":false}").Build()));
